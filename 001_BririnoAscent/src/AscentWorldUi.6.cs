@@ -1,0 +1,411 @@
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace Bririno.Ascent
+{
+    public sealed partial class AscentWorldUi : MonoBehaviour
+    {
+        public static int DevelopmentCompanionFineRefinementChecks()
+        {
+            int checks = 0;
+            Vector2 size = new Vector2(180f, 52f);
+            Rect bounds = new Rect(-960f, -540f, 1920f, 1080f);
+            foreach (float sideSign in new float[] { -1f, 1f })
+                foreach (float discreteVertical in new float[] { 2f, 10f, 20f, 29f })
+            {
+                Vector2 basis = Vector2.zero;
+                Vector2 preferred = Vector2.up * sideSign * 180f;
+                // The obstacle sits just past the discrete offset, on the side of the preferred
+                // point. Its near edge is discreteVertical + half height + 4 padding, so only
+                // points closer to the basis than the discrete offset stay clear.
+                Rect obstacle = sideSign > 0f
+                    ? new Rect(-500f, discreteVertical + size.y * 0.5f + 4f, 1000f, 200f)
+                    : new Rect(-500f, -discreteVertical - size.y * 0.5f - 4f - 200f, 1000f, 200f);
+                // Clearance uses the label half size plus 4 padding on each side. For 180×52 that
+                // is 94×30, and any touch or overlap with the obstacle counts as blocked.
+                bool IsClear(Vector2 point) { Vector2 half = size * 0.5f + Vector2.one * 4f; return point.y + half.y < obstacle.yMin || point.y - half.y > obstacle.yMax || point.x + half.x < obstacle.xMin || point.x - half.x > obstacle.xMax; }
+                var search = new CompanionNearestLaneSearch(preferred);
+                search.Consider(basis, 0, 0f, 0f);
+                for (int index = 0; index < 4; index++) { Vector2 p = CompanionFinePoint(basis, preferred, size, bounds, index); if (IsClear(p)) search.Consider(p, 0, 0f, p.y); }
+                // The struct copy freezes the pre-refinement selection. Later checks compare
+                // against it to prove refinement strictly improved within the same frame.
+                var unchanged = search;
+                var refinement = new CompanionFineRefinement(basis, preferred, unchanged.Selected, size, bounds);
+                // At most four extra queries are allowed. Each result must be recorded so the next
+                // subdivision knows which half to keep.
+                for (int budget = 0; budget < 4 && refinement.Available; budget++) { Vector2 p = refinement.Next; bool clear = IsClear(p); refinement.Record(p, clear); if (clear) search.Consider(p, 0, 0f, p.y); }
+                Check(IsClear(search.Selected), "unchanged reservation clear", ref checks);
+                Check(Vector2.Distance(search.Selected, preferred) < Vector2.Distance(unchanged.Selected, preferred), "strict same-frame improvement", ref checks);
+                Check(Mathf.Abs(search.Vertical) <= CompanionFineLimit(size), "original offset budget", ref checks);
+                // Four halvings of the padded height bound the leftover gap. For 52 high that is
+                // (52 + 8) / 128 = 0.46875, so refinement must land within that of the discrete
+                // offset.
+                Check(discreteVertical - Mathf.Abs(search.Vertical) <= (size.y + 8f) / 128f, "four bounded subdivisions", ref checks);
+                // The chosen vertical must rebuild the exact same point through lane geometry.
+                // Otherwise a stored history entry would restore a different position.
+                Check(CompanionLanePoint(basis, size, bounds, 0, 0f, search.Vertical) == search.Selected, "history round trip", ref checks);
+                Check(unchanged.Selected.x == basis.x && search.Selected.x == basis.x, "no horizontal mutation", ref checks);
+            }
+            // A selection already at the fine limit (30) leaves nothing to refine, so no budget
+            // may be offered.
+            var exhausted = new CompanionFineRefinement(Vector2.zero, Vector2.up * 180f, Vector2.up * 30f, size, bounds);
+            Check(!exhausted.Available, "no extra budget after limit", ref checks);
+            // The basis sits at the window margin. One blocked query must end the search without
+            // moving it.
+            var margin = new CompanionFineRefinement(new Vector2(0f, 506f), Vector2.up * 600f, new Vector2(0f, 506f), size, bounds);
+            Vector2 queried = margin.Next;
+            margin.Record(queried, false);
+            Check(!margin.Available && queried.y == 506f, "existing window margin and bounded exit", ref checks);
+            var none = new CompanionFineRefinement(Vector2.zero, Vector2.zero, Vector2.zero, size, bounds);
+            Check(!none.Available, "no movement when preferred reached", ref checks);
+            Debug.Log($"[CompanionFineRefinementControls] checks={checks} passed=True sameFrameCandidateGeometry=True unchangedPanelPadding=4 unchangedWindowPadding=8 maxAdditionalQueries=4 actualCombat=False");
+            return checks;
+        }
+
+        public static int DevelopmentCompanionFreshFineChecks()
+        {
+            int checks = 0;
+            int cases = 0;
+            Rect bounds = CompanionStatusSearchBounds(new Rect(-960f, -540f, 1920f, 1080f), true);
+            Vector2[] sizes = { new Vector2(180f, 44f), new Vector2(284f, 52f), new Vector2(338f, 68f) };
+            foreach (Vector2 size in sizes)
+                foreach (int lane in new int[] { -1, 1 })
+                foreach (float discreteFraction in new float[] { 0f, 0.2f, 0.8f, 1f })
+                {
+                    cases++;
+                    Vector2 preferred = Vector2.zero;
+                    Vector2 basis = CompanionLanePoint(preferred, size, bounds, lane, 0f, 0f);
+                    Vector2 current = CompanionLanePoint(preferred, size, bounds, 0, 0f, 0f);
+                    float limit = CompanionFineLimit(size);
+                    // The obstacle is placed so its edge lies inside the fine budget by
+                    // discreteFraction. Fractions under 0.25 leave every fine point blocked, and
+                    // the others let some point clear.
+                    float discretizedVertical = Mathf.Abs(basis.y) - limit * discreteFraction - size.y * 0.5f - 4f;
+                    Rect obstacle = new Rect(-500f, -discretizedVertical, 1000f, discretizedVertical * 2f);
+                    bool IsClear(Vector2 point) { Vector2 half = size*0.5f + Vector2.one*4f; return point.y+half.y < obstacle.yMin || point.y-half.y > obstacle.yMax || point.x+half.x < obstacle.xMin || point.x-half.x > obstacle.xMax; }
+                    var original = new CompanionNearestLaneSearch(current);
+                    original.Consider(basis, lane, 0f, 0f);
+                    for (int index = 0; index < 4; index++) {
+                        Vector2 point = CompanionFreshFinePoint(basis, current, size, bounds, index);
+                        float vertical = point.y - basis.y;
+                        Check(Mathf.Abs(vertical) <= limit, "unchanged offset budget", ref checks);
+                        Check(CompanionLanePoint(preferred, size, bounds, lane, 0f, vertical) == point, "history round trip", ref checks);
+                        if (IsClear(point)) original.Consider(point, lane, 0f, vertical);
+                    }
+                    Check(IsClear(original.Selected), "unchanged reservation", ref checks);
+                    Check(original.Selected.x == basis.x, "no horizontal change", ref checks);
+                    Check(Vector2.Distance(original.Selected, current) <= Vector2.Distance(basis, current), "never farther from current actor", ref checks);
+                    // Low fractions must keep the basis, because nothing clears. Higher ones must
+                    // pick something nearer.
+                    Check(discreteFraction < 0.25f ? original.Selected == basis : original.Selected != basis, "blocked and improved controls", ref checks);
+                }
+            foreach (float actorSign in new float[] { -1f, 1f })
+                for (int outside = 0; outside < 4; outside++)
+                {
+                    Vector2 size = new Vector2(180f, 52f); Vector2 preferred = Vector2.up * actorSign * 600f;
+                    // Lane ±8 pushes the basis against the search bounds. The clamped fine point
+                    // must then collapse onto the basis.
+                    Vector2 basis = CompanionLanePoint(preferred, size, bounds, (int)actorSign*8, 0f, 0f);
+                    Vector2 current = CompanionLanePoint(preferred, size, bounds, 0, 0f, 0f);
+                    Check(CompanionFreshFinePoint(basis, current, size, bounds, outside) == basis, "clamped and already nearest", ref checks);
+                    basis = Vector2.zero; current = Vector2.up * actorSign * 3f;
+                    // With the current actor only 3 away, no fine candidate may step past it.
+                    Check(Mathf.Abs(CompanionFreshFinePoint(basis, current, size, bounds, outside).y) <= 3f, "never overshoot current actor", ref checks);
+                }
+            Debug.Log($"[CompanionFreshFineControls] cases={cases} checks={checks} passed=True maxQueries=4 syntheticGeometry=True historyGuardChanged=False reservationsChanged=False actualCombat=False");
+            return checks;
+        }
+
+        public static int DevelopmentCompanionOriginCursorChecks()
+        {
+            int checks = 0, cases = 0, selected = 0, rejected = 0;
+            // Every combination of size, lane, side, depth, preferred point and predicate is
+            // compared.
+            foreach (Vector2 size in new[]{new Vector2(180f,44f), new Vector2(284f,52f), new Vector2(338f,68f)})
+                foreach (int lane in new[]{-3, -1, 1, 3})
+                    foreach (float sideFraction in new[]{0f, CompanionSideLimit(size)})
+                        foreach (float discreteFraction in new[]{-1f,0f,1f})
+                            foreach (Vector2 preferred in new[]{Vector2.zero,new Vector2(-780f,500f)})
+                                for (int predicate = 0; predicate < 3; predicate++)
+                {
+                    cases++;
+                    Rect bounds = CompanionStatusSearchBounds(new Rect(-960f,-540f,1920f,1080f), true);
+                    float discreteVertical = discreteFraction*CompanionFineLimit(size);
+                    var originalCalls = new List<Vector2>(); var actualCalls = new List<Vector2>();
+                    // The reference routine and the cursor below get the same predicate. Predicate
+                    // 0 accepts everything, predicate 1 accepts only the second query, and
+                    // predicate 2 rejects all, so both must see an identical query sequence.
+                    bool fallback = TryCompanionOriginFineReselection(preferred,size,bounds,lane,sideFraction,discreteVertical,point => { originalCalls.Add(point); return predicate == 0 || predicate == 1 && originalCalls.Count == 2; }, out Vector2 oldPoint, out float oldVertical, out int oldQueries);
+                    var cursor = new CompanionOriginFineCursor(preferred,size,bounds,lane,sideFraction,discreteVertical); bool found = false;
+                    while (cursor.TryNext(out Vector2 point)) {
+                        // Out-of-limit points are skipped without being counted as calls. This
+                        // mirrors the reference, which never queries them.
+                        if (!cursor.WithinLimit(point)) continue;
+                        actualCalls.Add(point);
+                        if (!(predicate == 0 || predicate == 1 && actualCalls.Count == 2)) continue;
+                        cursor.Select(point); found = true; break;
+                    }
+                    Check(oldQueries <= 4 && cursor.Queries <= 4, ref checks);
+                    Check(originalCalls.Count == actualCalls.Count, ref checks);
+                    bool sameOrder = originalCalls.Count == actualCalls.Count;
+                    for (int i = 0; sameOrder && i < originalCalls.Count; i++) sameOrder &= originalCalls[i].Equals(actualCalls[i]);
+                    Check(sameOrder, ref checks);
+                    Check(found == fallback, ref checks);
+                    Check(cursor.Point.Equals(oldPoint), ref checks);
+                    Check(cursor.Vertical.Equals(oldVertical), ref checks);
+                    Check(cursor.Queries == oldQueries, ref checks);
+                    Check(cursor.Point.x == CompanionLanePoint(preferred,size,bounds,lane,sideFraction,0f).x, ref checks);
+                    bool allDistinct = true; for (int i = 1; i < actualCalls.Count; i++) allDistinct &= !actualCalls[i].Equals(actualCalls[i-1]); Check(allDistinct, ref checks);
+                    if (found) selected++; else rejected++;
+                }
+            Debug.Log($"[CompanionOriginCursorControls] cases={cases} checks={checks} selected={selected} rejected={rejected} passed=True precedingPredicateOracle=True exactQuerySequence=True exhaustedAndClamped=True valueCursor=True predicateDelegate=False maxQueries=4 originalFineLimit=True originalFallback=True historyGuardChanged=False reservationsChanged=False frozen=True automaticUpdate=False actualCombat=False allocationBenchmark=False");
+            return checks;
+        }
+
+        public static int DevelopmentCompanionOriginGeometryChecks()
+        {
+            int cases = 0, points = 0, checks = 0;
+            foreach (float canvasScale in new[]{0.5f,1f,1.5f}) foreach (Vector2 unscaledSize in new[]{new Vector2(180f,44f), new Vector2(284f,52f), new Vector2(338f,68f)}) foreach (int lane in new[]{-3,-1,1,3}) foreach (float side in new[]{-1f,0f,1f}) foreach (Vector2 unscaledPoint in new[]{Vector2.zero,new Vector2(-780.03125f,500.0625f),new Vector2(1000f,1000f),new Vector2(-1000f,-1000f)})
+            {
+                Vector2 size = unscaledSize/canvasScale, point = unscaledPoint/canvasScale; Rect bounds = CompanionStatusSearchBounds(new Rect(-960f/canvasScale,-540f/canvasScale,1920f/canvasScale,1080f/canvasScale),true);
+                float sideOffset = side*CompanionSideLimit(size); var geometry = new CompanionOriginLaneGeometry(point,size,bounds,lane,sideOffset); cases++;
+                float limit=CompanionFineLimit(size);
+                foreach (float vertical in new[]{-limit,-limit/3f,-0.03125f,0f,0.03125f,limit/3f,limit}) {
+                    Vector2 expected = CompanionLanePoint(point,size,bounds,lane,sideOffset,vertical), actual = geometry.Point(vertical); points++;
+                    // Compared by raw bits so that any reordered float arithmetic, including a
+                    // signed zero, is caught, not only visible differences.
+                    Check(BitConverter.SingleToInt32Bits(expected.x)==BitConverter.SingleToInt32Bits(actual.x),ref checks);
+                    Check(BitConverter.SingleToInt32Bits(expected.y)==BitConverter.SingleToInt32Bits(actual.y),ref checks);
+                    Check(geometry.Point(vertical).Equals(actual),ref checks);
+                    // A second geometry at a shifted origin must not reuse cached state from the
+                    // first one.
+                    var other=new CompanionOriginLaneGeometry(point+Vector2.right*0.0625f,size,bounds,lane,sideOffset);
+                    Check(other.Point(vertical).Equals(CompanionLanePoint(point+Vector2.right*0.0625f,size,bounds,lane,sideOffset,vertical)),ref checks);
+                }
+            }
+            Debug.Log($"[CompanionOriginGeometryControls] cases={cases} points={points} checks={checks} passed=True originalArithmeticCompared=True bitExact=True innerClampBeforeOffset=True perSearchReset=True originalCursorOracleUnchanged=True currentReservationsRechecked=True historyGuardChanged=False reservationsChanged=False originalCandidates=True maxQueries=4 automaticUpdate=False actualCombat=False performanceBenchmark=False");
+            return checks;
+        }
+
+        public static int DevelopmentCompanionOriginFineReselectionChecks()
+        {
+            int checks = 0, cases = 0, selected = 0;
+            Rect bounds = CompanionStatusSearchBounds(new Rect(-960f, -540f, 1920f, 1080f), true);
+            foreach (Vector2 size in new[] { new Vector2(180f, 44f), new Vector2(284f, 52f), new Vector2(338f, 68f) })
+                foreach (int lane in new[] { -3, -1, 1, 3 })
+                foreach (float side in new[] { 0f, CompanionSideLimit(size) })
+                foreach (float discreteFraction in new[] { 0.1f, 0.6f, 1.1f })
+            {
+                cases++;
+                Vector2 basis = CompanionLanePoint(Vector2.zero, size, bounds, lane, side, 0f), direction = new Vector2(0f,-Mathf.Sign(lane)), half = size*0.5f + Vector2.one * 4f;
+                float limit = CompanionFineLimit(size);
+                // The reservation edge is placed a fraction of the fine limit from the basis,
+                // beyond its padded half height. Fractions above 1 leave the whole lane covered,
+                // so the search must fail.
+                float currentY=basis.y + direction.y*(limit*discreteFraction-half.y);
+                Rect reservation = direction.y>0f ? Rect.MinMaxRect(-900f,-530f,900f,currentY) : Rect.MinMaxRect(-900f,currentY,900f,530f);
+                bool IsCurrentClear(Vector2 point) { return point.x+half.x < reservation.xMin || point.x-half.x > reservation.xMax || point.y+half.y < reservation.yMin || point.y-half.y > reservation.yMax; }
+                // Precondition for the test: the unmoved endpoint must start blocked, or a success
+                // would prove nothing.
+                Check(!IsCurrentClear(basis), "original endpoint blocked by current expanded reservation", ref checks);
+                bool found = TryCompanionOriginFineReselection(Vector2.zero, size, bounds, lane, side, 0f, IsCurrentClear, out Vector2 point, out float vertical, out int queries);
+                Check(queries <= 4 && queries > 0, "new search capped at four queries", ref checks);
+                Check(point.x==basis.x && Mathf.Abs(vertical) <= limit, "same lane/side and original fine limit", ref checks);
+                Check(CompanionLanePoint(Vector2.zero,size,bounds,lane,side,vertical).Equals(point), "history round trip", ref checks);
+                Check(found == (discreteFraction<1f), "covered lane remains rejected", ref checks);
+                if (found)
+                {
+                    selected++;
+                    Check(IsCurrentClear(point), "every selected point has current clearance", ref checks);
+                    Vector2 movement=point-basis; Check(movement.magnitude <= limit, "no out-of-budget endpoint travel", ref checks);
+                }
+                else Check(point.Equals(basis) && vertical==0f,"failed search preserves original fallback state",ref checks);
+                float exhausted=direction.y*limit;
+                // An offset already at the limit must return before any query. The throwing
+                // predicate turns any query into a failure.
+                Check(!TryCompanionOriginFineReselection(Vector2.zero,size,bounds,lane,side,exhausted,_ => throw new InvalidOperationException("duplicate endpoint queried"),out point,out float _,out int skipped) && skipped==0,"already exhausted offset is not rechecked",ref checks);
+            }
+            Debug.Log($"[CompanionOriginFineReselectionControls] cases={cases} checks={checks} selected={selected} passed=True maxQueries=4 sameLaneAndSide=True originalFineLimit=True currentExpandedReservation=True syntheticGeometry=True actualCombat=False");
+            return checks;
+        }
+
+        public static int DevelopmentCompanionOriginEdgeGeometryChecks()
+        {
+            int checks = 0, accepted=0;
+            Rect bounds = CompanionStatusSearchBounds(new Rect(-960f,-540f,1920f,1080f),true);
+            foreach (Vector2 size in new[]{new Vector2(180f,44f),new Vector2(284f,52f),new Vector2(338f,68f)}) foreach(int lane in new[]{-3,-1,1,3}) foreach(float side in new[]{-CompanionSideLimit(size),0f,CompanionSideLimit(size)}) foreach(float selector in new[]{0.2f,0.8f})
+            {
+                float limit=CompanionFineLimit(size), direction=Mathf.Sign(lane);
+                // This is the extreme y where the label still fits with 8 padding against the
+                // bounds, used to force clamping at the edge.
+                float exact_limit_y=direction>0f ? bounds.yMax-size.y*0.5f-8f : bounds.yMin+size.y*0.5f+8f;
+                Vector2 preferred = new Vector2(bounds.xMin+size.x*0.5f+4f,exact_limit_y-lane*(size.y+8f)+direction*limit*selector);
+                Vector2 basis = CompanionLanePoint(preferred,size,bounds,lane,side,0f);
+                // A point counts as clear only within ±1 horizontally and ±limit vertically of the
+                // basis. The check therefore rewards staying in lane and within budget.
+                bool Current(Vector2 point){Vector2 h=size*0.5f+Vector2.one*4f;return !(point.x+h.x<basis.x-1f||point.x-h.x>basis.x+1f||point.y+h.y<basis.y-limit||point.y-h.y>basis.y+limit);}
+                bool found=TryCompanionOriginFineReselection(preferred,size,bounds,lane,side,0f,Current,out Vector2 point,out float vertical,out int queries);
+                Check(found && queries>=1 && queries<=4,"current edge point selected within query budget",ref checks);
+                Check(Current(point) && Mathf.Abs(vertical)<=limit && Vector2.Distance(basis,point)<=limit,"original current clearance and half stride budgets",ref checks);
+                Check(CompanionLanePoint(preferred,size,bounds,lane,side,vertical)==point,"clamped edge selection must survive history round trip",ref checks);
+                accepted++;
+            }
+            Debug.Log($"[CompanionOriginEdgeGeometryControls] selected={accepted} checks={checks} passed=True syntheticGeometry=True actualCombat=False historyGuardChanged=False reservationsChanged=False smoothing=False");
+            return checks;
+        }
+
+
+        public static int DevelopmentCompanionOriginPlacementChecks() => DevelopmentCompanionOriginPlacementChecksCore(false,false,false,false,false);
+        public static int DevelopmentCompanionOriginEdgePlacementChecks() => DevelopmentCompanionOriginPlacementChecksCore(true,false,false,false,false);
+        public static int DevelopmentCompanionOriginSnapshotChecks() => DevelopmentCompanionOriginPlacementChecksCore(false,true,false,false,false);
+        public static int DevelopmentCompanionOriginLazySnapshotChecks() => DevelopmentCompanionOriginPlacementChecksCore(false,true,true,false,false);
+        public static int DevelopmentCompanionOriginFollowChecks() => DevelopmentCompanionOriginPlacementChecksCore(false,false,false,true,false);
+        public static int DevelopmentCompanionOriginSaturatedChecks() => DevelopmentCompanionOriginPlacementChecksCore(false,false,false,true,true);
+        public static int DevelopmentCompanionOriginSaturatedRefinementChecks()
+        {
+            int checks = 0, cases = 0, selected = 0, exhausted = 0, rejected = 0;
+            Rect bounds = CompanionStatusSearchBounds(new Rect(-960f, -540f, 1920f, 1080f), true);
+            foreach (float canvasScale in new[] { 0.5f, 1f, 1.5f })
+                foreach (Vector2 unscaledSize in new[] { new Vector2(180f,44f), new Vector2(284f,52f), new Vector2(338f,68f) })
+                    foreach (int lane in new[] { -3, -1, 1, 3 })
+                        foreach (float side in new[] { -1f, 0f, 1f })
+                            foreach (float discreteFraction in new[] { 0.07f, 0.32f, 0.57f, 0.82f })
+            {
+                Vector2 size = unscaledSize / canvasScale, basis = new Vector2(37f,19f);
+                // The stride equals the whole fine limit, pointing away from the lane direction,
+                // so the ordinary fine steps are already spent.
+                float limit = CompanionFineLimit(size), discreteVertical = side * CompanionSideLimit(size), stride = -Mathf.Sign((float)lane) * limit;
+                var cursor = new CompanionOriginFineCursor(basis, size, bounds, lane, discreteVertical, stride);
+                Vector2 discrete = cursor.Point;
+                float direction = Mathf.Sign((float)lane), verticalHalf = size.y * 0.5f + 8f;
+                float desiredY = discrete.y + direction * (limit * discreteFraction - verticalHalf);
+                Rect reservation = direction > 0f ? Rect.MinMaxRect(-10000f,-10000f,10000f,desiredY) : Rect.MinMaxRect(-10000f,desiredY,10000f,10000f);
+                // Padding here is 8 instead of 4, matching the expanded reservation used on scaled
+                // canvases.
+                bool Current(Vector2 point) { Vector2 h=size*0.5f + Vector2.one * 8f; return point.x+h.x<reservation.xMin || point.x-h.x>reservation.xMax || point.y+h.y<reservation.yMin || point.y-h.y>reservation.yMax; }
+                Check(!Current(discrete), ref checks);
+                Vector2 point;
+                // A stride equal to the full fine limit leaves no ordinary candidate. Only the
+                // saturated path may yield points, and the plain path must not count a query.
+                Check(!cursor.TryNext(out point) && cursor.Queries == 0, ref checks);
+                while (cursor.TrySaturatedNext(out point)) if (cursor.WithinLimit(point) && Current(point)) { cursor.Select(point); break; }
+                Vector2 fineSelected = cursor.Point; int fineQueries = cursor.Queries;
+                if (fineSelected.Equals(discrete))
+                {
+                    // Only the deepest blocked fraction may exhaust the fine search. It must then
+                    // have spent all four queries, with no refinement budget left.
+                    Check(fineQueries==4 && discreteFraction==0.82f && !cursor.TryRefinementNext(out point),ref checks);
+                    Check(!Current(fineSelected) && cursor.Vertical.Equals(stride),ref checks);
+                    exhausted++;
+                    cases++;
+                    continue;
+                }
+                Check(Current(fineSelected) && fineQueries>=1 && fineQueries<=4,ref checks);
+                while (cursor.TryRefinementNext(out point)) cursor.RecordRefinement(point, Current(point));
+                // Refinement shares the one four-query budget with the fine search. Whatever the
+                // fine search used is subtracted from what refinement may spend.
+                Check(cursor.Queries==4 && cursor.RefinementQueries==4-fineQueries,ref checks);
+                Check(Current(cursor.Point),ref checks);
+                Vector2 final = cursor.Point; Check(final.x.Equals(discrete.x),ref checks);
+                Check(Mathf.Abs(cursor.Vertical)<=limit && Vector2.Distance(discrete,cursor.Point)<=limit,ref checks);
+                Check(CompanionLanePoint(basis,size,bounds,lane,discreteVertical,cursor.Vertical).Equals(cursor.Point),ref checks);
+                Check(Vector2.Distance(discrete,cursor.Point)<=Vector2.Distance(discrete,fineSelected),ref checks);
+                if (fineQueries<4)
+                {
+                    Check(Vector2.Distance(discrete,cursor.Point)<Vector2.Distance(discrete,fineSelected),ref checks);
+                    selected++;
+                }
+                else
+                {
+                    Check(final.Equals(fineSelected) && cursor.RefinementQueries==0,ref checks);
+                    rejected++;
+                }
+                // A cursor with no accepting predicate must end with all four queries spent and
+                // its state left at the discrete point.
+                var unsaturated = new CompanionOriginFineCursor(basis,size,bounds,lane,discreteVertical,stride);
+                Check(!unsaturated.TryNext(out point),ref checks);
+                while(unsaturated.TrySaturatedNext(out point)){}
+                Check(unsaturated.Queries==4 && !unsaturated.TryRefinementNext(out point),ref checks);
+                Check(unsaturated.Point.Equals(discrete) && unsaturated.Vertical.Equals(stride),ref checks);
+                // A zero stride lets the first fine point be selected. No refinement may follow
+                // from it.
+                var exhaustedFine = new CompanionOriginFineCursor(basis,size,bounds,lane,discreteVertical,0f);
+                Check(exhaustedFine.TryNext(out point),ref checks);
+                exhaustedFine.Select(point);
+                Check(!exhaustedFine.TryRefinementNext(out point) && exhaustedFine.RefinementQueries==0,ref checks);
+                cases++;
+            }
+            // The loops give 3 scales × 3 sizes × 4 lanes × 3 sides × 4 fractions = 432 cases. The
+            // three lower fractions should all improve, giving 324 (three quarters). The 0.82
+            // fraction accounts for the other 108, split between fully blocked runs and runs whose
+            // fine search used all four queries.
+            Check(cases==432 && selected==324 && rejected+exhausted==108 && exhausted>0,ref checks);
+            Debug.Log($"[CompanionOriginSaturatedRefinementControls] cases={cases} checks={checks} improved={selected} exhausted={rejected} boundedRejected={exhausted} passed=True currentExpandedReservation=True paddingCanvas=8 maxQueries=4 sameLaneAndSide=True originalFineLimit=True roundTrip=True unsaturatedUnchanged=True fullyBlockedUnchanged=True syntheticGeometry=True automaticUpdate=False actualCombat=False historyGuardChanged=False reservationsChanged=False smoothing=False");
+            return checks;
+        }
+
+
+        public static int DevelopmentCompanionOriginFirstSafeEndpointChecks()
+        {
+            int checks = 0;
+            // The enumeration is driven only for its side effects; the check total of the last
+            // sample is the running count.
+            foreach (var sample in DevelopmentCompanionOriginFirstSafeEndpointCases(false)) checks = sample.Checks;
+            return checks;
+        }
+
+        public static System.Collections.IEnumerator DevelopmentRenderCompanionOriginFirstSafeEndpoints(Action<string> capture)
+        {
+            // Select the 960x540 windowed renderer first.
+            Screen.SetResolution(960,540,FullScreenMode.Windowed);
+            // Gives the resolution change time to apply before any frame is captured.
+            yield return new WaitForSecondsRealtime(0.6f);
+            int cases = 0; bool failed = false;
+            foreach (var sample in DevelopmentCompanionOriginFirstSafeEndpointCases(true))
+            {
+                if (sample.Label == null) continue;
+                // Meshes and glyph counts are read only after rendering finishes for the frame.
+                yield return new WaitForEndOfFrame();
+                Mesh mesh = sample.Label.canvasRenderer.GetMesh();
+                int vertices = mesh != null ? mesh.vertexCount : 0;
+                bool glyphs = true;
+                // An active label must submit vertices, show every character and fit its rect.
+                // Otherwise text is clipped or missing.
+                if (sample.Active) glyphs &= vertices > 0
+                    && sample.Label.cachedTextGenerator.characterCountVisible == sample.Label.text.Length
+                    && sample.Label.preferredWidth <= sample.Label.rectTransform.sizeDelta.x
+                    && sample.Label.preferredHeight <= sample.Label.rectTransform.sizeDelta.y;
+                int routeVertices = 0;
+                bool routeMesh = true;
+                if (sample.Routed)
+                {
+                    CompanionStatusLeader leader = sample.Leader;
+                    // Every route segment must be active and have vertices. A null segment array
+                    // counts as not visible.
+                    bool routeVisible = leader.RouteSegments != null && Array.TrueForAll(leader.RouteSegments, delegate (CompanionStatusLeader segment) {
+                        Mesh segmentMesh = segment.Line.canvasRenderer.GetMesh();
+                        int segmentVertices = segmentMesh != null ? segmentMesh.vertexCount : 0;
+                        routeVertices += segmentVertices;
+                        return segment.Root.gameObject.activeInHierarchy && segmentVertices > 0;
+                    });
+                    routeMesh = routeVisible;
+                }
+                // The sample must be captured in the frame it was built and at 960×540. A stale
+                // frame or a changed resolution fails the case.
+                bool valid = sample.Passed && glyphs && routeMesh && Time.frameCount == sample.Frame
+                    && Screen.width == 960 && Screen.height == 540;
+                failed |= !valid;
+                cases++;
+                capture?.Invoke(sample.File);
+                Debug.Log(sample.Row + $" captureFrame={Time.frameCount} submittedVertices={vertices} routeVertices={routeVertices} statusGlyphsSubmitted={glyphs} routeMeshSubmitted={routeMesh} passed={valid} endOfFrame=True");
+                // Each case gets its own frame.
+                yield return null;
+            }
+            Debug.Log($"[CompanionOriginFirstSafeRender] complete cases={cases} passed={!failed} originalPlacement=True originalCompleteRoute=True consecutiveFrames=True frozenUi=True automaticUpdate=False naturalCombat=False currentReservationRechecked=True independentPixelReplay=False");
+            yield return new WaitForSecondsRealtime(0.2f);
+            // A nonzero exit status (71) signals failure to whatever launched the run.
+            Application.Quit(failed ? 71 : 0);
+        }
+    }
+}

@@ -1,0 +1,8 @@
+using UnityEngine;
+
+namespace Bririno.Ascent
+{
+    public sealed partial class LocalizationSmokeProbe : MonoBehaviour
+    {
+    }
+}

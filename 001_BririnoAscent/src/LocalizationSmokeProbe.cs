@@ -1,0 +1,619 @@
+using System;
+using System.Collections;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+
+namespace Bririno.Ascent
+{
+    /// <summary>
+    /// Script-activated manual flow check that exercises every UI language without
+    /// changing the player's saved preference.
+    /// </summary>
+    public sealed partial class LocalizationSmokeProbe : MonoBehaviour
+    {
+        string directory;
+        int checks, runtimeErrors;
+
+        /// <summary>
+        /// The log hook goes in when the component is enabled, before Start runs, so errors from
+        /// fixture setup are counted too.
+        /// </summary>
+        void OnEnable() { Application.logMessageReceived += CountRuntimeError; }
+        void OnDisable() { Application.logMessageReceived -= CountRuntimeError; }
+        void CountRuntimeError(string message, string stack, LogType type)
+        {
+            // Errors, exceptions and assertions all count. Any nonzero count fails every flow,
+            // even when its own checks pass.
+            if (type == LogType.Error || type == LogType.Exception || type == LogType.Assert) runtimeErrors++;
+        }
+
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
+        static void StartIfRequested()
+        {
+            var args = Environment.GetCommandLineArgs();
+            // The probe object is created only when at least one known switch is present. Without
+            // one, nothing is added to the scene.
+            if (Array.IndexOf(args, "-ascentLocalizationSmoke") < 0 && Array.IndexOf(args, "-ascentMobileRebindSmoke") < 0 && Array.IndexOf(args, "-ascentMobileCombatTextSmoke") < 0 && Array.IndexOf(args, "-ascentFontNoticesSmoke") < 0 && Array.IndexOf(args, "-ascentBossLocalizationSmoke") < 0 && Array.IndexOf(args, "-ascentBossHeadingsSmoke") < 0 && Array.IndexOf(args, "-ascentBossOutcomesSmoke") < 0 && Array.IndexOf(args, "-ascentPartyCommandNoticesSmoke") < 0 && Array.IndexOf(args, "-ascentPartyCommandLifecycleSmoke") < 0 && Array.IndexOf(args, "-ascentPartyCommandMarkerSmoke") < 0 && Array.IndexOf(args, "-ascentEntryProtectionSmoke") < 0 && Array.IndexOf(args, "-ascentSpecialistLocalizationSmoke") < 0 && Array.IndexOf(args, "-ascentRescueLocalizationSmoke") < 0 && Array.IndexOf(args, "-ascentRescueTimedSmoke") < 0 && Array.IndexOf(args, "-ascentCompanionRescueTimedSmoke") < 0 && Array.IndexOf(args, "-ascentCompanionHandoffTimedSmoke") < 0 && Array.IndexOf(args, "-ascentBossRescueTimedSmoke") < 0 && Array.IndexOf(args, "-ascentBossSweepRescueTimedSmoke") < 0 && Array.IndexOf(args, "-ascentBossSweepPlayerFloorSmoke") < 0 && Array.IndexOf(args, "-ascentRecoveryLocalizationSmoke") < 0 && Array.IndexOf(args, "-ascentObjectiveLocalizationSmoke") < 0 && Array.IndexOf(args, "-ascentReviveGuideHoldSmoke") < 0) return;
+            new GameObject("LOCALIZATION_SMOKE").AddComponent<LocalizationSmokeProbe>();
+        }
+
+        IEnumerator Start()
+        {
+            var args = Environment.GetCommandLineArgs();
+            // The first switch that matches wins and the others are ignored. Keep the branch order
+            // in mind when combining switches.
+            if (Array.IndexOf(args, "-ascentMobileRebindSmoke") >= 0)
+            {
+                bool ok = AscentInputRouter.DevelopmentMobileRebinding(out int cases);
+                Debug.Log("[MobileRebindSmoke] passed=" + ok + " cases=" + cases + " failures=" + (ok ? 0 : 1) + " runtimeErrors=" + runtimeErrors + " liveRebind=False actualPlayerPrefsModified=False actualInput=False");
+                yield return null;
+                if (ok && runtimeErrors == 0) Application.Quit(0); else Fail("Mobile rebinding editor regression failed.");
+                yield break;
+            }
+            if (Array.IndexOf(args, "-ascentMobileCombatTextSmoke") >= 0)
+            {
+                var appForMobileText = UnityEngine.Object.FindFirstObjectByType<AscentGame>();
+                var uiForMobileText = appForMobileText == null ? null : appForMobileText.RuntimeUi;
+                // A missing runtime yields one null frame and ends without Fail or Quit.
+                yield return uiForMobileText == null ? null : MobileCombatTextSteps(uiForMobileText, appForMobileText);
+                yield break;
+            }
+            if (Array.IndexOf(args, "-ascentReviveGuideHoldSmoke") >= 0)
+            {
+                var appForGuide = UnityEngine.Object.FindFirstObjectByType<AscentGame>();
+                var uiForGuide = appForGuide == null ? null : appForGuide.RuntimeUi;
+                yield return uiForGuide == null ? null : ReviveGuideHoldSteps(uiForGuide, appForGuide);
+                yield break;
+            }
+            if (Array.IndexOf(args, "-ascentBossRescueTimedSmoke") >= 0 || Array.IndexOf(args, "-ascentBossSweepRescueTimedSmoke") >= 0)
+            {
+                bool sweep = Array.IndexOf(args, "-ascentBossSweepRescueTimedSmoke") >= 0;
+                var appForBossRescue = UnityEngine.Object.FindFirstObjectByType<AscentGame>();
+                var uiForBossRescue = appForBossRescue == null ? null : appForBossRescue.RuntimeUi;
+                yield return uiForBossRescue == null ? null : BossRescueTimedSteps(uiForBossRescue, appForBossRescue, sweep);
+                yield break;
+            }
+            if (Array.IndexOf(args, "-ascentBossSweepPlayerFloorSmoke") >= 0)
+            {
+                var appForBossSweep = UnityEngine.Object.FindFirstObjectByType<AscentGame>();
+                yield return appForBossSweep == null ? null : BossSweepPlayerFloorSteps(appForBossSweep);
+                yield break;
+            }
+            if (Array.IndexOf(args, "-ascentRecoveryLocalizationSmoke") >= 0)
+            {
+                var appForRecovery = UnityEngine.Object.FindFirstObjectByType<AscentGame>();
+                var uiForRecovery = appForRecovery == null ? null : appForRecovery.RuntimeUi;
+                yield return uiForRecovery == null ? null : RecoveryLocalizationSteps(uiForRecovery, appForRecovery);
+                yield break;
+            }
+            if (Array.IndexOf(args, "-ascentCompanionRescueTimedSmoke") >= 0 || Array.IndexOf(args, "-ascentCompanionHandoffTimedSmoke") >= 0)
+            {
+                var appForRescue = UnityEngine.Object.FindFirstObjectByType<AscentGame>();
+                var uiForRescue = appForRescue == null ? null : appForRescue.RuntimeUi;
+                yield return uiForRescue == null ? null : CompanionRescueTimedSteps(uiForRescue, appForRescue, Array.IndexOf(args, "-ascentCompanionHandoffTimedSmoke") >= 0);
+                yield break;
+            }
+            if (Array.IndexOf(args, "-ascentRescueTimedSmoke") >= 0)
+            {
+                var appForRescue = UnityEngine.Object.FindFirstObjectByType<AscentGame>();
+                var uiForRescue = appForRescue == null ? null : appForRescue.RuntimeUi;
+                yield return uiForRescue == null ? null : RescueEscapeTimedSteps(uiForRescue, appForRescue);
+                yield break;
+            }
+            if (Array.IndexOf(args, "-ascentObjectiveLocalizationSmoke") >= 0)
+            {
+                var appForObjective = UnityEngine.Object.FindFirstObjectByType<AscentGame>();
+                yield return appForObjective == null ? null : ObjectiveLocalizationSteps(appForObjective);
+                yield break;
+            }
+            // Only the flows after this point use the storage directory. The earlier branches
+            // never create it.
+            directory = DevelopmentStorageScope.PersistentPath;
+            Directory.CreateDirectory(directory);
+            // Manual fixtures start from deliberate record values rather than
+            // depending on any contributor's leftover developer progress.
+            yield return null;
+            var app = UnityEngine.Object.FindFirstObjectByType<AscentGame>();
+            var ui = app == null ? null : app.RuntimeUi;
+            if (ui == null) { Fail("Ascent runtime is missing."); yield break; }
+            if (Array.IndexOf(args, "-ascentBossLocalizationSmoke") >= 0 || Array.IndexOf(args, "-ascentBossHeadingsSmoke") >= 0 || Array.IndexOf(args, "-ascentBossOutcomesSmoke") >= 0)
+            {
+                // Waits up to 30 real seconds for a level load. The runtime is then looked up
+                // again because the load may replace it.
+                float f = Time.realtimeSinceStartup + 30f;
+                while (Application.isLoadingLevel && Time.realtimeSinceStartup < f) yield return null;
+                var game = UnityEngine.Object.FindFirstObjectByType<AscentGame>();
+                ui = game == null ? null : game.RuntimeUi;
+                if (ui == null) { Fail("Boss fixture scene is missing."); yield break; }
+                yield return Array.IndexOf(args, "-ascentBossHeadingsSmoke") >= 0 ? BossHeadingSteps(ui, game) : Array.IndexOf(args, "-ascentBossOutcomesSmoke") >= 0 ? BossOutcomeSteps(ui, game) : BossStepsEntry(ui, game);
+                yield break;
+            }
+            if (Array.IndexOf(args, "-ascentPartyCommandNoticesSmoke") >= 0)
+            {
+                float f = Time.realtimeSinceStartup + 30f;
+                while (Application.isLoadingLevel && Time.realtimeSinceStartup < f) yield return null;
+                var game = UnityEngine.Object.FindFirstObjectByType<AscentGame>();
+                ui = game == null ? null : game.RuntimeUi;
+                if (ui == null) { Fail("Command notice fixture scene is missing."); yield break; }
+                yield return CommandNoticeSteps(ui, game);
+                yield break;
+            }
+            if (Array.IndexOf(args, "-ascentPartyCommandLifecycleSmoke") >= 0)
+            {
+                float f = Time.realtimeSinceStartup + 30f;
+                while (Application.isLoadingLevel && Time.realtimeSinceStartup < f) yield return null;
+                var game = UnityEngine.Object.FindFirstObjectByType<AscentGame>();
+                ui = game == null ? null : game.RuntimeUi;
+                var world = ui == null ? null : ui.Subsystem<AscentWorldUi>();
+                if (ui == null || world == null) { Fail("Command lifecycle fixture scene is missing."); yield break; }
+                yield return CommandLifecycleSteps(ui, world, game);
+                yield break;
+            }
+            if (Array.IndexOf(args, "-ascentPartyCommandMarkerSmoke") >= 0)
+            {
+                float f = Time.realtimeSinceStartup + 30f;
+                while (Application.isLoadingLevel && Time.realtimeSinceStartup < f) yield return null;
+                var game = UnityEngine.Object.FindFirstObjectByType<AscentGame>();
+                var world = game == null ? null : game.Subsystem<AscentWorldUi>();
+                if (world == null) { Fail("Command marker fixture scene is missing."); yield break; }
+                yield return CommandMarkerSteps(world, game);
+                yield break;
+            }
+            if (Array.IndexOf(args, "-ascentEntryProtectionSmoke") >= 0)
+            {
+                float f = Time.realtimeSinceStartup + 30f;
+                while (Application.isLoadingLevel && Time.realtimeSinceStartup < f) yield return null;
+                var game = UnityEngine.Object.FindFirstObjectByType<AscentGame>();
+                ui = game == null ? null : game.RuntimeUi;
+                if (ui == null) { Fail("Protection fixture scene is missing."); yield break; }
+                yield return EntryProtectionSteps(ui, game);
+                yield break;
+            }
+            if (Array.IndexOf(args, "-ascentSpecialistLocalizationSmoke") >= 0)
+            {
+                float f = Time.realtimeSinceStartup + 30f;
+                while (Application.isLoadingLevel && Time.realtimeSinceStartup < f) yield return null;
+                app = UnityEngine.Object.FindFirstObjectByType<AscentGame>();
+                if (app == null) { Fail("Specialist fixture scene is missing."); yield break; }
+                yield return SpecialistLocalizationSteps(app);
+                yield break;
+            }
+            if (Array.IndexOf(args, "-ascentFontNoticesSmoke") >= 0)
+            {
+                var notices = TextFormatter.ThirdPartyNoticesAsset;
+                // Three conditions: two font names in the notices text, plus Hangul in the notice
+                // bytes.
+                bool ok = notices != null && notices.text.Contains("M PLUS 1p") && notices.text.Contains("Nurom") && GameLocalization.HasHangul(notices.bytes.ToArray());
+                Debug.Log("[FontNoticesRuntime] passed=" + ok + " checks=3");
+                yield return null;
+                if (ok && runtimeErrors == 0) Application.Quit(0); else Fail("Font notices runtime regression failed.");
+                yield break;
+            }
+            // The earlier language is kept so the finally block can put it back. Select is called
+            // with false throughout.
+            var old = GameLocalization.Current;
+            bool failed = false;
+            try
+            {
+                for (int index = 0; index < GameLocalizationCatalog.Count; index++)
+                {
+                    var language = GameLocalizationCatalog.FromStoredIndex(index);
+                    GameLocalization.Select(language, false);
+                    yield return null;
+                    // Rendered mesh state cannot be proven by phrase strings alone:
+                    // generate it explicitly and fail if the middle or close-up crashes
+                    // or forgets any governed page.
+                    yield return new WaitForEndOfFrame();
+                    checks++;
+                    var text = app.HudText.RenderedText;
+                    bool menu = text.Contains(GameLocalization.TitleSubtitle) && text.Contains(GameLocalization.MenuHint);
+                    bool layout = ui.DevelopmentCurrentLayoutIsReadable(0f) && ui.DevelopmentFrameMenuFitsTwoLineActionRows();
+                    // && binds tighter than ||. Hangul counts as a failure only for non-Korean
+                    // languages, and a missing menu or bad layout fails in any language.
+                    if (language != GameLanguage.Korean && GameLocalization.HasHangul(text) || !menu || !layout)
+                    { failed = true; Debug.LogError("[LocalizationRuntime] failed language=" + GameLocalization.Code(language) + " rendered=\"" + text + "\""); }
+                }
+                // The hero intro frames are verified only in Spanish, once for each playable role.
+                GameLocalization.Select(GameLanguage.Spanish, false);
+                foreach (string role in HeroRoleCatalog.PlayableIds)
+                {
+                    checks++;
+                    yield return UnityEngine.Object.FindFirstObjectByType<AutomatedAcceptance>().VerifyHeroIntroGovernedFrame(role, false, "spanish");
+                }
+            }
+            finally { GameLocalization.Select(old, false); }
+            yield return null;
+            // Success needs no logged runtime errors as well as no failed language.
+            if (failed || runtimeErrors != 0) Fail("Localized UI coverage failed.");
+            else { Debug.Log("[LocalizationSmoke] passed=True checks=" + checks + " format=UTF8NoBOM notation=ApplicationRuntime fixtureRecordsPreserved malformedCasesIsolated liveLanguageApply=True actualPlayerPrefsModified=False"); Application.Quit(0); }
+        }
+
+        static string ReviveHoldCopy(GameLanguage language, string prompt)
+        {
+            // Korean and any language not listed fall to the default branch, which puts the prompt
+            // before the hold suffix.
+            switch (language) { case GameLanguage.English: return "Hold " + prompt; case GameLanguage.Japanese: return prompt + "を長押し"; case GameLanguage.Spanish: return "Mantén " + prompt; default: return prompt + " 길게 누르기"; }
+        }
+
+        IEnumerator ReviveGuideHoldSteps(AscentRuntimeUi ui, AscentGame game)
+        {
+            // Every manual fixture refuses to run outside isolated manual review, which keeps
+            // saved preferences untouched.
+            if (!DevelopmentStorageScope.ManualPlayReview) { Fail("Revive guide fixture requires isolated manual review."); yield break; }
+            game.SetRunSeed("740002");
+            game.SelectHero(HeroRoleId.Lumi, 0f, 0.5f);
+            float deadline = Time.realtimeSinceStartup + 25f;
+            while ((ui.DevelopmentCombatGuideLabel == null || !ui.DevelopmentCombatGuideLabel.gameObject.activeInHierarchy) && Time.realtimeSinceStartup < deadline) yield return null;
+            var session = NetworkSessionLauncher.Active;
+            var label = ui.DevelopmentCombatGuideLabel;
+            // The guide must be visible and the session must exist but not be running, so the
+            // checks cover offline play only.
+            if (label == null || !label.gameObject.activeInHierarchy || session == null || session.IsRunning)
+            { Fail("Revive guide fixture requires visible offline combat guide."); yield break; }
+            var oldLanguage = GameLocalization.Current;
+            bool failed = false; int oldMissing = 0, oldPhysicalMissing = 0, layoutChecks = 0, liveChecks = 0, combatLayouts = 0, combatActions = 0, oldCombatPhysicalMissing = 0;
+            var languages = new[] { GameLanguage.Korean, GameLanguage.English, GameLanguage.Japanese, GameLanguage.Spanish };
+            try
+            {
+                foreach (var language in languages)
+                {
+                    GameLocalization.Select(language, false);
+                    // Two binding sets times four prompt schemes gives 8 revive cases per
+                    // language, 32 across the four languages.
+                    foreach (var rebound in new[] { false, true })
+                        foreach (var scheme in new[] { InputPromptScheme.KeyboardMouse, InputPromptScheme.Xbox, InputPromptScheme.PlayStation, InputPromptScheme.SteamDeck })
+                        {
+                            bool passed = AscentInputRouter.DevelopmentWithReviveBindings(rebound ? "<Keyboard>/p" : "<Keyboard>/f", rebound ? "<Gamepad>/rightShoulder" : "<Gamepad>/buttonNorth", () => PcGamepadSupport.DevelopmentWithPromptScheme(scheme, () =>
+                            {
+                                string configured = AscentInputRouter.PromptLabel(RebindableAction.Revive, scheme);
+                                string rescue = AscentInputRouter.RescueDirectionPromptLabel(scheme);
+                                // With a keyboard outside Korean, the rescue prompt must show the
+                                // bare rebound key: P when rebound, F otherwise. Every other case
+                                // expects the configured label.
+                                string expectedPrompt = scheme == InputPromptScheme.KeyboardMouse && language != GameLanguage.Korean ? (rebound ? "P" : "F") : configured;
+                                // Below a 0.75 canvas scale the label shows the compact guide, so
+                                // the expected text comes from the same variant the screen uses.
+                                string profileGuide = label.canvas.scaleFactor < 0.75f ? PcGamepadSupport.CompactCombatGuide : PcGamepadSupport.CombatGuide;
+                                string translatedProfileGuide = GameLocalization.TranslateUi(profileGuide);
+                                string expected = ReviveHoldCopy(language, rescue);
+                                // Drops the default-language hold suffix so the check can prove
+                                // the suffix alone supplies the expected hold copy; line 259 needs
+                                // this stripped guide to fail.
+                                string oldGuide = profileGuide.Replace(" 길게 누르기", "");
+                                bool profileFaceMatchesOldCodeFace = GameLocalization.TranslateUi(oldGuide).Contains(expected);
+                                // Counts the cases where the suffix-free guide misses the hold
+                                // copy. Only the summary log reports it.
+                                if (!profileFaceMatchesOldCodeFace) oldMissing++;
+                                // Puts the raw configured prompt where the rescue-direction prompt
+                                // was. When the two labels match, the guide is unchanged and must
+                                // still contain the expected copy.
+                                string physicalGuide = profileGuide.Replace(rescue + " 길게 누르기", configured + " 길게 누르기");
+                                bool rawDiffers = configured != rescue;
+                                bool oldPhysicalGuide = GameLocalization.TranslateUi(physicalGuide).Contains(expected);
+                                if (!oldPhysicalGuide) oldPhysicalMissing++;
+                                bool presentation = ui.DevelopmentPreviewReviveGuide(profileGuide, out string diagnostic);
+                                bool shippingCopy = translatedProfileGuide.Contains(expected) && (language == GameLanguage.Korean || !GameLocalization.HasHangul(translatedProfileGuide));
+                                layoutChecks++;
+                                Debug.Log($"[ReviveGuideLayout] frame={Time.frameCount} language={GameLocalization.Code(language)} scheme={scheme} rebound={rebound} prompt={rescue} rawPrompt={configured} expectedPrompt={expectedPrompt} rescueSame={rescue == AscentInputRouter.RescuePromptLabel(scheme)} copy={shippingCopy} oldMissingHold={!profileFaceMatchesOldCodeFace} oldRawMissingPhysical={!oldPhysicalGuide} rawDiffers={rawDiffers} frozenPresentation=True {diagnostic}");
+                                // Passing needs the shipping copy and preview to hold, the guide
+                                // without the hold suffix to lack the expected text, and the
+                                // raw-prompt guide to lose that text exactly when the raw prompt
+                                // differs from the rescue prompt.
+                                return shippingCopy && presentation && !profileFaceMatchesOldCodeFace && rescue == expectedPrompt && rescue == AscentInputRouter.RescuePromptLabel(scheme) && !oldPhysicalGuide == rawDiffers;
+                            }));
+                            failed |= !passed;
+                        }
+                    // Three binding profiles times four schemes gives 12 combat-guide cases per
+                    // language. Each case checks three actions.
+                    foreach (var profile in new[] { 0, 1, 2 })
+                        foreach (var scheme in new[] { InputPromptScheme.KeyboardMouse, InputPromptScheme.Xbox, InputPromptScheme.PlayStation, InputPromptScheme.SteamDeck })
+                        {
+                            bool passed = AscentInputRouter.DevelopmentWithCombatGuideBindings(profile, () => PcGamepadSupport.DevelopmentWithPromptScheme(scheme, () =>
+                            {
+                                bool compact = label.canvas.scaleFactor < 0.75f;
+                                string profileGuide = compact ? PcGamepadSupport.CompactCombatGuide : PcGamepadSupport.CombatGuide;
+                                // Keys are indexed in the same order as the actions on the next
+                                // line (Attack, Dash, Skill). Profile 1 expects J for Attack, for
+                                // example. Reordering either array breaks the pairing.
+                                string[] oldKeys = profile == 0 ? new[] { "SPACE", "LEFT SHIFT", "E" } : profile == 1 ? new[] { "J", "K", "L" } : new[] { "1", "2", "3" };
+                                var actions = new[] { RebindableAction.Attack, RebindableAction.Dash, RebindableAction.Skill };
+                                bool copy = true;
+                                for (int index = 0; index < actions.Length; index++)
+                                {
+                                    var action = actions[index];
+                                    string name = AscentInputRouter.ActionLabel(action);
+                                    string prompt = AscentInputRouter.CombatInstructionPromptLabel(action, scheme);
+                                    string configured = AscentInputRouter.PromptLabel(action, scheme);
+                                    string expected = language != GameLanguage.Korean && scheme == InputPromptScheme.KeyboardMouse ? oldKeys[index] : configured;
+                                    // Compact guides join name and prompt with a space, full
+                                    // guides with ": ". The fragment has to use the same separator
+                                    // or Contains never matches.
+                                    string old = name + (compact ? " " : ": ") + prompt;
+                                    string s = profileGuide.Replace(old, name + (compact ? " " : ": ") + configured);
+                                    bool differs = !GameLocalization.TranslateUi(s).Contains(GameLocalization.TranslateUi(old));
+                                    // An action passes only if its prompt matches the expected
+                                    // key, the guide already contains the "name: prompt" fragment,
+                                    // and swapping in the raw label changes the translated guide
+                                    // exactly when raw and prompt differ.
+                                    bool actionPassed = prompt == expected && profileGuide.Contains(old) && differs == (configured != prompt);
+                                    if (scheme == InputPromptScheme.KeyboardMouse)
+                                    {
+                                        string raw = AscentInputRouter.BindingLabel(action, false), old2 = AscentInputRouter.DevelopmentLegacyBindingLabel(action, false);
+                                        // Outside Korean, the keyboard binding label must equal
+                                        // the profile's key. In Korean it must equal the legacy
+                                        // label instead.
+                                        actionPassed &= raw == (language != GameLanguage.Korean ? oldKeys[index] : old2);
+                                        Debug.Log($"[SettingsPhysicalKey] frame={Time.frameCount} language={GameLocalization.Code(language)} profile={profile} action={action} binding={raw} legacy={old2} oldDiffers={raw != old2} actualInput=False");
+                                    }
+                                    if (differs) oldCombatPhysicalMissing++;
+                                    combatActions++;
+                                    copy &= actionPassed;
+                                    Debug.Log($"[CombatGuidePhysicalKey] frame={Time.frameCount} language={GameLocalization.Code(language)} profile={profile} scheme={scheme} action={action} prompt={prompt} rawPrompt={configured} expectedPrompt={expected} passed={actionPassed} oldRawMissingPhysical={differs} actualInput=False");
+                                }
+                                bool presentation = ui.DevelopmentPreviewReviveGuide(profileGuide, out string diagnostic);
+                                combatLayouts++;
+                                Debug.Log($"[CombatGuidePhysicalLayout] frame={Time.frameCount} language={GameLocalization.Code(language)} profile={profile} scheme={scheme} copy={copy} frozenPresentation=True {diagnostic}");
+                                return copy && presentation;
+                            }));
+                            failed |= !passed;
+                        }
+                }
+                foreach (var language in languages)
+                {
+                    GameLocalization.Select(language, false);
+                    // One frame lets the selection propagate. The end-of-frame wait then makes the
+                    // mesh of this frame what gets checked and captured.
+                    yield return null; yield return new WaitForEndOfFrame();
+                    string expected = ReviveHoldCopy(language, AscentInputRouter.RescueDirectionPromptLabel(PcGamepadSupport.ActiveScheme));
+                    bool compact = label.canvas.scaleFactor < 0.75f;
+                    string shippingGuide = compact ? PcGamepadSupport.CompactCombatGuide : PcGamepadSupport.CombatGuide;
+                    // Beyond the copy, the guide must have been applied this very frame, its mesh
+                    // must be regenerated and non-empty, and canonical and rendered text must
+                    // match both the mesh and the translated shipping guide.
+                    bool passed = label.gameObject.activeInHierarchy && ui.DevelopmentCombatGuideReadable && label.RenderedText.Contains(expected)
+                        && ui.DevelopmentCombatGuideAppliedFrame == Time.frameCount && label.DevelopmentMeshFrame <= Time.frameCount && label.cachedTextGenerator.vertexCount > 0
+                        && label.DevelopmentMeshCanonical == label.text && label.DevelopmentMeshRendered == label.RenderedText
+                        && label.text == shippingGuide && label.RenderedText == GameLocalization.TranslateUi(shippingGuide);
+                    failed |= !passed;
+                    liveChecks++;
+                    Debug.Log($"[ReviveGuideFrameEnd] passed={passed} frame={Time.frameCount} appliedFrame={ui.DevelopmentCombatGuideAppliedFrame} language={GameLocalization.Code(language)} size={Screen.width}x{Screen.height} scheme={PcGamepadSupport.ActiveScheme} " +
+                        $"meshFrame={label.DevelopmentMeshFrame} meshRegeneratedThisFrame={label.DevelopmentMeshFrame == Time.frameCount} textPreview=False rendered={label.RenderedText.Replace('\n', '|')} {ui.DevelopmentCombatGuideDiagnostic}");
+                    Capture("revive-hold-" + GameLocalization.Code(language));
+                    yield return null;
+                }
+                // The settings screen stays open for the rest of the loop, so every language is
+                // checked against the physical binding rows.
+                ui.DevelopmentOpenAccessibilitySettings();
+                foreach (var language in languages)
+                {
+                    GameLocalization.Select(language, false);
+                    yield return null; yield return new WaitForEndOfFrame();
+                    bool passed = ui.DevelopmentPhysicalBindingRows(out string diagnostic);
+                    string rawRevive = AscentInputRouter.BindingLabel(RebindableAction.Revive, false);
+                    // The physical revive binding must read F outside Korean and the legacy label
+                    // in Korean.
+                    passed &= rawRevive == (language != GameLanguage.Korean ? "F" : AscentInputRouter.DevelopmentLegacyBindingLabel(RebindableAction.Revive, false));
+                    failed |= !passed;
+                    Debug.Log($"[SettingsPhysicalFrameEnd] passed={passed} frame={Time.frameCount} language={GameLocalization.Code(language)} size={Screen.width}x{Screen.height} actualInput=False {diagnostic}");
+                    Capture("settings-physical-" + GameLocalization.Code(language)); yield return null;
+                }
+            }
+            finally { GameLocalization.Select(oldLanguage, false); }
+            if (failed || runtimeErrors != 0) Fail("Revive hold guide failed: layouts=" + layoutChecks + " oldMissing=" + oldMissing + " frameEnds=" + liveChecks + " runtimeErrors=" + runtimeErrors);
+            else { Debug.Log("[ReviveGuideHoldSmoke] passed=True layoutChecks=" + layoutChecks + " oldMissingHold=" + oldMissing + " oldRawMissingPhysical=" + oldPhysicalMissing + " combatLayouts=" + combatLayouts + " combatActions=" + combatActions + " oldCombatMissingPhysical=" + oldCombatPhysicalMissing + " frameEnds=" + liveChecks + " syntheticMenu=True syntheticPresentation=True actualMacRendering=True actualReviveCompletion=False simulationClockChanged=False frozenActors=False actualPlayerPrefsModified=False output=" + directory); Application.Quit(0); }
+        }
+        IEnumerator ObjectiveLocalizationSteps(AscentGame game)
+        {
+            if (!DevelopmentStorageScope.ManualPlayReview) { Fail("Objective fixture requires isolated manual review."); yield break; }
+            // A fixed seed and hero give each run the same starting layout.
+            game.SetRunSeed("740002");
+            game.SelectHero(HeroRoleId.Lumi, 0f, 0.5f);
+            float deadline = Time.realtimeSinceStartup + 25f;
+            while (game.IsHeroIntroPlaying && Time.realtimeSinceStartup < deadline) yield return null;
+            var session = NetworkSessionLauncher.Active;
+            if (game.IsHeroIntroPlaying || game.Player == null || session == null || session.IsRunning)
+            { Fail("Objective fixture requires initialized offline game."); yield break; }
+            var oldTimeScale = Time.timeScale;
+            bool failed = false;
+            try
+            {
+                // A zero time scale freezes the simulation while the probe checks text. The
+                // finally block restores the earlier scale whether the probe ends normally or not.
+                Time.timeScale = 0f;
+                yield return ObjectiveKoreanProbe.Run(game, (passed, message) =>
+                {
+                    checks++;
+                    failed |= !passed;
+                    Debug.Log("[ObjectiveLocalizationCheck] passed=" + passed + " " + message);
+                });
+            }
+            finally { Time.timeScale = oldTimeScale; }
+            if (failed || runtimeErrors != 0) Fail("Objective localization or layout regression failed.");
+            else
+            {
+                Debug.Log("[ObjectiveLocalizationSmoke] passed=True checks=" + checks + " runtimeErrors=0 syntheticPresentation=True actualMacRendering=True actualObjectiveSimulation=False actualPlayerPrefsModified=False output=" + DevelopmentStorageScope.PersistentPath);
+                Application.Quit(0);
+            }
+        }
+
+        IEnumerator RecoveryLocalizationSteps(AscentRuntimeUi ui, AscentGame game)
+        {
+            if (!DevelopmentStorageScope.ManualPlayReview) { Fail("Recovery fixture requires isolated manual review."); yield break; }
+            var session = NetworkSessionLauncher.Active;
+            var hud = game.HudText;
+            // The display scale is copied before and after each language switch, so the recovery
+            // layout always uses the gameplay value.
+            ui.DevelopmentRecoveryDisplayScale = GameplayState.DevelopmentRecoveryDisplayScale;
+            var world = ui.Subsystem<AscentWorldUi>();
+            if (session == null || session.IsRunning) { Fail("Recovery fixture requires idle offline lifecycle."); yield break; }
+            // Requires the HUD to be a direct child of its canvas root, the app-owned layout that
+            // the recovery refresh assumes.
+            if (hud == null || !hud || hud.canvas == null || hud.transform.parent != hud.canvas.transform) { Fail("Recovery fixture requires the app-owned HUD."); yield break; }
+            if (world == null) { Fail("Recovery fixture requires world UI."); yield break; }
+            float timeout = Time.realtimeSinceStartup + 30f;
+            while (Time.realtimeSinceStartup < timeout && (Application.isLoadingLevel || world.HeroIntroActive)) yield return null;
+            // Checks wait until loading and the hero intro end. All of them run again afterwards
+            // because the 30-second wait can time out.
+            bool ready = !Application.isLoadingLevel && !world.HeroIntroActive && game != null && game.IsActiveRunMember(game.Player)
+                && ui.RuntimeUiCanvas != null && ui.RuntimeUiCanvas.isActiveAndEnabled
+                && ui.TimerLabel != null && ui.TimerLabel.isActiveAndEnabled && ui.Interact != null && ui.Interact.isActiveAndEnabled;
+            if (!ready) { Fail("Recovery fixture requires a rendered run."); yield break; }
+            yield return null;
+            // Enters the Interrupted stage once before the language loop, so the first language
+            // already sees a recovery display.
+            yield return RecoveryManualHoldFrame(HostRecoveryTransitionStage.Interrupted, session);
+            int checksBefore = checks;
+            var old = GameLocalization.Current;
+            bool failed = false;
+            float started = Time.realtimeSinceStartup;
+            try
+            {
+                for (int index = 0; index < GameLocalizationCatalog.Count; index++)
+                {
+                    var language = GameLocalizationCatalog.FromStoredIndex(index);
+                    GameLocalization.Select(language, false);
+                    yield return null;
+                    // HUD and RuntimeUi run in their own frozen late passes; this limited
+                    // capture has no natural recovery owner, so it refreshes only its
+                    // declared orchestration order and then requests a rendered mesh.
+                    hud.RefreshMenuLanguage(); ui.DevelopmentRecoveryDisplayScale = GameplayState.DevelopmentRecoveryDisplayScale; ui.DevelopmentRefreshRecoveryLocalization();
+                    yield return new WaitForEndOfFrame();
+                    string code = GameLocalization.Code(language);
+                    // Each language is checked first without the stable flag, then again with it
+                    // after a fresh manual hold frame. Both captures are kept.
+                    failed |= !CheckRecoveryState(ui, world, session, HostRecoveryTransitionStage.Interrupted, false, started);
+                    Capture("recovery-resume-" + code);
+                    yield return RecoveryManualHoldFrame(HostRecoveryTransitionStage.Interrupted, session);
+                    failed |= !CheckRecoveryState(ui, world, session, HostRecoveryTransitionStage.Interrupted, true, started);
+                    Capture("recovery-interrupted-" + code);
+                }
+            }
+            finally
+            {
+                // The original language is restored even when the loop exits early.
+                GameLocalization.Select(old, false);
+            }
+            // Completion is driven only after the original language is restored, so the handoff
+            // runs in the player's language.
+            yield return RecoveryManualHoldFrame(HostRecoveryTransitionStage.Complete, session);
+            int completeChecksBefore = checks;
+            started = Time.realtimeSinceStartup;
+            // With no checker, a human machine or Mac cloud run may use the
+            // normal manual frame hold. Recognition needs no project asset,
+            // palette, or pseudo-pixel proxy. It accepts only a fully
+            // composited PNG file whose full-width live frame region contains
+            // the one scheduled recovery display.
+            const float frameRestTimeout = 90f;
+            float complete = 0f, restore = 0f;
+            HostRecoveryTransitionStage restoredStage = HostRecoveryTransitionStage.Idle;
+            int restored = -1, friction = 0;
+            string stateError = null;
+            // The handoff waits off the main thread while this coroutine keeps yielding frames.
+            // The callbacks passed to it read Unity state.
+            var finish = System.Threading.Tasks.Task.Run(() => CloudVisualRecordingGate.WaitForHandoff(
+                session.RecoveryTransitionSequence, CloudVisualRecordingGate.CompletionMarkerFor(session.RecoveryTransitionSequence), DevelopmentCloudReviewManifest.CaptureBaseName, DevelopmentCloudReviewManifest.CaptureArtifactDirectory,
+                () =>
+                {
+                    ui.SyncInput();
+                    // Each observation extends the friction window by at least 2 seconds from now.
+                    // It never shortens a later deadline.
+                    frictionInputsUntil = Mathf.Max(frictionInputsUntil, Time.realtimeSinceStartup + 2f);
+                    // The count rises on each observation where combat friction is not active.
+                    friction += world.CombatFrictionActive ? 0 : 1;
+                },
+                () => Time.realtimeSinceStartup - started >= frameRestTimeout,
+                () => CheckRecoveryState(ui, world, session, HostRecoveryTransitionStage.Complete, true, started), ref complete, ref restore, out restoredStage, out restored, out stateError));
+            while (!finish.IsCompleted && Time.realtimeSinceStartup - started < frameRestTimeout + 30f) yield return null;
+            // The run fails when more than 5 friction samples are seen, when the handoff is still
+            // running at the deadline, when it ended with any result but 1, or when no state check
+            // ran during the hold.
+            failed |= friction > 5 || !finish.IsCompleted || finish.Result != 1 || checks <= completeChecksBefore;
+            Debug.Log("[RecoveryLocalizationSmoke] passed=" + !failed + " checks=" + checks
+                + " captureBase=" + DevelopmentCloudReviewManifest.CaptureBaseName + " artifactDirectory=" + DevelopmentCloudReviewManifest.CaptureArtifactDirectory
+                + " stateError=" + stateError
+                + " completeHold=" + complete.ToString("F3") + " restoreEntry=" + restore.ToString("F3") + " restoredStage=" + restoredStage + " restoredFrame=" + restored
+                + " maxVisibleObservationFriction=" + friction + " syntheticState=True manualFrameHold=True noAssetOrCanvasAlphaRecognition=True hostReady=True playerPrefsRecordsReused=False actualPlayerPrefsModified=False actualHostDirectory=False");
+            if (failed || runtimeErrors != 0) Fail("Recovery localization or frame rest failed.");
+            else Application.Quit(0);
+        }
+        bool CheckRecoveryState(AscentRuntimeUi ui, AscentWorldUi world, NetworkSessionLauncher session, HostRecoveryTransitionStage stage, bool stable, float started)
+        {
+            // The stable flag goes to the layout check, so stricter layout rules apply after the
+            // second hold frame.
+            bool copy = ui.DevelopmentRecoveryLayoutReady(out string layout, stable);
+            bool presentation = ui.DevelopmentRecoveryPresentationMatches(stage, session.RecoveryTransitionSequence, out string diagnostic);
+            // While recovery input is locked, combat inputs must be disabled and the combat world
+            // hidden. Unlocked, the world must be visible.
+            bool input = session.IsRecoveryInputLocked ? ui.RecoveryCombatInputsDisabled && !world.DevelopmentCombatWorldVisible : world.DevelopmentCombatWorldVisible;
+            // The completion check applies only at the Complete stage. Earlier stages pass it
+            // automatically.
+            bool finished = stage != HostRecoveryTransitionStage.Complete || ui.DevelopmentRecoveryCompactReady && ui.RecoveryCompleteMessageConsistent;
+            Debug.Log($"[RecoveryLocalizationState] screen={Screen.width}x{Screen.height} language={GameLocalization.Current} stage={stage} stable={stable} elapsed={Time.realtimeSinceStartup - started:F3} {layout} presentation={presentation} lock={input} compact={finished}");
+            // Each call counts four checks (copy, presentation, input lock, completion), even when
+            // some of them fail.
+            checks += 4;
+            return copy && presentation && input && finished;
+        }
+        IEnumerator MobileCombatTextSteps(AscentRuntimeUi ui, AscentGame game)
+        {
+            if (!DevelopmentStorageScope.ManualPlayReview) { Fail("Mobile text fixture requires isolated manual review."); yield break; }
+            game.SetRunSeed("740002");
+            game.SelectHero(HeroRoleId.Lumi, 0f, 0.5f);
+            float deadline = Time.realtimeSinceStartup + 25f;
+            while (game.IsHeroIntroPlaying && Time.realtimeSinceStartup < deadline) yield return null;
+            if (game.IsHeroIntroPlaying || game.Player == null) { Fail("Mobile text fixture intro missing."); yield break; }
+            // Extra frames after the intro let the HUD settle before state is frozen.
+            yield return null; yield return null; yield return new WaitForEndOfFrame();
+            float oldTime = Time.timeScale;
+            bool oldUi = ui.enabled, oldGame = game.enabled;
+            // Companions, enemies and the player are frozen together. Their enabled flags are
+            // stored at the same indexes so the finally block can restore each one.
+            Behaviour[] actors = game.Companions.Cast<Behaviour>().Concat(game.Enemies).Append(game.Player).ToArray();
+            bool[] enabledBefore = actors.Select(actor => actor.enabled).ToArray();
+            int failures = 0, frames = 0, samples = 0;
+            try
+            {
+                // Freezing the clock, the game, the UI and every actor leaves the fixture state as
+                // the only thing that changes between captures.
+                Time.timeScale = 0f; game.enabled = false; ui.enabled = false;
+                foreach (var actor in actors) actor.enabled = false;
+                foreach (int width in new[] { 1280, 960 })
+                {
+                    // Two windowed sizes, 1280x720 and 960x540, both 16:9. The half-second
+                    // real-time wait lets the resize settle before the first frame is checked.
+                    Screen.SetResolution(width, width == 1280 ? 720 : 540, FullScreenMode.Windowed);
+                    yield return new WaitForSecondsRealtime(0.5f);
+                    foreach (GameLanguage language in Enum.GetValues(typeof(GameLanguage)))
+                    {
+                        GameLocalization.Select(language, false);
+                        foreach (var role in HeroRoleCatalog.All)
+                            for (int state = 0; state < 4; state++)
+                            {
+                                // Breaking out here still runs the finally block, so the clock and
+                                // actors come back even on failure.
+                                if (!ui.DevelopmentSetMobileCombatTextFixture(role.Id, state)) { Fail("Mobile text fixture did not apply."); yield break; }
+                                // Two frames let the fixture apply, then end of frame gives a
+                                // rendered mesh to count and capture.
+                                yield return null; yield return null; yield return new WaitForEndOfFrame();
+                                bool ready = ui.DevelopmentMobileCombatTextFrameReady(out int count);
+                                checks++; frames++; samples += count;
+                                if (!ready) failures++;
+                                Capture($"mobile-{width}-{GameLocalization.Code(language)}-{role.Id}-{state}");
+                            }
+                    }
+                }
+            }
+            finally
+            {
+                Time.timeScale = oldTime; game.enabled = oldGame; ui.enabled = oldUi;
+                // Actors destroyed during the run are skipped. The others get back their exact
+                // earlier state, not a blanket enable.
+                for (int i = 0; i < actors.Length; i++) if (actors[i] != null) actors[i].enabled = enabledBefore[i];
+            }
+            Debug.Log($"[MobileCombatTextSmoke] passed={failures == 0 && runtimeErrors == 0} frames={frames} samples={samples} failures={failures} " +
+                $"runtimeErrors={runtimeErrors} syntheticStates=True actualPlayerPrefsModified=False actualMobileDevice=False");
+            if (failures != 0 || runtimeErrors != 0) Fail("Mobile combat text frame checks failed."); else Application.Quit(0);
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Bririno.Ascent
+{
+    /// <summary>
+    /// Empty holder type with no members.
+    /// </summary>
+    internal static class NoxHeadConnectionProbe
+    {
+    }
+}
