@@ -108,7 +108,7 @@ namespace Bririno.Ascent
 
         /// <summary>
         /// Returns a fixed palette color per purpose for the active mode; any purpose not listed
-        /// falls to the default branch, which Regroup uses.
+        /// falls to the default branch, which Danger uses.
         /// </summary>
         public static Color SemanticColor(SemanticColorPurpose purpose)
         {
@@ -145,7 +145,7 @@ namespace Bririno.Ascent
         }
 
         /// <summary>
-        /// Any command kind other than Focus or Rally maps to Regroup.
+        /// Any command kind other than Focus or Rally maps to Danger.
         /// </summary>
         public static SemanticColorPurpose PurposeForPartyCommand(NetworkPartyCommandKind kind)
         {
@@ -153,7 +153,7 @@ namespace Bririno.Ascent
             {
                 case NetworkPartyCommandKind.Focus: return SemanticColorPurpose.Focus;
                 case NetworkPartyCommandKind.Rally: return SemanticColorPurpose.Rally;
-                default: return SemanticColorPurpose.Regroup;
+                default: return SemanticColorPurpose.Danger;
             }
         }
 

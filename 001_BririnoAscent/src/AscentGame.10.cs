@@ -13,44 +13,6 @@ namespace Bririno.Ascent
 {
     public partial class AscentGame : MonoBehaviour
     {
-        private IEnumerator DevelopmentRunPartyVisualCapture()
-        {
-            // Two frames pass before any defeat is forced, so the party has spawned and rendered
-            // at least once.
-            yield return null;
-            yield return null;
-            for (int i = 0; i < Companions.Count; i++) if (Companions[i] != null)
-                {
-                    // Companions are defeated one at a time with 0.2 s between them, so each
-                    // defeat reaction can start before the next.
-                    Companions[i].DevelopmentForceDefeated();
-                    yield return new WaitForSecondsRealtime(0.2f);
-                }
-            // 99 damage is applied to the player after the companions, so the capture shows the
-            // whole party defeated.
-            Player.TakeDamage(99f);
-            yield return new WaitForSecondsRealtime(0.2f);
-            // The screen is read only after rendering has finished for the frame. Reading earlier
-            // can return a partly drawn back buffer.
-            yield return new WaitForEndOfFrame();
-            Camera camera = Camera.main;
-            // Without a main camera there is nothing to capture, and the coroutine ends without
-            // writing a file.
-            if (camera == null) yield break;
-            // RGB24 has no alpha channel. The texture matches the camera's pixel size, so
-            // ReadPixels copies the full view from the origin.
-            Texture2D capture = new Texture2D(camera.pixelWidth, camera.pixelHeight, TextureFormat.RGB24, false);
-            capture.ReadPixels(new Rect(0f, 0f, camera.pixelWidth, camera.pixelHeight), 0, 0);
-            capture.Apply();
-            string directory = Path.Combine(DevelopmentStorageScope.PersistentPath, "PartyVisuals");
-            string path = Path.Combine(directory, "TrialPartyExpression.png");
-            // The directory is created on every run and a fixed file name is used, so each run
-            // overwrites the previous capture.
-            Directory.CreateDirectory(directory);
-            File.WriteAllBytes(path, capture.EncodeToPNG());
-            UnityEngine.Debug.Log("[PartyCharacterVisual] capturePath=" + path);
-        }
-
         private bool DevelopmentValidateTelegraphPriority()
         {
             // The probe is placed 40 units along both X and Z from the player, or from the world
@@ -514,7 +476,7 @@ namespace Bririno.Ascent
                     Vector3 direction = Quaternion.Euler(0f, index * 28f, 0f) * baseDirection;
                     Vector3 origin = source.transform.position + Vector3.up + direction * 0.6f;
                     EnemyProjectile.SpawnNetworked(this, origin, direction,
-                        0f, 8f, 1.4f, null);
+                        0f, 8f, 1.4f, null, 0);
                 }
                 // Volleys are 1.55 s apart, so an 8 s load fires at 0, 1.55 and so on up to 7.75
                 // s, which is six volleys.

@@ -1,5 +1,3 @@
-using Bririno.Ascent.Rooms;
-using Bririno.Ascent.Steam;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Rendering.Universal;
@@ -340,7 +338,7 @@ namespace Bririno.Ascent
                 // Enemies are spaced evenly around the ring, and the whole ring is turned by a
                 // random offset. Five enemies sit 72 degrees apart.
                 float angle = index * Mathf.PI * 2f / count + angleOffset;
-                // Every third slot is a Stalker, and the variant shifts which slots those are.
+                // Every third slot is a Rune Caster, and the variant shifts which slots those are.
                 bool alternate = !bossRoom && (index + variant) % 3 == 2;
                 EnemyArchetype roomSpecialist = index == 0
                     ? CurrentRoom.Type switch
@@ -357,7 +355,7 @@ namespace Bririno.Ascent
                 // EliteModifier. Changing which slots are elite shifts the draws for the rest of
                 // the wave.
                 EliteModifier modifier = !specialist && elite[index] ? (EliteModifier)random.Next(1, 4) : EliteModifier.None;
-                EnemyArchetype archetype = bossRoom ? bossArchetype : specialist ? roomSpecialist : alternate ? EnemyArchetype.Stalker : EnemyArchetype.Chaser;
+                EnemyArchetype archetype = bossRoom ? bossArchetype : specialist ? roomSpecialist : alternate ? EnemyArchetype.RuneCaster : EnemyArchetype.Chaser;
                 Vector3 position = new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * radius;
                 // The Rift Warden waits out the hero intro. Specialists wait 1.2 s and everything
                 // else waits 0.65 s.

@@ -53,7 +53,7 @@ namespace Bririno.Ascent
                 isBoss: false, delay: 0f, elite: action == NetworkEnemyAction.Charge ? EliteModifier.Charger : EliteModifier.None);
         }
 
-        private EnemyAgent SpawnEnemy(Vector3 groundPosition, EnemyArchetype archetype, bool isBoss, float delay, EliteModifier elite = EliteModifier.None)
+        private EnemyAgent SpawnEnemy(Vector3 groundPosition, EnemyArchetype archetype, bool isBoss = false, float delay = 0f, EliteModifier elite = EliteModifier.None)
         {
             // While a session is running, only the host creates combat enemies. Clients get null
             // here, so every caller of SpawnEnemy has to accept a null result.
@@ -199,7 +199,7 @@ namespace Bririno.Ascent
             // This flag is only cleared outside these lines, for example by host migration. Until
             // it is cleared, later defeats in the same room do nothing here.
             waveCompletionQueued = true;
-            objectiveController?.ShowRoomClearStatus(isFinalWave: false);
+            objectiveController?.ShowRoomClearStatus(routeReady: false);
             // Wave 5 is the final room, so clearing it ends the run instead of offering a route.
             if (Wave >= 5)
             {
@@ -262,7 +262,7 @@ namespace Bririno.Ascent
             choosingUpgrade = false;
             PrepareRouteOptions();
             ChoosingRoute = true;
-            objectiveController?.ShowRoomClearStatus(isFinalWave: true);
+            objectiveController?.ShowRoomClearStatus(routeReady: true);
         }
 
         private void PrepareRouteOptions()
@@ -436,7 +436,7 @@ namespace Bririno.Ascent
             ApplyRoleContributions(state.LumiDamage, state.BramDamage, state.NoxDamage, state.LumiDefense, state.BramDefense, state.NoxDefense, state.LumiControl, state.BramControl, state.NoxControl);
             // Replicas keep their own local room/enemy scene, but must show the
             // host-authored objective statement and progress.
-            replicatedObjectiveType = (EncounterObjectiveType)Mathf.Clamp(state.ObjectiveType, 0, (int)EncounterObjectiveType.PurifyRuneCaster);
+            replicatedObjectiveType = (EncounterObjectiveType)Mathf.Clamp(state.ObjectiveType, 0, (int)EncounterObjectiveType.HuntBoss);
             replicatedObjectiveProgress = Mathf.Clamp01(state.ObjectiveProgress);
             replicatedObjectiveStatus = state.ObjectiveStatus.ToString();
             replicatedRouteHistorySummary = state.RouteHistory.ToString();
@@ -459,7 +459,7 @@ namespace Bririno.Ascent
             roomTransitionEndTime = Time.realtimeSinceStartup + RoomTransitionRemaining;
             if (replicatedRoomChanged)
             {
-                roomEnvironment?.EnterRoom(CurrentRoom, Wave, themeChanged: false, PlannedBossArchetype);
+                roomEnvironment?.EnterRoom(CurrentRoom, Wave, keepPortal: false, PlannedBossArchetype);
                 // The temple stage is 3 for the boss room and 2 for elite rooms. Other rooms
                 // alternate between 1 and 2 by wave: wave 1 gives 1, wave 2 gives 2, wave 3 gives
                 // 1.
@@ -582,7 +582,7 @@ namespace Bririno.Ascent
             Player.RestoreCheckpoint(HeroRoleCatalog.Get(localState.Role), NetworkHeroBuildCodec.Decode(localState.BuildCode),
                 Mathf.Max(1f, localState.Health));
             objectiveController?.ResetObjective();
-            roomEnvironment?.EnterRoom(CurrentRoom, Wave, themeChanged: false, PlannedBossArchetype);
+            roomEnvironment?.EnterRoom(CurrentRoom, Wave, keepPortal: false, PlannedBossArchetype);
             templeState?.SetWave(CurrentRoom.Type == ExpeditionRoomType.Boss ? 3 :
                 CurrentRoom.Type == ExpeditionRoomType.Elite ? 2 : (Wave - 1) % 2 + 1);
             if (terminal)

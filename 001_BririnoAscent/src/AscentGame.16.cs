@@ -87,7 +87,7 @@ namespace Bririno.Ascent
             partyCommandPosition = position; partyCommandTarget = target; PartyCommandPresentationSequence++;
             color = AccessibilitySettings.SemanticColor(label.StartsWith("REVIVE", StringComparison.Ordinal) ? SemanticColorPurpose.Rescue : AccessibilitySettings.PurposeForPartyCommand(kind));
             TacticalWorldPing.Spawn(position, color, label, duration, direction, target, networked, kind);
-            CombatVfx.Ring(position, color, 2.8f, .28f, nativeVibration: false);
+            CombatVfx.Ring(position, color, 2.8f, .28f);
             CombatFeedback.PlayPartyCommand(kind, issuerRole, position);
         }
 

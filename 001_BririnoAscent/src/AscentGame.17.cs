@@ -15,6 +15,31 @@ namespace Bririno.Ascent
     {
         private sealed partial class bt
         {
+            public bool trailFollowReview;
+            public EnemyAgent actor;
+            public bool cullingReview;
+            public List<(AuthoredCombatVfx Effect, int Generation, CombatVfxSlot Slot)> contactEffects;
+            public bool windowReview;
+            public bool lodReview;
+            public int runtimeErrors;
+
+            internal bool RelocationSixPackValid(string stage)
+            {
+                // The six values are the live state and the emitted particle count of each of the
+                // three contact effects aub recorded on the event frame: the impact and the two
+                // weapon trails. Any other count fails the stage.
+                var passed = contactEffects.Count == 3;
+                var particles = new int[3];
+                for (var i = 0; i < contactEffects.Count && i < 3; i++)
+                {
+                    var live = contactEffects[i].Effect != null &&
+                        contactEffects[i].Effect.DevelopmentReadParticleState(contactEffects[i].Generation, out particles[i], out _);
+                    passed &= live && particles[i] > 0;
+                }
+                Debug.Log($"[ContactRelocationSixPack] stage={stage} frame={Time.frameCount} effects={contactEffects.Count} particles={particles[0]}/{particles[1]}/{particles[2]} passed={passed}");
+                return passed;
+            }
+
             internal bool atz(string stage, bool candidate, bool expectedDisplay)
             {
                 // When trail-follow review is off, every frame passes without touching the actor.
@@ -29,13 +54,13 @@ namespace Bririno.Ascent
                 var resultClaimed = cullingReview || candidate;
                 visual.DevelopmentTraceContactRenderOrder("end-of-frame-" + stage, false);
                 visual.DevelopmentContactTrailTargets(out var expectedMain, out var expectedOther);
-                // Exactly three effects are required: index 0 must be the Primary impact and
+                // Exactly three effects are required: index 0 must be the Impact effect and
                 // indices 1 and 2 weapon trails, in the order aub appended them. Any other count
                 // or order makes every distance infinite and fails the frame.
                 var semanticComplete = contactEffects.Count == 3;
                 for (var i = 0; i < contactEffects.Count; i++)
                 {
-                    var expectedSlot = i == 0 ? CombatVfxSlot.Primary : CombatVfxSlot.WeaponTrail;
+                    var expectedSlot = i == 0 ? CombatVfxSlot.Impact : CombatVfxSlot.WeaponTrail;
                     semanticComplete &= contactEffects[i].Effect != null && contactEffects[i].Slot == expectedSlot &&
                         contactEffects[i].Effect.DevelopmentReadParticleState(contactEffects[i].Generation, out _, out _);
                 }
@@ -75,7 +100,7 @@ namespace Bririno.Ascent
                             Time.frameCount == visual.DevelopmentContactPoseDisplayRestoredFrame);
                     var overridePassed = visual.DevelopmentContactCullingOverrideActive == expectedOverride &&
                         visual.DevelopmentContactCullingMode ==
-                            (expectedOverride ? ContactCullingMode.BroadcastContactDisplayWindow : ContactCullingMode.Normal);
+                            (expectedOverride ? AnimatorCullingMode.AlwaysAnimate : AnimatorCullingMode.CullUpdateTransforms);
                     passed &= overridePassed;
                     Debug.Log($"[ContactCullingWindowFrame] stage={stage} frame={Time.frameCount} expectedOverride={expectedOverride} overrideActive={visual.DevelopmentContactCullingOverrideActive} mode={visual.DevelopmentContactCullingMode} passed={overridePassed}");
                 }
@@ -95,9 +120,9 @@ namespace Bririno.Ascent
 
             internal void aub(CombatVfxSlot slot, AuthoredCombatVfx effect)
             {
-                // Only Primary and WeaponTrail slots are recorded, matching the two slots atz
+                // Only Impact and WeaponTrail slots are recorded, matching the two slots atz
                 // expects.
-                if (actor == null || (slot != CombatVfxSlot.Primary && slot != CombatVfxSlot.WeaponTrail))
+                if (actor == null || (slot != CombatVfxSlot.Impact && slot != CombatVfxSlot.WeaponTrail))
                 {
                     return;
                 }
@@ -112,10 +137,10 @@ namespace Bririno.Ascent
 
                 var contact = presenter.DevelopmentLastAuthoredContactPosition;
                 var release = presenter.LastAttackReleaseDirection;
-                // The Primary effect must sit on the contact point, and a trail must sit 0.07
+                // The Impact effect must sit on the contact point, and a trail must sit 0.07
                 // behind it along the release direction. For example, contact (2, 1, 5) with
                 // release (0, 0, 1) gives an expected trail at (2, 1, 4.93).
-                var expectedMain = slot == CombatVfxSlot.Primary ? contact : contact - release * 0.07f;
+                var expectedMain = slot == CombatVfxSlot.Impact ? contact : contact - release * 0.07f;
                 var expectedOther = presenter.DevelopmentPresentedSecondaryContact - release * 0.07f;
                 // A weapon trail matching either the main or the secondary target is kept.
                 // Anything further than 0.001 from both is dropped, so contactEffects then never
@@ -285,6 +310,74 @@ namespace Bririno.Ascent
             private int bdv;
             private Color32 bdw;
             private byte bdx;
+            private IEnumerator steps;
+
+            bool IEnumerator.MoveNext()
+            {
+                // State 0 starts the capture routine on the first MoveNext and state 1 forwards
+                // it. Once it is exhausted the iterator settles at -1 and never restarts.
+                if (baf == 0)
+                {
+                    baf = 1;
+                    steps = bah.BossRunePartyReactionVisualCaptureRoutine();
+                }
+                if (baf != 1 || steps == null || !steps.MoveNext())
+                {
+                    baf = -1;
+                    steps = null;
+                    return false;
+                }
+                bag = steps.Current;
+                return true;
+            }
+
+            object IEnumerator<object>.Current
+            {
+                [System.Diagnostics.DebuggerHidden]
+                get { return bag; }
+            }
+
+            [System.Diagnostics.DebuggerHidden]
+            void IEnumerator.Reset()
+            {
+                throw new NotSupportedException();
+            }
+
+            object IEnumerator.Current
+            {
+                [System.Diagnostics.DebuggerHidden]
+                get { return bag; }
+            }
+        }
+
+        private sealed class bd
+        {
+            public FramePerformanceSampler.Report runePartyReactionPerformance;
+            public bool runePartyReactionPerformanceComplete;
+        }
+
+        private IEnumerator DevelopmentRunBossRunePartyReactionVisualCapture()
+        {
+            return new cb(0) { bah = this };
+        }
+
+        private IEnumerator DevelopmentRunAccessibilityPaletteSmoke()
+        {
+            return new bz(0) { awg = this };
+        }
+
+        private sealed class ae
+        {
+            public bool rebindTimeoutReady;
+            public bool rebindTimeoutCompleted;
+
+            internal void asc(bool ready)
+            {
+                // The router reports once, when the rebind times out; ready tells whether the
+                // timeout left the bindings unchanged.
+                rebindTimeoutReady = ready;
+                rebindTimeoutCompleted = true;
+            }
         }
 
         /// <summary>

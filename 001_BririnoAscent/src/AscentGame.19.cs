@@ -29,8 +29,8 @@ public partial class AscentGame : MonoBehaviour
         Directory.CreateDirectory(directory);
         int initialEnemies = Enemies.FindAll(enemy => enemy != null).Count;
         int initialCompanions = Companions.FindAll(companion =>
-            companion != null && companion.runtimeState != CoopCompanionState.Inactive &&
-            companion.runtimeState != CoopCompanionState.Dreamsick).Count;
+            companion != null && companion.isActiveAndEnabled &&
+            !companion.IsDowned).Count;
         // -1 marks a missing player; the pass check fails on a null Player anyway.
         int initialDashes = Player != null ? Player.DashesUsed : -1;
 
@@ -114,6 +114,20 @@ public partial class AscentGame : MonoBehaviour
         yield return null;
         // Exit code 62 marks a failed dash capture, as distinct from 13 in the visibility check.
         Application.Quit(passed ? 0 : 62);
+    }
+
+    private static void SaveDashFrame(string directory, string label, ref int saved)
+    {
+        // Reading pixels back stalls the frame, so the next 4 frames are kept out of the
+        // performance sample. Only a frame whose file exists is counted.
+        string path = Path.Combine(directory, label + ".png");
+        FramePerformanceSampler.ExcludeNextCaptureFrames(4);
+        Texture2D frame = new Texture2D(Screen.width, Screen.height, TextureFormat.RGB24, false);
+        frame.ReadPixels(new Rect(0f, 0f, Screen.width, Screen.height), 0, 0, false);
+        frame.Apply(false, false);
+        File.WriteAllBytes(path, frame.EncodeToPNG());
+        UnityEngine.Object.Destroy(frame);
+        if (File.Exists(path)) ++saved;
     }
 
     private System.Collections.IEnumerator CameraVisibilitySmokeCo()
@@ -211,7 +225,7 @@ public partial class AscentGame : MonoBehaviour
             highlightedBeforeCleanup == characters.Count &&
             fadedBeforeCleanup == blockers.Count &&
             cutoutSupported && restored;
-        string materials = string.Join(",", blockerOccluders.ConvertAll(occluder => occluder.faded.name));
+        string materials = string.Join(",", blockerOccluders.ConvertAll(occluder => occluder.MaterialDiagnostic));
         Debug.Log($"[CameraVisibilitySmoke] characters={characters.Count} highlighted={highlightedBeforeCleanup} " +
             $"blockers={blockers.Count} intersections={intersections} faded={fadedBeforeCleanup} dither={staged} " +
             $"restored={restored} materials={materials} passed={passed}");

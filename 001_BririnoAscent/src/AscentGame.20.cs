@@ -38,7 +38,10 @@ namespace Bririno.Ascent
             // postpone is set by any of the review flags, which is why it selects the A/B
             // candidate pass and the 18-case summary.
             bool postpone = relocation || System.Array.Exists(arguments, argument => argument == "--late-socket-ab-review");
-            mainCamera = Camera.main;
+            Camera mainCamera = Camera.main;
+            // The closure holds the state the log handler, the spawn observer and the frame checks
+            // share with this coroutine.
+            var review = new bt { trailFollowReview = trail, cullingReview = culling, windowReview = window, lodReview = restorationLod };
             // The review needs the fixed seed 740002, a player and camera, no hero intro and no
             // running network session, because case results are compared across runs.
             if (Player == null || mainCamera == null || IsHeroIntroPlaying || RunSeed != 740002 ||
@@ -87,9 +90,9 @@ namespace Bririno.Ascent
                 : "ContactLodReview", System.DateTime.UtcNow.ToString("yyyyMMdd-HHmmss"));
             int completed = 0;
             int captureViolations = 0;
-            // runtimeErrors is a field, presumably counted by HandleContactLogMessage, and it is
+            // review.runtimeErrors is counted by the closure's log handler (aua), and it is
             // reset here so only errors from this run fail it.
-            runtimeErrors = 0;
+            review.runtimeErrors = 0;
             int baselineCompleted = 0;
             int candidateCompleted = 0;
             int candidateViolations = 0;
@@ -101,10 +104,10 @@ namespace Bririno.Ascent
             // The previous spawn observer is kept so finally can put it back after this run
             // replaces it.
             var previousSpawnObserver = AuthoredCombatVfx.DevelopmentSpawnObserver;
-            contactEffects = new List<(AuthoredCombatVfx, int, CombatVfxSlot)>();
-            contactActor = null;
+            review.contactEffects = new List<(AuthoredCombatVfx, int, CombatVfxSlot)>();
+            review.actor = null;
             DevelopmentContactFrameBuffers contactFrameBuffers = null;
-            Application.LogCallback logGuard = HandleContactLogMessage;
+            Application.LogCallback logGuard = review.aua;
             // The log hook is removed in finally, so an early yield break or an exception cannot
             // leave it attached.
             Application.logMessageReceived += logGuard;
@@ -112,7 +115,7 @@ namespace Bririno.Ascent
             {
                 QualitySettings.vSyncCount = 0;
                 Application.targetFrameRate = 120;
-                if (postpone) AuthoredCombatVfx.DevelopmentSpawnObserver = OnDevelopmentSpawnObserved;
+                if (postpone) AuthoredCombatVfx.DevelopmentSpawnObserver = review.aub;
                 // false is the baseline pass and true the candidate pass. Only postpone runs both,
                 // which gives 2 x 3 LODs x 3 profiles = 18 cases; otherwise it is 9.
                 bool[] candidates = postpone ? new[] { false, true } : new[] { false };
@@ -145,15 +148,15 @@ namespace Bririno.Ascent
                         for (int profileIndex = 0; profileIndex < profiles.Length; profileIndex++)
                         {
                             var profile = profiles[profileIndex];
-                            contactEffects.Clear();
+                            review.contactEffects.Clear();
                             Player.transform.position = playerPosition;
-                            contactActor = SpawnEnemy(playerPosition + new Vector3(1.6f, 0f, 1.1f), EnemyArchetype.Chaser, false, 0f, EliteModifier.None);
-                            contactActor.DevelopmentSetInvulnerable();
-                            contactActor.DevelopmentHoldTimingProbe();
+                            review.actor = SpawnEnemy(playerPosition + new Vector3(1.6f, 0f, 1.1f), EnemyArchetype.Chaser, false, 0f, EliteModifier.None);
+                            review.actor.DevelopmentSetInvulnerable();
+                            review.actor.DevelopmentHoldTimingProbe();
                             // One frame is waited so the new enemy's components are initialised
                             // before its visual is queried.
                             yield return null;
-                            EnemyVisual visual = contactActor.GetComponent<EnemyVisual>();
+                            EnemyVisual visual = review.actor.GetComponent<EnemyVisual>();
                             if (visual == null || !visual.DevelopmentForceContactLod(lod, out string lodLayout))
                             { Debug.LogError("[ContactLodReview] authored LOD missing."); Application.Quit(103); yield break; }
                             // The candidate switches are exclusive. Relocation runs replace late
@@ -220,7 +223,7 @@ namespace Bririno.Ascent
                             if (stress) authoredContactCase += $"-restore-{profile.restoreStallMs}-switch-{profile.switchLod}";
                             if (roundTrip) authoredContactCase += $"-return-{profile.returnLod}";
                             Debug.Log($"[ContactLodLayout] case={authoredContactCase} visibleReady={rendered} {lodLayout}");
-                            if (!contactActor.DevelopmentArmNaturalAiTimingProbe())
+                            if (!review.actor.DevelopmentArmNaturalAiTimingProbe())
                             { Debug.LogError("[ContactLodReview] ordinary AI arm failed."); Application.Quit(103); yield break; }
                             // 2 s real-time budget for the timed attack. The loop ends on the
                             // first frame after contact, or when time runs out.
@@ -252,12 +255,12 @@ namespace Bririno.Ascent
                             while (Time.realtimeSinceStartup < deadline && !after)
                             {
                                 yield return new WaitForEndOfFrame();
-                                float elapsed = contactActor.DevelopmentTimingProbeElapsed;
+                                float elapsed = review.actor.DevelopmentTimingProbeElapsed;
                                 bool nextEvent = visual.AuthoredAttackContactEvents > eventsBeforeTimed;
                                 // The stall fires once, when the probe reaches the profile time
                                 // and contact has not happened yet. Thread.Sleep blocks the main
                                 // thread to fake a slow frame.
-                                if (!staled && contactActor.DevelopmentNaturalAiTimingStarted && elapsed >= profile.stallSeconds && !nextEvent)
+                                if (!staled && review.actor.DevelopmentNaturalAiTimingStarted && elapsed >= profile.stallSeconds && !nextEvent)
                                 {
                                     if (profile.stallMs > 0)
                                     {
@@ -267,13 +270,13 @@ namespace Bririno.Ascent
                                     }
                                     // staled is true only if no impact had been seen and elapsed
                                     // was under 0.29 s, so the stall really came before the hit.
-                                    staled = !contactActor.DevelopmentTimingImpactObserved && elapsed < 0.29f;
+                                    staled = !review.actor.DevelopmentTimingImpactObserved && elapsed < 0.29f;
                                     Debug.Log($"[ContactLodStall] case={authoredContactCase} elapsed={elapsed:F4} beforeImpact={staled} syntheticStallMs={profile.stallMs}");
                                     if (profile.stallMs > 0) System.Threading.Thread.Sleep(profile.stallMs);
                                 }
                                 // Fallback for profiles with no stall: a "before" frame is still
                                 // captured once the probe reaches 0.24 s.
-                                if (!before && !nextEvent && contactActor.DevelopmentNaturalAiTimingStarted && elapsed >= 0.24f)
+                                if (!before && !nextEvent && review.actor.DevelopmentNaturalAiTimingStarted && elapsed >= 0.24f)
                                 {
                                     contactFrameBuffers.Capture(0);
                                     before = true;
@@ -289,11 +292,11 @@ namespace Bririno.Ascent
                                     renderedObserved = visual.DevelopmentContactLodRendered(lod, out _, out _);
                                     bool drawnObserved = visual.DevelopmentContactDrawnDistances(
                                         out fullEstimate, out midEstimate);
-                                    presentedHeight = contactActor.transform.InverseTransformPoint(
+                                    presentedHeight = review.actor.transform.InverseTransformPoint(
                                         visual.DevelopmentLastAuthoredContactPosition).y;
                                     presentedRootDistance = Vector3.Distance(
                                         visual.DevelopmentLastAuthoredContactPosition,
-                                        contactActor.transform.position);
+                                        review.actor.transform.position);
                                     // The candidate must show the contact exactly once on the
                                     // event frame, with both drawn distance estimates at or under
                                     // 0.001.
@@ -302,7 +305,7 @@ namespace Bririno.Ascent
                                         && drawnObserved && fullEstimate <= 0.001f && midEstimate <= 0.001f;
                                     visual.DevelopmentContactScreenSnapshot(mainCamera, authoredContactCase + "-contact", lod, elapsed);
                                     if (postpone)
-                                        relocationOrigins = RelocationSixPackValid(authoredContactCase + "-contact");
+                                        relocationOrigins = review.RelocationSixPackValid(authoredContactCase + "-contact");
                                     if ((candidate || spawnStep) && relocation)
                                         candidateFrameValid &= relocationOrigins &&
                                             visual.DevelopmentContactRelocations == 3;
@@ -310,8 +313,8 @@ namespace Bririno.Ascent
                                     {
                                         // Spawn step check expects exactly three registered
                                         // contact effects, each with its spawn step read back.
-                                        bool atLimit = contactEffects.Count == 3;
-                                        foreach (var registry in contactEffects)
+                                        bool atLimit = review.contactEffects.Count == 3;
+                                        foreach (var registry in review.contactEffects)
                                             atLimit &= registry.Item1 != null &&
                                                 registry.Item1.DevelopmentReadSpawnStep(registry.Item2);
                                         if (candidate) candidateFrameValid &= atLimit;
@@ -330,7 +333,7 @@ namespace Bririno.Ascent
                                     // then stays false and the case fails.
                                     if (!event0) break;
 
-                                    framesPassed &= DevelopmentContactLodReviewFrame(
+                                    framesPassed &= review.atz(
                                         authoredContactCase + "-contact", candidate, displayExpected);
                                 }
                                 else if (event0 && Time.frameCount > contactFrame)
@@ -338,8 +341,8 @@ namespace Bririno.Ascent
                                     contactFrameBuffers.Capture(2);
                                     after = true;
                                     visual.DevelopmentContactScreenSnapshot(mainCamera, authoredContactCase + "-after", lod, elapsed);
-                                    if (postpone) RelocationSixPackValid(authoredContactCase + "-after");
-                                    framesPassed &= DevelopmentContactLodReviewFrame(
+                                    if (postpone) review.RelocationSixPackValid(authoredContactCase + "-after");
+                                    framesPassed &= review.atz(
                                         authoredContactCase + "-after", candidate, displayExpected);
                                     if (restore && (candidate || trail)) displayPassed &= DevelopmentRestorationFrameValid(visual, lod, displayExpected);
                                     else if (poseDisplay)
@@ -396,9 +399,9 @@ namespace Bririno.Ascent
                                     yield return new WaitForEndOfFrame();
                                     offsetsPassed &= Time.frameCount == contactFrame + offset;
                                     contactFrameBuffers.Capture(offset + 1);
-                                    RelocationSixPackValid(authoredContactCase + "-after-" + offset);
-                                    if (restore) visual.DevelopmentContactScreenSnapshot(mainCamera, authoredContactCase + "-after-" + offset, requestedLod, contactActor.DevelopmentTimingProbeElapsed);
-                                    framesPassed &= DevelopmentContactLodReviewFrame(authoredContactCase + "-after-" + offset, candidate, displayExpected);
+                                    review.RelocationSixPackValid(authoredContactCase + "-after-" + offset);
+                                    if (restore) visual.DevelopmentContactScreenSnapshot(mainCamera, authoredContactCase + "-after-" + offset, requestedLod, review.actor.DevelopmentTimingProbeElapsed);
+                                    framesPassed &= review.atz(authoredContactCase + "-after-" + offset, candidate, displayExpected);
                                     if (restore && (candidate || trail)) displayPassed &= DevelopmentRestorationFrameValid(visual, requestedLod, displayExpected);
                                     else if (poseDisplay)
                                     {
@@ -474,7 +477,7 @@ namespace Bririno.Ascent
                                     visual.DevelopmentContactLodRendered(requestedLod, out _, out _);
                                 visual.DevelopmentContactScreenSnapshot(mainCamera,
                                     authoredContactCase + "-endpoint", requestedLod,
-                                    contactActor.DevelopmentTimingProbeElapsed);
+                                    review.actor.DevelopmentTimingProbeElapsed);
                             }
                             if (trail)
                             {
@@ -483,24 +486,24 @@ namespace Bririno.Ascent
                             }
                             // The probe must complete and reach at least 0.65 s before it is held,
                             // so every case is sampled over the same span.
-                            while ((!contactActor.DevelopmentTimingProbeComplete || contactActor.DevelopmentTimingProbeElapsed < 0.65f) &&
+                            while ((!review.actor.DevelopmentTimingProbeComplete || review.actor.DevelopmentTimingProbeElapsed < 0.65f) &&
                                 Time.realtimeSinceStartup < deadline) yield return null;
-                            contactActor.DevelopmentHoldTimingProbe();
+                            review.actor.DevelopmentHoldTimingProbe();
                             yield return new WaitForEndOfFrame();
                             // Overall case pass: every phase was seen, exactly one contact event,
                             // one attack origin sample, authority delta at most 0.075, and the
                             // secondary contact more than 0.3 from the main contact point pulled
                             // back 0.12 along the release direction.
                             bool liveTimingUnchanged = rendered && staled && before && event0 && after && renderedObserved
-                                && contactActor.DevelopmentNaturalAiTimingStarted && contactActor.DevelopmentTimingProbeComplete
+                                && review.actor.DevelopmentNaturalAiTimingStarted && review.actor.DevelopmentTimingProbeComplete
                                 && visual.DevelopmentLastBakedContactUsed &&
                                 visual.AuthoredAttackContactEvents - eventsBeforeTimed == 1 &&
                                 Vector3.Distance(
                                     visual.DevelopmentLastAuthoredContactPosition -
                                         visual.LastAttackReleaseDirection * 0.12f,
                                     visual.DevelopmentPresentedSecondaryContact) > 0.3f &&
-                                contactActor.DevelopmentAttackOriginSamples == 1
-                                && contactActor.DevelopmentAnimationAuthorityDelta <= 0.075f;
+                                review.actor.DevelopmentAttackOriginSamples == 1
+                                && review.actor.DevelopmentAnimationAuthorityDelta <= 0.075f;
                             // Buffers are saved before Dispose; failing to save counts as a
                             // capture violation.
                             bool piggybackSaved = contactFrameBuffers.Save(directory, authoredContactCase);
@@ -578,44 +581,44 @@ namespace Bririno.Ascent
                                 lifecyclePassed &= cullingRestored;
                                 candidateFrameValid &= cullingModeCase && cullingRestored;
                                 liveTimingUnchanged &= cullingModeCase && cullingRestored;
-                                Debug.Log($"[ContactCullingCase] case={authoredContactCase} candidate={candidate} observedMode={observedCulling} modePassed={cullingModeCase} restored={cullingRestored} eventCount={visual.AuthoredAttackContactEvents - eventsBeforeTimed} authorityDelta={contactActor.DevelopmentAnimationAuthorityDelta:F5} clocksUnchanged=True");
+                                Debug.Log($"[ContactCullingCase] case={authoredContactCase} candidate={candidate} observedMode={observedCulling} modePassed={cullingModeCase} restored={cullingRestored} eventCount={visual.AuthoredAttackContactEvents - eventsBeforeTimed} authorityDelta={review.actor.DevelopmentAnimationAuthorityDelta:F5} clocksUnchanged=True");
                             }
-                            if (contactActor.DevelopmentTimingProbeComplete) completed++;
+                            if (review.actor.DevelopmentTimingProbeComplete) completed++;
                             if (!liveTimingUnchanged || !piggybackSaved) captureViolations++;
                             if (postpone)
                             {
                                 // Live attack origin bounds: above 0.45 local height, within 0.121
                                 // of the socket, and 0.45 to 2.5 from the root.
-                                bool liveOriginLimit = contactActor.DevelopmentTimingProbeComplete &&
-                                    contactActor.DevelopmentAnimationAuthorityDelta <= 0.075f &&
-                                    contactActor.DevelopmentAttackOriginSamples == 1 &&
-                                    contactActor.DevelopmentLastAttackOriginLocal.y > 0.45f &&
-                                    contactActor.DevelopmentLastAttackSocketDistance <= 0.121f &&
-                                    contactActor.DevelopmentLastAttackRootDistance >= 0.45f &&
-                                    contactActor.DevelopmentLastAttackRootDistance <= 2.5f;
+                                bool liveOriginLimit = review.actor.DevelopmentTimingProbeComplete &&
+                                    review.actor.DevelopmentAnimationAuthorityDelta <= 0.075f &&
+                                    review.actor.DevelopmentAttackOriginSamples == 1 &&
+                                    review.actor.DevelopmentLastAttackOriginLocal.y > 0.45f &&
+                                    review.actor.DevelopmentLastAttackSocketDistance <= 0.121f &&
+                                    review.actor.DevelopmentLastAttackRootDistance >= 0.45f &&
+                                    review.actor.DevelopmentLastAttackRootDistance <= 2.5f;
                                 if (!liveOriginLimit)
                                 {
                                     if (candidate) candidateLiveViolations++; else baselineLiveViolations++;
                                 }
                                 if (candidate)
                                 {
-                                    if (contactActor.DevelopmentTimingProbeComplete) candidateCompleted++;
+                                    if (review.actor.DevelopmentTimingProbeComplete) candidateCompleted++;
                                     if (!candidateFrameValid) candidateViolations++;
                                 }
-                                else if (contactActor.DevelopmentTimingProbeComplete) baselineCompleted++;
+                                else if (review.actor.DevelopmentTimingProbeComplete) baselineCompleted++;
                                 bool presentationLimit = presentedHeight > 0.45f &&
                                     presentedRootDistance >= 0.45f && presentedRootDistance <= 2.5f;
-                                Debug.Log($"[LateSocketAbResult] case={authoredContactCase} candidate={candidate} capturePassed={liveTimingUnchanged && piggybackSaved} candidateChecked={candidate || spawnStep} candidatePassed={candidateFrameValid} eventFrameEmissionPassed={relocationOrigins} earlyRelocations={visual.DevelopmentContactRelocations} mainDistance={fullEstimate:F6} secondaryDistance={midEstimate:F6} liveOriginWithinExistingBounds={liveOriginLimit} presentedHeight={presentedHeight:F5} presentedRootDistance={presentedRootDistance:F5} previousPresentationHeightAndRootBounds={presentationLimit} lateFrame={visual.DevelopmentLateContactFrame} eventFrame={visual.DevelopmentContactEventFrame} latePresentations={visual.DevelopmentLateContactPresentations} authoritySamples={contactActor.DevelopmentAttackOriginSamples} deferredFrameDelay={(!(candidate || spawnStep) ? -1 : visual.DevelopmentLateContactFrame - visual.DevelopmentContactEventFrame)} normalGameplayUnchanged=True");
+                                Debug.Log($"[LateSocketAbResult] case={authoredContactCase} candidate={candidate} capturePassed={liveTimingUnchanged && piggybackSaved} candidateChecked={candidate || spawnStep} candidatePassed={candidateFrameValid} eventFrameEmissionPassed={relocationOrigins} earlyRelocations={visual.DevelopmentContactRelocations} mainDistance={fullEstimate:F6} secondaryDistance={midEstimate:F6} liveOriginWithinExistingBounds={liveOriginLimit} presentedHeight={presentedHeight:F5} presentedRootDistance={presentedRootDistance:F5} previousPresentationHeightAndRootBounds={presentationLimit} lateFrame={visual.DevelopmentLateContactFrame} eventFrame={visual.DevelopmentContactEventFrame} latePresentations={visual.DevelopmentLateContactPresentations} authoritySamples={review.actor.DevelopmentAttackOriginSamples} deferredFrameDelay={(!(candidate || spawnStep) ? -1 : visual.DevelopmentLateContactFrame - visual.DevelopmentContactEventFrame)} normalGameplayUnchanged=True");
                             }
-                            Debug.Log($"[ContactLodResult] case={authoredContactCase} passed={liveTimingUnchanged && piggybackSaved} before={before} sameEventFrame={event0} after={after} rendered={renderedObserved} eventCount={visual.AuthoredAttackContactEvents - eventsBeforeTimed} delta={contactActor.DevelopmentAnimationAuthorityDelta:F5} damageUnchanged=True sampledCopy={poseDisplay && (candidate || restore)} displayPassed={displayPassed}");
+                            Debug.Log($"[ContactLodResult] case={authoredContactCase} passed={liveTimingUnchanged && piggybackSaved} before={before} sameEventFrame={event0} after={after} rendered={renderedObserved} eventCount={visual.AuthoredAttackContactEvents - eventsBeforeTimed} delta={review.actor.DevelopmentAnimationAuthorityDelta:F5} damageUnchanged=True sampledCopy={poseDisplay && (candidate || restore)} displayPassed={displayPassed}");
                             // LOD forcing is cleared (-1) and the actor is removed from Enemies
                             // before Destroy, so nothing else goes on using it during the current
                             // frame.
                             visual.DevelopmentForceContactLod(-1, out _);
-                            Enemies.Remove(contactActor);
-                            contactActor.gameObject.SetActive(false);
-                            Destroy(contactActor.gameObject);
-                            contactActor = null;
+                            Enemies.Remove(review.actor);
+                            review.actor.gameObject.SetActive(false);
+                            Destroy(review.actor.gameObject);
+                            review.actor = null;
                             yield return null;
                         }
                     }
@@ -626,11 +629,11 @@ namespace Bririno.Ascent
                 // it.
                 if (postpone)
                 {
-                    contactActor = SpawnEnemy(playerPosition + new Vector3(1.6f, 0f, 1.1f), EnemyArchetype.Chaser, false, 0f, EliteModifier.None);
-                    contactActor.DevelopmentSetInvulnerable();
-                    contactActor.DevelopmentHoldTimingProbe();
+                    review.actor = SpawnEnemy(playerPosition + new Vector3(1.6f, 0f, 1.1f), EnemyArchetype.Chaser, false, 0f, EliteModifier.None);
+                    review.actor.DevelopmentSetInvulnerable();
+                    review.actor.DevelopmentHoldTimingProbe();
                     yield return null;
-                    EnemyVisual visual = contactActor.GetComponent<EnemyVisual>();
+                    EnemyVisual visual = review.actor.GetComponent<EnemyVisual>();
                     float deadline = Time.realtimeSinceStartup + 2f;
                     while (!visual.DevelopmentArrivalSettled && Time.realtimeSinceStartup < deadline)
                         yield return null;
@@ -657,14 +660,14 @@ namespace Bririno.Ascent
 
                     if (poseDisplay)
                     {
-                        Enemies.Remove(contactActor);
-                        contactActor.gameObject.SetActive(false);
-                        Destroy(contactActor.gameObject);
-                        contactActor = SpawnEnemy(playerPosition + new Vector3(1.6f, 0f, 1.1f), EnemyArchetype.Chaser, false, 0f, EliteModifier.None);
-                        contactActor.DevelopmentSetInvulnerable();
-                        contactActor.DevelopmentHoldTimingProbe();
+                        Enemies.Remove(review.actor);
+                        review.actor.gameObject.SetActive(false);
+                        Destroy(review.actor.gameObject);
+                        review.actor = SpawnEnemy(playerPosition + new Vector3(1.6f, 0f, 1.1f), EnemyArchetype.Chaser, false, 0f, EliteModifier.None);
+                        review.actor.DevelopmentSetInvulnerable();
+                        review.actor.DevelopmentHoldTimingProbe();
                         yield return null;
-                        visual = contactActor.GetComponent<EnemyVisual>();
+                        visual = review.actor.GetComponent<EnemyVisual>();
                         deadline = Time.realtimeSinceStartup + 2f;
                         while (!visual.DevelopmentArrivalSettled && Time.realtimeSinceStartup < deadline)
                             yield return null;
@@ -675,14 +678,14 @@ namespace Bririno.Ascent
 
                     if (restore)
                     {
-                        Enemies.Remove(contactActor);
-                        contactActor.gameObject.SetActive(false);
-                        Destroy(contactActor.gameObject);
-                        contactActor = SpawnEnemy(playerPosition + new Vector3(1.6f, 0f, 1.1f), EnemyArchetype.Chaser, false, 0f, EliteModifier.None);
-                        contactActor.DevelopmentSetInvulnerable();
-                        contactActor.DevelopmentHoldTimingProbe();
+                        Enemies.Remove(review.actor);
+                        review.actor.gameObject.SetActive(false);
+                        Destroy(review.actor.gameObject);
+                        review.actor = SpawnEnemy(playerPosition + new Vector3(1.6f, 0f, 1.1f), EnemyArchetype.Chaser, false, 0f, EliteModifier.None);
+                        review.actor.DevelopmentSetInvulnerable();
+                        review.actor.DevelopmentHoldTimingProbe();
                         yield return null;
-                        visual = contactActor.GetComponent<EnemyVisual>();
+                        visual = review.actor.GetComponent<EnemyVisual>();
                         deadline = Time.realtimeSinceStartup + 2f;
                         while (!visual.DevelopmentArrivalSettled && Time.realtimeSinceStartup < deadline)
                             yield return null;
@@ -693,14 +696,14 @@ namespace Bririno.Ascent
 
                     if (trail)
                     {
-                        Enemies.Remove(contactActor);
-                        contactActor.gameObject.SetActive(false);
-                        Destroy(contactActor.gameObject);
-                        contactActor = SpawnEnemy(playerPosition + new Vector3(1.6f, 0f, 1.1f), EnemyArchetype.Chaser, false, 0f, EliteModifier.None);
-                        contactActor.DevelopmentSetInvulnerable();
-                        contactActor.DevelopmentHoldTimingProbe();
+                        Enemies.Remove(review.actor);
+                        review.actor.gameObject.SetActive(false);
+                        Destroy(review.actor.gameObject);
+                        review.actor = SpawnEnemy(playerPosition + new Vector3(1.6f, 0f, 1.1f), EnemyArchetype.Chaser, false, 0f, EliteModifier.None);
+                        review.actor.DevelopmentSetInvulnerable();
+                        review.actor.DevelopmentHoldTimingProbe();
                         yield return null;
-                        visual = contactActor.GetComponent<EnemyVisual>();
+                        visual = review.actor.GetComponent<EnemyVisual>();
                         deadline = Time.realtimeSinceStartup + 2f;
                         while (!visual.DevelopmentArrivalSettled && Time.realtimeSinceStartup < deadline)
                             yield return null;
@@ -719,14 +722,14 @@ namespace Bririno.Ascent
                     }
                     if (window)
                     {
-                        Enemies.Remove(contactActor);
-                        contactActor.gameObject.SetActive(false);
-                        Destroy(contactActor.gameObject);
-                        contactActor = SpawnEnemy(playerPosition + new Vector3(1.6f, 0f, 1.1f), EnemyArchetype.Chaser, false, 0f, EliteModifier.None);
-                        contactActor.DevelopmentSetInvulnerable();
-                        contactActor.DevelopmentHoldTimingProbe();
+                        Enemies.Remove(review.actor);
+                        review.actor.gameObject.SetActive(false);
+                        Destroy(review.actor.gameObject);
+                        review.actor = SpawnEnemy(playerPosition + new Vector3(1.6f, 0f, 1.1f), EnemyArchetype.Chaser, false, 0f, EliteModifier.None);
+                        review.actor.DevelopmentSetInvulnerable();
+                        review.actor.DevelopmentHoldTimingProbe();
                         yield return null;
-                        visual = contactActor.GetComponent<EnemyVisual>();
+                        visual = review.actor.GetComponent<EnemyVisual>();
                         deadline = Time.realtimeSinceStartup + 2f;
                         while (!visual.DevelopmentArrivalSettled && Time.realtimeSinceStartup < deadline)
                             yield return null;
@@ -755,19 +758,19 @@ namespace Bririno.Ascent
 
             if (postpone)
             {
-                string summary = $"[{(roundTrip ? "ContactRestorationRoundtripReview" : restorationLod ? "ContactRestorationLodAbReview" : stress ? "ContactRestorationStressReview" : window ? "ContactCullingWindowAbReview" : culling ? "ContactCullingAbReview" : trail ? "ContactTrailFollowAbReview" : restore ? "ContactPoseRestoreAbReview" : poseDisplay ? "ContactPoseDisplayAbReview" : spawnStep ? "ContactSpawnStepAbReview" : appearance ? "ContactAppearanceReview" : relocation ? "ContactRelocationAbReview" : "LateSocketAbReview")}] completed={completed}/18 baselineCompleted={baselineCompleted}/9 candidateCompleted={candidateCompleted}/9 captureViolations={captureViolations}/18 candidateViolations={candidateViolations}/9 baselineLiveViolations={baselineLiveViolations}/9 candidateLiveViolations={candidateLiveViolations}/9 lifecyclePassed={lifecyclePassed} runtimeErrors={runtimeErrors} actualRendering={SystemInfo.graphicsDeviceType != UnityEngine.Rendering.GraphicsDeviceType.Null} ordinaryAiUpdate=True syntheticStalls=True developmentOnly=True normalGameplayUnchanged=True firstPixelNotProven=True output={directory}";
+                string summary = $"[{(roundTrip ? "ContactRestorationRoundtripReview" : restorationLod ? "ContactRestorationLodAbReview" : stress ? "ContactRestorationStressReview" : window ? "ContactCullingWindowAbReview" : culling ? "ContactCullingAbReview" : trail ? "ContactTrailFollowAbReview" : restore ? "ContactPoseRestoreAbReview" : poseDisplay ? "ContactPoseDisplayAbReview" : spawnStep ? "ContactSpawnStepAbReview" : appearance ? "ContactAppearanceReview" : relocation ? "ContactRelocationAbReview" : "LateSocketAbReview")}] completed={completed}/18 baselineCompleted={baselineCompleted}/9 candidateCompleted={candidateCompleted}/9 captureViolations={captureViolations}/18 candidateViolations={candidateViolations}/9 baselineLiveViolations={baselineLiveViolations}/9 candidateLiveViolations={candidateLiveViolations}/9 lifecyclePassed={lifecyclePassed} runtimeErrors={review.runtimeErrors} actualRendering={SystemInfo.graphicsDeviceType != UnityEngine.Rendering.GraphicsDeviceType.Null} ordinaryAiUpdate=True syntheticStalls=True developmentOnly=True normalGameplayUnchanged=True firstPixelNotProven=True output={directory}";
                 Debug.Log(summary);
                 // Pass needs 18/18 completed, 9/9 per pass, no violations, lifecycle passed and no
                 // runtime errors. Live origin violations are logged but do not affect the exit
                 // code.
                 Application.Quit(completed == 18 && baselineCompleted == 9 && candidateCompleted == 9 &&
-                    captureViolations == 0 && candidateViolations == 0 && lifecyclePassed && runtimeErrors == 0 ? 0 : 104);
+                    captureViolations == 0 && candidateViolations == 0 && lifecyclePassed && review.runtimeErrors == 0 ? 0 : 104);
             }
             else
             {
-                Debug.Log($"[ContactLodReview] completed={completed}/9 captureViolations={captureViolations}/9 runtimeErrors={runtimeErrors} actualRendering={SystemInfo.graphicsDeviceType != UnityEngine.Rendering.GraphicsDeviceType.Null} ordinaryAiUpdate=True syntheticStalls=True diagnosticOnly=True output={directory}");
+                Debug.Log($"[ContactLodReview] completed={completed}/9 captureViolations={captureViolations}/9 runtimeErrors={review.runtimeErrors} actualRendering={SystemInfo.graphicsDeviceType != UnityEngine.Rendering.GraphicsDeviceType.Null} ordinaryAiUpdate=True syntheticStalls=True diagnosticOnly=True output={directory}");
                 // Single-pass run: 9 cases, and any failure exits with 103.
-                Application.Quit(completed == 9 && captureViolations == 0 && runtimeErrors == 0 ? 0 : 103);
+                Application.Quit(completed == 9 && captureViolations == 0 && review.runtimeErrors == 0 ? 0 : 103);
             }
         }
     }

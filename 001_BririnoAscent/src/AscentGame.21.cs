@@ -10,6 +10,33 @@ namespace Bririno.Ascent
 {
     public partial class AscentGame : MonoBehaviour
     {
+        private sealed class RuntimeErrorCounter
+        {
+            public int runtimeErrors;
+
+            internal void Receive(string message, string stack, LogType type)
+            {
+                // Errors, exceptions and failed asserts are counted; warnings and plain logs are
+                // ignored. The parameters match Application.LogCallback.
+                if (type == LogType.Error || type == LogType.Exception || type == LogType.Assert)
+                {
+                    runtimeErrors++;
+                }
+            }
+        }
+
+        private sealed class PerformanceResult
+        {
+            public bool performanceComplete;
+            public FramePerformanceSampler.Report performanceReport;
+
+            internal void Receive(FramePerformanceSampler.Report report)
+            {
+                performanceReport = report;
+                performanceComplete = true;
+            }
+        }
+
         /// <summary>
         /// Runs 16 cases (two frame rates, four repeats, immediate and settled), logs each case,
         /// saves one frame per case and quits with 0 only when all complete with no failures and no

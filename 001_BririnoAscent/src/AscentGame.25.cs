@@ -170,6 +170,26 @@ namespace Bririno.Ascent
             Application.Quit(passed ? 0 : 24);
         }
 
+        private static bool IsLocalHeroLocatorDisabledArgument(string argument) =>
+            argument == "-ascentLocalHeroLocatorOff";
+
+        private static bool IsLocatorProbeEnemy(EnemyAgent enemy) => enemy != null;
+
+        private static void SaveLocalHeroLocatorFrame(string label, string directory, ref int saved)
+        {
+            // The Null device renders nothing, so no frame is saved there and the verdict skips
+            // the screenshot count.
+            if (SystemInfo.graphicsDeviceType == GraphicsDeviceType.Null) return;
+            var path = System.IO.Path.Combine(directory, label + ".png");
+            FramePerformanceSampler.ExcludeNextCaptureFrames(4);
+            var frame = new Texture2D(Screen.width, Screen.height, TextureFormat.RGB24, false);
+            frame.ReadPixels(new Rect(0f, 0f, Screen.width, Screen.height), 0, 0, false);
+            frame.Apply(false, false);
+            System.IO.File.WriteAllBytes(path, frame.EncodeToPNG());
+            Destroy(frame);
+            if (System.IO.File.Exists(path)) saved++;
+        }
+
         private System.Collections.IEnumerator localHeroLocatorProbe(HeroRoleId role)
         {
             // The verdict requires this exact 2560x1440 size; the 3.2 s real-time wait gives the

@@ -155,13 +155,13 @@ namespace Bririno.Ascent
                 // Each role gets a different reaction: Lumi a hit from the side, Bram a blocked
                 // hit from the front while guarding, and the remaining role a dash.
                 if (visual.RoleId == HeroRoleId.Lumi)
-                    visual.PlayHitReaction(visual.transform.position + visual.transform.right * 2f);
+                    visual.PlayHitReaction(visual.transform.position + visual.transform.right * 2f, 1f, false);
                 else if (visual.RoleId == HeroRoleId.Bram)
                 {
                     // The guard is raised before the blocked hit so the hit is presented as a
                     // guard impact, which the Bram bit also requires.
                     visual.ShowGuard(0.6f);
-                    visual.PlayHitReaction(visual.transform.position - visual.transform.forward * 2f, blocked: true);
+                    visual.PlayHitReaction(visual.transform.position - visual.transform.forward * 2f, 1f, true);
                 }
                 else
                 {

@@ -2,6 +2,9 @@ namespace Bririno.Ascent
 {
     public partial class AscentGame : UnityEngine.MonoBehaviour
     {
+        private static bool IsCandidateCaptureArgument(string argument) =>
+            argument == "-ascentRiftWardenArrivalCandidate";
+
         /// <summary>
         /// Smoke coroutine for the Rift Warden arrival: samples the arrival at three moments (mid,
         /// late, settled), writes a screenshot at each unless graphics are null, measures frame

@@ -9,6 +9,40 @@ namespace Bririno.Ascent
 {
     public partial class AscentGame : MonoBehaviour
     {
+        /// <summary>
+        /// State the floor-warning capture shares with its occlusion description.
+        /// </summary>
+        private sealed class CaptureScope
+        {
+            public AscentGame game;
+            public AscentWorldUi worldUi;
+            public EnemyVisual bossVisual;
+            public bool locatorMatchedOcclusion;
+
+            internal string DescribeOcclusion()
+            {
+                var camera = Camera.main;
+                if (camera == null || game.Player == null || bossVisual == null || worldUi == null)
+                {
+                    return "unavailable";
+                }
+                // The hero focus, viewport margin and occlusion test are the ones the follow
+                // camera occlusion samples use.
+                var heroFocus = game.Player.transform.position + Vector3.up;
+                var hero = camera.WorldToViewportPoint(heroFocus);
+                var heroInside = hero.z > camera.nearClipPlane && hero.x > 0.05f && hero.x < 0.95f &&
+                    hero.y > 0.05f && hero.y < 0.95f;
+                var heroOccluded = heroInside &&
+                    bossVisual.DevelopmentOccludesFocus(camera.transform.position, heroFocus);
+                var locator = worldUi.LocalHeroOcclusionLocatorActive;
+                // The locator may show only while the boss hides the hero, and then it must be
+                // ready.
+                locatorMatchedOcclusion &= !locator ||
+                    (heroOccluded && worldUi.DevelopmentLocalHeroOcclusionLocatorReady);
+                return string.Format("hero={0} locator={1}", heroOccluded ? "hidden" : "visible", locator);
+            }
+        }
+
         private IEnumerator CaptureRiftWardenFloorWarning(
             bool partyCommandOverlap,
             bool cameraDistanceAb,

@@ -76,11 +76,13 @@ namespace Bririno.Ascent
                     shots.Add(p);
                     if (p == null) return;
                     shotCount++;
-                    shotPosition = p.RuntimeSpawnPosition;
-                    shotDirection = p.RuntimeDirection;
-                    shotLocalHeight = p.RuntimeSpawnLocalHeight;
-                    shotOriginDelta = p.RuntimeOriginDelta;
-                    shotAuthoritative = p.RuntimeOriginAuthoritative;
+                    shotPosition = p.transform.position;
+                    shotDirection = p.Direction;
+                    // Height is measured in the actor's local space, and the origin delta against
+                    // the actor's last authoritative attack origin.
+                    shotLocalHeight = actor.transform.InverseTransformPoint(shotPosition).y;
+                    shotOriginDelta = Vector3.Distance(shotPosition, actor.DevelopmentLastAttackOrigin);
+                    shotAuthoritative = p.DevelopmentAuthoritative;
                 };
                 // Lets the held state settle before the first case.
                 yield return new WaitForSecondsRealtime(0.25f);

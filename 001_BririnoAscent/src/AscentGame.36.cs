@@ -10,6 +10,41 @@ namespace Bririno.Ascent
     {
         private sealed partial class ec : IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
         {
+            private int state;
+            private object efp;
+            public AscentGame game;
+            private System.Collections.IEnumerator steps;
+
+            [System.Diagnostics.DebuggerHidden]
+            public ec(int state)
+            {
+                this.state = state;
+            }
+
+            [System.Diagnostics.DebuggerHidden]
+            void System.IDisposable.Dispose()
+            {
+            }
+
+            bool System.Collections.IEnumerator.MoveNext()
+            {
+                // State 0 starts the warden adapt capture on the first MoveNext and state 1
+                // forwards it. Once it is exhausted the iterator settles at -1 and never restarts.
+                if (state == 0)
+                {
+                    state = 1;
+                    steps = game.RunWardenAdaptReadinessProbe();
+                }
+                if (state != 1 || steps == null || !steps.MoveNext())
+                {
+                    state = -1;
+                    steps = null;
+                    return false;
+                }
+                efp = steps.Current;
+                return true;
+            }
+
             object IEnumerator<object>.Current
             {
                 [System.Diagnostics.DebuggerHidden]
@@ -24,6 +59,53 @@ namespace Bririno.Ascent
             {
                 [System.Diagnostics.DebuggerHidden]
                 get => efp;
+            }
+        }
+
+        private System.Collections.IEnumerator DevelopmentRunWardenAdaptVisualCapture()
+        {
+            return new ec(0) { game = this };
+        }
+
+        private System.Collections.IEnumerator DevelopmentRunWardenImpactVisualCapture()
+        {
+            return new ee(0) { enz = this };
+        }
+
+        /// <summary>
+        /// Collects the results the compact VFX and performance probes of the warden impact
+        /// capture report through their callbacks.
+        /// </summary>
+        private sealed class bc
+        {
+            public bool compactVfxReadable;
+            public bool performanceComplete;
+            public FramePerformanceSampler.Report performanceReport;
+
+            internal void atc(bool readable)
+            {
+                compactVfxReadable = readable;
+            }
+
+            internal void atd(FramePerformanceSampler.Report report)
+            {
+                performanceReport = report;
+                performanceComplete = true;
+            }
+        }
+
+        /// <summary>
+        /// Caches the command-line predicate of the warden impact capture. The single instance
+        /// and the cached delegate are created once and reused on later runs.
+        /// </summary>
+        private sealed class j
+        {
+            public static readonly j aih = new j();
+            public static System.Predicate<string> amh;
+
+            internal bool arc(string argument)
+            {
+                return argument == "-ascentWardenImpactReadinessTimeoutTest";
             }
         }
 

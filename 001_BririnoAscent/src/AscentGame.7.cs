@@ -1,7 +1,5 @@
 using System.Collections;
 using System.IO;
-using Bririno.Ascent.Art;
-using Service.Core;
 using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;

@@ -300,7 +300,7 @@ namespace Bririno.Ascent
                 // A negative seed gives a negative remainder in C#, so it never matches 2 and
                 // always plans the swarm brood.
                 return developmentForceRiftWarden || (DifficultyId == ExpeditionDifficultyId.Ascendant && RunSeed % 3 == 2)
-                    ? EnemyArchetype.RiftWarden : EnemyArchetype.SwarmBrood;
+                    ? EnemyArchetype.RiftWarden : EnemyArchetype.SwarmHeart;
             }
         }
         /// <summary>
@@ -406,6 +406,22 @@ namespace Bririno.Ascent
         public bool BossFinisherImpactTriggered => bossFinisherPresentation != null && bossFinisherPresentation.ImpactTriggered;
         public bool IsBossFinisherActive => bossFinisherPresentation != null && bossFinisherPresentation.Active;
         public float BossFinisherProgress => bossFinisherPresentation != null ? bossFinisherPresentation.Progress : 0f;
+        /// <summary>
+        /// The action camera the follow rig drives, or null before CreateCamera has run.
+        /// </summary>
+        public Camera Camera => cameraRig != null ? cameraRig.GetComponent<Camera>() : null;
+        /// <summary>
+        /// The first boss among the current enemies, or null outside a boss fight.
+        /// </summary>
+        public EnemyAgent SettlementBoss
+        {
+            get
+            {
+                foreach (var enemy in Enemies)
+                    if (enemy != null && enemy.IsBoss) return enemy;
+                return null;
+            }
+        }
         private FollowCamera cameraRig;
         private RiftTempleStateController templeState;
         private ExpeditionRoomEnvironment roomEnvironment;

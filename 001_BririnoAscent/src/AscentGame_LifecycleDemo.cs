@@ -201,7 +201,7 @@ namespace Bririno.Ascent
                     // The phase is forced after BeginBossPlaytest has set up the boss fight.
                     DevelopmentSetBossPhase(3);
                     SpawnProtectionRemaining = 999f;
-                    StartCoroutine(DevelopmentRunDownedCameraCapture());
+                    StartCoroutine(RunDevelopmentDownedCameraCapture());
                 }
                 else if (playerRescueHandoffCapture)
                 {
@@ -211,7 +211,7 @@ namespace Bririno.Ascent
                     BeginBossPlaytest();
                     DevelopmentSetBossPhase(3);
                     SpawnProtectionRemaining = 999f;
-                    StartCoroutine(DevelopmentRunPlayerRescueHandoffCapture());
+                    StartCoroutine(PlayerRescueHandoffRuntimeCapture());
                 }
                 else if (playerBleedoutCapture)
                 {
@@ -221,7 +221,7 @@ namespace Bririno.Ascent
                     BeginBossPlaytest();
                     DevelopmentSetBossPhase(3);
                     SpawnProtectionRemaining = 999f;
-                    StartCoroutine(DevelopmentRunPlayerBleedoutCapture());
+                    StartCoroutine(PlayerBleedoutCaptureSequence());
                 }
                 else if (playerCompanionReviveCapture)
                 {
@@ -231,7 +231,7 @@ namespace Bririno.Ascent
                     BeginBossPlaytest();
                     DevelopmentSetBossPhase(3);
                     SpawnProtectionRemaining = 999f;
-                    StartCoroutine(DevelopmentRunPlayerCompanionReviveCapture());
+                    StartCoroutine(PlayerCompanionReviveCaptureSequence());
                 }
                 else if (companionRescueInterruptCapture)
                 {
@@ -241,7 +241,7 @@ namespace Bririno.Ascent
                     BeginBossPlaytest();
                     DevelopmentSetBossPhase(3);
                     SpawnProtectionRemaining = 999f;
-                    StartCoroutine(DevelopmentRunCompanionRescueInterruptCapture());
+                    StartCoroutine(CaptureCompanionRescueInterrupt());
                 }
                 else if (companionBossReviveCapture)
                 {
@@ -251,7 +251,7 @@ namespace Bririno.Ascent
                     BeginBossPlaytest();
                     DevelopmentSetBossPhase(3);
                     SpawnProtectionRemaining = 999f;
-                    StartCoroutine(DevelopmentRunCompanionBossReviveCapture());
+                    StartCoroutine(CaptureCompanionBossRevive());
                 }
                 else if (companionBossEvadeCapture)
                 {
@@ -261,7 +261,7 @@ namespace Bririno.Ascent
                     BeginBossPlaytest();
                     DevelopmentSetBossPhase(3);
                     SpawnProtectionRemaining = 999f;
-                    StartCoroutine(DevelopmentRunCompanionBossEvadeCapture());
+                    StartCoroutine(DevelopmentCompanionBossEvadeCapture());
                 }
                 else if (bossPartyStressCapture)
                 {
@@ -321,7 +321,7 @@ namespace Bririno.Ascent
                     RunSeed = 651282;
                     SelectHero(HeroRoleId.Bram, 0f, 0.5f);
                     SpawnProtectionRemaining = 999f;
-                    StartCoroutine(DevelopmentRunBramDashCombatCapture(bramDashCombatReview));
+                    StartCoroutine(Quality1080CameraSmokeCo(bramDashCombatReview));
                 }
                 else if (hero != null)
                 {
@@ -338,7 +338,7 @@ namespace Bririno.Ascent
                         RunSeed = 651282;
                         SelectHero(role, 0f, 0.5f);
                         SpawnProtectionRemaining = 999f;
-                        StartCoroutine(DevelopmentRunLocalHeroLocatorCapture(role));
+                        StartCoroutine(localHeroLocatorProbe(role));
                     }
                     else
                     {
@@ -375,7 +375,7 @@ namespace Bririno.Ascent
                     // These boss branches use a fixed seed, set ahead of BeginBossPlaytest.
                     RunSeed = 424244;
                     BeginBossPlaytest();
-                    StartCoroutine(DevelopmentRunRiftWardenArrivalSmoke());
+                    StartCoroutine(RunRiftWardenArrivalSmoke());
                 }
                 else if (riftWardenBeginSmoke)
                 {
@@ -414,7 +414,7 @@ namespace Bririno.Ascent
                     // All the floor-warning variants share one coroutine that uses phase 2. The
                     // flags pick the variant, and the plain floor-warning option passes all of
                     // them as false.
-                    StartCoroutine(DevelopmentRunRiftWardenFloorWarningCapture(
+                    StartCoroutine(CaptureRiftWardenFloorWarning(
                         riftWardenPerceptionSmoke, riftWardenFloorWarningFirstAttackHoldSmoke,
                         riftWardenFloorWarningDodgeSmoke, riftWardenFloorWarningPartySmoke,
                         riftWardenFloorWarningMobileSmoke, riftWardenFloorWarningStressSmoke));
@@ -478,7 +478,7 @@ namespace Bririno.Ascent
                     while (RouteHistory.Count < Wave) RouteHistory.Add(ExpeditionRoomType.Combat);
                     SelectHero(HeroRoleId.Lumi, 0f, 0.5f);
                     SpawnProtectionRemaining = 999f;
-                    StartCoroutine(DevelopmentRunPartyVisualCapture());
+                    StartCoroutine(RunDevelopmentPartyVisualCapture());
                 }
                 else if (specialistBoonSmoke)
                 {
@@ -601,7 +601,7 @@ namespace Bririno.Ascent
                     ChoosingHero = true;
                     BeginBossPlaytest();
                     DevelopmentSetBossPhase(3);
-                    StartCoroutine(DevelopmentRunFinalExecutionVisualCapture());
+                    StartCoroutine(visualPerformanceProbe());
                 }
                 else if (finisherSmoke)
                 {
@@ -636,7 +636,7 @@ namespace Bririno.Ascent
                     ChoosingHero = true;
                     SelectHero(HeroRoleId.Lumi, 0f, 0.5f);
                     SpawnProtectionRemaining = 999f;
-                    StartCoroutine(DevelopmentRunCameraVisibilitySmoke());
+                    StartCoroutine(CameraVisibilitySmokeCo());
                 }
                 else if (protectedLocomotionSmoke)
                 {
@@ -690,7 +690,7 @@ namespace Bririno.Ascent
                     BeginBossPlaytest();
                     ClearCompanionsForNetwork();
                     SpawnProtectionRemaining = 999f;
-                    StartCoroutine(DevelopmentRunEnemyAnimationEventSmoke());
+                    StartCoroutine(RunDevelopmentEnemyAnimationEventSmoke());
                 }
                 else if (pairedSpawnTimingSmoke)
                 {
@@ -721,13 +721,13 @@ namespace Bririno.Ascent
                         // Both the high-load state option and the max-load option are checked
                         // here. Neither one turns on this branch by itself, so they only take
                         // effect when one of the options above has also been given.
-                        if (System.Array.Exists(args, a => a == "-ascentChaserContactLodSmoke")) StartCoroutine(DevelopmentRunChaserContactLodReview());
-                        else if (System.Array.Exists(args, a => a == "-ascentChaserHighLoadContactLodSmoke")) StartCoroutine(DevelopmentRunChaserContactLodReview());
-                        else if (System.Array.Exists(args, a => a == "-ascentChaserStressContactLodSmoke")) StartCoroutine(DevelopmentRunChaserContactLodReview());
-                        else if (System.Array.Exists(args, a => a == "-ascentChaserHighLoadStateSmoke")) StartCoroutine(DevelopmentRunChaserContactLodReview());
-                        else if (System.Array.Exists(args, a => a == "-ascentChaserMaxLoadContactLodSmoke")) StartCoroutine(DevelopmentRunChaserContactLodReview());
-                        else if (System.Array.Exists(args, a => a == "-ascentRuneAiTimingSmoke")) StartCoroutine(DevelopmentRunRuneAiTiming());
-                        else StartCoroutine(DevelopmentRunPairedSpawnTiming());
+                        if (System.Array.Exists(args, a => a == "-ascentChaserContactLodSmoke")) StartCoroutine(RunContactLodReview());
+                        else if (System.Array.Exists(args, a => a == "-ascentChaserHighLoadContactLodSmoke")) StartCoroutine(RunContactLodReview());
+                        else if (System.Array.Exists(args, a => a == "-ascentChaserStressContactLodSmoke")) StartCoroutine(RunContactLodReview());
+                        else if (System.Array.Exists(args, a => a == "-ascentChaserHighLoadStateSmoke")) StartCoroutine(RunContactLodReview());
+                        else if (System.Array.Exists(args, a => a == "-ascentChaserMaxLoadContactLodSmoke")) StartCoroutine(RunContactLodReview());
+                        else if (System.Array.Exists(args, a => a == "-ascentRuneAiTimingSmoke")) StartCoroutine(DevelopmentRunRuneAiTimingProbe());
+                        else StartCoroutine(DevelopmentPairedSpawnTimingProbe());
                     }
                 }
                 else if (enemyAttackTimingSmoke)
@@ -757,8 +757,8 @@ namespace Bririno.Ascent
                         ClearCompanionsForNetwork();
                         SpawnProtectionRemaining = 999f;
                         StartCoroutine(eliteChaserTimingSmoke
-                            ? DevelopmentRunChaserTimingIsolation()
-                            : DevelopmentRunEnemyAttackTimingSmoke());
+                            ? DevelopmentChaserTimingIsolation()
+                            : RunDevelopmentEnemyAttackTimingSmoke());
                     }
                 }
                 else if (enemyHitSmoke)

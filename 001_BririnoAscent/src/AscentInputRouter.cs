@@ -195,7 +195,7 @@ namespace Bririno.Ascent
         {
             var label = PromptLabel(target, scheme);
             var router = Current;
-            if (scheme != InputPromptScheme.Keyboard || router == null) return label;
+            if (scheme != InputPromptScheme.KeyboardMouse || router == null) return label;
             var action = router.ActionFor(target);
             var index = router.FindPrimaryBinding(action, "KeyboardMouse");
             return index < 0
@@ -209,7 +209,7 @@ namespace Bririno.Ascent
         {
             var label = PromptLabel(RebindableAction.Revive, scheme);
             var router = Current;
-            if (scheme != InputPromptScheme.Keyboard || router == null) return label;
+            if (scheme != InputPromptScheme.KeyboardMouse || router == null) return label;
             var index = router.FindPrimaryBinding(router.revive, "KeyboardMouse");
             return index < 0
                 ? label
@@ -241,7 +241,7 @@ namespace Bririno.Ascent
         public static InputPromptGlyph PromptGlyph(RebindableAction target, InputPromptScheme scheme)
         {
             var actionId = SteamActionId(target);
-            var gamepad = scheme != InputPromptScheme.Keyboard;
+            var gamepad = scheme != InputPromptScheme.KeyboardMouse;
             var router = Current;
             if (router == null) return new InputPromptGlyph(actionId, "?", string.Empty);
             var action = router.ActionFor(target);
@@ -700,6 +700,14 @@ namespace Bririno.Ascent
 
         public static string DevelopmentBindingOverridesSnapshot()
             => Current?.gameplay.SaveBindingOverridesAsJson();
+
+        public static void DevelopmentApplyBindingOverrides(string snapshot)
+        {
+            var router = Current;
+            if (router == null || snapshot == null) return;
+            router.gameplay.RemoveAllBindingOverrides();
+            router.gameplay.LoadBindingOverridesFromJson(snapshot, true);
+        }
 
         /// <summary>
         /// Drives the mobile rebind path with synthetic devices and the IgnoreFocus background

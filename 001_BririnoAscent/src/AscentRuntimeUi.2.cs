@@ -8,7 +8,6 @@ namespace Bririno.Ascent
 {
     public sealed partial class AscentRuntimeUi : MonoBehaviour
     {
-        bool PauseMenuOpen => pausePanel != null && pausePanel.gameObject.activeSelf;
         RectTransform controllerDiagnosticsRoot, menuSelectionFrame, menuSelectionPromptRoot;
         Text controllerDiagnosticsText, menuSelectionPrompt;
         int diagnosticMoves, diagnosticMenus, diagnosticActions, diagnosticSelections;
@@ -206,8 +205,6 @@ namespace Bririno.Ascent
         bool abilityReadoutWasDashing, abilityReadoutHadDodgeBonus, abilityReadoutDashBuffered;
         float abilityReadoutDashRemaining, abilityReadoutSkillRemaining;
         readonly Vector3[] menuSelectionCorners = new Vector3[4];
-
-        public int DevelopmentResultDetailSelections => resultDetailSelections;
 
         /// <summary>
         /// Navigation has to be rebuilt whenever button availability changes, because the vertical

@@ -15,10 +15,8 @@ namespace Bririno.Ascent {
     private readonly Button[] heroCardButtons = new Button[3];
     private string controllerDiagnosticBuild = "local";
     string diagnosticLastClick = "NONE";
-    private readonly Vector3[] menuSelectionCorners = new Vector3[4];
     private string resultSeedSelectionLabel = "다음 탐험 시드 변경";
     private string resultRestartSelectionLabel = "새 탐험 시작";
-    private readonly Button[] resultActionRow = new Button[4];
     /// <summary>
     /// The out-of-range -1 value matches no real language, so the first language check always
     /// treats captions as stale.
@@ -75,7 +73,6 @@ namespace Bririno.Ascent {
     private readonly Text[] partyBoonTexts = new Text[3];
     private readonly int[] partyBoonDisplayedStacks = new int[3];
     public string LastSurvivalCombatEventLabel { get; private set; } = string.Empty;
-    private readonly Button[] resultMemberButtons = new Button[3];
     private readonly Text[] resultMemberButtonTexts = new Text[3];
     private readonly Vector3[] partyHudScreenCorners = new Vector3[4];
     string partyHudPlacementReason = "not-evaluated";

@@ -92,6 +92,26 @@ namespace Bririno.Ascent
             }
         }
 
+        /// <summary>
+        /// The caption size at one font size: wrapped width clamped to the safe width, and the
+        /// height that width needs, never under one 24-unit row.
+        /// </summary>
+        private Vector2 TargetCaptionSize(int fontSize, string copy, float unit, float safeWidth)
+        {
+            var geometry = new ValidCompanionTextGeometry { copy = copy, unit = unit, safeWidth = safeWidth };
+            return ValidCompanionTextSize(fontSize, ref geometry);
+        }
+
+        /// <summary>
+        /// The caption fits when all four sides lie inside the available rect and it meets no
+        /// obstacle, status plate, edge guidance or revive marker.
+        /// </summary>
+        private bool CaptionFourWayFits(Vector2 center, Vector2 size, Rect available)
+        {
+            var context = new ValidCompanionTextPlacementContext { available = available };
+            return TryPlaceValidCompanionText(center, size, ref context);
+        }
+
         private void ApplyAnchoredTargetCaption(Vector2 baseline, Rect available) {
             Vector2 size = targetCaptionCandidateSize;
             // The center is raised by half the height difference so the caption grows upward from
@@ -448,10 +468,10 @@ namespace Bririno.Ascent
             // specialists and elites, then telegraphing enemies, then damaged, shielded or marked
             // enemies. Because only the first limit entries are shown, the target is considered
             // first.
-            AddEnemyBarCandidate(target);
-            foreach (EnemyAgent enemy in game.Enemies) if (enemy != null && (enemy.IsRoomSpecialist || enemy.IsElite)) AddEnemyBarCandidate(enemy);
-            foreach (EnemyAgent enemy in game.Enemies) if (enemy != null && enemy.IsTelegraphingAttack) AddEnemyBarCandidate(enemy);
-            foreach (EnemyAgent enemy in game.Enemies) if (enemy != null && (enemy.HealthFraction < .999f || enemy.ShieldFraction > 0f || enemy.IsRiftMarked)) AddEnemyBarCandidate(enemy);
+            AddEnemyHealthBarCandidate(target);
+            foreach (EnemyAgent enemy in game.Enemies) if (enemy != null && (enemy.IsRoomSpecialist || enemy.IsElite)) AddEnemyHealthBarCandidate(enemy);
+            foreach (EnemyAgent enemy in game.Enemies) if (enemy != null && enemy.IsTelegraphingAttack) AddEnemyHealthBarCandidate(enemy);
+            foreach (EnemyAgent enemy in game.Enemies) if (enemy != null && (enemy.HealthFraction < .999f || enemy.ShieldFraction > 0f || enemy.IsRiftMarked)) AddEnemyHealthBarCandidate(enemy);
             int limit = Application.isMobilePlatform ? 5 : 7;
             if (camera != null) foreach (EnemyAgent enemy in enemyBarCandidates) { if (shown >= limit) break;
                 // The bar is anchored above the enemy, higher for bosses (2.8) than for others

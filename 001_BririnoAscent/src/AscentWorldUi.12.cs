@@ -7,6 +7,19 @@ namespace Bririno.Ascent
 {
     public sealed partial class AscentWorldUi : MonoBehaviour
     {
+        /// <summary>
+        /// A point lies within the reservations when the label's 4-padded panel and its 8-padded
+        /// reservation both fit inside the search bounds, edges included.
+        /// </summary>
+        private static bool CompanionWithinReservations(Vector2 point, Vector2 size, Rect bounds,
+            out Rect panel, out Rect reserved)
+        {
+            panel = new Rect(point - size * 0.5f - Vector2.one * 4f, size + Vector2.one * 8f);
+            reserved = new Rect(point - size * 0.5f - Vector2.one * 8f, size + Vector2.one * 16f);
+            return reserved.xMin >= bounds.xMin && reserved.xMax <= bounds.xMax
+                && reserved.yMin >= bounds.yMin && reserved.yMax <= bounds.yMax;
+        }
+
         private void PlaceCompanionLabel(Text label, Camera camera)
         {
             // The snapshot is cleared at the start of every call, so nothing collected while
@@ -136,9 +149,9 @@ namespace Bririno.Ascent
                 decision.HistoryBreak = !CompanionStablePlacementEnabled
                     ? CompanionHistoryBreak.Disabled
                     : !ownerMarker
-                        ? CompanionHistoryBreak.OwnershipOrMarker
+                        ? CompanionHistoryBreak.Unavailable
                         : !hasHistory
-                            ? CompanionHistoryBreak.FirstMarker
+                            ? CompanionHistoryBreak.MissingHistory
                             : DescribeCompanionHistoryBreak(previous, current);
 
                 // This is the lane-0 point with no offsets, meaning where the label would sit on
@@ -321,8 +334,7 @@ namespace Bririno.Ascent
                             && CompanionWithinReservations(
                                 coarseSelected, size, bounds, out _, out _)
                             && CompanionTextEndpointClear(
-                                coarseSelected, size, label, actor,
-                                ref endpointSnapshot, default)
+                                coarseSelected, size, label, actor)
                             && (targetActive || reserveSubtitle);
                         // Rejection counters are filled by the local check functions below, and
                         // only traced output reads them.
@@ -331,16 +343,14 @@ namespace Bririno.Ascent
                             && CompanionWithinReservations(
                                 coarseSelected, size, bounds, out _, out _)
                             && CompanionFixedEndpointClear(
-                                coarseSelected, size, label, actor,
-                                ref endpointSnapshot, default);
+                                coarseSelected, size, label, actor);
                         int fixedEndpointRejected = 0;
                         bool preserveGuideEndpoints = CompanionFinePlacementEnabled
                             && reserveGuide
                             && CompanionWithinReservations(
                                 coarseSelected, size, bounds, out _, out _)
                             && CompanionGuideEndpointClear(
-                                coarseSelected, size, label, actor,
-                                ref endpointSnapshot, default);
+                                coarseSelected, size, label, actor);
                         int guideEndpointRejected = 0;
                         bool preserveHealthBarEndpoints =
                             CompanionFinePlacementEnabled
@@ -349,8 +359,7 @@ namespace Bririno.Ascent
                             && CompanionWithinReservations(
                                 coarseSelected, size, bounds, out _, out _)
                             && CompanionHealthBarEndpointClear(
-                                coarseSelected, size, label, actor,
-                                ref endpointSnapshot, default);
+                                coarseSelected, size, label, actor);
                         int healthBarEndpointRejected = 0;
                         // With the leader or the main route off, every endpoint protection is
                         // dropped. Fine candidates then need to pass only the general clearance
@@ -372,7 +381,7 @@ namespace Bririno.Ascent
                         {
                             if (!preserveTextEndpoints
                                 || CompanionTextEndpointClear(point, size, label,
-                                    actor, ref endpointSnapshot, default))
+                                    actor))
                                 return true;
                             textEndpointRejected++;
                             return false;
@@ -382,7 +391,7 @@ namespace Bririno.Ascent
                         {
                             if (!preserveFixedEndpoints
                                 || CompanionFixedEndpointClear(point, size, label,
-                                    actor, ref endpointSnapshot, default))
+                                    actor))
                                 return true;
                             fixedEndpointRejected++;
                             return false;
@@ -392,7 +401,7 @@ namespace Bririno.Ascent
                         {
                             if (!preserveGuideEndpoints
                                 || CompanionGuideEndpointClear(point, size, label,
-                                    actor, ref endpointSnapshot, default))
+                                    actor))
                                 return true;
                             guideEndpointRejected++;
                             return false;
@@ -402,7 +411,7 @@ namespace Bririno.Ascent
                         {
                             if (!preserveHealthBarEndpoints
                                 || CompanionHealthBarEndpointClear(point, size, label,
-                                    actor, ref endpointSnapshot, default))
+                                    actor))
                                 return true;
                             healthBarEndpointRejected++;
                             return false;
@@ -770,25 +779,21 @@ namespace Bririno.Ascent
                             endpointChecksPrepared = true;
                             preserveHandoffTextEndpoints = CompanionWithinReservations(
                                     handoffOwn, size, bounds, out _, out _)
-                                && CompanionTextEndpointClear(handoffOwn, size, label, actor,
-                                    ref endpointSnapshot, default)
+                                && CompanionTextEndpointClear(handoffOwn, size, label, actor)
                                 && (targetActive || reserveSubtitle);
                             preserveHandoffFixedEndpoints = CompanionWithinReservations(
                                     handoffOwn, size, bounds, out _, out _)
-                                && CompanionFixedEndpointClear(handoffOwn, size, label, actor,
-                                    ref endpointSnapshot, default);
+                                && CompanionFixedEndpointClear(handoffOwn, size, label, actor);
                             preserveHandoffGuideEndpoints = reserveGuide
                                 && CompanionWithinReservations(
                                     handoffOwn, size, bounds, out _, out _)
-                                && CompanionGuideEndpointClear(handoffOwn, size, label, actor,
-                                    ref endpointSnapshot, default);
+                                && CompanionGuideEndpointClear(handoffOwn, size, label, actor);
                             preserveHandoffHealthBarEndpoints = !rescue
                                 && EnemyHealthBarAvoidanceEnabled
                                 && enemyHealthBarBounds.Count > 0
                                 && CompanionWithinReservations(
                                     handoffOwn, size, bounds, out _, out _)
-                                && CompanionHealthBarEndpointClear(handoffOwn, size, label, actor,
-                                    ref endpointSnapshot, default);
+                                && CompanionHealthBarEndpointClear(handoffOwn, size, label, actor);
                             preserveHandoffTextEndpoints &= !companionLeaderOff
                                 && !companionMainRouteOff;
                             preserveHandoffFixedEndpoints &= !companionLeaderOff
@@ -802,28 +807,28 @@ namespace Bririno.Ascent
                         // Each rejection is charged to the first rule that fails.
                         if (preserveHandoffTextEndpoints
                             && !CompanionTextEndpointClear(cursorCandidate, size, label,
-                                actor, ref endpointSnapshot, default))
+                                actor))
                         {
                             originTextRejected++;
                             continue;
                         }
                         if (preserveHandoffFixedEndpoints
                             && !CompanionFixedEndpointClear(cursorCandidate, size, label,
-                                actor, ref endpointSnapshot, default))
+                                actor))
                         {
                             originFixedRejected++;
                             continue;
                         }
                         if (preserveHandoffGuideEndpoints
                             && !CompanionGuideEndpointClear(cursorCandidate, size, label,
-                                actor, ref endpointSnapshot, default))
+                                actor))
                         {
                             originGuideRejected++;
                             continue;
                         }
                         if (preserveHandoffHealthBarEndpoints
                             && !CompanionHealthBarEndpointClear(cursorCandidate, size, label,
-                                actor, ref endpointSnapshot, default))
+                                actor))
                         {
                             originHealthRejected++;
                             continue;
@@ -859,20 +864,17 @@ namespace Bririno.Ascent
                     {
                         bool selectedTextEndpoints = (targetActive || reserveSubtitle)
                             && CompanionTextEndpointClear(
-                                coarseOwn, size, label, actor,
-                                ref endpointSnapshot, default);
+                                coarseOwn, size, label, actor);
                         bool selectedFixedEndpoints = CompanionFixedEndpointClear(
-                            coarseOwn, size, label, actor, ref endpointSnapshot, default);
+                            coarseOwn, size, label, actor);
                         bool selectedGuideEndpoints = reserveGuide
                             && CompanionGuideEndpointClear(
-                                coarseOwn, size, label, actor,
-                                ref endpointSnapshot, default);
+                                coarseOwn, size, label, actor);
                         bool selectedHealthBarEndpoints = !rescue
                             && EnemyHealthBarAvoidanceEnabled
                             && enemyHealthBarBounds.Count > 0
                             && CompanionHealthBarEndpointClear(
-                                coarseOwn, size, label, actor,
-                                ref endpointSnapshot, default);
+                                coarseOwn, size, label, actor);
                         // The fallback flags mark only the protections newly added from the coarse
                         // pick, as opposed to those already held by the replayed point. They feed
                         // only the trace.
@@ -905,32 +907,28 @@ namespace Bririno.Ascent
                             if (!refinedClear) fallbackClearanceRejected++;
                             if (refinedClear && preserveHandoffTextEndpoints
                                 && !CompanionTextEndpointClear(
-                                    refinedCandidate, size, label, actor,
-                                    ref endpointSnapshot, default))
+                                    refinedCandidate, size, label, actor))
                             {
                                 refinedClear = false;
                                 fallbackTextRejected++;
                             }
                             if (refinedClear && preserveHandoffFixedEndpoints
                                 && !CompanionFixedEndpointClear(
-                                    refinedCandidate, size, label, actor,
-                                    ref endpointSnapshot, default))
+                                    refinedCandidate, size, label, actor))
                             {
                                 refinedClear = false;
                                 fallbackFixedRejected++;
                             }
                             if (refinedClear && preserveHandoffGuideEndpoints
                                 && !CompanionGuideEndpointClear(
-                                    refinedCandidate, size, label, actor,
-                                    ref endpointSnapshot, default))
+                                    refinedCandidate, size, label, actor))
                             {
                                 refinedClear = false;
                                 fallbackGuideRejected++;
                             }
                             if (refinedClear && preserveHandoffHealthBarEndpoints
                                 && !CompanionHealthBarEndpointClear(
-                                    refinedCandidate, size, label, actor,
-                                    ref endpointSnapshot, default))
+                                    refinedCandidate, size, label, actor))
                             {
                                 refinedClear = false;
                                 fallbackHealthRejected++;
@@ -1259,28 +1257,24 @@ namespace Bririno.Ascent
                         // apply with the leader or the main route off.
                         bool freshTextProtected = CompanionWithinReservations(
                                 freshBaseline, size, bounds, out _, out _)
-                            && CompanionTextEndpointClear(freshBaseline, size, label, actor,
-                                ref endpointSnapshot, default)
+                            && CompanionTextEndpointClear(freshBaseline, size, label, actor)
                             && (targetActive || reserveSubtitle);
                         int freshTextRejected = 0;
                         bool freshFixedProtected = CompanionWithinReservations(
                                 freshBaseline, size, bounds, out _, out _)
-                            && CompanionFixedEndpointClear(freshBaseline, size, label, actor,
-                                ref endpointSnapshot, default);
+                            && CompanionFixedEndpointClear(freshBaseline, size, label, actor);
                         int freshFixedRejected = 0;
                         bool freshGuideProtected = reserveGuide
                             && CompanionWithinReservations(
                                 freshBaseline, size, bounds, out _, out _)
-                            && CompanionGuideEndpointClear(freshBaseline, size, label, actor,
-                                ref endpointSnapshot, default);
+                            && CompanionGuideEndpointClear(freshBaseline, size, label, actor);
                         int freshGuideRejected = 0;
                         bool freshHealthBarProtected = !rescue
                             && EnemyHealthBarAvoidanceEnabled
                             && enemyHealthBarBounds.Count > 0
                             && CompanionWithinReservations(
                                 freshBaseline, size, bounds, out _, out _)
-                            && CompanionHealthBarEndpointClear(freshBaseline, size, label, actor,
-                                ref endpointSnapshot, default);
+                            && CompanionHealthBarEndpointClear(freshBaseline, size, label, actor);
                         int freshHealthBarRejected = 0;
                         freshTextProtected &= !companionLeaderOff && !companionMainRouteOff;
                         freshFixedProtected &= !companionLeaderOff && !companionMainRouteOff;
@@ -1293,7 +1287,7 @@ namespace Bririno.Ascent
                         {
                             if (!freshTextProtected
                                 || CompanionTextEndpointClear(point, size, label,
-                                    actor, ref endpointSnapshot, default))
+                                    actor))
                                 return true;
                             freshTextRejected++;
                             return false;
@@ -1303,7 +1297,7 @@ namespace Bririno.Ascent
                         {
                             if (!freshFixedProtected
                                 || CompanionFixedEndpointClear(point, size, label,
-                                    actor, ref endpointSnapshot, default))
+                                    actor))
                                 return true;
                             freshFixedRejected++;
                             return false;
@@ -1313,7 +1307,7 @@ namespace Bririno.Ascent
                         {
                             if (!freshGuideProtected
                                 || CompanionGuideEndpointClear(point, size, label,
-                                    actor, ref endpointSnapshot, default))
+                                    actor))
                                 return true;
                             freshGuideRejected++;
                             return false;
@@ -1323,7 +1317,7 @@ namespace Bririno.Ascent
                         {
                             if (!freshHealthBarProtected
                                 || CompanionHealthBarEndpointClear(point, size, label,
-                                    actor, ref endpointSnapshot, default))
+                                    actor))
                                 return true;
                             freshHealthBarRejected++;
                             return false;
@@ -1546,6 +1540,163 @@ namespace Bririno.Ascent
             // Only labels that were not hidden reach this point, and rescue labels always do.
             placedCompanionLabels.Add(label);
             TraceCompanionPlacementDecision(decision);
+
+            // The clearance queries below share one search record with the placement: it is
+            // filled from the current state before each query, and the snapshots, caches and
+            // trace counters the query moved are written back after it.
+            CompanionEndpointCandidate Capture(Vector2 statusSize, Text status, Transform owner) =>
+                new CompanionEndpointCandidate
+                {
+                    label = status, actor = owner, camera = camera, size = statusSize,
+                    origin = origin, bounds = bounds, rescue = rescue,
+                    reserveSubtitle = reserveSubtitle, subtitleBounds = subtitleBounds,
+                    reserveGuide = reserveGuide, guideBounds = guideBounds,
+                    snapshotFixedHud = snapshotFixedHud, endpointSnapshot = endpointSnapshot,
+                    originSnapshotRequested = originSnapshotRequested,
+                    candidateGeometryCaptured = candidateGeometryCaptured,
+                    candidateGeometry = candidateGeometry, targetCaptured = targetCaptured,
+                    targetActive = targetActive, targetBounds = targetBounds,
+                    snapshotCornerReads = snapshotCornerReads,
+                    originSnapshotStarted = originSnapshotStarted,
+                    originDeferredCandidates = originDeferredCandidates,
+                    freshSnapshotSearch = freshSnapshotSearch, fixedHudQueries = fixedHudQueries,
+                    fixedHudMismatches = fixedHudMismatches, legacyCornerReads = legacyCornerReads,
+                    targetQueries = targetQueries, targetMismatches = targetMismatches,
+                    targetSnapshotReads = targetSnapshotReads, targetLegacyReads = targetLegacyReads,
+                    placedStatusQueries = placedStatusQueries, placedStatusReads = placedStatusReads,
+                    placedStatusOriginalReads = placedStatusOriginalReads,
+                    placedStatusMismatches = placedStatusMismatches,
+                    endpointSnapshotMismatches = endpointSnapshotMismatches,
+                    candidatePanelQueries = candidatePanelQueries,
+                    candidateReservedQueries = candidateReservedQueries,
+                    candidateGeometryMismatches = candidateGeometryMismatches,
+                    current = current, previous = previous, hasHistory = hasHistory,
+                    decisionRequested = decisionRequested, decision = decision,
+                    placed = placed, remember = remember,
+                    mergedFollowCurrentClear = mergedFollowCurrentClear,
+                    originFollowCurrentClear = originFollowCurrentClear
+                };
+            void Release(ref CompanionEndpointCandidate search)
+            {
+                snapshotFixedHud = search.snapshotFixedHud;
+                endpointSnapshot = search.endpointSnapshot;
+                candidateGeometryCaptured = search.candidateGeometryCaptured;
+                candidateGeometry = search.candidateGeometry;
+                targetCaptured = search.targetCaptured;
+                targetActive = search.targetActive;
+                targetBounds = search.targetBounds;
+                snapshotCornerReads = search.snapshotCornerReads;
+                originSnapshotStarted = search.originSnapshotStarted;
+                originDeferredCandidates = search.originDeferredCandidates;
+                fixedHudQueries = search.fixedHudQueries;
+                fixedHudMismatches = search.fixedHudMismatches;
+                legacyCornerReads = search.legacyCornerReads;
+                targetQueries = search.targetQueries;
+                targetMismatches = search.targetMismatches;
+                targetSnapshotReads = search.targetSnapshotReads;
+                targetLegacyReads = search.targetLegacyReads;
+                placedStatusQueries = search.placedStatusQueries;
+                placedStatusReads = search.placedStatusReads;
+                placedStatusOriginalReads = search.placedStatusOriginalReads;
+                placedStatusMismatches = search.placedStatusMismatches;
+                endpointSnapshotMismatches = search.endpointSnapshotMismatches;
+                candidatePanelQueries = search.candidatePanelQueries;
+                candidateReservedQueries = search.candidateReservedQueries;
+                candidateGeometryMismatches = search.candidateGeometryMismatches;
+            }
+            CompanionEndpointCandidate Query(Vector2 statusSize, Text status, Transform owner,
+                Rect searchBounds, Vector2 statusOrigin, Rect subtitleRect, bool subtitleReserved,
+                Rect guideRect, bool guideReserved, bool rescueLabel)
+            {
+                CompanionEndpointCandidate search = Capture(statusSize, status, owner);
+                search.bounds = searchBounds;
+                search.origin = statusOrigin;
+                search.subtitleBounds = subtitleRect;
+                search.reserveSubtitle = subtitleReserved;
+                search.guideBounds = guideRect;
+                search.reserveGuide = guideReserved;
+                search.rescue = rescueLabel;
+                return search;
+            }
+            bool CompanionStatusPointClear(Vector2 point, Vector2 statusSize, Text status,
+                Transform owner, Rect searchBounds, Vector2 statusOrigin, Rect subtitleRect,
+                bool subtitleReserved, Rect guideRect, bool guideReserved, bool rescueLabel)
+            {
+                CompanionEndpointCandidate search = Query(statusSize, status, owner, searchBounds,
+                    statusOrigin, subtitleRect, subtitleReserved, guideRect, guideReserved, rescueLabel);
+                bool clear = CompanionCandidateClear(point, ref search);
+                Release(ref search);
+                return clear;
+            }
+            CompanionCandidateBlocks CompanionCandidateBlocking(Vector2 point, Vector2 statusSize,
+                Text status, Transform owner, Rect searchBounds, Vector2 statusOrigin,
+                Rect subtitleRect, bool subtitleReserved, Rect guideRect, bool guideReserved,
+                bool rescueLabel)
+            {
+                CompanionEndpointCandidate search = Query(statusSize, status, owner, searchBounds,
+                    statusOrigin, subtitleRect, subtitleReserved, guideRect, guideReserved, rescueLabel);
+                CompanionCandidateBlocks blocks = EvaluateCompanionCandidate(point, ref search);
+                Release(ref search);
+                return blocks;
+            }
+            bool CompanionTextEndpointClear(Vector2 point, Vector2 statusSize, Text status, Transform owner)
+            {
+                CompanionEndpointCandidate search = Capture(statusSize, status, owner);
+                bool clear = EndpointClearOfTargetAndSubtitle(point, ref search);
+                Release(ref search);
+                return clear;
+            }
+            bool CompanionFixedEndpointClear(Vector2 point, Vector2 statusSize, Text status, Transform owner)
+            {
+                CompanionEndpointCandidate search = Capture(statusSize, status, owner);
+                bool clear = EndpointClearOfFixedHud(point, ref search);
+                Release(ref search);
+                return clear;
+            }
+            bool CompanionGuideEndpointClear(Vector2 point, Vector2 statusSize, Text status, Transform owner)
+            {
+                CompanionEndpointCandidate search = Capture(statusSize, status, owner);
+                bool clear = EndpointClearOfGuide(point, ref search);
+                Release(ref search);
+                return clear;
+            }
+            bool CompanionHealthBarEndpointClear(Vector2 point, Vector2 statusSize, Text status, Transform owner)
+            {
+                CompanionEndpointCandidate search = Capture(statusSize, status, owner);
+                bool clear = EndpointClearOfHealthBars(point, ref search);
+                Release(ref search);
+                return clear;
+            }
+            void TraceCompanionFixedEndpointRejections(Vector2 baseline, Vector2 selected,
+                int rejected, bool fresh, int lane, Text status, Vector2 statusSize)
+            {
+                CompanionEndpointCandidate search = Capture(statusSize, status, actor);
+                LogFixedEndpointTrace(baseline, selected, rejected, fresh, lane, ref search);
+                Release(ref search);
+            }
+            void TraceCompanionGuideEndpointRejections(Vector2 baseline, Vector2 selected,
+                int rejected, bool fresh, int lane, Text status, Vector2 statusSize)
+            {
+                CompanionEndpointCandidate search = Capture(statusSize, status, actor);
+                LogGuideEndpointTrace(baseline, selected, rejected, fresh, lane, ref search);
+                Release(ref search);
+            }
+            void TraceCompanionHealthBarEndpointRejections(Vector2 baseline, Vector2 selected,
+                int rejected, bool fresh, int lane, Text status, Vector2 statusSize)
+            {
+                CompanionEndpointCandidate search = Capture(statusSize, status, actor);
+                LogHealthBarEndpointTrace(baseline, selected, rejected, fresh, lane, ref search);
+                Release(ref search);
+            }
+            // The decision is written back so the caller's copy matches the stored record.
+            void TraceCompanionPlacementDecision(CompanionPlacementDecision traced)
+            {
+                CompanionEndpointCandidate search = Capture(size, label, actor);
+                search.decision = traced;
+                LogCompanionEndpointDecisions(ref search);
+                Release(ref search);
+                decision = search.decision;
+            }
         }
     }
 }

@@ -253,7 +253,7 @@ namespace Bririno.Ascent
                                 originalResult = TryCompanionEndpointGeometry(
                                         scale, origin, point, size,
                                         out Rect originalFrom, out Rect originalTo, ref originalQueries)
-                                    && EndpointBoundsRect(originalFrom, originalTo, bit);
+                                    && EndpointsClearOfGuardRect(originalFrom, originalTo, bit);
                             }
                             Rect ignoredFrom, ignoredTo;
                             bool optimizedResult = allowed && snapshot.Read(
@@ -268,7 +268,7 @@ namespace Bririno.Ascent
                                 expectedQueries++;
                                 optimizedResult = snapshot.Read(
                                         origin, point, size, scale, out Rect optimizedFrom, out Rect optimizedTo)
-                                    && EndpointBoundsRect(optimizedFrom, optimizedTo, bit);
+                                    && EndpointsClearOfGuardRect(optimizedFrom, optimizedTo, bit);
                             }
                             ExpectCheck(
                                 optimizedResult == originalResult,
@@ -362,12 +362,12 @@ namespace Bririno.Ascent
             // The list is cleared first, so HUD elements that were hidden or moved since the last
             // capture leave no stale rects.
             companionFixedHudSnapshot.Clear();
-            AddCompanionFixedHudRect(bossPanel);
-            AddCompanionFixedHudRect(objectivePanel);
-            foreach (RectTransform hud in edgeGuidanceHud) AddCompanionFixedHudRect(hud);
-            AddCompanionFixedHudRect(announcement?.rectTransform);
-            AddCompanionFixedHudRect(bossPhaseBanner);
-            AddCompanionFixedHudRect(bossPrismSweepSafetyLostPanel);
+            AddFixedHudSnapshotRect(bossPanel);
+            AddFixedHudSnapshotRect(objectivePanel);
+            foreach (RectTransform hud in edgeGuidanceHud) AddFixedHudSnapshotRect(hud);
+            AddFixedHudSnapshotRect(announcement?.rectTransform);
+            AddFixedHudSnapshotRect(bossPhaseBanner);
+            AddFixedHudSnapshotRect(bossPrismSweepSafetyLostPanel);
         }
         bool CompanionFixedHudSnapshotOverlaps(Rect candidate)
         {
@@ -584,15 +584,15 @@ namespace Bririno.Ascent
                 ui.enabled = false;
                 ui.safeRoot = root.GetComponent<RectTransform>();
                 ui.safeRoot.sizeDelta = new Vector2(1920f, 1080f);
-                ui.bossPanel = CreateCompanionHudFixture("boss", -340f, root, ref checks);
-                ui.objectivePanel = CreateCompanionHudFixture("objective", -180f, root, ref checks);
-                ui.announcement = CreateCompanionHudFixture("announcement", -20f, root, ref checks)
+                ui.bossPanel = CreateCompanionHudFixture("boss", -340f, root);
+                ui.objectivePanel = CreateCompanionHudFixture("objective", -180f, root);
+                ui.announcement = CreateCompanionHudFixture("announcement", -20f, root)
                     .gameObject.AddComponent<Text>();
-                ui.bossPhaseBanner = CreateCompanionHudFixture("phase", 140f, root, ref checks);
+                ui.bossPhaseBanner = CreateCompanionHudFixture("phase", 140f, root);
                 ui.bossPrismSweepSafetyLostPanel =
-                    CreateCompanionHudFixture("prism", 300f, root, ref checks);
+                    CreateCompanionHudFixture("prism", 300f, root);
                 RectTransform edge =
-                    CreateCompanionHudFixture("edge", 460f, root, ref checks);
+                    CreateCompanionHudFixture("edge", 460f, root);
                 ui.edgeGuidanceHud.Add(edge);
                 foreach (float scale in new[] { 0.5f, 1f, 1.5f })
                 foreach (float angle in new[] { 0f, 13f })
@@ -633,6 +633,15 @@ namespace Bririno.Ascent
                     "[CompanionFixedHudSnapshotControls] cases={0} checks={1} passed=True syntheticUi=True actualCombat=False unchangedPadding=8 perSearch=True performanceBenchmark=False",
                     contexts, checks));
                 return checks;
+                // Fixture panels are 130 by 64, placed along x only.
+                static RectTransform CreateCompanionHudFixture(string name, float x, GameObject parent)
+                {
+                    RectTransform item = new GameObject(name, typeof(RectTransform)).GetComponent<RectTransform>();
+                    item.SetParent(parent.transform, false);
+                    item.sizeDelta = new Vector2(130f, 64f);
+                    item.anchoredPosition = new Vector2(x, 0f);
+                    return item;
+                }
             }
             finally { DestroyImmediate(root); }
         }
@@ -649,6 +658,56 @@ namespace Bririno.Ascent
                 || OverlapsCompanionHud(bossPhaseBanner, candidate)
                 || OverlapsCompanionHud(bossPrismSweepSafetyLostPanel, candidate);
         }
+        bool OverlapsCompanionHud(RectTransform hud, Rect candidate)
+        {
+            return TryHudRect(hud, out Rect bounds, 8f) && candidate.Overlaps(bounds);
+        }
+        static void ExpectCheck(bool valid, ref int checks)
+        {
+            checks++;
+            if (!valid) throw new System.InvalidOperationException("Companion reservation control failed.");
+        }
+        static void ExpectCheck(bool valid, string reason, ref int checks)
+        {
+            checks++;
+            if (!valid) throw new System.InvalidOperationException("Companion reservation control: " + reason);
+        }
+        /// <summary>
+        /// Compares two rects bit for bit and counts the comparison.
+        /// </summary>
+        static void ExpectRectBits(Rect actual, Rect original, ref int checks, ref int compared)
+        {
+            compared++;
+            ExpectCheck(DevelopmentRouteBoundsBitsEqual(actual, original),
+                "candidate reservation geometry differs from original bits", ref checks);
+        }
+        /// <summary>
+        /// The first check compares whether both sides produced bounds at all. The second compares
+        /// the envelopes, including when both sides failed.
+        /// </summary>
+        static void ProcessCompanionEndpointSnapshot(ref CompanionEndpointEnvelopeSnapshot state,
+            Vector2 origin, Vector2 point, Vector2 size, float scale, ref int checks)
+        {
+            bool actual = state.Read(origin, point, size, scale, out Rect actualFrom, out Rect actualTo);
+            bool original = TryCompanionTextEndpointBounds(origin, point, size, scale,
+                out Rect originalFrom, out Rect originalTo);
+            ExpectCheck(actual == original, "original geometry presence mismatch", ref checks);
+            ExpectCheck(actualFrom.Equals(originalFrom) && actualTo.Equals(originalTo),
+                "original endpoint envelope mismatch", ref checks);
+        }
+        /// <summary>
+        /// Each original lookup bumps queries before computing, so callers can count how often the
+        /// uncached path ran.
+        /// </summary>
+        static bool TryCompanionEndpointGeometry(float scale, Vector2 origin, Vector2 point,
+            Vector2 size, out Rect from, out Rect to, ref int queries)
+        {
+            queries++;
+            return TryCompanionTextEndpointBounds(origin, point, size, scale, out from, out to);
+        }
+        static bool OriginalEndpointPredicate(float scale, Vector2 origin, Vector2 point,
+            Vector2 size, ref int queries)
+            => TryCompanionEndpointGeometry(scale, origin, point, size, out _, out _, ref queries);
         static bool TryCompanionLeaderEnd(
             Vector2 origin, Rect label, float scale, out Vector2 end)
         {

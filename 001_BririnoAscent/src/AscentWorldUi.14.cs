@@ -14,6 +14,20 @@ namespace Bririno.Ascent
             var checks = 0;
             var cases = 0;
             var rows = new List<string>();
+            void Check(bool valid, string reason)
+            {
+                checks++;
+                if (!valid) throw new InvalidOperationException("Companion endpoint control: " + reason);
+            }
+            // Fixture texts start inactive, so none of them is an obstacle until a case shows it.
+            Text Label(string name)
+            {
+                var text = new GameObject(name, typeof(RectTransform), typeof(Text)).GetComponent<Text>();
+                text.transform.SetParent(root.transform, false);
+                text.font = AscentUiFonts.Body;
+                text.gameObject.SetActive(false);
+                return text;
+            }
             Application.LogCallback capture = (condition, _, type) =>
             {
                 if (type == LogType.Warning) rows.Add(condition);
@@ -134,8 +148,8 @@ namespace Bririno.Ascent
                     // The guide rect is read with 8 units of padding, and the same 8 is passed to
                     // every overlap test against it, so reservation and test agree.
                     ui.TryHudRect(ui.fullCombatGuideHud, out var combatStatus, 8f);
-                    Check(HudRectOverlapsWithPadding(endpoint, combatStatus, 8f)
-                        && HudRectOverlapsWithPadding(clear, combatStatus, 8f),
+                    Check(endpoint.Overlaps(combatStatus)
+                        && clear.Overlaps(combatStatus),
                         "selected endpoint covered");
                     Check(Inside(selected),
                         "panel reservation weakened");
@@ -145,6 +159,8 @@ namespace Bririno.Ascent
                     // Lane -3 with zero offsets is the base point the fine refinement walks away
                     // from. The first fresh fine point (attempt index 1) must give an endpoint
                     // that is clear of the HUD.
+                    bool Inside(Vector2 point) => CompanionWithinReservations(
+                        point, size, first.Bounds, out _, out _);
                     var first1 = CompanionLanePoint(origin, size,
                         first.Bounds, -3, 0f, 0f);
                     var fresh = new CompanionFineRefinement(first1, origin,
@@ -176,7 +192,7 @@ namespace Bririno.Ascent
                             var usable = Inside(candidate);
                             opened |= usable && TryCompanionTextEndpointBounds(
                                 origin, candidate, size, scale, out _, out var candidateClear) &&
-                                !HudRectOverlapsWithPadding(candidateClear, combatStatus, 8f);
+                                !candidateClear.Overlaps(combatStatus);
                             cursor.Record(candidate, usable);
                         }
                         Check(opened, "original guide end-only distinction lost");
@@ -184,7 +200,7 @@ namespace Bririno.Ascent
                     else
                         Check(TryCompanionTextEndpointBounds(origin, fresh,
                             size, scale, out _, out var freshClear) && Inside(fresh)
-                            && !HudRectOverlapsWithPadding(freshClear, combatStatus, 8f),
+                            && !freshClear.Overlaps(combatStatus),
                             "end-only distinction lost");
                     // The stored history is made one frame old again so the same placement is
                     // offered for reuse. The label must keep exactly the selected position, log no
@@ -260,6 +276,23 @@ namespace Bririno.Ascent
                     "unchangedPadding=True frozenUi=True " +
                     "automaticUpdate=False actualCombat=False");
                 return checks;
+                // The capture clears the rows, restores or drops the history, registers the
+                // health bar rect when it is shown and places the status from its actor origin.
+                void CaptureCompanionLaneHomeWarnings(CompanionLaneHistory history, bool missing,
+                    AscentWorldUi owner, Text status, Transform owned)
+                {
+                    rows.Clear();
+                    if (missing) owner.companionLaneHistory.Remove(status);
+                    else owner.companionLaneHistory[status] = history;
+                    owner.enemyHealthBarBounds.Clear();
+                    if (owner.TryHudRect(healthBarRect, out var bar, 0f))
+                        owner.enemyHealthBarBounds.Add(bar);
+                    owner.placedCompanionLabels.Clear();
+                    status.gameObject.SetActive(true);
+                    status.rectTransform.anchoredPosition = origin;
+                    Canvas.ForceUpdateCanvases();
+                    owner.PlaceCompanionLabel(status, camera);
+                }
             }
             finally
             {
@@ -301,6 +334,20 @@ namespace Bririno.Ascent
             var checks = 0;
             var cases = 0;
             var rows = new List<string>();
+            void Check(bool valid, string reason)
+            {
+                checks++;
+                if (!valid) throw new InvalidOperationException("Companion endpoint control: " + reason);
+            }
+            // Fixture texts start inactive, so none of them is an obstacle until a case shows it.
+            Text Label(string name)
+            {
+                var text = new GameObject(name, typeof(RectTransform), typeof(Text)).GetComponent<Text>();
+                text.transform.SetParent(root.transform, false);
+                text.font = AscentUiFonts.Body;
+                text.gameObject.SetActive(false);
+                return text;
+            }
             Application.LogCallback capture = (condition, _, type) =>
             {
                 if (type == LogType.Warning) rows.Add(condition);
@@ -561,6 +608,23 @@ namespace Bririno.Ascent
                         "reservationsChanged=False historyGuardChanged=False " +
                         "frozenUi=True automaticUpdate=False actualCombat=False");
                 return checks;
+                // Each case clears the rows, stores the given history, registers the health bar
+                // text as a bar when that rule is under test and places the status at the origin.
+                void CheckOriginEndpointCase(List<string> log, AscentWorldUi owner, Text status,
+                    Camera view, CompanionLaneHistory history, string context, bool bars,
+                    bool guideActive, Text fixedText)
+                {
+                    log.Clear();
+                    owner.companionLaneHistory[status] = history;
+                    owner.enemyHealthBarBounds.Clear();
+                    if (bars && owner.TryHudRect(healthBarText.rectTransform, out var bar, 0f))
+                        owner.enemyHealthBarBounds.Add(bar);
+                    owner.placedCompanionLabels.Clear();
+                    status.gameObject.SetActive(true);
+                    status.rectTransform.anchoredPosition = origin;
+                    Canvas.ForceUpdateCanvases();
+                    owner.PlaceCompanionLabel(status, view);
+                }
             }
             finally
             {

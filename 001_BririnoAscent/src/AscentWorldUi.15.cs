@@ -21,6 +21,9 @@ namespace Bririno.Ascent
             // selection was logged by that call.
             Application.LogCallback log=(l,s,t)=>{if(t==LogType.Log&&l.StartsWith("[CompanionStatusPlacement]",StringComparison.Ordinal))rows.Add(l);};
             Application.logMessageReceived+=log;
+            void Assert(bool valid,string reason){checks++;if(!valid)throw new InvalidOperationException("Companion text endpoint control: "+reason);}
+            // Fixture texts start inactive, so none of them is an obstacle until a case shows it.
+            Text Label(string name){var text=new GameObject(name,typeof(RectTransform),typeof(Text)).GetComponent<Text>();text.transform.SetParent(root.transform,false);text.font=AscentUiFonts.Body;text.gameObject.SetActive(false);return text;}
             try
             {
                 var ui=root.AddComponent<AscentWorldUi>();ui.enabled=false;ui.game=root.AddComponent<AscentGame>();ui.game.enabled=false;
@@ -75,6 +78,11 @@ namespace Bririno.Ascent
                 ui.targetLabel.gameObject.SetActive(true);ui.targetLabel.rectTransform.anchoredPosition=origin;ui.targetLabel.rectTransform.sizeDelta=new Vector2(344,46);
                 PlaceWithoutHistory();Assert(rows.Count==0&&label.gameObject.activeSelf,"covered original actor changed optional policy");
                 Debug.Log($"[CompanionFineTextEndpointControls] cases={cases} checks={checks} passed=True originalPlacement=True matchedHistory=True retentionPreserved=True originalBudgets=True currentTargetAndSubtitle=True frozenUi=True automaticUpdate=False actualCombat=False");return checks;
+                // Each placement clears the rows and the placed list, puts the status back on its
+                // actor origin and runs the ordinary placement with or without the history.
+                void Place(CompanionLaneHistory history){ui.companionLaneHistory[label]=history;PlaceAtOrigin();}
+                void PlaceWithoutHistory(){ui.companionLaneHistory.Remove(label);PlaceAtOrigin();}
+                void PlaceAtOrigin(){rows.Clear();ui.placedCompanionLabels.Clear();label.gameObject.SetActive(true);label.rectTransform.anchoredPosition=origin;Canvas.ForceUpdateCanvases();ui.PlaceCompanionLabel(label,camera);}
             }finally{Application.logMessageReceived-=log;DestroyImmediate(root);}
         }
 
@@ -87,6 +95,10 @@ namespace Bririno.Ascent
         public static int DevelopmentCompanionMergedHistoryChecks()
         {
             const int caseCount=3*2;var root=new GameObject("Merged placement history",typeof(RectTransform),typeof(Canvas));int checks=0,cases=0;
+            var parts=new md{root=root};
+            void Assert(bool valid,string reason){checks++;if(!valid)throw new InvalidOperationException("Merged history: "+reason);}
+            Text Label(string name)=>CreateMergedHistoryText(name,ref parts);
+            RectTransform Panel(string name)=>CreateMergedHistoryRect(name,ref parts);
             try
             {
                 var ui=root.AddComponent<AscentWorldUi>();ui.enabled=false;ui.game=root.AddComponent<AscentGame>();ui.game.enabled=false;
@@ -103,6 +115,11 @@ namespace Bririno.Ascent
                     Root=Panel("Last")}}};ui.companionStatusLeaders.Add(leader);
                 ui.announcement=Label("Announcement");ui.targetLabel=Label("Target");ui.audioSubtitle=Label("Subtitle");
                 var origin=new Vector2(0,100);
+                var fixture=new me{ui=ui,label=label,camera=camera,origin=origin,background=background,leader=leader,actor=actor};
+                void Place(Vector2 at)=>PlaceFixtureLabel(at,ref fixture);
+                void PlaceOriginal()=>PlaceFrozenStatus(ref fixture);
+                void MergeObserved()=>ShowMergedLeader(ref fixture);
+                void AdvanceFrame(int gap)=>AgeLaneHistory(gap,ref fixture);
                 foreach(float scale in new[]{.5f,2f/3f,4f/3f})foreach(var coverer in new[]{ui.targetLabel,ui.audioSubtitle})
                 {
                     root.GetComponent<Canvas>().scaleFactor=scale;cases++;
@@ -119,7 +136,7 @@ namespace Bririno.Ascent
                     // The bits 16 for target and 4 for subtitle select the blocking kind in
                     // PreferredBlocks. Current text must be rechecked even when history is
                     // otherwise valid.
-                    var decision=ui.companionPlacementDecisions[label];Assert(decision.HistoryBreak==CompanionHistoryBreak.None&&!decision.Retained&&decision.PreferredChecked&&((int)decision.PreferredBlocks&(coverer==ui.targetLabel?16:4))!=0,"current text not rechecked");
+                    var decision=ui.companionPlacementDecisions[label];Assert(decision.HistoryBreak==CompanionHistoryBreak.Matched&&!decision.Retained&&decision.PreferredChecked&&((int)decision.PreferredBlocks&(coverer==ui.targetLabel?16:4))!=0,"current text not rechecked");
                     // Margins differ by reservation: 4 around the target and 8 around the
                     // subtitle.
                     ui.TryHudRect(coverer.rectTransform,out var reserveUnderNewSelection);float reserveMargin=coverer==ui.targetLabel?4f:8f;
@@ -154,6 +171,9 @@ namespace Bririno.Ascent
             const int caseCount=3*2;var root=new GameObject("Fresh text endpoint placement",typeof(RectTransform),typeof(Canvas));int checks=0,cases=0;var rows=new List<string>();
             Application.LogCallback log=(l,s,t)=>{if(t==LogType.Log&&l.StartsWith("[CompanionStatusPlacement]",StringComparison.Ordinal))rows.Add(l);};
             Application.logMessageReceived+=log;
+            void Assert(bool valid,string reason){checks++;if(!valid)throw new InvalidOperationException("Companion text endpoint control: "+reason);}
+            // Fixture texts start inactive, so none of them is an obstacle until a case shows it.
+            Text Label(string name){var text=new GameObject(name,typeof(RectTransform),typeof(Text)).GetComponent<Text>();text.transform.SetParent(root.transform,false);text.font=AscentUiFonts.Body;text.gameObject.SetActive(false);return text;}
             try
             {
                 var ui=root.AddComponent<AscentWorldUi>();ui.enabled=false;ui.game=root.AddComponent<AscentGame>();ui.game.enabled=false;
@@ -191,6 +211,9 @@ namespace Bririno.Ascent
                 ui.PlaceCompanionLabel(label,camera);
                 Assert(rows.Count==0&&label.gameObject.activeSelf,"covered actor baseline changed optional policy");
                 Debug.Log($"[CompanionFreshTextEndpointControls] cases={caseCount} checks={checks} passed=True originalPlacement=True originReleased=True missingHistory=True retentionPreserved=True firstClearPriority=True originalBudgets=True currentTargetAndSubtitle=True frozenUi=True automaticUpdate=False actualCombat=False");return checks;
+                // The forced fresh path drops the history first, so the placement sees a missing
+                // record instead of a released one.
+                void Place(CompanionLaneHistory history,bool fresh){rows.Clear();ui.placedCompanionLabels.Clear();if(fresh)ui.companionLaneHistory.Remove(label);else ui.companionLaneHistory[label]=history;label.gameObject.SetActive(true);label.rectTransform.anchoredPosition=origin;Canvas.ForceUpdateCanvases();ui.PlaceCompanionLabel(label,camera);}
             }finally{Application.logMessageReceived-=log;DestroyImmediate(root);}
         }
         /// <summary>

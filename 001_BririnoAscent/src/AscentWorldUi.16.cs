@@ -218,6 +218,12 @@ namespace Bririno.Ascent
                 companionLineGeometryMarginHits, companionLineGeometryAabbOnlyPairs, companionLineGeometryErrors,
                 DevelopmentCompanionLateLineHidden, !companionLateLineGuardOff));
         }
+        private static bool DevelopmentRouteCandidateOverlaps(Rect bounds, float padding,
+            CompanionRouteSnapshot snapshot)
+        {
+            var route = new mj { snapshot = snapshot };
+            return RouteOverlapsPaddedBounds(bounds, padding, ref route);
+        }
         private static Rect DevelopmentPaddedLocatorRect(Rect bounds, float padding) =>
             Rect.MinMaxRect(bounds.xMin - padding, bounds.yMin - padding,
                 bounds.xMax + padding, bounds.yMax + padding);
@@ -232,7 +238,7 @@ namespace Bririno.Ascent
             // cannot be read, the frame counts as one error and no sample is examined.
             if (companionRouteLocator == null || !companionRouteLocator.DevelopmentReadCueReservations(companionLocatorReservations, safeRoot))
             {
-                errors = 1; companionRouteFinalErrors++; FailLineTrace("locator-unavailable-or-stale");
+                errors = 1; companionRouteFinalErrors++; CaptureRouteFinalFailure("locator-unavailable-or-stale");
             }
             else
             {
@@ -250,7 +256,7 @@ namespace Bririno.Ascent
                         && companionPlacementDecisions.TryGetValue(snapshot.Label, out CompanionPlacementDecision decision2)
                         && decision2.Frame == Time.frameCount
                         && decision2.Actor == snapshot.Actor.GetInstanceID();
-                    if (!slotFresh) { errors++; FailLineTrace("actor-slot-or-layout-stale"); continue; }
+                    if (!slotFresh) { errors++; CaptureRouteFinalFailure("actor-slot-or-layout-stale"); continue; }
                     bool labelVisible = snapshot.Label.gameObject.activeInHierarchy;
                     // Safe to index directly, because slotFresh has already confirmed that this
                     // key exists.
@@ -260,7 +266,7 @@ namespace Bririno.Ascent
                     string witness = string.Empty, ownWitness = string.Empty;
                     foreach (ProtectedCharacterLocatorHud.DevelopmentCueReservation cue in companionLocatorReservations)
                     {
-                        if (cue.Actor == snapshot.Actor.GetInstanceID()) ownWitness = DevelopmentFinalCueText(cue);
+                        if (cue.Actor == snapshot.Actor.GetInstanceID()) ownWitness = FormatCueReservation(cue);
                         // Only candidate routes are tested against locator cues. The badge is
                         // padded by 8 and the locator line by 4, which matches the paddings in the
                         // summary trace.
@@ -273,7 +279,7 @@ namespace Bririno.Ascent
                         // The witness keeps only the first cue that blocks, to keep the log short.
                         if ((badge || line) && witness.Length == 0)
                             witness = string.Format("badgeHit:{0},lineHit:{1},sameActor:{2},{3}", badge, line,
-                                cue.Actor == snapshot.Actor.GetInstanceID(), DevelopmentFinalCueText(cue));
+                                cue.Actor == snapshot.Actor.GetInstanceID(), FormatCueReservation(cue));
                     }
                     if (candidate)
                     {
@@ -308,7 +314,7 @@ namespace Bririno.Ascent
                     // An invalid quad is counted as an error, but the cue checks still run with
                     // it.
                     if (!outlineQuad.Valid || !strokeQuad.Valid)
-                    { errors++; companionLineGeometryErrors++; FailLineTrace("visible-line-quad-invalid"); }
+                    { errors++; companionLineGeometryErrors++; CaptureRouteFinalFailure("visible-line-quad-invalid"); }
                     foreach (ProtectedCharacterLocatorHud.DevelopmentCueReservation cue in companionLocatorReservations)
                     {
                         bool badge = cue.BadgeVisible && leader.ClearanceBounds.Overlaps(
@@ -321,7 +327,7 @@ namespace Bririno.Ascent
                         if (cue.LeaderVisible)
                         {
                             if (!cue.LeaderQuad.Valid || !cue.StrokeQuad.Valid)
-                            { errors++; companionLineGeometryErrors++; FailLineTrace("locator-line-quad-invalid"); }
+                            { errors++; companionLineGeometryErrors++; CaptureRouteFinalFailure("locator-line-quad-invalid"); }
                             // The quad tests use margin 0, so quads that only touch count as
                             // contact. The margin test takes the leader's clearance rect and adds
                             // 4.
@@ -350,15 +356,15 @@ namespace Bririno.Ascent
                                 ProtectedCharacterLocatorHud.RectQuad(DevelopmentPaddedLocatorRect(cue.LeaderBounds, 4.0f)),
                                 0.01f);
                             if ((outlineHit || marginHit) && !quadLedByRect)
-                            { errors++; companionLineGeometryErrors++; FailLineTrace("quad-contact-outside-conservative-reservation"); }
+                            { errors++; companionLineGeometryErrors++; CaptureRouteFinalFailure("quad-contact-outside-conservative-reservation"); }
                             // The stroke lies inside the outline, so a stroke hit without an
                             // outline hit is counted as an error.
                             if (strokeHit && !outlineHit)
-                            { errors++; companionLineGeometryErrors++; FailLineTrace("stroke-contact-outside-outline"); }
+                            { errors++; companionLineGeometryErrors++; CaptureRouteFinalFailure("stroke-contact-outside-outline"); }
                             // While the late line guard is on, no visible outline contact should
                             // remain, so any such contact counts as an error.
                             if (outlineHit && !companionLateLineGuardOff)
-                            { errors++; companionLineGeometryErrors++; FailLineTrace("visible-line-contact-after-late-line-guard"); }
+                            { errors++; companionLineGeometryErrors++; CaptureRouteFinalFailure("visible-line-contact-after-late-line-guard"); }
                             if (line && companionRouteFinalCaptured.Add(string.Format("line-quad/{0}/{1}/{2}/{3}/{4}", game.Wave, cue.Actor == leader.Actor, outlineHit, strokeHit, marginHit)))
                             {
                                 DevelopmentCompanionRouteFinalCaptureFrame = Time.frameCount;
@@ -368,7 +374,7 @@ namespace Bririno.Ascent
                                     GameLocalization.Code(GameLocalization.Current), Screen.width, Screen.height,
                                     EncounterCanvasScale, leader.Origin, leader.End, leader.ClearanceBounds,
                                     outlineQuad, strokeQuad, line, outlineHit, strokeHit, marginHit,
-                                    cue.Actor == leader.Actor, DevelopmentFinalCueText(cue)));
+                                    cue.Actor == leader.Actor, FormatCueReservation(cue)));
                             }
                         }
                         // The straight-line log below only fires for cues that block the line. It
@@ -379,7 +385,7 @@ namespace Bririno.Ascent
                         {
                             DevelopmentCompanionRouteFinalCaptureFrame = Time.frameCount;
                             Debug.Log(string.Format("[CompanionRouteFinalTrace] visible-straight frame={0} room={1} actor={2} bounds={3} badgeHit={4} lineHit={5} witness=[{6}] afterMerge=True conservativeRectangles=True readOnlyObservation=True optionalLineGuardSeparate=True performanceBenchmark=False",
-                                Time.frameCount, game.Wave, leader.Actor, leader.ClearanceBounds, badge, line, DevelopmentFinalCueText(cue)));
+                                Time.frameCount, game.Wave, leader.Actor, leader.ClearanceBounds, badge, line, FormatCueReservation(cue)));
                         }
                     }
                     if (straightBadge || straightLine) companionRouteVisibleStraightBlocks++;
@@ -389,7 +395,7 @@ namespace Bririno.Ascent
                     // counts as an error.
                     if (straightBadge && !companionLateLocatorGuardOff)
                     {
-                        errors++; FailLineTrace("visible-line-overlaps-final-badge-after-guard");
+                        errors++; CaptureRouteFinalFailure("visible-line-overlaps-final-badge-after-guard");
                     }
                 }
                 // The per-frame errors, including stale snapshots and geometry errors, are added

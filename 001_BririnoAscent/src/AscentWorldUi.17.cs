@@ -256,6 +256,119 @@ namespace Bririno.Ascent
             return blocks;
         }
 
+        /// <summary>
+        /// Starts a leader's pass. Nothing is wanted until the pass installs a candidate.
+        /// </summary>
+        private static void BeginCompanionLeaderPass(CompanionStatusLeader leader)
+        {
+            leader.Wanted = false;
+        }
+
+        /// <summary>
+        /// Installs the candidate of this pass on the given root. An invalid candidate is never
+        /// shown, whatever the pass wanted.
+        /// </summary>
+        private static void InstallCompanionStatusLeader(RectTransform root,
+            CompanionStatusLeader leader, bool valid)
+        {
+            if (!valid || root == null) leader.Wanted = false;
+        }
+
+        /// <summary>
+        /// Ends the pass by applying the wanted visibility. Returns whether the root changed.
+        /// </summary>
+        private static bool EndCompanionLeaderPass(CompanionStatusLeader leader)
+            => SetCompanionLeaderVisibility(leader);
+
+        /// <summary>
+        /// Draws one straight leader from each placed status to the point above its actor. A
+        /// leader is shown only when its padded line box is clear of every reservation and of the
+        /// other statuses. A blocked leader stays hidden and hands its origin and end to the route
+        /// pass, which may draw a three-segment route in its place.
+        /// </summary>
+        private void UpdateCompanionStatusLeaders()
+        {
+            // The line is drawn at least 2 screen pixels wide with an edge of at least 1, the same
+            // widths the endpoint bounds of TryCompanionTextEndpointBounds assume.
+            float scale = Mathf.Max(.1f, EncounterCanvasScale);
+            float width = Mathf.Clamp(Mathf.Ceil(2f / scale), 2f, 5f);
+            float edge = Mathf.Clamp(Mathf.Ceil(1f / scale), 1f, 3f);
+            float padding = width * .5f + edge + 4f;
+            for (int index = 0; index < companionStatusLeaders.Count && index < companionLabels.Count; index++)
+            {
+                CompanionStatusLeader leader = companionStatusLeaders[index];
+                Text label = companionLabels[index];
+                BeginCompanionLeaderPass(leader);
+                leader.RouteEligible = false;
+                leader.ClearanceChecked = false;
+                leader.ClassifierMatched = true;
+                leader.Blocks = CompanionLeaderBlocks.None;
+                leader.TargetReservation = default;
+                leader.HealthBarReservation = default;
+                Transform actor = null;
+                foreach (KeyValuePair<Transform, Text> item in companionStatusLabels)
+                    if (item.Value == label) { actor = item.Key; break; }
+                leader.Frame = Time.frameCount;
+                leader.Actor = actor != null ? actor.GetInstanceID() : 0;
+                leader.State = CompanionLeaderState.Unavailable;
+                if (actor == null || rescueLabels.Contains(label))
+                    leader.State = CompanionLeaderState.Unavailable;
+                else if (companionLeaderOff)
+                    leader.State = CompanionLeaderState.Disabled;
+                else if (Application.isMobilePlatform)
+                    leader.State = CompanionLeaderState.Mobile;
+                else if (!label.gameObject.activeInHierarchy)
+                    leader.State = CompanionLeaderState.StatusHidden;
+                else
+                {
+                    Vector2 origin = companionLabelOrigins[index];
+                    Rect labelFrame = new Rect(
+                        label.rectTransform.anchoredPosition - label.rectTransform.sizeDelta * .5f,
+                        label.rectTransform.sizeDelta);
+                    if (!TryCompanionLeaderEnd(origin, labelFrame, scale, out Vector2 end))
+                        leader.State = CompanionLeaderState.NearPanel;
+                    else
+                    {
+                        leader.Origin = origin;
+                        leader.End = end;
+                        leader.ClearanceBounds = CompanionRouteSegmentBounds(origin, end, padding);
+                        leader.ClearanceChecked = true;
+                        leader.Blocks = DescribeCompanionLeaderBlocks(leader.ClearanceBounds);
+                        bool reservationsClear = CompanionLeaderClear(leader.ClearanceBounds);
+                        leader.ClassifierMatched = (leader.Blocks == CompanionLeaderBlocks.None) == reservationsClear;
+                        DescribeCompanionLeaderReservations(leader, padding);
+                        if (reservationsClear
+                            && !CompanionLeaderOverlapsOtherStatus(index, leader.ClearanceBounds))
+                        {
+                            leader.State = CompanionLeaderState.Visible;
+                            leader.Wanted = true;
+                            int writes = ApplyCompanionLeaderGeometry(leader, origin, end, width, edge);
+                            DevelopmentCompanionLeaderGeometryRequests += 4;
+                            DevelopmentCompanionLeaderGeometryWrites += writes;
+                            Color role = CompanionLeaderRoleColor(companionLabelAccents[index].color);
+                            if (!leader.Line.color.Equals(role)) leader.Line.color = role;
+                        }
+                        else
+                        {
+                            // The blocked straight line is kept as this frame's route snapshot.
+                            leader.State = CompanionLeaderState.Reserved;
+                            leader.RouteEligible = true;
+                            leader.RouteSnapshotFrame = Time.frameCount;
+                            leader.RouteOwner = actor;
+                            leader.RouteOrigin = origin;
+                            leader.RouteEnd = end;
+                            leader.RouteWidth = width;
+                            leader.RouteEdge = edge;
+                            leader.RouteScale = scale;
+                        }
+                    }
+                }
+                InstallCompanionStatusLeader(leader.Root, leader, leader.Valid);
+                if (EndCompanionLeaderPass(leader)) DevelopmentCompanionLeaderActivationChanges++;
+            }
+            ObserveDevelopmentCompanionRoutes(padding, scale);
+        }
+
         // Headless lifecycle fixture for the installed candidate phase.
         public static int DevelopmentCompanionLeaderLifecycleChecks()
         {

@@ -141,6 +141,98 @@ namespace Bririno.Ascent
             Debug.Log($"[TargetTextSizing] checks=6 passed={passed} syntheticScaleCases=True glyphPixelMinimum=False tinyScaleCapped=True");
             return passed;
         }
+        /// <summary>
+        /// Samples the floating target caption: its on-screen font size, its rendered line count,
+        /// the HUD obstacles it meets and whether its text fits. It is readable when nothing
+        /// overlaps, the text fits and every rendered character was drawn.
+        /// </summary>
+        public bool DevelopmentTargetTextSample(out float pixels, out int lines, out int hudOverlaps, out bool textFits)
+        {
+            pixels = targetLabel != null ? targetLabel.fontSize * EncounterCanvasScale : 0f;
+            lines = DevelopmentTargetLabelVisible ? targetLabel.cachedTextGenerator.lineCount : 0;
+            bool readable = DevelopmentTargetLabelReadable(out hudOverlaps, out textFits);
+            return readable && (!DevelopmentTargetLabelVisible || DevelopmentTargetTextRenderedComplete);
+        }
+        /// <summary>
+        /// The submitted mesh belongs to the current copy and shows every rendered character.
+        /// </summary>
+        public bool DevelopmentTargetTextRenderedComplete => DevelopmentTargetLabelVisible && VisibleTextMetricsReady(targetLabel);
+        public float DevelopmentTargetTextWidthPixels => DevelopmentTargetLabelVisible
+            ? targetLabel.rectTransform.rect.width * EncounterCanvasScale : 0f;
+        public string DevelopmentTargetRenderedCopy => targetLabel == null ? string.Empty
+            : (targetLabel as LocalizedUiText)?.RenderedText ?? targetLabel.text;
+        /// <summary>
+        /// Hangul left in the rendered caption outside Korean means a copy was not translated.
+        /// </summary>
+        public bool DevelopmentTargetTextHasUntranslatedCopy => DevelopmentTargetLabelVisible
+            && GameLocalization.Current != GameLanguage.Korean
+            && GameLocalization.HasHangul(DevelopmentTargetRenderedCopy);
+        public bool DevelopmentTargetExposureVisible => DevelopmentTargetLabelVisible
+            && targetLabel.text.EndsWith(" · 정면 공격 보너스", StringComparison.Ordinal);
+        public int DevelopmentEnemyHealthBarGeometryCount => enemyHealthBarBounds.Count;
+        public int DevelopmentTargetBackdropCorrections => targetBackdropCopyCorrections;
+        public bool DevelopmentTargetBackdropCorrectedThisSync => targetBackdropSyncFrame == Time.frameCount && targetBackdropSyncCorrected;
+        public bool DevelopmentTargetBackdropUnchangedThisSync => targetBackdropSyncFrame == Time.frameCount && targetBackdropSyncUnchanged;
+        public string DevelopmentTargetTextFailureDetails()
+        {
+            if (targetLabel == null) return "targetLabel=None";
+            RectTransform label = targetLabel.rectTransform;
+            return $"copy=[{targetLabel.text}] renderedCopy=[{DevelopmentTargetRenderedCopy}] fontSize={targetLabel.fontSize} "
+                + $"scale={EncounterCanvasScale:R} size={label.sizeDelta} position={label.anchoredPosition} "
+                + $"preferred={targetLabel.preferredWidth:R}x{targetLabel.preferredHeight:R} "
+                + $"backdropSyncFrame={targetBackdropSyncFrame} backdropPrevious={targetBackdropPrevious} "
+                + $"backdropPreviousSize={targetBackdropPreviousSize} backdropAfterCopy={targetBackdropAfterCopy} "
+                + $"backdropLabel={targetBackdropSyncLabel} backdropBackground={targetBackdropSyncBackground} "
+                + $"backdropSize={targetBackdropSyncSize} labelLocal={targetBackdropSyncLabelLocal} "
+                + $"backdropLocal={targetBackdropSyncBackgroundLocal} corrected={targetBackdropSyncCorrected} "
+                + $"unchanged={targetBackdropSyncUnchanged}";
+        }
+        public string DevelopmentTargetBackdropWriteSummary()
+            => $"samples={targetBackdropCopySamples} corrections={targetBackdropCopyCorrections} "
+                + $"unchangedCopies={targetBackdropUnchangedCopies} unchangedLabelChecks={targetBackdropUnchangedLabelChecks} "
+                + $"exactErrors={targetBackdropExactErrors} passed={targetBackdropExactErrors == 0} "
+                + "exactNoOpOnly=True readOnly=True";
+        /// <summary>
+        /// An unchanged request must leave the backdrop untouched, and a changed one must write
+        /// the exact position in a single plain write.
+        /// </summary>
+        public static int DevelopmentTargetBackdropWriteChecks()
+        {
+            var host = new GameObject("Target backdrop write fixture", typeof(RectTransform));
+            var control = new mv();
+            try
+            {
+                var backdrop = (RectTransform)host.transform;
+                foreach (Vector2 position in new[] { Vector2.zero, new Vector2(17.5f, -43.25f), new Vector2(-0f, 1e-6f) })
+                {
+                    backdrop.anchoredPosition = position + Vector2.right;
+                    bool repaired = CopyTargetBackdropPosition(position, backdrop, out Vector2 copied, true, out bool skipped);
+                    CheckTargetBackdropControl(!repaired && !skipped && copied.Equals(position)
+                        && backdrop.anchoredPosition.Equals(position), ref control);
+                    repaired = CopyTargetBackdropPosition(position, backdrop, out copied, true, out skipped);
+                    CheckTargetBackdropControl(!repaired && skipped && copied.Equals(position)
+                        && backdrop.anchoredPosition.Equals(position), ref control);
+                }
+                Debug.Log($"[TargetBackdropWriteControls] checks={control.checks} passed=True exactNoOpOnly=True syntheticUi=True actualCombat=False");
+                return control.checks;
+            }
+            finally
+            {
+                UnityEngine.Object.DestroyImmediate(host);
+            }
+        }
+        /// <summary>
+        /// The caption width is capped at 340 and at the safe width less 32, never under 1, and a
+        /// fitted caption is its text plus 18 but at least 96.
+        /// </summary>
+        public static bool DevelopmentTargetLabelWidthChecks()
+        {
+            bool passed = TargetLabelWidth(0f, 1920f, false) == 340f && TargetLabelWidth(0f, 300f, false) == 268f
+                && TargetLabelWidth(0f, 10f, false) == 1f && TargetLabelWidth(40f, 1920f, true) == 96f
+                && TargetLabelWidth(120.2f, 1920f, true) == 139f && TargetLabelWidth(900f, 1920f, true) == 340f;
+            Debug.Log($"[TargetLabelWidth] checks=6 passed={passed} syntheticWidthCases=True");
+            return passed;
+        }
         public bool DevelopmentTargetAssociationSample(out int recipient, out Vector2 projected, out Vector2 preferred, out Vector2 actual)
         {
             recipient = targetAssociationRecipient;
@@ -215,6 +307,29 @@ namespace Bririno.Ascent
                     min = Vector2.Min(min, point); max = Vector2.Max(max, point);
                 }
                 if (candidate.Overlaps(Rect.MinMaxRect(min.x, min.y, max.x, max.y))) return true;
+            }
+            return false;
+        }
+        /// <summary>
+        /// Health bars count only while the overlay is shown. Each registered bar is grown by the
+        /// padding and, when a reference is given, carried into that reference's local space, so
+        /// candidate must be given in the same space.
+        /// </summary>
+        public bool OverlapsEnemyHealthBars(Rect candidate, RectTransform reference = null, float padding = 8f)
+        {
+            if (overlayRoot == null || !overlayRoot.gameObject.activeInHierarchy) return false;
+            foreach (Rect bar in enemyHealthBarBounds)
+            {
+                Rect reserved = Rect.MinMaxRect(bar.xMin - padding, bar.yMin - padding,
+                    bar.xMax + padding, bar.yMax + padding);
+                if (reference != null && reference != safeRoot)
+                {
+                    Vector2 min = reference.InverseTransformPoint(safeRoot.TransformPoint(reserved.min));
+                    Vector2 max = reference.InverseTransformPoint(safeRoot.TransformPoint(reserved.max));
+                    reserved = Rect.MinMaxRect(Mathf.Min(min.x, max.x), Mathf.Min(min.y, max.y),
+                        Mathf.Max(min.x, max.x), Mathf.Max(min.y, max.y));
+                }
+                if (candidate.Overlaps(reserved)) return true;
             }
             return false;
         }

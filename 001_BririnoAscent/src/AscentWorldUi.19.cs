@@ -168,6 +168,7 @@ namespace Bririno.Ascent
                     Vector2 to = segmentIndex == 0 ? first : segmentIndex == 1 ? second : cue.RouteEnd;
                     ApplyCompanionLeaderGeometry(segment, from, to, cue.RouteWidth, cue.RouteEdge);
                     segment.ClearanceBounds = CompanionRouteSegmentBounds(from, to, routeClearance);
+                    segment.RouteSegmentSnapshotFrame = Time.frameCount;
                     // The colour is assigned only when it differs, so an unchanged colour does not
                     // dirty the graphic each frame.
                     if (!segment.Line.color.Equals(role)) segment.Line.color = role;
@@ -260,23 +261,23 @@ namespace Bririno.Ascent
                     // A second measurement with unchanged text and scale must come from the cache,
                     // so the measurement counter must not move.
                     ui.MeasureAnchoredTargetCaption();
-                    ok(measurements == ui.DevelopmentTargetCaptionMeasurements, "cache changed", ref checks);
+                    Check(measurements == ui.DevelopmentTargetCaptionMeasurements, "cache changed", ref checks);
                     ui.ApplyAnchoredTargetCaption(Vector2.zero, centered);
-                    ok(label.text == detail && label.RenderedText == rendered, "copy changed", ref checks);
-                    ok(ui.DevelopmentTargetAnchoredContract, "anchor changed", ref checks);
+                    Check(label.text == detail && label.RenderedText == rendered, "copy changed", ref checks);
+                    Check(ui.DevelopmentTargetAnchoredContract, "anchor changed", ref checks);
                     using (var generator = new TextGenerator())
                     {
-                        ok(generator.Populate(rendered, label.GetGenerationSettings(label.rectTransform.sizeDelta)) && generator.characterCountVisible == rendered.Length, "incomplete glyphs", ref checks);
+                        Check(generator.Populate(rendered, label.GetGenerationSettings(label.rectTransform.sizeDelta)) && generator.characterCountVisible == rendered.Length, "incomplete glyphs", ref checks);
                         // A wrapped caption must be exactly two lines, at least 14 screen pixels
                         // tall and at most 340 units wide; with scale 0.5, font 28 gives 14
                         // pixels.
-                        ok(!ui.DevelopmentTargetWrappedApplied || (generator.lineCount == 2 && label.fontSize * scale >= 14f && label.rectTransform.sizeDelta.x <= 340f), "wrapped readability or width", ref checks);
+                        Check(!ui.DevelopmentTargetWrappedApplied || (generator.lineCount == 2 && label.fontSize * scale >= 14f && label.rectTransform.sizeDelta.x <= 340f), "wrapped readability or width", ref checks);
                     }
                     if (ui.DevelopmentTargetWrappedApplied)
                     {
                         wrappedChecks++;
                         float reservedTop = label.rectTransform.anchoredPosition.y + label.rectTransform.sizeDelta.y * 0.5f;
-                        ok(reservedTop > exactSize.y * 0.5f, "no new band", ref checks);
+                        Check(reservedTop > exactSize.y * 0.5f, "no new band", ref checks);
                         // The obstacle starts just above the single-line half height and reaches
                         // the wrapped top, so it blocks only the extra band the wrap would need.
                         ui.targetLabelObstacles.Add(new Rect(-400f, exactSize.y * 0.5f + 0.1f, 800f, reservedTop));
@@ -291,7 +292,7 @@ namespace Bririno.Ascent
                         ui.developmentTargetSingleLineFixture = false;
                         ui.MeasureAnchoredTargetCaption();
                         ui.ApplyAnchoredTargetCaption(Vector2.zero, centered);
-                        ok(!ui.DevelopmentTargetWrappedApplied && label.fontSize == originalFont && label.rectTransform.sizeDelta == originalSize && label.rectTransform.anchoredPosition == originalPosition, "current subtitle ignored", ref checks);
+                        Check(!ui.DevelopmentTargetWrappedApplied && label.fontSize == originalFont && label.rectTransform.sizeDelta == originalSize && label.rectTransform.anchoredPosition == originalPosition, "current subtitle ignored", ref checks);
                         ui.targetLabelObstacles.Clear();
                         reservation.gameObject.SetActive(true);
                         reservation.anchoredPosition = Vector2.zero;
@@ -299,15 +300,15 @@ namespace Bririno.Ascent
                         ui.ApplyAnchoredTargetCaption(Vector2.zero, centered);
                         // An active companion status background must push the caption back to its
                         // exact single-line size, at font 17 and centred.
-                        ok(label.fontSize == 17 && label.rectTransform.sizeDelta == exactSize && label.rectTransform.anchoredPosition == Vector2.zero, "status exact fallback", ref checks);
+                        Check(label.fontSize == 17 && label.rectTransform.sizeDelta == exactSize && label.rectTransform.anchoredPosition == Vector2.zero, "status exact fallback", ref checks);
                         ui.companionLabelBackgrounds.Clear();
                         ui.edgeGuidanceHud.Add(reservation);
                         ui.ApplyAnchoredTargetCaption(Vector2.zero, centered);
-                        ok(!ui.DevelopmentTargetWrappedApplied && label.fontSize == 17, "guidance ignored", ref checks);
+                        Check(!ui.DevelopmentTargetWrappedApplied && label.fontSize == 17, "guidance ignored", ref checks);
                         ui.edgeGuidanceHud.Clear();
                         ui.reviveDirectionHud = reservation;
                         ui.ApplyAnchoredTargetCaption(Vector2.zero, centered);
-                        ok(!ui.DevelopmentTargetWrappedApplied && label.fontSize == 17, "rescue ignored", ref checks);
+                        Check(!ui.DevelopmentTargetWrappedApplied && label.fontSize == 17, "rescue ignored", ref checks);
                         ui.reviveDirectionHud = null;
                         reservation.gameObject.SetActive(false);
                     }
@@ -315,19 +316,19 @@ namespace Bririno.Ascent
                     // single-line layout.
                     ui.targetLabelObstacles.Add(new Rect(-10000f, -10000f, 20000f, 20000f));
                     ui.ApplyAnchoredTargetCaption(Vector2.zero, centered);
-                    ok(label.fontSize == 17 && label.rectTransform.sizeDelta == exactSize && label.rectTransform.anchoredPosition == Vector2.zero, "blocked exact fallback", ref checks);
+                    Check(label.fontSize == 17 && label.rectTransform.sizeDelta == exactSize && label.rectTransform.anchoredPosition == Vector2.zero, "blocked exact fallback", ref checks);
                     ui.targetLabelObstacles.Clear();
                     // A caption anchored near the corner keeps its requested position and font
                     // size.
                     ui.ApplyAnchoredTargetCaption(new Vector2(950f, 530f), centered);
-                    ok(label.fontSize == 17 && label.rectTransform.anchoredPosition == new Vector2(950f, 530f), "edge moved", ref checks);
+                    Check(label.fontSize == 17 && label.rectTransform.anchoredPosition == new Vector2(950f, 530f), "edge moved", ref checks);
                 }
                 // 500 W characters cannot fit in two lines, so the wrap must be refused.
                 label.text = new string('W', 500);
                 frozen.GetComponent<Canvas>().scaleFactor = 0.5f;
                 ui.MeasureAnchoredTargetCaption();
-                ok(!ui.targetCaptionWrappedValid, "more than two lines accepted", ref checks);
-                ok(wrappedChecks > 0, "no wrapped positive controls", ref checks);
+                Check(!ui.targetCaptionWrappedValid, "more than two lines accepted", ref checks);
+                Check(wrappedChecks > 0, "no wrapped positive controls", ref checks);
                 Debug.Log($"[WrappedTargetCaptionControls] cases={cases} checks={checks} wrapped={wrappedChecks} passed=True originalSingleLinePreserved=True maxLines=2 minimumPixels=14 currentReservations=True exactFallback=True cachedMeasurement=True nativeFontLayout=True frozenUi=True actualCombat=False glyphPixels=False");
                 int scaleChecks = 0;
                 GameLocalization.Select(GameLanguage.English, false);
@@ -341,11 +342,11 @@ namespace Bririno.Ascent
                     frozen.GetComponent<Canvas>().scaleFactor = boundaryScale;
                     int before = ui.DevelopmentTargetCaptionMeasurements;
                     ui.MeasureAnchoredTargetCaption();
-                    ok(ui.targetCaptionMeasuredDesired == 28 && ui.DevelopmentTargetCaptionMeasurements == before + 1, ref scaleChecks);
-                    ok(ui.targetCaptionWrappedValid == boundaryScale >= 0.5f, ref scaleChecks);
+                    Check(ui.targetCaptionMeasuredDesired == 28 && ui.DevelopmentTargetCaptionMeasurements == before + 1, ref scaleChecks);
+                    Check(ui.targetCaptionWrappedValid == boundaryScale >= 0.5f, ref scaleChecks);
                     ui.targetLabelObstacles.Clear();
                     ui.ApplyAnchoredTargetCaption(Vector2.zero, centered);
-                    ok(ui.DevelopmentTargetWrappedApplied == boundaryScale >= 0.5f, ref scaleChecks);
+                    Check(ui.DevelopmentTargetWrappedApplied == boundaryScale >= 0.5f, ref scaleChecks);
                 }
                 Debug.Log($"[WrappedTargetCaptionScaleControls] cases=3 checks={scaleChecks} passed=True fixedFontCeiling=28 thresholdPixels=14 scaleCacheRefreshed=True currentScaleRechecked=True frozenUi=True actualCombat=False");
                 return checks + scaleChecks;

@@ -171,6 +171,29 @@ namespace Bririno.Ascent
             }
         }
 
+        /// <summary>
+        /// The medium and long captions the target label shows in play, built from the same copy
+        /// helpers the target label uses.
+        /// </summary>
+        private static System.Collections.Generic.IEnumerable<string> DevelopmentTargetDetailCopy()
+        {
+            yield return CombatHudText.TargetOutsideRange;
+            yield return CombatHudText.TargetRiftMark(3.5f);
+            yield return TargetExposureCopy(2.5f);
+            yield return "보스 표적 · " + CombatHudText.BossName("RIFT WARDEN");
+            yield return "중간 보스 · " + CombatHudText.BossName("MOONWELL CORRUPTOR");
+            yield return CombatHudText.TargetElite(EliteModifier.Bulwark, 0.5f);
+        }
+
+        /// <summary>
+        /// Fixture texts hang directly under the safe root, like the HUD texts they stand in for.
+        /// </summary>
+        private static Text ParentedHudElement(string name, AscentWorldUi ui)
+        {
+            var fixture = new hu { ui = ui };
+            return CreateSafeRootText(name, ref fixture);
+        }
+
         public static int DevelopmentTargetSubtitleOrderChecks()
         {
             GameObject host = new GameObject("Current subtitle reservation fixture",

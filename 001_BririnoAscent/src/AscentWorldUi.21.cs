@@ -14,6 +14,15 @@ namespace Bririno.Ascent
         /// actors and target/subtitle captions at each display scale. Returns the
         /// number of passed checks.
         /// </summary>
+        private static void DevelopmentExpect(bool valid, ref int checks)
+        {
+            checks++;
+            if (!valid) throw new InvalidOperationException("Main route integration UI mismatch");
+        }
+
+        private static void DevelopmentExpectResourceValue(bool valid, ref int checks)
+            => DevelopmentExpect(valid, ref checks);
+
         public static int DevelopmentCompanionMainRouteChecks()
         {
             // The canvas root owns every panel, label and route layer created below, so the single
@@ -325,13 +334,13 @@ namespace Bririno.Ascent
                         ref guardChecks);
                     // A reservation over the origin clears the route, just as a HUD blocker does.
                     ui.CompleteCompanionRoutes(locator);
-                    DevelopmentExpect(DevelopmentMainRouteIsCleared(leader),
+                    DevelopmentExpect(IsRouteHidden(leader),
                         ref guardChecks);
                     DevelopmentExpect(DevelopmentMainRouteIsGuaranteed(leader),
                         ref guardChecks);
                     reservationBadge.anchoredPosition = leader.RouteEnd;
                     ui.CompleteCompanionRoutes(locator);
-                    DevelopmentExpect(DevelopmentMainRouteIsCleared(leader),
+                    DevelopmentExpect(IsRouteHidden(leader),
                         ref guardChecks);
                     reservationBadge.localRotation = Quaternion.identity;
                     // An 8 x 8 badge at x = -30 blocks only the left detour at -48, so the route
@@ -383,7 +392,7 @@ namespace Bririno.Ascent
                             ui.safeRoot),
                         ref guardChecks);
                     ui.CompleteCompanionRoutes(locator);
-                    DevelopmentExpect(DevelopmentMainRouteIsCleared(leader),
+                    DevelopmentExpect(IsRouteHidden(leader),
                         ref guardChecks);
                     reservationOutline.gameObject.SetActive(false);
                     ui.CompleteCompanionRoutes(locator);
@@ -395,7 +404,7 @@ namespace Bririno.Ascent
                     // another completion pass. The next line re-enables it for the following
                     // scale.
                     locator.DevelopmentDisableRouteFixture();
-                    DevelopmentExpect(DevelopmentMainRouteIsCleared(leader),
+                    DevelopmentExpect(IsRouteHidden(leader),
                         ref guardChecks);
                     locator.enabled = true;
                     ui.CompleteCompanionRoutes(locator);
@@ -419,7 +428,7 @@ namespace Bririno.Ascent
                         ui.safeRoot),
                     ref guardChecks);
                 ui.CompleteCompanionRoutes(locator);
-                DevelopmentExpect(DevelopmentMainRouteIsCleared(leader),
+                DevelopmentExpect(IsRouteHidden(leader),
                     ref guardChecks);
                 locator.DevelopmentCompleteRouteFixtureFrame();
                 reservationRoot.gameObject.SetActive(false);
@@ -495,7 +504,7 @@ namespace Bririno.Ascent
                 // Without the first label, the second route is free to take its left detour at 20
                 // - 48 = -28, while still reusing its original segment roots.
                 bool updateClearsOwnWithoutSecond =
-                    DevelopmentMainRouteIsCleared(leader)
+                    IsRouteHidden(leader)
                     && secondLeader.RouteVisibleFrame == Time.frameCount
                     && secondLeader.RouteFirst.x == -28f;
                 DevelopmentExpect(updateClearsOwnWithoutSecond, ref guardChecks);
@@ -521,8 +530,8 @@ namespace Bririno.Ascent
                     ref guardChecks);
                 ui.HideCompanionRoutes();
                 DevelopmentExpect(
-                    DevelopmentMainRouteIsCleared(leader)
-                    && DevelopmentMainRouteIsCleared(secondLeader),
+                    IsRouteHidden(leader)
+                    && IsRouteHidden(secondLeader),
                     ref guardChecks);
                 Debug.Log(string.Format(
                     CultureInfo.InvariantCulture,
@@ -641,7 +650,7 @@ namespace Bririno.Ascent
                     0.5f,
                     ref checks);
                 ui.CompleteCompanionRoutes(locator);
-                DevelopmentExpect(DevelopmentMainRouteIsCleared(leader),
+                DevelopmentExpect(IsRouteHidden(leader),
                     ref continuityChecks);
                 DevelopmentExpect(
                     leader.RouteCandidate == -1
@@ -724,7 +733,7 @@ namespace Bririno.Ascent
                 leader.Root.gameObject.SetActive(true);
                 ui.CompleteCompanionRoutes(locator);
                 DevelopmentExpect(
-                    DevelopmentMainRouteIsCleared(leader)
+                    IsRouteHidden(leader)
                     && leader.RouteCandidate == -1,
                     ref continuityChecks);
                 leader.Root.gameObject.SetActive(false);
@@ -741,7 +750,7 @@ namespace Bririno.Ascent
                 label.gameObject.SetActive(false);
                 ui.CompleteCompanionRoutes(locator);
                 DevelopmentExpect(
-                    DevelopmentMainRouteIsCleared(leader)
+                    IsRouteHidden(leader)
                     && leader.RouteCandidate == -1,
                     ref continuityChecks);
                 label.gameObject.SetActive(true);
@@ -757,7 +766,7 @@ namespace Bririno.Ascent
                     ref checks);
                 locator.DevelopmentDisableRouteFixture();
                 DevelopmentExpect(
-                    DevelopmentMainRouteIsCleared(leader)
+                    IsRouteHidden(leader)
                     && leader.RouteCandidate == -1,
                     ref continuityChecks);
                 locator.enabled = true;
@@ -824,7 +833,7 @@ namespace Bririno.Ascent
                 DevelopmentExpect(continuityHistoryUnchanged, ref continuityChecks);
                 ui.HideCompanionRoutes();
                 DevelopmentExpect(
-                    DevelopmentMainRouteIsCleared(leader)
+                    IsRouteHidden(leader)
                     && leader.RouteCandidate == -1
                     && DevelopmentMainRouteIsGuaranteed(leader),
                     ref continuityChecks);
@@ -893,14 +902,14 @@ namespace Bririno.Ascent
                         Canvas.ForceUpdateCanvases();
                         ui.CompleteCompanionRoutes(locator);
                         DevelopmentExpect(
-                            DevelopmentMainRouteIsCleared(leader)
+                            IsRouteHidden(leader)
                             && DevelopmentMainRouteIsGuaranteed(leader),
                             ref textChecks);
                         text.rectTransform.anchoredPosition = leader.RouteEnd;
                         Canvas.ForceUpdateCanvases();
                         ui.CompleteCompanionRoutes(locator);
                         DevelopmentExpect(
-                            DevelopmentMainRouteIsCleared(leader)
+                            IsRouteHidden(leader)
                             && DevelopmentMainRouteIsGuaranteed(leader),
                             ref textChecks);
                         // A centered caption must leave a live detour without changing either
@@ -955,6 +964,54 @@ namespace Bririno.Ascent
                 checks += DevelopmentCompanionRouteGeometryChecks();
                 return checks + guardChecks + continuityChecks
                      + DevelopmentTargetSubtitleOrderChecks();
+                // A guaranteed route never shows the straight root beside it: either every segment
+                // is hidden, or the three shown segments run origin, first, second and end.
+                bool DevelopmentMainRouteIsGuaranteed(CompanionStatusLeader item)
+                {
+                    if (item.Root.gameObject.activeSelf) return false;
+                    if (item.RouteSegments == null || item.RouteVisibleFrame != Time.frameCount)
+                        return item.RouteSegments == null || Array.TrueForAll(item.RouteSegments,
+                            segment => !segment.Root.gameObject.activeSelf);
+                    Vector2[] points = { item.RouteOrigin, item.RouteFirst, item.RouteSecond, item.RouteEnd };
+                    for (int index = 0; index < 3; index++)
+                    {
+                        RectTransform shadow = item.RouteSegments[index].Root;
+                        Vector2 left = ui.safeRoot.InverseTransformPoint(
+                            shadow.TransformPoint(new Vector2(-shadow.rect.width * .5f, 0f)));
+                        Vector2 right = ui.safeRoot.InverseTransformPoint(
+                            shadow.TransformPoint(new Vector2(shadow.rect.width * .5f, 0f)));
+                        if (!shadow.gameObject.activeSelf
+                            || Vector2.Distance(left, points[index]) >= 0.05f
+                            || Vector2.Distance(right, points[index + 1]) >= 0.05f) return false;
+                    }
+                    return true;
+                }
+                // A fresh search shows the first candidate, never a retained one.
+                static bool DevelopmentMainRouteFirstVisible(CompanionStatusLeader item)
+                    => item.RouteVisibleFrame == Time.frameCount && item.RouteCandidate == 0
+                        && !item.RouteRetained;
+                static bool DevelopmentUsesLiveMainRouteDetour(CompanionStatusLeader segment)
+                    => segment.Wanted && segment.Root.gameObject.activeInHierarchy;
+                bool DevelopmentCompanionGuardClear(Rect bounds)
+                    => locator.CompanionRouteReservationClear(bounds, ui.safeRoot)
+                        && ui.CompanionLeaderClear(bounds);
+                // Stamps a selection as if an earlier pass had chosen it: the candidate, how many
+                // frames ago it and its segments were taken, the owner (the route owner when null)
+                // and the scale. The locator fixture frame is completed for the next pass.
+                void DevelopmentForceSelectedRoute(ProtectedCharacterLocatorHud cues, int candidate,
+                    int age, Transform owner, float scale, ref int count)
+                {
+                    leader.RouteCandidate = candidate;
+                    leader.RouteSelectionFrame = Time.frameCount - age;
+                    leader.RouteSelectionOwner = owner != null ? owner : leader.RouteOwner;
+                    leader.RouteSelectionScale = scale;
+                    if (leader.RouteSegments != null)
+                        foreach (CompanionStatusLeader segment in leader.RouteSegments)
+                            segment.RouteSegmentSnapshotFrame = Time.frameCount - age;
+                    cues.DevelopmentCompleteRouteFixtureFrame();
+                    DevelopmentExpect(leader.RouteCandidate == candidate
+                        && leader.RouteSelectionFrame == Time.frameCount - age, ref count);
+                }
             }
             finally
             {

@@ -45,6 +45,18 @@ namespace Bririno.Ascent
             return checks;
         }
 
+        /// <summary>
+        /// Runs one value-context comparison and carries its case and check counts back.
+        /// </summary>
+        private static void Check(Vector2 origin, Vector2 end, float padding, float scale, int preferred,
+            Func<Rect, bool> predicate, ref int checks, ref int cases)
+        {
+            hx comparison = new hx { checks = checks, cases = cases };
+            CompareRouteValueContext(origin, end, padding, scale, preferred, predicate, ref comparison);
+            checks = comparison.checks;
+            cases = comparison.cases;
+        }
+
         // Development-only route-geometry control: prepared values are compared with the retained
         // original segment formulas and the same ordered delegate search on representative inputs.
         public static int DevelopmentCompanionRouteGeometryChecks()
@@ -113,8 +125,8 @@ namespace Bririno.Ascent
                     out int pSimpleAttempts, out int pSimpleBit, out CompanionRouteGeometryObservation pSimpleCpu,
                     margin, true);
                 Check(pSimple == original, ref checks);
-                Check(FloatBitsEqual(psv, ov), ref checks);
-                Check(FloatBitsEqual(pss, os), ref checks);
+                Check(VectorBitsEqual(psv, ov), ref checks);
+                Check(VectorBitsEqual(pss, os), ref checks);
                 Check(pSimpleAttempts == oAttempts, ref checks);
                 Check(pSimpleBit == oBit, ref checks);
                 Check(simple.Queries.Count == originalQueries.Count, ref checks);
@@ -131,6 +143,23 @@ namespace Bririno.Ascent
             Check(cases == 90 && boundsCompared == 2160 && searches == 1584, ref checks);
             Debug.Log(string.Format("[CompanionRouteGeometryControls] cases={0} boundsCompared={1} searches={2} checks={3} passed=True originalBoundsBitsCompared=True originalDelegateSearch=True querySequenceExact=True signedZeroAndOverflow=True maxCandidates=8 perSearch=True afterEndpoints=True reservationsCached=False geometryAcrossFrames=False endpointsUnchanged=True actualCombat=False performanceBenchmark=False", cases, boundsCompared, searches, checks));
             return checks;
+            // Each mode answers from the rectangle or from its place in the query order, so both
+            // searches must ask the same rectangles in the same order to agree.
+            static bool Observe(Rect rectangle, int mode, ref int query)
+            {
+                query++;
+                switch (mode)
+                {
+                    case 0: return true;
+                    case 1: return query != 1;
+                    case 2: return query != 2;
+                    case 3: return query > 4;
+                    case 4: return query % 3 != 0;
+                    case 5: return rectangle.center.x >= 0f;
+                    case 6: return rectangle.height < 100f;
+                    default: return false;
+                }
+            }
         }
 
         // Development-only own-panel guard: the prepared outline test must match the anchored
@@ -268,6 +297,8 @@ namespace Bririno.Ascent
                 ui.safeRoot.sizeDelta = new Vector2(500f, 400f);
                 // The target and subtitle labels sit at x = -90 and x = +90, so the probe sweep
                 // from -150 to 150 crosses both of them.
+                ij texts = new ij { ui = ui };
+                Text ParentedInactiveText(string name, Vector2 point) => CreateRouteText(name, point, ref texts);
                 ui.targetLabel = ParentedInactiveText("Target", new Vector2(-90f,0f));
                 ui.audioSubtitle = ParentedInactiveText("Subtitle", new Vector2(90f,0f));
                 ui.announcement = ParentedInactiveText("Inactive announcement", Vector2.zero);
@@ -331,6 +362,23 @@ namespace Bririno.Ascent
                 ui.enabled = false;
                 ui.overlayRoot = ui.safeRoot = parent.GetComponent<RectTransform>();
                 ui.safeRoot.sizeDelta = new Vector2(500f, 400f);
+                Text ParentedNonGeometricInactiveText(string name)
+                {
+                    Text text = new GameObject(name, typeof(RectTransform), typeof(Text)).GetComponent<Text>();
+                    text.transform.SetParent(ui.safeRoot, false);
+                    text.rectTransform.sizeDelta = Vector2.zero;
+                    text.gameObject.SetActive(false);
+                    return text;
+                }
+                RectTransform InactiveRotatedRectangle(string name, Vector2 point)
+                {
+                    RectTransform rect = new GameObject(name, typeof(RectTransform)).GetComponent<RectTransform>();
+                    rect.SetParent(ui.safeRoot, false);
+                    rect.sizeDelta = new Vector2(40f, 30f);
+                    rect.anchoredPosition = point;
+                    rect.gameObject.SetActive(false);
+                    return rect;
+                }
                 // These text labels have no geometry, so only the guide and local hero rectangles
                 // decide the tail checks.
                 ui.targetLabel = ParentedNonGeometricInactiveText("Target");

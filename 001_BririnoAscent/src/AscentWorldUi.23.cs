@@ -414,6 +414,19 @@ namespace Bririno.Ascent
             return true;
         }
 
+        /// <summary>
+        /// A warning text reads against a frame: its own dark outline, or an active panel behind
+        /// it.
+        /// </summary>
+        private static bool VisibleBackgroundFrame(Text text)
+        {
+            if (text == null || !text.gameObject.activeInHierarchy) return false;
+            Outline outline = text.GetComponent<Outline>();
+            if (outline != null && outline.enabled && outline.effectColor.a >= .9f) return true;
+            Image panel = text.transform.parent != null ? text.transform.parent.GetComponent<Image>() : null;
+            return panel != null && panel.isActiveAndEnabled && panel.color.a >= .9f;
+        }
+
         public bool DevelopmentBossStateReady(EnemyAgent boss, bool exposed, string poise, bool warning)
         {
             // The panel must target this boss, and the exposed and telegraph flags must agree with

@@ -351,6 +351,24 @@ namespace Bririno.Ascent
                 ? canonicalText == string.Format("! {0} // {1:0}%", "바닥 위험 중첩 · 회전 공격도 회피", progress * 100f)
                 : DevelopmentLiveSweepWarningMatches(canonicalText, progress, arrived, insideSweep);
 
+        private static void RequireSweepContextCheck(bool valid, ref int checks)
+        {
+            checks++;
+            if (!valid) throw new InvalidOperationException("Sweep context oracle accepted an incorrect control.");
+        }
+
+        /// <summary>
+        /// The text's submitted mesh must exist, hold vertices and, for localized text, belong to
+        /// the current copy.
+        /// </summary>
+        private static bool HasCurrentMesh(Text text)
+        {
+            if (text == null || !text.gameObject.activeInHierarchy) return false;
+            Mesh mesh = text.canvasRenderer.GetMesh();
+            return mesh != null && mesh.vertexCount > 0
+                && (!(text is LocalizedUiText localized) || localized.DevelopmentMeshCanonical == text.text);
+        }
+
         public static int DevelopmentSweepContextWarningOracleChecks()
         {
             int checks = 0;

@@ -331,7 +331,7 @@ public sealed partial class AscentWorldUi : MonoBehaviour
                     !TryHudRect(hud, out Rect source, 0f) ||
                     !TryHudRect(notice, out Rect recovery, 0f) ||
                     !source.Overlaps(recovery,
-                        allowInclusion: false)) return;
+                        allowInverse: false)) return;
                 // This moves the notice down by the overlap plus 16. The notice's top then sits 16
                 // units below the panel's bottom.
                 notice.anchoredPosition -= new Vector2(
@@ -410,7 +410,7 @@ public sealed partial class AscentWorldUi : MonoBehaviour
         void CountRect(RectTransform area)
         {
             if (area == null || ReferenceEquals(area, root) || !area.gameObject.activeInHierarchy) return;
-            if (rect.Overlaps(area.rect, allowInclusion: false)) count++;
+            if (rect.Overlaps(area.rect, allowInverse: false)) count++;
         }
         CountRect(bossPanel);
         CountRect(objectivePanel);
@@ -454,7 +454,7 @@ public sealed partial class AscentWorldUi : MonoBehaviour
         Rect currentRect = new(current - halfSize, size);
         if (trace)
             foreach (Rect occupied in edgeGuidanceOccupied)
-                if (currentRect.Overlaps(occupied, allowInclusion: false))
+                if (currentRect.Overlaps(occupied, allowInverse: false))
                     currentOverlaps++;
         string traceLane = "local";
         int traceLayer = -1;
@@ -497,7 +497,7 @@ public sealed partial class AscentWorldUi : MonoBehaviour
                 Rect rect = new(candidate - halfSize, size);
                 int overlaps = 0;
                 foreach (Rect occupied in edgeGuidanceOccupied)
-                    if (rect.Overlaps(occupied, allowInclusion: false)) overlaps++;
+                    if (rect.Overlaps(occupied, allowInverse: false)) overlaps++;
                 if (overlaps < bestOverlaps)
                 {
                     bestOverlaps = overlaps;
@@ -534,7 +534,7 @@ public sealed partial class AscentWorldUi : MonoBehaviour
             {
                 Rect slotRect = new(slot - halfSize, size);
                 foreach (Rect occupied in edgeGuidanceOccupied)
-                    if (slotRect.Overlaps(occupied, allowInclusion: false)) return;
+                    if (slotRect.Overlaps(occupied, allowInverse: false)) return;
                 float distance = (slot - desired).sqrMagnitude;
                 if (distance >= nearest) return;
                 nearest = distance;
@@ -586,7 +586,7 @@ public sealed partial class AscentWorldUi : MonoBehaviour
             candidate.y < min.y || candidate.y > max.y) return false;
         Rect rect = new(candidate - size * 0.5f, size);
         foreach (Rect area in occupied)
-            if (rect.Overlaps(area, allowInclusion: false)) return false;
+            if (rect.Overlaps(area, allowInverse: false)) return false;
         return true;
     }
     public bool DevelopmentPartyCommandHidden =>

@@ -4,9 +4,7 @@ using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using static AscentCombatCanon;
-using static CombatHudText;
-using static XpJuice;
+using static Bririno.Ascent.CombatHudText;
 
 namespace Bririno.Ascent
 {

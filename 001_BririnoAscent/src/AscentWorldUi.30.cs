@@ -188,42 +188,42 @@ namespace Bririno.Ascent
         {
             // When a preserve flag is off, every candidate passes without a clearance test. Only
             // rejections increment the counter.
-            if (!request.preserveTextEndpoints || CompanionEndpointTextClear(candidate, ref endpoint)) return true;
+            if (!request.preserveTextEndpoints || EndpointClearOfTargetAndSubtitle(candidate, ref endpoint)) return true;
             request.textEndpointRejected++; return false;
         }
         bool AcceptCompanionFixedCandidate(Vector2 candidate, ref CompanionEndpointCandidate endpoint, ref CompanionEndpointGuardRequest request)
         {
-            if (!request.preserveFixedEndpoints || CompanionEndpointFixedClear(candidate, ref endpoint)) return true;
+            if (!request.preserveFixedEndpoints || EndpointClearOfFixedHud(candidate, ref endpoint)) return true;
             request.fixedEndpointRejected++; return false;
         }
         bool AcceptCompanionGuideCandidate(Vector2 candidate, ref CompanionEndpointCandidate endpoint, ref CompanionEndpointGuardRequest request)
         {
-            if (!request.preserveGuideEndpoints || CompanionEndpointGuideClear(candidate, ref endpoint)) return true;
+            if (!request.preserveGuideEndpoints || EndpointClearOfGuide(candidate, ref endpoint)) return true;
             request.guideEndpointRejected++; return false;
         }
         bool AcceptCompanionHealthBarCandidate(Vector2 candidate, ref CompanionEndpointCandidate endpoint, ref CompanionEndpointGuardRequest request)
         {
-            if (!request.preserveHealthBarEndpoints || CompanionEndpointHealthBarClear(candidate, ref endpoint)) return true;
+            if (!request.preserveHealthBarEndpoints || EndpointClearOfHealthBars(candidate, ref endpoint)) return true;
             request.healthBarEndpointRejected++; return false;
         }
         bool AcceptCompanionFreshTextCandidate(Vector2 candidate, ref CompanionEndpointCandidate endpoint, ref CompanionFreshGuardRequest request)
         {
-            if (!request.preserveFreshTextEndpoints || CompanionEndpointTextClear(candidate, ref endpoint)) return true;
+            if (!request.preserveFreshTextEndpoints || EndpointClearOfTargetAndSubtitle(candidate, ref endpoint)) return true;
             request.freshTextEndpointRejected++; return false;
         }
         bool AcceptCompanionFreshFixedCandidate(Vector2 candidate, ref CompanionEndpointCandidate endpoint, ref CompanionFreshGuardRequest request)
         {
-            if (!request.preserveFreshFixedEndpoints || CompanionEndpointFixedClear(candidate, ref endpoint)) return true;
+            if (!request.preserveFreshFixedEndpoints || EndpointClearOfFixedHud(candidate, ref endpoint)) return true;
             request.freshFixedEndpointRejected++; return false;
         }
         bool AcceptCompanionFreshGuideCandidate(Vector2 candidate, ref CompanionEndpointCandidate endpoint, ref CompanionFreshGuardRequest request)
         {
-            if (!request.preserveFreshGuideEndpoints || CompanionEndpointGuideClear(candidate, ref endpoint)) return true;
+            if (!request.preserveFreshGuideEndpoints || EndpointClearOfGuide(candidate, ref endpoint)) return true;
             request.freshGuideEndpointRejected++; return false;
         }
         bool AcceptCompanionFreshHealthBarCandidate(Vector2 candidate, ref CompanionEndpointCandidate endpoint, ref CompanionFreshGuardRequest request)
         {
-            if (!request.preserveFreshHealthBarEndpoints || CompanionEndpointHealthBarClear(candidate, ref endpoint)) return true;
+            if (!request.preserveFreshHealthBarEndpoints || EndpointClearOfHealthBars(candidate, ref endpoint)) return true;
             request.freshHealthBarEndpointRejected++; return false;
         }
 
@@ -283,12 +283,12 @@ namespace Bririno.Ascent
             var padded = new Rect(point - search.size * .5f - Vector2.one * 8f, search.size + Vector2.one * 16f);
             // The fixed HUD test takes the 4-unit rect, not the 8-unit one. Swapping them would
             // change which candidates count as blocked.
-            if (CompanionOriginalRectOverlapsFixedHud(candidate, ref search)) blocks |= CompanionCandidateBlocks.FixedHud;
+            if (FixedHudConflictWithTrace(candidate, ref search)) blocks |= CompanionCandidateBlocks.FixedHud;
             if (CompanionSubtitleConflict(search.rescue, padded, search.reserveSubtitle, search.subtitleBounds)) blocks |= CompanionCandidateBlocks.Subtitle;
             if (CompanionSubtitleConflict(search.rescue, padded, search.reserveGuide, search.guideBounds)) blocks |= CompanionCandidateBlocks.Guide;
             // Rescue searches skip target caption and enemy health bar avoidance. Only companions,
             // fixed HUD, subtitle and guide can block a rescue candidate.
-            if (!search.rescue && DetailedTargetAvoidanceEnabled && CompanionRectOverlapsTargetLabels(candidate, ref search)) blocks |= CompanionCandidateBlocks.Target;
+            if (!search.rescue && DetailedTargetAvoidanceEnabled && TargetLabelConflictWithTrace(candidate, ref search)) blocks |= CompanionCandidateBlocks.Target;
             if (!search.rescue && EnemyHealthBarAvoidanceEnabled && OverlapsEnemyHealthBars(candidate, null, 8f)) blocks |= CompanionCandidateBlocks.HealthBar;
             return blocks;
         }
@@ -315,7 +315,7 @@ namespace Bririno.Ascent
             // A hit on the actual fixed rectangles rejects the point before the reserved rect is
             // built. It counts as deferred only for origin snapshot requests that are not also
             // snapshot searches.
-            if (CompanionOriginalRectOverlapsActualFixedRectangles(panel, ref search)) { if (search.originSnapshotRequested && !search.snapshotFixedHud) search.originDeferredCandidates++; return false; }
+            if (PlacedStatusConflictWithTrace(panel, ref search)) { if (search.originSnapshotRequested && !search.snapshotFixedHud) search.originDeferredCandidates++; return false; }
             // The reserved rect carries the 8-unit pad, matching the subtitle and guide padding in
             // EvaluateCompanionCandidate.
             Rect reserved = overlapFixedHud ? search.candidateGeometry.Reserved(point) : new Rect(point - search.size * .5f - Vector2.one * 8f, search.size + Vector2.one * 16f);
@@ -325,11 +325,89 @@ namespace Bririno.Ascent
                 var original = new Rect(point - search.size * .5f - Vector2.one * 8f, search.size + Vector2.one * 16f);
                 if (!DevelopmentRouteBoundsBitsEqual(reserved, original)) search.candidateGeometryMismatches++;
             }
-            return !(CompanionOriginalRectOverlapsFixedHud(panel, ref search)
+            return !(FixedHudConflictWithTrace(panel, ref search)
                 || CompanionSubtitleConflict(search.rescue, reserved, search.reserveSubtitle, search.subtitleBounds)
                 || CompanionSubtitleConflict(search.rescue, reserved, search.reserveGuide, search.guideBounds)
-                || (!search.rescue && DetailedTargetAvoidanceEnabled && CompanionRectOverlapsTargetLabels(panel, ref search))
+                || (!search.rescue && DetailedTargetAvoidanceEnabled && TargetLabelConflictWithTrace(panel, ref search))
                 || (!search.rescue && EnemyHealthBarAvoidanceEnabled && OverlapsEnemyHealthBars(panel, null, 8f)));
+        }
+
+        // Closure records of the development fixtures and of the companion placement search
+        // whose helpers are above. Each holds what its helpers read and write.
+        private struct OriginCheckCount { public int checks; }
+        private struct OriginFineReselectionCheckCount { public int checks; }
+        private struct OriginEdgeCheckCount { public int checks; }
+        private struct OriginFineRejectCount { public int checks; }
+        private struct OriginFineCommitCandidate { public Vector2 half; public Rect reservation; }
+        private struct FirstSafeRouteFixture
+        {
+            public AscentWorldUi ui;
+            public RectTransform safe;
+            public Text label;
+            public CompanionStatusLeader leader;
+            public GameObject actor;
+            public bool enabled;
+        }
+        private struct FirstSafeRouteCase { public Vector2 size; }
+        private struct FirstSafeRouteAttempt { public int checks, cases; public bool failed, allPassed, render; }
+        private struct FirstSafeRouteProbe { public string kind; }
+        private struct FirstSafeRouteLane { public int lane; }
+        private struct FirstSafeRouteTraceContext { public float horizontal; }
+        private struct FirstSafeCheckContext { public int checks; }
+        private struct FreshRefineCheckContext { public int checks; }
+        private struct FreshTextEndpointClearance { public Vector2 size; }
+        private struct FreshTextClearRectangle { public Rect obstacle; }
+        private struct FreshFixedEndpointClearance { public Vector2 size; }
+        private struct FreshFixedClearRectangle { public Vector2 half; public Rect left, right; }
+        private struct FreshDiagonalCornerCheck { public int checks; }
+        private struct FreshGuideEndpointClearance { public Vector2 size; public Rect obstacle; public int checks; }
+        private struct OriginLeaderEndpointContext { public Rect rect; public int checks; }
+        private struct OriginHistoryDecoderProbe { public int checks; }
+        private struct OriginHistoryTrace { public CompanionLaneHistory previous; }
+        private struct ValidCompanionTextGeometry { public string copy; public float unit, safeWidth; }
+        private struct ValidCompanionTextPlacementContext { public Rect available; }
+        private struct BackdropCheckPolicy { public int checks; }
+        private struct TargetLabelObstacleProbe { public Rect rect; }
+        private struct CompanionEndpointGuardRequest
+        {
+            public bool preserveTextEndpoints, preserveFixedEndpoints, preserveGuideEndpoints, preserveHealthBarEndpoints;
+            public int textEndpointRejected, fixedEndpointRejected, guideEndpointRejected, healthBarEndpointRejected;
+        }
+        private struct CompanionFreshGuardRequest
+        {
+            public bool preserveFreshTextEndpoints, preserveFreshFixedEndpoints, preserveFreshGuideEndpoints, preserveFreshHealthBarEndpoints;
+            public int freshTextEndpointRejected, freshFixedEndpointRejected, freshGuideEndpointRejected, freshHealthBarEndpointRejected;
+        }
+        /// <summary>
+        /// The state of one companion status placement that its clearance queries share: the
+        /// label and its geometry, the reservations, the lazily captured snapshots and the trace
+        /// counters, and the history and decision being built.
+        /// </summary>
+        private struct CompanionEndpointCandidate
+        {
+            public Text label;
+            public Transform actor;
+            public Camera camera;
+            public Vector2 size, origin;
+            public Rect bounds;
+            public bool rescue, reserveSubtitle, reserveGuide;
+            public Rect subtitleBounds, guideBounds;
+            public bool snapshotFixedHud, originSnapshotRequested, originSnapshotStarted, freshSnapshotSearch;
+            public CompanionEndpointEnvelopeSnapshot endpointSnapshot;
+            public bool candidateGeometryCaptured;
+            public CompanionCandidateGeometry candidateGeometry;
+            public bool targetCaptured, targetActive;
+            public Rect targetBounds;
+            public int snapshotCornerReads, originDeferredCandidates;
+            public int fixedHudQueries, fixedHudMismatches, legacyCornerReads;
+            public int targetQueries, targetMismatches, targetSnapshotReads, targetLegacyReads;
+            public int placedStatusQueries, placedStatusReads, placedStatusOriginalReads, placedStatusMismatches;
+            public int endpointSnapshotMismatches;
+            public int candidatePanelQueries, candidateReservedQueries, candidateGeometryMismatches;
+            public CompanionLaneHistory current, previous;
+            public bool hasHistory, decisionRequested, placed, remember;
+            public CompanionPlacementDecision decision;
+            public bool mergedFollowCurrentClear, originFollowCurrentClear;
         }
     }
 }

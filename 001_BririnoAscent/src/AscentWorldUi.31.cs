@@ -13,56 +13,56 @@ public sealed partial class AscentWorldUi : MonoBehaviour {
 /// development fixture is on, the original query also runs, but only for comparison. The snapshot
 /// answer is always the one returned, so tracing can change the counters and never the placement.
 /// </summary>
-private bool PlacedStatusConflictWithTrace(Rect candidate, ref li placement) { if (!placement.snapshotFixedHud && !placement.originSnapshotRequested) return CompanionPlacedStatusConflict(candidate, false, out _); bool read = CompanionPlacedStatusConflict(candidate, true, out int reads); if (companionFixedHudSnapshotTrace || developmentOriginSnapshotFixture) { bool original = CompanionPlacedStatusConflict(candidate, false, out int originalReads); placement.placedStatusQueries++; placement.placedStatusReads += reads; placement.placedStatusOriginalReads += originalReads; if (read != original) placement.placedStatusMismatches++; } return read; }
+private bool PlacedStatusConflictWithTrace(Rect candidate, ref CompanionEndpointCandidate placement) { if (!placement.snapshotFixedHud && !placement.originSnapshotRequested) return CompanionPlacedStatusConflict(candidate, false, out _); bool read = CompanionPlacedStatusConflict(candidate, true, out int reads); if (companionFixedHudSnapshotTrace || developmentOriginSnapshotFixture) { bool original = CompanionPlacedStatusConflict(candidate, false, out int originalReads); placement.placedStatusQueries++; placement.placedStatusReads += reads; placement.placedStatusOriginalReads += originalReads; if (read != original) placement.placedStatusMismatches++; } return read; }
 /// <summary>
 /// The fixed HUD snapshot is captured lazily, on the first fixed HUD query after an origin snapshot
 /// is requested. The corner reads spent capturing it are charged to snapshotCornerReads. Later
 /// legacy comparisons are charged to legacyCornerReads, so the two costs stay separate. Until
 /// snapshotFixedHud is set, the live overlap test is used.
 /// </summary>
-private bool FixedHudConflictWithTrace(Rect candidate, ref li placement) { if (!placement.snapshotFixedHud && placement.originSnapshotRequested) { int before = companionFixedHudCornerReads; CaptureCompanionFixedHudSnapshot(); placement.snapshotFixedHud = true; placement.snapshotCornerReads += companionFixedHudCornerReads - before; placement.originSnapshotStarted = true; } if (!placement.snapshotFixedHud) return CompanionLabelOverlapsFixedHud(candidate); bool read = CompanionFixedHudSnapshotOverlaps(candidate); if (companionFixedHudSnapshotTrace || developmentOriginSnapshotFixture) { placement.fixedHudQueries++; int old = companionFixedHudCornerReads; bool original = CompanionLabelOverlapsFixedHud(candidate); placement.legacyCornerReads += companionFixedHudCornerReads - old; if (read != original) placement.fixedHudMismatches++; } return read; }
+private bool FixedHudConflictWithTrace(Rect candidate, ref CompanionEndpointCandidate placement) { if (!placement.snapshotFixedHud && placement.originSnapshotRequested) { int before = companionFixedHudCornerReads; CaptureCompanionFixedHudSnapshot(); placement.snapshotFixedHud = true; placement.snapshotCornerReads += companionFixedHudCornerReads - before; placement.originSnapshotStarted = true; } if (!placement.snapshotFixedHud) return CompanionLabelOverlapsFixedHud(candidate); bool read = CompanionFixedHudSnapshotOverlaps(candidate); if (companionFixedHudSnapshotTrace || developmentOriginSnapshotFixture) { placement.fixedHudQueries++; int old = companionFixedHudCornerReads; bool original = CompanionLabelOverlapsFixedHud(candidate); placement.legacyCornerReads += companionFixedHudCornerReads - old; if (read != original) placement.fixedHudMismatches++; } return read; }
 /// <summary>
 /// The target caption bounds are read once per placement, padded by 8 like the other HUD roots, and
 /// reused for every later candidate. targetCaptured keeps this to a single read even when
 /// targetActive comes back false. Without a fixed HUD snapshot, the live caption test runs every
 /// time.
 /// </summary>
-private bool TargetLabelConflictWithTrace(Rect candidate, ref li placement) { if (!placement.snapshotFixedHud) return OverlapsTargetLabel(candidate); if (!placement.targetCaptured) { int before = companionFixedHudCornerReads; placement.targetActive = TryHudRect(targetLabel?.rectTransform, out placement.targetBounds, 8f); placement.targetCaptured = true; placement.targetSnapshotReads = companionFixedHudCornerReads - before; } bool read = CompanionTargetSnapshotOverlaps(candidate, placement.targetActive, placement.targetBounds); if (companionTargetSnapshotTrace || developmentOriginSnapshotFixture) { placement.targetQueries++; int old = companionFixedHudCornerReads; bool original = OverlapsTargetLabel(candidate); placement.targetLegacyReads += companionFixedHudCornerReads - old; if (read != original) placement.targetMismatches++; } return read; }
+private bool TargetLabelConflictWithTrace(Rect candidate, ref CompanionEndpointCandidate placement) { if (!placement.snapshotFixedHud) return OverlapsTargetLabel(candidate); if (!placement.targetCaptured) { int before = companionFixedHudCornerReads; placement.targetActive = TryHudRect(targetLabel?.rectTransform, out placement.targetBounds, 8f); placement.targetCaptured = true; placement.targetSnapshotReads = companionFixedHudCornerReads - before; } bool read = CompanionTargetSnapshotOverlaps(candidate, placement.targetActive, placement.targetBounds); if (companionTargetSnapshotTrace || developmentOriginSnapshotFixture) { placement.targetQueries++; int old = companionFixedHudCornerReads; bool original = OverlapsTargetLabel(candidate); placement.targetLegacyReads += companionFixedHudCornerReads - old; if (read != original) placement.targetMismatches++; } return read; }
 /// <summary>
 /// With a snapshot, endpoint bounds come from the cached envelope. In trace or fixture mode, a
 /// result differs when presence, from or to is not exactly equal to a fresh computation. Any such
 /// difference adds one mismatch but does not change the returned value.
 /// </summary>
-private bool TryEndpointBoundsWithTrace(Vector2 point, out Rect from, out Rect to, ref li placement) { if (!placement.snapshotFixedHud) return TryCompanionTextEndpointBounds(placement.origin, point, placement.size, EncounterCanvasScale, out from, out to); bool read = placement.endpointSnapshot.Read(placement.origin, point, placement.size, EncounterCanvasScale, out from, out to); if (companionFixedHudSnapshotTrace || developmentOriginSnapshotFixture) { bool original = TryCompanionTextEndpointBounds(placement.origin, point, placement.size, EncounterCanvasScale, out Rect expectedFrom, out Rect expectedTo); if (read != original || !from.Equals(expectedFrom) || !to.Equals(expectedTo)) placement.endpointSnapshotMismatches++; } return read; }
+private bool TryEndpointBoundsWithTrace(Vector2 point, out Rect from, out Rect to, ref CompanionEndpointCandidate placement) { if (!placement.snapshotFixedHud) return TryCompanionTextEndpointBounds(placement.origin, point, placement.size, EncounterCanvasScale, out from, out to); bool read = placement.endpointSnapshot.Read(placement.origin, point, placement.size, EncounterCanvasScale, out from, out to); if (companionFixedHudSnapshotTrace || developmentOriginSnapshotFixture) { bool original = TryCompanionTextEndpointBounds(placement.origin, point, placement.size, EncounterCanvasScale, out Rect expectedFrom, out Rect expectedTo); if (read != original || !from.Equals(expectedFrom) || !to.Equals(expectedTo)) placement.endpointSnapshotMismatches++; } return read; }
 /// <summary>
 /// An endpoint whose bounds cannot be computed counts as clear. Each of the from and to boxes must
 /// avoid the target caption and the reserved subtitle. The &amp;&amp; chain stops at the first
 /// conflict, so trace counters only record the queries that were actually made.
 /// </summary>
-private bool EndpointClearOfTargetAndSubtitle(Vector2 point, ref li placement) { if (!TryEndpointBoundsWithTrace(point, out Rect from, out Rect to, ref placement)) return true; return !TargetLabelConflictWithTrace(from, ref placement) && !TargetLabelConflictWithTrace(to, ref placement) && !CompanionSubtitleConflict(placement.rescue, from, placement.reserveSubtitle, placement.subtitleBounds) && !CompanionSubtitleConflict(placement.rescue, to, placement.reserveSubtitle, placement.subtitleBounds); }
+private bool EndpointClearOfTargetAndSubtitle(Vector2 point, ref CompanionEndpointCandidate placement) { if (!TryEndpointBoundsWithTrace(point, out Rect from, out Rect to, ref placement)) return true; return !TargetLabelConflictWithTrace(from, ref placement) && !TargetLabelConflictWithTrace(to, ref placement) && !CompanionSubtitleConflict(placement.rescue, from, placement.reserveSubtitle, placement.subtitleBounds) && !CompanionSubtitleConflict(placement.rescue, to, placement.reserveSubtitle, placement.subtitleBounds); }
 /// <summary>
 /// This has the same shape as the target check, but it tests the endpoint boxes against the fixed
 /// HUD through the snapshot-aware query. Missing endpoint bounds count as clear.
 /// </summary>
-private bool EndpointClearOfFixedHud(Vector2 point, ref li placement) { if (!TryEndpointBoundsWithTrace(point, out Rect from, out Rect to, ref placement)) return true; return !FixedHudConflictWithTrace(from, ref placement) && !FixedHudConflictWithTrace(to, ref placement); }
+private bool EndpointClearOfFixedHud(Vector2 point, ref CompanionEndpointCandidate placement) { if (!TryEndpointBoundsWithTrace(point, out Rect from, out Rect to, ref placement)) return true; return !FixedHudConflictWithTrace(from, ref placement) && !FixedHudConflictWithTrace(to, ref placement); }
 /// <summary>
 /// This reuses the subtitle conflict test with the guide reservation and guide bounds instead of
 /// the subtitle ones.
 /// </summary>
-private bool EndpointClearOfGuide(Vector2 point, ref li placement) { if (!TryEndpointBoundsWithTrace(point, out Rect from, out Rect to, ref placement)) return true; return !CompanionSubtitleConflict(placement.rescue, from, placement.reserveGuide, placement.guideBounds) && !CompanionSubtitleConflict(placement.rescue, to, placement.reserveGuide, placement.guideBounds); }
+private bool EndpointClearOfGuide(Vector2 point, ref CompanionEndpointCandidate placement) { if (!TryEndpointBoundsWithTrace(point, out Rect from, out Rect to, ref placement)) return true; return !CompanionSubtitleConflict(placement.rescue, from, placement.reserveGuide, placement.guideBounds) && !CompanionSubtitleConflict(placement.rescue, to, placement.reserveGuide, placement.guideBounds); }
 /// <summary>
 /// Health bars are tested live with padding 8 and no excluded bar, so no snapshot or trace counter
 /// is involved.
 /// </summary>
-private bool EndpointClearOfHealthBars(Vector2 point, ref li placement) { if (!TryEndpointBoundsWithTrace(point, out Rect from, out Rect to, ref placement)) return true; return !OverlapsEnemyHealthBars(from, null, 8f) && !OverlapsEnemyHealthBars(to, null, 8f); }
+private bool EndpointClearOfHealthBars(Vector2 point, ref CompanionEndpointCandidate placement) { if (!TryEndpointBoundsWithTrace(point, out Rect from, out Rect to, ref placement)) return true; return !OverlapsEnemyHealthBars(from, null, 8f) && !OverlapsEnemyHealthBars(to, null, 8f); }
 /// <summary>
 /// These clear flags are recomputed while logging. When a snapshot is active, the trace counters on
 /// the placement can move because of the log call itself. The fixed flags such as
 /// originalHealthBarPadding=8 are constant text, not measured values.
 /// </summary>
-private void LogHealthBarEndpointTrace(Vector2 baseline, Vector2 selected, int rejected, bool fresh, int lane, ref li placement) => Debug.Log($"[CompanionHealthBarEndpointTrace] frame={Time.frameCount} actor={placement.actor.GetInstanceID()} slot={placement.label.GetInstanceID()} rejected={rejected} baseline={baseline:R} selected={selected:R} baselineClear={EndpointClearOfHealthBars(baseline, ref placement)} selectedClear={EndpointClearOfHealthBars(selected, ref placement)} statusClear={fsf(selected, ref placement)} scale={EncounterCanvasScale:R} freshSelection={fresh} historyBreak={placement.decision.HistoryBreak} lane={lane} healthBarCount={enemyHealthBarBounds.Count} overlayActive={overlayRoot != null && overlayRoot.gameObject.activeInHierarchy} avoidanceEnabled={EnemyHealthBarAvoidanceEnabled} originalHealthBarPadding=8 nearPanelAllowed=True originalCandidates=True originalBudgets=True firstClearPriority=True retentionUnchanged=True reservationsChanged=False endpointsUnchanged=True originGuardChanged=False smoothing=False combatSafetyCertified=False");
-private void LogGuideEndpointTrace(Vector2 baseline, Vector2 selected, int rejected, bool fresh, int lane, ref li placement) => Debug.Log($"[CompanionGuideEndpointTrace] frame={Time.frameCount} actor={placement.actor.GetInstanceID()} slot={placement.label.GetInstanceID()} rejected={rejected} baseline={baseline:R} selected={selected:R} baselineClear={EndpointClearOfGuide(baseline, ref placement)} selectedClear={EndpointClearOfGuide(selected, ref placement)} statusClear={fsf(selected, ref placement)} scale={EncounterCanvasScale:R} freshSelection={fresh} historyBreak={placement.decision.HistoryBreak} lane={lane} guideActive={placement.reserveGuide} originalGuidePadding=8 nearPanelAllowed=True originalCandidates=True originalBudgets=True firstClearPriority=True retentionUnchanged=True reservationsChanged=False endpointsUnchanged=True originGuardChanged=False smoothing=False combatSafetyCertified=False");
-private void LogFixedEndpointTrace(Vector2 baseline, Vector2 selected, int rejected, bool fresh, int lane, ref li placement) => Debug.Log($"[CompanionFixedEndpointTrace] frame={Time.frameCount} actor={placement.actor.GetInstanceID()} slot={placement.label.GetInstanceID()} rejected={rejected} baseline={baseline:R} selected={selected:R} baselineClear={EndpointClearOfFixedHud(baseline, ref placement)} selectedClear={EndpointClearOfFixedHud(selected, ref placement)} statusClear={fsf(selected, ref placement)} scale={EncounterCanvasScale:R} freshSelection={fresh} historyBreak={placement.decision.HistoryBreak} lane={lane} nearPanelAllowed=True originalCandidates=True originalBudgets=True firstClearPriority=True retentionUnchanged=True reservationsChanged=False endpointsUnchanged=True originGuardChanged=False smoothing=False combatSafetyCertified=False");
+private void LogHealthBarEndpointTrace(Vector2 baseline, Vector2 selected, int rejected, bool fresh, int lane, ref CompanionEndpointCandidate placement) => Debug.Log($"[CompanionHealthBarEndpointTrace] frame={Time.frameCount} actor={placement.actor.GetInstanceID()} slot={placement.label.GetInstanceID()} rejected={rejected} baseline={baseline:R} selected={selected:R} baselineClear={EndpointClearOfHealthBars(baseline, ref placement)} selectedClear={EndpointClearOfHealthBars(selected, ref placement)} statusClear={CompanionCandidateClear(selected, ref placement)} scale={EncounterCanvasScale:R} freshSelection={fresh} historyBreak={placement.decision.HistoryBreak} lane={lane} healthBarCount={enemyHealthBarBounds.Count} overlayActive={overlayRoot != null && overlayRoot.gameObject.activeInHierarchy} avoidanceEnabled={EnemyHealthBarAvoidanceEnabled} originalHealthBarPadding=8 nearPanelAllowed=True originalCandidates=True originalBudgets=True firstClearPriority=True retentionUnchanged=True reservationsChanged=False endpointsUnchanged=True originGuardChanged=False smoothing=False combatSafetyCertified=False");
+private void LogGuideEndpointTrace(Vector2 baseline, Vector2 selected, int rejected, bool fresh, int lane, ref CompanionEndpointCandidate placement) => Debug.Log($"[CompanionGuideEndpointTrace] frame={Time.frameCount} actor={placement.actor.GetInstanceID()} slot={placement.label.GetInstanceID()} rejected={rejected} baseline={baseline:R} selected={selected:R} baselineClear={EndpointClearOfGuide(baseline, ref placement)} selectedClear={EndpointClearOfGuide(selected, ref placement)} statusClear={CompanionCandidateClear(selected, ref placement)} scale={EncounterCanvasScale:R} freshSelection={fresh} historyBreak={placement.decision.HistoryBreak} lane={lane} guideActive={placement.reserveGuide} originalGuidePadding=8 nearPanelAllowed=True originalCandidates=True originalBudgets=True firstClearPriority=True retentionUnchanged=True reservationsChanged=False endpointsUnchanged=True originGuardChanged=False smoothing=False combatSafetyCertified=False");
+private void LogFixedEndpointTrace(Vector2 baseline, Vector2 selected, int rejected, bool fresh, int lane, ref CompanionEndpointCandidate placement) => Debug.Log($"[CompanionFixedEndpointTrace] frame={Time.frameCount} actor={placement.actor.GetInstanceID()} slot={placement.label.GetInstanceID()} rejected={rejected} baseline={baseline:R} selected={selected:R} baselineClear={EndpointClearOfFixedHud(baseline, ref placement)} selectedClear={EndpointClearOfFixedHud(selected, ref placement)} statusClear={CompanionCandidateClear(selected, ref placement)} scale={EncounterCanvasScale:R} freshSelection={fresh} historyBreak={placement.decision.HistoryBreak} lane={lane} nearPanelAllowed=True originalCandidates=True originalBudgets=True firstClearPriority=True retentionUnchanged=True reservationsChanged=False endpointsUnchanged=True originGuardChanged=False smoothing=False combatSafetyCertified=False");
 private static void CompareReservationBounds(Rect actual, Rect original, ref ll fixture) { fixture.boundsCompared++; CheckReservationGeometry(DevelopmentRouteBoundsBitsEqual(actual, original), ref fixture); }
 private static void CheckReservationGeometry(bool valid, ref ll fixture) { fixture.checks++; if (!valid) throw new InvalidOperationException("Candidate reservation geometry differs from original bits or overlap"); }
 /// <summary>
@@ -183,5 +183,44 @@ private static void CheckRouteTextSnapshot(bool valid, ref ii fixture) { fixture
 /// Route texts are 40 by 30 and placed under safeRoot at the given point.
 /// </summary>
 private static Text CreateRouteText(string name, Vector2 point, ref ij fixture) { Text item = new GameObject(name, typeof(RectTransform), typeof(Text)).GetComponent<Text>(); item.transform.SetParent(fixture.ui.safeRoot, false); item.rectTransform.sizeDelta = new Vector2(40f, 30f); item.rectTransform.anchoredPosition = point; return item; }
-private static void CheckRouteTailSnapshot(bool valid, ref ik fixture) { fixture.checks++; if (!valid) throw new InvalidOperationException("Route tail snapshot mismatch"); }}
+private static void CheckRouteTailSnapshot(bool valid, ref ik fixture) { fixture.checks++; if (!valid) throw new InvalidOperationException("Route tail snapshot mismatch"); }
+// Closure records of the fixture helpers above; each holds what its helpers read and write.
+private struct ll { public int checks, boundsCompared; }
+private struct lm { public int checks; }
+private struct ln { public int checks, originalQueries; }
+private struct lo { public float scale; }
+private struct lp { public Vector2 point; }
+private struct lq { public Vector2 origin, size; }
+private struct lr { public int checks; }
+private struct ls { public int checks; }
+private struct lt { public GameObject root; public int checks; }
+private struct lu { public Rect candidate; }
+private struct md { public GameObject root; public int checks; }
+private struct me { public AscentWorldUi ui; public Text label; public Camera camera; public Vector2 origin; public RectTransform background; public CompanionStatusLeader leader; public GameObject actor; }
+private struct mh { public Rect bounds; }
+private struct mj { public CompanionRouteSnapshot snapshot; }
+private struct ml { public CompanionLeaderReservation snapshot; public Rect line; public Vector2 origin, end; public int checks; }
+private struct mm { public Rect bounds; }
+private struct mn { public GameObject root; public int checks; }
+private struct mo { public CompanionStatusLeader leader; }
+private struct mp { public int checks; }
+private struct ms { public int checks; }
+private struct mt { public Transform reference; }
+private struct mu { public Vector2 min, max; }
+private struct mv { public int checks; }
+private struct mw { public int checks; }
+private struct mx { public DangerIndicator history; public Vector2 desired; }
+private struct hq { public int checks; }
+private struct hr { public int scaleChecks; }
+private struct hs { public int checks; }
+private struct ht { public int checks; }
+private struct hu { public AscentWorldUi ui; }
+private struct hv { public int checks; }
+private struct hx { public int checks, cases; }
+private struct ib { public int checks; }
+private struct ig { public int checks; }
+private struct ih { public int snapshotChecks; }
+private struct ii { public int checks; }
+private struct ij { public AscentWorldUi ui; }
+private struct ik { public int checks; }}
 }

@@ -161,6 +161,27 @@ namespace Bririno.Ascent
             indicator.traceLane = "perimeter";
         }
 
+        // Closure records of the fixture and layout helpers above; each holds what its helpers
+        // read and write.
+        private struct PanelFixture { public AscentWorldUi ui; }
+        private struct MeasureContractAndInvariants { public int checks; }
+        private struct RouteProfile { public AscentWorldUi ui; }
+        private struct AttackAffordance { public int checks; }
+        private struct CaptureAliasAtlas { public AscentWorldUi ui; }
+        private struct AtlasRequest { public GameObject root; public int checks; }
+        private struct LateLocatorGeometry { public Rect badge; public int checks; }
+        private struct SweepContext { public int checks; }
+        private struct CachedNotice { public RectTransform notice; }
+        private struct HudNoticeStackOracle { public bool moved; }
+        private struct EdgeOverlapOracle { public Rect rect; public int count; }
+        private struct IndicatorCandidate
+        {
+            public Vector2 size, halfSize, desired, best;
+            public int bestOverlaps;
+            public string traceLane;
+        }
+        private struct PerimeterSearch { public float nearest; }
+
         private readonly struct CompanionCandidateGeometry
         {
             private readonly Vector2 halfSize;
@@ -594,6 +615,11 @@ namespace Bririno.Ascent
             public int RouteVisibleFrame = -1;
             public int RouteSelectionFrame = -1;
             public int RouteCandidate = -1;
+            public int RouteSegmentSnapshotFrame = -1;
+            /// <summary>
+            /// A leader can be installed only while it has a root to show.
+            /// </summary>
+            public bool Valid => Root != null;
         }
 
         private struct CompanionEndpointEnvelopeSnapshot

@@ -116,7 +116,7 @@ namespace Bririno.Ascent
                             // enabled.
                             bool visible = phase == 1
                                 ? System.Array.TrueForAll(group.Segments,
-                                    value => !value.isActiveAndEnabled || value.fill.enabled)
+                                    value => !value.Root.gameObject.activeInHierarchy || value.Line.enabled)
                                 : DevelopmentRouteRenderedEndpointsMatch(group, origin, first, second, end, width, edge);
                             checks += 1;
                             cases += 1;

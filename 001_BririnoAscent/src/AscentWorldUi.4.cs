@@ -583,6 +583,30 @@ namespace Bririno.Ascent
         }
 
         /// <summary>
+        /// On mobile with the compact style, and only while the subtitle has no free state of its
+        /// own, a subtitle that overlaps a companion status is moved to the nearest side that
+        /// clears it. The move is kept within the subtitle's own width; a status too large to
+        /// escape within that leaves the subtitle where it is.
+        /// </summary>
+        private static Vector2 KeepCompanionSubtitleWithinBounds(bool availableState, bool mobile,
+            bool style, Rect candidate, Rect other)
+        {
+            if (availableState || !mobile || !style || !candidate.Overlaps(other))
+                return candidate.position;
+            Vector2[] moves =
+            {
+                new Vector2(other.xMax - candidate.xMin, 0f),
+                new Vector2(other.xMin - candidate.xMax, 0f),
+                new Vector2(0f, other.yMax - candidate.yMin),
+                new Vector2(0f, other.yMin - candidate.yMax)
+            };
+            Vector2 best = moves[0];
+            foreach (Vector2 move in moves)
+                if (move.sqrMagnitude < best.sqrMagnitude) best = move;
+            return best.magnitude <= candidate.width ? candidate.position + best : candidate.position;
+        }
+
+        /// <summary>
         /// Self-test for KeepCompanionSubtitleWithinBounds. It throws on the first wrong result and
         /// returns how many cases ran.
         /// </summary>

@@ -71,6 +71,12 @@ CompanionLaneHistory cap=serialized; cap.Origin=new Vector2(-172.48f,-480f); Req
 // DestroyImmediate, which avoids destroying it twice.
 current=valid; current.Frame++; current.Origin.x+=17.509f; UnityEngine.Object.DestroyImmediate(actor); Candidate(current,false);
 Debug.Log("[CompanionOriginHandoffControls] checks="+checks+" passed=True originalGuardPreserved=True roundedProjectionFixture=True illustrativeSubtitleReservation=True syntheticGeometry=True actualCombat=False");
+// A handoff candidate is judged against the current valid record. The legacy search takes the first
+// lane in the order 0, 1, -1, 2, -2 ... whose 8-padded label clears the illustrative subtitle.
+void Candidate(CompanionLaneHistory candidate,bool expected){Require(CompanionLaneCanHandoff(valid,candidate)==expected,"handoff window or guard changed",ref checks);}
+bool Clear(Vector2 point)=>!new Rect(point-serialized.Size*.5f-Vector2.one*8,serialized.Size+Vector2.one*16).Overlaps(subtitle);
+int LegacyLane(CompanionLaneHistory history){for(int attempt=0;attempt<17;attempt++){int lane=attempt==0?0:((attempt+1)/2)*(attempt%2==1?1:-1);if(Clear(CompanionLanePoint(history.Origin,history.Size,history.Bounds,lane,0,0)))return lane;}return 0;}
+int OriginalFallback(CompanionLaneHistory previous,CompanionLaneHistory history)=>CompanionLaneCanHandoff(previous,history)&&Clear(CompanionLanePoint(history.Origin,history.Size,history.Bounds,previous.Lane,0,0))?previous.Lane:LegacyLane(history);
 }finally{if(actor!=null)UnityEngine.Object.DestroyImmediate(actor);UnityEngine.Object.DestroyImmediate(other);}return checks;
 }
 
@@ -100,6 +106,7 @@ valid.Lane=3; valid.Horizontal=-64; Side(current,true); valid.Horizontal=64.01f;
 // Height 32 shrinks the limits enough that the same 16.66 move no longer qualifies.
 valid.Size.y=current.Size.y=32; Side(current,false);
 Debug.Log("[CompanionSideHandoffControls] checks="+checks+" passed=True originalHistoryGuardPreserved=True originalHandoffBoundsPreserved=True roundedProjectionFixture=True illustrativeReservation=True actualCombat=False");
+void Side(CompanionLaneHistory candidate,bool expected){Require(CompanionLaneCanSideHandoff(valid,candidate)==expected,"side handoff window or guard changed",ref checks);}
 }finally{UnityEngine.Object.DestroyImmediate(actor);}return checks;
 }
 
@@ -149,6 +156,7 @@ previous.Vertical=-24; previous.Horizontal=0; Fine(current,true); previous.Horiz
 // After changing Vertical to -20 and height to 32, the same record no longer qualifies.
 previous.Horizontal=-45; previous.Vertical=-20; previous.Size.y=current.Size.y=32; Fine(current,false);
 Debug.Log("[CompanionFineHandoffControls] checks="+checks+" passed=True originalHistoryGuardPreserved=True originalHandoffBoundsPreserved=True roundedProjectionFixture=True illustrativeReservation=True actualCombat=False");
+void Fine(CompanionLaneHistory candidate,bool expected){Require(CompanionLaneCanFineHandoff(previous,candidate)==expected,"fine handoff window or guard changed",ref checks);}
 }finally{UnityEngine.Object.DestroyImmediate(actor);UnityEngine.Object.DestroyImmediate(other);}return checks;
 }
 
@@ -208,6 +216,7 @@ CompanionNearestLaneSearch baselineSearch=new CompanionNearestLaneSearch(Vector2
 Debug.Log("[CompanionFineHistoryControls] checks="+checks+" passed=True syntheticGeometry=True actualCombat=False");
 return checks;
 }
+static void Require(bool valid,string detail,ref int checks){checks++;if(!valid)throw new InvalidOperationException("Companion placement control: "+detail);}
 void TraceCompanionRefinementClamp(CompanionFineRefinement refinement,Transform actor,Text label,string phase,int queries)
 {
 // This is a diagnostic only; the flags in the message are fixed text and are not computed.

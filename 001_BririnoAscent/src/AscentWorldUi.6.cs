@@ -1,11 +1,22 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.UI;
 
 namespace Bririno.Ascent
 {
     public sealed partial class AscentWorldUi : MonoBehaviour
     {
+        static void Check(bool valid, string detail, ref int checks)
+        {
+            checks++;
+            if (!valid) throw new InvalidOperationException("Companion fine placement control: " + detail);
+        }
+        static void Check(bool valid, ref int checks)
+        {
+            checks++;
+            if (!valid) throw new InvalidOperationException("Companion development control failed.");
+        }
         public static int DevelopmentCompanionFineRefinementChecks()
         {
             int checks = 0;
@@ -353,6 +364,298 @@ namespace Bririno.Ascent
             // sample is the running count.
             foreach (var sample in DevelopmentCompanionOriginFirstSafeEndpointCases(false)) checks = sample.Checks;
             return checks;
+        }
+
+        /// <summary>
+        /// Origin handoff placement on a frozen fixture. The actor moved just past the follow
+        /// guard, and a fixed panel covers the replayed lane point, so the status must reselect a
+        /// clear fine point in its own lane or fall back to the ordinary search. edge puts the
+        /// actor against the top of the search bounds, snapshot and lazy compare the
+        /// snapshot-backed queries with the live ones, follow places again on the next frame and
+        /// saturated makes the panel cover every ordinary fine point.
+        /// </summary>
+        private static int DevelopmentCompanionOriginPlacementChecksCore(bool edge, bool snapshot,
+            bool lazy, bool follow, bool saturated)
+        {
+            var root = new GameObject("Origin placement fixture", typeof(RectTransform), typeof(Canvas));
+            int checks = 0, cases = 0, selected = 0, fallback = 0;
+            try
+            {
+                var ui = root.AddComponent<AscentWorldUi>();
+                ui.enabled = false;
+                ui.game = root.AddComponent<AscentGame>();
+                ui.game.enabled = false;
+                ui.safeRoot = ui.overlayRoot = root.GetComponent<RectTransform>();
+                ui.safeRoot.sizeDelta = new Vector2(1920f, 1080f);
+                ui.developmentOriginPlacementFixture = true;
+                var camera = new GameObject("Frozen camera", typeof(Camera)).GetComponent<Camera>();
+                camera.transform.SetParent(root.transform, false);
+                camera.enabled = false;
+                var actor = new GameObject("Frozen actor");
+                actor.transform.SetParent(root.transform, false);
+                // Fixture texts start inactive, so none of them is an obstacle until it is shown.
+                Text NewText(string name)
+                {
+                    var text = new GameObject(name, typeof(RectTransform), typeof(Text)).GetComponent<Text>();
+                    text.transform.SetParent(root.transform, false);
+                    text.font = AscentUiFonts.Body;
+                    text.gameObject.SetActive(false);
+                    return text;
+                }
+                var label = NewText("Status");
+                label.text = "Frozen status";
+                label.rectTransform.sizeDelta = new Vector2(200f, 44f);
+                ui.bossTitle = label;
+                ui.companionStatusLabels.Add(actor.transform, label);
+                ui.announcement = NewText("Announcement");
+                ui.targetLabel = NewText("Target");
+                ui.audioSubtitle = NewText("Subtitle");
+                ui.bossPanel = NewText("Fixed HUD").rectTransform;
+                Vector2 size = label.rectTransform.sizeDelta;
+                float limit = CompanionFineLimit(size);
+                Vector2 origin = default;
+                // Every placement starts from the actor origin with the given history and the
+                // placed list cleared, as a fresh frame of the ordinary label pass would.
+                Vector2 Place(CompanionLaneHistory history, bool snapshotFixture)
+                {
+                    ui.developmentOriginSnapshotFixture = snapshotFixture;
+                    ui.companionLaneHistory[label] = history;
+                    ui.placedCompanionLabels.Clear();
+                    label.gameObject.SetActive(true);
+                    label.rectTransform.anchoredPosition = origin;
+                    Canvas.ForceUpdateCanvases();
+                    ui.PlaceCompanionLabel(label, camera);
+                    return label.rectTransform.anchoredPosition;
+                }
+                foreach (float scale in new[] { .5f, 2f / 3f, 4f / 3f })
+                foreach (int lane in new[] { -3, -1, 1, 3 })
+                {
+                    root.GetComponent<Canvas>().scaleFactor = scale;
+                    Canvas.ForceUpdateCanvases();
+                    Rect bounds = CompanionStatusSearchBounds(ui.overlayRoot.rect, true);
+                    origin = edge ? new Vector2(0f, bounds.yMax - size.y) : new Vector2(0f, 100f);
+                    Vector2 own = CompanionLanePoint(origin, size, bounds, lane, 0f, 0f);
+                    ui.bossPanel.gameObject.SetActive(true);
+                    ui.bossPanel.anchoredPosition = own;
+                    ui.bossPanel.sizeDelta = new Vector2(size.x, saturated ? limit * 2f : 4f);
+                    Canvas.ForceUpdateCanvases();
+                    // The history origin sits 20 below the actor: past the follow guard of 16 and
+                    // inside the handoff window of 22 for a label 44 high.
+                    var history = new CompanionLaneHistory
+                    {
+                        Actor = actor.transform, Frame = Time.frameCount - 1, Room = ui.game.Wave,
+                        Camera = camera.GetInstanceID(), Screen = new Vector2Int(Screen.width, Screen.height),
+                        Bounds = bounds, Safe = ui.safeRoot.rect, PixelRect = camera.pixelRect, Scale = scale,
+                        Language = GameLocalization.Current, Copy = label.text, Size = size,
+                        FontSize = label.fontSize, Origin = origin - Vector2.up * 20f, Lane = lane
+                    };
+                    Vector2 placed = Place(history, false);
+                    cases++;
+                    Check(ui.companionPlacementDecisions.TryGetValue(label, out CompanionPlacementDecision decision)
+                        && decision.HistoryBreak == CompanionHistoryBreak.Origin, "origin break not reported", ref checks);
+                    Check(!label.gameObject.activeSelf || !ui.CompanionLabelOverlapsFixedHud(
+                        new Rect(placed - size * .5f - Vector2.one * 4f, size + Vector2.one * 8f)),
+                        "placed status covers the fixed panel", ref checks);
+                    bool hasStored = ui.companionLaneHistory.TryGetValue(label, out CompanionLaneHistory stored);
+                    if (hasStored && stored.OriginFineSelected)
+                    {
+                        selected++;
+                        Check(stored.Lane == lane && stored.Horizontal == 0f && Mathf.Abs(stored.Vertical) <= limit
+                            && CompanionLanePoint(origin, size, bounds, lane, 0f, stored.Vertical).Equals(placed),
+                            "origin fine selection left its lane or budget", ref checks);
+                    }
+                    else fallback++;
+                    if (snapshot)
+                    {
+                        // The snapshot only records what the live queries read, so it may never
+                        // move the status.
+                        Vector2 again = Place(history, true);
+                        Check(again.Equals(placed), "snapshot changed the placement", ref checks);
+                    }
+                    if (lazy)
+                    {
+                        // With the lane clear nothing is queried past the replayed point, so the
+                        // snapshot is never started and both paths agree.
+                        ui.bossPanel.gameObject.SetActive(false);
+                        Vector2 live = Place(history, false);
+                        Vector2 lazyPoint = Place(history, true);
+                        Check(live.Equals(own) && lazyPoint.Equals(live), "clear replay changed by the snapshot", ref checks);
+                        ui.bossPanel.gameObject.SetActive(true);
+                        Place(history, false);
+                        hasStored = ui.companionLaneHistory.TryGetValue(label, out stored);
+                    }
+                    if (follow && hasStored && label.gameObject.activeSelf)
+                    {
+                        // One frame later the stored selection must simply be followed.
+                        stored.Frame = Time.frameCount - 1;
+                        Vector2 next = Place(stored, snapshot);
+                        Check(next.Equals(placed) && ui.companionLaneHistory.TryGetValue(label, out CompanionLaneHistory followed)
+                            && followed.Reused, "selection not followed", ref checks);
+                    }
+                }
+                Debug.Log($"[CompanionOriginPlacementControls] edge={edge} snapshot={snapshot} lazy={lazy} follow={follow} saturated={saturated} cases={cases} checks={checks} selected={selected} fallback={fallback} passed=True originalHandoffGuard=True currentReservations=True syntheticUi=True automaticUpdate=False actualCombat=False");
+                return checks;
+            }
+            finally
+            {
+                UnityEngine.Object.DestroyImmediate(root);
+            }
+        }
+
+        /// <summary>
+        /// Frozen first-safe cases: a status whose previous lane is covered by the target caption
+        /// or the subtitle is handed off and then followed for two more frames, with its backdrop,
+        /// straight leader and route laid out as in play. Each phase yields one sample whose
+        /// endpoints must stay clear of the covering text. edge puts the actor against the top of
+        /// the safe area.
+        /// </summary>
+        private static IEnumerable<CompanionFirstSafeRenderSample> DevelopmentCompanionOriginFirstSafeEndpointCases(
+            bool render, bool edge = false)
+        {
+            var root = new GameObject("Origin first safe endpoint fixture", typeof(RectTransform), typeof(Canvas));
+            var attempt = new FirstSafeRouteAttempt { render = render, allPassed = true };
+            try
+            {
+                var ui = root.AddComponent<AscentWorldUi>();
+                ui.enabled = false;
+                ui.game = root.AddComponent<AscentGame>();
+                ui.game.enabled = false;
+                ui.safeRoot = ui.overlayRoot = root.GetComponent<RectTransform>();
+                ui.safeRoot.sizeDelta = new Vector2(960f, 540f);
+                ui.developmentOriginPlacementFixture = true;
+                ui.font = AscentUiFonts.Body;
+                ui.companionLeaderLayer = ui.CreateRect("Ordinary Companion Leaders", ui.overlayRoot);
+                Stretch(ui.companionLeaderLayer);
+                var camera = new GameObject("Frozen camera", typeof(Camera)).GetComponent<Camera>();
+                camera.transform.SetParent(root.transform, false);
+                camera.enabled = false;
+                var actor = new GameObject("Frozen actor");
+                actor.transform.SetParent(root.transform, false);
+                var fixture = new FirstSafeRouteFixture
+                {
+                    ui = ui, safe = ui.safeRoot, actor = actor,
+                    enabled = ui.CompanionOriginFirstSafeEndpointsEnabled
+                };
+                fixture.label = ui.GetCompanionLabel(0);
+                fixture.leader = ui.companionStatusLeaders[0];
+                fixture.label.text = "Frozen status";
+                fixture.label.rectTransform.sizeDelta = new Vector2(200f, 44f);
+                ui.bossTitle = fixture.label;
+                ui.companionStatusLabels.Add(actor.transform, fixture.label);
+                ui.announcement = FirstSafeText("Announcement", ref fixture);
+                ui.targetLabel = FirstSafeText("Target", ref fixture);
+                ui.audioSubtitle = FirstSafeText("Subtitle", ref fixture);
+                foreach (Text text in new[] { ui.announcement, ui.targetLabel, ui.audioSubtitle })
+                {
+                    text.font = AscentUiFonts.Body;
+                    text.gameObject.SetActive(false);
+                }
+                var routeCase = new FirstSafeRouteCase { size = fixture.label.rectTransform.sizeDelta };
+                var locator = root.AddComponent<ProtectedCharacterLocatorHud>();
+                foreach (string kind in new[] { "Target", "Subtitle" })
+                foreach (int laneValue in new[] { -1, 1 })
+                {
+                    attempt.cases++;
+                    var probe = new FirstSafeRouteProbe { kind = kind };
+                    var lane = new FirstSafeRouteLane { lane = laneValue };
+                    var trace = new FirstSafeRouteTraceContext { horizontal = 0f };
+                    Text cover = kind == "Target" ? ui.targetLabel : ui.audioSubtitle;
+                    ui.targetLabel.gameObject.SetActive(false);
+                    ui.audioSubtitle.gameObject.SetActive(false);
+                    Canvas.ForceUpdateCanvases();
+                    Rect bounds = CompanionStatusSearchBounds(ui.overlayRoot.rect, true);
+                    Vector2 origin = edge ? new Vector2(0f, bounds.yMax - routeCase.size.y) : new Vector2(0f, 40f);
+                    // The covering text is a thin strip over the replayed lane point, so the lane
+                    // keeps clear fine points but its baseline endpoint is blocked.
+                    cover.gameObject.SetActive(true);
+                    cover.rectTransform.anchoredPosition = CompanionLanePoint(origin, routeCase.size, bounds, laneValue, 0f, 0f);
+                    cover.rectTransform.sizeDelta = new Vector2(routeCase.size.x, 4f);
+                    var history = new CompanionLaneHistory
+                    {
+                        Actor = actor.transform, Frame = Time.frameCount - 1, Room = ui.game.Wave,
+                        Camera = camera.GetInstanceID(), Screen = new Vector2Int(Screen.width, Screen.height),
+                        Bounds = bounds, Safe = ui.safeRoot.rect, PixelRect = camera.pixelRect,
+                        Scale = ui.EncounterCanvasScale, Language = GameLocalization.Current,
+                        Copy = fixture.label.text, Size = routeCase.size, FontSize = fixture.label.fontSize,
+                        Origin = origin - Vector2.up * 20f, Lane = laneValue
+                    };
+                    for (int phase = 0; phase < 3; phase++)
+                    {
+                        // Phase 0 hands off from the released history; the later phases follow
+                        // what the phase before them stored, aged by one frame.
+                        if (phase == 0) ui.companionLaneHistory[fixture.label] = history;
+                        else if (ui.companionLaneHistory.TryGetValue(fixture.label, out CompanionLaneHistory stored))
+                        {
+                            stored.Frame = Time.frameCount - 1;
+                            ui.companionLaneHistory[fixture.label] = stored;
+                        }
+                        int previousFrame = ui.companionLaneHistory.TryGetValue(fixture.label, out CompanionLaneHistory before)
+                            ? before.Frame : -1;
+                        ui.placedCompanionLabels.Clear();
+                        fixture.label.gameObject.SetActive(true);
+                        fixture.label.rectTransform.anchoredPosition = origin;
+                        ui.companionLabelOrigins[0] = origin;
+                        Canvas.ForceUpdateCanvases();
+                        ui.PlaceCompanionLabel(fixture.label, camera);
+                        PrepareFirstSafeBackground(ref fixture, ref routeCase);
+                        ui.UpdateCompanionStatusLeaders();
+                        locator.DevelopmentCompleteRouteFixtureFrame();
+                        ui.CompleteCompanionRoutes(locator);
+                        Vector2 point = fixture.label.rectTransform.anchoredPosition;
+                        bool clear = !fixture.label.gameObject.activeSelf
+                            || !TryCompanionTextEndpointBounds(origin, point, routeCase.size,
+                                ui.EncounterCanvasScale, out Rect from, out Rect to)
+                            || !ui.TryHudRect(cover.rectTransform, out Rect covered, 8f)
+                            || !from.Overlaps(covered) && !to.Overlaps(covered);
+                        FirstSafeParity(clear, ref attempt);
+                        bool routed = fixture.leader.RouteVisibleFrame == Time.frameCount;
+                        bool retained = ui.companionLaneHistory.TryGetValue(fixture.label, out CompanionLaneHistory after)
+                            && after.Reused;
+                        yield return FirstSafeRenderSample(phase, point, clear, routed, retained, previousFrame,
+                            ref attempt, ref fixture, ref probe, ref lane, ref trace);
+                    }
+                }
+                Debug.Log($"[CompanionOriginFirstSafeEndpointControls] cases={attempt.cases} checks={attempt.checks} passed={attempt.allPassed} edge={edge} render={render} originalPlacement=True originalCompleteRoute=True frozenUi=True automaticUpdate=False actualCombat=False");
+            }
+            finally
+            {
+                UnityEngine.Object.DestroyImmediate(root);
+            }
+        }
+
+        /// <summary>
+        /// Renders the first-safe cases at 960x540 with the actor either in open space (text) or
+        /// against the top edge, checks that each shown status submitted all of its glyphs inside
+        /// the safe area in the frame it was built, and quits with 0 or 71.
+        /// </summary>
+        public static System.Collections.IEnumerator DevelopmentRenderCompanionOriginEdgeFixture(Action<string> capture, bool text)
+        {
+            Screen.SetResolution(960, 540, FullScreenMode.Windowed);
+            yield return new WaitForSecondsRealtime(0.6f);
+            int cases = 0; bool failed = false;
+            string tag = text ? "CompanionOriginTextRender" : "CompanionOriginEdgeRender";
+            foreach (var sample in DevelopmentCompanionOriginFirstSafeEndpointCases(true, !text))
+            {
+                if (sample.Label == null) continue;
+                yield return new WaitForEndOfFrame();
+                Mesh mesh = sample.Label.canvasRenderer.GetMesh();
+                int vertices = mesh != null ? mesh.vertexCount : 0;
+                RectTransform parent = (RectTransform)sample.Label.transform.parent;
+                Rect rect = new Rect(sample.Label.rectTransform.anchoredPosition - sample.Label.rectTransform.sizeDelta * .5f,
+                    sample.Label.rectTransform.sizeDelta);
+                bool shown = !sample.Active || vertices > 0
+                    && sample.Label.cachedTextGenerator.characterCountVisible == sample.Label.text.Length
+                    && parent.rect.Contains(rect.min) && parent.rect.Contains(rect.max);
+                bool valid = sample.Passed && shown && Time.frameCount == sample.Frame;
+                failed |= !valid;
+                cases++;
+                capture?.Invoke((text ? "Text-" : "Edge-") + sample.File);
+                Debug.Log($"[{tag}] {sample.Row} captureFrame={Time.frameCount} submittedVertices={vertices} framed={shown} passed={valid} endOfFrame=True");
+                yield return null;
+            }
+            Debug.Log($"[{tag}] complete cases={cases} passed={!failed} frozenUi=True automaticUpdate=False naturalCombat=False");
+            yield return new WaitForSecondsRealtime(0.2f);
+            Application.Quit(failed ? 71 : 0);
         }
 
         public static System.Collections.IEnumerator DevelopmentRenderCompanionOriginFirstSafeEndpoints(Action<string> capture)

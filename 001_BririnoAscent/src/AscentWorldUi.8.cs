@@ -225,7 +225,7 @@ namespace Bririno.Ascent
                     PreviousLane = freshDecision ? decision.PreviousLane : 0,
                     HistoryBreak = freshDecision
                         ? (CompanionHistoryBreak)decision.HistoryBreak
-                        : CompanionHistoryBreak.None,
+                        : CompanionHistoryBreak.Matched,
                     OriginBlocks = freshDecision
                         ? (CompanionCandidateBlocks)decision.OriginBlocks
                         : CompanionCandidateBlocks.None,
@@ -259,7 +259,7 @@ namespace Bririno.Ascent
                         ((Component)leader.Root).gameObject.activeInHierarchy,
                     LeaderClearanceChecked = freshLeader && leader.ClearanceChecked,
                     LeaderClassifierMatched = freshLeader && leader.ClassifierMatched,
-                    LeaderState = !freshLeader ? CompanionLeaderState.None :
+                    LeaderState = !freshLeader ? CompanionLeaderState.Unavailable :
                         (freshDecision && decision.Merged)
                         ? CompanionLeaderState.Merged : leader.State,
                     LeaderBlocks = freshLeader

@@ -370,6 +370,9 @@ public sealed partial class AscentWorldUi : MonoBehaviour
                 candidate.Overlaps(resume));
     }
 
+    // Edge guidance is reserved with the same 8 px padding as every other HUD obstacle test.
+    const float GeneralEdgeGuidanceClearance = 8f;
+
     public bool OverlapsEdgeGuidance(Rect candidate, RectTransform ignoredHud = null)
     {
         // ignoredHud lets an element test a candidate without colliding with itself.

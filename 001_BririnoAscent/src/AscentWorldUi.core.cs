@@ -114,6 +114,23 @@ namespace Bririno.Ascent
                 Debug.Log($"[CompanionRouteEncounterSnapshotControls] cases={cases} checks={checks} passed=True originalPredicateCompared=True movedHiddenMissingRefreshed=True earlierRejectionsLazy=True originalGuardOrder=True edgeAndUrgentLive=True paddingCanvas=8 syntheticUi=True actualCombat=False performanceBenchmark=False");
                 checks += DevelopmentCompanionRouteEndpointWitnessChecks();
                 return checks + DevelopmentCompanionRouteViewportSnapshotChecks();
+                // Fixture panels are 40x30 under safeRoot. Texts sit on such a panel and start
+                // inactive, so they are not drawn until a check shows them.
+                static RectTransform NewRouteEncounterFixturePanel(string name, Vector2 point, ref AscentWorldUi owner)
+                {
+                    RectTransform rect = new GameObject(name, typeof(RectTransform)).GetComponent<RectTransform>();
+                    rect.SetParent(owner.safeRoot, false);
+                    rect.sizeDelta = new Vector2(40f, 30f);
+                    rect.anchoredPosition = point;
+                    return rect;
+                }
+                static Text NewEndpointFixtureText(string name, ref AscentWorldUi owner)
+                {
+                    RectTransform rect = NewRouteEncounterFixturePanel(name, Vector2.zero, ref owner);
+                    Text text = rect.gameObject.AddComponent<Text>();
+                    rect.gameObject.SetActive(false);
+                    return text;
+                }
             }
             finally { UnityEngine.Object.DestroyImmediate(host); }
         }
@@ -232,6 +249,13 @@ namespace Bririno.Ascent
                        && unclassified.Rejection.Source == 0, ref checks);
                 Debug.Log($"[CompanionRouteEndpointWitnessControls] cases={cases} checks={checks} passed=True originalPredicateCompared=True sourceRectangleFromOriginalBranch=True blockedOriginAndEndSeparate=True staleWitnessCleared=True otherReservationUnclassified=True additionalHudReads=0 additionalPredicateCalls=0 syntheticUi=True automaticUpdate=False actualCombat=False performanceBenchmark=False");
                 return checks;
+                static Text NewWatchedText(string name, ref AscentWorldUi owner)
+                {
+                    Text text = new GameObject(name, typeof(RectTransform), typeof(Text)).GetComponent<Text>();
+                    text.transform.SetParent(owner.safeRoot, false);
+                    text.gameObject.SetActive(false);
+                    return text;
+                }
             }
             finally { UnityEngine.Object.DestroyImmediate(host); }
         }
@@ -250,9 +274,9 @@ namespace Bririno.Ascent
                 AscentWorldUi ui = host.AddComponent<AscentWorldUi>();
                 ui.enabled = false;
                 ui.safeRoot = ui.overlayRoot = host.GetComponent<RectTransform>();
-                ui.targetLabel = NewEndpointFixtureText("Target", ref checks);
-                ui.audioSubtitle = NewEndpointFixtureText("Subtitle", ref checks);
-                ui.announcement = NewEndpointFixtureText("Announcement", ref checks);
+                ui.targetLabel = NewEndpointFixtureText("Target");
+                ui.audioSubtitle = NewEndpointFixtureText("Subtitle");
+                ui.announcement = NewEndpointFixtureText("Announcement");
                 // The zero size produces an empty viewport, and the snapshot must still equal
                 // overlayRoot.rect.
                 foreach (Vector2 size in new[] { new Vector2(500f, 400f), new Vector2(300f, 200f), Vector2.zero, new Vector2(800f, 600f) })
@@ -310,9 +334,22 @@ namespace Bririno.Ascent
                 Expect(zero.ViewportCaptured && zero.Viewport.Equals(ui.overlayRoot.rect), ref checks);
                 Debug.Log($"[CompanionRouteViewportSnapshotControls] cases={cases} checks={checks} passed=True originalPredicateCompared=True resizedAndEmptyRefreshed=True boundarySemanticsUnchanged=True originalGuardOrder=True perSearch=True syntheticUi=True actualCombat=False performanceBenchmark=False");
                 return checks + ProtectedCharacterLocatorHud.DevelopmentCompanionRouteReservationSnapshotChecks();
+                Text NewEndpointFixtureText(string name)
+                {
+                    GameObject hidden = new GameObject(name, typeof(RectTransform), typeof(Text));
+                    hidden.transform.SetParent(host.transform, false);
+                    hidden.SetActive(false);
+                    return hidden.GetComponent<Text>();
+                }
             }
             finally { UnityEngine.Object.DestroyImmediate(host); }
         }
+        static void Expect(bool valid, ref int checks)
+        {
+            checks++;
+            if (!valid) throw new InvalidOperationException("Companion route snapshot control failed.");
+        }
+
     public void SuppressCompanionLeadersForOtherStatuses()
     {
         // Bounded by both lists, so a leader without a matching label, or the reverse, is never
@@ -419,7 +456,7 @@ namespace Bririno.Ascent
         // b is the guide box. The pairs below pin the touch tolerance: a rect 7 units past xMax or
         // yMax still touches, and one 8 units past does not.
         int c=0; var b=new Rect(-238.79f,-130.88f,144f,80f);
-        void Check(Rect r,bool y){Expect(ProtectedCharacterLocatorHud.TouchesLateGuideBounds(r,b)==y,ref c);}
+        void Check(Rect r,bool y){Expect(CompanionLeaderTouchesLateBadge(r,b)==y,ref c);}
         Check(new Rect(-131.87f,-182.83f,16f,94f),true); Check(new Rect(-80f,-100f,8f,30f),false);
         Check(new Rect(b.xMax+7f,-100f,2f,10f),true); Check(new Rect(b.xMax+8f,-100f,2f,10f),false);
         Check(new Rect(-130f,b.yMax+7f,2f,2f),true); Check(new Rect(-130f,b.yMax+8f,2f,2f),false);

@@ -75,7 +75,7 @@ namespace Bririno.Ascent
                 slot == CombatVfxSlot.WeaponTrail ||
                 slot == CombatVfxSlot.RuneTrail
                     ? CombatVfxPriority.Critical
-                    : slot == CombatVfxSlot.Impact ? CombatVfxPriority.Important : CombatVfxPriority.Optional);
+                    : slot == CombatVfxSlot.Impact ? CombatVfxPriority.Standard : CombatVfxPriority.Decorative);
             // Playback speed is held between 1 and 4, so an effect never runs slower than
             // authored.
             playbackSpeed = Mathf.Clamp(playbackSpeed, 1f, 4f);

@@ -613,6 +613,7 @@ namespace Bririno.Ascent
         public const float RiftWardenPartyRecoveryRecheckInterval = .75f;
         public const float RiftWardenRecoveryResumeGrace = 1.10f;
         public const float RiftWardenMigrationRecoveryReconnectHold = 3.5f;
+        public const int PhaseThreeThreshold = 3;
 
         public static float Windup(NetworkEnemyAction action, bool boss = false)
         {

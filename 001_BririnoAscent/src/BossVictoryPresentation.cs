@@ -48,7 +48,7 @@ namespace Bririno.Ascent
             CreateRewardRelic(isWarden);
             // Camera focus, ring and burst fire once at the moment of defeat, while the fragments
             // and relic are then driven frame by frame from Update.
-            temple?.SetResult(true);CombatCameraFeedback.PlayBossDefeatFocus(center);CombatVfx.Ring(center,isWarden?new Color(.4f,.92f,1f):Color.white,5.4f,.48f,allowCapture:false);CombatVfx.Burst(center,accent,Application.isMobilePlatform?10:16,4.2f,.22f,allowCapture:false);
+            temple?.SetResult(true);CombatCameraFeedback.PlayBossDefeatFocus(center);CombatVfx.Ring(center,isWarden?new Color(.4f,.92f,1f):Color.white,5.4f,.48f);CombatVfx.Burst(center,accent,Application.isMobilePlatform?10:16,4.2f,.22f);
         }
         public void CancelForNewRun()
         {

@@ -94,7 +94,7 @@ namespace Bririno.Ascent
             float target = Time.realtimeSinceStartup < requestedUntil ? 0.2f : 1f;
             // Reduced motion jumps straight to the target. Otherwise it fades out at 5.5 per
             // second and back in at 3.8, so 1 to 0.2 takes about 0.15 s.
-            visibility = AccessibilitySettings.MotionLevel == MotionComfort.ReducedMotion
+            visibility = AccessibilitySettings.MotionLevel == MotionFeedbackLevel.Reduced
                 ? target
                 : Mathf.MoveTowards(visibility, target, Time.unscaledDeltaTime * (target < visibility ? 5.5f : 3.8f));
             if (supportsFade)

@@ -192,7 +192,7 @@ namespace Bririno.Ascent
             }
             else if (attackPlanted)
             {
-                targetWeight = visual != null && visual.RoleId == HeroRoleId.Ash ? 0.98f : 0.92f;
+                targetWeight = visual != null && visual.RoleId == HeroRoleId.Lumi ? 0.98f : 0.92f;
             }
             else if (actionActive)
             {
@@ -529,7 +529,7 @@ namespace Bririno.Ascent
         private float RoleLockWeight()
         {
             if (visual == null) return 0.42f;
-            return visual.RoleId == HeroRoleId.Ash
+            return visual.RoleId == HeroRoleId.Lumi
                 ? 0.36f
                 : visual.RoleId == HeroRoleId.Bram ? 0.54f : 0.44f;
         }
@@ -563,8 +563,8 @@ namespace Bririno.Ascent
             // The hands blend in at 8 per second and out at 11 per second, so a full release takes
             // about 0.09 s.
             reviveIkWeight = Mathf.MoveTowards(reviveIkWeight, reviveChannelActive ? 1f : 0f, Time.deltaTime * (reviveChannelActive ? 8f : 11f));
-            var leftSupport = reviveRole == HeroRoleId.Ash ? 0.82f : reviveRole == HeroRoleId.Bram ? 0.38f : 0.18f;
-            var rightSupport = reviveRole == HeroRoleId.Ash ? 0.82f : reviveRole == HeroRoleId.Bram ? 0.96f : 0.88f;
+            var leftSupport = reviveRole == HeroRoleId.Lumi ? 0.82f : reviveRole == HeroRoleId.Bram ? 0.38f : 0.18f;
+            var rightSupport = reviveRole == HeroRoleId.Lumi ? 0.82f : reviveRole == HeroRoleId.Bram ? 0.96f : 0.88f;
             ApplyReviveHand(AvatarIKGoal.LeftHand, leftHand, leftUpperArm, -1f, reviveIkWeight * leftSupport);
             ApplyReviveHand(AvatarIKGoal.RightHand, rightHand, rightUpperArm, 1f, reviveIkWeight * rightSupport);
             if (reviveIkWeight > 0.02f)
@@ -591,7 +591,7 @@ namespace Bririno.Ascent
             // -1 and right for +1. This makes the two hands land apart, 11 cm for Ash and 7.5 cm
             // for the other roles.
             var across = Vector3.Cross(Vector3.up, reviveContactTarget - transform.position).normalized * side *
-                (reviveRole == HeroRoleId.Ash ? 0.11f : 0.075f);
+                (reviveRole == HeroRoleId.Lumi ? 0.11f : 0.075f);
             var target = reviveContactTarget + across;
             var root = upperArm != null ? upperArm.position : hand.position;
             var offset = target - root;

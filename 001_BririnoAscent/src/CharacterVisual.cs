@@ -1466,7 +1466,7 @@ namespace Bririno.Ascent
             footstepPhase = 0f;
             LocomotionProfile profile = LocomotionProfile.For(roleId);
             Vector3 footPosition = FootPosition(right);
-            CombatCue cue = roleId == HeroRoleId.Lumi ? CombatCue.LeapFootstep : roleId == HeroRoleId.Bram ? CombatCue.ShieldFootstep : CombatCue.GlideFootstep;
+            CombatCue cue = roleId == HeroRoleId.Lumi ? CombatCue.LumiFootstep : roleId == HeroRoleId.Bram ? CombatCue.BramFootstep : CombatCue.NoxFootstep;
             CombatFeedback.PlayAt(cue, footPosition, false);
             CombatVfx.Footstep(footPosition, transform.TransformDirection(localMoveDirection), visibilityColor, profile.DustSize);
         }
@@ -3295,7 +3295,7 @@ namespace Bririno.Ascent
             footstepPhase -= 1f;
             rightFootstep = !rightFootstep;
             Vector3 footPosition = FootPosition(rightFootstep);
-            CombatCue cue = roleId == HeroRoleId.Lumi ? CombatCue.LeapFootstep : roleId == HeroRoleId.Bram ? CombatCue.ShieldFootstep : CombatCue.GlideFootstep;
+            CombatCue cue = roleId == HeroRoleId.Lumi ? CombatCue.LumiFootstep : roleId == HeroRoleId.Bram ? CombatCue.BramFootstep : CombatCue.NoxFootstep;
             CombatFeedback.PlayAt(cue, footPosition, false);
             CombatVfx.Footstep(footPosition, transform.TransformDirection(localMoveDirection), visibilityColor, profile.DustSize);
         }

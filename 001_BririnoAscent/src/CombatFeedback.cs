@@ -569,7 +569,9 @@ namespace Bririno.Ascent
             // writing the setting later fails.
             MasterVolume = SettingsValueSafety.FiniteRange(
                 value,
-                DefaultMasterVolume);
+                DefaultMasterVolume,
+                0f,
+                1f);
             AudioListener.volume = MasterVolume;
             SettingsPersistence.SetFloat(MasterVolumeKey, MasterVolume);
         }
@@ -578,7 +580,9 @@ namespace Bririno.Ascent
         {
             SfxVolume = SettingsValueSafety.FiniteRange(
                 value,
-                DefaultSfxVolume);
+                DefaultSfxVolume,
+                0f,
+                1f);
             // With no instance yet, only the stored value and static property change. Awake
             // applies them when the component starts.
             instance?.ApplyVolumes();
@@ -589,7 +593,9 @@ namespace Bririno.Ascent
         {
             MusicVolume = SettingsValueSafety.FiniteRange(
                 value,
-                DefaultMusicVolume);
+                DefaultMusicVolume,
+                0f,
+                1f);
             instance?.ApplyVolumes();
             SettingsPersistence.SetFloat(MusicVolumeKey, MusicVolume);
         }

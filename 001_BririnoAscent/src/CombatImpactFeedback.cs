@@ -48,10 +48,10 @@ namespace Bririno.Ascent
             }
             // This pulse runs for every role, including roles without a camera case above; only
             // Bram gets the heavy skill haptic.
-            CombatFeedback.Pulse(role == HeroRoleId.Bram ? CombatHaptic.SkillHeavy : CombatHaptic.SkillMedium);
+            CombatFeedback.Pulse(role == HeroRoleId.Bram ? CombatHaptic.Heavy : CombatHaptic.Medium);
         }
 
-        public static void PlayerDamage(float damage, bool guarded)
+        public static void PlayerDamage(float damage, bool guarded = false)
         {
             // Damage is normalised against 20: 14 damage gives severity 0.7, the threshold for the
             // heavy damage haptic, and anything at or above 20 clamps to 1.
@@ -59,7 +59,7 @@ namespace Bririno.Ascent
             // A guarded hit ignores severity entirely and always uses the same small shake with no
             // final parameter; only unguarded hits scale between 0.08 and 0.18.
             CombatCameraFeedback.Impulse(guarded ? 0.05f : Mathf.Lerp(0.08f, 0.18f, severity), 0.17f, guarded ? 0.38f : 0.95f, guarded ? 0f : 0.022f);
-            CombatFeedback.Pulse(guarded ? CombatHaptic.GuardImpact : severity >= 0.7f ? CombatHaptic.HeavyDamage : CombatHaptic.Damage);
+            CombatFeedback.Pulse(guarded ? CombatHaptic.Medium : severity >= 0.7f ? CombatHaptic.Heavy : CombatHaptic.Damage);
         }
 
         /// <summary>
@@ -94,9 +94,9 @@ namespace Bririno.Ascent
             };
             CombatHaptic haptic = outcome switch
             {
-                NetworkSurvivalOutcome.Guarded => CombatHaptic.SurvivalGuard,
-                NetworkSurvivalOutcome.Shielded => CombatHaptic.SurvivalShield,
-                _ => CombatHaptic.SurvivalDodge
+                NetworkSurvivalOutcome.Guarded => CombatHaptic.Heavy,
+                NetworkSurvivalOutcome.Shielded => CombatHaptic.Light,
+                _ => CombatHaptic.Medium
             };
             // Only Guarded, Shielded and Dodged count; any other outcome returns here, so the
             // shake, haptic and Last* values computed above are never recorded or played for it.

@@ -780,9 +780,9 @@ namespace Bririno.Ascent
                 ? pendingSkillTarget : FindClosestEnemy();
             pendingSkillTarget = null;
             CombatCue skillCue = Role.Id == HeroRoleId.Lumi
-                ? CombatCue.CompanionLumiSkillRelease
-                : Role.Id == HeroRoleId.Bram ? CombatCue.CompanionBramSkillRelease
-                : CombatCue.CompanionNoxSkillRelease;
+                ? CombatCue.LumiSkill
+                : Role.Id == HeroRoleId.Bram ? CombatCue.BramSkill
+                : CombatCue.NoxSkill;
             CombatFeedback.PlayAt(skillCue, transform.position);
             if (Role.Id == HeroRoleId.Lumi)
             {
@@ -885,8 +885,8 @@ namespace Bririno.Ascent
             EnemyAgent target = pendingBasicTarget != null && !pendingBasicTarget.IsDying ? pendingBasicTarget : null;
             pendingBasicTarget = null;
             CombatCue attackCue = Role.Id == HeroRoleId.Lumi
-                ? CombatCue.CompanionLumiAttackHit : Role.Id == HeroRoleId.Bram
-                ? CombatCue.CompanionBramAttackHit : CombatCue.CompanionNoxAttackHit;
+                ? CombatCue.LumiImpact : Role.Id == HeroRoleId.Bram
+                ? CombatCue.BramImpact : CombatCue.NoxImpact;
             CombatFeedback.PlayAt(attackCue, transform.position);
             CombatFeedback.PlayRoleAttackAccent(Role.Id, transform.position);
 

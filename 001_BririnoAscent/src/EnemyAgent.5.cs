@@ -89,6 +89,32 @@ namespace Bririno.Ascent
             if (target != null)
                 lastBossFissureTarget = target;
             return target;
+
+            void ScoreBossFissureTarget(
+                Transform candidate,
+                float weight,
+                ref Transform bestTarget,
+                ref float bestTargetScore,
+                ref Transform alternateTarget,
+                ref float alternateTargetScore)
+            {
+                if (candidate == null || candidate == excluded ||
+                    ShouldDeferReviveProtectedTarget(IsReviveProtectedTarget(candidate), preferUnprotected))
+                    return;
+                // A higher weight shortens the scored distance, so a weighted role is chosen from
+                // farther away than an unweighted one.
+                float score = Vector3.Distance(transform.position, candidate.position) / Mathf.Max(0.01f, weight);
+                if (score < bestTargetScore)
+                {
+                    bestTarget = candidate;
+                    bestTargetScore = score;
+                }
+                if (candidate != lastBossFissureTarget && score < alternateTargetScore)
+                {
+                    alternateTarget = candidate;
+                    alternateTargetScore = score;
+                }
+            }
         }
 
         private bool HasUnprotectedLivingTarget(Transform excluded = null)
@@ -280,7 +306,7 @@ namespace Bririno.Ascent
                 bool reviveProtected = validateWhiteboxDamage &&
                                        Game.Player.IsReviveProtected;
                 Game.Player.TakeDamage(damage, transform.position,
-                    NetworkEnemyAction.BossExecution);
+                    NetworkEnemyAction.Melee);
                 if (validateWhiteboxDamage)
                 {
                     DevelopmentPlayerDamageAttempts++;

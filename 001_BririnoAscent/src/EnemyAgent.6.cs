@@ -1,6 +1,5 @@
 using EnemyAction = Bririno.Ascent.NetworkEnemyAction;
 using UnityEngine;
-using Bririno.Ascent.Interaction;
 
 namespace Bririno.Ascent
 {
@@ -434,7 +433,7 @@ namespace Bririno.Ascent
                 || UsesReplicatedAction
                 || Game == null
                 || IsBoss
-                || (Archetype != EnemyArchetype.Torchback && Archetype != EnemyArchetype.RuneCaster))
+                || (Archetype != EnemyArchetype.Chaser && Archetype != EnemyArchetype.RuneCaster))
             {
                 return false;
             }
@@ -529,9 +528,9 @@ namespace Bririno.Ascent
             if (!IsBoss || IsDying || UsesReplicatedAction || Game == null) return;
             var selected = action switch
             {
-                EnemyAction.BossPulse => BossAction.Pulse,
+                EnemyAction.BossPulse => BossAction.RiftPulse,
                 EnemyAction.BossFissure => BossAction.FissureVolley,
-                EnemyAction.BossSummon => BossAction.Distortion,
+                EnemyAction.BossSummon => BossAction.Summon,
                 EnemyAction.BossRetaliation => BossAction.TrinityRetaliation,
                 EnemyAction.BossPrismSweep => BossAction.PrismSweep,
                 EnemyAction.BossPrismCage => BossAction.PrismCage,

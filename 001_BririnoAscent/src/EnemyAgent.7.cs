@@ -118,7 +118,7 @@ namespace Bririno.Ascent
             var target = SelectBossFissureTarget();
             ReleaseBossTelegraphs();
             // The duration is clamped to 0.55–2 seconds, so 0.3 becomes 0.55 and 5 becomes 2.
-            PresentBossFissureTarget(target, Mathf.Clamp(duration, 0.55f, 2f));
+            PresentBossFissureTarget(target, Mathf.Clamp(duration, 0.55f, 2f), false);
             directions = fissureDirections.Count;
             targets = bossFissureVolleyTargets.Count;
             protectedExcluded = true;
@@ -148,7 +148,7 @@ namespace Bririno.Ascent
                 networkEnemy == null || !networkEnemy.IsServer) return false;
 
             ReleaseBossTelegraphs();
-            PresentBossFissureTarget(player.transform, 0.72f);
+            PresentBossFissureTarget(player.transform, 0.72f, false);
             initialSequence = bossFissureVolleySequence;
             initialIncluded = IncludesPlayer(player);
 
@@ -167,7 +167,7 @@ namespace Bririno.Ascent
             // still be excluded.
             player.DevelopmentSetServerReviveProtection(0f);
             ReleaseBossTelegraphs();
-            PresentBossFissureTarget(player.transform, 0.72f);
+            PresentBossFissureTarget(player.transform, 0.72f, false);
             reentrySequence = bossFissureVolleySequence;
             reentryIncluded = IncludesPlayer(player);
 
@@ -179,6 +179,16 @@ namespace Bririno.Ascent
             networkEnemy.CancelPublishedAction();
             return initialIncluded && unavailable && handoffExcluded && reentryIncluded &&
                    initialSequence > 0 && handoffSequence > initialSequence && reentrySequence > handoffSequence;
+
+            bool IncludesPlayer(CoopNetworkPlayer candidate)
+            {
+                // The owner's hero is targeted through the local player transform rather than the
+                // network player's own transform.
+                foreach (var presentedTarget in bossFissureVolleyTargets)
+                    if (presentedTarget == candidate.transform ||
+                        (candidate.IsOwner && presentedTarget == Game?.Player?.transform)) return true;
+                return false;
+            }
         }
         /// <summary>
         /// Needs exactly two other living, spawned players besides the protected one. Otherwise it
@@ -309,7 +319,7 @@ namespace Bririno.Ascent
             // Publishing comes last so that clients get the sequence only after every local lane,
             // safe lane and marker exists.
             bossFissureVolleySequence = networkEnemy.PublishBossFissureAction(
-                transform.position, bossActionDuration, plan);
+                transform.position, bossActionDuration, plan, false);
         }
 
         public bool DevelopmentPreparedRunePending => bossAction == BossAction.FissureVolley;
@@ -456,7 +466,7 @@ namespace Bririno.Ascent
             // A 0.2 second duration keeps the publication brief because it fires immediately
             // afterwards.
             bossFissureVolleySequence = networkEnemy.PublishBossFissureAction(
-                transform.position, 0.2f, plan);
+                transform.position, 0.2f, plan, false);
             volleySequence = bossFissureVolleySequence;
 
             // Fire the presented volley through the production rune path.

@@ -57,7 +57,7 @@ public partial class EnemyAgent : MonoBehaviour
 
     public void DevelopmentOpenWeakPoint()
     {
-        if (IsBoss && !IsDying && !UsesReplicatedAction) OpenWeakPoint();
+        if (IsBoss && !IsDying && !UsesReplicatedAction) OpenWeakPoint(AuthoritativeBossPhase == 2 ? 2.6f : 2.2f);
     }
 
     public void DevelopmentCloseWeakPoint()
@@ -379,7 +379,7 @@ public partial class EnemyAgent : MonoBehaviour
         attackTelegraph?.Release();
         attackTelegraph = null;
         Game?.DamagePartyInRadius(transform.position, 3.8f, 18f * DifficultyMultiplier,
-            NetworkEnemyAction.Volatile);
+            NetworkEnemyAction.None);
         CombatVfx.Burst(transform.position, new Color(1, .32f, .1f), 10, 3.4f);
         CombatVfx.Ring(transform.position, new Color(1, .62f, .18f), 3.8f, .3f);
         CombatCameraFeedback.Impulse(.18f, .24f, 2f, .05f);

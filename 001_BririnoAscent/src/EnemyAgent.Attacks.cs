@@ -79,7 +79,7 @@ namespace Bririno.Ascent
         void ResolveBossAction()
         {
             using var resolveProfile = ResolveBossActionMarker.Auto();
-            using var costSample = new BossActionCostSample(bossAction);
+            using var costSample = new BossActionCostSample(bossAction, false);
             // Captured before bossAction is cleared at the end, so the history and cooldown use
             // the action that ran.
             EnemyAgent.BossAction resolved = bossAction;
@@ -610,7 +610,7 @@ namespace Bririno.Ascent
             }
             PresentBossPartyRecoveryPacing(
                 active,
-                queuedBossRuneFollowUp != BossRuneFollowUp.None);
+                queuedBossRuneFollowUp != BossAction.None);
         }
 
         void PresentBossPartyRecoveryPacing(

@@ -433,6 +433,7 @@ namespace Bririno.Ascent
         public const float RiftWardenSweepLength = 8.8f;
         public const float RiftWardenSweepHalfWidth = .58f;
         public const float RiftWardenSweepInnerRadius = 1.35f;
+        private const float ArchetypeSweepLength = RiftWardenSweepLength - RiftWardenSweepInnerRadius;
         public const float RiftWardenCageHalfExtent = 3.7f;
         public const float RiftWardenCageWallWidth = .5f;
         public const float RiftWardenCageRotationDegrees = 48f;

@@ -178,8 +178,8 @@ namespace Bririno.Ascent
         internal int DevelopmentBoundedCullingStartFrame { get; private set; } = -1;
         internal int DevelopmentBoundedCullingEndFrame { get; private set; } = -1;
         private int developmentContactTraceFrame = -1;
-        private readonly List<(Transform transform, Vector3 position, Quaternion rotation, Vector3 scale)> developmentContactTracePose =
-            new List<(Transform transform, Vector3 position, Quaternion rotation, Vector3 scale)>();
+        private readonly List<(Transform Node, Vector3 Position, Quaternion Rotation, Vector3 Scale)> developmentContactTracePose =
+            new List<(Transform Node, Vector3 Position, Quaternion Rotation, Vector3 Scale)>();
         private readonly List<(AuthoredCombatVfx effect, int instanceId)> developmentFollowingTrails =
             new List<(AuthoredCombatVfx effect, int instanceId)>();
         internal bool DevelopmentTrailFollowPassed { get; private set; } = true;

@@ -58,7 +58,7 @@ namespace Bririno.Ascent
             if (!((DevelopmentUseLateSocketPresentation || DevelopmentUseEarlyContactRelocation) &&
                   developmentLateContactQueuedFrame == Time.frameCount && isActiveAndEnabled &&
                   !presentationPaused && !deathStarted && !attackPresentationCancelled && agent != null &&
-                  !agent.IsDying && agent.Archetype == EnemyArchetype.WeaponsMaster && primaryAttackOrigin != null) ||
+                  !agent.IsDying && agent.Archetype == EnemyArchetype.Chaser && primaryAttackOrigin != null) ||
                 secondaryAttackOrigin == null)
             {
                 developmentContactRelocationEffects.Clear(); return false;
@@ -333,7 +333,7 @@ namespace Bririno.Ascent
         {
             // The display is built only for the settled dual-wielding archetype with animated
             // sockets. Any older display is disposed before being replaced.
-            if (!DevelopmentArrivalSettled || agent == null || agent.Archetype != EnemyArchetype.WeaponsMaster || prototype ||
+            if (!DevelopmentArrivalSettled || agent == null || agent.Archetype != EnemyArchetype.Chaser || prototype ||
                 !DevelopmentAnimatedClawSockets) return false;
             developmentPoseDisplay?.Dispose();
             developmentPoseDisplay = new DevelopmentContactPoseDisplay();
@@ -350,7 +350,7 @@ namespace Bririno.Ascent
         {
             DevelopmentContactPoseReady = false;
             DevelopmentContactPoseLiveUnchanged = false;
-            if (agent == null || agent.Archetype != EnemyArchetype.WeaponsMaster || prototype || animator == null ||
+            if (agent == null || agent.Archetype != EnemyArchetype.Chaser || prototype || animator == null ||
                 animator.runtimeAnimatorController == null || !DevelopmentAnimatedClawSockets) return false;
             AnimationClip clip = null; int contactEvents = 0; float contactTime = 0f;
             foreach (AnimationClip candidate in animator.runtimeAnimatorController.animationClips)
@@ -440,7 +440,7 @@ namespace Bririno.Ascent
         {
             position = Vector3.zero;
             socketDistance = float.PositiveInfinity;
-            if (!DevelopmentContactPoseReady || agent == null || agent.Archetype != EnemyArchetype.WeaponsMaster || animator == null)
+            if (!DevelopmentContactPoseReady || agent == null || agent.Archetype != EnemyArchetype.Chaser || animator == null)
                 return false;
             // Only the flat direction is used. Anything shorter than 0.1 in length (0.01 squared)
             // falls back to the enemy's forward.
@@ -472,7 +472,7 @@ namespace Bririno.Ascent
                 ? Vector3.Distance(position, primaryAttackOrigin.position) : float.PositiveInfinity;
             // Only the dual-wielding archetype counts its second hand; others measure from the
             // primary socket alone, or get infinity when it is missing.
-            if (agent != null && agent.Archetype == EnemyArchetype.WeaponsMaster && secondaryAttackOrigin != null)
+            if (agent != null && agent.Archetype == EnemyArchetype.Chaser && secondaryAttackOrigin != null)
                 primary = Mathf.Min(primary, Vector3.Distance(position, secondaryAttackOrigin.position));
             return primary;
         }

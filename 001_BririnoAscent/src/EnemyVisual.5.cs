@@ -1,7 +1,5 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
-using Bririno.Ascent.Audio;
-using Bririno.Ascent.Network;
 using UnityEngine;
 using UnityEngine.Rendering;
 

@@ -293,13 +293,13 @@ namespace Bririno.Ascent
             float skill = ActionPhase(skillRemaining, skillWindupDuration, skillRecoveryDuration);
             bool channeling = agent.Archetype == EnemyArchetype.RuneCaster || agent.Archetype == EnemyArchetype.MoonwellCorruptor;
             float channel = channeling ? 0.16f + Mathf.Sin(t * 2.8f) * 0.07f : 0f;
-            float commitmentStep = agent.Archetype == EnemyArchetype.ThornStalker ? attack * 0.34f : 0f;
+            float commitmentStep = agent.Archetype == EnemyArchetype.Chaser ? attack * 0.34f : 0f;
             float bossCommit = agent.IsBoss ? skill * 0.18f : 0f;
             float bounce = (agent.Archetype == EnemyArchetype.RuneCaster ? attack * 0.1f + skill * 0.24f : 0f) + bossCommit +
                 (agent.Archetype == EnemyArchetype.MoonwellCorruptor ? immediateHit * 0.12f : 0f) +
                 (agent.Archetype == EnemyArchetype.VaultCustodian ? -immediateHit * 0.045f : 0f) +
                 (agent.Archetype == EnemyArchetype.TrialChampion ? immediateHit * 0.025f : 0f) + channel;
-            float leanPitch = agent.Archetype == EnemyArchetype.ThornStalker ? -attack * 14f : agent.Archetype == EnemyArchetype.RuneCaster ? attack * 7f : 0f;
+            float leanPitch = agent.Archetype == EnemyArchetype.Chaser ? -attack * 14f : agent.Archetype == EnemyArchetype.RuneCaster ? attack * 7f : 0f;
             float lean = agent.Archetype == EnemyArchetype.RuneCaster ? attack * 18f : agent.IsBoss ? skill * 24f : 0f;
             // Models with an authored hit reaction already move from their clip, so the procedural
             // knockback offsets and tilts are cut to 34% to avoid doubling the motion.
@@ -312,7 +312,7 @@ namespace Bririno.Ascent
             model.transform.localRotation = modelRotation * Quaternion.Euler(leanPitch + localHitDirection.z * -immediateHit * Mathf.Lerp(5f, 20f, hitStrength) * kneeScale, lean + localHitDirection.x * immediateHit * (agent.Archetype == EnemyArchetype.MoonwellCorruptor ? -18f : agent.Archetype == EnemyArchetype.VaultCustodian ? -6f : agent.Archetype == EnemyArchetype.TrialChampion ? -28f : 0f) * hitStrength, localHitDirection.x * -immediateHit * Mathf.Lerp(6f, 26f, hitStrength) * kneeScale);
             // Compress on contact, then release the strike. This is local, readable,
             // and works for both primitives and authored imported models.
-            float attackSquash = 1f + attack * (agent.Archetype == EnemyArchetype.ThornStalker ? 0.075f : 0.035f) +
+            float attackSquash = 1f + attack * (agent.Archetype == EnemyArchetype.Chaser ? 0.075f : 0.035f) +
                 skill * (agent.IsBoss ? 0.12f : 0.07f) - immediateHit * Mathf.Lerp(0.025f, 0.08f, hitStrength);
             Vector3 postureScale = agent.Archetype == EnemyArchetype.MoonwellCorruptor
                 ? new Vector3(1f - immediateHit * 0.03f, 1f + immediateHit * 0.07f, 1f - immediateHit * 0.03f)
@@ -374,7 +374,7 @@ namespace Bririno.Ascent
         {
             // Any of these conditions ends sampling. The next valid frame then re-primes positions
             // instead of drawing a segment from a stale point.
-            if (agent == null || agent.Archetype != EnemyArchetype.ThornStalker ||
+            if (agent == null || agent.Archetype != EnemyArchetype.Chaser ||
                 primaryAttackOrigin == null || attackRemaining <= 0f || agent.IsDying ||
                 deathRemaining > 0f || hitRemaining > 0f || Time.deltaTime <= 0f)
             {

@@ -67,7 +67,7 @@ namespace Bririno.Ascent
                 var stage = (ExpeditionCheckpointStage)data.stage;
                 // Special-case label: this room type on the top tier with seed % 3 == 2 is shown
                 // as the prism sanctum name.
-                var prism = data.room == (int)ExpeditionRoomType.PrismSanctum &&
+                var prism = data.room == (int)ExpeditionRoomType.Boss &&
                     data.difficulty == (int)ExpeditionDifficultyId.Ascendant && data.seed % 3 == 2;
                 var room = stage == ExpeditionCheckpointStage.RouteSelection ? "경로 선택"
                     : stage == ExpeditionCheckpointStage.BlessingSelection ? "축복 선택"

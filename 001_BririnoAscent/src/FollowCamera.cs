@@ -351,10 +351,10 @@ namespace Bririno.Ascent
             var focus = Target.position + compositionOffset;
             // The boss arrival focus is applied first and the boss defeat focus is then blended on
             // top, so defeat wins when both are active.
-            var bossArrivalApplied = combatFeedback != null && combatFeedback.TryGetBossArrivalFocus(out var bossFocus, out var bossBlend);
-            if (bossArrivalApplied) focus = Vector3.Lerp(focus, bossFocus, bossBlend);
-            var bossDefeatApplied = combatFeedback != null && combatFeedback.TryGetBossDefeatFocus(out var defeatFocus, out var defeatBlend);
-            if (bossDefeatApplied) focus = Vector3.Lerp(focus, defeatFocus, defeatBlend);
+            if (combatFeedback != null && combatFeedback.TryGetBossArrivalFocus(out var bossFocus, out var bossBlend))
+                focus = Vector3.Lerp(focus, bossFocus, bossBlend);
+            if (combatFeedback != null && combatFeedback.TryGetBossDefeatFocus(out var defeatFocus, out var defeatBlend))
+                focus = Vector3.Lerp(focus, defeatFocus, defeatBlend);
             // Widening the field of view from 50° to 57° also pulls the camera back by up to 20%.
             // At 53.5°, zoomInfluence is 0.5 and the offset is scaled by 1.1.
             var zoomInfluence = Mathf.InverseLerp(

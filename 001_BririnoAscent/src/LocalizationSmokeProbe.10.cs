@@ -14,8 +14,91 @@ namespace Bririno.Ascent
 {
     public sealed partial class LocalizationSmokeProbe : MonoBehaviour
     {
+        private IEnumerator CompanionRescueTimedSteps(AscentRuntimeUi ui, AscentGame game)
+        {
+            return new vc(0) { ui = ui, game = game, kyh = this };
+        }
+
+        private IEnumerator EntryProtectionSteps(AscentRuntimeUi ui, AscentGame game)
+        {
+            return new vd(0) { ui = ui, game = game, kzi = this };
+        }
+
         private sealed partial class vc : IEnumerator<object>, IEnumerator, IDisposable
         {
+            private int kyf;
+
+            private object kyg;
+
+            public AscentRuntimeUi ui;
+
+            public AscentGame game;
+
+            public LocalizationSmokeProbe kyh;
+
+            private LocalizationSmokeProbe.uh kyi;
+
+            private float kyj;
+
+            private bool kyk;
+
+            private EnemyAgent[] kyl;
+
+            private bool[] kym;
+
+            private InputSettings kyn;
+
+            private InputSettings kyo;
+
+            private bool kyp;
+
+            private string kyq;
+
+            private bool kyr;
+
+            private float kys;
+
+            private float kyt;
+
+            private float kyu;
+
+            private float kyv;
+
+            private bool kyw;
+
+            private bool kyx;
+
+            private bool kyy;
+
+            private bool kyz;
+
+            private float kza;
+
+            private EnemyAgent[] kzb;
+
+            private int kzc;
+
+            private EnemyAgent kzd;
+
+            private int kze;
+
+            [DebuggerHidden]
+            public vc(int initialState)
+            {
+                kyf = initialState;
+            }
+
+            [DebuggerHidden]
+            void IDisposable.Dispose()
+            {
+                // State -3 and states 2 to 11 come after WaitForHeroIntro has changed the input
+                // settings, enemies and game component, so only those states clean up.
+                if (kyf == -3 || (kyf >= 2 && kyf <= 11))
+                {
+                    Cleanup();
+                }
+            }
+
             /// <summary>
             /// On any exception, the enumerator disposes itself before rethrowing. This puts back
             /// whatever it had changed.
@@ -77,7 +160,7 @@ namespace Bririno.Ascent
                     case 3:
                         kyf = -3;
                         // The player must already be downed by the 999 damage dealt during setup.
-                        if (!kyi.player.IsDowned || !kyh.kit("approach", ref kyi))
+                        if (!kyi.player.IsDowned || !kyh.CheckAiRescueFrame("approach", ref kyi))
                         {
                             return Abort();
                         }
@@ -89,7 +172,7 @@ namespace Bririno.Ascent
                         return YieldNext(new WaitForEndOfFrame(), 5);
                     case 5:
                         kyf = -3;
-                        if (!kyh.kit("channel", ref kyi))
+                        if (!kyh.CheckAiRescueFrame("channel", ref kyi))
                         {
                             return Abort();
                         }
@@ -99,7 +182,7 @@ namespace Bririno.Ascent
                         return YieldNext(new WaitForEndOfFrame(), 7);
                     case 7:
                         kyf = -3;
-                        if (!kyh.kit("interrupted", ref kyi) || kyi.player.IsBeingRevived)
+                        if (!kyh.CheckAiRescueFrame("interrupted", ref kyi) || kyi.player.IsBeingRevived)
                         {
                             kyh.Fail("Interrupted AI rescue did not show waiting guidance.");
                             return Abort();
@@ -118,7 +201,7 @@ namespace Bririno.Ascent
                         return YieldNext(new WaitForEndOfFrame(), 9);
                     case 9:
                         kyf = -3;
-                        if (!kyh.kit("resume", ref kyi))
+                        if (!kyh.CheckAiRescueFrame("resume", ref kyi))
                         {
                             return Abort();
                         }
@@ -177,8 +260,8 @@ namespace Bririno.Ascent
                     return YieldNext(null, 1);
                 }
                 kyi.world = Object.FindFirstObjectByType<AscentWorldUi>();
-                kyi.bram = kyi.game.Companions.FirstOrDefault((CoopCompanion companion) => companion.Nature == CompanionIdentityUtility.BramsamaUnderwarmId);
-                kyi.nox = kyi.game.Companions.FirstOrDefault((CoopCompanion companion) => companion.Nature == CompanionIdentityUtility.NoxBudcomnutId);
+                kyi.bram = kyi.game.Companions.FirstOrDefault((CoopCompanion companion) => companion.Role.Id == HeroRoleId.Bram);
+                kyi.nox = kyi.game.Companions.FirstOrDefault((CoopCompanion companion) => companion.Role.Id == HeroRoleId.Nox);
                 if (kyi.game.IsHeroIntroPlaying || kyi.game.Player == null || kyi.world == null || kyi.bram == null || kyi.nox == null)
                 {
                     kyh.Fail("AI rescue fixture missing.");
@@ -283,7 +366,7 @@ namespace Bririno.Ascent
                 // A completed rescue must leave the player at 55% health, within 0.001. For
                 // example, 55 out of 100 passes. The rescuer must have exactly one start, one
                 // interruption and one completion.
-                if (!kyh.kit("completed", ref kyi) || kyi.player.IsDowned || Mathf.Abs(kyi.player.Health / kyi.player.MaxHealth - 0.55f) > 0.001f || kyi.game.PlayerRescueAssignee != null || kyi.bram.IsRescuingPlayer || kyi.bram.PlayerRescuesStarted != 1 || kyi.bram.PlayerRescueInterruptions != 1 || kyi.bram.PlayerRescuesCompleted != 1 || kyi.resumedFrames == 0 || kyi.waitingFrames == 0 || kyi.nearFrames == 0 || !kyx || !kyz || Time.time <= kys || kza <= 0f || kyt <= kza)
+                if (!kyh.CheckAiRescueFrame("completed", ref kyi) || kyi.player.IsDowned || Mathf.Abs(kyi.player.Health / kyi.player.MaxHealth - 0.55f) > 0.001f || kyi.game.PlayerRescueAssignee != null || kyi.bram.IsRescuingPlayer || kyi.bram.PlayerRescuesStarted != 1 || kyi.bram.PlayerRescueInterruptions != 1 || kyi.bram.PlayerRescuesCompleted != 1 || kyi.resumedFrames == 0 || kyi.waitingFrames == 0 || kyi.nearFrames == 0 || !kyx || !kyz || Time.time <= kys || kza <= 0f || kyt <= kza)
                 {
                     kyh.Fail("AI natural completion, boundary coverage or cleanup failed.");
                     return Abort();
@@ -655,6 +738,14 @@ namespace Bririno.Ascent
             }
 
             object IEnumerator<object>.Current => kzh;
+
+            [DebuggerHidden]
+            void IEnumerator.Reset()
+            {
+                throw new NotSupportedException();
+            }
+
+            object IEnumerator.Current => kzh;
         }
     }
 }

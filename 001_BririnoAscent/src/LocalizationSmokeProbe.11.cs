@@ -270,6 +270,70 @@ namespace Bririno.Ascent
         }
 
         /// <summary>
+        /// Single-command review: one production Rally is issued and its world marker is checked on
+        /// every rendered frame until the command expires. It ends the run itself; the caller's
+        /// finally block still puts the display, language and difficulty back.
+        /// </summary>
+        private IEnumerator PartyCommandMarkerSteps(AscentGame game, AscentWorldUi world)
+        {
+            int initialSequence = game.PartyCommandPresentationSequence;
+            game.IssueRallyCommand(game.Player.transform.position + Vector3.right * 3f);
+            int frames = 0;
+            int markerFrames = 0;
+            // The Rally lasts four seconds; the deadline leaves room for a slow frame rate and for
+            // the marker to be removed after expiry.
+            float deadline = Time.realtimeSinceStartup + 8f;
+            float clearedBy = float.PositiveInfinity;
+            while (Time.realtimeSinceStartup < deadline)
+            {
+                yield return null;
+                yield return new WaitForEndOfFrame();
+                TacticalWorldPing[] pings = FindCommandPings();
+                bool live = game.PartyCommandRemaining > 0f;
+                bool frameReady = world.DevelopmentPartyCommandFrameReady(
+                    out bool selected, out bool warning, out string detail);
+                // While the command lives exactly one command marker of its kind must stand, drawn
+                // as ring outlines. Once it expires the marker gets one real second to go.
+                bool markerReady = live
+                    ? pings.Length == 1 &&
+                      pings[0].DevelopmentCommandKind == NetworkPartyCommandKind.Rally &&
+                      pings[0].GroundRingsAreOutlines
+                    : pings.Length == 0 || Time.realtimeSinceStartup < clearedBy;
+                bool valid = frameReady && markerReady &&
+                    game.PartyCommandPresentationSequence == initialSequence + 1;
+                frames++;
+                checks++;
+                if (live && pings.Length == 1) markerFrames++;
+                if (!live && float.IsPositiveInfinity(clearedBy))
+                    clearedBy = Time.realtimeSinceStartup + 1f;
+                if (frames == 1 || !valid || (!live && pings.Length == 0))
+                    Debug.Log(string.Format(
+                        "[PartyCommandMarkerFrame] frame={0} live={1} markers={2} selected={3} warning={4} passed={5} {6}",
+                        Time.frameCount, live, pings.Length, selected, warning, valid, detail));
+                if (frames == 1 || !valid)
+                    Capture("party-marker-frame" + Time.frameCount + "-live" + live);
+                if (!valid)
+                {
+                    Fail("Party command marker invalid: " + detail);
+                    yield break;
+                }
+                if (!live && pings.Length == 0) break;
+            }
+            if (game.PartyCommandRemaining > 0f || FindCommandPings().Length != 0 || markerFrames == 0 ||
+                runtimeErrors != 0)
+            {
+                Capture("party-marker-expiry-failed");
+                Fail("Party command marker did not live and clear with its command.");
+                yield break;
+            }
+            Capture("party-marker-cleared");
+            Debug.Log(string.Format(
+                "[PartyCommandMarkerSmoke] passed=True checks={0} frames={1} markerFrames={2} language={3} runtimeErrors=0 publicCommandApi=True actualCommandIssued=True syntheticInput=True physicalInput=False",
+                checks, frames, markerFrames, GameLocalization.Code(GameLocalization.Current)));
+            Application.Quit(0);
+        }
+
+        /// <summary>
         /// Exercises timed partial revive progress through routed synthetic
         /// input devices without combat, physical-device input, or PlayerPrefs
         /// storage.
@@ -277,8 +341,8 @@ namespace Bririno.Ascent
         private IEnumerator TimedRescueSmoke(AscentRuntimeUi ui, AscentGame game)
         {
             // The shared state object carries fixtures and results between this coroutine and
-            // RunPartial, which runs inside the routed-device scope.
-            var runtime = new TimedRescueSmokeState { ui = ui, probe = this };
+            // RunTimedRescue, which runs inside the routed-device scope.
+            var runtime = new TimedRescueRun { ui = ui, probe = this };
             // This probe changes only synthetic devices, unfocused background
             // policy, actor enablement, and bounded companion placement.
             // It never changes the simulation clock or captureDeltaTime.
@@ -368,12 +432,12 @@ namespace Bririno.Ascent
                 // A previous review platform may have made a safe checkpoint
                 // elsewhere. Clear damage and use the current production
                 // landing so this remains an actual rescue, not a waypoint hop.
-                runtime.first.RestoreCheckpoint();
-                runtime.second.RestoreCheckpoint();
+                runtime.first.RestoreCheckpoint(0f, true);
+                runtime.second.RestoreCheckpoint(0f, true);
                 runtime.second.enabled = true;
                 runtime.first.enabled = true;
                 yield return AscentInputRouter.DevelopmentWithRoutedReviveDevices(
-                    runtime.RunPartial);
+                    runtime.RunTimedRescue);
             }
             finally
             {
@@ -432,7 +496,7 @@ namespace Bririno.Ascent
             public AscentRuntimeUi ui;
             public LocalizationSmokeProbe probe;
             public AscentWorldUi world;
-            public PlayerHeroController player;
+            public PlayerHero player;
             public CoopCompanion first;
             public CoopCompanion second;
             /// <summary>

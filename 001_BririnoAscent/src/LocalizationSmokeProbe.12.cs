@@ -168,5 +168,55 @@ namespace Bririno.Ascent
                 "actualPlayerPrefsModified=False");
             Application.Quit(0);
         }
+
+        /// <summary>
+        /// Raw notices as the game raises them, three per group in the order of
+        /// DevelopmentSpecialistNames: arrival, then phase, then purification.
+        /// </summary>
+        private static string[] DevelopmentSpecialistRawNotices() => new[]
+        {
+            "MOONWELL CORRUPTOR // THE WELL TURNS",
+            "VAULT CUSTODIAN // TREASURE SEALED",
+            "ASCENDANT CHAMPION // TRIAL ACCEPTED",
+            "MOONWELL OVERFLOW // CORRUPTION EXPANDS",
+            "FORTRESS RAGE // IMPACT WIDENS",
+            "ASCENDANT TEMPO // BLADES ACCELERATE",
+            "MOONWELL CLEANSED // VERDANT SIGIL",
+            "VAULT UNSEALED // VAULTHEART PRISM",
+            "CHAMPION DEFEATED // ASCENDANT CREST"
+        };
+
+        private static string[] DevelopmentSpecialistNames() => new[]
+        {
+            "MOONWELL CORRUPTOR",
+            "VAULT CUSTODIAN",
+            "ASCENDANT CHAMPION"
+        };
+
+        /// <summary>
+        /// Every raw notice must have its own Korean copy that sorts into the same group as its
+        /// source, and every specialist name a Korean alias, so the preview never measures an
+        /// English fallback.
+        /// </summary>
+        private static bool DevelopmentSpecialistAliasesReady()
+        {
+            string[] notices = DevelopmentSpecialistRawNotices();
+            string[] names = DevelopmentSpecialistNames();
+            if (notices.Length != names.Length * 3) return false;
+            for (int index = 0; index < notices.Length; index++)
+            {
+                string canonical = CombatHudText.SpecialistNotice(notices[index]);
+                if (canonical == notices[index] || !GameLocalization.HasHangul(canonical) ||
+                    CombatHudText.SpecialistNoticeKind(notices[index]) != index / 3 ||
+                    CombatHudText.SpecialistNoticeKind(canonical) != index / 3)
+                    return false;
+            }
+            foreach (string name in names)
+            {
+                string alias = CombatHudText.BossName(name);
+                if (alias == name || !GameLocalization.HasHangul(alias)) return false;
+            }
+            return true;
+        }
     }
 }

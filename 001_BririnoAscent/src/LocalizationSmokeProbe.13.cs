@@ -77,7 +77,7 @@ namespace Bririno.Ascent
                 Array.IndexOf(Environment.GetCommandLineArgs(),
                 "-ascentPartyCommandMarkerSmoke") >= 0)
             {
-                yield return PartyCommandLifecycleSteps(ui, game);
+                yield return PartyCommandLifecycleSmoke(ui, game);
                 yield break;
             }
             if (Array.IndexOf(Environment.GetCommandLineArgs(),
@@ -107,7 +107,7 @@ namespace Bririno.Ascent
             if (Array.IndexOf(Environment.GetCommandLineArgs(),
                 "-ascentRescueTimedSmoke") >= 0)
             {
-                yield return RescueTimedSteps(ui, game);
+                yield return TimedRescueSmoke(ui, game);
                 yield break;
             }
             if (Array.IndexOf(Environment.GetCommandLineArgs(),
@@ -136,7 +136,7 @@ namespace Bririno.Ascent
                 // present. On its own it does not reach this branch.
                 if (Array.IndexOf(Environment.GetCommandLineArgs(),
                     "-ascentBossPhaseTwoFloorSmoke") >= 0)
-                    yield return BossPhaseTwoFloorSteps(game);
+                    yield return RunPhaseTwoFloorFixture(game);
                 else yield return BossSweepPlayerFloorSteps(game);
                 yield break;
             }
@@ -153,12 +153,12 @@ namespace Bririno.Ascent
             if (Array.IndexOf(Environment.GetCommandLineArgs(),
                 "-ascentSpecialistLocalizationSmoke") >= 0)
             {
-                yield return SpecialistLocalizationSteps(game); yield break;
+                yield return DevelopmentSpecialistRoutine(game); yield break;
             }
             if (Array.IndexOf(Environment.GetCommandLineArgs(),
                 "-ascentBossLocalizationSmoke") >= 0)
             {
-                yield return BossLocalizationSteps(ui, game); yield break;
+                yield return RunBossLocalizationFixture(game, ui); yield break;
             }
             if (Array.IndexOf(Environment.GetCommandLineArgs(),
                 "-ascentFontNoticesSmoke") >= 0)
@@ -506,6 +506,198 @@ namespace Bririno.Ascent
             Debug.Log($"[LocalizationSmoke] passed=True checks={checks} " +
                 $"runtimeErrors=0 syntheticInput=True actualMacRendering=True output={directory}");
             // Exit code 0 only on this path; every failure goes through Fail instead.
+            Application.Quit(0);
+        }
+
+        /// <summary>
+        /// Previews every party command notice, with and without the boss panel beside it, at two
+        /// window sizes and in every language. It passes only if the world UI reports each notice
+        /// fully rendered, translated and clear of the HUD panels.
+        /// </summary>
+        private IEnumerator PartyCommandNoticesSteps(AscentRuntimeUi ui, AscentGame game)
+        {
+            if (!DevelopmentStorageScope.ManualPlayReview)
+            {
+                Fail("Party command notices require isolated manual review.");
+                yield break;
+            }
+            game.SetRunSeed("740002");
+            game.SelectHero(HeroRoleId.Lumi, 0f, 0.5f);
+            float deadline = Time.realtimeSinceStartup + 25f;
+            while (game.IsHeroIntroPlaying && Time.realtimeSinceStartup < deadline) yield return null;
+            var world = FindFirstObjectByType<AscentWorldUi>();
+            if (game.IsHeroIntroPlaying || game.Player == null || world == null)
+            {
+                Fail("Party command notices intro missing.");
+                yield break;
+            }
+            float oldTimeScale = Time.timeScale;
+            var oldLanguage = GameLocalization.Current;
+            int oldWidth = Screen.width;
+            int oldHeight = Screen.height;
+            // Each command kind with a fresh and a nearly spent countdown, then the revive cover
+            // that is sent as a rally.
+            var copies = new[]
+            {
+                NetworkPartyCommandKind.Focus, NetworkPartyCommandKind.Rally, NetworkPartyCommandKind.Evade
+            }.SelectMany(kind => new[] { 6f, 0.4f }.Select(remaining =>
+                CombatHudText.PartyCommandNotice(kind, false, remaining)))
+                .Append(CombatHudText.PartyCommandNotice(NetworkPartyCommandKind.Rally, true, 5f)).ToArray();
+            try
+            {
+                // The clock is frozen so no live command or warning replaces the preview; the waits
+                // use real time.
+                Time.timeScale = 0f;
+                foreach (int width in new[] { 1280, 960 })
+                {
+                    Screen.SetResolution(width, width == 1280 ? 720 : 540, FullScreenMode.Windowed);
+                    yield return new WaitForSecondsRealtime(0.5f);
+                    foreach (GameLanguage language in Enum.GetValues(typeof(GameLanguage)))
+                    {
+                        GameLocalization.Select(language, false);
+                        for (int index = 0; index < copies.Length; index++)
+                            foreach (bool boss in new[] { false, true })
+                            {
+                                world.DevelopmentPreviewPartyCommandNotice(copies[index], boss);
+                                yield return null;
+                                yield return new WaitForEndOfFrame();
+                                bool valid = world.DevelopmentPartyCommandNoticeReady(out string detail);
+                                Debug.Log($"[PartyCommandNotice] case={index} boss={boss} {detail}");
+                                checks++;
+                                // The revive cover beside the boss panel is the longest copy, so it is
+                                // kept for every size and language; failures are always kept.
+                                if (!valid || (boss && index == copies.Length - 1))
+                                    Capture("party-command-notice-" + width + "-" +
+                                        GameLocalization.Code(language) + "-" + index + (boss ? "-boss" : string.Empty));
+                                if (!valid)
+                                {
+                                    Fail("Party command notice invalid: " + language + " " + index + " boss=" + boss);
+                                    yield break;
+                                }
+                            }
+                    }
+                }
+            }
+            finally
+            {
+                world.DevelopmentClearPartyCommandNoticePreview();
+                Time.timeScale = oldTimeScale;
+                GameLocalization.Select(oldLanguage, false);
+                Screen.SetResolution(oldWidth, oldHeight, FullScreenMode.Windowed);
+            }
+            if (runtimeErrors != 0)
+            {
+                Fail("Party command notice runtime errors.");
+                yield break;
+            }
+            Debug.Log($"[PartyCommandNoticesSmoke] passed=True checks={checks} runtimeErrors=0 " +
+                "syntheticPresentation=True actualCommandIssued=False actualPlayerPrefsModified=False");
+            Application.Quit(0);
+        }
+
+        /// <summary>
+        /// Stages both companions downed beside the player while the run and the enemies are held,
+        /// then checks the on-screen rescue labels, the direction indicator and the mobile revive
+        /// button in every language at two window sizes. Nothing is revived; only copy and layout
+        /// are judged.
+        /// </summary>
+        private IEnumerator RescueLocalizationSteps(AscentRuntimeUi ui, AscentGame game)
+        {
+            if (!DevelopmentStorageScope.ManualPlayReview || NetworkSessionLauncher.Active?.IsRunning == true)
+            {
+                Fail("Rescue localization requires isolated offline manual review.");
+                yield break;
+            }
+            game.SetRunSeed("740002");
+            game.SelectHero(HeroRoleId.Lumi, 0f, 0.5f);
+            float deadline = Time.realtimeSinceStartup + 25f;
+            while (game.IsHeroIntroPlaying && Time.realtimeSinceStartup < deadline) yield return null;
+            var world = FindFirstObjectByType<AscentWorldUi>();
+            if (game.IsHeroIntroPlaying || game.Player == null || world == null || game.Companions.Count != 2)
+            {
+                Fail("Rescue localization fixture missing.");
+                yield break;
+            }
+            var player = game.Player;
+            var companions = game.Companions.ToArray();
+            // Everything changed below is captured first so the finally block can put it back.
+            bool gameEnabled = game.enabled;
+            var enemies = game.Enemies.Where(enemy => enemy != null).ToArray();
+            var enemyStates = enemies.Select(enemy => enemy.enabled).ToArray();
+            var companionHealth = companions.Select(companion => companion.HealthFraction).ToArray();
+            var companionDowned = companions.Select(companion => companion.IsDowned).ToArray();
+            var oldLanguage = GameLocalization.Current;
+            int oldWidth = Screen.width;
+            int oldHeight = Screen.height;
+            FullScreenMode oldMode = Screen.fullScreenMode;
+            int frames = 0;
+            try
+            {
+                game.enabled = false;
+                foreach (var enemy in enemies) enemy.enabled = false;
+                player.ClearTransientInput();
+                player.transform.position = Vector3.zero;
+                // One ally lies ahead of the player and one behind, far enough apart that their
+                // labels never share a spot.
+                companions[0].transform.position = new Vector3(0f, companions[0].transform.position.y, 3f);
+                companions[1].transform.position = new Vector3(0f, companions[1].transform.position.y, -3f);
+                foreach (var companion in companions) companion.RestoreCheckpoint(0f, true);
+                foreach (int width in new[] { 1280, 960 })
+                {
+                    Screen.SetResolution(width, width == 1280 ? 720 : 540, FullScreenMode.Windowed);
+                    yield return new WaitForSecondsRealtime(0.5f);
+                    foreach (GameLanguage language in Enum.GetValues(typeof(GameLanguage)))
+                    {
+                        GameLocalization.Select(language, false);
+                        // Two frames let the labels pick up the language; end of frame makes the
+                        // meshes the ones that were drawn.
+                        yield return null;
+                        yield return null;
+                        yield return new WaitForEndOfFrame();
+                        bool panels = world.DevelopmentRescuePanelsReady(companions.Length);
+                        int overlaps = world.DevelopmentRescueLabelOverlaps();
+                        bool meshes = world.DevelopmentRescueTextMeshesReady();
+                        bool copy = world.DevelopmentOnscreenRescueCopyReady(out int samples);
+                        string directionDetail = "direction=hidden";
+                        bool direction = !ui.ReviveDirectionIndicatorVisible ||
+                            ui.DevelopmentReviveDirectionCopyReady(out directionDetail);
+                        bool mobile = !ui.DevelopmentMobileReviveVisible ||
+                            (ui.DevelopmentMobileReviveFits && ui.DevelopmentMobileReviveSubmittedCopyReady &&
+                             (language == GameLanguage.Korean || !GameLocalization.HasHangul(ui.DevelopmentMobileReviveRenderedLabel)));
+                        bool passed = panels && overlaps == 0 && meshes && copy && samples == companions.Length &&
+                            direction && mobile && !player.IsDowned && companions.All(companion => companion.IsDowned);
+                        frames++;
+                        checks++;
+                        Debug.Log($"[RescueLocalizationFrame] frame={Time.frameCount} language={GameLocalization.Code(language)} " +
+                            $"display={Screen.width}x{Screen.height} panels={panels} overlaps={overlaps} meshes={meshes} copy={copy} " +
+                            $"samples={samples} direction={direction} mobile={mobile} mobileVisible={ui.DevelopmentMobileReviveVisible} " +
+                            $"{directionDetail} passed={passed} readOnly=True physicalInput=False");
+                        Capture("rescue-" + width + "-" + GameLocalization.Code(language));
+                        if (!passed)
+                        {
+                            Fail("Rescue localization frame invalid: " + language + " " + width);
+                            yield break;
+                        }
+                    }
+                }
+            }
+            finally
+            {
+                for (int index = 0; index < companions.Length; index++)
+                    if (companions[index] != null) companions[index].RestoreCheckpoint(companionHealth[index], companionDowned[index]);
+                game.enabled = gameEnabled;
+                for (int index = 0; index < enemies.Length; index++)
+                    if (enemies[index] != null) enemies[index].enabled = enemyStates[index];
+                GameLocalization.Select(oldLanguage, false);
+                Screen.SetResolution(oldWidth, oldHeight, oldMode);
+            }
+            if (runtimeErrors != 0)
+            {
+                Fail("Rescue localization runtime errors.");
+                yield break;
+            }
+            Debug.Log($"[RescueLocalizationSmoke] passed=True checks={checks} frames={frames} runtimeErrors=0 " +
+                "stagedDowned=True enemyAi=False physicalInput=False actualPlayerPrefsModified=False output=" + directory);
             Application.Quit(0);
         }
     }

@@ -200,6 +200,50 @@ namespace Bririno.Ascent
         }
 
         /// <summary>
+        /// Outcome banners in the order the case indexes use: the three-rune results with and
+        /// without a follow-up, the follow-up, recovery and resume notices, the execution timeout,
+        /// then the execution opportunity with its full window (case 12) and in its last tenth of
+        /// a second (case 13). Every line is built by the same CombatHudText calls the live banner
+        /// uses.
+        /// </summary>
+        private static string[] DevelopmentBossOutcomeSources()
+        {
+            string sweepFollowUp = CombatHudText.RuneOutcome(BossRuneAdaptReason.Hit) + " → " +
+                CombatHudText.AttackName(NetworkEnemyAction.BossPrismSweep);
+            string cageFollowUp = CombatHudText.RuneOutcome(BossRuneAdaptReason.AllyIntercept) + " → " +
+                CombatHudText.AttackName(NetworkEnemyAction.BossPrismCage);
+            string pulseFollowUp = CombatHudText.RuneOutcome(BossRuneAdaptReason.DirectDodge) + " → " +
+                CombatHudText.AttackName(NetworkEnemyAction.BossPulse);
+            return new[]
+            {
+                CombatHudText.TrinityResult(true, string.Empty),
+                CombatHudText.TrinityResult(false, string.Empty),
+                CombatHudText.TrinityResult(true, sweepFollowUp),
+                CombatHudText.TrinityResult(false, cageFollowUp),
+                CombatHudText.BossAdaptTitle + " · " + sweepFollowUp,
+                CombatHudText.BossAdaptTitle + " · " + cageFollowUp,
+                CombatHudText.BossAdaptTitle + " · " + pulseFollowUp,
+                CombatHudText.BossRecovery(true),
+                CombatHudText.BossRecovery(false),
+                CombatHudText.BossResume(1.5f),
+                CombatHudText.BossResume(0f),
+                CombatHudText.ExecutionTimeout,
+                CombatHudText.ExecutionOpportunity(6f),
+                CombatHudText.ExecutionOpportunity(0.05f)
+            };
+        }
+
+        /// <summary>
+        /// Boss panel lines shown beside the execution banners: entry 0 matches case 13, entry 1
+        /// the full window of case 12.
+        /// </summary>
+        private static string[] DevelopmentBossOutcomeDetails() => new[]
+        {
+            CombatHudText.ExecutionState(0.05f),
+            CombatHudText.ExecutionState(6f)
+        };
+
+        /// <summary>
         /// Coroutine that checks the boss title, arrival and phase headings for every boss name,
         /// phase 1 to 3, language and window size.
         /// </summary>
@@ -893,6 +937,44 @@ namespace Bririno.Ascent
                 Fail("Boss rescue rendered frame failed: " + stage);
             }
             return healthy;
+        }
+
+        private struct RescueInputScope
+        {
+            public Keyboard keyboard;
+        }
+
+        private sealed partial class RescueFrameScope
+        {
+            public LocalizationSmokeProbe probe;
+            public AscentRuntimeUi ui;
+            public AscentGame game;
+            public AscentWorldUi world;
+            public EnemyAgent boss;
+            public CoopCompanion bram;
+            public CoopCompanion nox;
+            public PlayerHero player;
+            public NetworkEnemyAction action;
+            public bool sweep;
+            public bool floorAccounting;
+            public bool floorOverlap;
+            public int frames;
+            public int warningFrames;
+            public int waitingFrames;
+            public int resumedFrames;
+            public int nearFrames;
+            public int overlapFrames;
+            public int originalTargetInsideFloorFrames;
+            public bool overlapCapture;
+            public bool floorCapture;
+            public string floorCaptureStage;
+            public bool retainedAfterFloorCapture;
+
+            private bool CaptureAndRequireClean(string stage)
+            {
+                RescueFrameScope scope = this;
+                return probe.CheckRescueFrame(stage, ref scope);
+            }
         }
     }
 }

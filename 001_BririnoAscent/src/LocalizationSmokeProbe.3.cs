@@ -49,6 +49,42 @@ namespace Bririno.Ascent
             }
             return passed;
         }
+        private struct uh
+        {
+            public LocalizationSmokeProbe kqi;
+            public AscentRuntimeUi ui;
+            public AscentGame game;
+            public AscentWorldUi world;
+            public PlayerHero player;
+            public CoopCompanion bram;
+            public CoopCompanion nox;
+            public int frames;
+            public int waitingFrames;
+            public int channelFrames;
+            public int resumedFrames;
+            public int nearFrames;
+        }
+        private sealed partial class uj
+        {
+            public LocalizationSmokeProbe probe;
+            public AscentRuntimeUi ui;
+            public AscentGame game;
+            public AscentWorldUi world;
+            public PlayerHero player;
+            public CoopCompanion bram;
+            public CoopCompanion nox;
+            public bool handedOff;
+            public int frames;
+            public int firstFrames;
+            public int waitingFrames;
+            public int takeoverFrames;
+            public int nearFrames;
+            private bool Check(string stage)
+            {
+                uj state=this;
+                return probe.CheckHandoffFrame(stage,ref state);
+            }
+        }
         private bool CheckHandoffFrame(string stage,ref uj state)
         {
             // Before the handoff Bram is expected to hold the assignment; after it, Nox.
@@ -96,7 +132,7 @@ namespace Bririno.Ascent
         internal static TacticalWorldPing[] FindCommandPings()=>
             FindObjectsByType<TacticalWorldPing>(FindObjectsSortMode.None)
                 .Where(ping=>ping.DevelopmentCommandKind!=
-                    TacticalCommandKind.Inspect).ToArray();
+                    NetworkPartyCommandKind.None).ToArray();
         private sealed class TimedRescueRun
         {
             public AscentWorldUi world;
@@ -120,9 +156,9 @@ namespace Bririno.Ascent
             public bool completed;
             internal IEnumerator RunTimedRescue(Keyboard keyboard,Gamepad unused)
             {
-                LocalizationSmokeProbe.ub input=default;
+                LocalizationSmokeProbe.RescueInputScope input=default;
                 input.keyboard=keyboard;
-                LocalizationSmokeProbe.kir(false,ref input);
+                LocalizationSmokeProbe.QueueRescueKey(false,ref input);
                 yield return null;
                 yield return null;
                 yield return new WaitForEndOfFrame();
@@ -131,7 +167,7 @@ namespace Bririno.Ascent
                 // change.
                 if(!CheckTimedFrame("idle",2,false))yield break;
                 probe.Capture("timed-idle");
-                LocalizationSmokeProbe.kir(true,ref input);
+                LocalizationSmokeProbe.QueueRescueKey(true,ref input);
                 deadline=Time.realtimeSinceStartup+8f;
                 // The hold runs until the first ally reaches 0.4 progress or 8 s of real time
                 // pass. A timeout is not reported here; the check after the loop fails it because
@@ -159,7 +195,7 @@ namespace Bririno.Ascent
                     yield break;
                 }
                 probe.Capture("timed-partial");
-                LocalizationSmokeProbe.kir(false,ref input);
+                LocalizationSmokeProbe.QueueRescueKey(false,ref input);
                 yield return null;
                 yield return null;
                 yield return new WaitForEndOfFrame();
@@ -196,7 +232,7 @@ namespace Bririno.Ascent
                 }
                 probe.Capture("timed-decay");
                 int retargets=player.ReviveTargetRetargets;
-                LocalizationSmokeProbe.kir(true,ref input);
+                LocalizationSmokeProbe.QueueRescueKey(true,ref input);
                 deadline=Time.realtimeSinceStartup+8f;
                 while(first.IsDowned &&
                     Time.realtimeSinceStartup<deadline)
@@ -272,7 +308,7 @@ namespace Bririno.Ascent
                     probe.Fail("Timed completed rescue retained target or rescue guidance.");
                     yield break;
                 }
-                LocalizationSmokeProbe.kir(false,ref input);
+                LocalizationSmokeProbe.QueueRescueKey(false,ref input);
                 yield return null;
                 yield return null;
                 yield return new WaitForEndOfFrame();
@@ -307,7 +343,7 @@ namespace Bririno.Ascent
                 bool passed=Time.timeScale==1f && Time.captureDeltaTime==0f &&
                     player.enabled && AscentInputRouter.ReviveHeld()==held &&
                     player.ReviveHeld==held && PcGamepadSupport.ActiveScheme==
-                    GamepadControlScheme.KeyboardMouse &&
+                    InputPromptScheme.KeyboardMouse &&
                     world.DevelopmentRescuePanelsReady(downed) &&
                     world.DevelopmentRescueLabelOverlaps()==0 &&
                     world.DevelopmentRescueTextMeshesReady() && copy &&
@@ -357,7 +393,7 @@ namespace Bririno.Ascent
                 return passed;
             }
         }
-        private sealed partial class uc
+        private sealed partial class PhaseTwoFloorScenario
         {
             public EncounterObjectiveController floor;
             public LocalizationSmokeProbe probe;
@@ -379,8 +415,7 @@ namespace Bririno.Ascent
             internal IEnumerator RunFloorProbe(
                 Keyboard keyboard,Gamepad pad)
             {
-                LocalizationSmokeProbe.uc.ud ud=new LocalizationSmokeProbe.uc.ud(0);
-                ud.knq=this;ud.keyboard=keyboard;ud.pad=pad;return ud;
+                return RunPhaseTwoFloor(keyboard,pad);
             }
         }
     }

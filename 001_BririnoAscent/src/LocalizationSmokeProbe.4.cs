@@ -24,7 +24,7 @@ namespace Bririno.Ascent
                 // If the floor release cannot be prepared, the probe fails at once and leaves the
                 // scenario incomplete rather than waiting for impacts that will never come.
                 if (!floor.DevelopmentPreparePlayerSweepFloor(true)) {
-                    knm.Fail("Phase-two floor release failed.");
+                    probe.Fail("Phase-two floor release failed.");
                     yield break;
                 }
                 // Real time is used, not game time, so the ten-second limit still holds even if a
@@ -95,7 +95,7 @@ namespace Bririno.Ascent
                                   && Vector2.Dot(new Vector2(step.x, step.z).normalized, move) > 0.995f;
                     }
                     frames++;
-                    knm.checks = knm.checks + 1;
+                    probe.checks = probe.checks + 1;
                     if (!passed) {
                         failures++;
                     }
@@ -108,13 +108,13 @@ namespace Bririno.Ascent
                     if (first) {
                         // The screenshot is only requested here and written later by Unity. The
                         // pixels may come from a later frame than the one logged.
-                        ScreenCapture.CaptureScreenshot(Path.Combine(knm.directory,
+                        ScreenCapture.CaptureScreenshot(Path.Combine(probe.directory,
                             "phase-two-floor-" + floorSequence + "-first.png"));
                     }
                     // Only the first failing frame is captured, so later failures do not overwrite
                     // the file.
                     if (!passed && failures == 1) {
-                        ScreenCapture.CaptureScreenshot(Path.Combine(knm.directory, "phase-two-floor-failed.png"));
+                        ScreenCapture.CaptureScreenshot(Path.Combine(probe.directory, "phase-two-floor-failed.png"));
                     }
                 }
                 // The stick is released before the totals are read, so no movement carries into
@@ -140,7 +140,7 @@ namespace Bririno.Ascent
                     $"movingSamples={movingSamples} displacement={Vector3.Distance(start, player.transform.position):R} impacts={floor.DevelopmentPlayerSweepFloorImpacts} " +
                     $"hits={floor.DevelopmentPlayerSweepFloorHits} healthBefore={healthBefore:R} healthAfter={player.Health:R} expectedLoss={expectedLoss:R} passed={complete} " +
                     "firstFrameIncluded=True originalSecondCooldown=True naturalAttackSelection=False stagedInitialCooldown=True");
-                knm.Capture("phase-two-floor-resolved");
+                probe.Capture("phase-two-floor-resolved");
             }
         }
         private sealed partial class SweepFloorScenario

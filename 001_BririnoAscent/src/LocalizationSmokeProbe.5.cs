@@ -8,12 +8,14 @@ namespace Bririno.Ascent
 {
     public sealed partial class LocalizationSmokeProbe:MonoBehaviour
     {
+        private sealed partial class SweepFloorScenario
+        {
         /// <summary>
         /// Drives one scripted sweep scenario with live input, then judges it; if dashContinuation
         /// is set and the sweep passed, it keeps steering through the next floor impact and judges
         /// that as a separate result in continuationComplete.
         /// </summary>
-        IEnumerator LivingPlayerSweepFloor(Keyboard keyboard,Gamepad pad)
+        internal IEnumerator LivingPlayerSweepFloor(Keyboard keyboard,Gamepad pad)
         {
             // All keys are released first, so a key held from an earlier scenario can't move the
             // player before the scripted input starts.
@@ -22,7 +24,7 @@ namespace Bririno.Ascent
                 NetworkEnemyAction.BossPrismSweep);
             // Without the floor prepared for the living player nothing in the scenario can be
             // judged, so the run fails here.
-            if(!floor.DevelopmentPreparePlayerSweepFloor(true)){Fail("Living floor release failed.");yield break;}
+            if(!floor.DevelopmentPreparePlayerSweepFloor(true)){probe.Fail("Living floor release failed.");yield break;}
             deadline=Time.realtimeSinceStartup+4f;
             // The loop runs while the sweep is still being warned, before any floor has been seen,
             // while a floor hazard is live, while a timed or following route hasn't reached phase
@@ -66,7 +68,7 @@ namespace Bririno.Ascent
                         phase=1;
                         inputStartRemaining=boss.AttackTelegraphRemaining;
                         inputStartFrame=Time.frameCount;
-                        screenshot("living-"+scenario+"-input-start.png");
+                        RequestCapture("living-"+scenario+"-input-start.png");
                         Debug.Log(
                             $"[PlayerSweepInputStart] "+
                             $"frame={inputStartFrame} case={scenario} "+
@@ -117,7 +119,7 @@ namespace Bririno.Ascent
                             boss.GetInstanceID(),
                             boss.DevelopmentBossActionSequence,
                             "boss-action");
-                        screenshot("living-"+scenario+"-input-start.png");
+                        RequestCapture("living-"+scenario+"-input-start.png");
                         }
                         Debug.Log(
                             "[SweepInputCapture] "+
@@ -225,7 +227,7 @@ namespace Bririno.Ascent
                 // shows the same state.
                 yield return null;
                 yield return new WaitForEndOfFrame();
-                if(!observe("live"))yield break;
+                if(!SampleFrame("live"))yield break;
             }
             // Keyboard and stick are both cleared after the loop, so the resolved frame shows the
             // result without any input still held.
@@ -234,8 +236,8 @@ namespace Bririno.Ascent
             InputSystem.QueueStateEvent(pad,new GamepadState(),-1);
             yield return null;
             yield return new WaitForEndOfFrame();
-            if(!observe("resolved"))yield break;
-            Capture("living-"+scenario+"-resolved");
+            if(!SampleFrame("resolved"))yield break;
+            probe.Capture("living-"+scenario+"-resolved");
             // Each scenario has its own coverage rule; any scenario not named falls through to
             // needing at least one release during the sweep.
             bool coverage=scenario=="boundary"
@@ -534,7 +536,7 @@ namespace Bririno.Ascent
                     Time.timeScale==1f&&
                     Time.captureDeltaTime==0f;
                 continuationFrames++;
-                checks++;
+                probe.checks++;
                 if(!stableFrame)continuationFailedSamples++;
                 continuationMaximumHealthLoss=Mathf.Max(
                     continuationMaximumHealthLoss,
@@ -585,18 +587,18 @@ namespace Bririno.Ascent
                     "safetyCertified=False");
                 if(observedFloor&&!continuationFloorScreenshot)
                 {
-                    screenshot("living-dash-next-floor.png");
+                    RequestCapture("living-dash-next-floor.png");
                     continuationFloorScreenshot=true;
                 }
                 if(continuationMove&&continuationEscaped&&observedFloor&&
                     !continuationEscapedScreenshot)
                 {
-                    screenshot("living-dash-next-floor-escaped.png");
+                    RequestCapture("living-dash-next-floor-escaped.png");
                     continuationEscapedScreenshot=true;
                 }
                 if(!stableFrame&&!continuationFailureScreenshot)
                 {
-                    screenshot("living-dash-continuation-failed.png");
+                    RequestCapture("living-dash-continuation-failed.png");
                     continuationFailureScreenshot=true;
                 }
             }
@@ -624,7 +626,7 @@ namespace Bririno.Ascent
                 // The stick is released after steering, so later runs don't start with it held.
                 InputSystem.QueueStateEvent(pad,new GamepadState(),-1);
             }
-            Capture("living-dash-continuation-resolved");
+            probe.Capture("living-dash-continuation-resolved");
             Debug.Log(
                 $"[PlayerSweepDashContinuationCheck] "+
                 $"frames={continuationFrames} "+
@@ -655,6 +657,7 @@ namespace Bririno.Ascent
                 "clocksWritten=False "+
                 "positionWritten=False "+
                 "damageCertified=False");
+        }
         }
     }
 }

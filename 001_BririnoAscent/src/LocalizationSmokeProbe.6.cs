@@ -160,7 +160,7 @@ namespace Bririno.Ascent
                 yield break;
             }
             var world = FindFirstObjectByType<AscentWorldUi>();
-            var boss = game.Enemies.FirstOrDefault(enemy => enemy.Kind == EnemyKind.CitadelCustodian);
+            var boss = game.Enemies.FirstOrDefault(enemy => enemy.Archetype == EnemyArchetype.RiftWarden);
             var floor = game.GetComponent<EncounterObjectiveController>();
             var player = game.Player;
             if (world == null || boss == null || floor == null || player == null)
@@ -185,8 +185,8 @@ namespace Bririno.Ascent
             var floorColor = floorColorModeName switch
             {
                 null => oldColor,
-                "red-green" => ColorVisionMode.Deuteranopia,
-                "blue-yellow" => ColorVisionMode.Desaturation,
+                "red-green" => ColorVisionMode.RedGreenAssist,
+                "blue-yellow" => ColorVisionMode.BlueYellowAssist,
                 _ => ColorVisionMode.Standard
             };
             var frames = 0;
@@ -260,11 +260,11 @@ namespace Bririno.Ascent
                 // so the floor run measures damage from this point on.
                 healthBefore = player.Health;
                 game.DevelopmentEndSpawnProtection();
-                yield return AscentInputRouter.DevelopmentWithRoutedPlayerSweepDevices(
-                    (keyboard, gamepad) => DevelopmentPhaseTwoFloor(
-                        scenario, player, floor, keyboard, gamepad, start, healthBefore,
-                        () => frames++, () => floorSamples++, () => firstFrames++, () => failures++,
-                        () => movingSamples++, sequence => previousSequence = sequence, () => complete = true));
+                var phaseTwo = new PhaseTwoFloorScenario { probe = this, game = game, world = world, boss = boss, floor = floor,
+                    player = player, scenario = scenario, start = start, healthBefore = healthBefore, previousSequence = previousSequence };
+                yield return AscentInputRouter.DevelopmentWithRoutedPlayerSweepDevices(phaseTwo.RunFloorProbe);
+                frames = phaseTwo.frames; floorSamples = phaseTwo.floorSamples; firstFrames = phaseTwo.firstFrames; failures = phaseTwo.failures;
+                movingSamples = phaseTwo.movingSamples; previousSequence = phaseTwo.previousSequence; complete = phaseTwo.complete;
             }
             finally
             {

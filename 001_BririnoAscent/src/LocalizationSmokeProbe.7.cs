@@ -7,25 +7,32 @@ namespace Bririno.Ascent
 {
     public sealed partial class LocalizationSmokeProbe : MonoBehaviour
     {
+        private IEnumerator BossRescueTimedSteps(AscentRuntimeUi ui, AscentGame game)
+        {
+            return new RescueFrameScope { probe = this, ui = ui, game = game }.Run();
+        }
+
+        private sealed partial class RescueFrameScope
+        {
         /// <summary>
         /// Runs the boss-rescue check once, as a coroutine, and either logs a pass line and quits
         /// with exit code 0 or reports a failure through Fail. Every early exit after the try block
         /// opens still passes through the finally, so the game, enemy, input and binding state is
         /// put back on any path.
         /// </summary>
-        private IEnumerator Start()
+        internal IEnumerator Run()
         {
-            bool sweep = System.Array.IndexOf(System.Environment.GetCommandLineArgs(), "-ascentBossSweepRescueTimedSmoke") >= 0;
+            sweep = System.Array.IndexOf(System.Environment.GetCommandLineArgs(), "-ascentBossSweepRescueTimedSmoke") >= 0;
             bool damageAccounting = sweep && System.Array.IndexOf(
                 System.Environment.GetCommandLineArgs(),
                 "-ascentBossRescueDamageAccounting") >= 0;
-            bool floorAccounting = System.Array.IndexOf(
+            floorAccounting = System.Array.IndexOf(
                 System.Environment.GetCommandLineArgs(),
                 "-ascentBossRescueFloorAccounting") >= 0;
             bool floorAfterPrism = System.Array.IndexOf(
                 System.Environment.GetCommandLineArgs(),
                 "-ascentBossRescueFloorAfterPrism") >= 0;
-            bool floorOverlap = System.Array.IndexOf(
+            floorOverlap = System.Array.IndexOf(
                 System.Environment.GetCommandLineArgs(),
                 "-ascentBossRescueFloorOverlap") >= 0;
             bool finiteRayClearance = System.Array.IndexOf(
@@ -35,7 +42,7 @@ namespace Bririno.Ascent
             // it needs the sweep, and the overlap fixture is not allowed with it.
             if (finiteRayClearance && (!sweep || floorOverlap))
             {
-                Fail("Finite ray clearance is a separate overlap result; default perpendicular requirements remain unchanged.");
+                probe.Fail("Finite ray clearance is a separate overlap result; default perpendicular requirements remain unchanged.");
                 yield break;
             }
             // Overlap moves the boss and prepares its own floor clock, so it may not be combined
@@ -47,21 +54,21 @@ namespace Bririno.Ascent
                     || damageAccounting
                     || floorAfterPrism))
             {
-                Fail("Overlap preparation is a distinct sweep fixture, not sequential or interruption accounting.");
+                probe.Fail("Overlap preparation is a distinct sweep fixture, not sequential or interruption accounting.");
                 yield break;
             }
             // After-prism release is checked against floorCaptureStage and the interruption count
             // captured under floorAccounting, so it needs both the sweep and floor accounting.
             if (floorAfterPrism && (!sweep || floorAccounting))
             {
-                Fail("After-prism floor preparation requires the distinct sweep floor accounting fixture.");
+                probe.Fail("After-prism floor preparation requires the distinct sweep floor accounting fixture.");
                 yield break;
             }
             // Damage and floor accounting each expect interruptions to equal one plus their own
             // counter, and both cannot hold at once.
             if (floorAccounting && damageAccounting)
             {
-                Fail("Choose one distinct rescue accounting fixture.");
+                probe.Fail("Choose one distinct rescue accounting fixture.");
                 yield break;
             }
             // Without the sweep flag the fixture uses the prism cage. The geometry check and the
@@ -75,9 +82,9 @@ namespace Bririno.Ascent
             if (!DevelopmentStorageScope.ManualPlayReview
                 || NetworkSessionLauncher.Active is { IsRunning: true }
                 || Time.timeScale != 1f
-                || Time.captureDeltaTime == 0f)
+                || Time.captureDeltaTime != 0f)
             {
-                Fail("Boss rescue requires isolated offline review and a live clock.");
+                probe.Fail("Boss rescue requires isolated offline review and a live clock.");
                 yield break;
             }
             game.SetRunSeed("740003");
@@ -91,17 +98,17 @@ namespace Bririno.Ascent
             }
             if (game.IsHeroIntroPlaying || !game.DevelopmentPrepareBossHostMigration())
             {
-                Fail("Boss rescue room preparation failed.");
+                probe.Fail("Boss rescue room preparation failed.");
                 yield break;
             }
             world = FindFirstObjectByType<AscentWorldUi>();
             boss = game.Enemies.FirstOrDefault(value => value.Archetype == EnemyArchetype.RiftWarden);
-            bram = game.Companions.FirstOrDefault(value => value.IdentifierTraits == "bram");
-            nox = game.Companions.FirstOrDefault(value => value.IdentifierTraits == "nox");
+            bram = game.Companions.FirstOrDefault(value => value.Role.Id == HeroRoleId.Bram);
+            nox = game.Companions.FirstOrDefault(value => value.Role.Id == HeroRoleId.Nox);
             if (world == null || boss == null || boss.Archetype != EnemyArchetype.RiftWarden
                 || bram == null || nox == null)
             {
-                Fail("Boss rescue actors missing.");
+                probe.Fail("Boss rescue actors missing.");
                 yield break;
             }
             player = game.Player;
@@ -160,14 +167,14 @@ namespace Bririno.Ascent
                     || !objective.DevelopmentPrepareRescueFloorAfterPrism(
                         false)))
                 {
-                    Fail("Sequential floor clock preparation failed; raw floor state was not discarded.");
+                    probe.Fail("Sequential floor clock preparation failed; raw floor state was not discarded.");
                     yield break;
                 }
                 if (floorOverlap && (
                     objective == null
                     || !objective.DevelopmentPrepareRescueFloorOverlap(false)))
                 {
-                    Fail("Overlap floor clock preparation failed; raw floor state was not discarded.");
+                    probe.Fail("Overlap floor clock preparation failed; raw floor state was not discarded.");
                     yield break;
                 }
                 // The boss is held invulnerable in phase 3 with its timing probe held, so it picks
@@ -188,7 +195,7 @@ namespace Bririno.Ascent
                     || game.BossArrivalRemaining > 0f
                     || world.BossPhaseBannerActive)
                 {
-                    Fail("Boss rescue arrival timeout.");
+                    probe.Fail("Boss rescue arrival timeout.");
                     yield break;
                 }
                 // Turning off the game controller keeps it from moving or respawning the staged
@@ -226,12 +233,12 @@ namespace Bririno.Ascent
                 yield return new WaitForEndOfFrame();
                 if (!player.IsDowned)
                 {
-                    Fail("Boss rescue player was not downed.");
+                    probe.Fail("Boss rescue player was not downed.");
                     yield break;
                 }
                 if (!CaptureAndRequireClean("initial"))
                     yield break;
-                Capture("boss-rescue-initial");
+                probe.Capture("boss-rescue-initial");
                 deadline = Time.realtimeSinceStartup + 6f;
                 // Waits up to 6 s for Bram's channel to reach 35%. That is enough partial progress
                 // that a later drop of at least 0.1 can still be seen.
@@ -249,7 +256,7 @@ namespace Bririno.Ascent
                     || bram.PlayerRescuesStarted != 1
                     || player.DownedReviveProgress < 0.35f)
                 {
-                    Fail("Boss rescue initial channel failed.");
+                    probe.Fail("Boss rescue initial channel failed.");
                     yield break;
                 }
                 stagedPartialReviveProgress = player.DownedReviveProgress;
@@ -261,14 +268,14 @@ namespace Bririno.Ascent
                     ? bram.PlayerRescueInterruptions
                     : 0;
                 startPosition = bram.transform.position;
-                Capture("boss-rescue-partial");
+                probe.Capture("boss-rescue-partial");
                 // Priming forces the chosen prism action to begin its warning. The loop below
                 // watches it for up to 4 s.
                 boss.DevelopmentPrimeBossActionTimingProbe(action);
                 if (floorOverlap
                     && !objective.DevelopmentPrepareRescueFloorOverlap(true))
                 {
-                    Fail("Overlap release failed.");
+                    probe.Fail("Overlap release failed.");
                     yield break;
                 }
                 bool interrupted = false;
@@ -288,7 +295,7 @@ namespace Bririno.Ascent
                         && bram.PlayerRescueInterruptions == interruptionsBeforeBossAction + 1)
                     {
                         interruptedReviveProgress = player.DownedReviveProgress;
-                        Capture("boss-rescue-evading");
+                        probe.Capture("boss-rescue-evading");
                         interrupted = true;
                     }
                     else if (interrupted &&
@@ -351,11 +358,11 @@ namespace Bririno.Ascent
                     || bram.LastBossHazardEvaded != action
                     || !Mathf.Approximately(bram.Health, playerHealthBeforeBossRescue))
                 {
-                    Capture("boss-rescue-failed-evasion");
-                    Fail("Actual " + action + " resolution or safe AI evasion failed.");
+                    probe.Capture("boss-rescue-failed-evasion");
+                    probe.Fail("Actual " + action + " resolution or safe AI evasion failed.");
                     yield break;
                 }
-                Capture("boss-rescue-resolved");
+                probe.Capture("boss-rescue-resolved");
                 // The probe is held again so the boss picks no second action while the revive
                 // resumes.
                 boss.DevelopmentHoldTimingProbe();
@@ -380,21 +387,21 @@ namespace Bririno.Ascent
                             || !objective.DevelopmentPrepareRescueFloorAfterPrism(
                                 true))
                         {
-                            Fail("Sequential floor release requires unmodified post-prism rescue history.");
+                            probe.Fail("Sequential floor release requires unmodified post-prism rescue history.");
                             yield break;
                         }
                         floorReleasePrepared = true;
                         floorReleaseFrame = Time.frameCount;
                         floorReleaseProgress = player.DownedReviveProgress;
-                        Capture("boss-rescue-floor-after-resume-prepared");
+                        probe.Capture("boss-rescue-floor-after-resume-prepared");
                     }
                     // The last downed time seen while still downed must be positive. This shows
                     // that completion came before the downed timer ran out.
                     interruptionCheckSeconds = player.DownedTimeRemaining;
                     if (bram.IsRescuingPlayer && resumedFrames == 1)
-                        Capture("boss-rescue-resumed");
+                        probe.Capture("boss-rescue-resumed");
                     if (player.DownedReviveProgress >= 0.99f && nearFrames == 1)
-                        Capture("boss-rescue-near-completion");
+                        probe.Capture("boss-rescue-near-completion");
                 }
                 if (!CaptureAndRequireClean("completed"))
                 {
@@ -467,12 +474,12 @@ namespace Bririno.Ascent
                         + $"damageInterruptions={bram.DevelopmentPlayerRescueDamageInterruptions} noxStarts={nox.PlayerRescuesStarted} "
                         + $"warnings={warningFrames} waiting={waitingFrames} resumed={resumedFrames} near={nearFrames} "
                         + $"playerHealth={player.Health:R}/{player.MaxHealth:R} timer={interruptionCheckSeconds:R} readOnly=True");
-                    Fail("Boss rescue natural completion or coverage failed.");
+                    probe.Fail("Boss rescue natural completion or coverage failed.");
                     yield break;
                 }
                 else
                 {
-                    Capture("boss-rescue-completed");
+                    probe.Capture("boss-rescue-completed");
                     completed = true;
                     Debug.Log(
                         $"[BossRescueTimedLifecycle] action={action} partial={stagedPartialReviveProgress:R} "
@@ -511,7 +518,7 @@ namespace Bririno.Ascent
             // A pass also needs zero runtime errors and bindings that match the snapshot taken
             // before the run. Restoring the bindings could itself fail to round-trip.
             if (completed
-                && runtimeErrors == 0
+                && probe.runtimeErrors == 0
                 && originalBindings
                     == AscentInputRouter.DevelopmentBindingOverridesSnapshot())
             {
@@ -532,7 +539,7 @@ namespace Bririno.Ascent
                     finiteRayClearance,
                     GameLocalization.Current,
                     frames,
-                    checks,
+                    probe.checks,
                     floorAccounting,
                     floorAfterPrism,
                     floorAfterPrism || floorOverlap,
@@ -560,9 +567,10 @@ namespace Bririno.Ascent
             }
             else
             {
-                Fail("Boss rescue runtime errors or binding restoration failed.");
+                probe.Fail("Boss rescue runtime errors or binding restoration failed.");
             }
             yield break;
+        }
         }
     }
 }

@@ -10,8 +10,22 @@ namespace Bririno.Ascent
 {
     public sealed partial class LocalizationSmokeProbe : MonoBehaviour
     {
+        private IEnumerator BossSweepPlayerFloorSteps(AscentGame game)
+        {
+            return new va { game = game, kwf = this }.Run();
+        }
+
         private sealed partial class uz
         {
+            public LocalizationSmokeProbe.PhaseTwoFloorScenario kus;
+            private bool kux;
+            private EnemyAgent[] kuz;
+            private bool[] kva;
+            private UnityEngine.InputSystem.InputSettings kvb;
+            private UnityEngine.InputSystem.InputSettings kvc;
+            private bool kvd;
+            private int kwb;
+
             private void kwc()
             {
                 // Same restore pattern: clear input first, then put back saved enabled flags by
@@ -28,11 +42,32 @@ namespace Bririno.Ascent
             }
         }
 
+        [System.Serializable]
+        private sealed class tx
+        {
+            public static readonly LocalizationSmokeProbe.tx kiw = new LocalizationSmokeProbe.tx();
+            public static System.Func<string, bool> kjr;
+            public static System.Func<string, bool> kjs;
+            public static System.Func<EnemyAgent, bool> kjt;
+            public static System.Func<EnemyAgent, bool> kju;
+            public static System.Func<EnemyAgent, bool> kjv;
+            public static System.Func<CoopCompanion, bool> kjw;
+            public static System.Func<CoopCompanion, bool> kjx;
+
+            internal bool klt(string argument) => argument.StartsWith("-ascentBossSweepPlayerFloorCase=", System.StringComparison.Ordinal);
+            internal bool klu(string argument) => argument.StartsWith("-ascentBossSweepPlayerRole=", System.StringComparison.Ordinal);
+            internal bool klv(EnemyAgent enemy) => enemy.Archetype == EnemyArchetype.RiftWarden;
+            internal bool klw(EnemyAgent enemy) => (UnityEngine.Object)enemy != (UnityEngine.Object)null;
+            internal bool klx(EnemyAgent enemy) => ((UnityEngine.Behaviour)enemy).enabled;
+            internal bool kly(CoopCompanion companion) => (UnityEngine.Object)companion != (UnityEngine.Object)null;
+            internal bool klz(CoopCompanion companion) => ((UnityEngine.Behaviour)companion).enabled;
+        }
+
         private sealed class va
         {
             public AscentGame game;
             public LocalizationSmokeProbe kwf;
-            private LocalizationSmokeProbe.ue scope;
+            private LocalizationSmokeProbe.SweepFloorScenario scope;
             private string caseArgument;
             private string roleArgument;
             private string roleName;
@@ -59,8 +94,8 @@ namespace Bririno.Ascent
 
             public System.Collections.IEnumerator Run()
             {
-                this.scope = new LocalizationSmokeProbe.ue();
-                this.scope.koe = this.kwf;
+                this.scope = new LocalizationSmokeProbe.SweepFloorScenario();
+                this.scope.probe = this.kwf;
                 this.scope.game = this.game;
                 this.caseArgument = System.Environment.GetCommandLineArgs().FirstOrDefault<string>(tx.kjr ?? (tx.kjr = new System.Func<string, bool>(tx.kiw.klt)));
                 // Strips the argument prefix to leave the case name. With no matching argument
@@ -257,7 +292,7 @@ namespace Bririno.Ascent
                 DevelopmentDashMacClockTrace.Begin();
                 // The scripted input routine runs to completion inside the routed-device scope
                 // before execution continues.
-                yield return AscentInputRouter.DevelopmentWithRoutedPlayerSweepDevices(new System.Func<UnityEngine.InputSystem.Keyboard, UnityEngine.InputSystem.Gamepad, System.Collections.IEnumerator>(this.scope.koh));
+                yield return AscentInputRouter.DevelopmentWithRoutedPlayerSweepDevices(new System.Func<UnityEngine.InputSystem.Keyboard, UnityEngine.InputSystem.Gamepad, System.Collections.IEnumerator>(this.scope.LivingPlayerSweepFloor));
                 if (this.scope.deferredInputCaptureFrame >= 0)
                 {
                     DevelopmentDashMacClockTrace.Record(
@@ -267,7 +302,7 @@ namespace Bririno.Ascent
                         "boss-action");
                     // The capture is requested only after all routed observations, so its pixels
                     // do not prove the input frame; the log line says so.
-                    this.scope.kof("living-" + this.scope.scenario + "-input-deferred-after-observations.png");
+                    this.scope.RequestCapture("living-" + this.scope.scenario + "-input-deferred-after-observations.png");
                     UnityEngine.Debug.Log(string.Format(
                         "[SweepInputCapture] deferred=True inputFrame={0} requestFrame={1} " +
                         "stage=after-routed-observations combatComplete={2} continuationComplete={3} pixelsNotInputFrameProof=True",

@@ -10,18 +10,25 @@ namespace Bririno.Ascent
     // lethal hit and already-downed staging without changing runtime balance.
     public sealed partial class LocalizationSmokeProbe : MonoBehaviour
     {
+        private IEnumerator CompanionHandoffTimedSteps(AscentRuntimeUi ui, AscentGame game)
+        {
+            return new uj { probe = this, ui = ui, game = game }.Run();
+        }
+
+        private sealed partial class uj
+        {
         /// <summary>
         /// Staged check of a companion rescue handoff: Bram starts reviving the downed player, then
         /// a lethal hit on Bram must pass the rescue to Nox, who finishes it. Each failure path
         /// ends the routine through Fail.
         /// </summary>
-        private IEnumerator CompanionHandoffRoutine(AscentRuntimeUi ui, AscentGame game)
+        internal IEnumerator Run()
         {
             // Needs the offline review mode, no running network session, normal time scale and no
             // fixed capture step, because the rescue is judged against real-time deadlines.
             if (!DevelopmentStorageScope.ManualPlayReview || NetworkSessionLauncher.Active?.IsRunning == true || Time.timeScale != 1f || Time.captureDeltaTime != 0f)
             {
-                Fail("AI handoff requires isolated offline review and a live clock.");
+                probe.Fail("AI handoff requires isolated offline review and a live clock.");
                 yield break;
             }
             game.SetRunSeed("740002");
@@ -31,11 +38,11 @@ namespace Bririno.Ascent
             world = FindFirstObjectByType<AscentWorldUi>();
             // Both companions are looked up by role. Missing either one fails the fixture before
             // any state changes, so the finally block only restores what was captured.
-            var bram = game.Companions.FirstOrDefault(c => c.Role.Id == HeroRoleId.Bram);
-            var nox = game.Companions.FirstOrDefault(c => c.Role.Id == HeroRoleId.Nox);
+            bram = game.Companions.FirstOrDefault(c => c.Role.Id == HeroRoleId.Bram);
+            nox = game.Companions.FirstOrDefault(c => c.Role.Id == HeroRoleId.Nox);
             if (game.IsHeroIntroPlaying || game.Player == null || world == null || bram == null || nox == null)
             {
-                Fail("AI handoff fixture missing."); yield break;
+                probe.Fail("AI handoff fixture missing."); yield break;
             }
             player = game.Player;
             var gameEnabled = game.enabled;
@@ -68,7 +75,7 @@ namespace Bririno.Ascent
                 {
                     yield break;
                 }
-                Capture("handoff-initial"); float deadline = Time.realtimeSinceStartup + 6f;
+                probe.Capture("handoff-initial"); float deadline = Time.realtimeSinceStartup + 6f;
                 // Waits until Bram's revive reaches at least 0.35, so the handoff interrupts a
                 // partial channel. The loop gives up after 6 real seconds.
                 while (player.IsDowned && player.DownedReviveProgress < 0.35f && Time.realtimeSinceStartup < deadline)
@@ -77,8 +84,8 @@ namespace Bririno.Ascent
                     yield return new WaitForEndOfFrame();
                     if (!Check("bram-channel")) yield break;
                 }
-                if (!player.IsDowned || !bram.IsRescuingPlayer || bram.PlayerRescuesStarted != 1 || player.DownedReviveProgress < 0.35f) { Fail("Bram did not start actual player rescue."); yield break; }
-                Capture("handoff-bram-partial");
+                if (!player.IsDowned || !bram.IsRescuingPlayer || bram.PlayerRescuesStarted != 1 || player.DownedReviveProgress < 0.35f) { probe.Fail("Bram did not start actual player rescue."); yield break; }
+                probe.Capture("handoff-bram-partial");
                 // Nox is moved back to the same spot before the hit, so his walk to the player is
                 // the same on every run.
                 float partial = player.DownedReviveProgress; nox.transform.position = new Vector3(-4f, 0f, -3f); bram.TakeDamage(999f, Vector3.forward); handedOff = true;
@@ -86,15 +93,15 @@ namespace Bririno.Ascent
                 // The hit must end Bram's channel and reassign the rescue to Nox within the same
                 // call. Progress must drop by more than 0.1 but stay above zero, and the run must
                 // not end.
-                if (!bram.IsDowned || bram.IsRescuingPlayer || bram.PlayerRescueInterruptions != 1 || game.PlayerRescueAssignee != nox || game.PlayerRescueHandoffs != 1 || interrupted > partial - .1f || interrupted <= 0f || game.IsRunOver) { Fail("Actual lethal hit did not hand off player rescue to Nox."); yield break; }
+                if (!bram.IsDowned || bram.IsRescuingPlayer || bram.PlayerRescueInterruptions != 1 || game.PlayerRescueAssignee != nox || game.PlayerRescueHandoffs != 1 || interrupted > partial - .1f || interrupted <= 0f || game.IsRunOver) { probe.Fail("Actual lethal hit did not hand off player rescue to Nox."); yield break; }
                 Debug.Log("[CompanionHandoffImmediate] frame=" + Time.frameCount + " partial=" + partial.ToString("R") + " interrupted=" + interrupted.ToString("R") + " assigned=" + game.PlayerRescueAssignee.Role.Id + " handoffs=" + game.PlayerRescueHandoffs + " synchronousApiState=True submittedFrame=False");
                 yield return null;
                 yield return new WaitForEndOfFrame();
                 if (!Check("handoff")) yield break;
                 // Right after the handoff, no one may be reviving yet, which proves the waiting
                 // state is shown before Nox arrives.
-                if (player.IsBeingRevived) { Fail("Handoff did not show waiting guidance before Nox arrives."); yield break; }
-                Capture("handoff-waiting");
+                if (player.IsBeingRevived) { probe.Fail("Handoff did not show waiting guidance before Nox arrives."); yield break; }
+                probe.Capture("handoff-waiting");
                 deadline = Time.realtimeSinceStartup + 9f;
                 bool channelSeen = false, nearSeen = false;
                 float last = player.DownedTimeRemaining;
@@ -107,20 +114,20 @@ namespace Bririno.Ascent
                     if (!player.IsDowned) break;
                     if (!Check("nox-takeover")) yield break;
                     last = player.DownedTimeRemaining;
-                    if (nox.IsRescuingPlayer && player.DownedReviveProgress > interrupted && !channelSeen) { Capture("handoff-nox-channel"); channelSeen = true; }
-                    if (player.DownedReviveProgress >= 0.99f && !nearSeen) { Capture("handoff-near-completion"); nearSeen = true; }
+                    if (nox.IsRescuingPlayer && player.DownedReviveProgress > interrupted && !channelSeen) { probe.Capture("handoff-nox-channel"); channelSeen = true; }
+                    if (player.DownedReviveProgress >= 0.99f && !nearSeen) { probe.Capture("handoff-near-completion"); nearSeen = true; }
                 }
                 // A pass needs the player revived at 55% health and Nox credited with exactly one
                 // clean rescue. Every phase's frame counter must be nonzero, and the downed timer
                 // must have gone down without running out.
                 if (!Check("completed") || player.IsDowned || Mathf.Abs(player.Health / player.MaxHealth - 0.55f) > .001f || game.PlayerRescueAssignee != null || nox.IsRescuingPlayer || bram.PlayerRescuesCompleted != 0 || nox.PlayerRescuesStarted != 1 || nox.PlayerRescueInterruptions != 0 || nox.PlayerRescuesCompleted != 1 || firstFrames == 0 || waitingFrames == 0 || takeoverFrames == 0 || nearFrames == 0 || !channelSeen || last <= 0f || last >= fullDowned || Time.time <= start)
                 {
-                    Fail("Actual Nox completion, handoff coverage or cleanup failed.");
+                    probe.Fail("Actual Nox completion, handoff coverage or cleanup failed.");
                     yield break;
                 }
                 else
                 {
-                    Capture("handoff-completed"); passed = true;
+                    probe.Capture("handoff-completed"); passed = true;
                     Debug.Log("[CompanionHandoffLifecycle] bram=" + bram.PlayerRescuesStarted + "/" + bram.PlayerRescueInterruptions + "/" + bram.PlayerRescuesCompleted + " nox=" + nox.PlayerRescuesStarted + "/" + nox.PlayerRescueInterruptions + "/" + nox.PlayerRescuesCompleted + " handoffs=" + game.PlayerRescueHandoffs + " timer=" + fullDowned.ToString("R") + "/" + last.ToString("R") + " playerHealth=" + player.Health.ToString("R") + "/" + player.MaxHealth.ToString("R"));
                 }
             }
@@ -133,8 +140,9 @@ namespace Bririno.Ascent
             }
             // Input binding overrides must match the snapshot taken at the start, so the probe
             // leaves no changed bindings behind.
-            if (!passed || runtimeErrors != 0 || startOverrides != AscentInputRouter.DevelopmentBindingOverridesSnapshot()) { Fail("AI handoff completion or binding restoration failed."); yield break; }
-            Debug.Log("[CompanionHandoffTimedSmoke] passed=True language=" + GameLocalization.Current + " frames=" + frames + " checks=" + checks + " firstFrames=" + firstFrames + " waitingFrames=" + waitingFrames + " takeoverFrames=" + takeoverFrames + " nearFrames=" + nearFrames + " display=" + Screen.width + "x" + Screen.height + " focused=" + Application.isFocused + " gameSeconds=" + (Time.time - start).ToString("R") + " runtimeErrors=0 actualCompanionAiRescue=True liveClock=True naturalPlayerCompletions=1 stagedDamage=True stagedNoxPosition=True enemyAi=False companionCombat=True bossHazard=False physicalInput=False bindingsRestored=True"); Application.Quit(0);
+            if (!passed || probe.runtimeErrors != 0 || startOverrides != AscentInputRouter.DevelopmentBindingOverridesSnapshot()) { probe.Fail("AI handoff completion or binding restoration failed."); yield break; }
+            Debug.Log("[CompanionHandoffTimedSmoke] passed=True language=" + GameLocalization.Current + " frames=" + frames + " checks=" + probe.checks + " firstFrames=" + firstFrames + " waitingFrames=" + waitingFrames + " takeoverFrames=" + takeoverFrames + " nearFrames=" + nearFrames + " display=" + Screen.width + "x" + Screen.height + " focused=" + Application.isFocused + " gameSeconds=" + (Time.time - start).ToString("R") + " runtimeErrors=0 actualCompanionAiRescue=True liveClock=True naturalPlayerCompletions=1 stagedDamage=True stagedNoxPosition=True enemyAi=False companionCombat=True bossHazard=False physicalInput=False bindingsRestored=True"); Application.Quit(0);
+        }
         }
     }
 }

@@ -194,7 +194,7 @@ namespace Bririno.Ascent
                 RiftWardenAttackPresentation.PlayResolution(kind, state.Origin, state.Direction,
                     ageAtArrival);
                 CombatVfx.Ring(state.Origin, new(.28f, 1f, .86f), 3.0500002f, .24f,
-                    presentationStartAge: ageAtArrival);
+                    presentationAge: ageAtArrival);
                 // The same 0.15 second lateness cut-off as the sweep applies, with a slightly
                 // stronger shake.
                 if (ageAtArrival < .15f) CombatCameraFeedback.Impulse(.25f, .26f, 2.5f, .04f);

@@ -130,10 +130,10 @@ namespace Bririno.Ascent
                 if (slot >= 0)
                 {
                     bool passed = (int)agent.Archetype == (slot == 0 ?
-                        (int)EnemyArchetype.ForestRaider : (int)EnemyArchetype.RuneCaster) &&
+                        (int)EnemyArchetype.Chaser : (int)EnemyArchetype.RuneCaster) &&
                         !agent.IsBoss &&
                         (int)agent.Elite == (slot == 0 ?
-                            (int)EliteModifier.Fast : (int)EliteModifier.Armored) &&
+                            (int)EliteModifier.Charger : (int)EliteModifier.Bulwark) &&
                         Mathf.Abs(agent.DifficultyMultiplier - (slot == 0 ?
                             1.35f : .75f)) < .001f &&
                         Mathf.Abs(agent.SpawnDelay - (slot == 0 ? 2.5f : 3.5f)) < .001f &&
@@ -157,7 +157,7 @@ namespace Bririno.Ascent
                     agent.Archetype == EnemyArchetype.VaultCustodian ? 1 : 2;
                 float expectedScale = agent.Archetype == EnemyArchetype.VaultCustodian ?
                     1.42f : 1.25f;
-                bool passed = !agent.IsBoss && agent.Elite == EliteModifier.Normal &&
+                bool passed = !agent.IsBoss && agent.Elite == EliteModifier.None &&
                     Mathf.Abs(agent.DifficultyMultiplier - 1f) < .001f &&
                     Mathf.Abs(agent.SpawnDelay) < .001f &&
                     Vector3.Distance(transform.localScale,

@@ -129,7 +129,7 @@ namespace Bririno.Ascent
             return new NetworkBossRuneMigrationState
             {
                 Valid = true,
-                Archetype = (int)(agent?.Archetype ?? EnemyArchetype.Brute),
+                Archetype = (int)(agent?.Archetype ?? EnemyArchetype.Chaser),
                 Sequence = signature,
                 EnemyPosition = transform.position,
                 HealthFraction = agent?.AuthoritativeHealthFraction ?? 1f,

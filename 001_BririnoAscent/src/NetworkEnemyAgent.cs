@@ -22,7 +22,7 @@ namespace Bririno.Ascent
         /// and sequence getters return empty or zero once it runs out.
         /// </summary>
         private static NetworkEnemyAction announcedBossRuneFollowUp = NetworkEnemyAction.None;
-        private static BossRuneAdaptReason announcedBossRuneAdaptReason = BossRuneAdaptReason.Countered;
+        private static BossRuneAdaptReason announcedBossRuneAdaptReason = BossRuneAdaptReason.None;
         private static byte announcedBossRuneRequiredRoleMask;
         private static int announcedBossRuneAdaptSequence;
         private static Vector3 announcedBossRuneAdaptPosition;

@@ -38,6 +38,21 @@ namespace Bririno.Ascent
             private readonly Vector3 point;
             internal DevelopmentContactGeometry(List<DevelopmentSurfaceTransform> surfaces, int surface, int triangle, float progress, Vector3 from, Vector3 to, Vector3 point)
             { this.surfaces = surfaces; this.surface = surface; this.triangle = triangle; this.progress = progress; this.from = from; this.to = to; this.point = point; }
+            /// <summary>
+            /// Logs the contact with the surface matrices it was clipped against. A default value
+            /// (tracing off or no contact) records nothing.
+            /// </summary>
+            internal void Record(int enemy, int release, int projectile)
+            {
+                if (surfaces == null) return;
+                System.Text.StringBuilder matrices = new System.Text.StringBuilder();
+                foreach (DevelopmentSurfaceTransform entry in surfaces)
+                {
+                    if (matrices.Length > 0) matrices.Append(';');
+                    matrices.Append(entry.Surface).Append(':').Append(EncodeMatrix(entry.Matrix)).Append('|').Append(EncodeMatrix(entry.Inverse));
+                }
+                Debug.Log("[RuneGroundContactGeometry] enemy=" + enemy + " release=" + release + " projectile=" + projectile + " surface=" + surface + " triangle=" + triangle + " progress=" + progress.ToString("R", TraceCulture) + " from=" + EncodeVector(from) + " to=" + EncodeVector(to) + " point=" + EncodeVector(point) + " surfaces=" + matrices + " observationOnly=True");
+            }
         }
 
         private void Awake()

@@ -66,6 +66,11 @@ namespace Bririno.Ascent
             return ActiveGamepad;
         }
 
+        /// <summary>
+        /// The controller diagnostic strip belongs to desktop debug builds only.
+        /// </summary>
+        public static bool DiagnosticsEligible => Debug.isDebugBuild && !Application.isMobilePlatform;
+
         public static bool IsUiCombatBlocked => uiCombatBlocked;
         internal static int TrackedGamepadDeviceId => activeGamepadDeviceId;
         public static bool IsGamepadReconnectPending => awaitingGamepadReconnect;

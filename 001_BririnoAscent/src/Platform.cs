@@ -172,6 +172,34 @@ namespace Bririno.Ascent
             return true;
         }
 
+        public static bool TrySerialize(PlatformLobby lobby, out Dictionary<string, string> fields, out string error)
+        {
+            fields = null;
+            if (!lobby.IsValid || !lobby.Metadata.IsValid || lobby.Metadata.MemberCount > lobby.MaxMembers)
+            {
+                error = "STEAM_LOBBY_DATA_INVALID";
+                return false;
+            }
+            if (!IsSafeText(lobby.Metadata.GameVersion, MaximumGameVersionLength) ||
+                !IsSafeText(lobby.ConnectAddress, MaximumConnectAddressLength))
+            {
+                error = "STEAM_LOBBY_TEXT_INVALID";
+                return false;
+            }
+            fields = new Dictionary<string, string>(FieldCount, StringComparer.Ordinal)
+            {
+                [SchemaKey] = SchemaVersion,
+                [GameVersionKey] = lobby.Metadata.GameVersion,
+                [ProtocolKey] = lobby.Metadata.ProtocolVersion.ToString(CultureInfo.InvariantCulture),
+                [DifficultyKey] = ((int)lobby.Metadata.Difficulty).ToString(CultureInfo.InvariantCulture),
+                [MemberCountKey] = lobby.Metadata.MemberCount.ToString(CultureInfo.InvariantCulture),
+                [StateKey] = ((byte)lobby.Metadata.State).ToString(CultureInfo.InvariantCulture),
+                [ConnectAddressKey] = lobby.ConnectAddress
+            };
+            error = string.Empty;
+            return true;
+        }
+
         private static bool TryRead(IReadOnlyDictionary<string, string> fields, string key, out string value)
         {
             // Present but blank values count as missing.

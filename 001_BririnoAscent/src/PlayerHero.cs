@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using Bririno.Ascent.Audio;
 using Unity.Profiling;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -1420,8 +1419,8 @@ namespace Bririno.Ascent
             attackStepRemaining = 0f;
             attackStepTimeRemaining = 0f;
             visual?.CompleteAttackPlant();
-            CombatFeedback.Play(Role.Id == HeroRoleId.Lumi ? CombatCue.LumiBasic :
-                    Role.Id == HeroRoleId.Bram ? CombatCue.BramImpact : CombatCue.NoxProjectile);
+            CombatFeedback.Play(Role.Id == HeroRoleId.Lumi ? CombatCue.LumiImpact :
+                    Role.Id == HeroRoleId.Bram ? CombatCue.BramImpact : CombatCue.NoxImpact);
             CombatFeedback.PlayRoleAttackAccent(Role.Id, transform.position);
             if (Game == null) return;
             // Nox always fires a projectile, even with no target or a dying one. Only melee roles

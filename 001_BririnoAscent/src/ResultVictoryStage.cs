@@ -308,7 +308,7 @@ namespace Bririno.Ascent
                 // AlignPedestal writes into restingGroundHeights by index, so the placeholder 0
                 // must be added first.
                 AlignPedestal(index);
-                participantStatuses.Add(RematchParticipantState.Accepted);
+                participantStatuses.Add(RematchParticipantState.Ready);
                 statusColors.Add(UnityEngine.Color.clear);
                 downed.Add(false);
                 memberRoles.Add(order[index]);
@@ -387,7 +387,7 @@ namespace Bririno.Ascent
         {
             ReconnectStatusCount = MissingStatusCount = LateReturnStatusCount = 0;
             for (int index = 0; index < participantStatuses.Count; index++) {
-                participantStatuses[index] = RematchParticipantState.Accepted;
+                participantStatuses[index] = RematchParticipantState.Ready;
                 statusColors[index] = UnityEngine.Color.clear;
             }
             ApplyParticipantHighlights();

@@ -304,7 +304,7 @@ namespace Bririno.Ascent
             renderer.material.SetFloat("_Smoothness", 0.18f);
             renderer.material.SetFloat("_SurfaceRelief", 0.09f);
             renderer.material.SetFloat("_ReliefFrequency", 5f);
-            CameraOccluder.TryAttach(renderer, castsShadow: false);
+            CameraOccluder.TryAttach(renderer);
             return piece;
         }
 
@@ -392,7 +392,7 @@ namespace Bririno.Ascent
                 material.SetFloat("_SurfaceRelief", 0.09f);
                 material.SetFloat("_ReliefFrequency", 5f);
             }
-            CameraOccluder.TryAttach(piece.GetComponent<Renderer>(), castsShadow: false);
+            CameraOccluder.TryAttach(piece.GetComponent<Renderer>());
             var collider = piece.GetComponent<Collider>();
             // Colliders are removed unless asked for, so only the combat floor stays walkable;
             // Destroy is deferred to the end of the frame, so the collider still exists during

@@ -62,9 +62,9 @@ namespace Bririno.Ascent
                 }
             }
 
-            // A cloud read that throws leaves loadedCloud false, so it is reported as CloudMissing
+            // A cloud read that throws leaves loadedCloud false, so it is reported as NoRemoteData
             // rather than Unavailable.
-            LastCloudSyncState = cloudAvailable ? (loadedCloud ? SaveCloudSyncState.InSync : SaveCloudSyncState.CloudMissing) : SaveCloudSyncState.Unavailable;
+            LastCloudSyncState = cloudAvailable ? (loadedCloud ? SaveCloudSyncState.InSync : SaveCloudSyncState.NoRemoteData) : SaveCloudSyncState.Unavailable;
 
             if (candidates.Count == 0)
             {

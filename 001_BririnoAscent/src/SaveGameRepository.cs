@@ -97,7 +97,7 @@ public static class SaveGameRepository
         data.savedUtcTicks = DateTime.UtcNow.Ticks;
         // Legacy keys are deleted only after a successful save, so a failed save leaves them in
         // place for the next launch to migrate again.
-        if (store.TrySave(data, PlatformServices.Current, cloudWritesDeferred: false)) {
+        if (store.TrySave(data, PlatformServices.Current, deferCloudWrite: false)) {
             DeleteLegacyProgressionKeys();
             Debug.Log("Save data initialized and legacy PlayerPrefs progression migrated.");
         }

@@ -77,8 +77,8 @@ namespace Bririno.Ascent
         {
             LastAudioCue = AudioCue(blessing);
             LastHaptic = blessing == BlessingId.VitalWeave
-                ? CombatHaptic.Learned : blessing == BlessingId.RiftEdge
-                ? CombatHaptic.OverchargeReady : CombatHaptic.Confirm;
+                ? CombatHaptic.Medium : blessing == BlessingId.RiftEdge
+                ? CombatHaptic.Heavy : CombatHaptic.Light;
             SensorySignals++;
             SensoryBlessingMask |= 1 << (int)blessing;
             if (IsDedicatedAudioCue(blessing, LastAudioCue))

@@ -10,13 +10,13 @@ namespace Bririno.Ascent
         private Transform directionCue;
         private Transform followTarget;
         private AscentGame game;
-        private Ascent.Networking.NetworkPartyCommandKind commandKind;
+        private NetworkPartyCommandKind commandKind;
 
         public static int NetworkVisualsSpawned { get; private set; }
 
         public float DevelopmentLifetime => lifetime;
 
-        public Ascent.Networking.NetworkPartyCommandKind DevelopmentCommandKind => commandKind;
+        public NetworkPartyCommandKind DevelopmentCommandKind => commandKind;
 
         public bool GroundRingsAreOutlines
         {
@@ -46,7 +46,7 @@ namespace Bririno.Ascent
         public static void Spawn(Vector3 position, Color color, string label,
             float duration = 2.2f, Vector3 direction = default,
             Transform target = null, bool networked = false,
-            Ascent.Networking.NetworkPartyCommandKind commandKind = Ascent.Networking.NetworkPartyCommandKind.None)
+            NetworkPartyCommandKind commandKind = NetworkPartyCommandKind.None)
         {
             var pingObj = new GameObject($"Tactical Ping // {label}");
             // Height is fixed at 0.05 regardless of the given position, keeping the ping just
@@ -150,7 +150,7 @@ namespace Bririno.Ascent
             float radius = directionCue.gameObject.activeSelf
                 ? 1.35f
                 : 1.65f;
-            bool suppress = commandKind == Ascent.Networking.NetworkPartyCommandKind.Evade &&
+            bool suppress = commandKind == NetworkPartyCommandKind.Evade &&
                 BossPrismSweepSafeMarker.ActiveCount > 0 &&
                 fromMarker.sqrMagnitude < radius * radius;
             // Writes activeSelf only when it disagrees with the wanted state, so an unchanged cue
@@ -162,7 +162,7 @@ namespace Bririno.Ascent
         {
             // Leaving the field is terminal for the ping.
             if (game != null && (!(!game.IsRunOver && !game.IsRunComplete) ||
-                game.ChoosingHero && commandKind != Ascent.Networking.NetworkPartyCommandKind.None))
+                game.ChoosingHero && commandKind != NetworkPartyCommandKind.None))
             {
                 // Deactivating first hides the ping this frame, since Destroy takes effect only at
                 // the end of the frame.

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Net.Http;
 using System.Security.Cryptography;
@@ -198,6 +199,367 @@ namespace Bririno.Ascent
             catch { }
         }
     }
+    /// <summary>
+    /// Opt-in tester diagnostics: counters, issue kinds and frame pacing of this session, kept as a
+    /// structured report beside the player's profile and, with automatic consent, queued for
+    /// TesterAutoUpload. Nothing is collected before consent is given.
+    /// </summary>
+    public static class TesterDiagnostics
+    {
+        public enum ConsentMode { Off = 0, PrivateSession = 1, Automatic = 2 }
+        [Serializable] public sealed class Issue { public string category; public string method; public int count; }
+        [Serializable] public sealed class Report
+        {
+            public string session; public string launchId; public string buildId; public string updatedUtc; public string platform;
+            public string phase; public string role; public bool cleanExit; public int width; public int height; public int seed; public int wave;
+            public double elapsedSeconds; public int errorCount; public int warningCount; public int manualMarkers; public double averageGameplayFps;
+            public long gameplayFrames; public long framesOver50ms; public long framesOver100ms;
+            public Issue[] issues;
+        }
+        public const string ConsentNo = "ASCENT_REMOTE_V1_NO";
+        public const string ConsentLocal = "ASCENT_REMOTE_V1_LOCAL";
+        public const string ConsentYes = "ASCENT_REMOTE_V1_YES";
+        private const int MaxIssues = 32;
+        private static readonly string[] IssueCategories = { "NullReferenceException", "MissingReferenceException", "IndexOutOfRangeException", "ArgumentException", "InvalidOperationException", "OutOfMemoryException" };
+        private static readonly string session = Guid.NewGuid().ToString("N");
+        private static readonly Dictionary<string, Issue> issues = new Dictionary<string, Issue>();
+        private static bool started, collecting, promptAnswered, zipFailed;
+        private static int resolvedMode, errorCount, warningCount, manualMarkers;
+        private static long gameplayFrames, framesOver50ms, framesOver100ms;
+        private static double gameplaySeconds;
+        private static float collectStartedAt;
+        private static string buildMarker;
+        private static ManualReportResult lastManualResult;
+        private static TesterAutoUpload uploader;
+        private static GameObject sampler;
+
+        /// <summary>
+        /// The consent probe runs inside the isolated main combat validation with a synthetic build
+        /// identity and its own report folder for this launch.
+        /// </summary>
+        public static bool ConsentSmokeMode =>
+            DevelopmentStorageScope.MainCombatValidation &&
+            Array.IndexOf(Environment.GetCommandLineArgs(), "-ascentTesterConsentSmoke") >= 0;
+        public static string ReportDirectory => ConsentSmokeMode
+            ? Path.Combine(DevelopmentStorageScope.PersistentPath, "ConsentSmoke", session)
+            : Path.Combine(DevelopmentStorageScope.PersistentPath, "TesterReports");
+        public static string ConsentPath => Path.Combine(ReportDirectory, "ConsentV1.txt");
+        public static bool IsAvailable { get { EnsureStarted(); return collecting; } }
+        public static bool AutomaticDeliveryEnabled { get { EnsureStarted(); return collecting && uploader != null; } }
+        public static bool ConsentPromptPending { get { EnsureStarted(); return resolvedMode < 0 && !promptAnswered; } }
+        /// <summary>
+        /// Only a stamped tester build without a diagnostics flag asks in game; a flag decides the
+        /// mode by itself.
+        /// </summary>
+        public static bool CanOfferInGameConsent { get { EnsureStarted(); return StampedBuild && !FlagDecides(Environment.GetCommandLineArgs()); } }
+        public static string MenuLabel
+        {
+            get
+            {
+                if (!IsAvailable) return "LOCAL REPORT\nUNAVAILABLE";
+                if (lastManualResult == ManualReportResult.None) return "SAVE REPORT ZIP\nNO UPLOAD";
+                if (lastManualResult == ManualReportResult.SaveFailed) return "SAVE FAILED\nRETRY LOCAL REPORT";
+                return zipFailed ? "ZIP FAILED\nJSON SAVED" : "ZIP SAVED\nSAVE AGAIN";
+            }
+        }
+
+        private static bool Has(string[] args, string flag) { return Array.IndexOf(args ?? new string[0], flag) >= 0; }
+        private static bool FlagDecides(string[] args) { return Has(args, "-ascentNoDiagnostics") || Has(args, "-ascentLocalDiagnostics"); }
+        public static bool Requested(string[] args) { return Has(args, "-ascentLocalDiagnostics") && !Has(args, "-ascentNoDiagnostics"); }
+
+        /// <summary>
+        /// -1 asks for consent, 0 is off, 1 local only and 2 automatic delivery. A refusal flag wins
+        /// over everything; saved consent is inherited only by a build that allows it.
+        /// </summary>
+        public static int ResolveConsentMode(string[] args, bool inheritSaved, string saved)
+        {
+            if (Has(args, "-ascentNoDiagnostics")) return 0;
+            if (TesterAutoUpload.Requested(args)) return 2;
+            if (Has(args, "-ascentLocalDiagnostics")) return 1;
+            if (!inheritSaved) return 0;
+            switch (saved)
+            {
+                case ConsentNo: return 0;
+                case ConsentLocal: return 1;
+                case ConsentYes: return 2;
+                default: return -1;
+            }
+        }
+
+        /// <summary>
+        /// A tester build carries tester-build-id.txt beside its data folder: at most 80 hex digits
+        /// or hyphens.
+        /// </summary>
+        private static bool StampedBuild
+        {
+            get
+            {
+                if (ConsentSmokeMode) return true;
+                if (buildMarker != null) return buildMarker.Length > 0;
+                buildMarker = string.Empty;
+                try
+                {
+                    string markerPath = Path.Combine(Path.GetDirectoryName(Application.dataPath), "tester-build-id.txt");
+                    if (File.Exists(markerPath))
+                    {
+                        string marker = File.ReadAllText(markerPath).Trim();
+                        if (marker.Length > 0 && marker.Length <= 80 && Array.TrueForAll(marker.ToCharArray(), c => Uri.IsHexDigit(c) || c == '-')) buildMarker = marker;
+                    }
+                }
+                catch (IOException) { }
+                catch (UnauthorizedAccessException) { }
+                return buildMarker.Length > 0;
+            }
+        }
+
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
+        private static void EnsureStarted()
+        {
+            if (started) return;
+            started = true;
+            resolvedMode = ResolveConsentMode(Environment.GetCommandLineArgs(), StampedBuild, ReadConsent());
+            if (resolvedMode > 0) Begin(resolvedMode == 2);
+        }
+
+        public static string ReadConsent()
+        {
+            try { return File.Exists(ConsentPath) ? File.ReadAllText(ConsentPath).Trim() : string.Empty; }
+            catch (IOException) { return string.Empty; }
+            catch (UnauthorizedAccessException) { return string.Empty; }
+        }
+
+        /// <summary>
+        /// Writes beside the target and then moves over it, so a reader never sees half a file; a
+        /// failed write leaves the old file as it was.
+        /// </summary>
+        public static void WriteAtomic(string path, string text)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            string temporary = path + ".tmp";
+            File.WriteAllText(temporary, text, new UTF8Encoding(false));
+            if (File.Exists(path)) File.Replace(temporary, path, null);
+            else File.Move(temporary, path);
+        }
+
+        public static bool SetInGameConsent(ConsentMode mode) { return SetInGameConsent((int)mode); }
+
+        /// <summary>
+        /// Collection stops before the choice is written, so a refusal takes effect even when it
+        /// cannot be saved; false means the choice was not saved and nothing is collected.
+        /// </summary>
+        public static bool SetInGameConsent(int choice)
+        {
+            if (!CanOfferInGameConsent || choice < 0 || choice > 2) return false;
+            promptAnswered = true;
+            if (choice < 2) StopUploader();
+            if (choice == 0) Stop();
+            try { WriteAtomic(ConsentPath, choice == 2 ? ConsentYes : choice == 1 ? ConsentLocal : ConsentNo); }
+            catch (Exception)
+            {
+                StopUploader();
+                Stop();
+                return false;
+            }
+            resolvedMode = choice;
+            if (choice > 0) Begin(choice == 2);
+            return true;
+        }
+
+        private static void Begin(bool automatic)
+        {
+            if (!collecting)
+            {
+                collecting = true;
+                collectStartedAt = Time.realtimeSinceStartup;
+                Application.logMessageReceived += Logged;
+                Application.quitting += Quitting;
+                sampler = new GameObject("TESTER_DIAGNOSTICS");
+                sampler.AddComponent<Sampler>();
+                UnityEngine.Object.DontDestroyOnLoad(sampler);
+            }
+            // The HTTP worker stays off in the consent probe; the queue is still written.
+            if (automatic && uploader == null) uploader = new TesterAutoUpload(ReportDirectory, !ConsentSmokeMode);
+            Publish(false);
+        }
+
+        private static void StopUploader()
+        {
+            uploader?.Stop();
+            uploader = null;
+        }
+
+        private static void Stop()
+        {
+            if (!collecting) return;
+            collecting = false;
+            Application.logMessageReceived -= Logged;
+            Application.quitting -= Quitting;
+            if (sampler != null) UnityEngine.Object.Destroy(sampler);
+            sampler = null;
+        }
+
+        private static void Quitting()
+        {
+            if (!collecting) return;
+            Publish(true);
+            uploader?.Finish();
+        }
+
+        /// <summary>
+        /// Saves the session report and, with automatic consent, queues the same summary.
+        /// </summary>
+        private static bool Publish(bool cleanExit)
+        {
+            if (!collecting) return false;
+            Report report = Capture(cleanExit);
+            uploader?.Queue(report);
+            try
+            {
+                WriteAtomic(SessionPath, JsonUtility.ToJson(report, true));
+                return true;
+            }
+            catch (Exception) { return false; }
+        }
+
+        private static string SessionPath => Path.Combine(ReportDirectory, "session-" + session + ".json");
+
+        public static Report Capture(bool cleanExit)
+        {
+            AscentGame game = UnityEngine.Object.FindFirstObjectByType<AscentGame>();
+            PlayerHero player = game != null ? game.Player : null;
+            return new Report
+            {
+                session = session, launchId = null, buildId = ConsentSmokeMode ? "synthetic-preflight" : "ascent-win-test-" + buildMarker,
+                updatedUtc = DateTime.UtcNow.ToString("O"), platform = ConsentSmokeMode ? "Synthetic" : Application.platform.ToString(),
+                phase = Phase(game), role = player != null && player.Role != null ? player.Role.Id.ToString() : null, cleanExit = cleanExit,
+                width = Screen.width, height = Screen.height, seed = game != null ? game.RunSeed : 0, wave = game != null ? game.Wave : 0,
+                elapsedSeconds = Math.Max(0.0, Time.realtimeSinceStartup - collectStartedAt), errorCount = errorCount, warningCount = warningCount,
+                manualMarkers = manualMarkers, averageGameplayFps = gameplaySeconds > 0.0 ? gameplayFrames / gameplaySeconds : 0.0,
+                gameplayFrames = gameplayFrames, framesOver50ms = framesOver50ms, framesOver100ms = framesOver100ms,
+                issues = issues.Values.Select(i => new Issue { category = i.category, method = i.method, count = i.count }).ToArray()
+            };
+        }
+
+        private static string Phase(AscentGame game)
+        {
+            if (game == null) return "Startup";
+            if (game.ChoosingHero) return "HeroSelection";
+            if (game.IsRunOver || game.IsRunComplete) return "Results";
+            if (game.IsPaused) return "Paused";
+            if (game.ChoosingRoute) return "RouteSelection";
+            if (game.IsRoomTransitioning) return "RoomTransition";
+            return "Expedition";
+        }
+
+        /// <summary>
+        /// Keeps only the kind of each problem and the first game method on its stack; the message
+        /// text itself is never stored.
+        /// </summary>
+        private static void Logged(string condition, string stackTrace, LogType type)
+        {
+            string category;
+            if (type == LogType.Warning) { warningCount++; category = "Warning"; }
+            else if (type == LogType.Error || type == LogType.Assert || type == LogType.Exception)
+            {
+                errorCount++;
+                category = "RuntimeError";
+                if (type == LogType.Exception && condition != null)
+                {
+                    int colon = condition.IndexOf(':');
+                    string name = colon > 0 ? condition.Substring(0, colon) : condition;
+                    name = name.Substring(name.LastIndexOf('.') + 1);
+                    if (Array.IndexOf(IssueCategories, name) >= 0) category = name;
+                }
+            }
+            else return;
+            string method = GameMethod(stackTrace);
+            string key = category + "|" + method;
+            if (issues.TryGetValue(key, out Issue issue)) issue.count++;
+            else if (issues.Count < MaxIssues) issues.Add(key, new Issue { category = category, method = method, count = 1 });
+        }
+
+        private static string GameMethod(string stackTrace)
+        {
+            if (!string.IsNullOrEmpty(stackTrace))
+            {
+                foreach (string raw in stackTrace.Split('\n'))
+                {
+                    string line = raw.Trim();
+                    if (line.StartsWith("at ", StringComparison.Ordinal)) line = line.Substring(3);
+                    int end = line.IndexOfAny(new[] { ' ', '(' });
+                    if (end > 0) line = line.Substring(0, end);
+                    line = line.Replace(':', '.');
+                    if (line.Length <= 160 && Regex.IsMatch(line, "\\ABririno\\.Ascent\\.[A-Za-z0-9_+.<>]+\\z", RegexOptions.CultureInvariant)) return line;
+                }
+            }
+            return "external-or-unavailable";
+        }
+
+        /// <summary>
+        /// A manual report counts as a marker, refreshes the session report and packs it into a
+        /// ZIP the tester can hand over; nothing is sent.
+        /// </summary>
+        public static ManualReportResult SaveLocalReport()
+        {
+            if (!IsAvailable) return ManualReportResult.None;
+            manualMarkers++;
+            bool zipped = false;
+            lastManualResult = ManualReportRequest.Execute(() =>
+            {
+                if (!Publish(false)) return false;
+                zipped = WriteZip();
+                return true;
+            }, null);
+            zipFailed = lastManualResult != ManualReportResult.SaveFailed && !zipped;
+            return lastManualResult;
+        }
+
+        private static bool WriteZip()
+        {
+            string path = Path.Combine(ReportDirectory, "report-" + session + "-" + DateTime.UtcNow.ToString("yyyyMMdd-HHmmss") + ".zip");
+            string temporary = path + ".tmp";
+            try
+            {
+                using (FileStream stream = File.Create(temporary))
+                using (ZipArchive archive = new ZipArchive(stream, ZipArchiveMode.Create))
+                    archive.CreateEntryFromFile(SessionPath, Path.GetFileName(SessionPath));
+                if (File.Exists(path)) File.Delete(path);
+                File.Move(temporary, path);
+                return true;
+            }
+            catch (Exception)
+            {
+                try { if (File.Exists(temporary)) File.Delete(temporary); } catch (Exception) { }
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Frame pacing counts only expedition play; the report is refreshed every 30 seconds.
+        /// </summary>
+        private sealed class Sampler : MonoBehaviour
+        {
+            private float nextPublish;
+            private AscentGame game;
+
+            private void Update()
+            {
+                if (game == null) game = FindFirstObjectByType<AscentGame>();
+                if (game != null && Phase(game) == "Expedition")
+                {
+                    float step = Time.unscaledDeltaTime;
+                    gameplayFrames++;
+                    gameplaySeconds += step;
+                    if (step > 0.05f) framesOver50ms++;
+                    if (step > 0.1f) framesOver100ms++;
+                }
+                if (Time.realtimeSinceStartup < nextPublish) return;
+                nextPublish = Time.realtimeSinceStartup + 30f;
+                Publish(false);
+            }
+        }
+    }
+
     public static class ManualReportRequest
     {
         /// <summary>

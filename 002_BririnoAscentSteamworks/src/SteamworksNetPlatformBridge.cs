@@ -36,7 +36,7 @@ namespace Bririno.Ascent.Steamworks
         /// Before initialization no capability is advertised, so callers should check this before
         /// relying on lobbies, invites or achievements.
         /// </summary>
-        public PlatformCapability Capabilities => initialized ? PlatformCapability.PlatformIdentity | PlatformCapability.StablePlatformId | PlatformCapability.Achievements | PlatformCapability.LobbyInvites | PlatformCapability.LobbyPresenceMetadata : PlatformCapability.None;
+        public PlatformCapability Capabilities => initialized ? PlatformCapability.Identity | PlatformCapability.Achievements | PlatformCapability.Invites | PlatformCapability.Lobbies : PlatformCapability.None;
         public event Action<PlatformInvite> LobbyInviteReceived;
 
         public bool Initialize(uint appId, out string error)
@@ -249,7 +249,7 @@ namespace Bririno.Ascent.Steamworks
             currentLobby = new CSteamID(result.m_ulSteamIDLobby);
             // A fresh lobby is published as waiting for the host, with one member and the running
             // application version.
-            var metadata = new PlatformLobbyMetadata(Application.version, 69, ExpeditionDifficultyId.Gallery, 1, PlatformLobbyState.WaitingForHost);
+            var metadata = new PlatformLobbyMetadata(Application.version, 69, ExpeditionDifficultyId.Standard, 1, PlatformLobbyState.Open);
             var lobby = new PlatformLobby(currentLobby.m_SteamID.ToString(CultureInfo.InvariantCulture), LocalUserId, pendingConnectAddress,
                 Mathf.Clamp(SteamMatchmaking.GetLobbyMemberLimit(currentLobby), 1, 3), metadata);
             // If the metadata cannot be encoded or written, the lobby is left so no half-described
