@@ -38,6 +38,12 @@ namespace Bririno.Ascent
         public string SettingsRebindProfile => rebindProfileGamepad ? "GAMEPAD" : "KEYBOARD";
         public int SettingsRebindProfileSwitches { get; private set; }
         public float SettingsResetAllHoldProgress => resetAllBindingsHold?.Progress ?? 0f;
+        public Canvas RuntimeUiCanvas => GetComponent<Canvas>();
+        /// <summary>
+        /// Runs the recovery overlay refresh once outside the late pass, so its captions follow a
+        /// language switch made by a probe.
+        /// </summary>
+        public void DevelopmentRefreshRecoveryLocalization() => UpdateRecoveryTransitionOverlay();
         public int SettingsResetAllHoldCancellations => resetAllBindingsHold?.CancellationCount ?? 0;
 
         public string SettingsFooterDiagnostic
@@ -404,7 +410,7 @@ namespace Bririno.Ascent
             ResultRewardPresentationReady && resultPanel.gameObject.activeInHierarchy &&
             resultRewardCanvas.alpha > 0.95f && resultMasteryCanvas.alpha > 0.95f;
         public HeroRoleId ResultMvpRole => resultVictoryStage != null
-            ? resultVictoryStage.MvpRole : HeroRoleId.Juggernaut;
+            ? resultVictoryStage.MvpRole : HeroRoleId.Bram;
         public bool ResultPartySessionReady =>
             resultVictoryStage != null &&
             resultVictoryStage.PartyIdentityReady &&

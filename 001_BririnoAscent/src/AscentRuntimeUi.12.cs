@@ -280,7 +280,7 @@ namespace Bririno.Ascent
             foreach (InputPromptScheme scheme in System.Enum.GetValues(typeof(InputPromptScheme)))
             {
                 var hint = ShowcaseControlHint(scheme);
-                var valid = scheme == InputPromptScheme.KeyboardAndMouse
+                var valid = scheme == InputPromptScheme.KeyboardMouse
                     ? hint.Contains("드래그") && hint.Contains("확대")
                     : hint.Contains("캐릭터") && hint.Contains("외형") && hint.Contains("함께 보기") && hint.Contains("스킬");
                 if (valid) ++ShowcasePromptSchemesValidated;

@@ -22,7 +22,7 @@ namespace Bririno.Ascent
             // The backdrop becomes the first child so it draws behind every other panel. It takes
             // no raycasts so it never swallows clicks, and it stays hidden until the result is
             // shown.
-            Stretch(resultBackdrop); resultBackdrop.SetAsFirstSibling(); resultBackdrop.GetComponent<Image>().raycastTarget = false; resultBackdrop.gameObject.SetActive(false);
+            Stretch(resultBackdrop, 0); resultBackdrop.SetAsFirstSibling(); resultBackdrop.GetComponent<Image>().raycastTarget = false; resultBackdrop.gameObject.SetActive(false);
             resultPanel = CreatePanel("Run Result", safeRoot, new Color(0.035f, 0.045f, 0.11f, 0.98f));
             SetAnchored(resultPanel, new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(1060f, 690f), new Vector2(0.5f, 0.5f));
             resultPanelCanvas = resultPanel.gameObject.AddComponent<CanvasGroup>();

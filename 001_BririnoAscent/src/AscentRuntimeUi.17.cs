@@ -371,8 +371,8 @@ namespace Bririno.Ascent
                     if (scenario == 4)
                         game.TogglePause();
                     var scheme = scenario == 5
-                        ? InputPromptScheme.Playstation
-                        : scenario == 6 ? InputPromptScheme.GenericGamepad : InputPromptScheme.Xbox;
+                        ? InputPromptScheme.PlayStation
+                        : scenario == 6 ? InputPromptScheme.Xbox : InputPromptScheme.Xbox;
                     HandleGamepadConnectionChanged(
                         scenario != 1 && scenario != 3, scheme, "CAPTURE FIXTURE");
                     if (scenario == 1)

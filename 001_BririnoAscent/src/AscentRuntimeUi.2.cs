@@ -14,6 +14,8 @@ namespace Bririno.Ascent
         int diagnosticSubmitRaw, diagnosticSubmitAction, diagnosticClicks;
         GameObject diagnosticLastSelection;
         bool diagnosticStickHeld, diagnosticsVisible;
+        RectTransform expeditionRoutingRoot;
+        int announcementSerial;
         Button fontNoticesButton, fontNoticesCloseButton;
         RectTransform fontNoticesBackdrop, fontNoticesPanel;
         ScrollRect fontNoticesScroll;

@@ -12,7 +12,7 @@ namespace Bririno.Ascent
         void BuildPausePanel()
         {
             pauseBackdrop = CreatePanel("Pause Modal Backdrop", safeRoot, new Color(0f, 0f, 0f, .65f));
-            Stretch(pauseBackdrop);
+            Stretch(pauseBackdrop, 0f);
             pausePanel = CreatePanel("Paused", pauseBackdrop, new Color(.025f, .03f, .08f, .98f));
             SetAnchored(pausePanel, new Vector2(.5f, .5f), Vector2.zero, new Vector2(460, 466), new Vector2(.5f, .5f));
             UpdatePausePanelCompactScale();
@@ -46,7 +46,7 @@ namespace Bririno.Ascent
             pauseControlsHintText.resizeTextMaxSize = 14;
             pauseControlsHintText.text = PauseNavigationPrompt(false, Application.isMobilePlatform);
             quitBackdrop = CreatePanel("Quit Confirmation Backdrop", safeRoot, new Color(0f, 0f, 0f, .78f));
-            Stretch(quitBackdrop);
+            Stretch(quitBackdrop, 0f);
             quitConfirmationPanel = CreatePanel("Quit Confirmation", quitBackdrop, new Color(.04f, .05f, .09f, 1f));
             SetAnchored(quitConfirmationPanel, new Vector2(.5f, .5f), Vector2.zero, new Vector2(580, 330), new Vector2(.5f, .5f));
             UpdateQuitConfirmationCompactScale();
@@ -93,13 +93,13 @@ namespace Bririno.Ascent
             {
                 pauseBackdrop.SetAsLastSibling();
                 bool networkLeaveAvailable = pauseLeaveButton.gameObject.activeSelf && pauseLeaveButton.interactable;
-                SetExplicitNavigation(uiScaleButton, pauseQuitButton, resumeButton);
-                SetExplicitNavigation(resumeButton, uiScaleButton, pauseSettingsButton);
+                SetExplicitNavigation(uiScaleButton, pauseQuitButton, resumeButton, null, null);
+                SetExplicitNavigation(resumeButton, uiScaleButton, pauseSettingsButton, null, null);
                 // When the leave button is hidden or disabled, navigation skips over it in both
                 // directions.
-                SetExplicitNavigation(pauseSettingsButton, resumeButton, networkLeaveAvailable ? pauseLeaveButton : pauseQuitButton);
-                SetExplicitNavigation(pauseLeaveButton, pauseSettingsButton, pauseQuitButton);
-                SetExplicitNavigation(pauseQuitButton, networkLeaveAvailable ? pauseLeaveButton : pauseSettingsButton, uiScaleButton);
+                SetExplicitNavigation(pauseSettingsButton, resumeButton, networkLeaveAvailable ? pauseLeaveButton : pauseQuitButton, null, null);
+                SetExplicitNavigation(pauseLeaveButton, pauseSettingsButton, pauseQuitButton, null, null);
+                SetExplicitNavigation(pauseQuitButton, networkLeaveAvailable ? pauseLeaveButton : pauseSettingsButton, uiScaleButton, null, null);
                 ConfigurePartyPauseNavigation();
                 // Without the leave button, the quit button moves up to y=112 to close the gap.
                 SetAnchored(pauseQuitButton.GetComponent<RectTransform>(), new Vector2(.5f, 0), new Vector2(0, networkLeaveAvailable ? 50 : 112), new Vector2(340, 54), new Vector2(.5f, 0));
@@ -421,11 +421,11 @@ namespace Bririno.Ascent
             if (camera == null || game?.Player == null) return 0f;
             // The hero weighs 10, a boss 3, an enemy winding up an attack 2, and any other enemy
             // 1, so covering the hero dominates the score.
-            float score = ActorOcclusionScore(camera, panel, game.Player.transform, 1.8f, 10f);
+            float score = PartyBodyCoverageWeight(camera, panel, game.Player.transform, 1.8f, 10f);
             foreach (var enemy in game.Enemies)
             {
                 if (enemy == null || enemy.IsDying) continue;
-                score += ActorOcclusionScore(camera, panel, enemy.transform,
+                score += PartyBodyCoverageWeight(camera, panel, enemy.transform,
                     enemy.IsBoss ? 3f : 1.8f, enemy.IsBoss ? 3f : enemy.IsTelegraphingAttack ? 2f : 1f);
             }
             float warningCoverage = EnemyAttackTelegraph.ScreenOcclusionScore(camera, panel, out highPriorityCovered);

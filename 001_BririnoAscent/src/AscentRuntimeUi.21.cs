@@ -163,7 +163,7 @@ namespace Bririno.Ascent
             Application.runInBackground = true;
             try
             {
-                var steps = PauseQuitSteps();
+                var steps = PauseQuitSmoke();
                 var watchdog = Time.realtimeSinceStartup + 100f;
                 while (true)
                 {

@@ -251,7 +251,7 @@ namespace Bririno.Ascent
             EnemyAttackTelegraph.DevelopmentScreenCoverage(camera, party, out int partyWarnings, out int partySegments, out int partyHighWarnings);
             Rect heroBody = default;
             bool heroValid = game != null && game.Player != null
-                             && TryPartyScreenRect(camera, game.Player.transform, out heroBody);
+                             && TryPartyScreenBody(camera, game.Player.transform, 1.8f, out heroBody);
             var bounds = RectTransformUtility.CalculateRelativeRectTransformBounds(safeRoot, partyPanel);
             var partyRect = Rect.MinMaxRect(bounds.min.x, bounds.min.y, bounds.max.x, bounds.max.y);
             bool separatedFromEdgeCues = recoveryWorldUi != null
@@ -267,7 +267,7 @@ namespace Bririno.Ascent
                 var screen = camera.WorldToScreenPoint(networkEnemy.transform.position);
                 if (screen.z <= 0 || screen.x < 0 || screen.x > Screen.width || screen.y < 0 || screen.y > Screen.height) continue;
                 enemies++;
-                if (!TryPartyScreenRect(camera, networkEnemy.transform, out var body)) continue;
+                if (!TryPartyScreenBody(camera, networkEnemy.transform, 1.8f, out var body)) continue;
                 visibleEnemies++;
                 if (networkEnemy.IsBossEnemy) bosses++;
                 visibleRects.Add($"{body.xMin:0},{body.yMin:0}-{body.xMax:0},{body.yMax:0}");

@@ -150,8 +150,8 @@ namespace Bririno.Ascent
             ScaleRecoveryTextForRaster(recoveryTransitionInputText,
                 new Vector2(510f, 32f), recoveryCard.localScale.x,
                 Mathf.Max(14, Mathf.CeilToInt(14f / cardScalePixels)));
-            foreach (Text step in recoveryTransitionStepTexts)
-                ScaleRecoveryTextForRaster(step,
+            foreach (Text stepText in recoveryTransitionStepTexts)
+                ScaleRecoveryTextForRaster(stepText,
                     new Vector2(118f, 26f), recoveryCard.localScale.x,
                     Mathf.Max(14, Mathf.CeilToInt(14f / cardScalePixels)));
             ScaleRecoveryTextForRaster(recoveryCompleteTitle,

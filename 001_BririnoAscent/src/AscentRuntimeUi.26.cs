@@ -249,8 +249,8 @@ namespace Bririno.Ascent
         public bool ProbeHeroIntroIdentityAspects()
         {
             HeroIntroIdentityAspectMask = 0;
-            ProbeHeroIntroIdentityAspect(1920f, 1080f, 1);
-            ProbeHeroIntroIdentityAspect(2400f, 1080f, 2);
+            MarkHeroIntroAspect(1920f, 1080f, 1);
+            MarkHeroIntroAspect(2400f, 1080f, 2);
             // The mask is 3 only when both the 16:9 probe (bit 1) and the wider probe (bit 2)
             // pass.
             return HeroIntroIdentityAspectMask == 3;

@@ -86,7 +86,7 @@ public sealed partial class AscentRuntimeUi : MonoBehaviour {
    var actionLabel=SurvivalActionLabel(player.LastSurvivalAction);
    if(!string.IsNullOrEmpty(actionLabel)&&!string.IsNullOrEmpty(combatEventText.text)) combatEventText.text+=" · "+actionLabel;
    lastRenderedSurvivalEvent=combatEventText.text;
-   if(player.LastSurvivalAction!=NetworkEnemyAction.Idle&&!string.IsNullOrEmpty(combatEventText.text)){
+   if(player.LastSurvivalAction!=NetworkEnemyAction.None&&!string.IsNullOrEmpty(combatEventText.text)){
     // An attack notice that arrives after its whole display window has passed is counted as
     // skipped and blanked instead of shown.
     if(age>=2.8f){SurvivalCombatEventLateSkipped++;combatEventText.text=string.Empty;}
@@ -255,7 +255,7 @@ public sealed partial class AscentRuntimeUi : MonoBehaviour {
  static string SurvivalActionLabel(NetworkEnemyAction action)=>
   DevelopmentMeleeSurvivalLabelControl&&action==NetworkEnemyAction.Melee?string.Empty:
   action switch{
-  NetworkEnemyAction.Melee or NetworkEnemyAction.Ranged or NetworkEnemyAction.BossLung or NetworkEnemyAction.BossHeart or NetworkEnemyAction.BossVascular or NetworkEnemyAction.BossDigestive or NetworkEnemyAction.BossImmune or NetworkEnemyAction.BossCoronation=>CombatHudText.AttackName(action,false),
+  NetworkEnemyAction.Melee or NetworkEnemyAction.Rune or NetworkEnemyAction.BossPulse or NetworkEnemyAction.BossFissure or NetworkEnemyAction.BossSummon or NetworkEnemyAction.BossRetaliation or NetworkEnemyAction.BossPrismSweep or NetworkEnemyAction.BossPrismCage=>CombatHudText.AttackName(action,false),
   _=>string.Empty};
  /// <summary>
  /// If the panel already has the requested state, nothing happens, so repeated calls do not reset

@@ -60,8 +60,8 @@ namespace Bririno.Ascent {
     private readonly Button[] routeButtons = new Button[2];
     private readonly Text[] routeTexts = new Text[2];
     private readonly Button[] roleSwitchButtons = new Button[3];
-    readonly System.Collections.Generic.List<(RectTransform target, Vector2 min, Vector2 max, Vector2 offsetMin, Vector2 offsetMax)> touchLayout=new();
-    readonly System.Collections.Generic.List<(Text label, int size)> touchFonts=new();
+    readonly System.Collections.Generic.List<(RectTransform rect, Vector2 position, Vector2 size, Vector2 pivot, Vector2 corner)> touchLayout=new();
+    readonly System.Collections.Generic.List<(Text text, int baseSize)> touchFonts=new();
     readonly System.Collections.Generic.List<Outline> pauseFocusOutlines=new();
     private readonly Image[] settingsFocusBorders = new Image[4];
     private readonly Text[] recoveryTransitionStepTexts = new Text[4];

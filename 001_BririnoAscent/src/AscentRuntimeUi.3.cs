@@ -284,7 +284,7 @@ namespace Bririno.Ascent
             bool placementVisible = expeditionRoutingRoot != null && expeditionRoutingRoot.gameObject.activeInHierarchy;
             // The screen tag is decided by the first condition that matches, so the co-op room
             // outranks placement, settings, the pause menu and hero choice.
-            string screen = internetRoomRoot != null && internetRoomRoot.gameObject.activeInHierarchy ? "COOP" : placementVisible ? "PLACEMENT" : settingsVisible ? "SETTINGS" : PauseMenuOpen ? "MENU" : game?.ChoosingHero == true ? "HERO" : visiblePanel == null ? "PLAY" : visiblePanel == connectionRetryRoot ? "RECOVERY" : visiblePanel == routePanel ? "ROUTE" : visiblePanel == upgradePanel ? "BLESSING" : "RESULT";
+            string screen = internetRoomRoot != null && internetRoomRoot.gameObject.activeInHierarchy ? "COOP" : placementVisible ? "PLACEMENT" : settingsVisible ? "SETTINGS" : PauseMenuOpen ? "MENU" : game?.ChoosingHero == true ? "HERO" : visiblePanel == null ? "PLAY" : visiblePanel == recoveryTransitionPanel ? "RECOVERY" : visiblePanel == routePanel ? "ROUTE" : visiblePanel == upgradePanel ? "BLESSING" : "RESULT";
             controllerDiagnosticsText.text =
                 $"GH-1 | {controllerDiagnosticBuild} | {screen} | 창 포커스 {Application.isFocused}\n" +
                 $"패드 {Gamepad.all.Count} / 조이스틱 {Joystick.all.Count} | {pad?.layout ?? "NONE"} | L {stick.x:0.00},{stick.y:0.00} | UI {actionValue.x:0.00},{actionValue.y:0.00}\n" +

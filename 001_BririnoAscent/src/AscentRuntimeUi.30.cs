@@ -196,7 +196,7 @@ namespace Bririno.Ascent
             public IEnumerator PcGamepadView(Keyboard keyboard, Gamepad gamepad)
             {
                 var devices = new PcGamepadViewDevices { probe = this, gamepad = gamepad, keyboard = keyboard };
-                yield return PcGamepadSupport.DevelopmentWithObservedGamepad(devices.gamepad, devices.DevelopmentWithObservedGamepad);
+                yield return PcGamepadSupport.DevelopmentWithObservedGamepad(devices.gamepad, devices.RunReconnectResumeCycles);
             }
         }
 

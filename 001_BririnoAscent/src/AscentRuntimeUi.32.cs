@@ -18,18 +18,27 @@ namespace Bririno.Ascent
         /// active-pad removal pauses exactly once. Control passes only on real input, and after a
         /// reconnect menus stay locked until the owning pad reads neutral.
         /// </summary>
-        IEnumerator PcNeutralSpareGamepadRemovalRejectsTransferProbe()
+        IEnumerator PcNeutralSpareGamepadRemovalRejectsTransferProbe(RemovalLifecycleScope scope)
         {
+            // The scope carries the routed keyboard and pads; its owner carries the UI module,
+            // the gamepad support component and the case stamp.
+            var module = scope.owner.module;
+            var support = scope.owner.support;
+            Keyboard keyboard = scope.keyboard;
+            Gamepad first = scope.first, second = scope.second;
+            var hold = new fw { eyk = scope };
+            void Expect(string label, bool valid) => scope.owner.StampValidation(label, valid);
+            IEnumerator Cancel() => scope.PressEastWithSecondTriggerNoise();
             // Restricting the UI actions to these three devices keeps any other connected hardware
             // from driving the menus during the probe.
             module.actionsAsset.devices = new ReadOnlyArray<InputDevice>(new InputDevice[]{keyboard, first, second});
-            InputSystem.onDeviceChange += PcNeutralSpareGamepadOrderingProbe;
+            InputSystem.onDeviceChange += scope.IgnoreUnrelatedTestDevice;
             support.enabled = true;
             // The finally block unhooks the device-change handler and disables support even if an
             // Expect or a yield is abandoned mid-run.
             try
             {
-                int confirmations = 0;
+                hold.confirmations = 0;
                 int before = game.Player.AttacksUsed;
                 // A brief right-stick push makes the first pad the tracked owner before any
                 // removals are tested.
@@ -128,8 +137,8 @@ namespace Bririno.Ascent
                 yield return null;
                 yield return null;
                 Expect("settings-new-owner-neutral", settingsVisible && game.IsPaused && !reconnectResumeNeedsNeutral && EventSystem.current.sendNavigationEvents && Mathf.Approximately(masterVolumeSlider.value, received));
-                confirmations = 0;
-                yield return resetAllBindingsHold.DevelopmentWithConfirmationProbe(() => confirmations++, CancelConfirmationProbe);
+                hold.confirmations = 0;
+                yield return resetAllBindingsHold.DevelopmentWithConfirmationProbe(() => hold.confirmations++, hold.CancelConfirmationProbe);
                 EventSystem.current.SetSelectedGameObject(resetBindingsButton.gameObject);
                 InputSystem.QueueStateEvent(first, new GamepadState{ leftStick = new Vector2(.8f, 0) }, -1);
                 // A tiny trigger value makes the second pad Gamepad.current without making it the
@@ -186,17 +195,17 @@ namespace Bririno.Ascent
             }
             finally
             {
-                CleanupPcNeutralSpareGamepadRemovalRejectsTransferProbe();
+                CleanupPcNeutralSpareGamepadRemovalRejectsTransferProbe(scope);
             }
         }
         /// <summary>
         /// Undoes the setup steps that would otherwise outlive the probe; the added or removed
         /// devices are not restored here.
         /// </summary>
-        void CleanupPcNeutralSpareGamepadRemovalRejectsTransferProbe()
+        void CleanupPcNeutralSpareGamepadRemovalRejectsTransferProbe(RemovalLifecycleScope scope)
         {
-            support.enabled = false;
-            InputSystem.onDeviceChange -= PcNeutralSpareGamepadOrderingProbe;
+            scope.owner.support.enabled = false;
+            InputSystem.onDeviceChange -= scope.IgnoreUnrelatedTestDevice;
         }
     }
 }

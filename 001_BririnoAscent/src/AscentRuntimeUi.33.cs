@@ -2,8 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using Bririno.Ascent.Protocol;
-using Bririno.Ascent.Reward;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -27,7 +25,7 @@ namespace Bririno.Ascent
         /// returns to unpaused combat. Combat stays suppressed after each close, and no attack,
         /// dash or skill is counted during the round trip.
         /// </summary>
-        private IEnumerator ValidateMenuHandoff(Action<bool> completed)
+        public IEnumerator DevelopmentProbeMenuCombatHandoff(Action<bool> completed)
         {
             bool opened = false;
             bool closed = false;
@@ -44,23 +42,23 @@ namespace Bririno.Ascent
             // Waits one frame so the opened state is processed before the close is issued in the
             // same coroutine.
             yield return null;
-            ToggleSettings(); SettleMenuHandoff(expedition);
+            ToggleSettings(); QueueVirtualActions();
             // The close should leave combat suppressed but no longer UI-blocked, so a button still
             // held from the menu cannot fire an attack.
             closed = !game.IsPaused && !PcGamepadSupport.IsUiCombatBlocked && PcGamepadSupport.IsCombatSuppressed;
             // Uses realtime seconds, which ignore the time scale, so the wait still ends if the
             // game is paused.
             yield return new WaitForSecondsRealtime(0.1f);
-            settingsDiscarded = IsSettingsBaselineRestored(expedition);
+            settingsDiscarded = VirtualActionCountsMatch(expedition.attacks, expedition.dashes, expedition.skills);
             TogglePauseMenu();
             yield return null;
-            TogglePauseMenu(); SettleMenuHandoff(expedition); resumed = !game.IsPaused && PcGamepadSupport.IsCombatSuppressed;
+            TogglePauseMenu(); QueueVirtualActions(); resumed = !game.IsPaused && PcGamepadSupport.IsCombatSuppressed;
             yield return new WaitForSecondsRealtime(0.1f);
-            resumeDiscarded = IsSettingsBaselineRestored(expedition);
+            resumeDiscarded = VirtualActionCountsMatch(expedition.attacks, expedition.dashes, expedition.skills);
             Debug.Log($"[MenuCombatHandoff] opened={opened} closed={closed} settingsDiscarded={settingsDiscarded} resumed={resumed} resumeDiscarded={resumeDiscarded} hardwareInput=False");
             completed(opened && closed && settingsDiscarded && resumed && resumeDiscarded);
         }
-        private IEnumerator ValidateDevicePresentation(Action<bool> completed)
+        public IEnumerator DevelopmentProbeSettingsReconnect(Action<bool> completed)
         {
             var module=EventSystem.current==null?null:EventSystem.current.GetComponent<InputSystemUIInputModule>();
             if(!DevelopmentStorageScope.RunLoopValidation||settingsVisible||game==null||game.IsPaused||module==null||module.actionsAsset==null||HasActiveNetworkSession()){completed(false);yield break;}
@@ -83,7 +81,68 @@ namespace Bririno.Ascent
             }
             completed(passed);
         }
-        private IEnumerator ValidateComponentShowcaseInputOwner(Action<bool> completed)
+        /// <summary>
+        /// Runs the settings reconnect cases on routed devices. The probe counts the reset-all
+        /// confirmations it checks itself, so its own interception sits inside the caller's for
+        /// the length of the run.
+        /// </summary>
+        private IEnumerator DevicePresentationProbe(InputSystemUIInputModule module, Action<bool> report)
+        {
+            var probe = new SettingsReconnectProbe { module = module, ui = this };
+            yield return resetAllBindingsHold.DevelopmentWithConfirmationProbe(probe.CountConfirmation, probe.Run);
+            report(probe.passed);
+        }
+        /// <summary>
+        /// Unplugs and replugs a routed gamepad through the reconnect-resume cycles. The device
+        /// filter, notice, counters, menus and selection it changes are put back whether it
+        /// passes, fails or is stopped early.
+        /// </summary>
+        public IEnumerator DevelopmentProbeReconnectResume(Action<bool> completed)
+        {
+            var module = EventSystem.current == null ? null : EventSystem.current.GetComponent<InputSystemUIInputModule>();
+            if (!DevelopmentStorageScope.RunLoopValidation || settingsVisible || game == null || game.IsPaused || module == null || module.actionsAsset == null || HasActiveNetworkSession())
+            {
+                completed(false);
+                yield break;
+            }
+            ReadOnlyArray<InputDevice>? original = module.actionsAsset.devices;
+            GameObject selected = EventSystem.current.currentSelectedGameObject;
+            bool panelVisible = controllerConnectionPanel.gameObject.activeSelf;
+            string title = controllerConnectionTitleText.text, body = controllerConnectionBodyText.text;
+            float visibleUntil = controllerConnectionVisibleUntil;
+            bool acknowledged = controllerFallbackAcknowledged, noticeConnected = controllerNoticeConnected;
+            int disconnects = ControllerDisconnectPresentations, reconnects = ControllerReconnectPresentations;
+            bool pausedByDisconnect = ControllerDisconnectPausedGame;
+            var probe = new PcGamepadViewProbe { module = module, ui = this };
+            try
+            {
+                yield return AscentInputRouter.DevelopmentWithRoutedReviveDevices(probe.PcGamepadView);
+            }
+            finally
+            {
+                module.actionsAsset.devices = original;
+                RestoreReconnectNavigation();
+                reconnectResumeNeedsNeutral = false;
+                reconnectResumeDevice = null;
+                if (settingsVisible)
+                    ToggleSettings();
+                if (game.IsPaused)
+                    game.TogglePause();
+                game.Player.ClearTransientInput();
+                controllerConnectionPanel.gameObject.SetActive(panelVisible);
+                controllerConnectionTitleText.text = title;
+                controllerConnectionBodyText.text = body;
+                controllerConnectionVisibleUntil = visibleUntil;
+                controllerFallbackAcknowledged = acknowledged;
+                controllerNoticeConnected = noticeConnected;
+                ControllerDisconnectPresentations = disconnects;
+                ControllerReconnectPresentations = reconnects;
+                ControllerDisconnectPausedGame = pausedByDisconnect;
+                EventSystem.current.SetSelectedGameObject(selected);
+            }
+            completed(probe.passed);
+        }
+        public IEnumerator DevelopmentProbeShowcaseInputOwner(Action<bool> completed)
         {
             var module=EventSystem.current==null?null:EventSystem.current.GetComponent<InputSystemUIInputModule>();
             var support=UnityEngine.Object.FindFirstObjectByType<PcGamepadSupport>();
@@ -106,7 +165,7 @@ namespace Bririno.Ascent
             Debug.Log($"[ShowcaseInputOwnerSummary] cases={cases} passed={passed&&cases==12} syntheticDevices=True realUiUpdate=True commitExpedition=False");
             completed(passed&&cases==12);
         }
-        private IEnumerator ValidateShowcaseReadabilityMatrix(Action<bool> completed)
+        public IEnumerator DevelopmentCaptureShowcaseLayout(Action<bool> completed)
         {
             // With the Null graphics device nothing is rendered, so there is nothing to capture
             // and the check fails at once.
@@ -132,7 +191,7 @@ namespace Bririno.Ascent
                         yield return new WaitForSecondsRealtime(0.2f);showcaseControlHintText.text=ShowcaseControlHint(scheme);Canvas.ForceUpdateCanvases();yield return new WaitForEndOfFrame();
                         // The file name combines viewport, role and scheme, so every case writes
                         // its own capture. Only case results feed into passed.
-                        CaptureShowcaseReadabilityCase($"{viewport.x}x{viewport.y}-{role.Id}-{scheme}",viewport,false,directory,ref passed,ref cases);
+                        CheckShowcaseLayoutSample($"{viewport.x}x{viewport.y}-{role.Id}-{scheme}",viewport,false,directory,ref cases,ref passed);
                         if(scheme==InputPromptScheme.KeyboardMouse)heroPreviewStage.DevelopmentTraceShowcaseFraming();
                     }
                 }
@@ -143,7 +202,7 @@ namespace Bririno.Ascent
                     SetShowcaseLineup(true);SelectLineupRole(role.Id);
                     // Lineup switching gets a longer settle time than the single-role pass.
                     yield return new WaitForSecondsRealtime(0.4f);showcaseControlHintText.text=ShowcaseControlHint(InputPromptScheme.Xbox);Canvas.ForceUpdateCanvases();yield return new WaitForEndOfFrame();
-                    CaptureShowcaseReadabilityCase($"{viewport.x}x{viewport.y}-lineup-{role.Id}",viewport,true,directory,ref passed,ref cases);
+                    CheckShowcaseLayoutSample($"{viewport.x}x{viewport.y}-lineup-{role.Id}",viewport,true,directory,ref cases,ref passed);
                 }
             }
             }finally{
@@ -154,6 +213,53 @@ namespace Bririno.Ascent
             // The expected total is fixed at thirty across both viewports. Adding a role or prompt
             // scheme changes the real count and fails this check until the total is updated.
             Debug.Log($"[ShowcaseLayoutSummary] samples={cases}/30 passed={passed&&cases==30} promptFixture=True actualRendering=True");completed(passed&&cases==30);
+        }
+        /// <summary>
+        /// Frames every hero at the default view, then at both zoom limits while turning it a
+        /// quarter at a time. The default view must pass the default fit and every turned view
+        /// the safety fit; the role, lineup and view are put back afterwards.
+        /// </summary>
+        public IEnumerator DevelopmentProbeShowcaseFraming(Action<bool> completed)
+        {
+            if (heroPreviewStage == null || !showcaseVisible)
+            {
+                completed(false);
+                yield break;
+            }
+            var role = showcaseRole;
+            bool lineup = heroPreviewStage.ShowcaseLineupVisible;
+            bool passed = true;
+            int cases = 0;
+            try
+            {
+                SetShowcaseLineup(false);
+                foreach (HeroRoleDefinition definition in HeroRoleCatalog.All)
+                {
+                    SelectShowcaseRole(definition.Id);
+                    heroPreviewStage.ResetShowcaseView();
+                    yield return new WaitForSecondsRealtime(0.2f);
+                    RecordShowcaseFramingCase($"{definition.Id}-default", heroPreviewStage.DevelopmentShowcaseDefaultFitReady, ref cases, ref passed);
+                    foreach (float zoom in new[] { 0.5f, -0.5f })
+                    {
+                        // From the default 0.5 the half step reaches the near or far limit.
+                        heroPreviewStage.ResetShowcaseView();
+                        heroPreviewStage.ZoomShowcase(zoom);
+                        for (int turn = 1; turn <= 4; turn++)
+                        {
+                            heroPreviewStage.RotateShowcase(90f);
+                            yield return null;
+                            RecordShowcaseFramingCase($"{definition.Id}-{(zoom > 0f ? "near" : "far")}-{turn * 90}", heroPreviewStage.DevelopmentShowcaseSafetyFitReady, ref cases, ref passed);
+                        }
+                    }
+                }
+            }
+            finally
+            {
+                heroPreviewStage.ResetShowcaseView();
+                SelectShowcaseRole(role);
+                SetShowcaseLineup(lineup);
+            }
+            completed(passed && cases == HeroRoleCatalog.All.Count * 9);
         }
     }
 }

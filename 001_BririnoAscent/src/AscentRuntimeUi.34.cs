@@ -4,14 +4,76 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.UI;
+using UnityEngine.InputSystem.Utilities;
 using UnityEngine.UI;
 
 namespace Bririno.Ascent
 {
     public sealed partial class AscentRuntimeUi : MonoBehaviour
     {
+        public IEnumerator DevelopmentProbeTwoGamepadOwnership(System.Action<bool> completed)
+        {
+            return new hc(0) { fgn = this, completed = completed };
+        }
+
         private sealed partial class hc : IEnumerator<object>, IEnumerator, System.IDisposable
         {
+            private int fgl;
+
+            private object fgm;
+
+            public AscentRuntimeUi fgn;
+
+            public System.Action<bool> completed;
+
+            private TwoGamepadOwnershipProbe fgo;
+
+            private GameObject fgp;
+
+            private ReadOnlyArray<InputDevice>? fgq;
+
+            private bool fgr;
+
+            private string fgs;
+
+            private string fgt;
+
+            private float fgu;
+
+            private bool fgv;
+
+            private bool fgw;
+
+            private int fgx;
+
+            private int fgy;
+
+            private bool fgz;
+
+            [System.Diagnostics.DebuggerHiddenAttribute]
+            public hc(int A_1)
+            {
+                this.fgl = A_1;
+            }
+
+            [System.Diagnostics.DebuggerHiddenAttribute]
+            void System.IDisposable.Dispose()
+            {
+                int num = this.fgl;
+                // Restore runs in state -3 and in state 1, where the routed scenario is suspended
+                // inside the protected region.
+                if (num == -3 || num == 1)
+                {
+                    try
+                    {
+                    }
+                    finally
+                    {
+                        this.fha();
+                    }
+                }
+            }
+
             object IEnumerator<object>.Current
             {
                 [System.Diagnostics.DebuggerHiddenAttribute]
@@ -42,8 +104,8 @@ namespace Bririno.Ascent
                         // check can run at all.
                         case 0:
                             this.fgl = -1;
-                            this.fgo = new fr();
-                            this.fgo.exl = this.fgn;
+                            this.fgo = new TwoGamepadOwnershipProbe();
+                            this.fgo.ui = this.fgn;
                             this.fgo.module = EventSystem.current?.GetComponent<InputSystemUIInputModule>();
                             this.fgo.support = Object.FindFirstObjectByType<PcGamepadSupport>();
                             bool skip = true;
@@ -90,7 +152,7 @@ namespace Bririno.Ascent
                             // completion before resuming here.
                             this.fgm = AscentInputRouter.DevelopmentWithTwoRoutedGamepads(delegate(Keyboard sched, Gamepad player, Gamepad worker)
                             {
-                                return this.fgo.exn(sched, player, worker);
+                                return this.fgo.ExerciseRemovalReconnectResumeLifecycle(sched, player, worker);
                             });
                             this.fgl = 1;
                             result2 = true;
@@ -154,135 +216,6 @@ namespace Bririno.Ascent
                 // Selection is restored last, after settings and pause toggles that may change the
                 // selected object.
                 EventSystem.current.SetSelectedGameObject(this.fgp);
-            }
-        }
-
-        private sealed partial class hf : IEnumerator<object>, IEnumerator, System.IDisposable
-        {
-            private int fhf;
-
-            private object fhg;
-
-            public AscentRuntimeUi fhh;
-
-            private AscentRuntimeUi.gd fhi;
-
-            private Text fhj;
-
-            private Text fhk;
-
-            private Text fhl;
-
-            private Texture2D fhm;
-
-            private Keyboard fhn;
-
-            private Gamepad fho;
-
-            private InputSystemUIInputModule fhp;
-
-            private string fhq;
-
-            private bool fhr;
-
-            private float fhs;
-
-            private float fht;
-
-            private int fhu;
-
-            private int fhv;
-
-            private int fhw;
-
-            private Text fhx;
-
-            private Vector2Int fhy;
-
-            private string fhz;
-
-            private Vector2Int fia;
-
-            private Bounds fib;
-
-            private Vector2Int fic;
-
-            private Vector2Int fid;
-
-            private Bounds fie;
-
-            private float fif;
-
-            private float fig;
-
-            private ExpeditionRoomType fih;
-
-            private int fii;
-
-            private BlessingDefinition fij;
-
-            private int fik;
-
-            private float fil;
-
-            private Vector3 fim;
-
-            private int fin;
-
-            private IEnumerator<HeroRoleDefinition> fio;
-
-            private HeroRoleDefinition fip;
-
-            private int fiq;
-
-            private Selectable[] fir;
-
-            private int fis;
-
-            private Selectable fiu;
-
-            private int fiv;
-
-            private Text fiw;
-
-            private Vector2Int[] fix;
-
-            private int fiy;
-
-            private Vector2Int fiz;
-
-            private Vector2Int[] fja;
-
-            private int fjb;
-
-            private Vector2Int fjc;
-
-            private List<EnemyAgent>.Enumerator fjd;
-
-            private EnemyAgent fje;
-
-            [System.Diagnostics.DebuggerHiddenAttribute]
-            public hf(int A_1)
-            {
-                this.fhf = A_1;
-            }
-
-            [System.Diagnostics.DebuggerHiddenAttribute]
-            void System.IDisposable.Dispose()
-            {
-                int num = this.fhf;
-                // Restore runs in state -3 and in states 25 to 27; the unsigned subtraction folds
-                // the 25..27 range check into one comparison.
-                if (num == -3 || (uint)(num - 25) <= 2u)
-                {
-                    try
-                    {
-                    }
-                    finally
-                    {
-                        this.fjf();
-                    }
-                }
             }
         }
     }

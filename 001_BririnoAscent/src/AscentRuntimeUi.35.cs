@@ -13,6 +13,34 @@ namespace Bririno.Ascent
 {
     public sealed partial class AscentRuntimeUi : MonoBehaviour
     {
+        private struct SmokeCheckState
+        {
+            public AscentRuntimeUi owner;
+            public int checks;
+        }
+
+        /// <summary>
+        /// A failed check throws with its label, which the pause-quit runner reports as FAIL and
+        /// exits 81; a passed check is counted.
+        /// </summary>
+        private static void SmokeCheck(bool passed, string label, ref SmokeCheckState state)
+        {
+            if (!passed) throw new InvalidOperationException(label);
+            state.checks++;
+        }
+
+        /// <summary>
+        /// Compares the two rects in the owner's safe-area space. A hidden rect is not on screen,
+        /// so it overlaps nothing.
+        /// </summary>
+        private static bool SmokeOverlaps(RectTransform first, RectTransform second, ref SmokeCheckState state)
+        {
+            if (first == null || second == null || !first.gameObject.activeInHierarchy || !second.gameObject.activeInHierarchy) return false;
+            RectTransform root = state.owner.safeRoot;
+            return BoundsOverlap(RectTransformUtility.CalculateRelativeRectTransformBounds(root, first),
+                RectTransformUtility.CalculateRelativeRectTransformBounds(root, second), 0f);
+        }
+
         /// <summary>
         /// This coroutine walks the hero, lobby, pause, settings, route, blessing, result and quit
         /// screens with virtual input. Each check is counted in state, and it ends by actually

@@ -13,7 +13,7 @@ namespace Bririno.Ascent
         {
             fontNoticesBackdrop = CreatePanel("Font Notices Backdrop", safeRoot,
                 new Color(0f, 0f, 0f, 0.88f));
-            Stretch(fontNoticesBackdrop);
+            Stretch(fontNoticesBackdrop, 0f);
 
             fontNoticesPanel = CreatePanel("Font Notices Panel", fontNoticesBackdrop,
                 new Color(0.035f, 0.045f, 0.09f, 1f));
@@ -485,7 +485,7 @@ namespace Bririno.Ascent
         {
             testerConsentRoot = CreatePanel("Test Diagnostics Consent", safeRoot,
                 new Color(0.01f, 0.015f, 0.03f, 0.99f));
-            Stretch(testerConsentRoot);
+            Stretch(testerConsentRoot, 0f);
 
             RectTransform card = CreatePanel("Consent Card", testerConsentRoot,
                 new Color(0.04f, 0.065f, 0.12f, 1f));

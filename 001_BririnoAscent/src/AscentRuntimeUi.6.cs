@@ -374,7 +374,7 @@ namespace Bririno.Ascent
             var rendered = graph.RenderedText;
             // Hangul left in the rendered text counts as untranslated only when the current
             // language is not Korean.
-            var untranslated = GameLocalization.Current != GameLocalization.Language.Korean &&
+            var untranslated = GameLocalization.Current != GameLanguage.Korean &&
                 GameLocalization.HasHangul(rendered);
             // Numbers, including decimals, are compared in order between canonical and rendered
             // text. Translation may reword the text but must not drop, add or reorder values; for
@@ -420,7 +420,7 @@ namespace Bririno.Ascent
                 !(dodgeRewardText is LocalizedUiText graph)) return false;
             var canonical = graph.text;
             var rendered = graph.RenderedText;
-            var untranslated = GameLocalization.Current != GameLocalization.Language.Korean &&
+            var untranslated = GameLocalization.Current != GameLanguage.Korean &&
                 GameLocalization.HasHangul(rendered);
             var canonicalNumbers = System.Text.RegularExpressions.Regex
                 .Matches(canonical, @"\d+(?:\.\d+)?");
@@ -498,8 +498,8 @@ namespace Bririno.Ascent
             colorVisionText != null &&
             motionFeedbackText.text == "움직임 · " + AccessibilitySettings.MotionKoreanLabel(AccessibilitySettings.MotionLevel) &&
             colorVisionText.text == "색각 · " + AccessibilitySettings.ColorVisionKoreanLabel(AccessibilitySettings.ColorVision) &&
-            DevelopmentPreferenceFits(motionFeedbackText) &&
-            DevelopmentPreferenceFits(colorVisionText);
+            MobileTextFits(motionFeedbackText) &&
+            MobileTextFits(colorVisionText);
 
         public void DevelopmentOpenAccessibilitySettings()
         {

@@ -164,7 +164,7 @@ namespace Bririno.Ascent
             for (int index = 0; index < lobbyResultButtons.Length; index++)
                 SetExplicitNavigation(lobbyResultButtons[index],
                     index == 0 ? lobbyFilterButton : lobbyResultButtons[index - 1],
-                    index + 1 < lobbyResultButtons.Length ? lobbyResultButtons[index + 1] : closeButton);
+                    index + 1 < lobbyResultButtons.Length ? lobbyResultButtons[index + 1] : closeButton, null, null);
             lobbyBrowserPanel.gameObject.SetActive(false);
         }
 
@@ -248,6 +248,12 @@ namespace Bririno.Ascent
                     Mathf.Max(80f, guideText.rectTransform.rect.height + 14f));
         }
 
+        /// <summary>
+        /// A tap on a touch action button shows the combat guide again for the same 6 seconds of
+        /// unscaled time that entering combat gives it.
+        /// </summary>
+        private void ShowCameraGuide() => combatGuideVisibleUntil = Time.unscaledTime + 6f;
+
         private void BuildMobileControls()
         {
             // The narrower legacy layout is used only during manual play review and only when the
@@ -262,7 +268,7 @@ namespace Bririno.Ascent
             // later from that base and not from an already scaled size.
             int actionFontSize = Mathf.RoundToInt(18f * touchScale);
 
-            mobileRoot = CreateRect("Mobile Controls", safeRoot); Stretch(mobileRoot);
+            mobileRoot = CreateRect("Mobile Controls", safeRoot); Stretch(mobileRoot, 0f);
 
             RectTransform joystick = CreatePanel("Move Joystick", mobileRoot, new Color(0.06f, 0.08f, 0.16f, 0.78f));
             SetAnchored(joystick, Vector2.zero, new Vector2(32f, 50f), new Vector2(170f, 170f), Vector2.zero);
@@ -324,19 +330,19 @@ namespace Bririno.Ascent
             SetAnchored(focusButton.GetComponent<RectTransform>(), Vector2.zero, new Vector2(225f, 52f), new Vector2(primaryPlayReview ? 124f : 206f, 48f), Vector2.zero);
             focusText.fontSize = actionFontSize;
             touchFonts.Add((focusText, 18));
-            focusText.text = "집중 공격"; focusButton.onClick.AddListener(() => RequestTeamCommand(FocusCommand));
+            focusText.text = "집중 공격"; focusButton.onClick.AddListener(() => mobileInput.FocusCommand());
             if (!primaryPlayReview && focusText is LocalizedUiText focusLabel) focusLabel.HorizontalGeometryInset = 6f;
 
             Button rallyButton = CreateButton("Rally Command", mobileRoot, new Color(0.12f, 0.48f, 0.7f, 0.94f), out Text rallyText);
             SetAnchored(rallyButton.GetComponent<RectTransform>(), Vector2.zero, new Vector2(primaryPlayReview ? 359f : 441f, 52f), new Vector2(124f, 48f), Vector2.zero);
             rallyText.fontSize = actionFontSize;
             touchFonts.Add((rallyText, 18));
-            rallyText.text = "집결"; rallyButton.onClick.AddListener(() => RequestTeamCommand(RallyCommand));
+            rallyText.text = "집결"; rallyButton.onClick.AddListener(() => mobileInput.RallyCommand());
             Button dangerButton = CreateButton("Danger Command", mobileRoot, new Color(0.78f, 0.38f, 0.12f, 0.94f), out Text dangerText);
             SetAnchored(dangerButton.GetComponent<RectTransform>(), Vector2.zero, new Vector2(primaryPlayReview ? 493f : 575f, 52f), new Vector2(124f, 48f), Vector2.zero);
             dangerText.fontSize = actionFontSize;
             touchFonts.Add((dangerText, 18));
-            dangerText.text = "회피"; dangerButton.onClick.AddListener(() => RequestTeamCommand(DangerCommand));
+            dangerText.text = "회피"; dangerButton.onClick.AddListener(() => mobileInput.DangerCommand());
 
             specialistRelicVoteRoot = CreatePanel("Specialist Relic Vote", safeRoot, new Color(0.025f, 0.035f, 0.09f, 0.97f));
             SetAnchored(specialistRelicVoteRoot, new Vector2(0.5f, 0f), new Vector2(0f, 32f), new Vector2(680f, 126f), new Vector2(0.5f, 0f));

@@ -15,7 +15,7 @@ namespace Bririno.Ascent
         /// </summary>
         static IEnumerator<object> PrismSweepWarningVisualSmoke(AscentGame game, EnemyAgent boss, FollowCamera rig)
         {
-            var errors = new LogErrors();
+            var errors = new FirstErrorCounter();
             var ui = UnityEngine.Object.FindFirstObjectByType<AscentWorldUi>(); var hero = game.Player;
             bool passed = true; int cases = 0;
             // The previous capture delta is saved so the finally block can restore it. The fixed
@@ -25,9 +25,9 @@ namespace Bririno.Ascent
             // The extra per-frame context logging and context counters only run when this flag is
             // on the command line. The pass/fail result never depends on them.
             bool developmentContext = Array.IndexOf(Environment.GetCommandLineArgs(), "-ascentBossWarningSweepContext") >= 0;
-            // Every log message received while the probe runs reaches errors.Receive. A non-zero
-            // errors.count fails the whole run even if every case passed.
-            Application.logMessageReceived += errors.Receive;
+            // Every log message received while the probe runs reaches errors.CountError. A non-zero
+            // errors.errors fails the whole run even if every case passed.
+            Application.logMessageReceived += errors.CountError;
             try
             {
                 Time.captureDeltaTime = 1f / 60f;
@@ -163,13 +163,13 @@ namespace Bririno.Ascent
             {
                 // The finally block runs even if the coroutine is stopped early, so virtual
                 // movement, the capture delta and the log hook are always restored.
-                hero.SetVirtualMove(Vector2.zero); Time.captureDeltaTime = captureDelta; Application.logMessageReceived -= errors.Receive;
+                hero.SetVirtualMove(Vector2.zero); Time.captureDeltaTime = captureDelta; Application.logMessageReceived -= errors.CountError;
             }
             // The expected total of 18 is 2 layouts times 9 cases: six staged boss actions plus
             // the arrival, departure and cancellation checks. Adding an action or a layout without
             // updating this number fails the run even when every case passes.
-            Debug.Log($"[BossWarningLiveProbe] cases={cases}/18 errors={errors.count} passed={passed && cases == 18 && errors.count == 0} productionUpdate=True virtualInput=True stagedActions=True spawnProtection=True network=False");
-            Application.Quit(passed && cases == 18 && errors.count == 0 ? 0 : 71);
+            Debug.Log($"[BossWarningLiveProbe] cases={cases}/18 errors={errors.errors} passed={passed && cases == 18 && errors.errors == 0} productionUpdate=True virtualInput=True stagedActions=True spawnProtection=True network=False");
+            Application.Quit(passed && cases == 18 && errors.errors == 0 ? 0 : 71);
         }
 
         /// <summary>
@@ -178,7 +178,7 @@ namespace Bririno.Ascent
         /// </summary>
         IEnumerator<object> DashBufferedReadoutSmoke(AscentGame game)
         {
-            var errors = new LogErrors(); var hero = game.Player;
+            var errors = new FirstErrorCounter(); var hero = game.Player;
             var ui = UnityEngine.Object.FindFirstObjectByType<AscentRuntimeUi>();
             var objectives = UnityEngine.Object.FindFirstObjectByType<EncounterObjectiveController>();
             // The objective controller is disabled so its updates cannot change hero or HUD state
@@ -193,7 +193,7 @@ namespace Bririno.Ascent
                 yield break;
             }
             float captureDelta = Time.captureDeltaTime; bool passed = true; int cases = 0;
-            Application.logMessageReceived += errors.Receive;
+            Application.logMessageReceived += errors.CountError;
             try
             {
                 Time.captureDeltaTime = 1f / 60f;
@@ -234,10 +234,10 @@ namespace Bririno.Ascent
             }
             finally
             {
-                Time.captureDeltaTime = captureDelta; Application.logMessageReceived -= errors.Receive;
+                Time.captureDeltaTime = captureDelta; Application.logMessageReceived -= errors.CountError;
             }
-            Debug.Log($"[DashBufferedReadoutSmoke] cases={cases}/18 errors={errors.count} passed={passed && cases == 18 && errors.count == 0} restoredDelta={Time.captureDeltaTime == captureDelta} originalUpdate=True originalUseSkill=True heldPlayerUpdate=True fixedDeltaFixture=True gameplayRulesChanged=False actualCombat=False network=False");
-            Application.Quit(passed && cases == 18 && errors.count == 0 ? 0 : 71);
+            Debug.Log($"[DashBufferedReadoutSmoke] cases={cases}/18 errors={errors.errors} passed={passed && cases == 18 && errors.errors == 0} restoredDelta={Time.captureDeltaTime == captureDelta} originalUpdate=True originalUseSkill=True heldPlayerUpdate=True fixedDeltaFixture=True gameplayRulesChanged=False actualCombat=False network=False");
+            Application.Quit(passed && cases == 18 && errors.errors == 0 ? 0 : 71);
         }
     }
 }

@@ -23,6 +23,7 @@ public sealed partial class BossOcclusionVisualProbe : MonoBehaviour
         }
 
         bool consumeRune = System.Array.IndexOf(System.Environment.GetCommandLineArgs(), "-ascentDodgeBonusConsumeRune") >= 0;
+        nn closure = new nn { game = game, player = player, ui = ui, consumeRune = consumeRune };
         // Each layout runs three roles; every role records Active, Expired or PendingRune, and
         // HitReplaced, so 2 x 3 x 3 = 18 cases. The rune pass adds AttackQueued, ConsumedRune and
         // OrdinaryRune for Nox alone, which is 2 x 3 = 6 more, giving 24.
@@ -30,12 +31,12 @@ public sealed partial class BossOcclusionVisualProbe : MonoBehaviour
         // The prior capture delta is kept so the finally block can put it back; the closing log
         // reports whether that restore held.
         float fixedDelta = UnityEngine.Time.captureDeltaTime;
-        passed = true;
-        cases = 0;
+        closure.passed = true;
+        closure.cases = 0;
         errors = 0;
-        // Count runs for every log message while the cases execute and is detached in the finally
+        // Recorder runs for every log message while the cases execute and is detached in the finally
         // block, so a failed or early exit leaves no handler attached.
-        Application.logMessageReceived += Count;
+        Application.logMessageReceived += Recorder;
         try
         {
             // A fixed 1/60 step makes the frame-counted waits below last the same game time on any
@@ -57,7 +58,7 @@ public sealed partial class BossOcclusionVisualProbe : MonoBehaviour
                 // window that does not reach the requested size fails the run rather than ending
                 // it.
                 yield return new WaitForSecondsRealtime(0.7f);
-                passed &=
+                closure.passed &=
                     Screen.width == resolution.x && Screen.height == resolution.y;
                 HeroRoleId[] roles =
                 {
@@ -95,14 +96,14 @@ public sealed partial class BossOcclusionVisualProbe : MonoBehaviour
                     }
                     yield return new WaitForEndOfFrame();
 
-                    // These strings are only labels passed to Record for the role being tested;
+                    // These strings are only labels passed to RecordDodgeBonusCase for the role being tested;
                     // they are compared with nothing.
                     string activeRole =
                         roleId == HeroRoleId.Lumi ? "연속 공격 유지"
                         : roleId == HeroRoleId.Bram ? "강철 방어"
                         : "다음 룬 강화";
                     int activeSequence = player.LastSurvivalSequence;
-                    Record("Active",
+                    closure.RecordDodgeBonusCase("Active",
                         player.IsPerfectDodgeBonusReady &&
                         player.PerfectDodges == initialDodges + 1 &&
                         Mathf.Approximately(initialHealth, player.Health) &&
@@ -116,7 +117,7 @@ public sealed partial class BossOcclusionVisualProbe : MonoBehaviour
                         yield return null;
                     yield return new WaitForEndOfFrame();
                     bool hudUsesFixedOrdinaryRole = roleId == HeroRoleId.Nox;
-                    Record(hudUsesFixedOrdinaryRole ? "PendingRune" : "Expired",
+                    closure.RecordDodgeBonusCase(hudUsesFixedOrdinaryRole ? "PendingRune" : "Expired",
                         player.IsPerfectDodgeBonusReady ==
                             hudUsesFixedOrdinaryRole &&
                         player.LastSurvivalSequence == activeSequence &&
@@ -137,7 +138,7 @@ public sealed partial class BossOcclusionVisualProbe : MonoBehaviour
 
                         // In the same frame as the queued attack, the attack is counted but no
                         // rune has spawned yet and the bonus is still held.
-                        Record("AttackQueued",
+                        closure.RecordDodgeBonusCase("AttackQueued",
                             player.AttacksUsed == attacks + 1 &&
                             RuneProjectile.Spawned == spawned &&
                             player.IsPerfectDodgeBonusReady &&
@@ -168,15 +169,15 @@ public sealed partial class BossOcclusionVisualProbe : MonoBehaviour
                         }
                         RuneProjectile[] ambient = UnityEngine.Object
                             .FindObjectsByType<RuneProjectile>(FindObjectsSortMode.None);
-                        // Runes with SimulationGeneration 0 are passed over. When none match, the
+                        // Only runes of this game are taken. When none match, the
                         // damage becomes -1, which can never equal a real damage value, so the
                         // check fails.
                         RuneProjectile firstAttack = System.Array.Find(ambient,
-                            r => r != null && r.SimulationGeneration > 0UL);
+                            closure.IsGameRune);
                         float actualDamage = firstAttack != null
                             ? firstAttack.Damage
                             : -1f;
-                        Record("ConsumedRune",
+                        closure.RecordDodgeBonusCase("ConsumedRune",
                             !player.IsPerfectDodgeBonusReady &&
                             player.PerfectDodgeBonusRemaining == 0f &&
                             RuneProjectile.Spawned == spawned + 1 &&
@@ -200,7 +201,7 @@ public sealed partial class BossOcclusionVisualProbe : MonoBehaviour
                     yield return null;
                     yield return null;
                     yield return new WaitForEndOfFrame();
-                    Record("HitReplaced",
+                    closure.RecordDodgeBonusCase("HitReplaced",
                         Mathf.Abs(initialHealth - player.Health - 12f) < .01f &&
                         player.LastSurvivalSequence > activeSequence &&
                         player.LastSurvivalOutcome ==
@@ -230,9 +231,9 @@ public sealed partial class BossOcclusionVisualProbe : MonoBehaviour
                         RuneProjectile[] ambient = UnityEngine.Object
                             .FindObjectsByType<RuneProjectile>(FindObjectsSortMode.None);
                         RuneProjectile ordinary = System.Array.Find(ambient,
-                            r => r != null && r.SimulationGeneration > 0UL);
+                            closure.IsMatchingGameRune);
                         float actualDamage = ordinary != null ? ordinary.Damage : -1f;
-                        Record("OrdinaryRune",
+                        closure.RecordDodgeBonusCase("OrdinaryRune",
                             !player.IsPerfectDodgeBonusReady &&
                             RuneProjectile.Spawned == spawned + 1 &&
                             player.AttacksUsed == attacks + 1 &&
@@ -253,13 +254,13 @@ public sealed partial class BossOcclusionVisualProbe : MonoBehaviour
         finally
         {
             UnityEngine.Time.captureDeltaTime = fixedDelta;
-            Application.logMessageReceived -= Count;
+            Application.logMessageReceived -= Recorder;
         }
         UnityEngine.Debug.Log(
-            $"[DodgeBonusExpirySmoke] cases={cases}/{expected} errors={errors} passed={passed && cases == expected && errors == 0} restoredDelta={UnityEngine.Time.captureDeltaTime == fixedDelta} consumeRune={consumeRune} fixedDeltaFixture=True network=False");
+            $"[DodgeBonusExpirySmoke] cases={closure.cases}/{expected} errors={errors} passed={closure.passed && closure.cases == expected && errors == 0} restoredDelta={UnityEngine.Time.captureDeltaTime == fixedDelta} consumeRune={consumeRune} fixedDeltaFixture=True network=False");
         // Exit code 71 means failure, as with the setup error; a pass needs no failed case, no
         // counted errors and exactly the expected case count.
-        Application.Quit(passed && cases == expected && errors == 0 ? 0 : 71);
+        Application.Quit(closure.passed && closure.cases == expected && errors == 0 ? 0 : 71);
         yield break;
     }
 }

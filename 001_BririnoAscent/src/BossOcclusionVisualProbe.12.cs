@@ -195,7 +195,7 @@ namespace Bririno.Ascent
                 "-ascentMeleeReviveLifecycleSmoke") >= 0;
             int lifecycleCases = 0;
             int expiryCases = 0;
-            Application.logMessageReceived += LifecycleRecorder;
+            Application.logMessageReceived += Recorder;
             try
             {
                 Time.captureDeltaTime = 1f / 60f;
@@ -394,7 +394,7 @@ namespace Bririno.Ascent
                 boss.enabled = false;
                 player.SetVirtualMove(Vector2.zero);
                 Time.captureDeltaTime = previousDelta;
-                Application.logMessageReceived -= LifecycleRecorder;
+                Application.logMessageReceived -= Recorder;
             }
             Debug.Log(string.Format(
                 "[MeleeDownedSurvivalSmoke] cases={0}/64 errors={1} passed={2} restoredDelta={3} stagedLowHealth=True fixedDeltaFixture=True naturalCombat=False network=False",

@@ -8,6 +8,41 @@ namespace Bririno.Ascent
     [DefaultExecutionOrder(-1000)]
     public sealed partial class BossOcclusionVisualProbe : MonoBehaviour
     {
+        private sealed class RetaliationHealingProbeValues
+        {
+            public PlayerHero player;
+            public AscentRuntimeUi ui;
+            public bool passed;
+            public int cases, errors;
+
+            public void Log(string message, string stackTrace, LogType type)
+            {
+                if (type == LogType.Error || type == LogType.Exception || type == LogType.Assert) errors++;
+            }
+
+            /// <summary>
+            /// One audited case: the caller's state must hold, and the expected copy must stand in
+            /// both the result banner and the combat event, in the checked locale and at a resting
+            /// size of at least 16 pixels. A failed case keeps the run failed.
+            /// </summary>
+            public void GateAudit(string stage, bool state, string expected, float before, float amount, int survivalBase)
+            {
+                bool localeState = ui.DevelopmentSurvivalBannerLocale(out string localeDetail);
+                bool copyState = ui.SurvivalResultBannerLabel.Contains(expected) && ui.CombatEventLabel.Contains(expected);
+                bool ready = state && copyState && localeState && ui.SurvivalResultRestingFontPixels >= 16;
+                passed &= ready;
+                cases++;
+                string artifact = Capture($"RetaliationHealing-{Screen.width}x{Screen.height}-{player.Role.Id}-{stage}.png");
+                Debug.Log(
+                    $"[RetaliationHealingCase] stage={stage} role={player.Role.Id} frame={Time.frameCount} " +
+                    $"size={Screen.width}x{Screen.height} before={before:R} after={player.Health:R} amount={amount:R} " +
+                    $"sequenceBefore={survivalBase} sequence={player.LastSurvivalSequence} outcome={player.LastSurvivalOutcome} " +
+                    $"ready={player.IsPerfectDodgeBonusReady} state={state} copy={copyState} {localeDetail} " +
+                    $"canonical={ui.SurvivalResultBannerLabel.Replace('\n', '|')} eventCopy={ui.CombatEventLabel} " +
+                    $"passed={ready} path={artifact}");
+            }
+        }
+
         static IEnumerator OffscreenThreatProbe(AscentGame game, bool mixed = false, bool lower = false)
         {
             var ui = FindFirstObjectByType<AscentWorldUi>();
@@ -275,7 +310,7 @@ namespace Bririno.Ascent
         IEnumerator RevivePromptProbe(AscentGame game)
         {
             var companion = game.Companions[1];
-            var values = new RevivePromptProbeValues();
+            var values = new RevivePromptCase();
             values.ui = FindFirstObjectByType<AscentWorldUi>();
             if (values.ui == null)
             {
@@ -284,12 +319,12 @@ namespace Bririno.Ascent
             }
 
             // Restore the dedicated probe target before reading stable UI copy.
-            companion.RestoreCheckpoint(0f, immediately: true);
+            companion.RestoreCheckpoint(0f, downed: true);
             values.checks = 0;
             // Each binding set is applied with its own hold check; both must pass and together
             // they must make exactly 8 checks.
-            var defaultRevive = AscentInputRouter.DevelopmentWithReviveBindings("<Keyboard>/f", "<Gamepad>/buttonNorth", values.IsOverlapHeld);
-            var reboundRevive = AscentInputRouter.DevelopmentWithReviveBindings("<Keyboard>/p", "<Gamepad>/rightShoulder", values.IsComfortHeld);
+            var defaultRevive = AscentInputRouter.DevelopmentWithReviveBindings("<Keyboard>/f", "<Gamepad>/buttonNorth", values.CheckRevivePrompts);
+            var reboundRevive = AscentInputRouter.DevelopmentWithReviveBindings("<Keyboard>/p", "<Gamepad>/rightShoulder", values.CheckAlternateRevivePrompts);
             values.ui.DevelopmentRefreshCompanionLabels();
             yield return null;
             yield return new WaitForEndOfFrame();
@@ -297,9 +332,8 @@ namespace Bririno.Ascent
             var path = Capture("11-ReboundAwareRevive.png");
             revivePromptPassed = defaultRevive && reboundRevive && promptPresented && values.checks == 8;
             Debug.Log($"[RevivePromptProbe] cases={values.checks}/8 defaults={defaultRevive} rebound={reboundRevive} restored={promptPresented} path={path} passed={revivePromptPassed}");
-            // Leave the companion in its restored state without an immediate snap once the probe
-            // ends.
-            companion.RestoreCheckpoint(1f, immediately: false);
+            // Leave the companion restored to full health, standing, once the probe ends.
+            companion.RestoreCheckpoint(1f, downed: false);
         }
     }
 }

@@ -12,13 +12,29 @@ namespace Bririno.Ascent
     {
         private sealed partial class RuneProtectionProbe
         {
-            public PlayerAgent player;
+            public PlayerHero player;
             public AscentRuntimeUi ui;
             public bool passed;
             public int cases, errors;
             public void OnLog(string message, string stackTrace, LogType type)
             {
                 if (type == LogType.Error || type == LogType.Exception || type == LogType.Assert) errors++;
+            }
+
+            /// <summary>
+            /// Records one staged case for the current hero and size, with a capture of the frame.
+            /// A failed case keeps the run failed, and cases still grows.
+            /// </summary>
+            public void Check(string stage, bool state)
+            {
+                passed &= state;
+                cases++;
+                string artifact = Capture($"RuneProtection-{Screen.width}x{Screen.height}-{player.Role.Id}-{stage}.png");
+                Debug.Log(
+                    $"[RuneProtectionCase] stage={stage} role={player.Role.Id} frame={Time.frameCount} " +
+                    $"size={Screen.width}x{Screen.height} health={player.Health:R} outcome={player.LastSurvivalOutcome} " +
+                    $"sequence={player.LastSurvivalSequence} banner={ui.SurvivalResultBannerLabel.Replace('\n', '|')} " +
+                    $"eventCopy={ui.CombatEventLabel} passed={state} path={artifact}");
             }
         }
 
@@ -56,7 +72,7 @@ namespace Bririno.Ascent
                     HeroRoleId[] roles = { HeroRoleId.Lumi, HeroRoleId.Bram, HeroRoleId.Nox };
                     foreach (HeroRoleId role in roles)
                     {
-                        PlayerAgent player = probe.player;
+                        PlayerHero player = probe.player;
                         // Reset state for each hero so counters and flags from the previous hero
                         // do not carry over. The projectile resolution counters are static, so
                         // they are read as baselines after this point instead.

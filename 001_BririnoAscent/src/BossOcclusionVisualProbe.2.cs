@@ -122,7 +122,7 @@ namespace Bririno.Ascent
             }
             if (Array.IndexOf(commandLine, "-ascentRevivePromptSmoke") >= 0)
             {
-                yield return RunRevivePrompts(game);
+                yield return RevivePromptProbe(game);
                 Application.Quit(revivePromptPassed ? 0 : 71);
                 yield break;
             }
@@ -339,7 +339,7 @@ namespace Bririno.Ascent
             }
             if (Array.IndexOf(commandLine, "-ascentBossWarningLiveSmoke") >= 0)
             {
-                yield return RunBossWarningLive(game, boss, rig);
+                yield return PrismSweepWarningVisualSmoke(game, boss, rig);
                 yield break;
             }
             if (Array.IndexOf(commandLine, "-ascentSweepLocaleSmoke") >= 0)
@@ -354,12 +354,12 @@ namespace Bririno.Ascent
             }
             if (Array.IndexOf(commandLine, "-ascentBossRuneContrastSmoke") >= 0)
             {
-                yield return RunBossRuneContrast(game, boss, rig);
+                yield return RunBossRuneContrastProbe(game, boss, rig);
                 yield break;
             }
             if (Array.IndexOf(commandLine, "-ascentRuneOutcomeSmoke") >= 0)
             {
-                yield return RunRuneOutcomes(game, rig);
+                yield return RuneOutcomeSmoke(game, rig);
                 yield break;
             }
             if (Array.IndexOf(commandLine, "-ascentRuneGroundCompetitionSmoke") >= 0)
@@ -387,7 +387,7 @@ namespace Bririno.Ascent
                     Application.Quit(71);
                     yield break;
                 }
-                yield return RunRuneDownedSurvival(game);
+                yield return RuneDownedSurvivalSmoke(game);
                 yield break;
             }
             if (Array.IndexOf(commandLine, "-ascentRetaliationHealingSmoke") >= 0)
@@ -397,7 +397,7 @@ namespace Bririno.Ascent
                     Application.Quit(71);
                     yield break;
                 }
-                yield return RunRetaliationHealing(game, boss, rig);
+                yield return RetaliationHealingProbe(game, boss, rig);
                 yield break;
             }
             if (Array.IndexOf(commandLine, "-ascentMeleeDownedSurvivalSmoke") >= 0)
@@ -407,7 +407,7 @@ namespace Bririno.Ascent
                     Application.Quit(71);
                     yield break;
                 }
-                yield return RunMeleeDownedSurvival(game, boss);
+                yield return MeleeDownedSurvivalCase(game, boss);
                 yield break;
             }
             if (Array.IndexOf(commandLine, "-ascentEventPrioritySmoke") >= 0)
@@ -427,7 +427,7 @@ namespace Bririno.Ascent
                     Application.Quit(71);
                     yield break;
                 }
-                yield return RunBossHandoffEvents(game, boss);
+                yield return RunBossHandoffEventProbe(game, boss);
                 yield break;
             }
             if (Array.IndexOf(commandLine, "-ascentMeleeSurvivalSmoke") >= 0)
@@ -437,7 +437,7 @@ namespace Bririno.Ascent
                     Application.Quit(71);
                     yield break;
                 }
-                yield return RunMeleeSurvival(game, boss);
+                yield return MeleeSurvivalCase(game, boss);
                 yield break;
             }
             if (Array.IndexOf(commandLine, "-ascentDashBufferedReadoutSmoke") >= 0)
@@ -447,7 +447,7 @@ namespace Bririno.Ascent
                     Application.Quit(71);
                     yield break;
                 }
-                yield return RunDashBufferedReadout(game);
+                yield return DashBufferedReadoutSmoke(game);
                 yield break;
             }
             if (Array.IndexOf(commandLine, "-ascentDodgeBonusLayoutSmoke") >= 0)
@@ -467,12 +467,12 @@ namespace Bririno.Ascent
                     Application.Quit(71);
                     yield break;
                 }
-                yield return RunDodgeBonusExpiry(game, rig);
+                yield return Run(game, rig);
                 yield break;
             }
             if (Array.IndexOf(commandLine, "-ascentRuneProtectionSmoke") >= 0)
             {
-                yield return RunRuneProtection(game, rig);
+                yield return RunRuneProtectionProbe(game, rig);
                 yield break;
             }
             if (Array.IndexOf(commandLine, "-ascentSpecialistNearLensTransitionSmoke") >= 0)
@@ -574,7 +574,7 @@ namespace Bririno.Ascent
                     Screen.SetResolution(size.x, size.y, FullScreenMode.Windowed);
                     yield return new WaitForSecondsRealtime(0.6f);
                 }
-                yield return RunOffscreenWarningStack(game, warningMixed, warningLower);
+                yield return OffscreenThreatProbe(game, warningMixed, warningLower);
                 yield break;
             }
             CharacterVisual visual = hero.GetComponent<CharacterVisual>();
@@ -657,7 +657,7 @@ namespace Bririno.Ascent
             yield return RunTrio(game, camera, boss, hud);
             yield return RunTargetMerge(game, camera, boss, hud);
             yield return RunStatusMerge(game, boss, hud);
-            yield return RunRevivePrompts(game);
+            yield return RevivePromptProbe(game);
             yield return RunRescueLayout(game, boss, hud);
             yield return RunCompanionCrowding(game, boss, hud);
             yield return RunLongEncounterText(boss);

@@ -8,10 +8,6 @@ namespace Bririno.Ascent
 {
     public sealed partial class BossOcclusionVisualProbe : MonoBehaviour
     {
-        private bool statusMergePassed;
-        private bool rescueLayoutPassed;
-        private bool playerRescuePassed;
-        private bool companionCrowdingPassed;
         private IEnumerator RunRescuePriority(AscentGame game)
         {
             var ui = FindFirstObjectByType<AscentRuntimeUi>();
@@ -75,8 +71,8 @@ namespace Bririno.Ascent
                 // states times three sizes give 18 scene cases.
                 for (int state = 0; state < 6; state++)
                 {
-                    first.RestoreCheckpoint();
-                    second.RestoreCheckpoint();
+                    first.RestoreCheckpoint(0f, true);
+                    second.RestoreCheckpoint(0f, true);
                     first.transform.position = state == 1 ? farEdge : nearEdge;
                     second.transform.position = state == 1 ? nearEdge : farEdge;
                     var expected = state == 1 || state == 2 ? second : first;
@@ -151,7 +147,7 @@ namespace Bririno.Ascent
                 // rescue candidate exists.
                 foreach (var ally in game.Companions)
                     ally.RestoreCheckpoint(1f, false);
-                target.RestoreCheckpoint();
+                target.RestoreCheckpoint(0f, true);
                 // The baseline is a fixed world point rather than the player, so every target is
                 // staged at the same depth.
                 var baseline = camera.WorldToViewportPoint(new Vector3(0f, 1.15f, 1.8f));
@@ -269,7 +265,7 @@ namespace Bririno.Ascent
                 yield return new WaitForSecondsRealtime(0.6f);
                 for (int i = 0; i < game.Companions.Count; i++)
                 {
-                    game.Companions[i].RestoreCheckpoint();
+                    game.Companions[i].RestoreCheckpoint(0f, true);
                     game.Companions[i].transform.position = new Vector3(i == 0 ? -.12f : .12f, 0f, 1.8f);
                 }
                 // Modes map as 0 Focus, 1 Rally, 2 Evade, 3 Rally with revive. The revive target

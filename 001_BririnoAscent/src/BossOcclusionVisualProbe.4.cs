@@ -5,9 +5,6 @@ namespace Bririno.Ascent
 {
     public sealed partial class BossOcclusionVisualProbe : MonoBehaviour
     {
-        bool bossWarningPassed;
-        bool bossStatePassed;
-
         IEnumerator RunSweepAudioSources(AscentGame game, EnemyAgent boss)
         {
             var world = Object.FindFirstObjectByType<AscentWorldUi>();

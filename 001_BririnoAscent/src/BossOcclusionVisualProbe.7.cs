@@ -9,12 +9,6 @@ namespace Bririno.Ascent
 {
     public sealed partial class BossOcclusionVisualProbe : MonoBehaviour
     {
-        bool longEncounterTextPassed;
-        bool statusTextPassed;
-        bool playerRescuePassed;
-        bool companionCrowdingPassed;
-        bool commonWarningPassed;
-
         IEnumerator RunCommonWarnings(AscentGame game, bool allDirections = false)
         {
             var ui = FindFirstObjectByType<AscentWorldUi>();
@@ -67,7 +61,7 @@ namespace Bririno.Ascent
                     // frame the warning was drawn in.
                     yield return new WaitForEndOfFrame();
                     bool local = phaseReady && enemy.CurrentWarningAction == action &&
-                        ui.DevelopmentCommonWarningReady(action, edge: false, specialist: phase == 2);
+                        ui.DevelopmentCommonWarningReady(action, offscreen: false, phaseTwo: phase == 2);
                     string localPath = Capture($"25-CommonWarning-{action}-Phase{phase}.png");
                     bool edge = true;
                     string edgePath = "";
@@ -97,7 +91,7 @@ namespace Bririno.Ascent
                         yield return null;
                         yield return new WaitForEndOfFrame();
                         bool directionReady = ui.DevelopmentCommonWarningReady(
-                            action, edge: true, specialist: phase == 2, direction: directions[directionIndex]);
+                            action, offscreen: true, phaseTwo: phase == 2, expectedDirection: directions[directionIndex]);
                         bool textReady = ui.DevelopmentLogOffscreenThreatText(action, phase);
                         // The non-short-circuit | is deliberate: the offscreen text only counts in
                         // the eight-direction compass run, so a single-direction run passes on
@@ -157,7 +151,7 @@ namespace Bririno.Ascent
             bool localActive = ui.BossAttackWarningActive;
             string localPath = Capture("27-WarningStateLocalActive.png");
             bool edgeActive = source != null && ui.DevelopmentLogOffscreenThreatText(
-                NetworkEnemyAction.CorruptPool, specialistStage: 2);
+                NetworkEnemyAction.CorruptPool, phase: 2);
             // The live warning state is snapshotted before it expires so it can be restored after
             // everything is cleared.
             var activeState = source == null ? default : CombatFeedback.DevelopmentCaptureEnemyWarning();
@@ -351,7 +345,7 @@ namespace Bririno.Ascent
                         boss.transform.position = camera.ViewportToWorldPoint(new Vector3(0.51f, 0.49f, playerView.z)) - Vector3.up;
                         yield return null;
                         yield return new WaitForEndOfFrame();
-                        player = ui.BossAttackWarningActive && ui.DevelopmentLogOffscreenThreatText(NetworkEnemyAction.CorruptPool);
+                        player = ui.BossAttackWarningActive && ui.DevelopmentLogOffscreenThreatText(NetworkEnemyAction.CorruptPool, 1);
                     }
                     playerPasses &= player;
                     edgePasses &= edge;

@@ -16,7 +16,7 @@ namespace Bririno.Ascent
         private static System.Collections.Generic.IEnumerator<object>
             RunBossHandoffEventProbe(AscentGame game, EnemyAgent boss)
         {
-            var v = new HandoffErrorLog();
+            var v = new SecondErrorCounter();
             var g = game.Player;
             var ui = UnityEngine.Object
                 .FindFirstObjectByType<AscentRuntimeUi>();
@@ -60,7 +60,7 @@ namespace Bririno.Ascent
             v.errors = 0;
             // Logged errors are counted for the whole run. Any error fails the run even if every
             // case passed.
-            Application.logMessageReceived += v.OnLog;
+            Application.logMessageReceived += v.CountError;
             try
             {
                 // A fixed capture step makes frame counts stand for time. 180 frames is 3 seconds,
@@ -478,7 +478,7 @@ ui.DevelopmentEventPriorityReadoutReady(reviveCopy, out reviveReadout);
                 boss.enabled = false;
                 g.SetVirtualMove(Vector2.zero);
                 Time.captureDeltaTime = a;
-                Application.logMessageReceived -= v.OnLog;
+                Application.logMessageReceived -= v.CountError;
             }
             // Without the lifecycle flag this term is always true, so the 12-case requirement
             // applies only when that flag is set.
@@ -521,13 +521,13 @@ ui.DevelopmentEventPriorityReadoutReady(reviveCopy, out reviveReadout);
                 EnemyAgent boss,
                 FollowCamera rig)
         {
-            var v = new RuneErrorLog();
+            var v = new ThirdErrorCounter();
             var g = game.Player;
             float a = Time.captureDeltaTime;
             bool pass = true;
             int n = 0;
             v.errors = 0;
-            Application.logMessageReceived += v.OnLog;
+            Application.logMessageReceived += v.CountError;
             try
             {
                 Time.captureDeltaTime = 1f / 60f;
@@ -662,7 +662,7 @@ string.Format(
             finally
             {
                 Time.captureDeltaTime = a;
-                Application.logMessageReceived -= v.OnLog;
+                Application.logMessageReceived -= v.CountError;
             }
             // 4 cases = 2 sizes × 2 phases.
             Debug.Log(string.Format(

@@ -1,3 +1,4 @@
+using System.IO;
 using UnityEngine;
 
 namespace Bririno.Ascent
@@ -20,6 +21,7 @@ namespace Bririno.Ascent
         private bool commonWarningPassed;
         private bool bossWarningPassed;
         private bool bossStatePassed;
+        private int errors;
 
         /// <summary>
         /// Returns at once; the checks run later as a coroutine, which stops if this component's
@@ -28,6 +30,29 @@ namespace Bririno.Ascent
         public void Begin(AscentGame game)
         {
             StartCoroutine(Run(game));
+        }
+
+        /// <summary>
+        /// Counts logged errors, exceptions and assertions into errors while a case runs.
+        /// </summary>
+        private void Recorder(string message, string stackTrace, LogType type)
+        {
+            if (type == LogType.Error || type == LogType.Exception || type == LogType.Assert) errors++;
+        }
+
+        /// <summary>
+        /// Saves the current frame under the boss occlusion capture folder and returns the file
+        /// path, so the case logs can name it.
+        /// </summary>
+        private static string Capture(string name)
+        {
+            string directory = Path.Combine(DevelopmentStorageScope.PersistentPath, "CombatCaptures", "BossOcclusion");
+            Directory.CreateDirectory(directory);
+            string path = Path.Combine(directory, name);
+            Texture2D texture = ScreenCapture.CaptureScreenshotAsTexture();
+            try { File.WriteAllBytes(path, texture.EncodeToPNG()); }
+            finally { Destroy(texture); }
+            return path;
         }
     }
 }

@@ -82,7 +82,8 @@ namespace Bririno.Ascent
             var originalCulling = animator.cullingMode;
             float originalSpeed = animator.speed;
             float originalFov = camera.fieldOfView, originalAspect = camera.aspect;
-            var originalCameraPosition = camera.transform.position, originalCameraRotation = camera.transform.rotation;
+            Vector3 originalCameraPosition = camera.transform.position;
+            Quaternion originalCameraRotation = camera.transform.rotation;
             var originalTarget = camera.targetTexture;
             int originalMask = camera.cullingMask;
             var originalClear = camera.clearFlags;

@@ -150,7 +150,7 @@ namespace Bririno.Ascent
             foreach (var ally in game.Companions) if (ally != null) { ally.enabled = false; ally.transform.position = Vector3.up; }
             foreach (var enemy in game.Enemies) if (enemy != null) enemy.enabled = false;
             var objective = UnityEngine.Object.FindFirstObjectByType<EncounterObjectiveController>();
-            objective.BeginRoom(ExpeditionRoomType.Treasure, 2);
+            objective.BeginRoom(ExpeditionRoomType.Treasure, 2, 0);
             var expired = Array.IndexOf(Environment.GetCommandLineArgs(), "-ascentVaultExpired") >= 0;
             // With -ascentVaultExpired the run waits for the time bonus to lapse, and the expected
             // bonus becomes 0.

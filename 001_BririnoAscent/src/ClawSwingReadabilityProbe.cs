@@ -11,9 +11,9 @@ namespace Bririno.Ascent
         public static IEnumerator Run(AscentGame game, Action<bool, string> check)
         {
             if (Array.IndexOf(Environment.GetCommandLineArgs(), "-ascentClawSwingReview") < 0) yield break;
-            // Needs a living VoidChaser; the checks below call into it even when this check has
+            // Needs a living Chaser; the checks below call into it even when this check has
             // reported a failure.
-            var enemy = game.Enemies.FirstOrDefault(e => e != null && e.Archetype == EnemyArchetype.VoidChaser && !e.IsDying);
+            var enemy = game.Enemies.FirstOrDefault(e => e != null && e.Archetype == EnemyArchetype.Chaser && !e.IsDying);
             check(enemy != null, "Claw review has living production chaser");
             var visual = enemy.GetComponent<EnemyVisual>();
             check(visual.ProductionModelContractReady && visual.AttackOriginReady, "Claw review uses skinned model and actual hand sockets");
@@ -86,7 +86,7 @@ namespace Bririno.Ascent
                 }
                 Time.captureDeltaTime = 1f / 60f;
                 visual.PlayAttack(.6f, .16f, .48f);
-                visual.PlayDirectionalHit(Vector3.back);
+                visual.PlayDirectionalHit(Vector3.back, 1f, true);
                 var beforeHit = visual.DevelopmentClawMotionTrails;
                 for (var i = 0; i < 24; i++) yield return null;
                 check(visual.DevelopmentClawMotionTrails == beforeHit, "Stagger reaction emits no stale claw movement");

@@ -291,9 +291,9 @@ namespace Bririno.Ascent
             int objectiveMeshFrames = 0, objectiveMeshErrors = 0;
             deadline = Time.realtimeSinceStartup + (boss ? 20f : 12f);
             // Stops at the deadline (20 s for the boss, 12 s otherwise) or once three warning
-            // types are captured. The boss run also needs FissureBarrage and 30 edge-layout frames
+            // types are captured. The boss run also needs BossFissure and 30 edge-layout frames
             // before it can stop early.
-            while (Time.realtimeSinceStartup < deadline && (captured.Count < 3 || (boss && (!captured.Contains(NetworkEnemyAction.FissureBarrage) || layoutFrames < 30))))
+            while (Time.realtimeSinceStartup < deadline && (captured.Count < 3 || (boss && (!captured.Contains(NetworkEnemyAction.BossFissure) || layoutFrames < 30))))
             {
                 // Sampling after rendering means the layout checks see the drawn frame, and
                 // ScreenCapture is read at the end of the frame.
@@ -435,9 +435,9 @@ namespace Bririno.Ascent
             bool exercised = attacks > 0 && measuredWarnings > 0 && captured.Count > 0
                 && Screen.width == width && Screen.height == height
                 && !game.IsRunOver && !game.IsRunComplete;
-            // Boss runs must also have seen enough edge layout and a FissureBarrage capture.
+            // Boss runs must also have seen enough edge layout and a BossFissure capture.
             // Otherwise the layout check could pass without being exercised.
-            bool layoutPassed = hudOverlapFrames == 0 && (!boss || (layoutFrames >= 30 && captured.Contains(NetworkEnemyAction.FissureBarrage)));
+            bool layoutPassed = hudOverlapFrames == 0 && (!boss || (layoutFrames >= 30 && captured.Contains(NetworkEnemyAction.BossFissure)));
             layoutPassed &= encounterOverlapFrames == 0 && (!boss || encounterFrames >= 30);
             bool guidePassed = guideFrames >= 30 && guideErrorFrames == 0 && enemyBarHudOverlapFrames == 0;
             layoutPassed &= guidePassed;
@@ -614,7 +614,7 @@ namespace Bririno.Ascent
                 Expect("disabled-group-detached", fresh != afterWindow && fresh.DevelopmentHitCount == 1);
                 // Configure resets the count to 1, and the label must not take merges from later
                 // spawns.
-                fresh.Configure(6f, Color.white, false);
+                fresh.Configure(6f, Color.white, false, null);
                 Expect("configure-reset", fresh.DevelopmentText == "6" && fresh.DevelopmentHitCount == 1
                     && Spawn(enemyA.transform, 2f) != fresh);
             }

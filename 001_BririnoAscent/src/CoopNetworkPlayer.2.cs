@@ -8,6 +8,110 @@ namespace Bririno.Ascent
 {
     public sealed partial class CoopNetworkPlayer : NetworkBehaviour
     {
+        private const double PartyCommandInterval = 0.5;
+
+        public void RequestRoleChange(HeroRoleId role)
+        {
+            if (IsOwner && IsSpawned)
+                RequestRoleChangeRpc((int)role);
+        }
+
+        public void RequestPartyCommand(NetworkPartyCommandKind kind, Vector3 position,
+            Vector3 direction, NetworkEnemyAgent target)
+        {
+            if (!IsOwner || !IsSpawned || kind == NetworkPartyCommandKind.None)
+                return;
+            // ulong.MaxValue stands for "no target", as the expedition state reads it.
+            RequestPartyCommandRpc((byte)kind, position, direction,
+                target != null && target.IsSpawned ? target.NetworkObjectId : ulong.MaxValue);
+        }
+
+        [Rpc(SendTo.Server, InvokePermission = RpcInvokePermission.Owner)]
+        private void RequestPartyCommandRpc(byte requestedKind, Vector3 position, Vector3 direction,
+            ulong targetNetworkObjectId, RpcParams rpcParams = default)
+        {
+            if (rpcParams.Receive.SenderClientId != OwnerClientId || NetworkManager == null)
+                return;
+            var kind = (NetworkPartyCommandKind)requestedKind;
+            double now = NetworkManager.ServerTime.Time;
+            // A command sooner than 0.5 s after this player's last approved one is refused, so a
+            // repeated press cannot flood the party with the same call.
+            if (kind < NetworkPartyCommandKind.Focus || kind > NetworkPartyCommandKind.Evade ||
+                !IsFinite(position) || !IsFinite(direction) || resultLobbyOnly.Value ||
+                now - lastServerPartyCommandTime < PartyCommandInterval ||
+                NetworkExpeditionState.Active == null ||
+                !NetworkExpeditionState.Active.PublishPartyCommand(
+                    this, kind, position, direction, targetNetworkObjectId))
+            {
+                RejectedPartyCommands++;
+                return;
+            }
+            lastServerPartyCommandTime = now;
+            ApprovedPartyCommands++;
+        }
+
+        public int SendAttackValidationSmokeAction() =>
+            SendValidationSmokeAction(NetworkCombatAction.Attack, false);
+
+        public int SendDashValidationSmokeAction(bool cancelledAttack) =>
+            SendValidationSmokeAction(NetworkCombatAction.Dash, cancelledAttack);
+
+        public int SendSkillValidationSmokeAction() =>
+            SendValidationSmokeAction(NetworkCombatAction.Skill, false);
+
+        /// <summary>
+        /// Sends one owner action from the local hero's pose and returns its sequence, or -1 when
+        /// this instance cannot send.
+        /// </summary>
+        private int SendValidationSmokeAction(NetworkCombatAction action, bool cancelledAttack)
+        {
+            if (!IsOwner || !IsSpawned)
+                return -1;
+            Transform source = FindLocalHero() ? localHero.transform : transform;
+            int sequence = ++localActionSequence;
+            SubmitCombatActionRpc((byte)action, sequence, source.position, source.forward, cancelledAttack);
+            return sequence;
+        }
+
+        [Rpc(SendTo.Server, InvokePermission = RpcInvokePermission.Owner)]
+        private void SubmitCombatActionRpc(byte requestedAction, int sequence, Vector3 origin,
+            Vector3 direction, bool cancelledAttack, RpcParams rpcParams = default)
+        {
+            // Sequences only move forward. The low byte of the token holds the action and the
+            // rest the sequence, so a replayed or reordered action is dropped here.
+            if (rpcParams.Receive.SenderClientId != OwnerClientId || sequence <= 0 ||
+                sequence <= actionToken.Value >> 8 || !IsFinite(origin) || !IsFinite(direction))
+                return;
+            var action = (NetworkCombatAction)requestedAction;
+            bool approved = action switch
+            {
+                NetworkCombatAction.Attack => !IsDowned && !resultLobbyOnly.Value,
+                NetworkCombatAction.Dash => !IsDowned && !resultLobbyOnly.Value && TryAuthorizeDash(),
+                NetworkCombatAction.Skill => TryAuthorizeSkillAction(),
+                _ => false
+            };
+            if (!approved)
+                return;
+            actionDirection.Value = direction;
+            actionToken.Value = sequence << 8 | requestedAction;
+            if (action == NetworkCombatAction.Attack)
+            {
+                PublishAttackPresentation(sequence, origin, direction);
+                return;
+            }
+            // A dash or a skill breaks the player's own revive channel, as an action interruption
+            // does.
+            CancelOwnedReviveChannel(0.40f, NetworkReviveInterruptionReason.Action);
+            if (action == NetworkCombatAction.Dash)
+            {
+                PublishDashPresentation(sequence, origin, direction, cancelledAttack);
+                return;
+            }
+            PublishSkillPresentation(sequence, direction);
+            if (RoleId == HeroRoleId.Bram)
+                ActivateBramDefense();
+        }
+
         [Rpc(SendTo.Server, InvokePermission = RpcInvokePermission.Owner)]
         private void RequestRoleChangeRpc(int requestedRole, RpcParams rpcParams = default)
         {
@@ -241,6 +345,59 @@ namespace Bririno.Ascent
                 restorePending = true;
         }
 
+        public bool ServerAssignIdentity(string stableUserId, string name)
+        {
+            if (!IsServer || !TryEncodeStableUserId(stableUserId, out FixedString64Bytes encoded))
+                return false;
+            userId.Value = encoded;
+            displayName.Value = TruncateDisplayName(name);
+            return true;
+        }
+
+        /// <summary>
+        /// Puts a reconnecting player back as the server saved it. A late return to the results
+        /// lobby comes back standing and locked out of combat.
+        /// </summary>
+        public void ServerRestoreState(NetworkReconnectState saved, bool lateResult)
+        {
+            if (!IsServer || saved == null || NetworkManager == null)
+                return;
+            double now = NetworkManager.ServerTime.Time;
+            roleId.Value = (int)saved.Role;
+            roleInitialized = true;
+            if (NetworkHeroBuildCodec.IsStructurallyValid(saved.BuildCode))
+            {
+                buildCode.Value = saved.BuildCode;
+                buildInitialized = true;
+            }
+            transform.SetPositionAndRotation(saved.Position, saved.Rotation);
+            serverPositionHistory.Record(now, saved.Position);
+            blessingSelectionToken.Value = saved.BlessingSelectionToken;
+            partyReady.Value = saved.PartyReady;
+            rematchReady.Value = saved.RematchReady;
+            resultLobbyOnly.Value = lateResult;
+            contributionDamage.Value = saved.ContributionDamage;
+            contributionDefense.Value = saved.ContributionDefense;
+            contributionControl.Value = saved.ContributionControl;
+            ServerAttackDodges = saved.ServerAttackDodges;
+            latestResolvedHostileAttackSequence = Mathf.Max(
+                latestResolvedHostileAttackSequence, saved.ResolvedHostileAttackSequence);
+            float restoredHealth = Mathf.Clamp(saved.Health, 0f, MaximumHealth);
+            // A late return stands up with the revive share of health, 55%, if it left downed.
+            if (lateResult && restoredHealth <= 0f)
+                restoredHealth = MaximumHealth * 0.55f;
+            health.Value = restoredHealth;
+            if (!lateResult && saved.WasDowned && restoredHealth <= 0f)
+            {
+                // The bleedout clock kept running while the player was away.
+                float away = Mathf.Max(0f, Time.realtimeSinceStartup - saved.DownedCapturedAt);
+                downedDuration.Value = saved.DownedDuration;
+                downedUntil.Value = now + Mathf.Max(0.05f, saved.DownedTimeRemaining - away);
+                reviveProgress.Value = Mathf.Clamp(saved.DownedReviveProgress, 0f, 0.95f);
+            }
+            restoreRevision.Value++;
+        }
+
         private static bool TryEncodeStableUserId(string value, out FixedString64Bytes encoded)
         {
             encoded = default;
@@ -467,7 +624,7 @@ namespace Bririno.Ascent
                     ? state.Direction.normalized
                     : transform.forward;
                 Vector3 sleeve = visual != null
-                    ? visual.GetHandVfxPosition(useRightHand: true)
+                    ? visual.GetHandVfxPosition(right: true)
                     : state.Origin + Vector3.up * 1f;
                 Vector3 position = sleeve + direction * .55f;
                 if (RuneProjectile.SpawnReplicatedBasicVisual(

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -503,6 +504,96 @@ namespace Bririno.Ascent
             lastServerSkillTime = now;
             skillReadyAt.Value = now + serverCooldown;
             return true;
+        }
+
+        /// <summary>
+        /// Authorizes one damage claim of an owner action. Every hit of a multi-hit action shares
+        /// the action's sequence and gets the combo step recorded for its first hit; a new
+        /// sequence must be newer than the last one of its kind. The returned index is the Lumi
+        /// combo step the damage rules scale by.
+        /// </summary>
+        public bool TryAuthorizeCombatEvent(NetworkDamageKind kind, int sequence, double claimedServerTime,
+            out int authoritativeHitIndex, out string rejectionReason)
+        {
+            authoritativeHitIndex = 0;
+            rejectionReason = string.Empty;
+            if (!IsServer || NetworkManager == null) { rejectionReason = "NOT_SERVER"; return false; }
+            if (resultLobbyOnly.Value) { rejectionReason = "RESULT_LOBBY_ONLY"; return false; }
+            if (IsDowned) { rejectionReason = "PLAYER_DOWNED"; return false; }
+            if (sequence <= 0) { rejectionReason = "INVALID_SEQUENCE"; return false; }
+            bool skill = NetworkCombatRules.IsSkill(kind);
+            Dictionary<int, AuthorizedCombatEvent> events = skill ? skillCombatEvents : basicCombatEvents;
+            if (events.TryGetValue(sequence, out AuthorizedCombatEvent authorized))
+            {
+                authoritativeHitIndex = authorized.LumiComboStep;
+                return true;
+            }
+            if (sequence <= (skill ? highestSkillCombatSequence : highestBasicCombatSequence))
+            {
+                rejectionReason = "STALE_COMBAT_SEQUENCE";
+                return false;
+            }
+            double now = NetworkManager.ServerTime.Time;
+            // A claim is never dated later than the server clock.
+            double eventTime = Math.Min(now, claimedServerTime);
+            int comboStep;
+            if (skill)
+            {
+                // Lumi's skill is scaled by the combo step still open when it lands.
+                comboStep = RoleId == HeroRoleId.Lumi && eventTime <= serverLumiComboExpires
+                    ? serverLumiComboStep : 0;
+                highestSkillCombatSequence = sequence;
+            }
+            else
+            {
+                // The same 72% cooldown tolerance as dashes and skills applies to basic attacks.
+                float cooldown = NetworkCombatRules.Cooldown(HeroRoleCatalog.Get(RoleId), BuildCode, kind);
+                if (latestBasicCombatTime != double.MinValue && eventTime - latestBasicCombatTime < cooldown * 0.72)
+                {
+                    rejectionReason = "ATTACK_COOLDOWN";
+                    return false;
+                }
+                comboStep = PreviewServerAttackCombo(eventTime);
+                if (RoleId == HeroRoleId.Lumi)
+                {
+                    // The combo window is 1.15 s plus 0.35 s per MoonVeil stack, as after a
+                    // perfect dodge.
+                    serverLumiComboStep = comboStep;
+                    serverLumiComboExpires = eventTime + 1.15
+                        + NetworkHeroBuildCodec.GetStacks(BuildCode, BlessingId.MoonVeil) * 0.35;
+                }
+                latestBasicCombatTime = eventTime;
+                highestBasicCombatSequence = sequence;
+            }
+            events[sequence] = new AuthorizedCombatEvent(eventTime, comboStep);
+            // Records older than the 0.5 s rewind window plus a second can no longer be claimed.
+            List<int> expired = null;
+            foreach (KeyValuePair<int, AuthorizedCombatEvent> entry in events)
+                if (now - entry.Value.ServerTime > 1.5)
+                    (expired ??= new List<int>()).Add(entry.Key);
+            if (expired != null)
+                foreach (int key in expired)
+                    events.Remove(key);
+            authoritativeHitIndex = comboStep;
+            return true;
+        }
+
+        public void RecordServerDamage(float damage)
+        {
+            if (IsServer && damage > 0f && !float.IsNaN(damage) && !float.IsInfinity(damage))
+                contributionDamage.Value += damage;
+        }
+
+        public void RecordServerDefense(float preventedDamage)
+        {
+            if (IsServer && preventedDamage > 0f && !float.IsNaN(preventedDamage) && !float.IsInfinity(preventedDamage))
+                contributionDefense.Value += preventedDamage;
+        }
+
+        public void RecordServerControl(int applications)
+        {
+            if (IsServer && applications > 0)
+                contributionControl.Value += applications;
         }
 
         private static CoopNetworkPlayer FindNearestActiveRole(HeroRoleId role, Vector3 position)

@@ -162,6 +162,60 @@ namespace Bririno.Ascent
             reviveProtectionUntil.Value = seconds > 0f ? now + seconds : 0d;
         }
 
+        /// <summary>
+        /// Places the player for server combat: the transform moves and the position history gets
+        /// a sample at the current server time.
+        /// </summary>
+        public void DevelopmentSetServerCombatPosition(Vector3 position)
+        {
+            if (!IsServer || NetworkManager == null)
+                return;
+            transform.position = position;
+            serverPositionHistory.Record(NetworkManager.ServerTime.Time, position);
+        }
+
+        /// <summary>
+        /// Like DevelopmentSetServerCombatPosition, and hostile attacks keep resolving against this
+        /// position until DevelopmentClearServerCombatPosition.
+        /// </summary>
+        public void DevelopmentLockServerCombatPosition(Vector3 position)
+        {
+            if (!IsServer || NetworkManager == null)
+                return;
+            DevelopmentSetServerCombatPosition(position);
+            developmentCombatPosition = position;
+            developmentCombatPositionUntil = double.MaxValue;
+        }
+
+        public void DevelopmentClearServerCombatPosition()
+        {
+            developmentCombatPositionUntil = 0d;
+        }
+
+        public void DevelopmentGrantServerDodgeWindow(float seconds)
+        {
+            if (!IsServer || NetworkManager == null)
+                return;
+            double now = NetworkManager.ServerTime.Time;
+            // The window counts as a fresh dash, so its dodge rewards can be earned again.
+            dashInvulnerableFrom = now;
+            dashInvulnerableUntil = now + Mathf.Max(0f, seconds);
+            serverPerfectDodgeRewardedThisDash = false;
+            serverTrinityRetaliationRewardedThisDash = false;
+        }
+
+        public void DevelopmentGrantServerGuardWindow(float seconds)
+        {
+            if (IsServer && NetworkManager != null)
+                guardUntil.Value = Math.Max(guardUntil.Value, NetworkManager.ServerTime.Time + Mathf.Max(0f, seconds));
+        }
+
+        public void DevelopmentGrantServerShieldWindow(float seconds)
+        {
+            if (IsServer && NetworkManager != null)
+                partyShieldUntil.Value = Math.Max(partyShieldUntil.Value, NetworkManager.ServerTime.Time + Mathf.Max(0f, seconds));
+        }
+
         public void DevelopmentSetServerReviveProgress(float progress)
         {
             if (IsServer && IsDowned)

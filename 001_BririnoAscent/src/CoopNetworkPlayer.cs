@@ -12,6 +12,9 @@ namespace Bririno.Ascent
     {
         private const double ReviveOwnerLeaseDuration = 0.45;
         private const float SendInterval = 0.06666667f;
+        private const float VisualTeleportDistance = 2.5f;
+        private const float VisualJitterSpeed = 0.35f;
+        private const float VisualVelocitySmoothing = 0.08f;
         private CharacterVisual visual;
         private SpecialistPartyBoonAura specialistPartyBoonAura;
         private PlayerHero localHero;
@@ -478,6 +481,49 @@ namespace Bririno.Ascent
         public int BossRuneImpactHoldLateSkips => visual?.BossRuneImpactHoldLateSkips ?? 0;
         public float LastBossRuneImpactHoldDuration =>
             visual?.LastBossRuneImpactHoldDuration ?? 0f;
+        public int BossRuneRoleGlyphPresentations => visual?.BossRuneRoleGlyphPresentations ?? 0;
+        public float LastBossRuneRoleGlyphPresentationAge =>
+            visual?.LastBossRuneRoleGlyphPresentationAge ?? 0f;
+        public float MaximumBossRuneRoleGlyphScreenDiameter =>
+            visual?.MaximumBossRuneRoleGlyphScreenDiameter ?? 0f;
+        public float MaximumBossRuneRoleGlyphLineWidth =>
+            visual?.MaximumBossRuneRoleGlyphLineWidth ?? 0f;
+        public float MaximumBossRuneRoleGlyphLodScale =>
+            visual?.MaximumBossRuneRoleGlyphLodScale ?? 0f;
+        public float LastBossRunePresentationAge => visual?.LastBossRunePresentationAge ?? 0f;
+        public int BossRuneAuthoredReactionSeekApplications =>
+            visual?.BossRuneAuthoredReactionSeekApplications ?? 0;
+        public float MaximumBossRuneAuthoredReactionSeekError =>
+            visual?.MaximumBossRuneAuthoredReactionSeekError ?? 0f;
+        public int BossRuneLatePresentationsSkipped => visual?.BossRuneLatePresentationsSkipped ?? 0;
+
+        public Vector3 GetBossRuneContactPosition(BossRuneCharacterReaction reaction) =>
+            visual != null ? visual.GetBossRuneContactPosition(reaction) : transform.position;
+
+        public string DevelopmentRuneContactReadout(BossRuneCharacterReaction reaction) =>
+            visual != null ? visual.DevelopmentRuneContactReadout(reaction) : string.Empty;
+
+        public bool PresentBossRuneTargetHandoffPose(bool acquired, Vector3 counterpartPosition) =>
+            visual != null && visual.PlayBossRuneTargetHandoffPose(acquired, counterpartPosition);
+
+        public void PresentBossRuneReadabilityOffset(Vector3 worldOffset, float duration) =>
+            visual?.ShowBossRuneReadabilityOffset(worldOffset, duration);
+
+        public int SpecialistPartyBoonAuraMask => specialistPartyBoonAura?.ActiveMask ?? 0;
+        public uint SpecialistPartyBoonAuraBuildCode => specialistPartyBoonAura?.ObservedBuildCode ?? 0u;
+        public int SpecialistPartyBoonAuraRenderers => specialistPartyBoonAura?.ActiveRendererCount ?? 0;
+        /// <summary>
+        /// The same contract the aura review checks: anchors independent of the model, the mobile
+        /// renderer cap and the active bounds.
+        /// </summary>
+        public bool SpecialistPartyBoonAuraContractReady =>
+            specialistPartyBoonAura != null
+            && specialistPartyBoonAura.ModelIndependentAnchorsReady
+            && specialistPartyBoonAura.MobileRendererCapReady
+            && specialistPartyBoonAura.ActiveBoundsReady;
+
+        public bool DevelopmentProbeRemoteDirectionalAction() =>
+            !IsOwner && visual != null && visual.DevelopmentProbeNetworkDirectionalAction();
 
         public string MotionSimulationSummary
         {
@@ -493,6 +539,136 @@ namespace Bririno.Ascent
                     + $"SURV {simulatedSurvivalPresentationDelay * 1000f:0}MS / "
                     + $"DROP 1:{simulatedDropEvery} / {simulatedStatesDropped}";
             }
+        }
+
+        private bool FindLocalHero()
+        {
+            if (localHero != null) return true;
+            // Only the owner drives a local hero; every other instance is a remote presentation.
+            if (!IsOwner) return false;
+            AscentGame game = FindFirstObjectByType<AscentGame>();
+            localHero = game != null && game.Player != null ? game.Player : FindFirstObjectByType<PlayerHero>();
+            return localHero != null;
+        }
+
+        private void ConfigureMotionSimulation()
+        {
+            foreach (string argument in Environment.GetCommandLineArgs())
+            {
+                // Delays are given in milliseconds and clamped to 0-2000 ms; zero leaves that
+                // simulation off.
+                if (TryReadSimulationArgument(argument, "-ascentNetworkMotionDelayMs=", out int motionDelay))
+                    simulatedStateDelay = Mathf.Clamp(motionDelay, 0, 2000) / 1000f;
+                else if (TryReadSimulationArgument(argument, "-ascentNetworkBleedoutMirrorDelayMs=", out int mirrorDelay))
+                    simulatedDownedMirrorDelay = Mathf.Clamp(mirrorDelay, 0, 2000) / 1000f;
+                else if (TryReadSimulationArgument(argument, "-ascentNetworkSurvivalDelayMs=", out int survivalDelay))
+                    simulatedSurvivalPresentationDelay = Mathf.Clamp(survivalDelay, 0, 2000) / 1000f;
+                else if (TryReadSimulationArgument(argument, "-ascentNetworkMotionDropEvery=", out int dropEvery))
+                    simulatedDropEvery = Mathf.Clamp(dropEvery, 0, 100);
+            }
+            if (!string.IsNullOrEmpty(MotionSimulationSummary))
+                Debug.Log($"[NetworkMotionSimulation] owner={OwnerClientId} {MotionSimulationSummary}");
+        }
+
+        private static bool TryReadSimulationArgument(string argument, string prefix, out int value)
+        {
+            value = 0;
+            return argument != null && argument.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) &&
+                int.TryParse(argument.Substring(prefix.Length), out value);
+        }
+
+        private void Update()
+        {
+            if (!IsSpawned || NetworkManager == null) return;
+            if (IsServer)
+            {
+                double now = NetworkManager.ServerTime.Time;
+                // The history used for lag-compensated hits keeps one sample every 1/30 s.
+                if (now >= nextServerHistorySample)
+                {
+                    serverPositionHistory.Record(now, transform.position);
+                    nextServerHistorySample = now + 1d / 30d;
+                }
+                UpdateServerRevive();
+                UpdateServerSkillRelease();
+            }
+            if (IsOwner)
+            {
+                ReconcileOwnerSurvivalPresentation();
+                return;
+            }
+            UpdateRemoteVisualLocomotion(Time.deltaTime);
+            UpdateReviveChannelPresentation();
+            UpdateReviveApproachPresentation();
+        }
+
+        private void UpdateRemoteVisualLocomotion(float deltaTime)
+        {
+            if (visual == null) return;
+            filteredVisualVelocity = FilterVisualVelocity(filteredVisualVelocity, lastVisualPosition,
+                transform.position, deltaTime, out bool teleported, out bool jitterSuppressed);
+            lastVisualPosition = transform.position;
+            if (teleported) DevelopmentVisualTeleportResets++;
+            if (jitterSuppressed) DevelopmentVisualJitterSuppressions++;
+            float speed = filteredVisualVelocity.magnitude;
+            DevelopmentMaximumFilteredVisualSpeed = Mathf.Max(DevelopmentMaximumFilteredVisualSpeed, speed);
+            float moveSpeed = HeroRoleCatalog.Get(RoleId).MoveSpeed;
+            visual.SetMovement(moveSpeed > 0f ? speed / moveSpeed : 0f,
+                speed > 0.01f ? filteredVisualVelocity : transform.forward);
+        }
+
+        /// <summary>
+        /// Smooths the ground velocity a remote hero shows from its replicated position. A step
+        /// longer than 2.5 m is a correction and restarts the filter at rest; a step slower than
+        /// 0.35 m/s is interpolation wobble and reads as standing still.
+        /// </summary>
+        private static Vector3 FilterVisualVelocity(Vector3 filtered, Vector3 previous, Vector3 current,
+            float deltaTime, out bool teleported, out bool jitterSuppressed)
+        {
+            teleported = false;
+            jitterSuppressed = false;
+            if (deltaTime <= 0f) return filtered;
+            Vector3 step = current - previous;
+            step.y = 0f;
+            if (step.magnitude > VisualTeleportDistance)
+            {
+                teleported = true;
+                return Vector3.zero;
+            }
+            Vector3 raw = step / deltaTime;
+            if (raw.magnitude < VisualJitterSpeed)
+            {
+                jitterSuppressed = raw.sqrMagnitude > 0f;
+                raw = Vector3.zero;
+            }
+            // Exponential smoothing with a 0.08 s time constant, independent of the frame rate.
+            return Vector3.Lerp(filtered, raw, 1f - Mathf.Exp(-deltaTime / VisualVelocitySmoothing));
+        }
+
+        public static bool DevelopmentProbeVisualLocomotionFilter()
+        {
+            const float delta = 1f / 60f;
+            Vector3 filtered = Vector3.zero;
+            Vector3 position = Vector3.zero;
+            bool teleported, jitterSuppressed;
+            // Half a second of steady 5 m/s travel must settle within 0.25 m/s of that speed.
+            for (int frame = 0; frame < 30; frame++)
+            {
+                Vector3 next = position + Vector3.forward * (5f * delta);
+                filtered = FilterVisualVelocity(filtered, position, next, delta, out teleported, out jitterSuppressed);
+                position = next;
+            }
+            bool walking = Mathf.Abs(filtered.magnitude - 5f) < 0.25f;
+            // A 4 mm wobble within one frame is not movement.
+            Vector3 wobble = FilterVisualVelocity(Vector3.zero, position, position + Vector3.right * 0.004f,
+                delta, out teleported, out jitterSuppressed);
+            bool jitter = jitterSuppressed && !teleported && wobble == Vector3.zero;
+            // A 6 m correction restarts at rest instead of sprinting across the gap.
+            Vector3 reset = FilterVisualVelocity(filtered, position, position + Vector3.forward * 6f,
+                delta, out teleported, out jitterSuppressed);
+            bool teleport = teleported && reset == Vector3.zero;
+            Debug.Log($"[VisualLocomotionFilter] walking={walking}:{filtered.magnitude:F3} jitter={jitter} teleport={teleport}");
+            return walking && jitter && teleport;
         }
     }
 }

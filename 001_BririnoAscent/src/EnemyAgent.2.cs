@@ -13,6 +13,8 @@ namespace Bririno.Ascent {
             }
         }
 
+        public Collider Hurtbox => GetComponent<Collider>();
+
         public Vector3 GetHitVfxPosition(Vector3 source) {
             // The fallback height depends on body size: 1.45 for bosses, 1.05 for room specialists
             // and 0.78 for everyone else.

@@ -508,6 +508,22 @@ namespace Bririno.Ascent
             visual?.SetMoving(false);
         }
 
+        /// <summary>
+        /// Decides which logged errors and failed asserts count against the AI timing probe: the
+        /// ones raised by enemy AI, its presentation or its projectiles, judged by the message and
+        /// the stack.
+        /// </summary>
+        public static bool DevelopmentAiLogMatcher(string condition, string stackTrace, LogType type)
+        {
+            if (type != LogType.Error && type != LogType.Assert && type != LogType.Exception) return false;
+            return Mentions(condition) || Mentions(stackTrace);
+
+            static bool Mentions(string text) => !string.IsNullOrEmpty(text) &&
+                (text.Contains(nameof(EnemyAgent), System.StringComparison.Ordinal) ||
+                 text.Contains(nameof(EnemyVisual), System.StringComparison.Ordinal) ||
+                 text.Contains(nameof(EnemyProjectile), System.StringComparison.Ordinal));
+        }
+
         public void DevelopmentHoldKnockbackProbe()
         {
             if (IsDying || UsesReplicatedAction) return;

@@ -533,6 +533,10 @@ namespace Bririno.Ascent
         bool developmentDamageTarget;
 
         public bool IsDying { get; private set; }
+        /// <summary>
+        /// An enemy in the fight: enabled, not dying and past its spawn delay.
+        /// </summary>
+        public bool IsActive => isActiveAndEnabled && !IsDying && SpawnDelay <= 0f;
 
         public int DevelopmentBasicDamageHits { get; private set; }
         public int DevelopmentSkillDamageHits { get; private set; }

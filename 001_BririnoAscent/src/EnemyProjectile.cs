@@ -100,6 +100,16 @@ namespace Bririno.Ascent
         }
         bool developmentNaturalRuneObserved;
         internal bool DevelopmentAuthoritative => authoritative;
+        bool developmentTimingHeld;
+        /// <summary>
+        /// Holds an authoritative bolt where it spawned, without flight, lifetime or contact, until
+        /// DevelopmentReleaseTimingProbe returns it to the pool.
+        /// </summary>
+        internal void DevelopmentHoldTimingProbe()
+        {
+            if (gameObject.activeInHierarchy && authoritative && networkOwner == null)
+                developmentTimingHeld = true;
+        }
         internal void DevelopmentReleaseTimingProbe()
         {
             if (gameObject.activeInHierarchy && authoritative && networkOwner == null)
@@ -396,6 +406,7 @@ namespace Bririno.Ascent
             projectile.networkSequence = networkSequence;
             projectile.replicatedKey = replicatedKey;
             projectile.developmentNaturalRuneObserved = false;
+            projectile.developmentTimingHeld = false;
             // The observer runs after all state is reset and before flight begins, so it sees a
             // fresh lease and may turn on natural-rune observation for this flight.
             DevelopmentSpawnObserver?.Invoke(projectile);
@@ -539,6 +550,7 @@ namespace Bririno.Ascent
         }
         void Update()
         {
+            if (developmentTimingHeld) return;
             Vector3 start = transform.position;
             Vector3 requested = start + Direction * speed * Time.deltaTime;
             Vector3 end = requested;

@@ -58,7 +58,7 @@ namespace Bririno.Ascent
             checks++;
 
             valid &= DevelopmentRequestDirectionalReaction(earlyRelocation);
-            PlayDirectionalHit(-transform.forward, 1f);
+            PlayDirectionalHit(-transform.forward, 1f, true);
             valid &= !developmentLateContactPending && !DevelopmentFlushLateContact();
             checks++;
 
@@ -104,7 +104,7 @@ namespace Bririno.Ascent
             valid &= developmentPoseDisplay.Restored;
             checks++;
             valid &= DevelopmentPrepareContactPoseDisplay(0) && DevelopmentRequestDirectionalReaction(false);
-            PlayDirectionalHit(-transform.forward, 1f);
+            PlayDirectionalHit(-transform.forward, 1f, true);
             valid &= developmentPoseDisplay.Restored;
             checks++;
 
@@ -179,7 +179,7 @@ namespace Bririno.Ascent
             DevelopmentEnterCombatIdle();
             valid &= DevelopmentPrepareContactPoseDisplay(0) && developmentPoseDisplay.ShowIfIdle(0.3f);
             valid &= developmentPoseDisplay.BlendToLive(0.02f);
-            PlayDirectionalHit(-transform.forward, 1f);
+            PlayDirectionalHit(-transform.forward, 1f, true);
             valid &= developmentPoseDisplay.Restored;
             checks++;
             DevelopmentEnterCombatIdle();
@@ -219,7 +219,7 @@ namespace Bririno.Ascent
                 DevelopmentContactTrailRestored(originalCulling, lodSelection, lodRoundtrip);
             checks++;
             valid &= DevelopmentRequestDirectionalReaction(false, boundedCulling, lodSelection, lodRoundtrip);
-            PlayDirectionalHit(-transform.forward, 1f);
+            PlayDirectionalHit(-transform.forward, 1f, true);
             valid &= !DevelopmentTrailFollowActive && DevelopmentContactPoseDisplayRestored &&
                 DevelopmentContactTrailRestored(originalCulling, lodSelection, lodRoundtrip);
             checks++;
@@ -239,6 +239,61 @@ namespace Bririno.Ascent
                 AuthoredAttackContactEvents == contactEvents;
             checks++;
             return valid;
+        }
+        /// <summary>
+        /// Queues a synthetic contact the way the authored contact event does, facing forward, and
+        /// arms the requested late presentation: socket presentation, or early relocation of the
+        /// spawned effects. An already prepared pose display is shown for a synthetic long frame.
+        /// </summary>
+        private bool DevelopmentRequestDirectionalReaction(bool earlyRelocation, bool boundedCulling = false,
+            bool lodSelection = false, bool lodRoundtrip = false)
+        {
+            if (!DevelopmentArrivalSettled || agent == null || agent.IsDying || deathStarted || presentationPaused ||
+                agent.Archetype != EnemyArchetype.Chaser || primaryAttackOrigin == null || secondaryAttackOrigin == null)
+                return false;
+            Vector3 direction = transform.forward;
+            direction.y = 0f;
+            direction = direction.sqrMagnitude > .01f ? direction.normalized : Vector3.forward;
+            LastAttackReleaseDirection = direction;
+            DevelopmentUseEarlyContactRelocation = earlyRelocation;
+            DevelopmentUseLateSocketPresentation = !earlyRelocation;
+            DevelopmentUseBoundedContactCulling = boundedCulling;
+            Vector3 contact = primaryAttackOrigin.position + direction * 0.12f;
+            DevelopmentLastAuthoredContactPosition = contact;
+            DevelopmentEventSelectedContactPosition = contact;
+            DevelopmentContactEventFrame = Time.frameCount;
+            DevelopmentContactEventPrimarySocket = primaryAttackOrigin.position;
+            DevelopmentContactEventSecondarySocket = secondaryAttackOrigin.position;
+            if (earlyRelocation)
+                DevelopmentQueueEarlyContactRelocation(contact, secondaryAttackOrigin.position, direction);
+            else
+            {
+                developmentLateContactDirection = direction;
+                developmentLateContactQueuedFrame = Time.frameCount;
+                developmentLateContactPending = true;
+            }
+            if (developmentPoseDisplay != null)
+            {
+                // A frame of 0.1 s is the shortest the display accepts as a long frame.
+                developmentPoseDisplay.ShowIfIdle(0.1f);
+                // The selection switches away from LOD 0 and, for a round trip, returns to it
+                // before anything cancels the display.
+                if (lodSelection) developmentPoseDisplay.RequestLod(1);
+                if (lodRoundtrip) developmentPoseDisplay.RequestLod(0);
+                DevelopmentBeginBoundedContactCulling();
+            }
+            return developmentLateContactPending;
+        }
+        /// <summary>
+        /// After a cancellation nothing may still follow the trails, the animator must be back on
+        /// its own culling mode and a display with a LOD selection must have given the live
+        /// renderers back.
+        /// </summary>
+        private bool DevelopmentContactTrailRestored(AnimatorCullingMode originalCulling, bool lodSelection, bool lodRoundtrip)
+        {
+            bool culling = !developmentContactCullingOverride && (animator == null || animator.cullingMode == originalCulling);
+            return !DevelopmentTrailFollowActive && culling &&
+                (!(lodSelection || lodRoundtrip) || DevelopmentContactPoseDisplayRestored);
         }
         public bool DevelopmentTestAnimationEventBridge()
         {

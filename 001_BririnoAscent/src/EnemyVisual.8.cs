@@ -357,5 +357,70 @@ namespace Bririno.Ascent
                 if (body != null) bossCoreBodyRenderers.Add(body);
             CreateBossReadabilityLighting();
         }
+
+        private Bounds BossCoreRenderBounds()
+        {
+            var combined = new Bounds(bossCore != null ? bossCore.position : transform.position, Vector3.zero); bool found = false;
+            foreach (var renderer in bossCoreBodyRenderers)
+                if (!RuntimeVisibilityOcclusion.IgnoredByReadabilityProbe(renderer, true)) { if (!found) { combined = renderer.bounds; found = true; } else combined.Encapsulate(renderer.bounds); }
+            // Without a drawn core body the same 0.2-unit stand-in as the mask bounds is used.
+            return found ? combined : new Bounds(combined.center, Vector3.one * .2f);
+        }
+    }
+
+    /// <summary>
+    /// Finds the first surface a view ray crosses before it reaches a target: enabled renderers
+    /// and colliders in the scene, judged by their world bounds.
+    /// </summary>
+    internal static class RuntimeVisibilityOcclusion
+    {
+        /// <summary>
+        /// Hidden renderers never block a view. With effects ignored, particles, trails and lines
+        /// do not count as surfaces either.
+        /// </summary>
+        internal static bool IgnoredByReadabilityProbe(Renderer renderer, bool ignoreEffects)
+        {
+            if (renderer == null || !renderer.enabled || !renderer.gameObject.activeInHierarchy) return true;
+            return ignoreEffects && (renderer is ParticleSystemRenderer || renderer is TrailRenderer || renderer is LineRenderer);
+        }
+
+        internal static Transform StaticSurfacePath(Renderer target, Vector3 from, Vector3 to) =>
+            target == null ? null : StaticSurfacePath(target.transform, from, to);
+
+        /// <summary>
+        /// Returns the nearest surface outside the target's own hierarchy that the segment from
+        /// from to to enters, or null when the path is clear.
+        /// </summary>
+        internal static Transform StaticSurfacePath(Transform target, Vector3 from, Vector3 to)
+        {
+            Vector3 path = to - from;
+            float distance = path.magnitude;
+            if (target == null || distance <= 0.0001f) return null;
+            var ray = new Ray(from, path / distance);
+            Transform nearest = null;
+            float nearestEnter = distance;
+            foreach (var renderer in UnityEngine.Object.FindObjectsByType<Renderer>(FindObjectsSortMode.None))
+            {
+                if (IgnoredByReadabilityProbe(renderer, true) || IsPartOf(renderer.transform, target)) continue;
+                if (renderer.bounds.IntersectRay(ray, out float enter) && enter < nearestEnter) { nearest = renderer.transform; nearestEnter = enter; }
+            }
+            foreach (var collider in UnityEngine.Object.FindObjectsByType<Collider>(FindObjectsSortMode.None))
+            {
+                if (collider == null || !collider.enabled || !collider.gameObject.activeInHierarchy || IsPartOf(collider.transform, target)) continue;
+                if (collider.bounds.IntersectRay(ray, out float enter) && enter < nearestEnter) { nearest = collider.transform; nearestEnter = enter; }
+            }
+            return nearest;
+        }
+
+        private static bool IsPartOf(Transform candidate, Transform target) => candidate == target || candidate.IsChildOf(target);
+    }
+
+    /// <summary>
+    /// The development readability checks trace view rays the same way the runtime does.
+    /// </summary>
+    internal static class DevelopmentVisibilityProbe
+    {
+        internal static Transform StaticSurfacePath(Transform target, Vector3 from, Vector3 to) =>
+            RuntimeVisibilityOcclusion.StaticSurfacePath(target, from, to);
     }
 }

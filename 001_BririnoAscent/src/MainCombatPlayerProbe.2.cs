@@ -212,7 +212,7 @@ namespace Bririno.Ascent
                         Check(ui.BossRuneResultBannerAlpha >= 0.75f && !ui.SurvivalResultBannerVisible, label + ": single visible result banner");
                         // Haptic priority is interception, then dodge, then hit, and otherwise the
                         // expiry haptic. This matches the order used to build the titles.
-                        var haptic = intercept ? CombatHaptic.PackAssist : dodge ? CombatHaptic.DodgePeak : hit ? CombatHaptic.AttackHitConfirm : CombatHaptic.AbilityReady;
+                        var haptic = intercept ? CombatHaptic.Heavy : dodge ? CombatHaptic.Medium : hit ? CombatHaptic.Damage : CombatHaptic.Light;
                         Check(Bririno.Ascent.CombatFeedback.LastLocalBossRuneResultHaptic == haptic
                             && Bririno.Ascent.CombatFeedback.LastLocalBossRuneResultIntercepted == intercept,
                             label + ": feedback semantics unchanged");
@@ -252,7 +252,7 @@ namespace Bririno.Ascent
                 yield return null;
                 Check(ui.SurvivalResultBannerVisible && ui.SurvivalResultBannerLabel.Contains("완벽 회피")
                     && !ui.SurvivalResultBannerLabel.Contains("프리즘 감옥"), role + ": dodge replaces boss label");
-                Check((ui.SurvivalResultBannerAccent - player.Role.AccentColor).sqrMagnitude < 0.001f, role + ": replacement updates color");
+                Check(((Vector4)(ui.SurvivalResultBannerAccent - player.Role.AccentColor)).sqrMagnitude < 0.001f, role + ": replacement updates color");
                 player.PlayAuthoritativeSurvivalFeedback(NetworkSurvivalOutcome.Hit, 4, source, NetworkEnemyAction.None, 0f);
                 yield return null;
                 yield return null;
@@ -271,7 +271,7 @@ namespace Bririno.Ascent
                 yield return null;
                 Check(ui.SurvivalResultBannerLabel.Contains("판정 피해 7") && !ui.SurvivalResultBannerLabel.Contains("방어"),
                     role + ": hit replaces guard text");
-                Check((ui.SurvivalResultBannerAccent - new Color(1f, .24f, .18f)).sqrMagnitude < 0.001f, role + ": hit replaces guard color");
+                Check(((Vector4)(ui.SurvivalResultBannerAccent - new Color(1f, .24f, .18f))).sqrMagnitude < 0.001f, role + ": hit replaces guard color");
                 // 2.95 seconds plus a frame is just past the shared notification lifetime, so both
                 // the banner and the HUD event must be gone.
                 yield return new WaitForSecondsRealtime(2.95f);

@@ -378,7 +378,7 @@ namespace Bririno.Ascent
                 FindFirstObjectByType<EncounterObjectiveController>()?.DevelopmentCompleteRoomInputObjective();
                 for (int i = 0; i < 180 && !game.ChoosingRoute; i++) yield return null;
                 Check(game.ChoosingRoute, label + ": scripted clear opens routes");
-                int route = Array.FindIndex(game.RouteOptions, option => option.GenerationRole == RoomGenerationRole.Combat);
+                int route = Array.FindIndex(game.RouteOptions, option => option.Type == ExpeditionRoomType.Combat);
                 Check(route >= 0, label + ": combat route available");
                 game.ChooseRoute(route);
                 yield return null; yield return null;

@@ -149,7 +149,7 @@ namespace Bririno.Ascent
                 // ToArray copies the list, because a lethal hit may remove the enemy from
                 // game.Enemies while the loop runs.
                 foreach (EnemyAgent enemy in game.Enemies.ToArray())
-                    enemy.TakeDamage(100000, NetworkDamageKind.None, default, Vector3.zero);
+                    enemy.TakeDamage(100000, NetworkDamageKind.Basic, default, Vector3.zero);
                 Object.FindFirstObjectByType<EncounterObjectiveController>()?.DevelopmentCompleteRoomInputObjective();
                 // Route selection can open a few frames after the room is cleared, so the probe
                 // waits up to 180 frames for it.
@@ -157,7 +157,7 @@ namespace Bririno.Ascent
                 Check(game.ChoosingRoute && game.Enemies.Count == 0 &&
                     game.RouteOptions.Length != 0, label + ": room clear opens real route selection");
                 int route = System.Array.FindIndex(game.RouteOptions,
-                    option => option.Type == RoomType.Combat);
+                    option => option.Type == ExpeditionRoomType.Combat);
                 Check(route >= 0, label + ": second combat room offered");
 
                 Vector3 origin = player.transform.position;
@@ -529,7 +529,7 @@ namespace Bririno.Ascent
                 {
                     // The ally is left with 0.01 health and an enemy is forced onto it, so one hit
                     // downs the last possible rescuer.
-                    ally.RestoreCheckpoint(0.01f);
+                    ally.RestoreCheckpoint(0.01f, false);
                     enemy = game.DevelopmentSpawnDamageTarget(ally.transform.position + Vector3.forward * 1.6f);
                     yield return null;
                     enemy.DevelopmentPrepareDamageTarget(false);

@@ -21,8 +21,88 @@ namespace Bririno.Ascent
             public int auraSamples;
         }
 
+        private IEnumerator RoleSwitchSteps(AscentRuntimeUi ui, HeroRoleId from, HeroRoleId to, int mode, string label)
+        {
+            return new wm(0) { mfl = this, ui = ui, from = from, to = to, mode = mode, label = label };
+        }
+
+        private IEnumerator RoleResumeSteps(AscentRuntimeUi ui, string label)
+        {
+            return new wl(0) { mew = this, ui = ui, label = label };
+        }
+
+        [Serializable]
+        private sealed class vq
+        {
+            public static readonly vq lmz = new vq();
+            public static Predicate<CoopCompanion> lnb;
+            public static Converter<BlessingDefinition, BlessingId> lnc;
+            public static Predicate<CoopCompanion> lnd;
+
+            internal bool lnu(CoopCompanion companion) => companion.IsDowned || companion.HealthFraction < 1f;
+            internal BlessingId lnv(BlessingDefinition blessing) => blessing.Id;
+            internal bool lnw(CoopCompanion companion) => companion == null;
+        }
+
+        private sealed class vr
+        {
+            public HeroRoleId to;
+            public HeroRoleId from;
+            public int mode;
+
+            internal bool lon(CoopCompanion companion) => companion.Role.Id == to;
+            internal bool loo(BlessingDefinition blessing) => blessing.IsCompatible(to);
+            internal bool lop(CheckpointCompanion saved) => saved.role == (int)from && saved.downed == (mode == 1) &&
+                                                            Mathf.Abs(saved.healthFraction - (mode == 1 ? 0f : 0.42f)) < 0.001f;
+        }
+
+        private sealed class vs
+        {
+            public MainCombatPlayerProbe loq;
+            public BlessingId[] offers;
+            public HeroRoleId expectedRole;
+
+            internal bool lor(BlessingDefinition blessing) => Array.IndexOf(offers, blessing.Id) >= 0;
+            internal bool los(int index) => index < offers.Length && loq.game.BlessingOffers[index].Id == offers[index];
+        }
+
+        private sealed class vt
+        {
+            public CoopCompanion ally;
+
+            internal bool lot(CheckpointCompanion saved) => saved.role == (int)ally.Role.Id;
+        }
+
         private sealed partial class wl : IEnumerator<object>, IEnumerator, IDisposable
         {
+            private int meu;
+            private object mev;
+            public MainCombatPlayerProbe mew;
+            public AscentRuntimeUi ui;
+            public string label;
+            private vs mex;
+            private ExpeditionCheckpointData mey;
+            private ExpeditionCheckpointData mez;
+            private CoopCompanion[] mfa;
+            private float mfb;
+            private float mfc;
+            private HashSet<HeroRoleId> mfd;
+            private List<CoopCompanion>.Enumerator mfe;
+            private CoopCompanion mff;
+            private List<CoopCompanion>.Enumerator mfg;
+            private vt mfh;
+            private CheckpointCompanion mfi;
+
+            [DebuggerHidden]
+            public wl(int meu)
+            {
+                this.meu = meu;
+            }
+
+            [DebuggerHidden]
+            void IDisposable.Dispose()
+            {
+            }
             object IEnumerator<object>.Current
             {
                 [DebuggerHidden]
@@ -270,7 +350,7 @@ namespace Bririno.Ascent
                         // then prove that switching neither heals the player nor drops shared
                         // blessings.
                         mfl.player.ApplyBlessing(BlessingCatalog.Get(BlessingId.RiftEdge));
-                        mfl.player.ApplyAuthoritativeHealth(mfl.player.MaxHealth * 0.6f);
+                        mfl.player.ApplyAuthoritativeHealth(mfl.player.MaxHealth * 0.6f, false);
                         companion = mfl.game.Companions.Find(new Predicate<CoopCompanion>(closure.lon));
                         mfl.Check(companion != null, $"{label}: requested role exists in companion roster");
                         // Uses 0.42 as a recognizable health fraction. In mode 1 the companion is
@@ -296,7 +376,7 @@ namespace Bririno.Ascent
 
                     case 2:
                         state = -1;
-                        mfl.Button(closure.mode, 0);
+                        mfl.Button(closure.mode, 0, false);
                         return Wait(3);
 
                     case 3:
@@ -315,7 +395,7 @@ namespace Bririno.Ascent
 
                     case 6:
                         state = -1;
-                        mfl.Button(closure.mode, 0);
+                        mfl.Button(closure.mode, 0, false);
                         return Wait(7);
 
                     case 7:
@@ -333,7 +413,7 @@ namespace Bririno.Ascent
 
                     case 10:
                         state = -1;
-                        mfl.Button(closure.mode, 0);
+                        mfl.Button(closure.mode, 0, false);
                         return Wait(11);
 
                     case 11:
@@ -390,7 +470,7 @@ namespace Bririno.Ascent
 
                     case 14:
                         state = -1;
-                        mfl.Button(closure.mode, 0);
+                        mfl.Button(closure.mode, 0, false);
                         return Wait(15);
 
                     case 15:
@@ -418,7 +498,7 @@ namespace Bririno.Ascent
 
                     case 18:
                         state = -1;
-                        mfl.Button(closure.mode, 0);
+                        mfl.Button(closure.mode, 0, false);
                         return Wait(19);
 
                     case 19:
@@ -437,7 +517,7 @@ namespace Bririno.Ascent
 
                     case 22:
                         state = -1;
-                        mfl.Button(closure.mode, 0);
+                        mfl.Button(closure.mode, 0, false);
                         return Wait(23);
 
                     case 23:

@@ -207,7 +207,7 @@ namespace Bririno.Ascent
             if(Array.IndexOf(Environment.GetCommandLineArgs(),"-ascentMainReviveResumeSmoke")>=0)
             {
                 report.scope="Production down/revive, immediate routed movement/dash/late-dash skill and actual stationary target damage; aura tracking/expiry; three roles, synthetic keyboard/gamepad/virtual, fixed 60 Hz, offline memory-only";
-                var resumeSteps=ReviveResumeSteps();
+                var resumeSteps=ReviveResumeCase();
                 while(resumeSteps.MoveNext())yield return resumeSteps.Current;
                 yield break;
             }

@@ -734,7 +734,7 @@ namespace Bririno.Ascent
             // A claimed time up to 0.1s in the future is accepted, but history is sampled no later
             // than now, so it never reads a time with no samples yet.
             var sampleTime = System.Math.Min(now, claimedServerTime);
-            if (!player.TrySampleServerPosition(sampleTime, out var historicalPlayer) ||
+            if (!player.TrySampleServerCombatPosition(sampleTime, out var historicalPlayer) ||
                 !serverPositionHistory.TrySample(sampleTime, out var historicalEnemy))
             {
                 return RejectCombatRequest("HISTORY_UNAVAILABLE");

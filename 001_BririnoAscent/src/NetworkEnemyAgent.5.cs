@@ -187,6 +187,13 @@ namespace Bririno.Ascent
             RemoteRoleSkillHitResultMask |= 1 << (byte)current.Result;
             LastRemoteRoleSkillHitPoint = current.Position;
         }
+        [Rpc(SendTo.NotServer)]
+        void PresentBasicAttackHitRpc(NetworkBasicAttackHitState current)
+        {
+            // The replicated variable carries the same hit; the sequence check presents it once.
+            if (IsServer || current.Sequence <= 0) return;
+            PresentBasicAttackHit(current);
+        }
         void OnBasicAttackHitChanged(NetworkBasicAttackHitState previous, NetworkBasicAttackHitState current)
         {
             if (IsServer || current.Sequence <= 0) return;

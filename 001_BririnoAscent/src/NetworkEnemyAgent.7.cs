@@ -213,6 +213,23 @@ namespace Bririno.Ascent
                 developmentDelayedRuneStates.Add(new DevelopmentDelayedRuneState(previous, current, Time.realtimeSinceStartup + developmentActionDelay));
             else PresentRuneProjectiles(previous, current);
         }
+        // The spawn and resolution RPCs carry the same state as the batch variable; whichever
+        // arrives first presents it and the sequence sets drop the other.
+        [Rpc(SendTo.NotServer)]
+        private void PresentRuneProjectileSpawnRpc(NetworkRuneProjectileState projectile)
+        {
+            if (IsServer || NetworkManager == null) return;
+            RuneGroundLoopbackProbe.RecordReceive(this, projectile, "rpc-spawn");
+            // Under a simulated action delay the delayed batch presents the spawn instead.
+            if (developmentActionDelay <= 0f) PresentRuneProjectileSpawn(projectile);
+        }
+        [Rpc(SendTo.NotServer)]
+        private void PresentRuneProjectileResolutionRpc(NetworkRuneProjectileState projectile)
+        {
+            if (IsServer || NetworkManager == null) return;
+            RuneGroundLoopbackProbe.RecordReceive(this, projectile, "rpc-resolution");
+            if (developmentActionDelay <= 0f) PresentRuneProjectileResolution(projectile);
+        }
         private void PresentRuneProjectiles(NetworkRuneProjectileBatchState previous, NetworkRuneProjectileBatchState current)
         {
             for (int slot = 0; slot < 4; ++slot) PresentRuneProjectile(previous.Get(slot), current.Get(slot));
@@ -326,23 +343,10 @@ namespace Bririno.Ascent
                 player?.LastSurvivalSequence, CombatFeedback.LocalBossRuneResultSequence, CombatFeedback.LocalBossTargetHandoffSequence, detail));
         }
 
-        private IEnumerator DevelopmentObserveOriginalRuneResult(NetworkRuneProjectileState result, int sequenceBefore, float age)
+        private IEnumerator DevelopmentObserveOriginalRuneBannerLifetime(NetworkRuneProjectileState result, HeroRoleId targetRole, int sequenceAfter, string bannerExpected, float bannerDeadline, int bannerPresentations, bool accepted, int callbackFrame, int earlySamples = 0, int earlyFailures = 0, int earlyFadeSamples = 0)
         {
-            // Waiting one frame lets the result feedback update before it is read.
-            yield return null;
-            PlayerHero player = PlayerHero.LocalPlayerForDevelopmentProbe;
-            CombatTarget target = CombatTargetRegistry.TryFind(result.TargetHandoffSequence, out CombatTarget currentTarget) ? currentTarget : null;
-            bool passed = player != null && DevelopmentRuneSurvivalUi.DevelopmentValidatePresentation(player, target, result, sequenceBefore, age, true);
-            int completions = ++DevelopmentOriginalRuneCallbacks;
-            if (!passed) DevelopmentOriginalRuneReadoutFailures++;
-            UnityEngine.Debug.Log($"[OriginalRuneBossReadout] callback={completions} passed={passed} networkObject={NetworkObjectId} age={age:F3} role={(target == null ? "none" : target.RoleId.ToString())} combatFeedback=True behaviourCoroutine=True");
-            if (DevelopmentRuneBannerLifetimeTrace)
-                StartCoroutine(DevelopmentObserveOriginalRuneBannerLifetime(result, target == null ? result.TargetRole : target.RoleId, CombatFeedback.LocalBossRuneResultSequence, CombatFeedback.LocalBossRuneResultMessage, CombatFeedback.LocalBossRuneResultUntil, CombatFeedback.BossRuneResultBannerPresentations, passed, Time.frameCount));
-        }
-
-        private IEnumerator DevelopmentObserveOriginalRuneBannerLifetime(NetworkRuneProjectileState result, HeroRoleId targetRole, int sequenceAfter, string bannerExpected, float bannerDeadline, int bannerPresentations, bool accepted, int callbackFrame)
-        {
-            int bannerSamples = 0, bannerFailures = 0, bannerFadeSamples = 0;
+            // Readings already taken by the callback observer count toward the lifetime totals.
+            int bannerSamples = earlySamples, bannerFailures = earlyFailures, bannerFadeSamples = earlyFadeSamples;
             bool expiredObserved = false, fadeCaptured = false;
             // Observation stops after three real-time seconds or once expiry is seen, so a stuck
             // banner cannot keep the coroutine running.

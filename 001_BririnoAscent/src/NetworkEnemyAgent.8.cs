@@ -79,7 +79,7 @@ public sealed partial class NetworkEnemyAgent : NetworkBehaviour
             if (DevelopmentRuneDeliveryTraceEnabled) DevelopmentTraceRuneDelivery("rune-before", FindFirstObjectByType<AscentGame>()?.Player, string.Format("owner={0} spawn={1} volley={2} resolution={3} targetClient={4} resolvedClient={5} hit={6} eventServerTime={7:R} currentServerTime={8:R} age={9:R} maxLateAge={10:R}", NetworkObjectId, current.ResolutionSpawnSequence, current.VolleySequence, current.ResolutionSequence, current.TargetClientId, current.ResolutionClientId, current.Hit, current.ResolutionServerTime, NetworkManager.ServerTime.Time, age, 0.5f));
             CombatFeedback.PlayLocalBossRuneResult(targetRole, concreteResultRole, current.Hit, current.Dodged, current.ResolutionClientId != ulong.MaxValue && current.ResolutionClientId != current.TargetClientId, current.ResolutionPoint, age);
             if (DevelopmentRuneDeliveryTraceEnabled) DevelopmentTraceRuneDelivery("rune-after", FindFirstObjectByType<AscentGame>()?.Player, string.Format("resolution={0} accepted={1} age={2:R}", current.ResolutionSequence, CombatFeedback.LocalBossRuneResultSequence == bossRuneResultSequence + 1, age));
-            if (DevelopmentOriginalRuneCallbackSmoke) StartCoroutine(DevelopmentObserveOriginalRuneResult(current, bossRuneResultSequence, age));
+            if (DevelopmentOriginalRuneCallbackSmoke) StartCoroutine(DevelopmentReadOriginalRuneCallback(current, bossRuneResultSequence, age));
         }
         // The "last" fields follow the highest resolution sequence seen. A late, lower-numbered
         // resolution still presents but cannot overwrite them.

@@ -669,6 +669,20 @@ namespace Bririno.Ascent
             return true;
         }
 
+        /// <summary>
+        /// Adopts a platform-prepared standby ticket: the plan stays in standby for the player the
+        /// ticket names, with the party defeat state already published.
+        /// </summary>
+        public bool EstablishHostMigrationStandby(PlatformHostMigrationTicket ticket)
+        {
+            if (!IsSpawned || !IsServer || !ticket.IsValid)
+                return false;
+            foreach (CoopNetworkPlayer player in CoopNetworkPlayer.ActivePlayers)
+                if (player != null && player.IsSpawned && player.UserId == ticket.SuccessorUserId)
+                    return BeginHostMigration(player, ticket, partyDefeatMigrationState.Value, true);
+            return false;
+        }
+
         public bool ActivateHostMigration()
         {
             if (!IsSpawned || !IsServer || !migrationPlan.Value.Pending ||
@@ -780,6 +794,27 @@ namespace Bririno.Ascent
                 rosterIdentity,
                 snapshotRevision,
                 payloadRevision);
+        }
+
+        [Rpc(SendTo.Server, RequireOwnership = false)]
+        private void AcknowledgeHostMigrationStandbyRpc(
+            int epoch,
+            int rosterCount,
+            NetworkMigrationRosterIdentity rosterIdentity,
+            int snapshotRevision,
+            int payloadRevision,
+            RpcParams rpcParams = default)
+        {
+            // The server applies the same checks the client made before sending, so an
+            // acknowledgement of an older epoch, another roster or another payload never counts.
+            HostMigrationNetworkPlan plan = migrationPlan.Value;
+            if (!IsServer || !plan.Pending || !plan.Standby || plan.Epoch != epoch ||
+                rosterCount != plan.RosterCount ||
+                !rosterIdentity.Equals(plan.RosterIdentity) ||
+                snapshotRevision < plan.SnapshotRevision ||
+                payloadRevision != plan.PayloadRevision)
+                return;
+            migrationStandbyAcknowledgements.Add(rpcParams.Receive.SenderClientId);
         }
 
         public void DevelopmentSendHostMigrationStandbyAckUnchecked(

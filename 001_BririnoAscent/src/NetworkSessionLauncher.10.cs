@@ -129,6 +129,23 @@ namespace Bririno.Ascent
         private static readonly ProfilerMarker UpdateMarker = new ProfilerMarker(ProfilerCategory.Scripts, "NetworkSessionLauncher.Update");
 
         /// <summary>
+        /// The boss and its network agent that SpawnRuneVolley fires from.
+        /// </summary>
+        private struct xn
+        {
+            public EnemyAgent enemy;
+            public NetworkEnemyAgent networkEnemy;
+        }
+
+        /// <summary>
+        /// The boss visual whose arrival IsBossArrivalReady waits on.
+        /// </summary>
+        private struct xl
+        {
+            public EnemyVisual bossVisual;
+        }
+
+        /// <summary>
         /// Fires four projectiles at x = 12, 12.35, 12.7 and 13.05, then a fifth at x = 14, all
         /// along the same z row and all heading along +x.
         /// </summary>
@@ -292,9 +309,9 @@ namespace Bririno.Ascent
                 launcher.manager?.ShutdownInProgress != true && game != null &&
                     elected != null && elected.IsSpawned &&
                     NetworkExpeditionState.Active?.BeginHostMigration(elected, ticket,
-                        launcher.BuildPartyDefeatMigrationState(), allowAtomicHandoff: true) == true)
+                        launcher.BuildPartyDefeatMigrationState(), standby: true) == true)
                 {
-                    launcher.ObserveHostMigrationPlan(allowAtomicHandoff: true);
+                    launcher.ObserveHostMigrationPlan(true);
                     launcher.hostRecoveryStandbyRosterSignature = launcher.CalculateHostRecoveryStandbySignature(game);
                     // Sets the first standby refresh check a quarter second after the ticket is
                     // adopted.
@@ -329,6 +346,9 @@ namespace Bririno.Ascent
                 launcher.platformOperationPending = false;
             }
         }
+
+        private IEnumerator AssignIdentityAndRestore(ulong clientId) =>
+            new IdentityRestoreSequence(0) { clientId = clientId, launcher = this };
 
         /// <summary>
         /// Hand-written coroutine state machine. State 0 starts the wait and state 1 resumes after
@@ -436,6 +456,8 @@ namespace Bririno.Ascent
 
             object IEnumerator.Current => current;
         }
+
+        private IEnumerator AutoReconnectClient() => new ClientReconnectSequence(0) { launcher = this };
 
         /// <summary>
         /// Client retry loop. Normal play gets up to 3 attempts, waiting 0.75, 1.5 and 2.25 seconds
@@ -721,7 +743,7 @@ namespace Bririno.Ascent
                 // platform handoff is cancelled so it is not left open.
                 if (!preparation.succeeded || !preparation.resultTicket.IsValid || !launcher.IsHost ||
                     NetworkExpeditionState.Active?.BeginHostMigration(successor,
-                        preparation.resultTicket, defeatState, allowAtomicHandoff: false) != true)
+                        preparation.resultTicket, defeatState, standby: false) != true)
                 {
                     migrationService.CancelHostMigrationPreparation();
                     launcher.hostTransferRetryAvailable = true;
@@ -732,7 +754,7 @@ namespace Bririno.Ascent
 
                 launcher.hostTransferRetryAvailable = false;
                 launcher.sessionNotice = $"HOST SUCCESSOR: {successor.DisplayName.ToUpper()}";
-                launcher.ObserveHostMigrationPlan(allowAtomicHandoff: true);
+                launcher.ObserveHostMigrationPlan(true);
                 Debug.Log(
                     $"Host migration announced: client {successor.OwnerClientId}, {successor.UserId}, lobby {preparation.resultTicket.LobbyId}.");
                 // Yields the graceful transfer coroutine, so this sequence ends only after that
@@ -747,35 +769,6 @@ namespace Bririno.Ascent
             void IEnumerator.Reset() => throw new NotSupportedException();
 
             object IEnumerator.Current => current;
-        }
-
-        private sealed partial class HostRecoverySequence : IEnumerator<object>, IEnumerator, IDisposable
-        {
-            private int state;
-            private object current;
-            public NetworkSessionLauncher launcher;
-            private LobbyClaimRequest claim;
-            private float claimDeadline;
-            private PlatformHostMigrationTicket ticket;
-            private IAsyncPlatformHostMigrationService migrationService;
-            private float waitDeadline;
-            private NetworkReconnectState localState;
-            private NetworkPartyDefeatMigrationState partyDefeatState;
-            private float recoveryStartedAt;
-            private float recoveryDeadline;
-            private string failureReason;
-            private bool claimedHost;
-            private bool restoredLocally;
-            private Dictionary<string, NetworkReconnectState>.Enumerator rosterEnumerator;
-            private KeyValuePair<string, NetworkReconnectState> rosterEntry;
-            private float settleDeadline;
-            private bool recoveryApplied;
-
-            public HostRecoverySequence(int initialState) => state = initialState;
-
-            void IDisposable.Dispose()
-            {
-            }
         }
     }
 }

@@ -20,7 +20,7 @@ namespace Bririno.Ascent
             }
 
             var game = UnityEngine.Object.FindFirstObjectByType<AscentGame>();
-            game?.SelectHero(MigrationPartyBoonSmoke() ? MigrationPartyBoonCombatRole() : HeroRoleId.Mira, 0f, 0.5f);
+            game?.SelectHero(MigrationPartyBoonSmoke() ? MigrationPartyBoonCombatRole() : HeroRoleId.Bram, 0f, 0.5f);
             SetClientAddress(SmokeClientAddress());
             StartClient();
             bool replacementFollower = MigrationReplacementFollowerSmoke();

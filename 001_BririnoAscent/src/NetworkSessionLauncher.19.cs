@@ -17,14 +17,14 @@ namespace Bririno.Ascent
         /// migration plan, take over as host, then check each restored subsystem in turn and quit
         /// with exit code 0 on pass or 9 on fail.
         /// </summary>
-        IEnumerator Start()
+        IEnumerator RunMigrationPlanClientSmokeTest()
         {
             SetClientAddress(SmokeClientAddress());
             StartClient();
             bool expectReplacementRoster = MigrationRosterReplacementSmoke();
             NetworkMigrationRosterIdentity expectedReplacementRoster =
-                NetworkMigrationRosterIdentity.FromUserIds("migration-host", "migration-client",
-                    "migration-replacement");
+                NetworkMigrationRosterIdentity.FromUserIds(new[] { "migration-host", "migration-client",
+                    "migration-replacement" });
             bool expectPartyBoons = MigrationPartyBoonSmoke();
             bool expectRematchStart = MigrationResultRematchSmoke();
             // A late-result check only runs inside a rematch scenario, so it is forced off
@@ -60,7 +60,7 @@ namespace Bririno.Ascent
             bool successor = IsHostMigrationSuccessor;
             int roster = MigrationRosterCount;
             int revision = MigrationSnapshotRevision;
-            NetworkRoomSnapshot snapshot = cachedMigrationSnapshot;
+            ExpeditionNetworkSnapshot snapshot = cachedMigrationSnapshot;
             int recoveryEpoch = cachedMigrationPlan.Epoch;
             NetworkMigrationRosterIdentity recoveryIdentity = cachedMigrationPlan.RosterIdentity;
             int specialistPresentations = SpecialistRelicBoonPresentation.Presentations;
@@ -884,7 +884,7 @@ namespace Bririno.Ascent
                 // The host and the old follower must both be gone, leaving only this client and
                 // the replacement.
                 NetworkMigrationRosterIdentity expectedActiveRoster =
-                    NetworkMigrationRosterIdentity.FromUserIds("migration-client", "migration-replacement");
+                    NetworkMigrationRosterIdentity.FromUserIds(new[] { "migration-client", "migration-replacement" });
                 CoopNetworkPlayer restoredReplacement = FindPlayerByUserId("migration-replacement");
                 replacementRosterPassed = replacementRosterPassed &&
                                           restoredReplacement != null &&

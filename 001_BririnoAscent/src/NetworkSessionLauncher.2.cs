@@ -318,15 +318,15 @@ public partial class NetworkSessionLauncher : MonoBehaviour
         // ahead of the ones they contain, for example BleedoutReconnect before Bleedout and the
         // paired hosts before the plain host. Keep that order when adding entries.
         if (Array.IndexOf(commandLine, "-ascentNetworkMigrationTrioHostSmoke") >= 0)
-            StartCoroutine(RunMigrationPlanHostSmokeTest(3));
+            StartCoroutine(HostMigrationRosterIdentitySmoke(3));
         else if (Array.IndexOf(commandLine, "-ascentNetworkMigrationHostSmoke") >= 0)
-            StartCoroutine(RunMigrationPlanHostSmokeTest(2));
+            StartCoroutine(HostMigrationRosterIdentitySmoke(2));
         else if (Array.IndexOf(commandLine, "-ascentNetworkMigrationClientSmoke") >= 0)
             StartCoroutine(RunMigrationPlanClientSmokeTest());
         else if (Array.IndexOf(commandLine, "-ascentNetworkMigrationReplacementSmoke") >= 0)
-            StartCoroutine(RunMigrationFollowerSmokeTest());
+            StartCoroutine(MigrationFollowerSmokeRoutine());
         else if (Array.IndexOf(commandLine, "-ascentNetworkMigrationFollowerSmoke") >= 0)
-            StartCoroutine(RunMigrationFollowerSmokeTest());
+            StartCoroutine(MigrationFollowerSmokeRoutine());
         else if (Array.IndexOf(commandLine, "-ascentNetworkModerationHostSmoke") >= 0)
             StartCoroutine(RunModerationHostSmokeTest());
         else if (Array.IndexOf(commandLine, "-ascentNetworkModerationClientSmoke") >= 0)
@@ -336,79 +336,79 @@ public partial class NetworkSessionLauncher : MonoBehaviour
         else if (Array.IndexOf(commandLine, "-ascentNetworkKickClientSmoke") >= 0)
             StartCoroutine(RunKickClientSmokeTest());
         else if (Array.IndexOf(commandLine, "-ascentNetworkBossHazardPatternHostSmoke") >= 0)
-            StartCoroutine(RunBossHazardPatternHostSmokeTest());
+            StartCoroutine(NetworkBossHazardPatternHostSmoke());
         else if (Array.IndexOf(commandLine, "-ascentNetworkBossHazardPatternClientSmoke") >= 0)
-            StartCoroutine(RunBossHazardPatternClientSmokeTest());
+            StartCoroutine(RunNetworkBossHazardClientSmoke());
         else if (Array.IndexOf(commandLine, "-ascentNetworkWardenShatterHostSmoke") >= 0)
-            StartCoroutine(RunWardenShatterHostSmokeTest());
+            StartCoroutine(ExerciseWardenPrismShatterHost());
         else if (Array.IndexOf(commandLine, "-ascentNetworkWardenShatterClientSmoke") >= 0)
-            StartCoroutine(RunWardenShatterClientSmokeTest());
+            StartCoroutine(ExerciseWardenPrismShatterClient());
         else if (Array.IndexOf(commandLine, "-ascentNetworkReviveHandoffHostSmoke") >= 0)
             StartCoroutine(RunNetworkReviveHandoffHostSmokeTest());
         else if (Array.IndexOf(commandLine, "-ascentNetworkReviveHandoffPrimarySmoke") >= 0)
-            StartCoroutine(RunNetworkReviveHandoffClientSmokeTest(false));
+            StartCoroutine(SmokeSequence(false));
         else if (Array.IndexOf(commandLine, "-ascentNetworkReviveHandoffSecondarySmoke") >= 0)
-            StartCoroutine(RunNetworkReviveHandoffClientSmokeTest(true));
+            StartCoroutine(SmokeSequence(true));
         else if (Array.IndexOf(commandLine, "-ascentNetworkIntentionalLeaveHostSmoke") >= 0)
-            StartCoroutine(RunIntentionalLeaveHostSmokeTest());
+            StartCoroutine(IntentionalLeaveHostSmoke());
         else if (Array.IndexOf(commandLine, "-ascentNetworkIntentionalLeaveObserverSmoke") >= 0)
-            StartCoroutine(RunIntentionalLeaveObserverSmokeTest());
+            StartCoroutine(IntentionalLeaveObserverSmoke());
         else if (Array.IndexOf(commandLine, "-ascentNetworkIntentionalLeaveClientSmoke") >= 0)
-            StartCoroutine(RunIntentionalLeaveClientSmokeTest());
+            StartCoroutine(IntentionalLeaveGrantClientSmoke());
         else if (Array.IndexOf(commandLine, "-ascentNetworkLateResultHostSmoke") >= 0)
             StartCoroutine(RunNetworkLateResultHostSmokeTest());
         else if (Array.IndexOf(commandLine, "-ascentNetworkLateResultClientSmoke") >= 0)
-            StartCoroutine(RunNetworkLateResultClientSmokeTest(true));
+            StartCoroutine(SmokeLateResultClientOrDisableMenu(true));
         else if (Array.IndexOf(commandLine, "-ascentNetworkLateResultObserverSmoke") >= 0)
-            StartCoroutine(RunNetworkLateResultClientSmokeTest(false));
+            StartCoroutine(SmokeLateResultClientOrDisableMenu(false));
         else if (Array.IndexOf(commandLine, "-ascentNetworkPartyDefeatHostSmoke") >= 0)
             StartCoroutine(RunNetworkPartyDefeatHostSmokeTest());
         else if (Array.IndexOf(commandLine, "-ascentNetworkPartyDefeatReconnectSmoke") >= 0)
-            StartCoroutine(RunNetworkPartyDefeatClientSmokeTest(true));
+            StartCoroutine(SmokePartyDefeatClientOrDisableMenu(true));
         else if (Array.IndexOf(commandLine, "-ascentNetworkPartyDefeatObserverSmoke") >= 0)
-            StartCoroutine(RunNetworkPartyDefeatClientSmokeTest(false));
+            StartCoroutine(SmokePartyDefeatClientOrDisableMenu(false));
         else if (Array.IndexOf(commandLine, "-ascentNetworkBleedoutReconnectHostSmoke") >= 0)
-            StartCoroutine(RunNetworkBleedoutReconnectHostSmokeTest());
+            StartCoroutine(RunHostDuringBleedoutAbandonSmoke());
         else if (Array.IndexOf(commandLine, "-ascentNetworkBleedoutReconnectClientSmoke") >= 0)
-            StartCoroutine(RunNetworkBleedoutReconnectClientSmokeTest());
+            StartCoroutine(RunClientDuringBleedoutAbandonSmoke());
         else if (Array.IndexOf(commandLine, "-ascentNetworkBleedoutHostSmoke") >= 0)
-            StartCoroutine(RunNetworkBleedoutHostSmokeTest());
+            StartCoroutine(RunHostDuringBossBleedoutSmoke());
         else if (Array.IndexOf(commandLine, "-ascentNetworkBleedoutClientSmoke") >= 0)
-            StartCoroutine(RunNetworkBleedoutClientSmokeTest());
+            StartCoroutine(RunClientDuringBossBleedoutSmoke());
         else if (Array.IndexOf(commandLine, "-ascentNetworkReviveInterruptHostSmoke") >= 0)
-            StartCoroutine(RunNetworkReviveInterruptHostSmokeTest());
+            StartCoroutine(HostReviveStartupSmoke());
         else if (Array.IndexOf(commandLine, "-ascentNetworkReviveInterruptClientSmoke") >= 0)
-            StartCoroutine(RunNetworkReviveInterruptClientSmokeTest());
+            StartCoroutine(ClientReviveStartupSmoke());
         else if (Array.IndexOf(commandLine, "-ascentNetworkReviveApproachHostSmoke") >= 0)
             StartCoroutine(RunNetworkReviveApproachHostSmokeTest());
         else if (Array.IndexOf(commandLine, "-ascentNetworkReviveApproachClientSmoke") >= 0)
-            StartCoroutine(RunNetworkReviveApproachClientSmokeTest());
+            StartCoroutine(ReviveApproachClientSmoke());
         else if (Array.IndexOf(commandLine, "-ascentNetworkDownedPresentationHostSmoke") >= 0)
             StartCoroutine(RunNetworkDownedPresentationHostSmokeTest());
         else if (Array.IndexOf(commandLine, "-ascentNetworkDownedPresentationClientSmoke") >= 0)
-            StartCoroutine(RunNetworkDownedPresentationClientSmokeTest());
+            StartCoroutine(SmokeRevivePresentationClientOrDisableMenu());
         else if (Array.IndexOf(commandLine, "-ascentSpecialistRelicVoteVisualCapture") >= 0)
-            StartCoroutine(RunSpecialistRelicVoteVisualCapture());
+            StartCoroutine(SmokeSpecialistRelicVoteCapture());
         else if (Array.IndexOf(commandLine, "-ascentNetworkSpecialistVoteLifecycleHostSmoke") >= 0)
-            StartCoroutine(RunNetworkSpecialistVoteLifecycleHostSmokeTest());
+            StartCoroutine(RunNetworkSpecialistVoteLifecycleHostSmoke());
         else if (Array.IndexOf(commandLine, "-ascentNetworkSpecialistVoteLifecycleClientSmoke") >= 0)
-            StartCoroutine(RunNetworkSpecialistVoteLifecycleClientSmokeTest());
+            StartCoroutine(RunNetworkSpecialistVoteLifecycleClientSmoke());
         else if (Array.IndexOf(commandLine, "-ascentNetworkSpecialistHostSmoke") >= 0)
-            StartCoroutine(RunNetworkSpecialistHostSmokeTest());
+            StartCoroutine(DevelopmentVerifySpecialistRelicHostOnHost());
         else if (Array.IndexOf(commandLine, "-ascentNetworkSpecialistClientSmoke") >= 0)
-            StartCoroutine(RunNetworkSpecialistClientSmokeTest());
+            StartCoroutine(DevelopmentVerifySpecialistRelicReconnectOnClient());
         else if (Array.IndexOf(commandLine, "-ascentNetworkVaultHostSmoke") >= 0)
             StartCoroutine(RunNetworkVaultHostSmokeTest());
         else if (Array.IndexOf(commandLine, "-ascentNetworkVaultClientSmoke") >= 0)
-            StartCoroutine(RunNetworkVaultClientSmokeTest());
+            StartCoroutine(RunNetworkVaultClientSmoke());
         else if (Array.IndexOf(commandLine, "-ascentNetworkWardHostSmoke") >= 0)
-            StartCoroutine(RunNetworkWardHostSmokeTest());
+            StartCoroutine(SmokeHost());
         else if (Array.IndexOf(commandLine, "-ascentNetworkWardClientSmoke") >= 0)
-            StartCoroutine(RunNetworkWardClientSmokeTest());
+            StartCoroutine(SmokeClient());
         else if (Array.IndexOf(commandLine, "-ascentNetworkMoonwellHostSmoke") >= 0)
             StartCoroutine(RunNetworkMoonwellHostSmokeTest());
         else if (Array.IndexOf(commandLine, "-ascentNetworkMoonwellClientSmoke") >= 0)
-            StartCoroutine(RunNetworkMoonwellClientSmokeTest());
+            StartCoroutine(SmokeMoonwellClientOrDisableMenu());
         else if (Array.IndexOf(commandLine, "-ascentNetworkEnemyInitialConfigHostSmoke") >= 0)
             StartCoroutine(RunNetworkEnemyInitialConfigHostSmokeTest());
         else if (Array.IndexOf(commandLine, "-ascentNetworkEnemyInitialConfigClientSmoke") >= 0)
@@ -422,9 +422,9 @@ public partial class NetworkSessionLauncher : MonoBehaviour
         else if (Array.IndexOf(commandLine, "-ascentNetworkEnemyReconnectClientSmoke") >= 0)
             StartCoroutine(RunNetworkEnemyReconnectClientSmokeTest());
         else if (Array.IndexOf(commandLine, "-ascentNetworkSpecialistLateJoinHostSmoke") >= 0)
-            StartCoroutine(RunNetworkSpecialistLateJoinHostSmokeTest());
+            StartCoroutine(RunSpecialistLateJoinHost());
         else if (Array.IndexOf(commandLine, "-ascentNetworkSpecialistLateJoinClientSmoke") >= 0)
-            StartCoroutine(RunNetworkSpecialistLateJoinClientSmokeTest());
+            StartCoroutine(RunLateSpecialistJoinClient());
         else if (Array.IndexOf(commandLine, "-ascentNetworkRuneLateJoinHostSmoke") >= 0)
             StartCoroutine(RunNetworkRuneLateJoinHostSmokeTest());
         else if (Array.IndexOf(commandLine, "-ascentNetworkRuneLateJoinClientSmoke") >= 0)
@@ -432,21 +432,21 @@ public partial class NetworkSessionLauncher : MonoBehaviour
         else if (Array.IndexOf(commandLine, "-ascentNetworkRuneReconnectHostSmoke") >= 0)
             StartCoroutine(RunNetworkRuneReconnectHostSmokeTest());
         else if (Array.IndexOf(commandLine, "-ascentNetworkRuneReconnectClientSmoke") >= 0)
-            StartCoroutine(RunNetworkRuneReconnectClientSmokeTest());
+            StartCoroutine(DevelopmentVerifyBossRuneReconnectOnClient());
         else if (Array.IndexOf(commandLine, "-ascentNetworkRuneMigrationStateHostSmoke") >= 0)
             StartCoroutine(RunNetworkRuneMigrationStateHostSmokeTest());
         else if (Array.IndexOf(commandLine, "-ascentNetworkSpecialistTrioHostSmoke") >= 0)
-            StartCoroutine(RunNetworkSpecialistTrioHostSmokeTest());
+            StartCoroutine(RunNetworkSpecialistTrioHostSmoke());
         else if (Array.IndexOf(commandLine, "-ascentNetworkSpecialistTrioClientSmoke") >= 0)
-            StartCoroutine(RunNetworkSpecialistTrioClientSmokeTest());
+            StartCoroutine(RunSpecialistTrioRelicClient());
         else if (Array.IndexOf(commandLine, "-ascentNetworkPairHostSmoke") >= 0)
-            StartCoroutine(RunHostSmokeTest(2));
+            StartCoroutine(Run(this, 2));
         else if (Array.IndexOf(commandLine, "-ascentNetworkTrioHostSmoke") >= 0)
-            StartCoroutine(RunHostSmokeTest(3));
+            StartCoroutine(Run(this, 3));
         else if (Array.IndexOf(commandLine, "-ascentNetworkClientSmoke") >= 0)
-            StartCoroutine(RunClientSmokeTest());
+            StartCoroutine(RunClientSmoke());
         else if (Array.IndexOf(commandLine, "-ascentNetworkHostSmoke") >= 0)
-            StartCoroutine(RunHostSmokeTest(1));
+            StartCoroutine(Run(this, 1));
     }
 
     private IEnumerator RunNetworkVaultHostSmokeTest()

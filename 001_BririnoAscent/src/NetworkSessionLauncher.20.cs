@@ -9,7 +9,7 @@ namespace Bririno.Ascent
 {
     public partial class NetworkSessionLauncher : MonoBehaviour
     {
-        private IEnumerator HostMigrationRosterIdentitySmoke()
+        private IEnumerator HostMigrationRosterIdentitySmoke(int expectedPlayers)
         {
             BossRuneVolleyPlan fourLaneFissurePlan = new BossRuneVolleyPlan();
             // Roster identity is expected to ignore order but not membership. The reordered list
@@ -17,17 +17,17 @@ namespace Bririno.Ascent
             // unequal. Later phases depend on this: they compare cached plans against canonical,
             // replaced and survivor identities.
             NetworkMigrationRosterIdentity canonical =
-                NetworkMigrationRosterIdentity.FromUserIds("migration-host",
+                NetworkMigrationRosterIdentity.FromUserIds(new[] { "migration-host",
                     "migration-client",
-                    "migration-follower");
+                    "migration-follower" });
             NetworkMigrationRosterIdentity reordered =
-                NetworkMigrationRosterIdentity.FromUserIds("migration-follower",
+                NetworkMigrationRosterIdentity.FromUserIds(new[] { "migration-follower",
                     "migration-host",
-                    "migration-client");
+                    "migration-client" });
             NetworkMigrationRosterIdentity replaced =
-                NetworkMigrationRosterIdentity.FromUserIds("migration-host",
+                NetworkMigrationRosterIdentity.FromUserIds(new[] { "migration-host",
                     "migration-client",
-                    "migration-replacement");
+                    "migration-replacement" });
             bool passed = canonical.Count == 3
                 && canonical.Equals(reordered)
                 && !canonical.Equals(replaced);
@@ -515,15 +515,15 @@ namespace Bririno.Ascent
                             .PendingFissurePlan
                         : new BossRuneVolleyPlan();
                     NetworkMigrationRosterIdentity plannedTargets =
-                        NetworkMigrationRosterIdentity.FromUserIds(
+                        NetworkMigrationRosterIdentity.FromUserIds(new[] {
                             fourLaneFissurePlan.GetTargetUserId(0),
-                            fourLaneFissurePlan.GetTargetUserId(1));
+                            fourLaneFissurePlan.GetTargetUserId(1) });
                     bossRuneMigrationReady &=
                         fourLaneFissurePlan.TargetCount == 2 &&
                         fourLaneFissurePlan.DirectionCount == 4 &&
                         plannedTargets.Equals(
-                            NetworkMigrationRosterIdentity.FromUserIds(
-                                "migration-follower", "migration-host"));
+                            NetworkMigrationRosterIdentity.FromUserIds(new[] {
+                                "migration-follower", "migration-host" }));
                     Debug.Log("[RosterReplacementBossArmed] targets=" +
                               plannedTargets + " directions=" +
                               fourLaneFissurePlan.DirectionCount + " passed=" +
@@ -577,8 +577,8 @@ namespace Bririno.Ascent
             if (rosterReplacementSmoke)
             {
                 var survivorRoster =
-                    NetworkMigrationRosterIdentity.FromUserIds(
-                        "migration-host", "migration-client");
+                    NetworkMigrationRosterIdentity.FromUserIds(new[] {
+                        "migration-host", "migration-client" });
                 float departureDeadline = Time.realtimeSinceStartup + 12f;
                 while (Time.realtimeSinceStartup < departureDeadline &&
                        (ConnectedPlayers != expectedPlayers - 1 ||
@@ -844,7 +844,7 @@ namespace Bririno.Ascent
                           " captured=" + hostMigrationReady);
             bool lateResultFollowerCaptured = !lateResultReturnSmoke ||
                 (migrationRoster.TryGetValue("migration-follower",
-                     out NetworkRoster lateResultClient) &&
+                     out NetworkReconnectState lateResultClient) &&
                  lateResultClient.ResultLobbyOnly && !lateResultClient.RematchReady);
             if (lateResultReturnSmoke)
                 Debug.Log("[LateResultMigrationHostSmoke] prepared=" +
@@ -861,7 +861,7 @@ namespace Bririno.Ascent
                     .ToString();
                 bleedoutSuccessorCaptured =
                     migrationRoster.TryGetValue(successorUserId,
-                        out NetworkRoster successorState) &&
+                        out NetworkReconnectState successorState) &&
                     successorState.WasDowned &&
                     successorState.DownedTimeRemaining > 7f &&
                     successorState.DownedReviveProgress > 0.3f;
@@ -890,7 +890,7 @@ namespace Bririno.Ascent
                           " remaining=" +
                           cachedPartyDefeatMigrationState.GraceRemaining
                               .ToString("F2") + "s");
-            NetworkRoster capturedBleedoutSuccessor = null;
+            NetworkReconnectState capturedBleedoutSuccessor = null;
             bool bossBleedoutCaptured = true;
             if (bossRuneMigrationSmoke)
             {
@@ -992,7 +992,7 @@ namespace Bririno.Ascent
             bool regularObjectiveStateCaptured = !regularRestartSmoke ||
                 (regularObjectivePrimed &&
                  cachedMigrationSnapshot.ObjectiveType ==
-                     (int)EncounterObjectiveType.Seal &&
+                     (int)EncounterObjectiveType.SealRifts &&
                  cachedMigrationSnapshot.ObjectiveSealMask ==
                      expectedCapturedSealMask &&
                  cachedMigrationSnapshot.ObjectiveSeal1 >= 0.99f &&
@@ -1147,6 +1147,34 @@ namespace Bririno.Ascent
             yield return null;
             // Exit code 0 means pass and 8 means fail, the same as the early exits above.
             Application.Quit(hostSmokePassed ? 0 : 8);
+        }
+
+        /// <summary>
+        /// Fills the four slots of the migration volley on the server boss, then resolves slot 0
+        /// as a hit and slot 1 as a dodge. Slots 2 and 3 stay in flight, so the captured payload
+        /// carries two resolved and two active runes, and the promoted host must let those two
+        /// expire. True only when all four spawned and both resolutions were recorded.
+        /// </summary>
+        private static bool PrepareMigrationRuneSlots(AscentGame game, NetworkEnemyAgent boss)
+        {
+            if (game == null || boss == null || !boss.IsSpawned || !boss.IsServer) return false;
+            int resolutionsBefore = boss.LastRuneProjectileResolutionSequence;
+            int rejectionsBefore = boss.ServerRuneProjectileCapacityRejections;
+            var sequences = new int[4];
+            for (byte slot = 0; slot < 4; slot++)
+            {
+                // The longest lifetime keeps slots 2 and 3 active through the capture.
+                boss.SpawnRuneProjectile(game, new Vector3(-8f + slot * 0.75f, 1.2f, -8f),
+                    Vector3.left, 0f, 1f, 4f, ulong.MaxValue, null, slot,
+                    MigrationBossRuneVolleySequence);
+                sequences[slot] = boss.DevelopmentLastRuneProjectileSpawnSequence;
+            }
+            boss.ResolveRuneProjectile(sequences[0], new Vector3(-8f, 1.2f, -8f),
+                true, false, ulong.MaxValue, null);
+            boss.ResolveRuneProjectile(sequences[1], new Vector3(-7.25f, 1.2f, -8f),
+                false, true, ulong.MaxValue, null);
+            return boss.ServerRuneProjectileCapacityRejections == rejectionsBefore &&
+                   boss.LastRuneProjectileResolutionSequence >= resolutionsBefore + 2;
         }
     }
 }

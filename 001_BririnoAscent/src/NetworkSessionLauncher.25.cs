@@ -12,7 +12,7 @@ namespace Bririno.Ascent
 {
     public partial class NetworkSessionLauncher : MonoBehaviour
     {
-        IEnumerator Start()
+        IEnumerator RunNetworkReviveHandoffHostSmokeTest()
         {
             var voluntaryHandoffMode = RescueVoluntaryHandoffMode();
             var reviveInterruptSmoke = Array.IndexOf(Environment.GetCommandLineArgs(),

@@ -28,7 +28,7 @@ namespace Bririno.Ascent
             // The enemy is spawned only once the client has joined. Without a client every later
             // step sees a null agent and the test fails.
             var initiallyJoined = ConnectedPlayers >= 2;
-            var enemy = initiallyJoined ? SpawnNetworkEnemy(new ModelVector3(0f, 0f, 3f), EnemyArchetype.RiftWarden, true) : null;
+            var enemy = initiallyJoined ? SpawnNetworkEnemy(new ModelVector3(0f, 0f, 3f), EnemyArchetype.RiftWarden, true, 0f, EliteModifier.None, 1f) : null;
             // Two frames pass before the agent is read and set up, so the network spawn has
             // settled.
             yield return null;
@@ -129,7 +129,7 @@ namespace Bririno.Ascent
             StartHost();
             var hostDeadline = Time.realtimeSinceStartup + 8f;
             while (Time.realtimeSinceStartup < hostDeadline && (!IsHost || manager.LocalClient?.PlayerObject == null)) yield return null;
-            var sourceEnemy = IsHost ? SpawnNetworkEnemy(new ModelVector3(0f, 0f, 3f), EnemyArchetype.RiftWarden, true) : null;
+            var sourceEnemy = IsHost ? SpawnNetworkEnemy(new ModelVector3(0f, 0f, 3f), EnemyArchetype.RiftWarden, true, 0f, EliteModifier.None, 1f) : null;
             yield return null;
             yield return null;
             var source = sourceEnemy != null ? sourceEnemy.GetComponent<NetworkEnemyAgent>() : null;
@@ -167,7 +167,7 @@ namespace Bririno.Ascent
             yield return new WaitForSecondsRealtime(0.25f);
             // The replacement boss is spawned from the captured position and archetype, not from
             // fixed test values.
-            var restoredEnemy = SpawnNetworkEnemy(migration.EnemyPosition, (EnemyArchetype)migration.Archetype, true);
+            var restoredEnemy = SpawnNetworkEnemy(migration.EnemyPosition, (EnemyArchetype)migration.Archetype, true, 0f, EliteModifier.None, 1f);
             yield return null;
             yield return null;
             var restored = restoredEnemy != null ? restoredEnemy.GetComponent<NetworkEnemyAgent>() : null;
@@ -264,7 +264,7 @@ namespace Bririno.Ascent
             // The late player must be refused combat with exactly RESULT_LOBBY_ONLY. rejection
             // starts empty so the log still prints when no player was found.
             bool combatRejected = latePlayer != null &&
-                                  !latePlayer.TryAuthorizeCombatEvent(NetworkDamageKind.DirectEnemy, 991, manager.ServerTime.Time, out _, out rejection) &&
+                                  !latePlayer.TryAuthorizeCombatEvent(NetworkDamageKind.Basic, 991, manager.ServerTime.Time, out _, out rejection) &&
                                   rejection == "RESULT_LOBBY_ONLY";
             var members = game == null ? null : game.GetResultPartyMembers();
             bool rosterRestored = members != null && members.Length == 3;

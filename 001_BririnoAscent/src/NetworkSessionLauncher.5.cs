@@ -123,8 +123,8 @@ namespace Bririno.Ascent
             if (!MigrationBossRestoreCandidate(candidate, server) ||
                 candidate.RestoredBossMigrationAction !=
                     (lateJoin
-                        ? NetworkEnemyAction.BossIdle
-                        : NetworkEnemyAction.BossHardPhase) ||
+                        ? NetworkEnemyAction.None
+                        : NetworkEnemyAction.BossFissure) ||
                 !MigrationBossTimedStateMatches(candidate) ||
                 candidate.RestoredBossMigrationQueuedFollowUp !=
                     NetworkEnemyAction.BossPulse ||

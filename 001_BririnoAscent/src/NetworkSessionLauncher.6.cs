@@ -85,7 +85,7 @@ namespace Bririno.Ascent {
             // Pressure warnings count as expired only when the boss is idle and no lane,
             // safe-lane, fissure or guidance indicator is still active. A missing world UI counts
             // as no guidance.
-            bool pressureReadabilityExpired = boss.ActiveAction == EnemyActionKind.None
+            bool pressureReadabilityExpired = boss.ActiveAction == NetworkEnemyAction.None
                 && EnemyAttackTelegraph.ActiveBossRuneTargetLaneCount == 0
                 && EnemyAttackTelegraph.ActiveBossRunePressureLaneCount == 0
                 && BossSafeLaneIndicator.ActiveCount == 0
@@ -184,8 +184,8 @@ namespace Bririno.Ascent {
                     CombatVfx.LastBossRuneVfxSeekError <= 0.02f)
                 && CombatVfx.BossRuneLateResultsSkipped == 0;
             CombatCue expectedResultAudioCue = boss.RemoteLocalBossRuneHits == 1
-                ? CombatCue.BossRuneHitResult
-                : (activeDashSmoke ? CombatCue.BossRuneDodgeResult : CombatCue.BossRuneInterceptResult);
+                ? CombatCue.BossRuneLocalHit
+                : (activeDashSmoke ? CombatCue.BossRuneLocalDodge : CombatCue.BossRuneLocalIntercept);
             bool resultAudioSynchronizedOnce = CombatFeedback.LocalBossRuneResultAudioSignalsPlayed == 1
                 && CombatFeedback.LastLocalBossRuneResultAudioCue == expectedResultAudioCue
                 && Mathf.Abs(CombatFeedback.LastLocalBossRuneResultAudioPlaybackOffset -
@@ -534,7 +534,7 @@ namespace Bririno.Ascent {
             // user is leaving or recovery is suppressed.
             if (!UsesPrivateRelay || userLeaving || suppressDisconnectRecovery) return;
             sessionNotice = "INTERNET CONNECTION FAILED · CREATE OR JOIN A NEW ROOM";
-            StartCoroutine(ReturnRejectedClientToLobby());
+            StartCoroutine(ReturnToLocalLobbyNextFrame());
         }
 
         public void SetClientAddress(string address) {

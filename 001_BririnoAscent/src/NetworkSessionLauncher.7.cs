@@ -98,7 +98,7 @@ namespace Bririno.Ascent
             expeditionState.ConfigureAndSpawn(FindFirstObjectByType<AscentGame>(), migrationLobbyClaimed ? cachedMigrationSnapshot.SpecialistPartyBoonCode : 0u);
             if (migrationLobbyClaimed && cachedMigrationSnapshot.RematchConfigRevision > 0) expeditionState.RestoreRematchConfiguration(cachedMigrationSnapshot);
             FindFirstObjectByType<AscentGame>()?.EnterNetworkCombatAsHost(this);
-            if (restoreMigratedBossRunes) StartCoroutine(RestoreMigratedBossRunes(migratedBossRunes, migratedBossRunesCapturedAt, expectedMigrationRoster));
+            if (restoreMigratedBossRunes) StartCoroutine(RestoreBossRuneMigration(migratedBossRunes, migratedBossRunesCapturedAt, expectedMigrationRoster));
             // A private relay session is advertised by its code, so no platform lobby is created
             // or updated.
             if (UsesPrivateRelay) return;
@@ -162,7 +162,7 @@ namespace Bririno.Ascent
             // This waits one frame so spawned players exist before their targets are checked.
             yield return null;
             if (IsHost && ascentGame != null && migration.Valid && MigratedFissureTargetsAvailable(migration, expectedRoster))
-                ascentGame.RestoreBossRuneMigration(migration, capturedAt);
+                yield return RestoreBossRuneMigration(migration, capturedAt, expectedRoster);
         }
 
         public void StartClient()
@@ -350,14 +350,14 @@ namespace Bririno.Ascent
             hostedSession = false;
             // The single-player return is deferred by a frame so the shutdown can settle first.
             // userLeaving stays set until then.
-            StartCoroutine(ReturnAfterIntentionalLeave());
+            StartCoroutine(ReturnToLocalLobbyAfterLeave());
             return true;
         }
 
         private IEnumerator ReturnAfterIntentionalLeave()
         {
             yield return null;
-            StartSingleplayerCampaignIfAvailable();
+            (ascentGame ??= FindFirstObjectByType<AscentGame>())?.ReturnToLocalLobby(sessionNotice);
             userLeaving = false;
         }
 
@@ -660,73 +660,7 @@ namespace Bririno.Ascent
             return true;
         }
 
-        private IEnumerator PrepareGracefulHostTransfer(CoopNetworkPlayer successor, IAsyncPlatformHostMigrationService migrationService)
-        {
-            NetworkExpeditionState expedition = NetworkExpeditionState.Active;
-            AscentGame game = ascentGame ?? (ascentGame = FindFirstObjectByType<AscentGame>());
-            if (expedition == null || game == null || successor == null || !expedition.BeginCoordinatedHostMigration(out PendingClaimBundle[] bundles))
-            {
-                sessionNotice = "HOST TRANSFER FAILED · PARTY REMAINS CONNECTED";
-                hostTransferRoutine = null;
-                yield break;
-            }
-
-            // The barrier is raised before the snapshot, so state cannot change while it is
-            // captured and committed.
-            expedition.SetHostTransferBarrier(true);
-            cachedMigrationSnapshot = NetworkExpeditionState.CaptureHostMigrationSnapshot(game, bundles);
-            migrationSnapshotCapturedAt = Time.unscaledTime;
-            cachedMigrationPlan = CreateHostMigrationPlan(cachedMigrationSnapshot);
-            // Boss rune state is captured from the successor's point of view, matching their
-            // player slot.
-            cachedBossRuneMigrationState = game.CaptureBossRuneMigration(player => player.PlayerSlot == successor.PlayerSlot);
-            cachedBossRuneMigrationCapturedAt = Time.unscaledTime;
-            string lobbyId = PlatformServices.Current.CurrentLobby.Id;
-
-            // This waits one frame, then checks that the transfer was not cancelled and the lobby
-            // did not change.
-            yield return null;
-
-            // On cancel or lobby change the barrier is lowered and the snapshot dropped. A retry
-            // is offered only while this machine is still host.
-            if (hostTransferRoutine == null || !IsHost || lobbyId != PlatformServices.Current.CurrentLobby.Id)
-            {
-                expedition.SetHostTransferBarrier(false);
-                hostTransferRetryAvailable = IsHost;
-                ClearRetainedHostMigrationSnapshot();
-                sessionNotice = BuildMigrationStatus();
-                hostTransferRoutine = null;
-                yield break;
-            }
-
-            NetworkHostMigrationSnapshot snapshot = cachedMigrationSnapshot;
-            // The snapshot goes into the lobby metadata for the successor. The promotion window
-            // opens through the commit callback.
-            bool committed = migrationService.TryCommitHostMigration(lobbyId, successor.StableUserId.ToString(), snapshot.ToMetadataValue(), out string error,
-                () => expedition.BeginPromotionWindow());
-
-            // Checked again because the commit may complete after the session has moved on.
-            if (hostTransferRoutine == null || !IsHost || lobbyId != PlatformServices.Current.CurrentLobby.Id)
-            {
-                Debug.LogWarning($"Host migration commit returned after the live session changed: {error}");
-                expedition.SetHostTransferBarrier(false);
-                hostTransferRetryAvailable = IsHost;
-                ClearRetainedHostMigrationSnapshot();
-                sessionNotice = BuildMigrationStatus();
-                hostTransferRoutine = null;
-                yield break;
-            }
-
-            // Pending claim bundles are released whether or not the commit succeeded.
-            foreach (PendingClaimBundle bundle in bundles) expedition.ReleasePendingClaimBundle(bundle);
-            sessionNotice = committed ? $"HOST SUCCESSOR: {MigrationSuccessorName.ToUpperInvariant()}" : FormatPlatformError(error);
-            if (!committed)
-            {
-                expedition.SetHostTransferBarrier(false);
-                hostTransferRetryAvailable = IsHost;
-                ClearRetainedHostMigrationSnapshot();
-            }
-            hostTransferRoutine = null;
-        }
+        private IEnumerator PrepareGracefulHostTransfer(CoopNetworkPlayer successor, IAsyncPlatformHostMigrationService migrationService) =>
+            new HostTransferPreparationSequence(0) { successor = successor, migrationService = migrationService, launcher = this };
     }
 }

@@ -474,7 +474,7 @@ namespace Bririno.Ascent
                 // A closed internet relay room is never reconnected; the
                 // client always returns to the lobby with the outcome shown.
                 sessionNotice = "INTERNET ROOM CLOSED / CONNECTION LOST";
-                StartCoroutine(ReturnRejectedClientToLobby());
+                StartCoroutine(ReturnToLocalLobbyNextFrame());
                 return;
             }
             sessionNotice = FormatDisconnectReason(manager.DisconnectReason);
@@ -486,11 +486,11 @@ namespace Bririno.Ascent
                 SetRecoveryTransitionStage(HostRecoveryTransitionStage.Synchronizing);
                 migrationRecoveryRoutine = StartCoroutine(
                     localMigrationUserId == cachedMigrationPlan.SuccessorUserId.ToString()
-                        ? PromoteMigrationSuccessor() : FollowMigrationSuccessor());
+                        ? RecoverAsMigratedHost() : FollowMigrationSuccessor());
             }
             else if (!IsRetryableDisconnect(manager.DisconnectReason))
             {
-                StartCoroutine(ReturnRejectedClientToLobby());
+                StartCoroutine(ReturnToLocalLobbyNextFrame());
             }
             else if (reconnectRoutine == null)
             {

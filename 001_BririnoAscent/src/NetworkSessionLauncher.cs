@@ -196,7 +196,7 @@ namespace Bririno.Ascent
         public LobbyBrowserFilterMode LobbySearchFilter =>
             lobbyBrowserFilter;
         public string LobbySearchFilterLabel =>
-            lobbyBrowserFilter == LobbyBrowserFilterMode.Nearby
+            lobbyBrowserFilter == LobbyBrowserFilterMode.CompatibleOpen
                 ? "참가 가능"
                 : lobbyBrowserFilter ==
                     LobbyBrowserFilterMode.Friends
@@ -850,7 +850,7 @@ namespace Bririno.Ascent
                     // Clients get the deadline in network server time, not local unscaled time, so
                     // every machine can count down the same moment.
                     NetworkExpeditionState.Active?.PublishPartyDefeatState(
-                        NetworkPartyDefeatPhase.ReconnectWaiting,
+                        NetworkPartyDefeatPhase.Waiting,
                         manager.ServerTime.Time
                             + PartyDefeatReconnectGraceSeconds,
                         partyDefeatRescuerName);

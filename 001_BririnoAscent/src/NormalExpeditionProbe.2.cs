@@ -520,7 +520,7 @@ namespace Bririno.Ascent {
         static bool CompanionLeaderContextValid(
                 AscentWorldUi.DevelopmentCompanionPlacement sample) {
             if (!sample.LeaderFresh || !sample.LeaderClassifierMatched ||
-                    sample.LeaderState == AscentWorldUi.CompanionLeaderState.NotApplicable ||
+                    sample.LeaderState == AscentWorldUi.CompanionLeaderState.Unavailable ||
                     (sample.LeaderVisible &&
                         sample.LeaderState != AscentWorldUi.CompanionLeaderState.Visible) ||
                     (sample.LeaderState == AscentWorldUi.CompanionLeaderState.Visible &&
@@ -639,7 +639,7 @@ namespace Bririno.Ascent {
             // Frame 11 follows frame 10. Skipping to 12 breaks continuity.
             var after = before; after.Frame++;
             void Require(CompanionPlacementFrame candidate, bool expected) {
-                bool actual = CompanionPlacementContinuous(before, candidate);
+                bool actual = ComparableCompanionPlacements(before, candidate);
                 if (actual != expected) throw new InvalidOperationException(
                     "Companion placement continuity proof is no longer sufficient");
                 checks++;

@@ -480,7 +480,7 @@ public sealed partial class NormalExpeditionProbe : MonoBehaviour
                         if (sample.NearestDistance >
                             sample.LegacyDistance + 0.001f ||
                             sample.HistoryBreak != AscentWorldUi.
-                                CompanionHistoryBreak.None ||
+                                CompanionHistoryBreak.Matched ||
                             sample.DecisionRetained ||
                             sample.DecisionColumn != 0 ||
                             !sample.PreferredChecked ||
@@ -839,10 +839,10 @@ public sealed partial class NormalExpeditionProbe : MonoBehaviour
                 witness.Badge + " label=" + witness.Label + " locatorVisible=" +
                 witness.Visible + " meshFrame=" + witness.MeshFrame +
                 " meshMatches=" + witness.MeshMatches + " mergeVerified=" +
-                verified + " sourceCopy64=" + raj(sample.Copy) +
-                " status64=" + raj(witness.Status) + " locatorCopy64=" +
-                raj(witness.Copy) + " renderedCopy64=" +
-                raj(witness.RenderedCopy) +
+                verified + " sourceCopy64=" + EncodeFingerprint(sample.Copy) +
+                " status64=" + EncodeFingerprint(witness.Status) + " locatorCopy64=" +
+                EncodeFingerprint(witness.Copy) + " renderedCopy64=" +
+                EncodeFingerprint(witness.RenderedCopy) +
                 " endOfFrame=True readOnly=True pixelsCertified=False " +
                 "performanceBenchmark=False");
             // Each hidden kind is captured once per run, the first time it appears.

@@ -344,10 +344,10 @@ namespace Bririno.Ascent
         {
             if (phase == "route")
             {
-                // The fixed route plan is Battle on wave one, Reward on wave two, Shop on wave
+                // The fixed route plan is Combat on wave one, Recovery on wave two, Elite on wave
                 // three and Treasure after that. Without a matching offer the replay fails,
                 // because it never falls back to another room.
-                ExpeditionRoomType wanted = game.Wave == 1 ? ExpeditionRoomType.Battle : game.Wave == 2 ? ExpeditionRoomType.Reward : game.Wave == 3 ? ExpeditionRoomType.Shop : ExpeditionRoomType.Treasure;
+                ExpeditionRoomType wanted = game.Wave == 1 ? ExpeditionRoomType.Combat : game.Wave == 2 ? ExpeditionRoomType.Recovery : game.Wave == 3 ? ExpeditionRoomType.Elite : ExpeditionRoomType.Treasure;
                 int index = Array.FindIndex(game.RouteOptions, candidate => candidate.Type == wanted);
                 if (index < 0) return false;
                 Debug.Log($"[PacingReplay] route={wanted} syntheticMenu=True");
@@ -355,9 +355,9 @@ namespace Bririno.Ascent
             }
             else
             {
-                // The legacy policy takes Atk up to wave three, Rng on wave four and Hp after
+                // The legacy policy takes RiftEdge up to wave three, ManaVeil on wave four and VitalWeave after
                 // that. The other policies choose by priority list.
-                BlessingId wanted = game.Wave <= 3 ? BlessingId.Atk : game.Wave == 4 ? BlessingId.Rng : BlessingId.Hp;
+                BlessingId wanted = game.Wave <= 3 ? BlessingId.RiftEdge : game.Wave == 4 ? BlessingId.ManaVeil : BlessingId.VitalWeave;
                 int index = buildPolicy == BuildPolicy.Legacy ? Array.FindIndex(game.BlessingOffers, candidate => candidate.Id == wanted) : SelectOffer(game.BlessingOffers, buildPolicy);
                 if (index < 0) return false;
                 Debug.Log($"[PacingReplay] policy={buildPolicy} offers={string.Join(",", Array.ConvertAll(game.BlessingOffers, candidate => candidate.Id.ToString()))} blessing={game.BlessingOffers[index].Id} syntheticMenu=True");

@@ -1412,7 +1412,7 @@ namespace Bririno.Ascent
 
         void ResolveBasicAttack()
         {
-            using var metric = new NormalExpeditionMetrics.Scope(NormalExpeditionMetrics.Category.BasicAttack);
+            using var metric = new NormalExpeditionMetrics.Scope(1);
             EnemyAgent target = pendingAttackTarget;
             pendingAttackTarget = null;
             attackRecoveryRemaining = RoleAttackTiming.Recovery(Role.Id);
@@ -1468,7 +1468,7 @@ namespace Bririno.Ascent
             target.ConsumeRiftMark(Damage * 0.72f, NetworkDamageKind.Basic);
             Vector3 hitPosition = target.GetHitVfxPosition(transform.position);
             visual?.SetAttackContactTarget(hitPosition);
-            target.TakeDamage(Damage * multiplier, NetworkDamageKind.Basic, sourcePosition: transform.position);
+            target.TakeDamage(Damage * multiplier, NetworkDamageKind.Basic, hitOrigin: transform.position);
             CombatVfx.RoleImpact(Role.Id, hitPosition, target.transform.position,
                     target.transform.position - transform.position, Role.AccentColor, 0.82f + lumiComboStacks * 0.08f,
                     true);
@@ -1477,7 +1477,7 @@ namespace Bririno.Ascent
             float trailDuration = 0.1f + lumiComboStacks * 0.018f;
             CombatVfx.WeaponTrail(hand, hitPosition, Role.AccentColor, trailDuration, 0.14f);
             if (lumiComboStacks == 3 && visual != null)
-                CombatVfx.WeaponTrail(visual.GetWeaponVfxPosition(), hitPosition, Role.AccentColor, 0.11f, 0.16f);
+                CombatVfx.WeaponTrail(visual.GetWeaponVfxPosition(Role.Id == HeroRoleId.Lumi), hitPosition, Role.AccentColor, 0.11f, 0.16f);
             CombatVfx.Slash(hitPosition, Role.AccentColor, lumiComboStacks,
                     1.2f + lumiComboStacks * 0.16f, 0.13f);
             if (lumiComboStacks == 3)
@@ -1490,7 +1490,7 @@ namespace Bririno.Ascent
             Vector3 impactPosition = target.transform.position;
             Vector3 hitPosition = target.GetHitVfxPosition(transform.position);
             visual?.SetAttackContactTarget(hitPosition);
-            target.TakeDamage(Damage * 1.18f, NetworkDamageKind.Basic, sourcePosition: transform.position);
+            target.TakeDamage(Damage * 1.18f, NetworkDamageKind.Basic, hitOrigin: transform.position);
             CombatFeedback.PlayRoleAttackLayer(Role.Id, hitPosition);
             // This iterates a copy, so changes to Game.Enemies during damage cannot disturb the
             // loop.
@@ -1499,9 +1499,9 @@ namespace Bririno.Ascent
                 // The splash hits every other enemy within 1.75 m of the target's position for 55%
                 // of Damage.
                 if (enemy != null && enemy != target && Vector3.Distance(impactPosition, enemy.transform.position) <= 1.75f)
-                    enemy.TakeDamage(Damage * 0.55f, NetworkDamageKind.Secondary, sourcePosition: impactPosition);
+                    enemy.TakeDamage(Damage * 0.55f, NetworkDamageKind.Secondary, hitOrigin: impactPosition);
             }
-            CombatVfx.WeaponTrail(visual != null ? visual.GetWeaponVfxPosition() : transform.position + Vector3.up,
+            CombatVfx.WeaponTrail(visual != null ? visual.GetWeaponVfxPosition(Role.Id == HeroRoleId.Lumi) : transform.position + Vector3.up,
                     hitPosition, Role.AccentColor, 0.2f, 0.18f);
             CombatVfx.RoleImpact(Role.Id, hitPosition, impactPosition, impactPosition - transform.position,
                     Role.AccentColor, 1.08f, true);
@@ -1707,7 +1707,7 @@ namespace Bririno.Ascent
 
         void ResolveSkill()
         {
-            using var metric = new NormalExpeditionMetrics.Scope(NormalExpeditionMetrics.Category.BasicAttack);
+            using var metric = new NormalExpeditionMetrics.Scope(1);
             skillRecoveryRemaining = RoleSkillTiming.Recovery(Role.Id);
             CombatFeedback.Play(Role.Id == HeroRoleId.Lumi ? CombatCue.LumiSkill :
                     Role.Id == HeroRoleId.Bram ? CombatCue.BramSkill : CombatCue.NoxSkill);
@@ -1738,7 +1738,7 @@ namespace Bririno.Ascent
             {
                 if (enemy == null || Vector3.Distance(transform.position, enemy.transform.position) > range) continue;
                 if (consumeMarks) enemy.ConsumeRiftMark(Damage * 0.72f, NetworkDamageKind.Skill);
-                enemy.TakeDamage(damage, NetworkDamageKind.Skill, sourcePosition: transform.position);
+                enemy.TakeDamage(damage, NetworkDamageKind.Skill, hitOrigin: transform.position);
             }
         }
 
@@ -1885,7 +1885,7 @@ namespace Bririno.Ascent
 
         public void DevelopmentInterruptAnimationWithHit()
         {
-            visual?.PlayHitReaction(transform.position + transform.forward * 2f);
+            visual?.PlayHitReaction(transform.position + transform.forward * 2f, 1f, false);
         }
 
         public void DevelopmentPlayDirectionalHit(Vector2 localSourceDirection, float strength = 1f,

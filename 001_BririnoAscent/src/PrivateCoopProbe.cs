@@ -47,7 +47,7 @@ namespace Bririno.Ascent
                 Fail("setup");
                 yield break;
             }
-            game.SelectHero(hosting ? HeroRoleId.Tank : HeroRoleId.Racer, 0, .5f);
+            game.SelectHero(hosting ? HeroRoleId.Bram : HeroRoleId.Lumi, 0, .5f);
             // Large spawn protection keeps both players alive while the probe runs.
             game.DevelopmentSetSpawnProtection(999);
             if (hosting) session.StartHost(); else

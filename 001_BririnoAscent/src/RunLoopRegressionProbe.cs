@@ -503,7 +503,7 @@ namespace Bririno.Ascent
                     }
 
                     ExpeditionCheckpointStage stage = role == HeroRoleId.Lumi
-                        ? ExpeditionCheckpointStage.Combat
+                        ? ExpeditionCheckpointStage.RoomStart
                         : role == HeroRoleId.Bram
                             ? ExpeditionCheckpointStage.RouteSelection
                             : ExpeditionCheckpointStage.BlessingSelection;
@@ -554,7 +554,7 @@ namespace Bririno.Ascent
                             game.Player.BlessingStacks.Count == snapshot.blessings.Length &&
                             game.Companions.Count == 2 && !game.ChoosingHero &&
                             !game.IsRunOver && !game.IsRunComplete;
-                        bool selectionRestored = stage == ExpeditionCheckpointStage.Combat
+                        bool selectionRestored = stage == ExpeditionCheckpointStage.RoomStart
                             ? game.Enemies.Count > 0 && !game.ChoosingRoute && !game.Player.ShowUpgradeChoices
                             : stage == ExpeditionCheckpointStage.RouteSelection
                                 ? game.Enemies.Count == 0 && game.ChoosingRoute &&
@@ -807,7 +807,7 @@ namespace Bririno.Ascent
                     objective.DevelopmentCombatReinforcementStage == 2 &&
                     game.Shards == shardsAfterInitial + initialShardReward &&
                     ExpeditionCheckpoint.TryLoad(out ExpeditionCheckpointData rewardSnapshot) &&
-                    rewardSnapshot.stage == (int)ExpeditionCheckpointStage.Combat);
+                    rewardSnapshot.stage == (int)ExpeditionCheckpointStage.RoomStart);
 
                 yield return new WaitForEndOfFrame();
                 AscentWorldUi world = FindFirstObjectByType<AscentWorldUi>();
@@ -887,7 +887,7 @@ namespace Bririno.Ascent
                 // As a network replica, asking for reinforcements must spawn nothing and the stage
                 // must stay at 1.
                 game.EnterNetworkExpeditionReplica();
-                objective.BeginRoom(ExpeditionRoomType.Combat, 2);
+                objective.BeginRoom(ExpeditionRoomType.Combat, 2, 0);
                 game.SpawnCombatReinforcements();
                 yield return new WaitForSecondsRealtime(2.2f);
                 Check("replica-cannot-spawn", game.Enemies.Count == 0 &&
@@ -972,7 +972,7 @@ namespace Bririno.Ascent
                     foreach (CoopCompanion companion in game.Companions)
                         if (companion != null)
                             companion.transform.position = Vector3.up;
-                    objective.BeginRoom(ExpeditionRoomType.Treasure, 2);
+                    objective.BeginRoom(ExpeditionRoomType.Treasure, 2, 0);
                     yield return null;
 
                     string pausedStatus = objective.Status;
@@ -1699,7 +1699,7 @@ namespace Bririno.Ascent
                 foreach (CoopCompanion companion in game.Companions)
                     if (companion != null)
                         companion.transform.position = Vector3.up;
-                objective.BeginRoom(ExpeditionRoomType.Combat, 1);
+                objective.BeginRoom(ExpeditionRoomType.Combat, 1, 0);
                 yield return null;
                 yield return Expect("idle", () => objective.DevelopmentSealCount == 3 &&
                     objective.Progress == 0f &&
@@ -1747,7 +1747,7 @@ namespace Bririno.Ascent
                     objective.Status == "ALL RIFTS SEALED // CLEAR REMAINING HOSTILES" &&
                     game.Enemies.Count > 0 && !game.ChoosingRoute);
                 game.Player.transform.position = Vector3.up;
-                objective.BeginRoom(ExpeditionRoomType.Treasure, 1);
+                objective.BeginRoom(ExpeditionRoomType.Treasure, 1, 0);
                 yield return Expect("vault-reset", () => objective.Progress == 0f &&
                     objective.Status.StartsWith("SEAL 3 LOCKS"));
                 game.Player.transform.position = objective.DevelopmentSealPosition(0) +
@@ -1758,7 +1758,7 @@ namespace Bririno.Ascent
                     objective.Status.Contains("BONUS"));
                 yield return CheckPresentationTiming();
                 game.Player.transform.position = Vector3.up;
-                objective.BeginRoom(ExpeditionRoomType.Combat, 1);
+                objective.BeginRoom(ExpeditionRoomType.Combat, 1, 0);
                 yield return Expect("combat-reset", () => objective.Progress == 0f &&
                     !objective.DevelopmentSealComplete(0));
             }

@@ -38,10 +38,10 @@ namespace Bririno.Ascent
         /// </summary>
         private static int CaseCount { get { return OutcomesEnabled ? 6 : 3; } }
         /// <summary>
-        /// Ordinals 1-2 map to Skirmisher, 3-4 to Ironbound and 5 onward to Renewer. Together with
+        /// Ordinals 1-2 map to Lumi, 3-4 to Bram and 5 onward to Nox. Together with
         /// odd ordinals being hits, this gives each role one hit and then one dodge.
         /// </summary>
-        private static HeroRoleId CaseRole(int sequence) { return sequence <= 2 ? HeroRoleId.Skirmisher : sequence <= 4 ? HeroRoleId.Ironbound : HeroRoleId.Renewer; }
+        private static HeroRoleId CaseRole(int sequence) { return sequence <= 2 ? HeroRoleId.Lumi : sequence <= 4 ? HeroRoleId.Bram : HeroRoleId.Nox; }
 
         internal static bool Enabled
         {

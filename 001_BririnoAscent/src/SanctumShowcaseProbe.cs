@@ -15,7 +15,7 @@ public sealed class SanctumShowcaseProbe : MonoBehaviour
     private IEnumerator Run(AscentGame game)
     {
         bool passed = true;
-        var architecture = AscentGameFrame.Current?.Content.PrismSanctum;
+        var architecture = UnityEngine.Object.FindFirstObjectByType<PrismSanctumArchitecture>();
         Camera camera = Camera.main;
         var surfaces = new System.Collections.Generic.Dictionary<Material, float>();
         if (architecture == null || camera == null)
@@ -26,7 +26,8 @@ public sealed class SanctumShowcaseProbe : MonoBehaviour
         {
             // Records each material's starting relief before anything changes it. The dictionary
             // key merges materials shared by several objects, so each one is restored only once.
-            foreach (Material m in architecture.Surfaces)
+            foreach (Renderer part in architecture.GetComponentsInChildren<Renderer>(true))
+            foreach (Material m in part.sharedMaterials)
                 if (m != null && m.HasProperty("_SurfaceRelief"))
                     surfaces[m] = m.GetFloat("_SurfaceRelief");
             foreach (EnemyAgent e in game.Enemies)
@@ -36,9 +37,9 @@ public sealed class SanctumShowcaseProbe : MonoBehaviour
                 for (int i = 0; i < renderers.Length; i++)
                 {
                     Renderer renderer = renderers[i];
-                    // Renderers under a HUDController are skipped, so HUD materials are never
+                    // Renderers under an AscentWorldUi are skipped, so HUD materials are never
                     // toggled.
-                    if (renderer == null || renderer.GetComponentInParent<HUDController>(true) != null) continue;
+                    if (renderer == null || renderer.GetComponentInParent<AscentWorldUi>(true) != null) continue;
                     foreach (Material m in renderer.materials)
                         if (m != null && m.HasProperty("_SurfaceRelief"))
                             surfaces[m] = m.GetFloat("_SurfaceRelief");

@@ -144,7 +144,7 @@ namespace Bririno.Ascent {
                 line = null;
                 line = EnemyAttackTelegraph.ShowLine(center, direction, 2f, .6f, Color.yellow, "[LINE >>>]", 2);
                 line.GetComponent<Renderer>().GetPropertyBlock(properties);
-                check(line == reused && line.BossPattern == BossTelegraphPattern.Line &&
+                check(line == reused && line.BossPattern == BossTelegraphPattern.Default &&
                     properties.GetFloat("_Progress")==0f && properties.GetFloat("_HazardPattern")==0f &&
                     properties.GetFloat("_BoundaryContrast")==1f &&
                     line.transform.localScale == new Vector3(.6f,1f,2f),

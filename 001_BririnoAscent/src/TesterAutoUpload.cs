@@ -542,6 +542,8 @@ namespace Bririno.Ascent
             private float nextPublish;
             private AscentGame game;
 
+            private void Awake() { nextPublish = Time.realtimeSinceStartup + 30f; }
+
             private void Update()
             {
                 if (game == null) game = FindFirstObjectByType<AscentGame>();

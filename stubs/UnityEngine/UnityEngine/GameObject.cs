@@ -570,7 +570,7 @@ namespace UnityEngine
                 primitiveMeshes[type] = mesh;
             }
             go.AddComponent<MeshFilter>().sharedMesh = mesh;
-            go.AddComponent<MeshRenderer>();
+            go.AddComponent<MeshRenderer>().sharedMaterial = Material.DefaultMaterial;
             switch (type)
             {
                 case PrimitiveType.Sphere:

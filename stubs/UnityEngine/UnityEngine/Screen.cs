@@ -86,6 +86,11 @@ namespace UnityEngine
             fullScreenMode = fullscreenMode;
         }
 
+        public static void SetResolution(int width, int height, bool fullscreen)
+        {
+            SetResolution(width, height, fullscreen ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed);
+        }
+
         internal static void ResetDisplay()
         {
             widthValue = DisplayWidth;
