@@ -273,6 +273,20 @@ namespace Bririno.Ascent
             NetworkReplicaActive=false;HostChoosingBlessing=false;RestartRun();LastRoomEffect=string.IsNullOrWhiteSpace(reason)?"NETWORK SESSION ENDED":reason;
         }
 
+        /// <summary>
+        /// Stops the running game before a development probe quits: the game and every actor stop
+        /// updating. Only the components are disabled, so a probe on the game's object keeps its
+        /// coroutine until it quits.
+        /// </summary>
+        public static void Stop(string reason)
+        {
+            var game=FindFirstObjectByType<AscentGame>();if(game==null)return;
+            game.enabled=false;if(game.Player!=null)game.Player.enabled=false;
+            foreach(var companion in game.Companions)if(companion!=null)companion.enabled=false;
+            foreach(var enemy in game.Enemies)if(enemy!=null)enemy.enabled=false;
+            Debug.Log("[AscentGame] stopped by "+reason);
+        }
+
         string replicatedObjectiveStatus=string.Empty; string replicatedRouteHistorySummary=string.Empty;int replicaObjectiveWave=-1;
 
         sealed class DevelopmentContactFrameBuffers:IDisposable

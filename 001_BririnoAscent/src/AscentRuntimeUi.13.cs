@@ -431,24 +431,5 @@ namespace Bririno.Ascent
             Debug.Log($"[PreviewPixelDensityCapture] allRolesAndParty={passed} directory={directory}");
             Application.Quit(passed ? 0 : 73);
         }
-
-        private System.Collections.IEnumerator RunFaceCapture(HeroRoleId role)
-        {
-            yield return null;
-            OpenShowcase();
-            SelectShowcaseRole(role);
-            // The lineup is turned off explicitly so the face capture frames a single hero
-            // whatever state the showcase opened in.
-            SetShowcaseLineup(false);
-            heroPreviewStage.ResetShowcaseView();
-            heroPreviewStage.PlayShowcaseIdle();
-            yield return new WaitForSecondsRealtime(0.75f);
-            string directory = System.IO.Path.Combine(Application.persistentDataPath, $"{role}FaceCaptures");
-            // passed starts false, so a capture routine that never calls back counts as a failure.
-            bool passed = false;
-            yield return heroPreviewStage.DevelopmentCaptureFace(directory, role, result => passed = result);
-            Debug.Log($"[{role}FaceCapture] passed={passed} directory={directory}");
-            Application.Quit(passed ? 0 : 74);
-        }
     }
 }

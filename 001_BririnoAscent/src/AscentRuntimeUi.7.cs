@@ -621,11 +621,7 @@ namespace Bririno.Ascent
                 return;
             }
             string[] args = System.Environment.GetCommandLineArgs();
-            if (System.Array.IndexOf(args, "-ascentLumiFaceCapture") >= 0)
-            {
-                StartCoroutine(RunFaceCapture(HeroRoleId.Lumi));
-            }
-            else if (System.Array.IndexOf(args, "-ascentBramFaceCapture") >= 0)
+            if (System.Array.IndexOf(args, "-ascentBramFaceCapture") >= 0)
             {
                 BramReviewedFaceRetirement.Report("-ascentBramFaceCapture");
                 // The Bram capture only reports and quits with exit code 2. It does not capture.

@@ -263,5 +263,99 @@ public sealed partial class BossOcclusionVisualProbe : MonoBehaviour
         Application.Quit(closure.passed && closure.cases == expected && errors == 0 ? 0 : 71);
         yield break;
     }
+
+    /// <summary>
+    /// Lays the combat status out around a perfect-dodge bonus at two sizes and every role: once
+    /// while the bonus is up and once after it expires (or, for Nox, while it waits for the next
+    /// rune). Each stage must fit, stay clear of the encounter HUD and keep the dash readout.
+    /// </summary>
+    private IEnumerator RunDodgeBonusLayout(AscentGame game)
+    {
+        PlayerHero player = game.Player;
+        AscentRuntimeUi ui = UnityEngine.Object.FindFirstObjectByType<AscentRuntimeUi>();
+        AscentWorldUi world = UnityEngine.Object.FindFirstObjectByType<AscentWorldUi>();
+        EncounterObjectiveController objective = UnityEngine.Object.FindFirstObjectByType<EncounterObjectiveController>();
+        if (objective != null) objective.enabled = false;
+        if (ui == null || world == null || game.TryGetBossFloorHazard(out _, out _, out _))
+        {
+            UnityEngine.Debug.LogError("[DodgeBonusLayoutSmoke] missing UI or active floor passed=False");
+            Application.Quit(71);
+            yield break;
+        }
+
+        float fixedDelta = UnityEngine.Time.captureDeltaTime;
+        bool passed = true;
+        int cases = 0;
+        errors = 0;
+        Application.logMessageReceived += Recorder;
+        try
+        {
+            UnityEngine.Time.captureDeltaTime = 1f / 60f;
+            game.DevelopmentEndSpawnProtection();
+            Vector2Int[] resolutions =
+            {
+                new Vector2Int(960, 540),
+                new Vector2Int(1920, 1080)
+            };
+            foreach (Vector2Int resolution in resolutions)
+            {
+                Screen.SetResolution(resolution.x, resolution.y, FullScreenMode.Windowed);
+                yield return new WaitForSecondsRealtime(0.7f);
+                passed &= Screen.width == resolution.x && Screen.height == resolution.y;
+                foreach (HeroRoleId roleId in new[] { HeroRoleId.Lumi, HeroRoleId.Bram, HeroRoleId.Nox })
+                {
+                    player.ResetRun(HeroRoleCatalog.Get(roleId));
+                    player.enabled = true;
+                    player.transform.position = new Vector3(0f, 0f, -6f);
+                    player.transform.forward = Vector3.forward;
+                    player.SetVirtualMove(Vector2.zero);
+                    yield return null;
+                    player.DevelopmentBeginCombatDash();
+                    EnemyProjectile.SpawnTuned(game,
+                        player.transform.position + Vector3.up * 0.45f,
+                        Vector3.forward, 12f, 120f, 0.5f);
+                    yield return null;
+                    yield return null;
+                    yield return new WaitForEndOfFrame();
+                    for (int stage = 0; stage < 2; stage++)
+                    {
+                        if (stage == 1)
+                        {
+                            // About 1.67 s at the fixed step: Lumi and Bram lose the bonus, Nox
+                            // keeps it for the next rune.
+                            for (int frame = 0; frame < 100; frame++)
+                                yield return null;
+                            yield return new WaitForEndOfFrame();
+                        }
+                        bool expectedBonus = stage == 0 || roleId == HeroRoleId.Nox;
+                        bool state = player.IsPerfectDodgeBonusReady == expectedBonus;
+                        bool fits = ui.DevelopmentCombatStatusTextFits(out int clipped);
+                        bool separated = world.DevelopmentEncounterHudSeparated(out int overlaps);
+                        bool readout = ui.DevelopmentDashAbilityReadoutReady(out string readoutDetail);
+                        bool ready = state && fits && separated && readout;
+                        passed &= ready;
+                        cases++;
+                        string stageName = stage == 0 ? "Active" : roleId == HeroRoleId.Nox ? "PendingRune" : "Expired";
+                        string artifact = Capture($"DodgeBonusLayout-{Screen.width}x{Screen.height}-{roleId}-{stageName}.png");
+                        UnityEngine.Debug.Log(
+                            $"[DodgeBonusLayoutCase] stage={stageName} role={roleId} frame={Time.frameCount} " +
+                            $"size={Screen.width}x{Screen.height} bonus={player.IsPerfectDodgeBonusReady} state={state} " +
+                            $"clipped={clipped} overlaps={overlaps} readout={readout} {readoutDetail.Replace('\n', '|')} " +
+                            $"passed={ready} fixedDeltaFixture=True path={artifact}");
+                    }
+                }
+            }
+        }
+        finally
+        {
+            UnityEngine.Time.captureDeltaTime = fixedDelta;
+            player.SetVirtualMove(Vector2.zero);
+            Application.logMessageReceived -= Recorder;
+        }
+        // 2 sizes × 3 roles × 2 stages = 12 cases.
+        UnityEngine.Debug.Log(
+            $"[DodgeBonusLayoutSmoke] cases={cases}/12 errors={errors} passed={passed && cases == 12 && errors == 0} restoredDelta={UnityEngine.Time.captureDeltaTime == fixedDelta} fixedDeltaFixture=True network=False");
+        Application.Quit(passed && cases == 12 && errors == 0 ? 0 : 71);
+    }
 }
 }

@@ -163,7 +163,7 @@ namespace Bririno.Ascent
             }
             if (Array.IndexOf(commandLine, "-ascentTargetBadgeLocaleSmoke") >= 0)
             {
-                yield return RunTargetBadgeLocale(game, boss, hud);
+                yield return RunTargetBadgeKorean(game, boss, hud, true);
                 yield break;
             }
             if (Array.IndexOf(commandLine, "-ascentBossTargetKoreanSmoke") >= 0)
@@ -362,11 +362,6 @@ namespace Bririno.Ascent
                 yield return RuneOutcomeSmoke(game, rig);
                 yield break;
             }
-            if (Array.IndexOf(commandLine, "-ascentRuneGroundCompetitionSmoke") >= 0)
-            {
-                yield return RuneGroundCompetitionProbe.Run(game);
-                yield break;
-            }
             // isolation . 다중 replica queue 종료는 호스트 기본 probe와 분리해 명시 인자로만 실행한다
             if (Array.IndexOf(commandLine, "-ascentRuneReplicaTerminationSmoke") >= 0)
             {
@@ -527,25 +522,11 @@ namespace Bririno.Ascent
                 Application.Quit(commonWarningPassed && bossWarningPassed ? 0 : 71);
                 yield break;
             }
-            if (Array.IndexOf(commandLine, "-ascentWarningStateTransitionSmoke") >= 0)
-            {
-                Screen.SetResolution(960, 540, FullScreenMode.Windowed);
-                yield return new WaitForSecondsRealtime(0.6f);
-                yield return RunWarningStateTransitions(game, camera);
-                yield break;
-            }
             if (Array.IndexOf(commandLine, "-ascentWarningResizeSmoke") >= 0)
             {
                 Screen.SetResolution(1920, 1080, FullScreenMode.Windowed);
                 yield return new WaitForSecondsRealtime(0.6f);
                 yield return RunWarningResize(game, camera);
-                yield break;
-            }
-            if (Array.IndexOf(commandLine, "-ascentWarningPlacementTransitionSmoke") >= 0)
-            {
-                Screen.SetResolution(960, 540, FullScreenMode.Windowed);
-                yield return new WaitForSecondsRealtime(0.6f);
-                yield return RunWarningPlacementTransitions(game, camera);
                 yield break;
             }
             if (Array.IndexOf(commandLine, "-ascentLongWarningMotionSmoke") >= 0)

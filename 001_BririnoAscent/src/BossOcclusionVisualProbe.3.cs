@@ -418,5 +418,355 @@ namespace Bririno.Ascent
             Debug.Log($"[RuneLaneKoreanProbe] cases={cases}/{24 * languages.Length} passed={passed} locale={locale} injectedFourLaneFixture=True naturalCombat=False");
             Application.Quit(passed && cases == 24 * languages.Length ? 0 : 71);
         }
+
+        /// <summary>
+        /// The whole party stands behind the boss at once. The locator must show all three roles
+        /// with a valid layout, and clear once the boss steps aside and the hold has passed.
+        /// </summary>
+        private IEnumerator RunTrio(AscentGame game, Camera camera, EnemyAgent boss, ProtectedCharacterLocatorHud hud)
+        {
+            var first = game.Companions[0];
+            var second = game.Companions[1];
+            first.RestoreCheckpoint(1f, false);
+            second.RestoreCheckpoint(1f, false);
+            boss.transform.position = new Vector3(0f, 0f, -0.8f);
+            first.transform.position = new Vector3(-0.12f, 0f, 1.8f);
+            second.transform.position = new Vector3(0.12f, 0f, 1.8f);
+            yield return new WaitForSecondsRealtime(0.24f);
+            yield return null;
+            yield return new WaitForEndOfFrame();
+            bool occluded = true;
+            int partyMask = 0;
+            foreach (var visual in new[] { game.Player.GetComponent<CharacterVisual>(), first.GetComponent<CharacterVisual>(), second.GetComponent<CharacterVisual>() })
+            {
+                occluded &= EnemyVisual.ProtectedEnemyOccludes(camera.transform.position, visual.CenterVfxPosition);
+                partyMask |= 1 << (int)visual.RoleId;
+            }
+            bool shown = hud.VisibleCount == 3 && hud.VisibleRoleMask == partyMask && hud.LocalPlayerVisible;
+            bool layout = hud.DevelopmentValidateLayout(out float pin, out int overlaps, out int covered);
+            string hiddenPath = Capture("04-TrioHidden.png");
+            // The boss moves aside; after the clear-sight hold no locator may remain.
+            boss.transform.position = new Vector3(11f, 0f, -0.8f);
+            yield return new WaitForSecondsRealtime(0.22f);
+            yield return null;
+            yield return new WaitForEndOfFrame();
+            bool cleared = hud.VisibleCount == 0 && !hud.LocalPlayerVisible;
+            string clearPath = Capture("05-TrioClear.png");
+            boss.transform.position = new Vector3(0f, 0f, -0.8f);
+            first.transform.position = new Vector3(7f, 0f, 2f);
+            second.transform.position = new Vector3(7f, 0f, 2f);
+            yield return null;
+            trioPassed = occluded && shown && layout && cleared;
+            Debug.Log($"[TrioLocatorProbe] occluded={occluded} visible={hud.VisibleCount} roles=0x{partyMask:X} shown={shown} layout={layout} pin={pin:F3} overlaps={overlaps} covered={covered} cleared={cleared} size={Screen.width}x{Screen.height} paths={hiddenPath}|{clearPath} passed={trioPassed}");
+        }
+
+        /// <summary>
+        /// A boss target on a hidden hero, then on a hidden companion, must fold into that actor's
+        /// locator badge, and leave it again when the target is released.
+        /// </summary>
+        private IEnumerator RunTargetMerge(AscentGame game, Camera camera, EnemyAgent boss, ProtectedCharacterLocatorHud hud)
+        {
+            PlayerHero hero = game.Player;
+            var ally = game.Companions[0];
+            ally.RestoreCheckpoint(1f, false);
+            boss.transform.position = new Vector3(0f, 0f, -0.8f);
+            ally.transform.position = new Vector3(0.12f, 0f, 1.8f);
+            var marker = BossFissureTargetIndicator.Show(hero.transform.position, boss.BossPhase, hero.transform, hero.Role.Id, true);
+            yield return null;
+            yield return new WaitForEndOfFrame();
+            bool local = hud.LocalPlayerVisible && hud.MergedTargetCount == 1 && hud.DevelopmentLocalTargetReadable &&
+                hud.DevelopmentHasMergedStatus(hero.transform, "보스 표적");
+            bool localLayout = hud.DevelopmentValidateLayout(out float localPin, out int localOverlaps, out int localCovered);
+            string localPath = Capture("06-TargetMergeLocal.png");
+            marker.Release();
+            marker = BossFissureTargetIndicator.Show(ally.transform.position, boss.BossPhase, ally.transform, ally.Role.Id, false);
+            yield return null;
+            yield return new WaitForEndOfFrame();
+            bool companion = hud.MergedTargetCount == 1 && !hud.DevelopmentLocalTargetReadable &&
+                EnemyVisual.ProtectedEnemyOccludes(camera.transform.position, ally.GetComponent<CharacterVisual>().CenterVfxPosition) &&
+                hud.DevelopmentHasMergedStatus(ally.transform, "보스 표적");
+            bool companionLayout = hud.DevelopmentValidateLayout(out float allyPin, out int allyOverlaps, out int allyCovered);
+            string companionPath = Capture("07-TargetMergeCompanion.png");
+            marker.Release();
+            yield return null;
+            yield return new WaitForEndOfFrame();
+            bool released = hud.MergedTargetCount == 0 && !BossFissureTargetIndicator.IsTargeting(ally.transform) &&
+                !hud.DevelopmentHasMergedStatus(ally.transform, "보스 표적");
+            string releasedPath = Capture("08-TargetMergeReleased.png");
+            ally.transform.position = new Vector3(7f, 0f, 2f);
+            targetMergePassed = local && localLayout && companion && companionLayout && released;
+            Debug.Log($"[TargetMergeProbe] local={local} localLayout={localLayout}:{localPin:F3}/{localOverlaps}/{localCovered} companion={companion} companionLayout={companionLayout}:{allyPin:F3}/{allyOverlaps}/{allyCovered} released={released} size={Screen.width}x{Screen.height} paths={localPath}|{companionPath}|{releasedPath} passed={targetMergePassed}");
+        }
+
+        /// <summary>
+        /// Two companion statuses stand overhead while the companions are in sight, and fold into
+        /// their locator badges once the boss hides them. Overhead and merged statuses together
+        /// always count two.
+        /// </summary>
+        private IEnumerator RunStatusMerge(AscentGame game, EnemyAgent boss, ProtectedCharacterLocatorHud hud)
+        {
+            var ui = FindFirstObjectByType<AscentWorldUi>();
+            var first = game.Companions[0];
+            var second = game.Companions[1];
+            first.RestoreCheckpoint(0.55f, false);
+            second.RestoreCheckpoint(1f, false);
+            second.GrantPartyShield(4f);
+            first.transform.position = new Vector3(-0.12f, 0f, 1.8f);
+            second.transform.position = new Vector3(0.12f, 0f, 1.8f);
+            boss.transform.position = new Vector3(11f, 0f, -0.8f);
+            yield return new WaitForSecondsRealtime(0.24f);
+            yield return null;
+            yield return new WaitForEndOfFrame();
+            int overheadCount = ui.DevelopmentVisibleCompanionStatusCount;
+            bool overhead = hud.MergedStatusCount == 0 && overheadCount == 2 && ui.DevelopmentCompanionStatusContrastReady;
+            string overheadPath = Capture("09-StatusOverhead.png");
+            boss.transform.position = new Vector3(0f, 0f, -0.8f);
+            yield return null;
+            yield return new WaitForEndOfFrame();
+            int mergedCount = hud.MergedStatusCount;
+            bool layout = hud.DevelopmentValidateLayout(out float pin, out int overlaps, out int covered);
+            bool merged = mergedCount == 2 && ui.DevelopmentVisibleCompanionStatusCount + mergedCount == 2 &&
+                hud.DevelopmentMergedStatusReadable &&
+                hud.DevelopmentHasMergedStatus(first.transform, "체력 55%") &&
+                hud.DevelopmentHasMergedStatus(second.transform, "방어막") && layout;
+            string mergedPath = Capture("10-StatusMerged.png");
+            first.RestoreCheckpoint(1f, false);
+            second.RestoreCheckpoint(1f, false);
+            yield return null;
+            yield return new WaitForEndOfFrame();
+            bool cleared = hud.MergedStatusCount == 0 && ui.DevelopmentVisibleCompanionStatusCount == 0;
+            statusMergePassed = overhead && merged && cleared;
+            Debug.Log($"[StatusMergeProbe] overhead={overhead}:{overheadCount} merged={merged}:{mergedCount} layout={pin:F3}/{overlaps}/{covered} cleared={cleared} size={Screen.width}x{Screen.height} paths={overheadPath}|{mergedPath} passed={statusMergePassed}");
+        }
+
+        /// <summary>
+        /// A downed companion beside the hidden hero: its rescue panel must stay readable and clear
+        /// of the locator badges while waiting and while a revive is channelled.
+        /// </summary>
+        private IEnumerator RunRescueLayout(AscentGame game, EnemyAgent boss, ProtectedCharacterLocatorHud hud)
+        {
+            var ui = FindFirstObjectByType<AscentWorldUi>();
+            var downed = game.Companions[0];
+            var other = game.Companions[1];
+            downed.RestoreCheckpoint(0f, true);
+            other.RestoreCheckpoint(1f, false);
+            downed.transform.position = new Vector3(-0.12f, 0f, 1.8f);
+            other.transform.position = new Vector3(0.12f, 0f, 1.8f);
+            boss.transform.position = new Vector3(0f, 0f, -0.8f);
+            yield return new WaitForSecondsRealtime(0.24f);
+            yield return null;
+            yield return new WaitForEndOfFrame();
+            string role = CombatHudText.RoleName(downed.Role.Id);
+            bool waitLayout = hud.DevelopmentValidateLayout(out float waitPin, out int waitOverlaps, out int waitCovered);
+            bool waiting = ui.DevelopmentRescuePanelsReady(1) && ui.DevelopmentCompanionLabelContains("쓰러짐 · " + role) &&
+                ui.DevelopmentRescueLabelOverlaps() == 0 && hud.DevelopmentRescueOverlaps() == 0 && waitLayout;
+            string waitingPath = Capture("12-RescueLayoutWaiting.png");
+            downed.ChannelRevive(0.5f);
+            yield return null;
+            yield return new WaitForEndOfFrame();
+            string progress = "소생 " + RescueHudText.ProgressPercent(downed.ReviveProgress) + "%";
+            bool channelLayout = hud.DevelopmentValidateLayout(out float channelPin, out int channelOverlaps, out int channelCovered);
+            bool channel = downed.IsDowned && downed.ReviveProgress > 0f && ui.DevelopmentRescuePanelsReady(1) &&
+                ui.DevelopmentCompanionLabelContains(progress) &&
+                ui.DevelopmentRescueLabelOverlaps() == 0 && hud.DevelopmentRescueOverlaps() == 0 && channelLayout;
+            string channelPath = Capture("13-RescueLayoutChannel.png");
+            downed.RestoreCheckpoint(1f, false);
+            yield return null;
+            yield return new WaitForEndOfFrame();
+            bool cleared = ui.DevelopmentRescuePanelsReady(0);
+            rescueLayoutPassed = waiting && channel && cleared;
+            Debug.Log($"[RescueLayoutProbe] role={downed.Role.Id} waiting={waiting}:{waitPin:F3}/{waitOverlaps}/{waitCovered} channel={channel}:{channelPin:F3}/{channelOverlaps}/{channelCovered} progress={progress} cleared={cleared} size={Screen.width}x{Screen.height} paths={waitingPath}|{channelPath} passed={rescueLayoutPassed}");
+        }
+
+        /// <summary>
+        /// Walks the local locator through its states at three sizes: hidden (pin under the
+        /// occlusion locator), held for the clear-sight hold after the boss steps aside (full
+        /// badge), cleared after the hold, and hidden again.
+        /// </summary>
+        private IEnumerator RunLocatorTransitions(AscentGame game, EnemyAgent boss, ProtectedCharacterLocatorHud hud)
+        {
+            var ui = FindFirstObjectByType<AscentWorldUi>();
+            bool passed = true;
+            int cases = 0;
+            foreach (var size in new[] { new Vector2Int(2560, 1440), new Vector2Int(1280, 720), new Vector2Int(960, 540) })
+            {
+                Screen.SetResolution(size.x, size.y, FullScreenMode.Windowed);
+                yield return new WaitForSecondsRealtime(0.6f);
+                for (int state = 0; state < 4; state++)
+                {
+                    bool aside = state == 1 || state == 2;
+                    boss.transform.position = aside ? new Vector3(11f, 0f, -0.8f) : new Vector3(0f, 0f, -0.8f);
+                    if (state == 2) yield return new WaitForSecondsRealtime(0.3f);
+                    yield return null;
+                    yield return new WaitForEndOfFrame();
+                    bool good = state == 1
+                        ? hud.LocalPlayerVisible && !ui.LocalHeroOcclusionLocatorActive && !hud.DevelopmentLocalBadgeSuppressed &&
+                          hud.DevelopmentValidateLayout(out _, out _, out _)
+                        : state == 2
+                            ? !hud.LocalPlayerVisible && !ui.LocalHeroOcclusionLocatorActive
+                            : hud.LocalPlayerVisible && ui.DevelopmentLocalHeroOcclusionLocatorReady && hud.DevelopmentLocalBadgeSuppressed;
+                    good &= Screen.width == size.x && Screen.height == size.y;
+                    passed &= good;
+                    cases++;
+                    string path = Capture($"LocatorTransition-{size.x}-{state}.png");
+                    Debug.Log($"[LocatorTransitionCase] size={Screen.width}x{Screen.height} state={state} localVisible={hud.LocalPlayerVisible} occlusionLocator={ui.LocalHeroOcclusionLocatorActive} badgeSuppressed={hud.DevelopmentLocalBadgeSuppressed} passed={good} path={path}");
+                }
+            }
+            Debug.Log($"[LocatorTransitionsProbe] cases={cases}/12 passed={passed} stagedBoss=True");
+            Application.Quit(passed && cases == 12 ? 0 : 71);
+        }
+
+        /// <summary>
+        /// A boss target on each party member in turn must read as Korean both on its world badge
+        /// and on the locator badge it folds into. With locale set, every language is checked the
+        /// same way and the starting language is restored.
+        /// </summary>
+        private IEnumerator RunTargetBadgeKorean(AscentGame game, EnemyAgent boss, ProtectedCharacterLocatorHud hud, bool locale = false)
+        {
+            bool passed = true;
+            int cases = 0;
+            GameLanguage original = GameLocalization.Current;
+            var languages = locale
+                ? new[] { GameLanguage.Korean, GameLanguage.English, GameLanguage.Japanese, GameLanguage.Spanish }
+                : new[] { GameLocalization.Current };
+            var actors = new Component[] { game.Player, game.Companions[0], game.Companions[1] };
+            game.Companions[0].RestoreCheckpoint(1f, false);
+            game.Companions[1].RestoreCheckpoint(1f, false);
+            game.Companions[0].transform.position = new Vector3(-2.5f, 0f, 1.8f);
+            game.Companions[1].transform.position = new Vector3(2.5f, 0f, 1.8f);
+            // In clear sight the target alone brings up the locator badge.
+            boss.transform.position = new Vector3(11f, 0f, -0.8f);
+            foreach (var language in languages)
+            foreach (var size in new[] { new Vector2Int(2560, 1440), new Vector2Int(1280, 720), new Vector2Int(960, 540) })
+            for (int index = 0; index < actors.Length; index++)
+            {
+                GameLocalization.Select(language, false);
+                Screen.SetResolution(size.x, size.y, FullScreenMode.Windowed);
+                yield return new WaitForSecondsRealtime(0.6f);
+                Transform actor = actors[index].transform;
+                HeroRoleId role = actors[index].GetComponent<CharacterVisual>().RoleId;
+                var marker = BossFissureTargetIndicator.Show(actor.position, boss.BossPhase, actor, role, index == 0);
+                yield return null;
+                yield return new WaitForEndOfFrame();
+                bool overhead = locale
+                    ? marker.DevelopmentOverheadLocaleReady(role, $"locale-{GameLocalization.Code(language)}-{size.x}")
+                    : marker.DevelopmentOverheadKoreanReady(role);
+                bool merged = hud.MergedTargetCount == 1 && hud.DevelopmentTargetBadgeMergedReadout(actor, "보스 표적");
+                bool good = Screen.width == size.x && Screen.height == size.y && overhead && merged;
+                passed &= good;
+                cases++;
+                string path = Capture($"TargetBadge-{GameLocalization.Code(language)}-{size.x}-{role}.png");
+                Debug.Log($"[TargetBadgeKoreanCase] language={GameLocalization.Code(language)} size={Screen.width}x{Screen.height} role={role} local={index == 0} overhead={overhead} merged={merged} passed={good} path={path}");
+                marker.Release();
+                yield return null;
+            }
+            GameLocalization.Select(original, false);
+            game.Companions[0].transform.position = new Vector3(7f, 0f, 2f);
+            game.Companions[1].transform.position = new Vector3(7f, 0f, 2f);
+            Debug.Log($"[TargetBadgeKoreanProbe] cases={cases}/{9 * languages.Length} passed={passed} locale={locale} injectedTarget=True naturalCombat=False");
+            Application.Quit(passed && cases == 9 * languages.Length ? 0 : 71);
+        }
+
+        /// <summary>
+        /// A boss target off screen, on the hero and on each companion in turn, must raise the
+        /// Korean boss target card with the wording for a local or a teammate target.
+        /// </summary>
+        private IEnumerator RunBossTargetKorean(AscentGame game)
+        {
+            var ui = FindFirstObjectByType<AscentWorldUi>();
+            bool passed = true;
+            int cases = 0;
+            int phase = game.SettlementBoss != null ? game.SettlementBoss.BossPhase : 1;
+            var actors = new Component[] { game.Player, game.Companions[0], game.Companions[1] };
+            foreach (var size in new[] { new Vector2Int(2560, 1440), new Vector2Int(1280, 720), new Vector2Int(960, 540) })
+            for (int index = 0; index < actors.Length; index++)
+            {
+                Screen.SetResolution(size.x, size.y, FullScreenMode.Windowed);
+                yield return new WaitForSecondsRealtime(0.6f);
+                Transform actor = actors[index].transform;
+                HeroRoleId role = actors[index].GetComponent<CharacterVisual>().RoleId;
+                bool local = index == 0;
+                Vector3 saved = actor.position;
+                // 20 units to the side is past the right edge of the staged view.
+                actor.position = new Vector3(20f, 0f, 1.8f);
+                var marker = BossFissureTargetIndicator.Show(actor.position, phase, actor, role, local);
+                yield return null;
+                yield return new WaitForEndOfFrame();
+                bool good = Screen.width == size.x && Screen.height == size.y &&
+                    ui.BossTargetIndicatorActive && ui.DevelopmentBossTargetKoreanReady(role, local);
+                passed &= good;
+                cases++;
+                string path = Capture($"BossTargetKorean-{size.x}-{role}-{(local ? "Local" : "Ally")}.png");
+                Debug.Log($"[BossTargetKoreanCase] size={Screen.width}x{Screen.height} role={role} local={local} active={ui.BossTargetIndicatorActive} passed={good} path={path}");
+                marker.Release();
+                actor.position = saved;
+                yield return null;
+            }
+            Debug.Log($"[BossTargetKoreanProbe] cases={cases}/9 passed={passed} injectedTarget=True naturalCombat=False");
+            Application.Quit(passed && cases == 9 ? 0 : 71);
+        }
+
+        /// <summary>
+        /// Four boss rune lanes stand on screen while both companions show a status overhead. The
+        /// lanes must stay Korean and readable, and the statuses separated and clear of the lane
+        /// guidance, at three sizes.
+        /// </summary>
+        private IEnumerator RunRuneLaneCompanionStatus(AscentGame game)
+        {
+            var ui = FindFirstObjectByType<AscentWorldUi>();
+            var first = game.Companions[0];
+            var second = game.Companions[1];
+            EnemyAgent boss = game.SettlementBoss;
+            if (boss != null) boss.transform.position = new Vector3(11f, 0f, -0.8f);
+            bool passed = true;
+            int cases = 0;
+            foreach (var size in new[] { new Vector2Int(2560, 1440), new Vector2Int(1280, 720), new Vector2Int(960, 540) })
+            {
+                Screen.SetResolution(size.x, size.y, FullScreenMode.Windowed);
+                yield return new WaitForSecondsRealtime(0.6f);
+                first.RestoreCheckpoint(0.55f, false);
+                second.RestoreCheckpoint(1f, false);
+                second.GrantPartyShield(4f);
+                first.transform.position = new Vector3(-2f, 0f, 1.8f);
+                second.transform.position = new Vector3(2f, 0f, 1.8f);
+                var markers = new EnemyAttackTelegraph[4];
+                for (int i = 0; i < markers.Length; i++)
+                {
+                    var heading = Quaternion.Euler(0f, (i - 1.5f) * 8f, 0f) * Vector3.right;
+                    markers[i] = EnemyAttackTelegraph.ShowLine(
+                        Vector3.right * 20f,
+                        heading,
+                        9f,
+                        .6f,
+                        Color.white,
+                        "[LINE >>>]",
+                        5)
+                    .ConfigureBossRuneLane(
+                        i == 3 ? BossRuneLaneKind.Pressure : BossRuneLaneKind.Target,
+                        (HeroRoleId)Mathf.Min(i, 2));
+                    markers[i].SetProgress(.5f);
+                }
+                yield return null;
+                yield return new WaitForEndOfFrame();
+                bool lanes = ui.DevelopmentRuneLaneKoreanReady(3, 1);
+                int statusCount = ui.DevelopmentVisibleCompanionStatusCount;
+                bool statuses = statusCount == 2 && ui.DevelopmentCompanionLabelsSeparated(2, out int overlaps) &&
+                    ui.DevelopmentCompanionStatusContrastReady &&
+                    ui.DevelopmentCompanionLabelsAvoidEdgeGuidance(out int edgeOverlaps);
+                string path = Capture($"RuneLaneCompanionStatus-{size.x}.png");
+                foreach (var marker in markers) marker.Release();
+                yield return null;
+                yield return new WaitForEndOfFrame();
+                bool cleared = ui.DevelopmentRuneLaneKoreanReady(0, 0) && ui.DevelopmentVisibleCompanionStatusCount == 2;
+                bool good = Screen.width == size.x && Screen.height == size.y && lanes && statuses && cleared;
+                passed &= good;
+                cases++;
+                Debug.Log($"[RuneLaneCompanionStatusCase] size={Screen.width}x{Screen.height} lanes={lanes} statuses={statuses}:{statusCount} cleared={cleared} passed={good} path={path}");
+            }
+            first.RestoreCheckpoint(1f, false);
+            second.RestoreCheckpoint(1f, false);
+            Debug.Log($"[RuneLaneCompanionStatusProbe] cases={cases}/3 passed={passed} injectedFourLaneFixture=True naturalCombat=False");
+            Application.Quit(passed && cases == 3 ? 0 : 71);
+        }
     }
 }

@@ -485,5 +485,44 @@ namespace Bririno.Ascent
                 }
             }
         }
+
+        /// <summary>
+        /// The boss panel at each phase and three sizes: the panel must be ready and framed, its
+        /// tracks inside it, its text unclipped, and clear of the combat status and the locator
+        /// badges.
+        /// </summary>
+        IEnumerator RunBossHudLayout(EnemyAgent boss)
+        {
+            var ui = FindFirstObjectByType<AscentWorldUi>();
+            var hud = FindFirstObjectByType<ProtectedCharacterLocatorHud>();
+            bool passed = true;
+            int cases = 0;
+            foreach (var size in new[] { new Vector2Int(2560, 1440), new Vector2Int(1280, 720), new Vector2Int(960, 540) })
+            {
+                Screen.SetResolution(size.x, size.y, FullScreenMode.Windowed);
+                yield return new WaitForSecondsRealtime(0.6f);
+                foreach (int phase in new[] { 1, 2, 3 })
+                {
+                    boss.DevelopmentSetBossPhase(phase);
+                    boss.DevelopmentPrimeBossActionTimingProbe(NetworkEnemyAction.BossPulse);
+                    boss.enabled = false;
+                    yield return null;
+                    yield return new WaitForEndOfFrame();
+                    bool ready = ui.BossCombatHudReady && ui.BossCombatHudFramed;
+                    bool tracks = ui.DevelopmentBossTracksFramed();
+                    bool fits = ui.DevelopmentEncounterTextFits(out int clipped);
+                    bool separated = ui.DevelopmentEncounterHudSeparated(out int overlaps);
+                    int badgeOverlaps = hud != null ? hud.DevelopmentEncounterPanelOverlaps() : 0;
+                    bool good = Screen.width == size.x && Screen.height == size.y &&
+                        ready && tracks && fits && separated && badgeOverlaps == 0;
+                    passed &= good;
+                    cases++;
+                    string path = Capture($"BossHudLayout-{size.x}-Phase{phase}.png");
+                    Debug.Log($"[BossHudLayoutCase] size={Screen.width}x{Screen.height} phase={boss.BossPhase} ready={ready} tracks={tracks} clipped={clipped} overlaps={overlaps} badgeOverlaps={badgeOverlaps} passed={good} path={path}");
+                }
+            }
+            Debug.Log($"[BossHudLayoutProbe] cases={cases}/9 passed={passed} heldTimingFixture=True");
+            Application.Quit(passed && cases == 9 ? 0 : 71);
+        }
     }
 }

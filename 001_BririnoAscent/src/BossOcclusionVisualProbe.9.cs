@@ -677,5 +677,109 @@ string.Format(
                 ? 0
                 : 71);
         }
+
+        // A boss event and an ordinary hit land in the same frame:
+        // the rune result, or the target handoff, must keep the
+        // combat event line at every role and both window sizes.
+        private IEnumerator RunEventPriority(AscentGame game, EnemyAgent boss)
+        {
+            var player = game.Player;
+            var ui = UnityEngine.Object
+                .FindFirstObjectByType<AscentRuntimeUi>();
+            var objective = UnityEngine.Object
+                .FindFirstObjectByType<EncounterObjectiveController>();
+            if (objective != null)
+                objective.enabled = false;
+            if (ui == null)
+            {
+                Debug.LogError("[EventPrioritySmoke] missing UI passed=False");
+                Application.Quit(71);
+                yield break;
+            }
+            bool pass = true;
+            int n = 0;
+            errors = 0;
+            Application.logMessageReceived += Recorder;
+            try
+            {
+                game.DevelopmentEndSpawnProtection();
+                var sizes = new Vector2Int[]{
+                    new Vector2Int(1920, 1080),
+                    new Vector2Int(960, 540)};
+                foreach (var z in sizes)
+                {
+                    Screen.SetResolution(z.x, z.y, FullScreenMode.Windowed);
+                    yield return new WaitForSecondsRealtime(0.7f);
+                    pass &= Screen.width == z.x
+                        && Screen.height == z.y;
+                    foreach (var role in new[] { HeroRoleId.Lumi, HeroRoleId.Bram, HeroRoleId.Nox })
+                    {
+                        player.ResetRun(HeroRoleCatalog.Get(role));
+                        player.SetVirtualMove(Vector2.zero);
+                        yield return null;
+                        // Pair 0 joins the hit with a rune result, pair 1
+                        // with a target handoff.
+                        for (int pair = 0; pair < 2; pair++)
+                        {
+                            Vector3 source = player.transform.position
+                                + Vector3.forward;
+                            player.PlayAuthoritativeSurvivalFeedback(
+                                NetworkSurvivalOutcome.Hit, 4f, source);
+                            if (pair == 0)
+                                CombatFeedback.PlayLocalBossRuneResult(
+                                    role, role, true, false, false, source);
+                            else
+                                CombatFeedback.PlayLocalBossTargetHandoff(
+                                    true, role, player.transform.position,
+                                    boss.DevelopmentBossActionSequence);
+                            string copy = pair == 0
+                                ? CombatFeedback.LastLocalBossRuneResultLabel
+                                : CombatFeedback.LastLocalBossTargetHandoffLabel;
+                            for (int o = 0; o < 2; o++)
+                            {
+                                yield return null;
+                                yield return new WaitForEndOfFrame();
+                                bool readable =
+ui.DevelopmentEventPriorityReadoutReady(copy, out string readout);
+                                pass &= readable;
+                                n++;
+                                string path = Capture(string.Format(
+                                    "EventPriority-{0}x{1}-{2}-{3}-{4}.png",
+                                    z.x, z.y, role,
+                                    pair == 0 ? "Rune" : "Handoff", o));
+                                Debug.Log(string.Format(
+                                    "[EventPriorityCase] role={0} pair={1}" +
+                                    " observation={2} frame={3} size={4}x{5}" +
+                                    " readable={6} sameFrameHit=True {7} path={8}",
+                                    role,
+                                    pair == 0 ? "Rune" : "Handoff",
+                                    o,
+                                    Time.frameCount,
+                                    Screen.width,
+                                    Screen.height,
+                                    readable,
+                                    readout,
+                                    path));
+                            }
+                        }
+                    }
+                }
+            }
+            finally
+            {
+                player.SetVirtualMove(Vector2.zero);
+                Application.logMessageReceived -= Recorder;
+            }
+            // 24 observations = 2 sizes × 3 roles × 2 pairs × 2 observations.
+            Debug.Log(string.Format(
+      "[EventPrioritySmoke] cases={0}/24 errors={1} passed={2}" +
+      " injectedSameFrameEvents=True naturalCombat=False network=False",
+                n,
+                errors,
+                pass && n == 24 && errors == 0));
+            Application.Quit(pass && n == 24 && errors == 0
+                ? 0
+                : 71);
+        }
     }
 }

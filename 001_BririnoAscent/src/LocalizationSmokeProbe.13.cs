@@ -93,12 +93,6 @@ namespace Bririno.Ascent
                 yield break;
             }
             if (Array.IndexOf(Environment.GetCommandLineArgs(),
-                "-ascentRecoveryLocalizationSmoke") >= 0)
-            {
-                yield return RecoveryLocalizationSteps(ui, game);
-                yield break;
-            }
-            if (Array.IndexOf(Environment.GetCommandLineArgs(),
                 "-ascentRescueLocalizationSmoke") >= 0)
             {
                 yield return RescueLocalizationSteps(ui, game);

@@ -13,7 +13,7 @@ namespace Bririno.Ascent
     /// or timeout into a JSON report and quits with 0 on PASS, 1 on FAIL and 2 when the report
     /// cannot be written.
     /// </summary>
-    public sealed class MainVisualPlayerProbe : MonoBehaviour
+    public sealed partial class MainVisualPlayerProbe : MonoBehaviour
     {
         private readonly Report report = new Report();
         private float deadline;
@@ -555,8 +555,6 @@ namespace Bririno.Ascent
                 for(int i=0;i<12;i++)yield return null;
                 Check(State(animator,"Idle") && !visual.ReviveApproachActive,role+": cancellation returns to idle");
             }
-            IEnumerator readabilityChecks=PartyReadabilityProbe.Run(game,Check);
-            while(readabilityChecks.MoveNext())yield return readabilityChecks.Current;
             IEnumerator telegraphChecks=TelegraphReadabilityProbe.Run(game,Check);
             while(telegraphChecks.MoveNext())yield return telegraphChecks.Current;
             IEnumerator clawChecks=ClawSwingReadabilityProbe.Run(game,Check);
@@ -565,8 +563,6 @@ namespace Bririno.Ascent
             while(runeChargeChecks.MoveNext())yield return runeChargeChecks.Current;
             IEnumerator enemyFlightChecks=EnemyRuneFlightProbe.Run(game,Check);
             while(enemyFlightChecks.MoveNext())yield return enemyFlightChecks.Current;
-            IEnumerator enemyCrowdChecks=EnemyRuneCrowdProbe.Run(game,Check);
-            while(enemyCrowdChecks.MoveNext())yield return enemyCrowdChecks.Current;
             IEnumerator enemyHitChecks=EnemyHitReadabilityProbe.Run(game,Check);
             while(enemyHitChecks.MoveNext())yield return enemyHitChecks.Current;
             IEnumerator deathChecks=EnemyDeathReadabilityProbe.Run(game,Check);

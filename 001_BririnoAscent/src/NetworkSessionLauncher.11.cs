@@ -1,6 +1,5 @@
 using System.Collections;
 using System.Collections.Generic;
-using Bririno.Ascent.WorldObjects;
 using TMPro;
 using Unity.Netcode;
 using Unity.Netcode.Transports.UTP;

@@ -66,7 +66,7 @@ namespace Bririno.Ascent
             // The boss must spawn plain. That means no elite kind, a difficulty multiplier of 1
             // within 0.001, and no spawn delay.
             bool bossInitialConfigurationPassed = wardenBehaviour != null && wardenBehaviour.IsBoss
-                && wardenBehaviour.Archetype == EnemyArchetype.RiftWarden && wardenBehaviour.Elite == EliteKind.None
+                && wardenBehaviour.Archetype == EnemyArchetype.RiftWarden && wardenBehaviour.Elite == EliteModifier.None
                 && Mathf.Abs(wardenBehaviour.DifficultyMultiplier - 1f) < 0.001f
                 && Mathf.Abs(wardenBehaviour.SpawnDelay) < 0.001f;
             Debug.Log($"[NetworkBossInitialConfiguration] spawned={warden != null} boss={wardenBehaviour?.IsBoss} archetype={wardenBehaviour?.Archetype} elite={wardenBehaviour?.Elite} difficulty={wardenBehaviour?.DifficultyMultiplier:F3} delay={wardenBehaviour?.SpawnDelay:F3} passed={bossInitialConfigurationPassed}");
@@ -96,7 +96,7 @@ namespace Bririno.Ascent
                         && Vector3.Distance(target.transform.position, game.Player.transform.position) <= 12f))
                     compactBossTargets.Add(target);
             }
-            int compactBossBuildCode = NetworkHeroBuildCodec.Pack(new Dictionary<BlessingId, int>
+            uint compactBossBuildCode = NetworkHeroBuildCodec.Pack(new Dictionary<BlessingId, int>
             {
                 { BlessingId.VitalWeave, 3 },
                 { BlessingId.RiftEdge, 3 },

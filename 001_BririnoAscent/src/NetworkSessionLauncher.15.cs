@@ -226,7 +226,7 @@ namespace Bririno.Ascent
             bool fissurePublished = fissureLanding != null && enemy.DevelopmentBeginBossFissureHandoffProbe(fissureLanding);
             // The published sequence is saved under this name before the handoff. The mutation
             // check then requires the handoff to publish a strictly larger sequence.
-            ulong initialFissureTarget = networkEnemy.DevelopmentPublishedActionSequence;
+            int initialFissureTarget = networkEnemy.DevelopmentPublishedActionSequence;
             ulong handoffTarget = ulong.MaxValue;
             // A short wait lets the first fissure publication go out before it is changed.
             yield return new WaitForSecondsRealtime(.04f);
@@ -509,14 +509,15 @@ namespace Bririno.Ascent
             int saturationReuseSequence = networkEnemy.ServerRuneProjectileSlotReuses;
             // SpawnRuneVolley passes the enemy by ref. The test expects four resolutions per wave
             // and two rejections in total across the two waves against a capacity of four.
-            SpawnRuneVolley(-13f, ref networkEnemy);
+            var volleyScope = new xn { enemy = enemy, networkEnemy = networkEnemy };
+            SpawnRuneVolley(-13f, ref volleyScope);
             float saturationFirstDeadline = Time.realtimeSinceStartup + 1.2f;
             while (Time.realtimeSinceStartup < saturationFirstDeadline && networkEnemy.LastRuneProjectileResolutionSequence < saturationSourceSequence + 4)
                 yield return null;
             // The short gap between waves lets freed slots be released before the second wave, so
             // the second wave must reuse them (at least four reuses).
             yield return new WaitForSecondsRealtime(.12f);
-            SpawnRuneVolley(-11f, ref networkEnemy);
+            SpawnRuneVolley(-11f, ref volleyScope);
             float saturationSecondDeadline = Time.realtimeSinceStartup + 1.2f;
             while (Time.realtimeSinceStartup < saturationSecondDeadline && networkEnemy.LastRuneProjectileResolutionSequence < saturationSourceSequence + 8)
                 yield return null;
@@ -532,6 +533,27 @@ namespace Bririno.Ascent
             // 1.
             enemy.enabled = wasEnabled;
             Debug.Log("[ServerEnemyAnimationSyncSmoke] patterns=" + attacks.Length + " targetRotation=" + targetRotationProbed + " distributedVolley=" + distributedVolleyProbed + " protectedVolley=" + protectedVolleyProbed + " trinityClear=" + trinityClearProbed + " trinityBreak=" + trinityBreakProbed + " runeFollowUp=" + followUpQueued + " runeAdaptSequence=" + followUpMatrixPassed + " directions=" + volleyDirections + " targets=" + volleyTargets + " roles=" + volleyRoles + " pressureSeparation=" + pressureSeparation.ToString("0.0") + " bramTaunt=" + tauntPriorityProbed + " targetHandoff=" + fissureMutationPassed + " runeHit=" + roleProjectileHitPassed + " runeDodge=" + roleProjectileDodgePassed + " runeLifecycle=" + runeSlotLifecyclePassed + " runeSaturation=" + runeSaturationPassed + " passed=" + (targetRotationProbed && distributedVolleyProbed && protectedVolleyProbed && trinityClearProbed && trinityBreakProbed && followUpQueued && followUpMatrixPassed && tauntPriorityProbed && fissureMutationPassed && roleProjectileHitPassed && roleProjectileDodgePassed && runeSlotLifecyclePassed && runeSaturationPassed));
+        }
+
+        /// <summary>
+        /// The focused party counts as prepared when the server holds a Lumi, a Bram and a Nox
+        /// hero that are spawned, standing and at full health, so no healing or revival is needed
+        /// before the scripted damage.
+        /// </summary>
+        private static bool DevelopmentInspectFocusedPartyPreparation()
+        {
+            int preparedRoles = 0;
+            int heroes = 0;
+            foreach (CoopNetworkPlayer hero in CoopNetworkPlayer.ActivePlayers)
+            {
+                if (hero == null || !hero.IsServer || !hero.IsSpawned) continue;
+                heroes++;
+                if (hero.IsDowned || hero.Health <= 0f || hero.Health < hero.MaxHealth - .01f) continue;
+                preparedRoles |= 1 << (int)hero.RoleId;
+            }
+            bool prepared = preparedRoles == 7;
+            Debug.Log("[FocusedPartyPreparationSmoke] heroes=" + heroes + " roles=0x" + preparedRoles.ToString("X") + " passed=" + prepared);
+            return prepared;
         }
     }
 }

@@ -62,7 +62,7 @@ namespace Bririno.Ascent
                 yield return null;
 
             EnemyAgent enemy = launcher.SpawnNetworkEnemy(new Vector3(0f, 0f, 1.5f),
-                EnemyArchetype.SwarmHeart, true);
+                EnemyArchetype.SwarmHeart, true, 0f, EliteModifier.None, 1f);
             yield return null;
             yield return null;
             if (BossRuneAdaptSequenceOnlySmoke() && enemy != null &&
@@ -115,21 +115,23 @@ namespace Bririno.Ascent
                 if (runePrepared)
                 {
                     EnemyVisual bossVisual = enemy.GetComponent<EnemyVisual>();
+                    var arrivalScope = new xl { bossVisual = bossVisual };
+                    var focusScope = new DevelopmentFocusScope { hostGame = hostGame, launcher = launcher };
                     float preparationDeadline = Time.realtimeSinceStartup + 10f;
                     Debug.Log(string.Format(
                         "[OriginalRunePreparation] stage=wait frame={0} timeScale={1:R} paused={2} intro={3} {4} stagedPositions=True naturalCombat=False",
                         Time.frameCount, Time.timeScale, hostGame?.IsPaused, hostGame?.IsHeroIntroPlaying,
                         bossVisual?.DevelopmentTimingSnapshot()));
-                    while (!BossRuneGatheringReady(hostGame, bossVisual) &&
+                    while (!focusScope.IsBossArrivalReady(ref arrivalScope) &&
                         Time.realtimeSinceStartup < preparationDeadline)
                         yield return null;
-                    gatheringReady = BossRuneGatheringReady(hostGame, bossVisual);
+                    gatheringReady = focusScope.IsBossArrivalReady(ref arrivalScope);
                     Debug.Log(string.Format(
                         "[OriginalRunePreparation] stage=ready frame={0} passed={1} timeScale={2:R} paused={3} intro={4} {5} clocksOverridden=False stagedPositions=True naturalCombat=False",
                         Time.frameCount, gatheringReady, Time.timeScale, hostGame?.IsPaused,
                         hostGame?.IsHeroIntroPlaying, bossVisual?.DevelopmentTimingSnapshot()));
                 }
-                bool armed = enemy.DevelopmentArmBramBossRuneInterception(out long observedIndex,
+                bool armed = enemy.DevelopmentArmBramBossRuneInterception(out int observedIndex,
                     out ulong observedHitId, out ulong observedProtectedId, out ulong observedInterceptorId,
                     runePrepared) && gatheringReady;
                 if (runePrepared && armed) enemy.enabled = true;
@@ -139,10 +141,10 @@ namespace Bririno.Ascent
                 float interceptDeadline = Time.realtimeSinceStartup + 2.5f + (runePrepared
                     ? EnemyAttackTiming.BossFissure(3).Windup : 0f);
                 bool identitied = false;
-                long observedBram = 0;
-                long observedRearGuard = 0;
-                long observedImpact = 0;
-                long observedCardRevision = 0;
+                int observedBram = 0;
+                int observedRearGuard = 0;
+                int observedImpact = 0;
+                int observedCardRevision = 0;
                 while (Time.realtimeSinceStartup < interceptDeadline)
                 {
                     // The enemy is only re-enabled while the prepared rune is still pending. Once
@@ -532,7 +534,7 @@ namespace Bririno.Ascent
             if (BossRuneAdaptSequenceOnlySmoke())
                 launcher.StartCoroutine(launcher.DevelopmentMoveLocalPlayerIntoSweepSafety(hostGame));
             if (expectedPlayers > 1 && enemy != null)
-                yield return RunEnemyAnimationSyncHostSmoke(enemy);
+                yield return DevelopmentBossFissureMatrix(enemy);
             if (RuneLifecycleOnlySmoke())
             {
                 yield return new WaitForSecondsRealtime(5f);
@@ -640,7 +642,7 @@ namespace Bririno.Ascent
                         out int validationOutside, out int validationSwitches);
                 bool arrivalProfilePreserved =
                     BossPrismSweepSafeMarker.DevelopmentProbeArrivalProfile(0.95f, true, false,
-                        out int validationProfileInside, out int validationProfileOutside);
+                        out bool validationProfileInside, out bool validationProfileOutside);
                 // Exactly two new arrival presentations, signals and haptics are expected. The
                 // recorded player must also be within 1.051 planar units of the safe position.
                 bool sweepArrivalFeedbackPassed = CombatVfx.PrismSweepSafeArrivalPresentations == sweepSafeArrivalPresentationsBefore + 2 &&
@@ -803,7 +805,7 @@ namespace Bririno.Ascent
                     AscentGame targetingGame = Object.FindFirstObjectByType<AscentGame>();
                     float targetHealthBeforeAttack = target.Health;
                     float otherRemoteHealthBeforeAttack = launcher.SumOtherRemoteHealth(target);
-                    targetingGame?.DamagePartyInRadius(target.transform.position, 0.7f, 10f, NetworkEnemyAction.DivingSwarm);
+                    targetingGame?.DamagePartyInRadius(target.transform.position, 0.7f, 10f, NetworkEnemyAction.Charge);
                     // Give the ServerRpc one client frame to arrive before reporting rejection.
                     yield return new WaitForSecondsRealtime(0.15f);
                     float healthAfterAttack = target.Health;
@@ -934,7 +936,7 @@ namespace Bririno.Ascent
             bool fullSkillValidationPassed = expectedPlayers == 1 || (enemy != null &&
                 enemy.HealthFraction < 0.999f && enemy.GetComponent<NetworkEnemyAgent>().HasPublishedAction &&
                 enemy.GetComponent<NetworkEnemyAgent>().LastHitSequence > 0 &&
-                enemy.GetComponent<NetworkEnemyAgent>().LastHitSurface != NetworkHitSurface.None &&
+                enemy.GetComponent<NetworkEnemyAgent>().LastHitSurface != EnemySurfaceType.Automatic &&
                 enemy.GetComponent<NetworkEnemyAgent>().AcceptedRewoundHits > 0 &&
                 enemy.GetComponent<NetworkEnemyAgent>().RejectedCombatRequests >= 3 &&
                 enemy.GetComponent<NetworkEnemyAgent>().LastApprovedRemoteDamage > 0f);
@@ -1146,6 +1148,44 @@ namespace Bririno.Ascent
             // Exit codes: 0 for pass, 2 for the full run failing. The focused runs above exit
             // earlier with their own codes.
             Application.Quit(passed ? 0 : 2);
+        }
+
+        /// <summary>
+        /// The result screen must list exactly the expected members, each a participant with its
+        /// own id, name and role, and its role mask must match the game's own participant mask.
+        /// Role and cosmetic choices come back as bit masks, one bit per id.
+        /// </summary>
+        private static bool ValidateResultPartySnapshot(AscentGame game, int expectedMembers, out int roleMask,
+            out int cosmeticMask)
+        {
+            roleMask = 0;
+            cosmeticMask = 0;
+            ResultPartyMemberSnapshot[] members = game?.GetResultPartyMembers();
+            if (members == null || members.Length != expectedMembers) return false;
+            var participantIds = new HashSet<string>();
+            foreach (ResultPartyMemberSnapshot member in members)
+            {
+                if (!member.IsParticipant || string.IsNullOrWhiteSpace(member.DisplayName) ||
+                    !participantIds.Add(member.ParticipantId) || (roleMask & (1 << (int)member.Role)) != 0)
+                    return false;
+                roleMask |= 1 << (int)member.Role;
+                cosmeticMask |= 1 << (int)member.Cosmetic;
+            }
+            return roleMask == game.ResultPartyParticipantMask;
+        }
+
+        /// <summary>
+        /// Counts the spawned players that a rematch has reset: not ready, with an empty build and
+        /// with health above 0.
+        /// </summary>
+        private static int CountResetRematchPlayers()
+        {
+            int count = 0;
+            foreach (CoopNetworkPlayer player in CoopNetworkPlayer.ActivePlayers)
+                if (player != null && player.IsSpawned && !player.RematchReady && player.BuildCode == 0 &&
+                    player.Health > 0f)
+                    count++;
+            return count;
         }
     }
 }

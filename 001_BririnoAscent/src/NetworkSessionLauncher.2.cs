@@ -521,4 +521,318 @@ public partial class NetworkSessionLauncher : MonoBehaviour
         yield return null;
         Application.Quit(passed ? 0 : 82);
     }
+
+    /// <summary>
+    /// Keeps a still of the focused combat every quarter second of real time, from the moment the
+    /// local network player is in play until the session ends, up to 240 numbered frames. The
+    /// folder is created if it is missing.
+    /// </summary>
+    private IEnumerator CaptureFocusedCombatFrames(string directory)
+    {
+        if (string.IsNullOrWhiteSpace(directory))
+            yield break;
+        System.IO.Directory.CreateDirectory(directory);
+        // Capturing starts once this peer has a spawned local player, so the stills show the
+        // session rather than the lobby.
+        float joinDeadline = Time.realtimeSinceStartup + 30f;
+        while (Time.realtimeSinceStartup < joinDeadline && FindLocalNetworkPlayer() == null)
+            yield return null;
+        int saved = 0;
+        while (saved < 240 && IsRunning && FindLocalNetworkPlayer() != null)
+        {
+            yield return new WaitForEndOfFrame();
+            FramePerformanceSampler.ExcludeNextCaptureFrames(4);
+            var texture = ScreenCapture.CaptureScreenshotAsTexture();
+            if (texture != null)
+            {
+                try
+                {
+                    System.IO.File.WriteAllBytes(System.IO.Path.Combine(directory,
+                        $"FocusedCombat-{saved:D3}.png"), texture.EncodeToPNG());
+                    saved++;
+                }
+                finally
+                {
+                    UnityEngine.Object.Destroy(texture);
+                }
+            }
+            yield return new WaitForSecondsRealtime(.25f);
+        }
+        Debug.Log($"[FocusedCombatCapture] directory={directory} frames={saved}");
+    }
+
+    /// <summary>
+    /// Host half of the party moderation smoke: once the client has joined, the host locks the
+    /// lobby. The client must see the lock, be refused party management, then leave and come back
+    /// as a returning member while the lock holds. Quits with 0 on pass or 34 on fail.
+    /// </summary>
+    private IEnumerator RunModerationHostSmokeTest()
+    {
+        StartHost();
+        CoopNetworkPlayer member = null;
+        float joinDeadline = Time.realtimeSinceStartup + RematchReconnectGraceSeconds;
+        while (Time.realtimeSinceStartup < joinDeadline &&
+               (member = FindPlayerByUserId("moderation-client")) == null)
+            yield return null;
+        bool joined = member != null && CanManageParty;
+        if (joined)
+            ToggleLobbyLock();
+        bool locked = joined && IsLobbyLocked;
+        int restoresBefore = reconnectRestores;
+        bool left = false;
+        // Only a returning identity passes a locked lobby, so the rejoin also proves that the
+        // departure kept the member's reconnect record.
+        float returnDeadline = Time.realtimeSinceStartup + 20f;
+        while (locked && Time.realtimeSinceStartup < returnDeadline)
+        {
+            member = FindPlayerByUserId("moderation-client");
+            left |= member == null;
+            if (left && member != null && reconnectRestores > restoresBefore)
+                break;
+            yield return null;
+        }
+        bool returned = left && member != null && reconnectRestores > restoresBefore && IsLobbyLocked;
+        if (IsLobbyLocked)
+            ToggleLobbyLock();
+        bool passed = locked && returned && !IsLobbyLocked;
+        Debug.Log($"[NetworkModerationHostSmoke] joined={joined} locked={locked} left={left} " +
+                  $"returned={returned} restores={reconnectRestores - restoresBefore} " +
+                  $"unlocked={!IsLobbyLocked} passed={passed}");
+        // The client leaves on its own after its checks; the host waits for that before closing.
+        float leaveDeadline = Time.realtimeSinceStartup + 5f;
+        while (Time.realtimeSinceStartup < leaveDeadline && ConnectedPlayers > 1)
+            yield return null;
+        suppressDisconnectRecovery = true;
+        if (IsRunning) manager.Shutdown(false);
+        yield return null;
+        Application.Quit(passed ? 0 : 34);
+    }
+
+    /// <summary>
+    /// Client half of the party moderation smoke: waits for the host's lobby lock, checks that
+    /// party management stays with the host, then leaves and rejoins as a returning member.
+    /// Quits with 0 on pass or 35 on fail.
+    /// </summary>
+    private IEnumerator RunModerationClientSmokeTest()
+    {
+        SetClientAddress(SmokeClientAddress());
+        StartClient();
+        float lockDeadline = Time.realtimeSinceStartup + RematchReconnectGraceSeconds;
+        while (Time.realtimeSinceStartup < lockDeadline && (FindLocalNetworkPlayer() == null || !IsLobbyLocked))
+            yield return null;
+        bool lockSeen = FindLocalNetworkPlayer() != null && IsLobbyLocked;
+        // A client holds no moderation rights: it can neither manage the party nor remove the
+        // host, and its own toggle leaves the lock in place.
+        bool managementRefused = lockSeen && !CanManageParty &&
+                                 !CanKickPartyMember(NetworkManager.ServerClientId);
+        ToggleLobbyLock();
+        yield return new WaitForSecondsRealtime(.25f);
+        managementRefused &= IsLobbyLocked;
+        bool leaveAccepted = lockSeen && LeaveSession();
+        float leaveDeadline = Time.realtimeSinceStartup + 5f;
+        while (leaveAccepted && Time.realtimeSinceStartup < leaveDeadline &&
+               (IsRunning || IsConnectionPending || userLeaving))
+            yield return null;
+        if (leaveAccepted)
+            RejoinLastSession();
+        CoopNetworkPlayer returned = null;
+        float rejoinDeadline = Time.realtimeSinceStartup + 10f;
+        while (leaveAccepted && Time.realtimeSinceStartup < rejoinDeadline &&
+               ((returned = FindLocalNetworkPlayer()) == null || returned.RestoreRevision <= 0))
+            yield return null;
+        bool rejoined = returned != null && returned.RestoreRevision > 0 && IsLobbyLocked;
+        bool passed = lockSeen && managementRefused && leaveAccepted && rejoined;
+        Debug.Log($"[NetworkModerationClientSmoke] lock={lockSeen} refused={managementRefused} " +
+                  $"left={leaveAccepted} rejoined={rejoined} restore={returned?.RestoreRevision ?? 0} passed={passed}");
+        yield return new WaitForSecondsRealtime(.5f);
+        suppressDisconnectRecovery = true;
+        if (IsRunning) manager.Shutdown(false);
+        yield return null;
+        Application.Quit(passed ? 0 : 35);
+    }
+
+    /// <summary>
+    /// Host half of the kick smoke: removes the joined client and checks that it is gone, that
+    /// no reconnect record was kept for it and that the host cannot remove itself. Quits with 0
+    /// on pass or 36 on fail.
+    /// </summary>
+    private IEnumerator RunKickHostSmokeTest()
+    {
+        StartHost();
+        CoopNetworkPlayer target = null;
+        float joinDeadline = Time.realtimeSinceStartup + RematchReconnectGraceSeconds;
+        while (Time.realtimeSinceStartup < joinDeadline && (target = FindPlayerByUserId("kick-client")) == null)
+            yield return null;
+        // A short settle lets the client finish its own join checks before it is removed.
+        yield return new WaitForSecondsRealtime(.5f);
+        ulong targetId = target != null ? target.OwnerClientId : ulong.MaxValue;
+        bool allowed = target != null && CanKickPartyMember(targetId) && !CanKickPartyMember(manager.LocalClientId);
+        if (allowed)
+            KickPartyMember(targetId);
+        float removeDeadline = Time.realtimeSinceStartup + 5f;
+        while (allowed && Time.realtimeSinceStartup < removeDeadline &&
+               (manager.ConnectedClients.ContainsKey(targetId) || FindPlayerByUserId("kick-client") != null))
+            yield return null;
+        bool removed = allowed && !manager.ConnectedClients.ContainsKey(targetId) &&
+                       FindPlayerByUserId("kick-client") == null && ConnectedPlayers == 1;
+        bool noReconnectRecord = !reconnectStates.ContainsKey("kick-client");
+        bool passed = allowed && removed && noReconnectRecord;
+        Debug.Log($"[NetworkKickHostSmoke] allowed={allowed} removed={removed} reconnectRecord={!noReconnectRecord} " +
+                  $"notice={sessionNotice} passed={passed}");
+        suppressDisconnectRecovery = true;
+        if (IsRunning) manager.Shutdown(false);
+        yield return null;
+        Application.Quit(passed ? 0 : 36);
+    }
+
+    /// <summary>
+    /// Client half of the kick smoke: after joining it waits to be removed by the host and
+    /// checks that it is told so and does not try to reconnect. Quits with 0 on pass or 37 on
+    /// fail.
+    /// </summary>
+    private IEnumerator RunKickClientSmokeTest()
+    {
+        SetClientAddress(SmokeClientAddress());
+        StartClient();
+        float joinDeadline = Time.realtimeSinceStartup + RematchReconnectGraceSeconds;
+        while (Time.realtimeSinceStartup < joinDeadline && FindLocalNetworkPlayer() == null)
+            yield return null;
+        bool joined = FindLocalNetworkPlayer() != null;
+        float kickDeadline = Time.realtimeSinceStartup + 10f;
+        while (joined && Time.realtimeSinceStartup < kickDeadline && (IsRunning || IsConnectionPending))
+            yield return null;
+        // The return to the local lobby runs a frame after the disconnect.
+        yield return null;
+        yield return null;
+        bool removed = joined && !IsRunning &&
+                       (manager.DisconnectReason ?? string.Empty).Contains("KICKED_BY_HOST");
+        bool passed = removed && sessionNotice == "REMOVED BY HOST" && !IsReconnecting;
+        Debug.Log($"[NetworkKickClientSmoke] joined={joined} removed={removed} notice={sessionNotice} " +
+                  $"reconnecting={IsReconnecting} passed={passed}");
+        suppressDisconnectRecovery = true;
+        if (IsRunning) manager.Shutdown(false);
+        yield return null;
+        Application.Quit(passed ? 0 : 37);
+    }
+
+    /// <summary>
+    /// Host half of the downed presentation smoke: downs the client's player, then the host's
+    /// hero revives it, so the client sees the downed step, the revive channel and the revived
+    /// step in order. Quits with 0 on pass or 39 on fail.
+    /// </summary>
+    private IEnumerator RunNetworkDownedPresentationHostSmokeTest()
+    {
+        var game = ascentGame ?? (ascentGame = FindFirstObjectByType<AscentGame>());
+        if (game?.ChoosingHero == true) game.SelectHero(HeroRoleId.Lumi, 0f, .5f);
+        StartHost();
+        CoopNetworkPlayer ownerPlayer = null;
+        CoopNetworkPlayer remotePlayer = null;
+        float joinDeadline = Time.realtimeSinceStartup + 12f;
+        while (Time.realtimeSinceStartup < joinDeadline)
+        {
+            foreach (var player in CoopNetworkPlayer.ActivePlayers)
+            {
+                if (player == null || !player.IsSpawned) continue;
+                if (player.IsOwner) ownerPlayer = player;
+                else remotePlayer = player;
+            }
+            if (ConnectedPlayers >= 2 && ownerPlayer != null && remotePlayer != null) break;
+            yield return null;
+        }
+        // Spawn protection keeps wave damage away from both heroes for the whole exchange.
+        game?.DevelopmentSetSpawnProtection(999f);
+        bool ready = ConnectedPlayers >= 2 && ownerPlayer != null && remotePlayer != null && game?.Player != null;
+        remotePlayer?.DevelopmentForceServerDowned();
+        remotePlayer?.DevelopmentSetServerBleedoutRemaining(20f);
+        // The pause lets the downed step reach the client before the revive starts.
+        yield return new WaitForSecondsRealtime(.5f);
+        bool downed = remotePlayer != null && remotePlayer.IsDowned;
+        PlayerHero hero = game?.Player;
+        if (ready && downed)
+        {
+            Vector3 side = (hero.transform.position - remotePlayer.transform.position).normalized;
+            if (side.sqrMagnitude < .01f) side = Vector3.right;
+            hero.transform.position = remotePlayer.transform.position + side * hero.ReviveApproachDistance;
+            hero.transform.position = new Vector3(hero.transform.position.x, 1f, hero.transform.position.z);
+            hero.SetVirtualReviveHeld(true);
+        }
+        float reviveDeadline = Time.realtimeSinceStartup + 8f;
+        while (ready && downed && Time.realtimeSinceStartup < reviveDeadline && remotePlayer.IsDowned)
+            yield return null;
+        hero?.SetVirtualReviveHeld(false);
+        // One step for the downing and one for the revive.
+        bool passed = ready && downed && !remotePlayer.IsDowned && remotePlayer.LastDownedPresentationSequence == 2;
+        Debug.Log($"[NetworkDownedPresentationHostSmoke] ready={ready} downed={downed} " +
+                  $"revived={remotePlayer != null && !remotePlayer.IsDowned} " +
+                  $"sequence={remotePlayer?.LastDownedPresentationSequence ?? -1} passed={passed}");
+        // The client leaves once it has checked the stale replays, then the host closes.
+        float leaveDeadline = Time.realtimeSinceStartup + 8f;
+        while (Time.realtimeSinceStartup < leaveDeadline && ConnectedPlayers > 1)
+            yield return null;
+        suppressDisconnectRecovery = true;
+        if (IsRunning) manager.Shutdown(false);
+        yield return null;
+        Application.Quit(passed ? 0 : 39);
+    }
+
+    /// <summary>
+    /// Host half of the revive approach smoke: once the client has placed its hero behind the
+    /// host's player, that player is downed, and the run passes when the client's approach
+    /// revives it. Quits with 0 on pass or 60 on fail.
+    /// </summary>
+    private IEnumerator RunNetworkReviveApproachHostSmokeTest()
+    {
+        var game = ascentGame ?? (ascentGame = FindFirstObjectByType<AscentGame>());
+        if (game?.ChoosingHero == true) game.SelectHero(HeroRoleId.Lumi, 0f, .5f);
+        StartHost();
+        CoopNetworkPlayer ownerPlayer = null;
+        CoopNetworkPlayer remotePlayer = null;
+        float readyDeadline = Time.realtimeSinceStartup + RematchReconnectGraceSeconds;
+        while (Time.realtimeSinceStartup < readyDeadline)
+        {
+            foreach (var player in CoopNetworkPlayer.ActivePlayers)
+            {
+                if (player == null || !player.IsSpawned) continue;
+                if (player.IsOwner) ownerPlayer = player;
+                else remotePlayer = player;
+            }
+            if (ConnectedPlayers >= 2 && ownerPlayer != null && remotePlayer?.PartyReady == true) break;
+            yield return null;
+        }
+        // Spawn protection keeps stray damage off both heroes while the host lies downed.
+        game?.DevelopmentSetSpawnProtection(999f);
+        // The client puts its hero 2.35 units behind this player; the downing waits until that
+        // placement has replicated.
+        float distance = -1f;
+        float positionDeadline = Time.realtimeSinceStartup + 4f;
+        while (ownerPlayer != null && remotePlayer != null && Time.realtimeSinceStartup < positionDeadline)
+        {
+            distance = Vector3.Distance(ownerPlayer.transform.position, remotePlayer.transform.position);
+            if (distance > 2.05f && distance < 2.6f) break;
+            yield return null;
+        }
+        bool ready = ConnectedPlayers >= 2 && ownerPlayer != null && remotePlayer != null && remotePlayer.PartyReady;
+        ownerPlayer?.DevelopmentForceServerDowned();
+        ownerPlayer?.DevelopmentSetServerBleedoutRemaining(20f);
+        float peakProgress = 0f;
+        float reviveDeadline = Time.realtimeSinceStartup + 15f;
+        while (ownerPlayer != null && Time.realtimeSinceStartup < reviveDeadline && ownerPlayer.IsDowned)
+        {
+            peakProgress = Mathf.Max(peakProgress, ownerPlayer.ReviveProgress);
+            yield return null;
+        }
+        // One step for the downing and one for the revive.
+        bool passed = ready && distance > 2f && ownerPlayer != null && !ownerPlayer.IsDowned &&
+                      ownerPlayer.LastDownedPresentationSequence == 2;
+        Debug.Log($"[NetworkReviveApproachHostSmoke] ready={ready} role={remotePlayer?.RoleId} distance={distance:F3} " +
+                  $"peak={peakProgress:F3} revived={ownerPlayer != null && !ownerPlayer.IsDowned} " +
+                  $"sequence={ownerPlayer?.LastDownedPresentationSequence ?? -1} passed={passed}");
+        float leaveDeadline = Time.realtimeSinceStartup + 5f;
+        while (Time.realtimeSinceStartup < leaveDeadline && ConnectedPlayers > 1)
+            yield return null;
+        suppressDisconnectRecovery = true;
+        if (IsRunning) manager.Shutdown(false);
+        yield return null;
+        Application.Quit(passed ? 0 : 60);
+    }
 }

@@ -14,7 +14,7 @@ namespace Bririno.Ascent
         /// 0 for a pass, 52 for target lock, 55 for the ownership gate, 54 for voluntary handoff,
         /// 53 for damage interrupt, 49 for disconnect and 50 for the secondary run.
         /// </summary>
-        IEnumerator SmokeSequence()
+        IEnumerator SmokeSequence(bool secondary)
         {
             bool reviveRescueSmoke = DevelopmentStorageScope.NetworkRescueValidation;
             // This only applies when rescue validation is enabled.
@@ -52,7 +52,7 @@ namespace Bririno.Ascent
                     yield return new WaitForSecondsRealtime(0.75f);
                 }
             }
-            string reviveApproachRole = SmokeReviveApproachRole();
+            HeroRoleId reviveApproachRole = SmokeReviveApproachRole();
             AscentGame selectingGame = ascentGame ??= FindFirstObjectByType<AscentGame>();
             if (selectingGame?.ChoosingHero ?? false) selectingGame.SelectHero(reviveApproachRole);
             SetClientAddress(SmokeClientAddress());
@@ -291,7 +291,8 @@ namespace Bririno.Ascent
                             directionUi.ReviveDirectionIndicatorVisible &&
                             directionUi.DevelopmentReviveDirectionFits &&
                             directionUi.ReviveDirectionIndicatorLabel ==
-                                RescueHudText.Direction(downed.DisplayName, directionUi.ReviveDirectionIndicatorDistance);
+                                RescueHudText.Direction(downed.DisplayName, directionUi.ReviveDirectionIndicatorDistance,
+                                    directionValidation.ClaimedByOther);
                         if (claimedDirectionRendered)
                         {
                             yield return new WaitForEndOfFrame();
@@ -660,6 +661,23 @@ namespace Bririno.Ascent
             yield return null;
             // 50 marks a failed secondary, or default, run.
             Application.Quit(passed ? 0 : 50);
+        }
+
+        /// <summary>
+        /// The voluntary handoff mode of the rescue smoke: "release" lets go of the revive button,
+        /// "menu" opens the pause menu. The first matching argument wins, compared without regard
+        /// to case; any other value, or no argument, gives an empty string and leaves the mode off.
+        /// </summary>
+        private static string RescueVoluntaryHandoffMode()
+        {
+            foreach (string argument in Environment.GetCommandLineArgs())
+            {
+                if (argument == null || !argument.StartsWith("-ascentRescueVoluntaryHandoff=", StringComparison.Ordinal))
+                    continue;
+                string mode = argument.Substring("-ascentRescueVoluntaryHandoff=".Length).Trim().ToLowerInvariant();
+                return mode == "release" || mode == "menu" ? mode : string.Empty;
+            }
+            return string.Empty;
         }
     }
 }

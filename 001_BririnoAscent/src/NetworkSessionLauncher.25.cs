@@ -95,7 +95,7 @@ namespace Bririno.Ascent
                 {
                     var separatedNetworkPlacementPosition = localPlayer.transform.position + Vector3.forward * 1.1f;
                     var roleSmokeEnemy = SpawnNetworkEnemy(separatedNetworkPlacementPosition,
-                        EnemyArchetype.RiftWarden);
+                        EnemyArchetype.RiftWarden, true, 0f, EliteModifier.None, 1f);
                     yield return null;
                     yield return null;
                     if (roleSmokeEnemy != null)
@@ -381,7 +381,7 @@ namespace Bririno.Ascent
                 var twoDownedBossPulseReady = !twoDownedBossPulseSmoke ||
                     (bossSeparationReady && bossRuneActionReady && validCandidates.Count == 2 &&
                      validCandidates.TrueForAll(candidate =>
-                        candidate.LastSurvivalOutcome == NetworkSurvivalOutcome.Downed));
+                        candidate.LastSurvivalOutcome == NetworkSurvivalOutcome.Hit));
                 // Exactly three connections are required here, not at least three, so a stray
                 // extra client fails the run.
                 var twoDownedHostSmokePassed = ConnectedPlayers == 3 && twoDownedTargetSelectionReady &&
@@ -419,7 +419,7 @@ namespace Bririno.Ascent
             // then only serves as a source for the hand-driven rune probes.
             var reviveInterruptEnemy = reviveInterruptSmoke && localPlayer != null
                 ? SpawnNetworkEnemy(localPlayer.transform.position + Vector3.forward * 10f,
-                    EnemyArchetype.RiftWarden)
+                    EnemyArchetype.RiftWarden, true, 0f, EliteModifier.None, 1f)
                 : null;
             if (reviveInterruptEnemy != null)
             {
@@ -541,7 +541,7 @@ namespace Bririno.Ascent
                     protectionUntil - protectionFrom >= 0.69 &&
                     localPlayer.ReviveProtectionRemaining > 0.4f;
                 var protectionOwnerAttacker = SpawnNetworkEnemy(localPlayer.transform.position
-                    + Vector3.forward * 7f, EnemyArchetype.Chaser, false);
+                    + Vector3.forward * 7f, EnemyArchetype.Chaser, false, 0f, EliteModifier.None, 1f);
                 yield return null;
                 yield return null;
                 if (protectionOwnerAttacker != null)

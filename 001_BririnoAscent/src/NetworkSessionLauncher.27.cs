@@ -279,7 +279,7 @@ namespace Bririno.Ascent
             int presentationBefore = SpecialistRelicPresentation.PresentationSequence;
             for (int i = 0; joined && i < leaders.Length; i++)
             {
-                EnemyAgent boss = SpawnNetworkEnemy(new Vector3(0.0f, 0.0f, 4.0f), leaders[i]);
+                EnemyAgent boss = SpawnNetworkEnemy(new Vector3(0.0f, 0.0f, 4.0f), leaders[i], false, 0.0f, EliteModifier.None, 1.0f);
                 // Two frames pass so the spawned network object is fully spawned and replicated
                 // before its phase is forced.
                 yield return null;

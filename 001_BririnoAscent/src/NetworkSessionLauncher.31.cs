@@ -233,7 +233,7 @@ namespace Bririno.Ascent
                 ? SpawnNetworkEnemy(
                     new Vector3(0f, 0f, 1.5f),
                     EnemyArchetype.RiftWarden,
-                    asElite: true)
+                    true, 0f, EliteModifier.None, 1f)
                 : null;
 
             // A prior boss-encounter Start can request the just-spawned normal

@@ -355,9 +355,9 @@ namespace Bririno.Ascent
             }
             else
             {
-                // The legacy policy takes RiftEdge up to wave three, ManaVeil on wave four and VitalWeave after
-                // that. The other policies choose by priority list.
-                BlessingId wanted = game.Wave <= 3 ? BlessingId.RiftEdge : game.Wave == 4 ? BlessingId.ManaVeil : BlessingId.VitalWeave;
+                // The legacy policy takes RiftEdge up to wave three, Windstep on wave four and
+                // VitalWeave after that. The other policies choose by priority list.
+                BlessingId wanted = game.Wave <= 3 ? BlessingId.RiftEdge : game.Wave == 4 ? BlessingId.Windstep : BlessingId.VitalWeave;
                 int index = buildPolicy == BuildPolicy.Legacy ? Array.FindIndex(game.BlessingOffers, candidate => candidate.Id == wanted) : SelectOffer(game.BlessingOffers, buildPolicy);
                 if (index < 0) return false;
                 Debug.Log($"[PacingReplay] policy={buildPolicy} offers={string.Join(",", Array.ConvertAll(game.BlessingOffers, candidate => candidate.Id.ToString()))} blessing={game.BlessingOffers[index].Id} syntheticMenu=True");

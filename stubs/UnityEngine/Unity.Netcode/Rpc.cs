@@ -6,7 +6,8 @@ namespace Unity.Netcode
     public enum SendTo
     {
         Server,
-        Owner
+        Owner,
+        NotServer
     }
 
     public enum RpcDelivery

@@ -19,6 +19,9 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
 
+        /// <summary>The world-space box around the collider's shape.</summary>
+        public Bounds bounds => WorldShape().Box;
+
         /// <summary>The point of the collider nearest the position; the position itself when inside.</summary>
         public Vector3 ClosestPoint(Vector3 position) => WorldShape().Closest(position);
 
