@@ -542,7 +542,7 @@ namespace Bririno.Ascent
             testerConsentSaveFailed = false;
             // The "no" label is reset each time it opens, since it may have been changed by an
             // earlier attempt.
-            testerConsentChoices[1].GetComponentInChildren<Text>().text =
+            testerConsentChoices[1].GetComponentInChildren<Text>(true).text =
                 "아니오 · 전송 없이 플레이";
             // The prior selection is kept so focus can be restored when the dialog closes.
             testerConsentPreviousSelection =
