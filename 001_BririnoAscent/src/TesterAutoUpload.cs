@@ -235,11 +235,12 @@ namespace Bririno.Ascent
 
         /// <summary>
         /// The consent probe runs inside the isolated main combat validation with a synthetic build
-        /// identity and its own report folder for this launch.
+        /// identity and its own report folder for this launch. It is the tester diagnostics smoke
+        /// without a diagnostics flag, so the consent is left to the prompt.
         /// </summary>
         public static bool ConsentSmokeMode =>
             DevelopmentStorageScope.MainCombatValidation &&
-            Array.IndexOf(Environment.GetCommandLineArgs(), "-ascentTesterConsentSmoke") >= 0;
+            Array.IndexOf(Environment.GetCommandLineArgs(), "-ascentTesterDiagnosticsSmoke") >= 0;
         public static string ReportDirectory => ConsentSmokeMode
             ? Path.Combine(DevelopmentStorageScope.PersistentPath, "ConsentSmoke", session)
             : Path.Combine(DevelopmentStorageScope.PersistentPath, "TesterReports");

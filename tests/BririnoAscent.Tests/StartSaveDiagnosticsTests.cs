@@ -394,7 +394,7 @@ namespace Bririno.Ascent.Tests
         public void TheConsentProbeDeclinesAcceptsAndWithdrawsWithoutSendingAnything()
         {
             using var sink = new LoopbackSink();
-            var code = PlayerProcess.Run(folder, 120, out var output, ProxyTo(sink), "-ascentMainCombatSmoke", "-ascentTesterConsentSmoke");
+            var code = PlayerProcess.Run(folder, 120, out var output, ProxyTo(sink), "-ascentMainCombatSmoke", "-ascentTesterDiagnosticsSmoke");
             // Every check of the probe passed when this line is printed.
             Assert.Contains("[ConsentProbe] transportDisabled=True", output);
             Assert.DoesNotContain("Exception:", output);
