@@ -23,7 +23,10 @@ namespace UnityEngine
 
         public static bool developerConsoleVisible { get; set; }
 
-        public static bool isDebugBuild => false;
+        // A development build: the engine was compiled in the Debug configuration (JIT optimiser off).
+        public static bool isDebugBuild { get; } = typeof(Debug).Assembly
+            .GetCustomAttributes(typeof(System.Diagnostics.DebuggableAttribute), false) is System.Diagnostics.DebuggableAttribute[] { Length: > 0 } attributes
+            && attributes[0].IsJITOptimizerDisabled;
 
         public static void Log(object message) => Write(Text(message), LogType.Log);
 
