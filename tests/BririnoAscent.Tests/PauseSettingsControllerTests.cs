@@ -148,6 +148,15 @@ namespace Bririno.Ascent.Tests
                 PressKey(keyboard, Key.Escape);
                 RunUntil(() => pauseMenu.activeInHierarchy, 30);
 
+                // A development build's F8 controller strip names the screen it is on.
+                var strip = ui.transform.Find("Safe Area/Controller Diagnostic Strip");
+                Assert.False(strip.gameObject.activeSelf);
+                PressKey(keyboard, Key.F8);
+                Assert.True(strip.gameObject.activeSelf);
+                Assert.Contains("| MENU |", strip.GetComponentInChildren<Text>().text);
+                PressKey(keyboard, Key.F8);
+                Assert.False(strip.gameObject.activeSelf);
+
                 int level = UiScaleSettings.Level;
                 EventSystem.current.SetSelectedGameObject(FindButton(ui, "UI Size").gameObject);
                 PressKey(keyboard, Key.Enter);
@@ -341,6 +350,41 @@ namespace Bririno.Ascent.Tests
                 EngineLoop.Reset();
                 InputSystem.RemoveDevice(pad);
                 InputSystem.RemoveDevice(spare);
+            }
+        }
+
+        [Fact]
+        public void PromptGlyphsFollowThePadFamilyAndAPadRebindThatIgnoresTheKeyboard()
+        {
+            StartGame();
+            var keyboard = InputSystem.AddDevice<Keyboard>();
+            var pad = InputSystem.AddDevice<Gamepad>();
+            try
+            {
+                Assert.Equal("A", AscentInputRouter.PromptLabel(RebindableAction.Attack, InputPromptScheme.Xbox));
+                Assert.Equal("×", AscentInputRouter.PromptLabel(RebindableAction.Attack, InputPromptScheme.PlayStation));
+                Assert.Equal("○", AscentInputRouter.PromptLabel(RebindableAction.Dash, InputPromptScheme.PlayStation));
+
+                string message = null;
+                AscentInputRouter.BeginRebind(RebindableAction.Attack, true, result => message = result);
+                PressKey(keyboard, Key.K);
+                Assert.True(AscentInputRouter.IsRebinding);
+                PressButton(pad, GamepadButton.RightShoulder);
+                RunUntil(() => message != null, 120);
+
+                Assert.Equal("RB", AscentInputRouter.PromptLabel(RebindableAction.Attack, InputPromptScheme.Xbox));
+                Assert.Equal("R1", AscentInputRouter.PromptLabel(RebindableAction.Attack, InputPromptScheme.PlayStation));
+                Assert.Equal("R1", AscentInputRouter.PromptLabel(RebindableAction.Attack, InputPromptScheme.SteamDeck));
+                Assert.NotEqual("K", AscentInputRouter.PromptLabel(RebindableAction.Attack, InputPromptScheme.KeyboardMouse));
+                PressButton(pad, GamepadButton.North);
+                Assert.Contains("공격: RB", PcGamepadSupport.CombatGuide);
+            }
+            finally
+            {
+                AscentInputRouter.ResetBindings();
+                EngineLoop.Reset();
+                InputSystem.RemoveDevice(keyboard);
+                InputSystem.RemoveDevice(pad);
             }
         }
 
