@@ -86,6 +86,7 @@ namespace UnityEngine.SceneManagement
         }
 
         internal static Scene SceneOf(GameObject go) =>
+            go.transform.root.gameObject.isAsset ? default :
             new Scene(go.transform.root.gameObject.dontDestroyOnLoad ? DontDestroyHandle : activeHandle);
 
         public static void LoadScene(int sceneBuildIndex) => LoadScene(sceneBuildIndex, LoadSceneMode.Single);

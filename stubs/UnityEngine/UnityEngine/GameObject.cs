@@ -30,15 +30,29 @@ namespace UnityEngine
         private bool activeCached = true;
         private string tagName = "Untagged";
         internal bool dontDestroyOnLoad;
+        internal readonly bool isAsset;
 
         public GameObject() : this("New Game Object")
         {
         }
 
-        public GameObject(string name)
+        public GameObject(string name) : this(name, false)
+        {
+        }
+
+        /// <summary>An asset (a prefab that Resources.Load built) is filed with no scene and gets no lifecycle.</summary>
+        private GameObject(string name, bool asset)
         {
             this.name = name;
-            ObjectRegistry.AddGameObject(this);
+            isAsset = asset;
+            if (asset)
+            {
+                activeCached = false;
+            }
+            else
+            {
+                ObjectRegistry.AddGameObject(this);
+            }
             var previous = Component.constructingOwner;
             Component.constructingOwner = this;
             try
@@ -51,7 +65,10 @@ namespace UnityEngine
             }
             transformComponent.owner = this;
             components.Add(transformComponent);
-            ObjectRegistry.AddComponent(transformComponent);
+            if (!asset)
+            {
+                ObjectRegistry.AddComponent(transformComponent);
+            }
         }
 
         public GameObject(string name, params Type[] components) : this(name)
@@ -74,6 +91,9 @@ namespace UnityEngine
             go.activeCached = false;
             return go;
         }
+
+        /// <summary>A prefab asset: active itself, yet outside every scene, so its scripts never wake; Instantiate makes live copies.</summary>
+        internal static GameObject CreateAsset(string name) => new GameObject(name, true);
 
         /// <summary>Sets activeSelf without any callback (Instantiate, while the copy's root is still inactive).</summary>
         internal void SetActiveSilently(bool value) => activeSelfFlag = value;
@@ -132,7 +152,7 @@ namespace UnityEngine
         private void CollectActivityChanges(List<GameObject> changed)
         {
             var parent = transformComponent.parent;
-            var now = activeSelfFlag && ((object)parent == null || parent.gameObject.activeCached);
+            var now = !isAsset && activeSelfFlag && ((object)parent == null || parent.gameObject.activeCached);
             if (now == activeCached)
             {
                 return;
@@ -208,7 +228,10 @@ namespace UnityEngine
             }
             component.owner = this;
             components.Add(component);
-            ObjectRegistry.AddComponent(component);
+            if (!isAsset)
+            {
+                ObjectRegistry.AddComponent(component);
+            }
             return component;
         }
 
