@@ -1,4 +1,9 @@
 using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using Unity.Netcode;
 using UnityEngine;
 using Xunit;
@@ -81,6 +86,106 @@ namespace Bririno.Ascent.Tests
             Assert.Equal(lobby.Id, PlatformServices.Current.CurrentLobby.Id);
             RunUntil(() => launcher.UnexpectedDisconnectCount > 0, 60);
             Assert.Equal("Connection refused: no server is listening at 127.0.0.1:7788.", launcher.LastDisconnectReason);
+        }
+
+        [Fact]
+        public void AHostAndAGuestProcessMeetInAPrivateRelayRoomOnThisMachine()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            string hostData = Directory.CreateTempSubdirectory("ascent-relay-host-").FullName;
+            using (var relay = new CoopRelay.RelayServer(port))
+            using (var host = new PlayerProcess(hostData, "-ascentInternetSmoke=host", "-ascentRelayLoopbackPort=" + port))
+            {
+                Assert.True(host.WaitFor("[PrivateCoopSmoke] HOST_READY", 60), host.Output);
+                Assert.Equal(1, relay.RoomCount);
+                string room = File.ReadAllText(Path.Combine(hostData, "DevelopmentProfiles", "private-coop-smoke", "room.txt"));
+                Assert.Matches("^[0-9a-f]{24}$", room);
+
+                using (var guest = new PlayerProcess(Directory.CreateTempSubdirectory("ascent-relay-guest-").FullName,
+                    "-ascentInternetSmoke=guest", "-ascentInternetRoom=" + room, "-ascentNetworkClientId=guest", "-ascentRelayLoopbackPort=" + port))
+                {
+                    // The guest's connection request crosses the relay and the host approves it and spawns its player.
+                    Assert.True(host.WaitFor("[PrivateCoopSmoke] TWO_PLAYERS role=host", 60), host.Output + guest.Output);
+                    Assert.Contains("Network player approved: slot 2/3", host.Output);
+                }
+            }
+        }
+
+        /// <summary>The player program started with flags; its output is collected and it is killed when disposed.</summary>
+        private sealed class PlayerProcess : IDisposable
+        {
+            private readonly Process process;
+            private readonly System.Text.StringBuilder output = new System.Text.StringBuilder();
+
+            public PlayerProcess(string dataPath, params string[] flags)
+            {
+                string root = AppContext.BaseDirectory;
+                while (!File.Exists(Path.Combine(root, "BririnoAscent.slnx")))
+                {
+                    root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
+                }
+                var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+                start.ArgumentList.Add(Path.Combine(root, "stubs", "UnityPlayer", "bin", "Debug", "net10.0", "UnityPlayer.dll"));
+                start.ArgumentList.Add("-batchmode");
+                foreach (string flag in flags)
+                {
+                    start.ArgumentList.Add(flag);
+                }
+                start.Environment["UNITY_PERSISTENT_DATA_PATH"] = dataPath;
+                start.Environment.Remove("STEAM_APPID");
+                process = new Process { StartInfo = start };
+                process.OutputDataReceived += (_, line) => Append(line.Data);
+                process.ErrorDataReceived += (_, line) => Append(line.Data);
+                process.Start();
+                process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
+            }
+
+            public string Output
+            {
+                get
+                {
+                    lock (output)
+                    {
+                        return output.ToString();
+                    }
+                }
+            }
+
+            public bool WaitFor(string line, int seconds)
+            {
+                var clock = Stopwatch.StartNew();
+                while (!Output.Contains(line) && !process.HasExited && clock.Elapsed.TotalSeconds < seconds)
+                {
+                    Thread.Sleep(100);
+                }
+                return Output.Contains(line);
+            }
+
+            public void Dispose()
+            {
+                if (!process.HasExited)
+                {
+                    process.Kill(true);
+                }
+                process.WaitForExit(10000);
+                process.Dispose();
+            }
+
+            private void Append(string line)
+            {
+                if (line == null)
+                {
+                    return;
+                }
+                lock (output)
+                {
+                    output.AppendLine(line);
+                }
+            }
         }
     }
 }
