@@ -114,6 +114,53 @@ namespace Bririno.Ascent.Tests
             }
         }
 
+        [Fact]
+        public void AHostRecoveredFromAMigrationRestoresTheBossRunesInFlight()
+        {
+            using (var host = new PlayerProcess(Directory.CreateTempSubdirectory("ascent-recovery-").FullName, "-ascentNetworkRuneMigrationStateHostSmoke"))
+            {
+                Assert.Equal(0, host.WaitForExit(60));
+                Assert.Contains("[NetworkRuneMigrationStateHostSmoke] valid=True", host.Output);
+                Assert.Contains("activeRestored=2/2", host.Output);
+            }
+        }
+
+        [Fact]
+        public void ReceivedVoiceIsDecodedInOrderAndAnOverfullRingStartsAfresh()
+        {
+            var ring = new PrivateVoiceChat.VoiceRing();
+            var packet = new byte[642];
+            packet[0] = 4;
+            packet[2] = 0x00;
+            packet[3] = 0x40;
+            packet[4] = 0x00;
+            packet[5] = 0xC0;
+            var silence = new byte[642];
+            silence[0] = 4;
+            ring.Push(packet);
+            ring.Push(silence);
+            Assert.Equal(640, ring.Buffered);
+
+            var mixed = new float[3];
+            ring.Mix(mixed);
+            // Little-endian 16-bit samples: 0x4000 is half scale, 0xC000 minus half.
+            Assert.Equal(new[] { 0.5f, -0.5f, 0f }, mixed);
+            Assert.Equal(637, ring.Buffered);
+
+            packet[0] = 2;
+            ring.Push(packet);
+            Assert.Equal(637, ring.Buffered);
+            packet[0] = 4;
+            for (int frame = 0; frame < 8; frame++)
+            {
+                ring.Push(packet);
+            }
+            Assert.Equal(3197, ring.Buffered);
+            // The ring holds 3200 samples: a frame that does not fit empties it first, so only the newest is left.
+            ring.Push(packet);
+            Assert.Equal(320, ring.Buffered);
+        }
+
         /// <summary>The player program started with flags; its output is collected and it is killed when disposed.</summary>
         private sealed class PlayerProcess : IDisposable
         {
@@ -153,6 +200,13 @@ namespace Bririno.Ascent.Tests
                         return output.ToString();
                     }
                 }
+            }
+
+            public int WaitForExit(int seconds)
+            {
+                Assert.True(process.WaitForExit(seconds * 1000), "the player did not quit within " + seconds + " s:\n" + Output);
+                process.WaitForExit();
+                return process.ExitCode;
             }
 
             public bool WaitFor(string line, int seconds)
