@@ -398,8 +398,7 @@ namespace Bririno.Ascent.Tests
             // Every check of the probe passed when this line is printed.
             Assert.Contains("[ConsentProbe] transportDisabled=True", output);
             Assert.DoesNotContain("Exception:", output);
-            // The probe fails on any logged error; the start logs one until the network prefabs exist.
-            Assert.True(code == 0 || (code == 1 && output.Contains("Network prefabs are missing") && output.Contains("Runtime errors observed")), output);
+            Assert.True(code == 0, output);
             var reports = Directory.GetDirectories(Path.Combine(folder, "DevelopmentProfiles", "main-combat-smoke", "ConsentSmoke")).Single();
             Assert.Equal(TesterDiagnostics.ConsentNo, File.ReadAllText(Path.Combine(reports, "ConsentV1.txt")).Trim());
             Assert.Single(Directory.GetFiles(Path.Combine(reports, "AutoPendingV1"), "*.json"));
