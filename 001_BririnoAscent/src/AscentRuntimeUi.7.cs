@@ -205,6 +205,7 @@ namespace Bririno.Ascent
             }
             void RequireSelectedButton(Button expected)
             {
+                MaintainGamepadFocus();
                 GameObject selected = eventSystem.currentSelectedGameObject;
                 // Expecting null means no control should be selected. Otherwise the selected
                 // control must be the expected one, and it must also be interactable and active.
