@@ -39,6 +39,18 @@ namespace Bririno.Ascent.Tests
             Assert.Contains("[ResultFocusRecovery] synthetic=True checks=16 passed=True", result.output);
         }
 
+        [Fact]
+        public void WardenHeroLocatorSamplesEachActionAroundItsScreenCapture()
+        {
+            // Each boss action is sampled for 0.38 s of real time with a full-screen readback and
+            // PNG encode inside the window; a slow engine leaves a single frame and fails (66).
+            var result = RunPlayer("-ascentWardenHeroLocatorLodSmoke");
+
+            Assert.Equal(0, result.code);
+            Assert.Contains("BossPulse:frames=", result.output);
+            Assert.DoesNotContain(":frames=1/", result.output);
+        }
+
         private static (int code, string output) RunPlayer(params string[] flags)
         {
             var root = new DirectoryInfo(AppContext.BaseDirectory);
