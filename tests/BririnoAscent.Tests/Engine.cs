@@ -37,6 +37,25 @@ namespace Bririno.Ascent.Tests
             Assert.True(condition(), "condition not met within " + maxFrames + " frames");
         }
 
+        /// <summary>
+        /// Runs frames paced at 60 a second, as the player does, until the condition holds; for waits
+        /// the game measures on the real clock. Fails after the given real seconds.
+        /// </summary>
+        protected static void RunPaced(Func<bool> condition, double seconds)
+        {
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            for (int frame = 0; !condition() && clock.Elapsed.TotalSeconds < seconds; frame++)
+            {
+                EngineLoop.RunFrame();
+                var ahead = TimeSpan.FromSeconds((frame + 1) / 60.0) - clock.Elapsed;
+                if (ahead > TimeSpan.Zero)
+                {
+                    System.Threading.Thread.Sleep(ahead);
+                }
+            }
+            Assert.True(condition(), "condition not met within " + seconds + " s");
+        }
+
         /// <summary>Runs a game coroutine on a host behaviour until it ends.</summary>
         protected static void RunRoutine(IEnumerator routine, int maxFrames = 600)
         {

@@ -91,7 +91,8 @@ namespace Bririno.Ascent.Tests
         private static void EnterCombat(AscentGame game)
         {
             game.SelectHero(HeroRoleId.Lumi);
-            RunUntil(() => !game.ChoosingHero && !game.IsHeroIntroPlaying && !game.IsRoomTransitioning, 1200);
+            // The hero intro and the room transition run on the real clock.
+            RunPaced(() => !game.ChoosingHero && !game.IsHeroIntroPlaying && !game.IsRoomTransitioning, 20);
         }
 
         // ---- (3) pause, settings and accessibility ----
@@ -198,7 +199,7 @@ namespace Bririno.Ascent.Tests
                 AscentInputRouter.BeginRebind(RebindableAction.Attack, false, result => message = result);
                 Assert.True(AscentInputRouter.IsRebinding);
                 PressKey(keyboard, Key.P);
-                RunUntil(() => message != null, 120);
+                RunPaced(() => message != null, 5);
                 Assert.Equal("P", AscentInputRouter.PromptLabel(RebindableAction.Attack, InputPromptScheme.KeyboardMouse));
 
                 // The next start reads the saved override back.
@@ -370,7 +371,7 @@ namespace Bririno.Ascent.Tests
                 PressKey(keyboard, Key.K);
                 Assert.True(AscentInputRouter.IsRebinding);
                 PressButton(pad, GamepadButton.RightShoulder);
-                RunUntil(() => message != null, 120);
+                RunPaced(() => message != null, 5);
 
                 Assert.Equal("RB", AscentInputRouter.PromptLabel(RebindableAction.Attack, InputPromptScheme.Xbox));
                 Assert.Equal("R1", AscentInputRouter.PromptLabel(RebindableAction.Attack, InputPromptScheme.PlayStation));

@@ -23,10 +23,12 @@ namespace UnityEngine
 
         public static bool developerConsoleVisible { get; set; }
 
-        // A development build: the engine was compiled in the Debug configuration (JIT optimiser off).
-        public static bool isDebugBuild { get; } = typeof(Debug).Assembly
-            .GetCustomAttributes(typeof(System.Diagnostics.DebuggableAttribute), false) is System.Diagnostics.DebuggableAttribute[] { Length: > 0 } attributes
-            && attributes[0].IsJITOptimizerDisabled;
+        // A development build: the engine was compiled in the Debug configuration.
+#if DEBUG
+        public static bool isDebugBuild => true;
+#else
+        public static bool isDebugBuild => false;
+#endif
 
         public static void Log(object message) => Write(Text(message), LogType.Log);
 
