@@ -352,6 +352,8 @@ namespace Bririno.Ascent.Tests
         public void RunsEarnAchievementsInTheSaveAndTheLocalServiceUnlocksThem()
         {
             PlatformServices.Install(new LocalPlatformService());
+            // Other tests in this process may have earned achievements already.
+            SaveGameRepository.Data.earnedAchievementIds = Array.Empty<string>();
             PlatformAchievementProgress.RecordRun(HeroRoleId.Lumi, false, ExpeditionDifficultyId.Standard);
             Assert.Contains(PlatformAchievementCatalog.FirstExpedition, SaveGameRepository.Data.earnedAchievementIds);
             Assert.DoesNotContain(PlatformAchievementCatalog.LumiClear, SaveGameRepository.Data.earnedAchievementIds);
