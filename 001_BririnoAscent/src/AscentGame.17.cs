@@ -93,8 +93,8 @@ namespace Bririno.Ascent
                 if (windowReview && (candidate || lodReview))
                 {
                     // The culling override must be on exactly when following would be expected for
-                    // a shown result, including the restore frame. The mode must then be the
-                    // broadcast window, and Normal otherwise.
+                    // a shown result, including the restore frame. The mode must then be
+                    // AlwaysAnimate for the broadcast window, and CullUpdateTransforms otherwise.
                     var expectedOverride = expectedDisplay &&
                         (visual.DevelopmentContactPoseDisplayActive ||
                             Time.frameCount == visual.DevelopmentContactPoseDisplayRestoredFrame);

@@ -118,8 +118,10 @@ public partial class AscentGame : MonoBehaviour
 
     private static void SaveDashFrame(string directory, string label, ref int saved)
     {
-        // Reading pixels back stalls the frame, so the next 4 frames are kept out of the
-        // performance sample. Only a frame whose file exists is counted.
+        // The Null device renders nothing, so no frame is saved there. Reading pixels back stalls
+        // the frame, so the next 4 frames are kept out of the performance sample. Only a frame
+        // whose file exists is counted.
+        if (SystemInfo.graphicsDeviceType == GraphicsDeviceType.Null) return;
         string path = Path.Combine(directory, label + ".png");
         FramePerformanceSampler.ExcludeNextCaptureFrames(4);
         Texture2D frame = new Texture2D(Screen.width, Screen.height, TextureFormat.RGB24, false);

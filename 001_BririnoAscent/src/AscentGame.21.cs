@@ -10,33 +10,6 @@ namespace Bririno.Ascent
 {
     public partial class AscentGame : MonoBehaviour
     {
-        private sealed class RuntimeErrorCounter
-        {
-            public int runtimeErrors;
-
-            internal void Receive(string message, string stack, LogType type)
-            {
-                // Errors, exceptions and failed asserts are counted; warnings and plain logs are
-                // ignored. The parameters match Application.LogCallback.
-                if (type == LogType.Error || type == LogType.Exception || type == LogType.Assert)
-                {
-                    runtimeErrors++;
-                }
-            }
-        }
-
-        private sealed class PerformanceResult
-        {
-            public bool performanceComplete;
-            public FramePerformanceSampler.Report performanceReport;
-
-            internal void Receive(FramePerformanceSampler.Report report)
-            {
-                performanceReport = report;
-                performanceComplete = true;
-            }
-        }
-
         /// <summary>
         /// Runs 16 cases (two frame rates, four repeats, immediate and settled), logs each case,
         /// saves one frame per case and quits with 0 only when all complete with no failures and no
@@ -44,7 +17,7 @@ namespace Bririno.Ascent
         /// </summary>
         private IEnumerator DevelopmentChaserTimingIsolation()
         {
-            var logCounter = new RuntimeErrorCounter();
+            var logCounter = new bt();
             yield return new WaitForSecondsRealtime(2.55f);
             // Any of these conditions means the scene is not the fixed isolated setup the bounds
             // assume, so the run exits with 97 before touching state.
@@ -80,7 +53,7 @@ namespace Bririno.Ascent
             // zero because any logged runtime error fails the run.
             logCounter.runtimeErrors = 0;
             EnemyAgent probe = null;
-            Application.LogCallback logHandler = new Application.LogCallback(logCounter.Receive);
+            Application.LogCallback logHandler = new Application.LogCallback(logCounter.aua);
             Application.logMessageReceived += logHandler;
             try
             {
@@ -209,7 +182,7 @@ namespace Bririno.Ascent
         /// </summary>
         private IEnumerator DevelopmentCompanionBossEvadeCapture()
         {
-            var performance = new PerformanceResult();
+            var performance = new bc();
             yield return new WaitForSecondsRealtime(4.7f);
 
             EnemyAgent boss = null;
@@ -286,7 +259,7 @@ namespace Bririno.Ascent
             performance.performanceComplete = false;
             performance.performanceReport = default(FramePerformanceSampler.Report);
             // The sampler runs 4 seconds alongside the cage and its report feeds the pass result.
-            StartCoroutine(FramePerformanceSampler.Measure("companion-boss-evade", 4f, new Action<FramePerformanceSampler.Report>(performance.Receive)));
+            StartCoroutine(FramePerformanceSampler.Measure("companion-boss-evade", 4f, new Action<FramePerformanceSampler.Report>(performance.atd)));
             // 0.38 seconds into the cage the capture shows the walls; end of frame is needed
             // before ReadPixels.
             yield return new WaitForSecondsRealtime(0.38f);

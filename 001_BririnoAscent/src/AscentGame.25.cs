@@ -175,21 +175,6 @@ namespace Bririno.Ascent
 
         private static bool IsLocatorProbeEnemy(EnemyAgent enemy) => enemy != null;
 
-        private static void SaveLocalHeroLocatorFrame(string label, string directory, ref int saved)
-        {
-            // The Null device renders nothing, so no frame is saved there and the verdict skips
-            // the screenshot count.
-            if (SystemInfo.graphicsDeviceType == GraphicsDeviceType.Null) return;
-            var path = System.IO.Path.Combine(directory, label + ".png");
-            FramePerformanceSampler.ExcludeNextCaptureFrames(4);
-            var frame = new Texture2D(Screen.width, Screen.height, TextureFormat.RGB24, false);
-            frame.ReadPixels(new Rect(0f, 0f, Screen.width, Screen.height), 0, 0, false);
-            frame.Apply(false, false);
-            System.IO.File.WriteAllBytes(path, frame.EncodeToPNG());
-            Destroy(frame);
-            if (System.IO.File.Exists(path)) saved++;
-        }
-
         private System.Collections.IEnumerator localHeroLocatorProbe(HeroRoleId role)
         {
             // The verdict requires this exact 2560x1440 size; the 3.2 s real-time wait gives the
@@ -206,7 +191,7 @@ namespace Bririno.Ascent
             System.IO.Directory.CreateDirectory(directory);
             var saved = 0;
             yield return new WaitForEndOfFrame();
-            SaveLocalHeroLocatorFrame("plain", directory, ref saved);
+            SaveDashFrame(directory, "plain", ref saved);
             var playerPosition = Player != null ? Player.transform.position : Vector3.zero;
             var telegraph = EnemyAttackTelegraph.ShowCircle(playerPosition, 1.4f, new Color(1f, 0.32f, 0.14f, 0.8f), "[AREA ○]", 4);
             // Holding progress at fixed values keeps the warning disc at a known size for the
@@ -216,7 +201,7 @@ namespace Bririno.Ascent
             // tested against a warning drawn beneath the hero.
             var warningOverlap = EnemyAttackTelegraph.DevelopmentCountDiscOverlaps(playerPosition, 0.9f) > 0;
             yield return new WaitForEndOfFrame();
-            SaveLocalHeroLocatorFrame("warning", directory, ref saved);
+            SaveDashFrame(directory, "warning", ref saved);
             var cameraStart = camera != null ? camera.transform.position : Vector3.zero;
             // The room transition orbits the camera; at least 0.1 m of movement after 0.55 s shows
             // the locator was captured mid-orbit.
@@ -224,7 +209,7 @@ namespace Bririno.Ascent
             yield return new WaitForSecondsRealtime(0.55f);
             telegraph.SetProgress(0.8f);
             yield return new WaitForEndOfFrame();
-            SaveLocalHeroLocatorFrame("warning-orbit", directory, ref saved);
+            SaveDashFrame(directory, "warning-orbit", ref saved);
             var cameraOrbit = camera != null ? Vector3.Distance(cameraStart, camera.transform.position) : 0f;
             var locatorReady = heroVisual?.LocalHeroLocatorReady ?? false;
             // -1 marks a missing visual; the heading error must be at most 1 only when the locator

@@ -289,7 +289,7 @@ namespace Bririno.Ascent
         /// <summary>
         /// Any spawned boss decides the archetype. Otherwise the rift warden is planned when the
         /// development flag is set, or on Ascendant difficulty when the seed modulo 3 equals 2, for
-        /// example seed 11. Every other case plans the swarm brood.
+        /// example seed 11. Every other case plans the swarm heart.
         /// </summary>
         public EnemyArchetype PlannedBossArchetype
         {
@@ -298,7 +298,7 @@ namespace Bririno.Ascent
                 foreach (var enemy in Enemies)
                     if (enemy != null && enemy.IsBoss) return enemy.Archetype;
                 // A negative seed gives a negative remainder in C#, so it never matches 2 and
-                // always plans the swarm brood.
+                // always plans the swarm heart.
                 return developmentForceRiftWarden || (DifficultyId == ExpeditionDifficultyId.Ascendant && RunSeed % 3 == 2)
                     ? EnemyArchetype.RiftWarden : EnemyArchetype.SwarmHeart;
             }

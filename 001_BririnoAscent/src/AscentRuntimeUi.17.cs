@@ -372,7 +372,7 @@ namespace Bririno.Ascent
                         game.TogglePause();
                     var scheme = scenario == 5
                         ? InputPromptScheme.PlayStation
-                        : scenario == 6 ? InputPromptScheme.Xbox : InputPromptScheme.Xbox;
+                        : InputPromptScheme.Xbox;
                     HandleGamepadConnectionChanged(
                         scenario != 1 && scenario != 3, scheme, "CAPTURE FIXTURE");
                     if (scenario == 1)

@@ -141,7 +141,7 @@ namespace Bririno.Ascent
             Application.Quit(0);
         }
         /// <summary>
-        /// Runs the PauseQuitSteps script one step at a time under a 100 s real-time watchdog. Any
+        /// Runs the PauseQuitSmoke script one step at a time under a 100 s real-time watchdog. Any
         /// exception, or the watchdog firing, logs the current selection and frame, then quits with
         /// exit code 81.
         /// </summary>

@@ -30,16 +30,10 @@ namespace Bririno.Ascent
         }
 
         /// <summary>
-        /// Compares the two rects in the owner's safe-area space. A hidden rect is not on screen,
-        /// so it overlaps nothing.
+        /// The owner's safe-area overlap test, RectsOverlap.
         /// </summary>
         private static bool SmokeOverlaps(RectTransform first, RectTransform second, ref SmokeCheckState state)
-        {
-            if (first == null || second == null || !first.gameObject.activeInHierarchy || !second.gameObject.activeInHierarchy) return false;
-            RectTransform root = state.owner.safeRoot;
-            return BoundsOverlap(RectTransformUtility.CalculateRelativeRectTransformBounds(root, first),
-                RectTransformUtility.CalculateRelativeRectTransformBounds(root, second), 0f);
-        }
+            => state.owner.RectsOverlap(first, second);
 
         /// <summary>
         /// This coroutine walks the hero, lobby, pause, settings, route, blessing, result and quit

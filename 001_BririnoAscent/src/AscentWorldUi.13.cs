@@ -12,8 +12,7 @@ namespace Bririno.Ascent
         public static int DevelopmentCompanionCandidateGeometryChecks()
         {
             int cases = 0;
-            int checks = 0;
-            int comparedBounds = 0;
+            var fixture = new ll();
             // The sizes include zero, negative, signed-zero, overflow and subnormal values, so
             // cached geometry must match the direct formula even where the resulting rects are
             // degenerate.
@@ -63,11 +62,11 @@ namespace Bririno.Ascent
                         Rect originalReserved = new Rect(
                             center - size * 0.5f - Vector2.one * 8f,
                             size + Vector2.one * 16f);
-                        ExpectRectBits(geometry.Panel(center), originalPanel, ref checks, ref comparedBounds);
-                        ExpectRectBits(
+                        CompareReservationBounds(geometry.Panel(center), originalPanel, ref fixture);
+                        CompareReservationBounds(
                             geometry.Reserved(center),
                             originalReserved,
-                            ref checks, ref comparedBounds);
+                            ref fixture);
                         // The three rects are a thin strip, a negative-size rect and one covering
                         // the whole fixture range. Overlap results must agree even when the bounds
                         // compare equal bit for bit only through NaN.
@@ -77,10 +76,10 @@ namespace Bririno.Ascent
                             new Rect(-10000f, -10000f, 20000f, 20000f)
                         })
                         {
-                            ExpectCheck(geometry.Panel(center).Overlaps(other)
-                                == originalPanel.Overlaps(other), ref checks);
-                            ExpectCheck(geometry.Reserved(center).Overlaps(other)
-                                == originalReserved.Overlaps(other), ref checks);
+                            CheckReservationGeometry(geometry.Panel(center).Overlaps(other)
+                                == originalPanel.Overlaps(other), ref fixture);
+                            CheckReservationGeometry(geometry.Reserved(center).Overlaps(other)
+                                == originalReserved.Overlaps(other), ref fixture);
                         }
 
                         // A fresh geometry is built for the changed size. This shows a size change
@@ -89,29 +88,29 @@ namespace Bririno.Ascent
                         Vector2 movedSize = size + new Vector2(0.0001f, 0.125f);
                         CompanionCandidateGeometry movedGeometry =
                             new CompanionCandidateGeometry(movedSize);
-                        ExpectRectBits(
+                        CompareReservationBounds(
                             movedGeometry.Panel(center),
                             new Rect(
                                 center - movedSize * 0.5f - Vector2.one * 4f,
                                 movedSize + Vector2.one * 8f),
-                            ref checks, ref comparedBounds);
-                        ExpectRectBits(
+                            ref fixture);
+                        CompareReservationBounds(
                             movedGeometry.Reserved(center),
                             new Rect(
                                 center - movedSize * 0.5f - Vector2.one * 8f,
                                 movedSize + Vector2.one * 16f),
-                            ref checks, ref comparedBounds);
+                            ref fixture);
                     }
                 }
             }
             // 320 cases are 8 base sizes times 4 scales times 10 centers. Each case makes four
-            // ExpectRectBits calls (panel, reserved, moved panel, moved reserved), so 320 × 4 =
+            // CompareReservationBounds calls (panel, reserved, moved panel, moved reserved), so 320 × 4 =
             // 1280 bound comparisons.
-            ExpectCheck(cases == 320 && comparedBounds == 1280, ref checks);
+            CheckReservationGeometry(cases == 320 && fixture.boundsCompared == 1280, ref fixture);
             Debug.Log(string.Format(
                 "[CompanionCandidateGeometryControls] cases={0} boundsCompared={1} checks={2} passed=True originalBoundsBitsCompared=True separateSubtractions=True movedPointAndSizeRefreshed=True signedZeroNonfiniteAndOverflow=True panelPadding=4 reservedPadding=8 reservationResultsCached=False geometryAcrossFrames=False historyGuardChanged=False syntheticGeometry=True actualCombat=False performanceBenchmark=False",
-                cases, comparedBounds, checks));
-            return checks;
+                cases, fixture.boundsCompared, fixture.checks));
+            return fixture.checks;
         }
         /// <summary>
         /// Checks that the endpoint snapshot reuses only an exact key of origin, point, size and
@@ -119,7 +118,7 @@ namespace Bririno.Ascent
         /// </summary>
         public static int DevelopmentCompanionEndpointSnapshotChecks()
         {
-            int checks = 0;
+            var fixture = new lm();
             int cases = 0;
             foreach (float scale in new[] { 0.5f, 0.6666667f, 1.3333334f })
             {
@@ -137,52 +136,52 @@ namespace Bririno.Ascent
                     CompanionEndpointEnvelopeSnapshot snapshot =
                         new CompanionEndpointEnvelopeSnapshot();
                     cases++;
-                    ProcessCompanionEndpointSnapshot(
-                        ref snapshot, origin, point, size, scale, ref checks);
-                    ExpectCheck(snapshot.Queries == 1 && snapshot.Calculations == 1,
-                        "first geometry missing", ref checks);
-                    ProcessCompanionEndpointSnapshot(
-                        ref snapshot, origin, point, size, scale, ref checks);
-                    ExpectCheck(snapshot.Queries == 2 && snapshot.Calculations == 1,
-                        "same exact candidate not reused", ref checks);
-                    ProcessCompanionEndpointSnapshot(
+                    CompareEndpointSnapshot(
+                        ref snapshot, origin, point, size, scale, ref fixture);
+                    CheckEndpointSnapshot(snapshot.Queries == 1 && snapshot.Calculations == 1,
+                        "first geometry missing", ref fixture);
+                    CompareEndpointSnapshot(
+                        ref snapshot, origin, point, size, scale, ref fixture);
+                    CheckEndpointSnapshot(snapshot.Queries == 2 && snapshot.Calculations == 1,
+                        "same exact candidate not reused", ref fixture);
+                    CompareEndpointSnapshot(
                         ref snapshot,
                         origin + new Vector2(0.000001f, 0f), point, size, scale,
-                        ref checks);
-                    ExpectCheck(snapshot.Calculations == 2,
-                        "approximate origin key reused", ref checks);
+                        ref fixture);
+                    CheckEndpointSnapshot(snapshot.Calculations == 2,
+                        "approximate origin key reused", ref fixture);
                     Rect invalidation, unusedOther;
                     // This Read uses the original key, which differs from the cached
                     // origin-shifted key, so it costs one calculation. The call below then changes
                     // the point and costs another, which is why the count rises by two to 4.
                     snapshot.Read(origin, point, size, scale, out invalidation, out unusedOther);
-                    ProcessCompanionEndpointSnapshot(
+                    CompareEndpointSnapshot(
                         ref snapshot, origin, point + Vector2.up * 0.0001f, size, scale,
-                        ref checks);
-                    ExpectCheck(snapshot.Calculations == 4,
-                        "changed endpoint key reused", ref checks);
+                        ref fixture);
+                    CheckEndpointSnapshot(snapshot.Calculations == 4,
+                        "changed endpoint key reused", ref fixture);
                     snapshot.Read(origin, point, size, scale, out unusedOther, out invalidation);
-                    ProcessCompanionEndpointSnapshot(
+                    CompareEndpointSnapshot(
                         ref snapshot, origin, point,
-                        size + Vector2.right * 0.0001f, scale, ref checks);
+                        size + Vector2.right * 0.0001f, scale, ref fixture);
                     // The same pattern applies: one recalculation to return to the original key
                     // and one for the changed size, giving 6.
-                    ExpectCheck(snapshot.Calculations == 6,
-                        "changed size key reused", ref checks);
+                    CheckEndpointSnapshot(snapshot.Calculations == 6,
+                        "changed size key reused", ref fixture);
                     snapshot.Read(origin, point, size, scale, out invalidation, out unusedOther);
-                    ProcessCompanionEndpointSnapshot(
-                        ref snapshot, origin, point, size, scale + 0.000001f, ref checks);
+                    CompareEndpointSnapshot(
+                        ref snapshot, origin, point, size, scale + 0.000001f, ref fixture);
                     // One recalculation for the original key and one for the scale that is larger
                     // by 0.000001, giving 8. Even the smallest scale change must miss the cache.
-                    ExpectCheck(snapshot.Calculations == 8,
-                        "changed scale key reused", ref checks);
+                    CheckEndpointSnapshot(snapshot.Calculations == 8,
+                        "changed scale key reused", ref fixture);
                     // A new snapshot starts each search. Counters and the cached key must not
                     // carry over from the previous one.
                     snapshot = new CompanionEndpointEnvelopeSnapshot();
-                    ProcessCompanionEndpointSnapshot(
-                        ref snapshot, origin, point, size, scale, ref checks);
-                    ExpectCheck(snapshot.Queries == 1 && snapshot.Calculations == 1,
-                        "search state leaked", ref checks);
+                    CompareEndpointSnapshot(
+                        ref snapshot, origin, point, size, scale, ref fixture);
+                    CheckEndpointSnapshot(snapshot.Queries == 1 && snapshot.Calculations == 1,
+                        "search state leaked", ref fixture);
                 }
             }
             CompanionEndpointEnvelopeSnapshot invalid =
@@ -194,20 +193,20 @@ namespace Bririno.Ascent
                 out invalidFrom, out invalidTo);
             // The point differs by only 0.000001. Keys are exact, so the cached false result must
             // not be reused, and a second calculation follows.
-            ProcessCompanionEndpointSnapshot(
+            CompareEndpointSnapshot(
                 ref invalid, Vector2.zero, new Vector2(0.000001f, 0f),
-                new Vector2(200f, 44f), 0.5f, ref checks);
-            ExpectCheck(invalid.Calculations == 2,
-                "approximate point key reused", ref checks);
-            ExpectCheck(!TryCompanionTextEndpointBounds(Vector2.zero, Vector2.zero,
+                new Vector2(200f, 44f), 0.5f, ref fixture);
+            CheckEndpointSnapshot(invalid.Calculations == 2,
+                "approximate point key reused", ref fixture);
+            CheckEndpointSnapshot(!TryCompanionTextEndpointBounds(Vector2.zero, Vector2.zero,
                 new Vector2(200f, 44f), 0.5f, out invalidFrom, out invalidTo),
-                "near panel false control absent", ref checks);
+                "near panel false control absent", ref fixture);
             // 18 cases are 3 scales times 6 points.
-            ExpectCheck(cases == 18, "three-scale coverage missing", ref checks);
+            CheckEndpointSnapshot(cases == 18, "three-scale coverage missing", ref fixture);
             Debug.Log(string.Format(
                 "[CompanionEndpointSnapshotControls] cases={0} checks={1} passed=True originalGeometryCompared=True exactKeys=True contextInvalidation=True falseResultReused=True perSearchReset=True valueType=True reservationsChanged=False historyGuardChanged=False automaticUpdate=False actualCombat=False performanceBenchmark=False",
-                cases, checks));
-            return checks;
+                cases, fixture.checks));
+            return fixture.checks;
         }
         /// <summary>
         /// Compares every guard combination against a baseline that queries geometry directly, so
@@ -215,12 +214,14 @@ namespace Bririno.Ascent
         /// </summary>
         public static int DevelopmentCompanionEndpointPresenceChecks()
         {
-            int checks = 0, cases = 0, queries = 0, calculations = 0;
-            int originalQueries = 0, predicateCalls = 0, originalPredicateCalls = 0;
+            int cases = 0, queries = 0, calculations = 0;
+            var presence = new ln();
+            int predicateCalls = 0, originalPredicateCalls = 0;
             float[] scales = { 0.5f, 0.6666667f, 1.3333334f };
             for (int scaleIndex = 0; scaleIndex < scales.Length; scaleIndex++)
             {
                 float scale = scales[scaleIndex];
+                var scaleState = new lo { scale = scale };
                 Vector2[] points = {
                     Vector2.zero, new Vector2(0f, 56f), new Vector2(0f, -56f),
                     new Vector2(300f, 0f), new Vector2(0f, 26f),
@@ -229,12 +230,14 @@ namespace Bririno.Ascent
                 for (int pointIndex = 0; pointIndex < points.Length; pointIndex++)
                 {
                     Vector2 point = points[pointIndex];
+                    var pointState = new lp { point = point };
                     // Each of the four mask bits stands for one guard. All 16 combinations are
                     // covered, including none allowed and all allowed.
                     for (int guardMask = 0; guardMask < 16; guardMask++)
                     {
                         Vector2 origin = Vector2.zero;
                         Vector2 size = new Vector2(200f, 44f);
+                        var geometry = new lq { origin = origin, size = size };
                         CompanionEndpointEnvelopeSnapshot snapshot = new CompanionEndpointEnvelopeSnapshot();
                         int expectedQueries = 0;
                         bool anyAllowed = false;
@@ -245,14 +248,14 @@ namespace Bririno.Ascent
                             // The baseline short-circuits: a disallowed guard never reaches the
                             // predicate, so it adds no geometry query.
                             bool originalResult = allowed
-                                && OriginalEndpointPredicate(
-                                    scale, origin, point, size, ref originalQueries);
+                                && HasOriginalEndpointBounds(
+                                    ref presence, ref scaleState, ref pointState, ref geometry);
                             if (originalResult)
                             {
                                 originalPredicateCalls++;
-                                originalResult = TryCompanionEndpointGeometry(
-                                        scale, origin, point, size,
-                                        out Rect originalFrom, out Rect originalTo, ref originalQueries)
+                                originalResult = TryOriginalEndpointBounds(
+                                        out Rect originalFrom, out Rect originalTo,
+                                        ref presence, ref scaleState, ref pointState, ref geometry)
                                     && EndpointsClearOfGuardRect(originalFrom, originalTo, bit);
                             }
                             Rect ignoredFrom, ignoredTo;
@@ -270,16 +273,16 @@ namespace Bririno.Ascent
                                         origin, point, size, scale, out Rect optimizedFrom, out Rect optimizedTo)
                                     && EndpointsClearOfGuardRect(optimizedFrom, optimizedTo, bit);
                             }
-                            ExpectCheck(
+                            CheckEndpointPresence(
                                 optimizedResult == originalResult,
-                                "baseline gate or current predicate differs", ref checks);
+                                "baseline gate or current predicate differs", ref presence);
                         }
-                        ExpectCheck(snapshot.Queries == expectedQueries,
-                            "short-circuit geometry query count differs", ref checks);
+                        CheckEndpointPresence(snapshot.Queries == expectedQueries,
+                            "short-circuit geometry query count differs", ref presence);
                         // All reads in one search share one exact key, so geometry is computed
                         // once if any guard reached it, and never if none did.
-                        ExpectCheck(snapshot.Calculations == (anyAllowed ? 1 : 0),
-                            "exact baseline envelope not shared", ref checks);
+                        CheckEndpointPresence(snapshot.Calculations == (anyAllowed ? 1 : 0),
+                            "exact baseline envelope not shared", ref presence);
                         queries += snapshot.Queries;
                         calculations += snapshot.Calculations;
                         cases++;
@@ -288,16 +291,16 @@ namespace Bririno.Ascent
             }
             // The snapshot path must not issue more geometry queries or predicate calls than the
             // direct baseline.
-            ExpectCheck(queries == originalQueries && predicateCalls == originalPredicateCalls,
-                "additional predicate or geometry queries", ref checks);
+            CheckEndpointPresence(queries == presence.originalQueries && predicateCalls == originalPredicateCalls,
+                "additional predicate or geometry queries", ref presence);
             // 288 cases are 3 scales × 6 points × 16 guard masks.
-            ExpectCheck(queries > calculations && predicateCalls > 0 && cases == 288,
-                "coverage missing", ref checks);
+            CheckEndpointPresence(queries > calculations && predicateCalls > 0 && cases == 288,
+                "coverage missing", ref presence);
             Debug.Log(string.Format(
                 "[CompanionEndpointPresenceControls] cases={0} checks={1} queries={2} calculations={3} avoided={4} originalQueries={5} predicateCalls={6} originalPredicateCalls={7} passed=True originalPresenceCompared=True allGuardMasks=True currentClearanceRechecked=True falseResultReused=True perSearchReset=True exactKey=True reservationsChanged=False historyGuardChanged=False automaticUpdate=False actualCombat=False performanceBenchmark=False",
-                cases, checks, queries, calculations, queries - calculations, originalQueries,
+                cases, presence.checks, queries, calculations, queries - calculations, presence.originalQueries,
                 predicateCalls, originalPredicateCalls));
-            return checks;
+            return presence.checks;
         }
         static bool TryCompanionTextEndpointBounds(
             Vector2 origin, Vector2 point, Vector2 size, float scale, out Rect from, out Rect to)
@@ -381,7 +384,7 @@ namespace Bririno.Ascent
         /// </summary>
         public static int DevelopmentCompanionPlacedStatusSnapshotChecks()
         {
-            int checks = 0;
+            var fixture = new lr();
             int contexts = 0;
             // The fixture is destroyed in finally even if a check throws. The component is
             // disabled so its per-frame callbacks do not run during the checks.
@@ -422,11 +425,11 @@ namespace Bririno.Ascent
                     // This rect sits inside status 0, which spans x -210..-110. The scan stops at
                     // the first label, so exactly one read and one snapshot entry follow.
                     Rect first = new Rect(-161f, -1f, 2f, 2f);
-                    ExpectCheck(ui.CompanionPlacedStatusConflict(first, true,
+                    CheckPlacedStatusSnapshot(ui.CompanionPlacedStatusConflict(first, true,
                         out int firstReads)
                         && firstReads == 1
                         && ui.placedCompanionBoundsSnapshot.Count == 1,
-                        ref checks);
+                        ref fixture);
                     int snapshotReads = firstReads;
                     int perCandidateReads = 0;
                     for (int x = -260; x <= 260; x += 20)
@@ -439,42 +442,42 @@ namespace Bririno.Ascent
                             candidate, false, out int independent);
                         snapshotReads += reads;
                         perCandidateReads += independent;
-                        ExpectCheck(snapshotResult == perCandidateResult, ref checks);
+                        CheckPlacedStatusSnapshot(snapshotResult == perCandidateResult, ref fixture);
                     }
                     // Across the whole grid each label is read only once with reuse, while the
                     // per-candidate path rereads labels every time.
-                    ExpectCheck(snapshotReads == activeCount
+                    CheckPlacedStatusSnapshot(snapshotReads == activeCount
                         && ui.placedCompanionBoundsSnapshot.Count == activeCount,
-                        ref checks);
-                    ExpectCheck(
-                        perCandidateReads > snapshotReads, ref checks);
+                        ref fixture);
+                    CheckPlacedStatusSnapshot(
+                        perCandidateReads > snapshotReads, ref fixture);
                     contexts++;
                 }
                 // After the move, the stale snapshot still reports the old conflict while the
                 // direct path does not. Only clearing the snapshot refreshes it.
                 statuses[0].rectTransform.anchoredPosition += Vector2.up * 300f;
                 Rect invalidation = new Rect(-161f, -1f, 2f, 2f);
-                ExpectCheck(ui.CompanionPlacedStatusConflict(invalidation, true, out _)
+                CheckPlacedStatusSnapshot(ui.CompanionPlacedStatusConflict(invalidation, true, out _)
                     && ui.CompanionPlacedStatusConflict(invalidation, false, out _) == false,
-                    ref checks);
+                    ref fixture);
                 ui.placedCompanionBoundsSnapshot.Clear();
-                ExpectCheck(ui.CompanionPlacedStatusConflict(invalidation, true, out _) == false,
-                    ref checks);
+                CheckPlacedStatusSnapshot(ui.CompanionPlacedStatusConflict(invalidation, true, out _) == false,
+                    ref fixture);
                 // The resized label at (-160,300) spans x -260..-60 and y 270..330, so it contains
                 // the 1×1 candidate at (-100,300).
                 statuses[0].rectTransform.sizeDelta = new Vector2(200f, 60f);
                 ui.placedCompanionBoundsSnapshot.Clear();
-                ExpectCheck(ui.CompanionPlacedStatusConflict(
-                    new Rect(-100f, 300f, 1f, 1f), true, out _), ref checks);
+                CheckPlacedStatusSnapshot(ui.CompanionPlacedStatusConflict(
+                    new Rect(-100f, 300f, 1f, 1f), true, out _), ref fixture);
                 ui.placedCompanionLabels.Clear();
                 ui.placedCompanionBoundsSnapshot.Clear();
                 // With no labels, the result is false and nothing is read.
-                ExpectCheck(ui.CompanionPlacedStatusConflict(invalidation, true, out int emptyReads) == false
-                    && emptyReads == 0, ref checks);
+                CheckPlacedStatusSnapshot(ui.CompanionPlacedStatusConflict(invalidation, true, out int emptyReads) == false
+                    && emptyReads == 0, ref fixture);
                 Debug.Log(string.Format(
                     "[CompanionPlacedStatusSnapshotControls] cases={0} checks={1} passed=True originalPredicateCompared=True lazyOrder=True movedResizedEmptyRefreshed=True activationPolicyChanged=False perSearch=True reservationsChanged=False historyGuardChanged=False syntheticUi=True actualCombat=False performanceBenchmark=False",
-                    contexts, checks));
-                return checks;
+                    contexts, fixture.checks));
+                return fixture.checks;
             }
             finally { DestroyImmediate(canvas); }
         }
@@ -484,7 +487,7 @@ namespace Bririno.Ascent
         /// </summary>
         public static int DevelopmentCompanionTargetSnapshotChecks()
         {
-            int checks = 0;
+            var fixture = new ls();
             int contexts = 0;
             GameObject canvas = new GameObject(
                 "Companion target snapshot fixture",
@@ -518,52 +521,52 @@ namespace Bririno.Ascent
                     // they exist only when the whole parent chain is active.
                     bool expectedActive = ui.TryHudRect(
                         target, out Rect expectedBounds, 8f);
-                    ExpectCheck(expectedActive == (parentActive && targetActive),
-                        "active hierarchy only", ref checks);
+                    CheckTargetSnapshot(expectedActive == (parentActive && targetActive),
+                        "active hierarchy only", ref fixture);
                     for (int x = -250; x <= 350; x += 25)
                     for (int y = -120; y <= 120; y += 20)
                     {
                         Rect candidate = new Rect(x, y, 47f, 31f);
-                        ExpectCheck(CompanionTargetSnapshotOverlaps(
+                        CheckTargetSnapshot(CompanionTargetSnapshotOverlaps(
                             candidate, expectedActive, expectedBounds)
                             == ui.OverlapsTargetLabel(candidate),
-                            "original padded reservation match", ref checks);
+                            "original padded reservation match", ref fixture);
                     }
                     if (expectedActive)
                     {
                         // Rect.Overlaps is strict, so a candidate that only touches the right edge
                         // is clear, and moving it 0.01 inward blocks it.
-                        ExpectCheck(!CompanionTargetSnapshotOverlaps(
+                        CheckTargetSnapshot(!CompanionTargetSnapshotOverlaps(
                             new Rect(expectedBounds.xMax, expectedBounds.yMin, 20f, 20f),
-                            true, expectedBounds), "touching edge stays clear", ref checks);
-                        ExpectCheck(CompanionTargetSnapshotOverlaps(
+                            true, expectedBounds), "touching edge stays clear", ref fixture);
+                        CheckTargetSnapshot(CompanionTargetSnapshotOverlaps(
                             new Rect(expectedBounds.xMax - 0.01f,
                                 expectedBounds.yMin, 20f, 20f), true, expectedBounds),
-                            "overlapping edge stays blocked", ref checks);
+                            "overlapping edge stays blocked", ref fixture);
                     }
                     contexts++;
                 }
                 ui.TryHudRect(target, out Rect originalBounds, 8f);
                 target.anchoredPosition += Vector2.up * 350f;
                 ui.TryHudRect(target, out Rect refreshed, 8f);
-                ExpectCheck(refreshed != originalBounds
+                CheckTargetSnapshot(refreshed != originalBounds
                     && CompanionTargetSnapshotOverlaps(originalBounds, true, refreshed) == false,
-                    "next search refreshes moved target", ref checks);
+                    "next search refreshes moved target", ref fixture);
                 targetObject.SetActive(false);
                 bool hiddenAccepted = ui.TryHudRect(target, out Rect refreshedMissing, 8f);
-                ExpectCheck(hiddenAccepted == false
+                CheckTargetSnapshot(hiddenAccepted == false
                     && CompanionTargetSnapshotOverlaps(originalBounds, hiddenAccepted, refreshedMissing) == false,
-                    "next search drops hidden target", ref checks);
+                    "next search drops hidden target", ref fixture);
                 ui.targetLabel = null;
                 bool missingAccepted =
                     ui.TryHudRect(ui.targetLabel?.rectTransform, out Rect missing, 8f);
-                ExpectCheck(missingAccepted == false
+                CheckTargetSnapshot(missingAccepted == false
                     && CompanionTargetSnapshotOverlaps(originalBounds, missingAccepted, missing) == false,
-                    "absent target stays clear", ref checks);
+                    "absent target stays clear", ref fixture);
                 Debug.Log(string.Format(
                     "[CompanionTargetSnapshotControls] cases={0} checks={1} passed=True syntheticUi=True actualCombat=False unchangedPadding=8 perSearch=True performanceBenchmark=False",
-                    contexts, checks));
-                return checks;
+                    contexts, fixture.checks));
+                return fixture.checks;
             }
             finally { DestroyImmediate(canvas); }
         }
@@ -573,26 +576,26 @@ namespace Bririno.Ascent
         /// </summary>
         public static int DevelopmentCompanionFixedHudSnapshotChecks()
         {
-            int checks = 0;
             int contexts = 0;
             GameObject root = new GameObject(
                 "Companion HUD snapshot fixture",
                 typeof(RectTransform), typeof(Canvas));
+            var fixture = new lt { root = root };
             try
             {
                 AscentWorldUi ui = root.AddComponent<AscentWorldUi>();
                 ui.enabled = false;
                 ui.safeRoot = root.GetComponent<RectTransform>();
                 ui.safeRoot.sizeDelta = new Vector2(1920f, 1080f);
-                ui.bossPanel = CreateCompanionHudFixture("boss", -340f, root);
-                ui.objectivePanel = CreateCompanionHudFixture("objective", -180f, root);
-                ui.announcement = CreateCompanionHudFixture("announcement", -20f, root)
+                ui.bossPanel = CreateHudSnapshotPanel("boss", -340f, ref fixture);
+                ui.objectivePanel = CreateHudSnapshotPanel("objective", -180f, ref fixture);
+                ui.announcement = CreateHudSnapshotPanel("announcement", -20f, ref fixture)
                     .gameObject.AddComponent<Text>();
-                ui.bossPhaseBanner = CreateCompanionHudFixture("phase", 140f, root);
+                ui.bossPhaseBanner = CreateHudSnapshotPanel("phase", 140f, ref fixture);
                 ui.bossPrismSweepSafetyLostPanel =
-                    CreateCompanionHudFixture("prism", 300f, root);
+                    CreateHudSnapshotPanel("prism", 300f, ref fixture);
                 RectTransform edge =
-                    CreateCompanionHudFixture("edge", 460f, root);
+                    CreateHudSnapshotPanel("edge", 460f, ref fixture);
                 ui.edgeGuidanceHud.Add(edge);
                 foreach (float scale in new[] { 0.5f, 1f, 1.5f })
                 foreach (float angle in new[] { 0f, 13f })
@@ -604,15 +607,15 @@ namespace Bririno.Ascent
                     ui.CaptureCompanionFixedHudSnapshot();
                     // With boss inactive only five fixtures remain, which shows inactive HUD is
                     // left out of the capture.
-                    ExpectCheck(ui.companionFixedHudSnapshot.Count
-                        == (bossActive ? 6 : 5), "active obstacles only", ref checks);
+                    CheckHudSnapshot(ui.companionFixedHudSnapshot.Count
+                        == (bossActive ? 6 : 5), "active obstacles only", ref fixture);
                     for (int x = -650; x <= 650; x += 50)
                     for (int y = -120; y <= 120; y += 40)
                     {
                         Rect candidate = new Rect(x, y, 47f, 31f);
-                        ExpectCheck(ui.CompanionFixedHudSnapshotOverlaps(candidate)
+                        CheckHudSnapshot(ui.CompanionFixedHudSnapshotOverlaps(candidate)
                             == ui.CompanionLabelOverlapsFixedHud(candidate),
-                            "original padded reservation match", ref checks);
+                            "original padded reservation match", ref fixture);
                     }
                     contexts++;
                 }
@@ -621,27 +624,18 @@ namespace Bririno.Ascent
                 ui.CaptureCompanionFixedHudSnapshot();
                 ui.TryHudRect(edge, out Rect refreshedBounds, 8f);
                 // A recapture must hold the moved rect and drop the old one.
-                ExpectCheck(refreshedBounds != originalBounds
+                CheckHudSnapshot(refreshedBounds != originalBounds
                     && ui.companionFixedHudSnapshot.Contains(refreshedBounds)
                     && ui.companionFixedHudSnapshot.Contains(originalBounds) == false,
-                    "next search refreshes moved HUD", ref checks);
+                    "next search refreshes moved HUD", ref fixture);
                 edge.gameObject.SetActive(false);
                 ui.CaptureCompanionFixedHudSnapshot();
-                ExpectCheck(ui.companionFixedHudSnapshot.Count == 5,
-                    "next search drops hidden HUD", ref checks);
+                CheckHudSnapshot(ui.companionFixedHudSnapshot.Count == 5,
+                    "next search drops hidden HUD", ref fixture);
                 Debug.Log(string.Format(
                     "[CompanionFixedHudSnapshotControls] cases={0} checks={1} passed=True syntheticUi=True actualCombat=False unchangedPadding=8 perSearch=True performanceBenchmark=False",
-                    contexts, checks));
-                return checks;
-                // Fixture panels are 130 by 64, placed along x only.
-                static RectTransform CreateCompanionHudFixture(string name, float x, GameObject parent)
-                {
-                    RectTransform item = new GameObject(name, typeof(RectTransform)).GetComponent<RectTransform>();
-                    item.SetParent(parent.transform, false);
-                    item.sizeDelta = new Vector2(130f, 64f);
-                    item.anchoredPosition = new Vector2(x, 0f);
-                    return item;
-                }
+                    contexts, fixture.checks));
+                return fixture.checks;
             }
             finally { DestroyImmediate(root); }
         }
@@ -654,60 +648,11 @@ namespace Bririno.Ascent
             foreach (RectTransform hud in edgeGuidanceHud)
                 if (TryHudRect(hud, out Rect hudRect, 8f)
                     && candidate.Overlaps(hudRect)) return true;
-            return OverlapsCompanionHud(announcement.rectTransform, candidate)
-                || OverlapsCompanionHud(bossPhaseBanner, candidate)
-                || OverlapsCompanionHud(bossPrismSweepSafetyLostPanel, candidate);
+            var query = new lu { candidate = candidate };
+            return CandidateOverlapsHudRoot(announcement.rectTransform, ref query)
+                || CandidateOverlapsHudRoot(bossPhaseBanner, ref query)
+                || CandidateOverlapsHudRoot(bossPrismSweepSafetyLostPanel, ref query);
         }
-        bool OverlapsCompanionHud(RectTransform hud, Rect candidate)
-        {
-            return TryHudRect(hud, out Rect bounds, 8f) && candidate.Overlaps(bounds);
-        }
-        static void ExpectCheck(bool valid, ref int checks)
-        {
-            checks++;
-            if (!valid) throw new System.InvalidOperationException("Companion reservation control failed.");
-        }
-        static void ExpectCheck(bool valid, string reason, ref int checks)
-        {
-            checks++;
-            if (!valid) throw new System.InvalidOperationException("Companion reservation control: " + reason);
-        }
-        /// <summary>
-        /// Compares two rects bit for bit and counts the comparison.
-        /// </summary>
-        static void ExpectRectBits(Rect actual, Rect original, ref int checks, ref int compared)
-        {
-            compared++;
-            ExpectCheck(DevelopmentRouteBoundsBitsEqual(actual, original),
-                "candidate reservation geometry differs from original bits", ref checks);
-        }
-        /// <summary>
-        /// The first check compares whether both sides produced bounds at all. The second compares
-        /// the envelopes, including when both sides failed.
-        /// </summary>
-        static void ProcessCompanionEndpointSnapshot(ref CompanionEndpointEnvelopeSnapshot state,
-            Vector2 origin, Vector2 point, Vector2 size, float scale, ref int checks)
-        {
-            bool actual = state.Read(origin, point, size, scale, out Rect actualFrom, out Rect actualTo);
-            bool original = TryCompanionTextEndpointBounds(origin, point, size, scale,
-                out Rect originalFrom, out Rect originalTo);
-            ExpectCheck(actual == original, "original geometry presence mismatch", ref checks);
-            ExpectCheck(actualFrom.Equals(originalFrom) && actualTo.Equals(originalTo),
-                "original endpoint envelope mismatch", ref checks);
-        }
-        /// <summary>
-        /// Each original lookup bumps queries before computing, so callers can count how often the
-        /// uncached path ran.
-        /// </summary>
-        static bool TryCompanionEndpointGeometry(float scale, Vector2 origin, Vector2 point,
-            Vector2 size, out Rect from, out Rect to, ref int queries)
-        {
-            queries++;
-            return TryCompanionTextEndpointBounds(origin, point, size, scale, out from, out to);
-        }
-        static bool OriginalEndpointPredicate(float scale, Vector2 origin, Vector2 point,
-            Vector2 size, ref int queries)
-            => TryCompanionEndpointGeometry(scale, origin, point, size, out _, out _, ref queries);
         static bool TryCompanionLeaderEnd(
             Vector2 origin, Rect label, float scale, out Vector2 end)
         {

@@ -7,6 +7,18 @@ namespace Bririno.Ascent
 {
     public sealed partial class AscentWorldUi : MonoBehaviour
     {
+        // Fixture texts start inactive, so none of them is an obstacle until a case shows it.
+        private static Text CreateFixtureText(string name, GameObject root)
+        {
+            var text = new GameObject(name, typeof(RectTransform), typeof(Text)).GetComponent<Text>();
+            text.transform.SetParent(root.transform, false);
+            text.font = AscentUiFonts.Body;
+            text.gameObject.SetActive(false);
+            return text;
+        }
+        // The HUD rect is grown by the padding on every side before the overlap test.
+        private static bool HudRectOverlapsWithPadding(Rect rect, Rect hud, float padding) =>
+            rect.Overlaps(DevelopmentPaddedLocatorRect(hud, padding));
         private static int DevelopmentCompanionOptionalEndpointChecks(bool guide, bool healthBar = false)
         {
             var root = new GameObject("Fixed HUD endpoint placement",
@@ -19,15 +31,7 @@ namespace Bririno.Ascent
                 checks++;
                 if (!valid) throw new InvalidOperationException("Companion endpoint control: " + reason);
             }
-            // Fixture texts start inactive, so none of them is an obstacle until a case shows it.
-            Text Label(string name)
-            {
-                var text = new GameObject(name, typeof(RectTransform), typeof(Text)).GetComponent<Text>();
-                text.transform.SetParent(root.transform, false);
-                text.font = AscentUiFonts.Body;
-                text.gameObject.SetActive(false);
-                return text;
-            }
+            Text Label(string name) => CreateFixtureText(name, root);
             Application.LogCallback capture = (condition, _, type) =>
             {
                 if (type == LogType.Warning) rows.Add(condition);
@@ -148,8 +152,8 @@ namespace Bririno.Ascent
                     // The guide rect is read with 8 units of padding, and the same 8 is passed to
                     // every overlap test against it, so reservation and test agree.
                     ui.TryHudRect(ui.fullCombatGuideHud, out var combatStatus, 8f);
-                    Check(endpoint.Overlaps(combatStatus)
-                        && clear.Overlaps(combatStatus),
+                    Check(HudRectOverlapsWithPadding(endpoint, combatStatus, 8f)
+                        && HudRectOverlapsWithPadding(clear, combatStatus, 8f),
                         "selected endpoint covered");
                     Check(Inside(selected),
                         "panel reservation weakened");
@@ -192,7 +196,7 @@ namespace Bririno.Ascent
                             var usable = Inside(candidate);
                             opened |= usable && TryCompanionTextEndpointBounds(
                                 origin, candidate, size, scale, out _, out var candidateClear) &&
-                                !candidateClear.Overlaps(combatStatus);
+                                !HudRectOverlapsWithPadding(candidateClear, combatStatus, 8f);
                             cursor.Record(candidate, usable);
                         }
                         Check(opened, "original guide end-only distinction lost");
@@ -200,7 +204,7 @@ namespace Bririno.Ascent
                     else
                         Check(TryCompanionTextEndpointBounds(origin, fresh,
                             size, scale, out _, out var freshClear) && Inside(fresh)
-                            && !freshClear.Overlaps(combatStatus),
+                            && !HudRectOverlapsWithPadding(freshClear, combatStatus, 8f),
                             "end-only distinction lost");
                     // The stored history is made one frame old again so the same placement is
                     // offered for reuse. The label must keep exactly the selected position, log no
@@ -339,15 +343,7 @@ namespace Bririno.Ascent
                 checks++;
                 if (!valid) throw new InvalidOperationException("Companion endpoint control: " + reason);
             }
-            // Fixture texts start inactive, so none of them is an obstacle until a case shows it.
-            Text Label(string name)
-            {
-                var text = new GameObject(name, typeof(RectTransform), typeof(Text)).GetComponent<Text>();
-                text.transform.SetParent(root.transform, false);
-                text.font = AscentUiFonts.Body;
-                text.gameObject.SetActive(false);
-                return text;
-            }
+            Text Label(string name) => CreateFixtureText(name, root);
             Application.LogCallback capture = (condition, _, type) =>
             {
                 if (type == LogType.Warning) rows.Add(condition);

@@ -22,8 +22,7 @@ namespace Bririno.Ascent
             Application.LogCallback log=(l,s,t)=>{if(t==LogType.Log&&l.StartsWith("[CompanionStatusPlacement]",StringComparison.Ordinal))rows.Add(l);};
             Application.logMessageReceived+=log;
             void Assert(bool valid,string reason){checks++;if(!valid)throw new InvalidOperationException("Companion text endpoint control: "+reason);}
-            // Fixture texts start inactive, so none of them is an obstacle until a case shows it.
-            Text Label(string name){var text=new GameObject(name,typeof(RectTransform),typeof(Text)).GetComponent<Text>();text.transform.SetParent(root.transform,false);text.font=AscentUiFonts.Body;text.gameObject.SetActive(false);return text;}
+            Text Label(string name)=>CreateFixtureText(name,root);
             try
             {
                 var ui=root.AddComponent<AscentWorldUi>();ui.enabled=false;ui.game=root.AddComponent<AscentGame>();ui.game.enabled=false;
@@ -94,9 +93,9 @@ namespace Bririno.Ascent
         /// </summary>
         public static int DevelopmentCompanionMergedHistoryChecks()
         {
-            const int caseCount=3*2;var root=new GameObject("Merged placement history",typeof(RectTransform),typeof(Canvas));int checks=0,cases=0;
+            const int caseCount=3*2;var root=new GameObject("Merged placement history",typeof(RectTransform),typeof(Canvas));int cases=0;
             var parts=new md{root=root};
-            void Assert(bool valid,string reason){checks++;if(!valid)throw new InvalidOperationException("Merged history: "+reason);}
+            void Assert(bool valid,string reason)=>CheckMergedHistory(valid,reason,ref parts);
             Text Label(string name)=>CreateMergedHistoryText(name,ref parts);
             RectTransform Panel(string name)=>CreateMergedHistoryRect(name,ref parts);
             try
@@ -158,7 +157,7 @@ namespace Bririno.Ascent
                     // hidden.
                     PlaceOriginal();ui.companionLaneHistory.Clear();MergeObserved();Assert(!label.gameObject.activeSelf&&!ui.companionLaneHistory.ContainsKey(label),"missing history fabricated");
                 }
-                Debug.Log($"[CompanionMergedHistoryControls] cases={caseCount} checks={checks} passed=True originalPlacement=True originalSuppression=True allVisualsHidden=True sameFrameOwnerOnly=True currentReservationsRechecked=True copyOriginFrameGuards=True blockedClearsHistory=True frozenFrameInput=True automaticUpdate=False actualCombat=False");return checks;
+                Debug.Log($"[CompanionMergedHistoryControls] cases={caseCount} checks={parts.checks} passed=True originalPlacement=True originalSuppression=True allVisualsHidden=True sameFrameOwnerOnly=True currentReservationsRechecked=True copyOriginFrameGuards=True blockedClearsHistory=True frozenFrameInput=True automaticUpdate=False actualCombat=False");return parts.checks;
             }finally{DestroyImmediate(root);}
         }
         /// <summary>
@@ -172,8 +171,7 @@ namespace Bririno.Ascent
             Application.LogCallback log=(l,s,t)=>{if(t==LogType.Log&&l.StartsWith("[CompanionStatusPlacement]",StringComparison.Ordinal))rows.Add(l);};
             Application.logMessageReceived+=log;
             void Assert(bool valid,string reason){checks++;if(!valid)throw new InvalidOperationException("Companion text endpoint control: "+reason);}
-            // Fixture texts start inactive, so none of them is an obstacle until a case shows it.
-            Text Label(string name){var text=new GameObject(name,typeof(RectTransform),typeof(Text)).GetComponent<Text>();text.transform.SetParent(root.transform,false);text.font=AscentUiFonts.Body;text.gameObject.SetActive(false);return text;}
+            Text Label(string name)=>CreateFixtureText(name,root);
             try
             {
                 var ui=root.AddComponent<AscentWorldUi>();ui.enabled=false;ui.game=root.AddComponent<AscentGame>();ui.game.enabled=false;

@@ -242,7 +242,7 @@ namespace Bririno.Ascent
                 var centered = Rect.MinMaxRect(-952f, -532f, 952f, 532f);
                 var languages = new[] { GameLanguage.Korean, GameLanguage.English, GameLanguage.Japanese, GameLanguage.Spanish };
                 var scales = new[] { 0.5f, 0.75f, 1f };
-                int checks = 0, cases = 0, wrappedChecks = 0;
+                var twoLine = new hq(); int cases = 0, wrappedChecks = 0;
                 foreach (var language in languages)
                 foreach (var scale in scales)
                 foreach (var detail in DevelopmentTargetDetailCopy())
@@ -261,23 +261,23 @@ namespace Bririno.Ascent
                     // A second measurement with unchanged text and scale must come from the cache,
                     // so the measurement counter must not move.
                     ui.MeasureAnchoredTargetCaption();
-                    Check(measurements == ui.DevelopmentTargetCaptionMeasurements, "cache changed", ref checks);
+                    CheckTwoLineTarget(measurements == ui.DevelopmentTargetCaptionMeasurements, "cache changed", ref twoLine);
                     ui.ApplyAnchoredTargetCaption(Vector2.zero, centered);
-                    Check(label.text == detail && label.RenderedText == rendered, "copy changed", ref checks);
-                    Check(ui.DevelopmentTargetAnchoredContract, "anchor changed", ref checks);
+                    CheckTwoLineTarget(label.text == detail && label.RenderedText == rendered, "copy changed", ref twoLine);
+                    CheckTwoLineTarget(ui.DevelopmentTargetAnchoredContract, "anchor changed", ref twoLine);
                     using (var generator = new TextGenerator())
                     {
-                        Check(generator.Populate(rendered, label.GetGenerationSettings(label.rectTransform.sizeDelta)) && generator.characterCountVisible == rendered.Length, "incomplete glyphs", ref checks);
+                        CheckTwoLineTarget(generator.Populate(rendered, label.GetGenerationSettings(label.rectTransform.sizeDelta)) && generator.characterCountVisible == rendered.Length, "incomplete glyphs", ref twoLine);
                         // A wrapped caption must be exactly two lines, at least 14 screen pixels
                         // tall and at most 340 units wide; with scale 0.5, font 28 gives 14
                         // pixels.
-                        Check(!ui.DevelopmentTargetWrappedApplied || (generator.lineCount == 2 && label.fontSize * scale >= 14f && label.rectTransform.sizeDelta.x <= 340f), "wrapped readability or width", ref checks);
+                        CheckTwoLineTarget(!ui.DevelopmentTargetWrappedApplied || (generator.lineCount == 2 && label.fontSize * scale >= 14f && label.rectTransform.sizeDelta.x <= 340f), "wrapped readability or width", ref twoLine);
                     }
                     if (ui.DevelopmentTargetWrappedApplied)
                     {
                         wrappedChecks++;
                         float reservedTop = label.rectTransform.anchoredPosition.y + label.rectTransform.sizeDelta.y * 0.5f;
-                        Check(reservedTop > exactSize.y * 0.5f, "no new band", ref checks);
+                        CheckTwoLineTarget(reservedTop > exactSize.y * 0.5f, "no new band", ref twoLine);
                         // The obstacle starts just above the single-line half height and reaches
                         // the wrapped top, so it blocks only the extra band the wrap would need.
                         ui.targetLabelObstacles.Add(new Rect(-400f, exactSize.y * 0.5f + 0.1f, 800f, reservedTop));
@@ -292,7 +292,7 @@ namespace Bririno.Ascent
                         ui.developmentTargetSingleLineFixture = false;
                         ui.MeasureAnchoredTargetCaption();
                         ui.ApplyAnchoredTargetCaption(Vector2.zero, centered);
-                        Check(!ui.DevelopmentTargetWrappedApplied && label.fontSize == originalFont && label.rectTransform.sizeDelta == originalSize && label.rectTransform.anchoredPosition == originalPosition, "current subtitle ignored", ref checks);
+                        CheckTwoLineTarget(!ui.DevelopmentTargetWrappedApplied && label.fontSize == originalFont && label.rectTransform.sizeDelta == originalSize && label.rectTransform.anchoredPosition == originalPosition, "current subtitle ignored", ref twoLine);
                         ui.targetLabelObstacles.Clear();
                         reservation.gameObject.SetActive(true);
                         reservation.anchoredPosition = Vector2.zero;
@@ -300,15 +300,15 @@ namespace Bririno.Ascent
                         ui.ApplyAnchoredTargetCaption(Vector2.zero, centered);
                         // An active companion status background must push the caption back to its
                         // exact single-line size, at font 17 and centred.
-                        Check(label.fontSize == 17 && label.rectTransform.sizeDelta == exactSize && label.rectTransform.anchoredPosition == Vector2.zero, "status exact fallback", ref checks);
+                        CheckTwoLineTarget(label.fontSize == 17 && label.rectTransform.sizeDelta == exactSize && label.rectTransform.anchoredPosition == Vector2.zero, "status exact fallback", ref twoLine);
                         ui.companionLabelBackgrounds.Clear();
                         ui.edgeGuidanceHud.Add(reservation);
                         ui.ApplyAnchoredTargetCaption(Vector2.zero, centered);
-                        Check(!ui.DevelopmentTargetWrappedApplied && label.fontSize == 17, "guidance ignored", ref checks);
+                        CheckTwoLineTarget(!ui.DevelopmentTargetWrappedApplied && label.fontSize == 17, "guidance ignored", ref twoLine);
                         ui.edgeGuidanceHud.Clear();
                         ui.reviveDirectionHud = reservation;
                         ui.ApplyAnchoredTargetCaption(Vector2.zero, centered);
-                        Check(!ui.DevelopmentTargetWrappedApplied && label.fontSize == 17, "rescue ignored", ref checks);
+                        CheckTwoLineTarget(!ui.DevelopmentTargetWrappedApplied && label.fontSize == 17, "rescue ignored", ref twoLine);
                         ui.reviveDirectionHud = null;
                         reservation.gameObject.SetActive(false);
                     }
@@ -316,21 +316,21 @@ namespace Bririno.Ascent
                     // single-line layout.
                     ui.targetLabelObstacles.Add(new Rect(-10000f, -10000f, 20000f, 20000f));
                     ui.ApplyAnchoredTargetCaption(Vector2.zero, centered);
-                    Check(label.fontSize == 17 && label.rectTransform.sizeDelta == exactSize && label.rectTransform.anchoredPosition == Vector2.zero, "blocked exact fallback", ref checks);
+                    CheckTwoLineTarget(label.fontSize == 17 && label.rectTransform.sizeDelta == exactSize && label.rectTransform.anchoredPosition == Vector2.zero, "blocked exact fallback", ref twoLine);
                     ui.targetLabelObstacles.Clear();
                     // A caption anchored near the corner keeps its requested position and font
                     // size.
                     ui.ApplyAnchoredTargetCaption(new Vector2(950f, 530f), centered);
-                    Check(label.fontSize == 17 && label.rectTransform.anchoredPosition == new Vector2(950f, 530f), "edge moved", ref checks);
+                    CheckTwoLineTarget(label.fontSize == 17 && label.rectTransform.anchoredPosition == new Vector2(950f, 530f), "edge moved", ref twoLine);
                 }
                 // 500 W characters cannot fit in two lines, so the wrap must be refused.
                 label.text = new string('W', 500);
                 frozen.GetComponent<Canvas>().scaleFactor = 0.5f;
                 ui.MeasureAnchoredTargetCaption();
-                Check(!ui.targetCaptionWrappedValid, "more than two lines accepted", ref checks);
-                Check(wrappedChecks > 0, "no wrapped positive controls", ref checks);
-                Debug.Log($"[WrappedTargetCaptionControls] cases={cases} checks={checks} wrapped={wrappedChecks} passed=True originalSingleLinePreserved=True maxLines=2 minimumPixels=14 currentReservations=True exactFallback=True cachedMeasurement=True nativeFontLayout=True frozenUi=True actualCombat=False glyphPixels=False");
-                int scaleChecks = 0;
+                CheckTwoLineTarget(!ui.targetCaptionWrappedValid, "more than two lines accepted", ref twoLine);
+                CheckTwoLineTarget(wrappedChecks > 0, "no wrapped positive controls", ref twoLine);
+                Debug.Log($"[WrappedTargetCaptionControls] cases={cases} checks={twoLine.checks} wrapped={wrappedChecks} passed=True originalSingleLinePreserved=True maxLines=2 minimumPixels=14 currentReservations=True exactFallback=True cachedMeasurement=True nativeFontLayout=True frozenUi=True actualCombat=False glyphPixels=False");
+                var scaleCache = new hr();
                 GameLocalization.Select(GameLanguage.English, false);
                 label.text = CombatHudText.TargetRiftMark(5f);
                 // 0.5 gives 28 × 0.5 = 14 pixels and passes, while 0.49 gives 13.72 and fails;
@@ -342,14 +342,14 @@ namespace Bririno.Ascent
                     frozen.GetComponent<Canvas>().scaleFactor = boundaryScale;
                     int before = ui.DevelopmentTargetCaptionMeasurements;
                     ui.MeasureAnchoredTargetCaption();
-                    Check(ui.targetCaptionMeasuredDesired == 28 && ui.DevelopmentTargetCaptionMeasurements == before + 1, ref scaleChecks);
-                    Check(ui.targetCaptionWrappedValid == boundaryScale >= 0.5f, ref scaleChecks);
+                    CheckTwoLineScaleCache(ui.targetCaptionMeasuredDesired == 28 && ui.DevelopmentTargetCaptionMeasurements == before + 1, ref scaleCache);
+                    CheckTwoLineScaleCache(ui.targetCaptionWrappedValid == boundaryScale >= 0.5f, ref scaleCache);
                     ui.targetLabelObstacles.Clear();
                     ui.ApplyAnchoredTargetCaption(Vector2.zero, centered);
-                    Check(ui.DevelopmentTargetWrappedApplied == boundaryScale >= 0.5f, ref scaleChecks);
+                    CheckTwoLineScaleCache(ui.DevelopmentTargetWrappedApplied == boundaryScale >= 0.5f, ref scaleCache);
                 }
-                Debug.Log($"[WrappedTargetCaptionScaleControls] cases=3 checks={scaleChecks} passed=True fixedFontCeiling=28 thresholdPixels=14 scaleCacheRefreshed=True currentScaleRechecked=True frozenUi=True actualCombat=False");
-                return checks + scaleChecks;
+                Debug.Log($"[WrappedTargetCaptionScaleControls] cases=3 checks={scaleCache.scaleChecks} passed=True fixedFontCeiling=28 thresholdPixels=14 scaleCacheRefreshed=True currentScaleRechecked=True frozenUi=True actualCombat=False");
+                return twoLine.checks + scaleCache.scaleChecks;
             }
             finally
             {

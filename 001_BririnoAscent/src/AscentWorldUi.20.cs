@@ -11,7 +11,7 @@ namespace Bririno.Ascent
             GameObject host = new GameObject("Anchored target caption fixture",
                 typeof(RectTransform), typeof(Canvas));
             GameLanguage current = GameLocalization.Current;
-            int checkCount = 0;
+            var checkCount = new hs();
             int enlarged = 0;
             int fallback = 0;
             try
@@ -55,30 +55,30 @@ namespace Bririno.Ascent
                             expected = new Vector2(width, Mathf.Max(
                                 24f, Mathf.Ceil(text.preferredHeight)));
                             ui.MeasureAnchoredTargetCaption();
-                            Check(ui.targetCaptionBaselineSize == expected,
+                            CheckAnchoredCaption(ui.targetCaptionBaselineSize == expected,
                                 "original font/width/height differs", ref checkCount);
                             // A second measurement of unchanged copy must not advance the
                             // measurement counter. Otherwise every frame would re-run text layout.
                             int beforeCacheHits = ui.DevelopmentTargetCaptionMeasurements;
                             ui.MeasureAnchoredTargetCaption();
-                            Check(beforeCacheHits == ui.DevelopmentTargetCaptionMeasurements,
+                            CheckAnchoredCaption(beforeCacheHits == ui.DevelopmentTargetCaptionMeasurements,
                                 "cache miss on identical copy", ref checkCount);
                             ui.targetLabelObstacles.Clear();
                             ui.ApplyAnchoredTargetCaption(Vector2.zero, safe);
                             // Applying layout may change size and position only, never the source
                             // text or its rendered translation.
-                            Check(text.text == value && text.RenderedText == rendered,
+                            CheckAnchoredCaption(text.text == value && text.RenderedText == rendered,
                                 "canonical/translated copy changed", ref checkCount);
                             // Enlargement is capped between 17 and 28, and at canvas scales at or
                             // above this threshold the font must stay at 17. Of the tested scales,
                             // only 0.5 and 0.75 may enlarge.
-                            Check(text.fontSize >= 17 && text.fontSize <= 28 &&
+                            CheckAnchoredCaption(text.fontSize >= 17 && text.fontSize <= 28 &&
                                 (scale < 0.8235294f || text.fontSize == 17),
                                 "size bounds", ref checkCount);
                             // The caption may grow upward only: x stays on the anchor, and the
                             // centre rises by half the height gained, so the lower edge sits where
                             // the baseline rectangle's did.
-                            Check(text.rectTransform.anchoredPosition.x == 0f &&
+                            CheckAnchoredCaption(text.rectTransform.anchoredPosition.x == 0f &&
                                 Mathf.Abs(text.rectTransform.anchoredPosition.y -
                                     text.rectTransform.sizeDelta.y * 0.5f +
                                     expected.y * 0.5f) < 0.001f,
@@ -89,11 +89,11 @@ namespace Bririno.Ascent
                                 // Native layout at the final sizeDelta must place every rendered
                                 // character. An enlarged font must also fit on one line, while
                                 // size 17 may wrap.
-                                Check(generator.Populate(rendered,
+                                CheckAnchoredCaption(generator.Populate(rendered,
                                     text.GetGenerationSettings(text.rectTransform.sizeDelta))
                                     && generator.characterCountVisible == rendered.Length,
                                     "incomplete native glyph layout", ref checkCount);
-                                Check(text.fontSize == 17 || generator.lineCount == 1,
+                                CheckAnchoredCaption(text.fontSize == 17 || generator.lineCount == 1,
                                     "enlarged copy wraps", ref checkCount);
                             }
                             if (ui.DevelopmentTargetAnchoredApplied) enlarged++; else fallback++;
@@ -102,7 +102,7 @@ namespace Bririno.Ascent
                             // A 4x4 obstacle at the anchor blocks any grown rectangle. The caption
                             // must then return exactly to the measured baseline: size 17, expected
                             // sizeDelta and zero position, not a partial enlargement.
-                            Check(text.fontSize == 17 &&
+                            CheckAnchoredCaption(text.fontSize == 17 &&
                                 text.rectTransform.sizeDelta == expected &&
                                 text.rectTransform.anchoredPosition == Vector2.zero &&
                                 !ui.DevelopmentTargetAnchoredApplied,
@@ -112,13 +112,13 @@ namespace Bririno.Ascent
                             // keeps font 17 and stays at its given anchor instead of moving to
                             // another slot.
                             ui.ApplyAnchoredTargetCaption(new Vector2(950f, 530f), safe);
-                            Check(text.fontSize == 17 &&
+                            CheckAnchoredCaption(text.fontSize == 17 &&
                                 text.rectTransform.anchoredPosition == new Vector2(950f, 530f),
                                 "edge fallback searched a new slot", ref checkCount);
                         }
                 // Both branches must occur somewhere in the matrix, or the run proves nothing
                 // about either path.
-                Check(enlarged > 0 && fallback > 0,
+                CheckAnchoredCaption(enlarged > 0 && fallback > 0,
                     "positive enlargement and baseline controls missing", ref checkCount);
                 host.GetComponent<Canvas>().scaleFactor = 0.5f;
                 GameLocalization.Select(GameLanguage.English, false);
@@ -127,7 +127,7 @@ namespace Bririno.Ascent
                 text.text = "공격 표적"; ui.MeasureAnchoredTargetCaption();
                 Vector2 baseline = ui.targetCaptionBaselineSize;
                 Vector2 candidate = ui.targetCaptionCandidateSize;
-                Check(ui.targetCaptionCandidateFont > 17 &&
+                CheckAnchoredCaption(ui.targetCaptionCandidateFont > 17 &&
                     candidate.x > baseline.x + 8f,
                     "status negative control has no new band", ref checkCount);
                 RectTransform status = new GameObject("Current companion status",
@@ -141,26 +141,26 @@ namespace Bririno.Ascent
                     candidate.x * 0.5f - 1f, 0f);
                 ui.companionLabelBackgrounds.Add(status);
                 ui.ApplyAnchoredTargetCaption(Vector2.zero, safe);
-                Check(text.fontSize == 17 &&
+                CheckAnchoredCaption(text.fontSize == 17 &&
                     !ui.DevelopmentTargetAnchoredApplied,
                     "current status reservation ignored", ref checkCount);
                 // The status now overlaps the baseline too. Overlap that already exists must still
                 // block enlargement rather than being accepted as unchanged.
                 status.anchoredPosition = Vector2.zero;
                 ui.ApplyAnchoredTargetCaption(Vector2.zero, safe);
-                Check(text.fontSize == 17 &&
+                CheckAnchoredCaption(text.fontSize == 17 &&
                     !ui.DevelopmentTargetAnchoredApplied,
                     "pre-existing status overlap allowed enlargement", ref checkCount);
                 // Inactive status objects must no longer reserve space, so the same layout
                 // enlarges once the status is hidden.
                 status.gameObject.SetActive(false);
                 ui.ApplyAnchoredTargetCaption(Vector2.zero, safe);
-                Check(ui.DevelopmentTargetAnchoredApplied,
+                CheckAnchoredCaption(ui.DevelopmentTargetAnchoredApplied,
                     "hidden status remained reserved", ref checkCount);
-                Debug.Log("[AnchoredTargetCaptionControls] checks=" + checkCount +
+                Debug.Log("[AnchoredTargetCaptionControls] checks=" + checkCount.checks +
                     " enlarged=" + enlarged + " retained=" + fallback +
                     " passed=True originalBaseline=True bottomAnchor=True currentReservations=True exactFallback=True cachedMeasurement=True nativeFontLayout=True syntheticUi=True actualCombat=False glyphPixels=False");
-                return checkCount;
+                return checkCount.checks;
             }
             finally
             {
@@ -198,7 +198,7 @@ namespace Bririno.Ascent
         {
             GameObject host = new GameObject("Current subtitle reservation fixture",
                 typeof(RectTransform), typeof(Canvas));
-            int checks = 0;
+            var checks = new ht();
             try
             {
                 AscentWorldUi ui = host.AddComponent<AscentWorldUi>();
@@ -235,10 +235,10 @@ namespace Bririno.Ascent
                     // 0, and it must leave no reservation.
                     ui.audioSubtitleVisibleUntil = Time.unscaledTime - 1f;
                     ui.audioSubtitlePriority = 3;
-                    ui.CollectTargetLabelObstacles(); Check(ui.targetLabelObstacles.Count == 1, ref checks);
+                    ui.CollectTargetLabelObstacles(); CheckSubtitleReservation(ui.targetLabelObstacles.Count == 1, ref checks);
                     ui.UpdateAudioSubtitle(); ui.SeparateAudioSubtitleFromParty();
                     ui.CollectTargetLabelObstacles();
-                    Check(ui.targetLabelObstacles.Count == 0 &&
+                    CheckSubtitleReservation(ui.targetLabelObstacles.Count == 0 &&
                         !ui.audioSubtitle.gameObject.activeSelf &&
                         ui.audioSubtitlePriority == 0, ref checks);
 
@@ -262,39 +262,39 @@ namespace Bririno.Ascent
                     Rect after;
                     // The collected obstacle must equal the subtitle's new rect with 8-unit
                     // padding, not the pre-move rect.
-                    Check(ui.TryHudRect(rect, out after, 8f) &&
+                    CheckSubtitleReservation(ui.TryHudRect(rect, out after, 8f) &&
                         ui.targetLabelObstacles.Count == 1 &&
                         ui.targetLabelObstacles[0].Equals(after), ref checks);
-                    Check(!after.Equals(before) && rect.anchoredPosition != new Vector2(300f, 300f), ref checks);
+                    CheckSubtitleReservation(!after.Equals(before) && rect.anchoredPosition != new Vector2(300f, 300f), ref checks);
                     // The refreshed text combines the direction and the current instruction. Its
                     // width must shrink from the 900 set above.
-                    Check(ui.audioSubtitle.text == "[소리 Front]  Current instruction" &&
+                    CheckSubtitleReservation(ui.audioSubtitle.text == "[소리 Front]  Current instruction" &&
                         rect.sizeDelta.x < 900f, ref checks);
                     // Refreshing text and position must keep the expiry time and priority
                     // unchanged.
-                    Check(ui.audioSubtitleVisibleUntil == expected &&
+                    CheckSubtitleReservation(ui.audioSubtitleVisibleUntil == expected &&
                         ui.audioSubtitlePriority == 3, ref checks);
                     // At scale 0.5 only the absence of overlap with the party rect is required. At
                     // larger scales the subtitle must land in the fixed lane at (0, 112).
                     if (scale < 0.75f)
                     {
                         Rect party;
-                        Check(ui.TryHudRect(ui.partyHud, out party, 8f) &&
+                        CheckSubtitleReservation(ui.TryHudRect(ui.partyHud, out party, 8f) &&
                             !after.Overlaps(party), ref checks);
                     }
-                    else Check(rect.anchoredPosition ==
+                    else CheckSubtitleReservation(rect.anchoredPosition ==
                         new Vector2(0f, 112f), ref checks);
                     // A second update with nothing changed must keep the same reserved rect, so
                     // repeated frames do not drift.
                     ui.UpdateAudioSubtitle();
                     ui.SeparateAudioSubtitleFromParty();
                     ui.CollectTargetLabelObstacles();
-                    Check(ui.targetLabelObstacles.Count == 1 &&
+                    CheckSubtitleReservation(ui.targetLabelObstacles.Count == 1 &&
                         ui.targetLabelObstacles[0].Equals(after), ref checks);
                 }
-                Debug.Log("[TargetSubtitleOrderControls] checks=" + checks +
+                Debug.Log("[TargetSubtitleOrderControls] checks=" + checks.checks +
                     " passed=True originalAudioUpdate=True originalObstacleCollector=True expiredNegativeControl=True currentWidthAndLane=True durationAndPriorityUnchanged=True syntheticUi=True actualCombat=False");
-                return checks;
+                return checks.checks;
             }
             finally { Object.DestroyImmediate(host); }
         }

@@ -14,15 +14,6 @@ namespace Bririno.Ascent
         /// actors and target/subtitle captions at each display scale. Returns the
         /// number of passed checks.
         /// </summary>
-        private static void DevelopmentExpect(bool valid, ref int checks)
-        {
-            checks++;
-            if (!valid) throw new InvalidOperationException("Main route integration UI mismatch");
-        }
-
-        private static void DevelopmentExpectResourceValue(bool valid, ref int checks)
-            => DevelopmentExpect(valid, ref checks);
-
         public static int DevelopmentCompanionMainRouteChecks()
         {
             // The canvas root owns every panel, label and route layer created below, so the single
@@ -35,7 +26,7 @@ namespace Bririno.Ascent
                 typeof(Canvas));
             GameObject actor = new GameObject("Route fixture actor");
             GameObject otherOwner = new GameObject("Wrong route owner");
-            int checks = 0;
+            var checks = new hv();
             // This object is made inactive before CharacterVisual is added, so in Unity that
             // component's Awake and OnEnable do not run while the fixture uses it as a plain
             // reservation cue.
@@ -123,14 +114,14 @@ namespace Bririno.Ascent
                 // The locator has not completed a fixture frame yet, so this pass must not
                 // allocate segments. The null check shows allocation happens only on success.
                 ui.CompleteCompanionRoutes(locator);
-                DevelopmentExpectResourceValue(leader.RouteSegments == null, ref checks);
+                CheckMainRouteIntegration(leader.RouteSegments == null, ref checks);
                 locator.DevelopmentCompleteRouteFixtureFrame();
                 ui.CompleteCompanionRoutes(locator);
-                DevelopmentExpectResourceValue(
+                CheckMainRouteIntegration(
                     leader.RouteSegments != null
                     && leader.RouteSegments.Length == 3,
                     ref checks);
-                DevelopmentExpectResourceValue(
+                CheckMainRouteIntegration(
                     leader.RouteVisibleFrame == Time.frameCount
                     && Array.TrueForAll(leader.RouteSegments, route =>
                         route.RouteVisibleFrame == Time.frameCount),
@@ -138,7 +129,7 @@ namespace Bririno.Ascent
                 // The leader's own root stays inactive, and the route is drawn only through its
                 // three segments. Both bends sit at x = -48 with the original endpoint y values
                 // (-100 and 96), so the route steps sideways around the central blocker.
-                DevelopmentExpectResourceValue(
+                CheckMainRouteIntegration(
                     !leader.Root.gameObject.activeSelf
                     && leader.RouteFirst.Equals(new Vector2(-48f, -100f))
                     && leader.RouteSecond.Equals(new Vector2(-48f, 96f)),
@@ -152,11 +143,11 @@ namespace Bririno.Ascent
                     leader.RouteSegments[2].Root
                 };
                 ui.CompleteCompanionRoutes(locator);
-                DevelopmentExpectResourceValue(
+                CheckMainRouteIntegration(
                     Array.TrueForAll(leader.RouteSegments, route =>
                         route.RouteVisibleFrame == Time.frameCount),
                     ref checks);
-                DevelopmentExpectResourceValue(
+                CheckMainRouteIntegration(
                     initialRouteRoots[0] == leader.RouteSegments[0].Root
                     && initialRouteRoots[1] == leader.RouteSegments[1].Root
                     && initialRouteRoots[2] == leader.RouteSegments[2].Root,
@@ -173,13 +164,13 @@ namespace Bririno.Ascent
                 {
                     ui.bossPanel.anchoredPosition = blockingCenters[blocker];
                     ui.CompleteCompanionRoutes(locator);
-                    DevelopmentExpectResourceValue(
+                    CheckMainRouteIntegration(
                         Array.TrueForAll(leader.RouteSegments, route =>
                             route.RouteVisibleFrame == -1),
                         ref checks);
                     ui.bossPanel.anchoredPosition = Vector2.zero;
                     ui.CompleteCompanionRoutes(locator);
-                    DevelopmentExpectResourceValue(
+                    CheckMainRouteIntegration(
                         Array.TrueForAll(leader.RouteSegments, route =>
                             route.RouteVisibleFrame == Time.frameCount),
                         ref checks);
@@ -187,7 +178,7 @@ namespace Bririno.Ascent
                 // A snapshot from the previous frame counts as stale and hides the route.
                 leader.RouteSnapshotFrame -= 1;
                 ui.CompleteCompanionRoutes(locator);
-                DevelopmentExpectResourceValue(
+                CheckMainRouteIntegration(
                     leader.RouteVisibleFrame == -1,
                     ref checks);
                 leader.RouteSnapshotFrame = Time.frameCount;
@@ -195,7 +186,7 @@ namespace Bririno.Ascent
                 // this label, so the route is dropped.
                 leader.RouteOwner = otherOwner.transform;
                 ui.CompleteCompanionRoutes(locator);
-                DevelopmentExpectResourceValue(
+                CheckMainRouteIntegration(
                     Array.TrueForAll(leader.RouteSegments, route =>
                         route.RouteVisibleFrame == -1),
                     ref checks);
@@ -204,7 +195,7 @@ namespace Bririno.Ascent
                 // segmented route must stay hidden.
                 leader.Root.gameObject.SetActive(true);
                 ui.CompleteCompanionRoutes(locator);
-                DevelopmentExpectResourceValue(
+                CheckMainRouteIntegration(
                     leader.RouteVisibleFrame == -1,
                     ref checks);
                 leader.Root.gameObject.SetActive(false);
@@ -212,12 +203,12 @@ namespace Bririno.Ascent
                 // Reactivating the label alone brings it back.
                 label.gameObject.SetActive(false);
                 ui.CompleteCompanionRoutes(locator);
-                DevelopmentExpectResourceValue(
+                CheckMainRouteIntegration(
                     leader.RouteVisibleFrame == -1,
                     ref checks);
                 label.gameObject.SetActive(true);
                 ui.CompleteCompanionRoutes(locator);
-                DevelopmentExpectResourceValue(
+                CheckMainRouteIntegration(
                     leader.RouteVisibleFrame == Time.frameCount,
                     ref checks);
                 bool ownLabelStatePreserved = label.text == "Own status"
@@ -225,25 +216,25 @@ namespace Bririno.Ascent
                         new Vector2(0f, 120f))
                     && ui.companionLaneHistory[label].Frame == 123
                     && ui.companionLaneHistory[label].Lane == -2;
-                DevelopmentExpectResourceValue(ownLabelStatePreserved, ref checks);
+                CheckMainRouteIntegration(ownLabelStatePreserved, ref checks);
                 ui.HideCompanionRoutes();
-                DevelopmentExpectResourceValue(
+                CheckMainRouteIntegration(
                     Array.TrueForAll(leader.RouteSegments, route =>
                         route.RouteVisibleFrame == -1),
                     ref checks);
                 ui.CompleteCompanionRoutes(locator);
-                DevelopmentExpectResourceValue(
+                CheckMainRouteIntegration(
                     leader.RouteVisibleFrame == Time.frameCount,
                     ref checks);
                 // Suppressing the merged status hides the segments, deactivates the label and
                 // removes its lane history. Both of these are restored before the guard fixture
                 // starts.
                 ui.SuppressMergedCompanionStatus(actor.transform);
-                DevelopmentExpectResourceValue(
+                CheckMainRouteIntegration(
                     Array.TrueForAll(leader.RouteSegments, route =>
                         route.RouteVisibleFrame == -1),
                     ref checks);
-                DevelopmentExpectResourceValue(
+                CheckMainRouteIntegration(
                     !label.gameObject.activeSelf
                     && !ui.companionLaneHistory.ContainsKey(label),
                     ref checks);
@@ -252,11 +243,11 @@ namespace Bririno.Ascent
                     "[CompanionMainRouteControls] checks={0} passed=True "
                     + "originalCompleteRoute=True syntheticUi=True freshOwner=True "
                     + "allSegmentsHidden=True allocationOnSuccessOnly=True actualCombat=False",
-                    checks));
+                    checks.checks));
 
                 // Drive the routine through synthetic reservation panels at every
                 // display scale, with rotated cues and two simultaneous actors.
-                int guardChecks = 0;
+                var guardChecks = new hv();
                 RectTransform reservationRoot = new GameObject(
                     "Reservation fixture root",
                     typeof(RectTransform)).GetComponent<RectTransform>();
@@ -307,12 +298,12 @@ namespace Bririno.Ascent
                     reservationBadge.sizeDelta = new Vector2(20f, 20f);
                     reservationBadge.anchoredPosition = leader.RouteOrigin;
                     reservationBadge.localRotation = Quaternion.identity;
-                    DevelopmentExpect(
+                    CheckMainRouteIntegration(
                             !locator.CompanionRouteReservationClear(
                                 new Rect(17f, -100f, 1f, 1f),
                                 ui.safeRoot),
                             ref guardChecks);
-                    DevelopmentExpect(
+                    CheckMainRouteIntegration(
                         locator.CompanionRouteReservationClear(
                             new Rect(19f, -100f, 1f, 1f),
                             ui.safeRoot),
@@ -322,25 +313,25 @@ namespace Bririno.Ascent
                     // at 23 is clear, which shows the rotation is honored.
                     reservationBadge.localRotation =
                         Quaternion.Euler(0f, 0f, 45f);
-                    DevelopmentExpect(
+                    CheckMainRouteIntegration(
                             !locator.CompanionRouteReservationClear(
                                 new Rect(21f, -100f, 1f, 1f),
                                 ui.safeRoot),
                             ref guardChecks);
-                    DevelopmentExpect(
+                    CheckMainRouteIntegration(
                         locator.CompanionRouteReservationClear(
                             new Rect(23f, -100f, 1f, 1f),
                             ui.safeRoot),
                         ref guardChecks);
                     // A reservation over the origin clears the route, just as a HUD blocker does.
                     ui.CompleteCompanionRoutes(locator);
-                    DevelopmentExpect(IsRouteHidden(leader),
+                    CheckMainRouteIntegration(IsRouteHidden(leader),
                         ref guardChecks);
-                    DevelopmentExpect(DevelopmentMainRouteIsGuaranteed(leader),
+                    CheckMainRouteIntegration(DevelopmentMainRouteIsGuaranteed(leader),
                         ref guardChecks);
                     reservationBadge.anchoredPosition = leader.RouteEnd;
                     ui.CompleteCompanionRoutes(locator);
-                    DevelopmentExpect(IsRouteHidden(leader),
+                    CheckMainRouteIntegration(IsRouteHidden(leader),
                         ref guardChecks);
                     reservationBadge.localRotation = Quaternion.identity;
                     // An 8 x 8 badge at x = -30 blocks only the left detour at -48, so the route
@@ -348,13 +339,13 @@ namespace Bririno.Ascent
                     reservationBadge.sizeDelta = new Vector2(8f, 8f);
                     reservationBadge.anchoredPosition = new Vector2(-30f, -100f);
                     ui.CompleteCompanionRoutes(locator);
-                    DevelopmentExpect(
+                    CheckMainRouteIntegration(
                         leader.RouteVisibleFrame == Time.frameCount
                         && leader.RouteFirst.x == 48f,
                         ref guardChecks);
                     reservationBadge.gameObject.SetActive(false);
                     ui.CompleteCompanionRoutes(locator);
-                    DevelopmentExpect(
+                    CheckMainRouteIntegration(
                         leader.RouteVisibleFrame == Time.frameCount
                         && leader.RouteFirst.x == -48f,
                         ref guardChecks);
@@ -366,12 +357,12 @@ namespace Bririno.Ascent
                     reservationOutline.anchoredPosition = leader.RouteOrigin;
                     reservationOutline.localRotation =
                         Quaternion.Euler(0f, 0f, 90f);
-                    DevelopmentExpect(
+                    CheckMainRouteIntegration(
                             !locator.CompanionRouteReservationClear(
                                 new Rect(5f, -100f, 1f, 1f),
                                 ui.safeRoot),
                             ref guardChecks);
-                    DevelopmentExpect(
+                    CheckMainRouteIntegration(
                         locator.CompanionRouteReservationClear(
                             new Rect(7f, -100f, 1f, 1f),
                             ui.safeRoot),
@@ -381,22 +372,22 @@ namespace Bririno.Ascent
                     // overlaps it, and the probe at 35 does not.
                     reservationOutline.localRotation =
                         Quaternion.Euler(0f, 0f, 45f);
-                    DevelopmentExpect(
+                    CheckMainRouteIntegration(
                             !locator.CompanionRouteReservationClear(
                                 new Rect(33f, -100f, 1f, 1f),
                                 ui.safeRoot),
                             ref guardChecks);
-                    DevelopmentExpect(
+                    CheckMainRouteIntegration(
                         locator.CompanionRouteReservationClear(
                             new Rect(35f, -100f, 1f, 1f),
                             ui.safeRoot),
                         ref guardChecks);
                     ui.CompleteCompanionRoutes(locator);
-                    DevelopmentExpect(IsRouteHidden(leader),
+                    CheckMainRouteIntegration(IsRouteHidden(leader),
                         ref guardChecks);
                     reservationOutline.gameObject.SetActive(false);
                     ui.CompleteCompanionRoutes(locator);
-                    DevelopmentExpect(
+                    CheckMainRouteIntegration(
                         leader.RouteVisibleFrame == Time.frameCount
                         && DevelopmentMainRouteIsGuaranteed(leader),
                         ref guardChecks);
@@ -404,11 +395,11 @@ namespace Bririno.Ascent
                     // another completion pass. The next line re-enables it for the following
                     // scale.
                     locator.DevelopmentDisableRouteFixture();
-                    DevelopmentExpect(IsRouteHidden(leader),
+                    CheckMainRouteIntegration(IsRouteHidden(leader),
                         ref guardChecks);
                     locator.enabled = true;
                     ui.CompleteCompanionRoutes(locator);
-                    DevelopmentExpect(
+                    CheckMainRouteIntegration(
                         leader.RouteVisibleFrame == Time.frameCount
                         && DevelopmentMainRouteIsGuaranteed(leader),
                         ref guardChecks);
@@ -422,18 +413,18 @@ namespace Bririno.Ascent
                     reservationOutline,
                     reservationVisual,
                     false);
-                DevelopmentExpect(
+                CheckMainRouteIntegration(
                     !locator.CompanionRouteReservationClear(
                         new Rect(200f, 100f, 1f, 1f),
                         ui.safeRoot),
                     ref guardChecks);
                 ui.CompleteCompanionRoutes(locator);
-                DevelopmentExpect(IsRouteHidden(leader),
+                CheckMainRouteIntegration(IsRouteHidden(leader),
                     ref guardChecks);
                 locator.DevelopmentCompleteRouteFixtureFrame();
                 reservationRoot.gameObject.SetActive(false);
                 ui.CompleteCompanionRoutes(locator);
-                DevelopmentExpect(
+                CheckMainRouteIntegration(
                     leader.RouteVisibleFrame == Time.frameCount
                     && DevelopmentMainRouteIsGuaranteed(leader),
                     ref guardChecks);
@@ -471,7 +462,7 @@ namespace Bririno.Ascent
                 Rect secondBlockingRect = new Rect(
                     secondLabel.rectTransform.anchoredPosition - Vector2.one * 20f,
                     new Vector2(40f, 40f));
-                DevelopmentExpect(
+                CheckMainRouteIntegration(
                     TryCompanionLeaderEnd(
                         secondLeader.RouteOrigin,
                         secondBlockingRect,
@@ -479,17 +470,17 @@ namespace Bririno.Ascent
                         out secondLeader.RouteEnd),
                     ref guardChecks);
                 ui.CompleteCompanionRoutes(locator);
-                DevelopmentExpect(
+                CheckMainRouteIntegration(
                     leader.RouteVisibleFrame == Time.frameCount
                     && secondLeader.RouteVisibleFrame == Time.frameCount,
                     ref guardChecks);
                 // With both actors present, the routes take opposite sides: the first bends to -48
                 // and the second to 20 + 48 = 68.
-                DevelopmentExpect(
+                CheckMainRouteIntegration(
                     leader.RouteFirst.x == -48f
                     && secondLeader.RouteFirst.x == 68f,
                     ref guardChecks);
-                DevelopmentExpect(
+                CheckMainRouteIntegration(
                     DevelopmentMainRouteIsGuaranteed(leader)
                     && DevelopmentMainRouteIsGuaranteed(secondLeader),
                     ref guardChecks);
@@ -507,21 +498,21 @@ namespace Bririno.Ascent
                     IsRouteHidden(leader)
                     && secondLeader.RouteVisibleFrame == Time.frameCount
                     && secondLeader.RouteFirst.x == -28f;
-                DevelopmentExpect(updateClearsOwnWithoutSecond, ref guardChecks);
-                DevelopmentExpect(
+                CheckMainRouteIntegration(updateClearsOwnWithoutSecond, ref guardChecks);
+                CheckMainRouteIntegration(
                     secondInitialRouteRoots[0] == secondLeader.RouteSegments[0].Root
                     && secondInitialRouteRoots[1] == secondLeader.RouteSegments[1].Root
                     && secondInitialRouteRoots[2] == secondLeader.RouteSegments[2].Root,
                     ref guardChecks);
                 label.gameObject.SetActive(true);
                 ui.CompleteCompanionRoutes(locator);
-                DevelopmentExpect(
+                CheckMainRouteIntegration(
                     leader.RouteVisibleFrame == Time.frameCount
                     && secondLeader.RouteVisibleFrame == Time.frameCount
                     && DevelopmentMainRouteIsGuaranteed(leader)
                     && DevelopmentMainRouteIsGuaranteed(secondLeader),
                     ref guardChecks);
-                DevelopmentExpect(
+                CheckMainRouteIntegration(
                     label.text == "Own status"
                     && label.rectTransform.anchoredPosition.Equals(
                         new Vector2(0f, 120f))
@@ -529,7 +520,7 @@ namespace Bririno.Ascent
                     && ui.companionLaneHistory[label].Lane == -2,
                     ref guardChecks);
                 ui.HideCompanionRoutes();
-                DevelopmentExpect(
+                CheckMainRouteIntegration(
                     IsRouteHidden(leader)
                     && IsRouteHidden(secondLeader),
                     ref guardChecks);
@@ -540,13 +531,13 @@ namespace Bririno.Ascent
                     + "scales={1} badgePaddingCanvas=8 linePaddingCanvas=4 "
                     + "simultaneousActors=2 syntheticUi=True physicalInput=False "
                     + "actualCombat=False",
-                    guardChecks,
+                    guardChecks.checks,
                     guardScales.Length));
 
                 // Route continuity: a retained candidate follows moved endpoints,
                 // current reservations are rechecked, and unavailable selections
                 // fall back to a fresh search.
-                int continuityChecks = 0;
+                var continuityChecks = new hv();
                 // Continuity runs at scale 0.5 with the second label hidden, so only the first
                 // leader takes part.
                 root.transform.localScale = Vector3.one * 0.5f;
@@ -558,7 +549,7 @@ namespace Bririno.Ascent
                 leader.RouteOrigin = new Vector2(0f, -100f);
                 leader.RouteEnd = new Vector2(0f, 96f);
                 ui.CompleteCompanionRoutes(locator);
-                DevelopmentExpect(DevelopmentMainRouteFirstVisible(leader),
+                CheckMainRouteIntegration(DevelopmentMainRouteFirstVisible(leader),
                     ref continuityChecks);
                 reservationBadge.gameObject.SetActive(true);
                 reservationBadge.localRotation = Quaternion.identity;
@@ -567,7 +558,7 @@ namespace Bririno.Ascent
                 ui.CompleteCompanionRoutes(locator);
                 // A fresh search that skips the blocked left detour selects candidate 1 (x = 48)
                 // and is not marked as retained.
-                DevelopmentExpect(
+                CheckMainRouteIntegration(
                     leader.RouteCandidate == 1
                     && leader.RouteFirst.x == 48f
                     && !leader.RouteRetained,
@@ -575,7 +566,7 @@ namespace Bririno.Ascent
                 reservationBadge.gameObject.SetActive(false);
                 // With nothing blocking, a search given original -1 reports zero checked
                 // candidates.
-                DevelopmentExpect(
+                CheckMainRouteIntegration(
                     TryCompanionRoute(
                         leader.RouteOrigin,
                         leader.RouteEnd,
@@ -599,7 +590,7 @@ namespace Bririno.Ascent
                     0.5f,
                     ref checks);
                 ui.CompleteCompanionRoutes(locator);
-                DevelopmentExpect(
+                CheckMainRouteIntegration(
                     leader.RouteRetained
                     && leader.RouteCandidate == 1
                     && leader.RouteFirst.x == 48f
@@ -618,7 +609,7 @@ namespace Bririno.Ascent
                     0.5f,
                     ref checks);
                 ui.CompleteCompanionRoutes(locator);
-                DevelopmentExpect(
+                CheckMainRouteIntegration(
                     leader.RouteRetained
                     && leader.RouteFirst.Equals(new Vector2(49f, -99.75f))
                     && leader.RouteSecond.Equals(new Vector2(49f, 96f)),
@@ -635,7 +626,7 @@ namespace Bririno.Ascent
                     0.5f,
                     ref checks);
                 ui.CompleteCompanionRoutes(locator);
-                DevelopmentExpect(
+                CheckMainRouteIntegration(
                     DevelopmentMainRouteFirstVisible(leader)
                     && leader.RouteFirst.x == -47f,
                     ref continuityChecks);
@@ -650,15 +641,15 @@ namespace Bririno.Ascent
                     0.5f,
                     ref checks);
                 ui.CompleteCompanionRoutes(locator);
-                DevelopmentExpect(IsRouteHidden(leader),
+                CheckMainRouteIntegration(IsRouteHidden(leader),
                     ref continuityChecks);
-                DevelopmentExpect(
+                CheckMainRouteIntegration(
                     leader.RouteCandidate == -1
                     && leader.RouteSelectionOwner == null,
                     ref continuityChecks);
                 reservationBadge.gameObject.SetActive(false);
                 ui.CompleteCompanionRoutes(locator);
-                DevelopmentExpect(DevelopmentMainRouteFirstVisible(leader),
+                CheckMainRouteIntegration(DevelopmentMainRouteFirstVisible(leader),
                     ref continuityChecks);
 
                 // Each column across these three arrays forms one unusable forced selection. In
@@ -704,7 +695,7 @@ namespace Bririno.Ascent
                         unavailableScales[condition],
                         ref checks);
                     ui.CompleteCompanionRoutes(locator);
-                    DevelopmentExpect(DevelopmentMainRouteFirstVisible(leader),
+                    CheckMainRouteIntegration(DevelopmentMainRouteFirstVisible(leader),
                         ref continuityChecks);
                 }
                 DevelopmentForceSelectedRoute(
@@ -718,7 +709,7 @@ namespace Bririno.Ascent
                 // built.
                 leader.RouteSegments[1].Root.gameObject.SetActive(false);
                 ui.CompleteCompanionRoutes(locator);
-                DevelopmentExpect(
+                CheckMainRouteIntegration(
                     DevelopmentMainRouteFirstVisible(leader) && DevelopmentMainRouteIsGuaranteed(leader),
                     ref continuityChecks);
                 DevelopmentForceSelectedRoute(
@@ -732,13 +723,13 @@ namespace Bririno.Ascent
                 // route and the retained candidate.
                 leader.Root.gameObject.SetActive(true);
                 ui.CompleteCompanionRoutes(locator);
-                DevelopmentExpect(
+                CheckMainRouteIntegration(
                     IsRouteHidden(leader)
                     && leader.RouteCandidate == -1,
                     ref continuityChecks);
                 leader.Root.gameObject.SetActive(false);
                 ui.CompleteCompanionRoutes(locator);
-                DevelopmentExpect(DevelopmentMainRouteFirstVisible(leader),
+                CheckMainRouteIntegration(DevelopmentMainRouteFirstVisible(leader),
                     ref continuityChecks);
                 DevelopmentForceSelectedRoute(
                     locator,
@@ -749,13 +740,13 @@ namespace Bririno.Ascent
                     ref checks);
                 label.gameObject.SetActive(false);
                 ui.CompleteCompanionRoutes(locator);
-                DevelopmentExpect(
+                CheckMainRouteIntegration(
                     IsRouteHidden(leader)
                     && leader.RouteCandidate == -1,
                     ref continuityChecks);
                 label.gameObject.SetActive(true);
                 ui.CompleteCompanionRoutes(locator);
-                DevelopmentExpect(DevelopmentMainRouteFirstVisible(leader),
+                CheckMainRouteIntegration(DevelopmentMainRouteFirstVisible(leader),
                     ref continuityChecks);
                 DevelopmentForceSelectedRoute(
                     locator,
@@ -765,13 +756,13 @@ namespace Bririno.Ascent
                     0.5f,
                     ref checks);
                 locator.DevelopmentDisableRouteFixture();
-                DevelopmentExpect(
+                CheckMainRouteIntegration(
                     IsRouteHidden(leader)
                     && leader.RouteCandidate == -1,
                     ref continuityChecks);
                 locator.enabled = true;
                 ui.CompleteCompanionRoutes(locator);
-                DevelopmentExpect(DevelopmentMainRouteFirstVisible(leader),
+                CheckMainRouteIntegration(DevelopmentMainRouteFirstVisible(leader),
                     ref continuityChecks);
 
                 // Search the route directly: a fully blocked search inspects eight
@@ -786,7 +777,7 @@ namespace Bririno.Ascent
                     countlessXPositions.Add(rect.x);
                     return true;
                 };
-                DevelopmentExpect(
+                CheckMainRouteIntegration(
                         !TryCompanionRoute(
                             new Vector2(0f, -100f),
                             new Vector2(0f, 96f),
@@ -810,7 +801,7 @@ namespace Bririno.Ascent
                     original < 8;
                     original++)
                 {
-                    DevelopmentExpect(
+                    CheckMainRouteIntegration(
                         TryCompanionRoute(
                             new Vector2(0f, -100f),
                             new Vector2(0f, 96f),
@@ -830,9 +821,9 @@ namespace Bririno.Ascent
                     && label.rectTransform.anchoredPosition.Equals(new Vector2(0f, 120f))
                     && ui.companionLaneHistory[label].Frame == 123
                     && ui.companionLaneHistory[label].Lane == -2;
-                DevelopmentExpect(continuityHistoryUnchanged, ref continuityChecks);
+                CheckMainRouteIntegration(continuityHistoryUnchanged, ref continuityChecks);
                 ui.HideCompanionRoutes();
-                DevelopmentExpect(
+                CheckMainRouteIntegration(
                     IsRouteHidden(leader)
                     && leader.RouteCandidate == -1
                     && DevelopmentMainRouteIsGuaranteed(leader),
@@ -844,12 +835,12 @@ namespace Bririno.Ascent
                     + "currentReservationsRechecked=True currentEndpoints=True "
                     + "maxCandidates=8 historyAndMarginsUnchanged=True "
                     + "syntheticUi=True actualCombat=False physicalInput=False",
-                    continuityChecks));
+                    continuityChecks.checks));
 
                 // Text-led fixture: target and subtitle captions placed over either
                 // endpoint hide the route, a centered caption leaves a detour, and
                 // the endpoints and own label state stay unchanged at each scale.
-                int textChecks = 0;
+                var textChecks = new hv();
                 Text target = new GameObject(
                         "Current Target",
                         typeof(RectTransform),
@@ -901,14 +892,14 @@ namespace Bririno.Ascent
                         // the caption's current layout.
                         Canvas.ForceUpdateCanvases();
                         ui.CompleteCompanionRoutes(locator);
-                        DevelopmentExpect(
+                        CheckMainRouteIntegration(
                             IsRouteHidden(leader)
                             && DevelopmentMainRouteIsGuaranteed(leader),
                             ref textChecks);
                         text.rectTransform.anchoredPosition = leader.RouteEnd;
                         Canvas.ForceUpdateCanvases();
                         ui.CompleteCompanionRoutes(locator);
-                        DevelopmentExpect(
+                        CheckMainRouteIntegration(
                             IsRouteHidden(leader)
                             && DevelopmentMainRouteIsGuaranteed(leader),
                             ref textChecks);
@@ -917,22 +908,22 @@ namespace Bririno.Ascent
                         text.rectTransform.anchoredPosition = Vector2.zero;
                         Canvas.ForceUpdateCanvases();
                         ui.CompleteCompanionRoutes(locator);
-                        DevelopmentExpect(
+                        CheckMainRouteIntegration(
                             leader.RouteVisibleFrame == Time.frameCount
                             && Array.TrueForAll(leader.RouteSegments,
                                 DevelopmentUsesLiveMainRouteDetour),
                             ref textChecks);
-                        DevelopmentExpect(
+                        CheckMainRouteIntegration(
                             leader.RouteOrigin.Equals(new Vector2(0f, -100f))
                             && leader.RouteEnd.Equals(new Vector2(0f, 96f)),
                             ref textChecks);
                         text.gameObject.SetActive(false);
                         ui.CompleteCompanionRoutes(locator);
-                        DevelopmentExpect(
+                        CheckMainRouteIntegration(
                             leader.RouteVisibleFrame == Time.frameCount
                             && DevelopmentMainRouteIsGuaranteed(leader),
                             ref textChecks);
-                        DevelopmentExpect(
+                        CheckMainRouteIntegration(
                             label.text == "Own status"
                             && label.rectTransform.anchoredPosition.Equals(
                                 new Vector2(0f, 120f))
@@ -948,21 +939,21 @@ namespace Bririno.Ascent
                     + "blockedEndpointsHidden=True middleDetourClear=True "
                     + "renderRootsReused=True endpointsUnchanged=True syntheticUi=True "
                     + "actualCombat=False physicalInput=False",
-                    textChecks,
+                    textChecks.checks,
                     displayScales.Length));
                 // The returned total is the sum of the main checks, the forced-selection checks,
                 // the guard, continuity and text checks, and every listed sub-suite.
-                checks += DevelopmentAnchoredTargetCaptionChecks();
-                checks += DevelopmentCompanionRouteTextSnapshotChecks();
-                checks += DevelopmentCompanionRouteOwnPanelChecks();
-                checks += textChecks;
-                checks += DevelopmentCompanionFineTextEndpointChecks();
-                checks += DevelopmentCompanionFreshTextEndpointChecks();
-                checks += DevelopmentCompanionFixedEndpointChecks();
-                checks += DevelopmentCompanionMergedHistoryChecks();
-                checks += DevelopmentCompanionRouteValueContextChecks();
-                checks += DevelopmentCompanionRouteGeometryChecks();
-                return checks + guardChecks + continuityChecks
+                checks.checks += DevelopmentAnchoredTargetCaptionChecks();
+                checks.checks += DevelopmentCompanionRouteTextSnapshotChecks();
+                checks.checks += DevelopmentCompanionRouteOwnPanelChecks();
+                checks.checks += textChecks.checks;
+                checks.checks += DevelopmentCompanionFineTextEndpointChecks();
+                checks.checks += DevelopmentCompanionFreshTextEndpointChecks();
+                checks.checks += DevelopmentCompanionFixedEndpointChecks();
+                checks.checks += DevelopmentCompanionMergedHistoryChecks();
+                checks.checks += DevelopmentCompanionRouteValueContextChecks();
+                checks.checks += DevelopmentCompanionRouteGeometryChecks();
+                return checks.checks + guardChecks.checks + continuityChecks.checks
                      + DevelopmentTargetSubtitleOrderChecks();
                 // A guaranteed route never shows the straight root beside it: either every segment
                 // is hidden, or the three shown segments run origin, first, second and end.
@@ -999,7 +990,7 @@ namespace Bririno.Ascent
                 // frames ago it and its segments were taken, the owner (the route owner when null)
                 // and the scale. The locator fixture frame is completed for the next pass.
                 void DevelopmentForceSelectedRoute(ProtectedCharacterLocatorHud cues, int candidate,
-                    int age, Transform owner, float scale, ref int count)
+                    int age, Transform owner, float scale, ref hv count)
                 {
                     leader.RouteCandidate = candidate;
                     leader.RouteSelectionFrame = Time.frameCount - age;
@@ -1009,7 +1000,7 @@ namespace Bririno.Ascent
                         foreach (CompanionStatusLeader segment in leader.RouteSegments)
                             segment.RouteSegmentSnapshotFrame = Time.frameCount - age;
                     cues.DevelopmentCompleteRouteFixtureFrame();
-                    DevelopmentExpect(leader.RouteCandidate == candidate
+                    CheckMainRouteIntegration(leader.RouteCandidate == candidate
                         && leader.RouteSelectionFrame == Time.frameCount - age, ref count);
                 }
             }

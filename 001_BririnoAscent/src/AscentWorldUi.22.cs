@@ -15,7 +15,7 @@ namespace Bririno.Ascent
         {
             // Every configuration below runs its own search; the tallies go into the log line, and
             // the returned value is the check count.
-            int checks = 0, cases = 0;
+            var comparison = new hx();
             foreach (float scale in new[] { 0.5f, 1f, 1.5f })
                 for (int margin = -2; margin <= 8; margin++)
                     for (int mode = 0; mode <= 5; mode++)
@@ -26,35 +26,23 @@ namespace Bririno.Ascent
                         // Modes 1 to 4 reject a candidate that contains the origin, that contains
                         // the endpoint, that is shorter than 100, or whose centre lies left of
                         // zero. Mode 0 and mode 5 accept every candidate.
-                        Check(o, e, 8f, scale, margin, r => mode == 1 ? !r.Contains(o) : mode == 2 ? !r.Contains(e) :
-                            mode == 3 ? r.height < 100f : mode != 4 || r.center.x >= 0f, ref checks, ref cases);
+                        CompareRouteValueContext(o, e, 8f, scale, margin, r => mode == 1 ? !r.Contains(o) : mode == 2 ? !r.Contains(e) :
+                            mode == 3 ? r.height < 100f : mode != 4 || r.center.x >= 0f, ref comparison);
                     }
             Vector2 ref0 = new Vector2(0f, -100f), ref1 = new Vector2(0f, 96f);
             // The cases from here on feed NaN, infinity, zero or negative values into the
             // endpoints, padding and scale. Their predicate accepts everything, so these only show
-            // that invalid input passes through Check without throwing.
-            Check(new Vector2(float.NaN, 0f), ref1, 8f, 1f, -1, _ => true, ref checks, ref cases);
-            Check(ref0, new Vector2(float.PositiveInfinity, 0f), 8f, 1f, -1, _ => true, ref checks, ref cases);
-            Check(ref0, ref1, float.NaN, 1f, -1, _ => true, ref checks, ref cases);
-            Check(ref0, ref1, 8f, float.PositiveInfinity, -1, _ => true, ref checks, ref cases);
-            Check(ref0, ref1, 0f, 1f, -1, _ => true, ref checks, ref cases);
-            Check(ref0, ref1, -1f, 1f, -1, _ => true, ref checks, ref cases);
-            Check(ref0, ref1, 8f, 0f, -1, _ => true, ref checks, ref cases);
-            Check(ref0, ref1, 8f, -1f, -1, _ => true, ref checks, ref cases);
-            Debug.Log(string.Format("[CompanionRouteValueContextControls] cases={0} checks={1} passed=True originalDelegateSearch=True querySequenceExact=True maxCandidates=8 endpointsUnchanged=True syntheticUi=True actualCombat=False performanceBenchmark=False", cases, checks));
-            return checks;
-        }
-
-        /// <summary>
-        /// Runs one value-context comparison and carries its case and check counts back.
-        /// </summary>
-        private static void Check(Vector2 origin, Vector2 end, float padding, float scale, int preferred,
-            Func<Rect, bool> predicate, ref int checks, ref int cases)
-        {
-            hx comparison = new hx { checks = checks, cases = cases };
-            CompareRouteValueContext(origin, end, padding, scale, preferred, predicate, ref comparison);
-            checks = comparison.checks;
-            cases = comparison.cases;
+            // that invalid input passes through CompareRouteValueContext without throwing.
+            CompareRouteValueContext(new Vector2(float.NaN, 0f), ref1, 8f, 1f, -1, _ => true, ref comparison);
+            CompareRouteValueContext(ref0, new Vector2(float.PositiveInfinity, 0f), 8f, 1f, -1, _ => true, ref comparison);
+            CompareRouteValueContext(ref0, ref1, float.NaN, 1f, -1, _ => true, ref comparison);
+            CompareRouteValueContext(ref0, ref1, 8f, float.PositiveInfinity, -1, _ => true, ref comparison);
+            CompareRouteValueContext(ref0, ref1, 0f, 1f, -1, _ => true, ref comparison);
+            CompareRouteValueContext(ref0, ref1, -1f, 1f, -1, _ => true, ref comparison);
+            CompareRouteValueContext(ref0, ref1, 8f, 0f, -1, _ => true, ref comparison);
+            CompareRouteValueContext(ref0, ref1, 8f, -1f, -1, _ => true, ref comparison);
+            Debug.Log(string.Format("[CompanionRouteValueContextControls] cases={0} checks={1} passed=True originalDelegateSearch=True querySequenceExact=True maxCandidates=8 endpointsUnchanged=True syntheticUi=True actualCombat=False performanceBenchmark=False", comparison.cases, comparison.checks));
+            return comparison.checks;
         }
 
         // Development-only route-geometry control: prepared values are compared with the retained
@@ -63,7 +51,7 @@ namespace Bririno.Ascent
         {
             // Expected totals are fixed at the end. A changed fixture array or loop range must
             // also change that final check.
-            int checks = 0, cases = 0, boundsCompared = 0, searches = 0;
+            var checks = new ib(); int cases = 0, boundsCompared = 0, searches = 0;
             // Signed zero, 1e20 and float.MaxValue are included so that the prepared and the
             // original bounds must agree bit for bit when values cancel or overflow, not only when
             // they are approximately equal.
@@ -88,11 +76,11 @@ namespace Bririno.Ascent
                     // The three prepared segments form a detour: out sideways at the origin's
                     // height, across at x, then in to the target.
                     Vector2 middle = new Vector2(x, origin.y), last = new Vector2(x, target.y);
-                    Check(DevelopmentRouteBoundsBitsEqual(geometry.First(x), CompanionRouteSegmentBounds(origin, middle,
+                    CheckRouteImmutableGeometry(DevelopmentRouteBoundsBitsEqual(geometry.First(x), CompanionRouteSegmentBounds(origin, middle,
                             padding)), ref checks);
-                    Check(DevelopmentRouteBoundsBitsEqual(geometry.Middle(x), CompanionRouteSegmentBounds(middle, last,
+                    CheckRouteImmutableGeometry(DevelopmentRouteBoundsBitsEqual(geometry.Middle(x), CompanionRouteSegmentBounds(middle, last,
                             padding)), ref checks);
-                    Check(DevelopmentRouteBoundsBitsEqual(geometry.Last(x), CompanionRouteSegmentBounds(last,
+                    CheckRouteImmutableGeometry(DevelopmentRouteBoundsBitsEqual(geometry.Last(x), CompanionRouteSegmentBounds(last,
                             target, padding)), ref checks);
                     boundsCompared += 3;
                 }
@@ -124,25 +112,25 @@ namespace Bririno.Ascent
                 bool pSimple = TryCompanionRoute(origin, target, padding, scale, ref simple, out Vector2 psv, out Vector2 pss,
                     out int pSimpleAttempts, out int pSimpleBit, out CompanionRouteGeometryObservation pSimpleCpu,
                     margin, true);
-                Check(pSimple == original, ref checks);
-                Check(VectorBitsEqual(psv, ov), ref checks);
-                Check(VectorBitsEqual(pss, os), ref checks);
-                Check(pSimpleAttempts == oAttempts, ref checks);
-                Check(pSimpleBit == oBit, ref checks);
-                Check(simple.Queries.Count == originalQueries.Count, ref checks);
-                for (int i = 0; i < originalQueries.Count; i++) Check(DevelopmentRouteBoundsBitsEqual(simple.Queries[i], originalQueries[i]), ref checks);
+                CheckRouteImmutableGeometry(pSimple == original, ref checks);
+                CheckRouteImmutableGeometry(VectorBitsEqual(psv, ov), ref checks);
+                CheckRouteImmutableGeometry(VectorBitsEqual(pss, os), ref checks);
+                CheckRouteImmutableGeometry(pSimpleAttempts == oAttempts, ref checks);
+                CheckRouteImmutableGeometry(pSimpleBit == oBit, ref checks);
+                CheckRouteImmutableGeometry(simple.Queries.Count == originalQueries.Count, ref checks);
+                for (int i = 0; i < originalQueries.Count; i++) CheckRouteImmutableGeometry(DevelopmentRouteBoundsBitsEqual(simple.Queries[i], originalQueries[i]), ref checks);
                 // The observation must report no mismatches, and its query count must equal the
                 // recorded query count minus two, with a floor of zero.
-                Check(pSimpleCpu.Mismatches == 0 && pSimpleCpu.Queries == Mathf.Max(0, simple.Queries.Count - 2), ref checks);
+                CheckRouteImmutableGeometry(pSimpleCpu.Mismatches == 0 && pSimpleCpu.Queries == Mathf.Max(0, simple.Queries.Count - 2), ref checks);
             }
             // Origin and target are swapped here so that the first segment runs in the negative
             // direction. This checks that the prepared bounds do not assume origin below target.
             CompanionRouteGeometry negative = new CompanionRouteGeometry(representativeTargets[1], representativeOrigins[1], 0.5f);
-            Check(DevelopmentRouteBoundsBitsEqual(negative.First(42f), CompanionRouteSegmentBounds(representativeTargets[1],
+            CheckRouteImmutableGeometry(DevelopmentRouteBoundsBitsEqual(negative.First(42f), CompanionRouteSegmentBounds(representativeTargets[1],
                 new Vector2(42f, representativeTargets[1].y), 0.5f)), ref checks);
-            Check(cases == 90 && boundsCompared == 2160 && searches == 1584, ref checks);
-            Debug.Log(string.Format("[CompanionRouteGeometryControls] cases={0} boundsCompared={1} searches={2} checks={3} passed=True originalBoundsBitsCompared=True originalDelegateSearch=True querySequenceExact=True signedZeroAndOverflow=True maxCandidates=8 perSearch=True afterEndpoints=True reservationsCached=False geometryAcrossFrames=False endpointsUnchanged=True actualCombat=False performanceBenchmark=False", cases, boundsCompared, searches, checks));
-            return checks;
+            CheckRouteImmutableGeometry(cases == 90 && boundsCompared == 2160 && searches == 1584, ref checks);
+            Debug.Log(string.Format("[CompanionRouteGeometryControls] cases={0} boundsCompared={1} searches={2} checks={3} passed=True originalBoundsBitsCompared=True originalDelegateSearch=True querySequenceExact=True signedZeroAndOverflow=True maxCandidates=8 perSearch=True afterEndpoints=True reservationsCached=False geometryAcrossFrames=False endpointsUnchanged=True actualCombat=False performanceBenchmark=False", cases, boundsCompared, searches, checks.checks));
+            return checks.checks;
             // Each mode answers from the rectangle or from its place in the query order, so both
             // searches must ask the same rectangles in the same order to agree.
             static bool Observe(Rect rectangle, int mode, ref int query)
@@ -167,7 +155,7 @@ namespace Bririno.Ascent
         // snapshot must be captured lazily within one search.
         public static int DevelopmentCompanionRouteOwnPanelChecks()
         {
-            int checks = 0, accepted = 0, rejected = 0;
+            var checks = new ig(); int accepted = 0, rejected = 0;
             GameObject parent = new GameObject("Route own panel fixture", typeof(RectTransform),
                 typeof(Canvas));
             try
@@ -202,7 +190,7 @@ namespace Bririno.Ascent
                         // so a stale panel value would show up as a mismatch.
                         bool original = !clearance.Overlaps(new Rect(label.rectTransform.anchoredPosition -
                             label.rectTransform.rect.size * 0.5f, label.rectTransform.rect.size));
-                        Check(CompanionRouteOwnPanelClear(panel, bounds) == original, ref checks);
+                        CheckRouteOwnPanel(CompanionRouteOwnPanelClear(panel, bounds) == original, ref checks);
                         if (original) accepted++; else rejected++;
                     }
                     // Each probe touches one side of the panel from outside and must count as
@@ -213,17 +201,17 @@ namespace Bririno.Ascent
                         new Rect(panel.center.x - 6f, panel.yMax - padding, 12f, 12f),
                         new Rect(panel.center.x - 6f, panel.yMin - 8f, 12f, 12f) })
                     {
-                        Check(CompanionRouteOwnPanelClear(panel, far), ref checks);
+                        CheckRouteOwnPanel(CompanionRouteOwnPanelClear(panel, far), ref checks);
                         Rect past = far;
                         past.center += (panel.center - far.center).normalized * 0.01f;
-                        Check(!CompanionRouteOwnPanelClear(panel, past), ref checks);
+                        CheckRouteOwnPanel(!CompanionRouteOwnPanelClear(panel, past), ref checks);
                     }
                 }
                 // Both outcomes must occur, otherwise the grid would not test the boundary at all.
-                Check(accepted > 0 && rejected > 0, ref checks);
-                Debug.Log(string.Format("[CompanionRouteOwnPanelControls] checks={0} accepted={1} rejected={2} passed=True scales=3 positions=3 originalOutlineFormula=True cachedWithinSearchOnly=True externalPaddingUnchanged=True endpointsUnchanged=True actualCombat=False performanceBenchmark=False", checks, accepted, rejected));
+                CheckRouteOwnPanel(accepted > 0 && rejected > 0, ref checks);
+                Debug.Log(string.Format("[CompanionRouteOwnPanelControls] checks={0} accepted={1} rejected={2} passed=True scales=3 positions=3 originalOutlineFormula=True cachedWithinSearchOnly=True externalPaddingUnchanged=True endpointsUnchanged=True actualCombat=False performanceBenchmark=False", checks.checks, accepted, rejected));
 
-                int snapshotChecks = 0;
+                var snapshotChecks = new ih();
                 // The component is disabled so Unity does not run its per-frame update against
                 // this partly built fixture.
                 AscentWorldUi ui = parent.AddComponent<AscentWorldUi>();
@@ -250,23 +238,23 @@ namespace Bririno.Ascent
                 CompanionRoutePanelSnapshot snapshot = default;
                 Rect marker = new Rect(198f, 98f, 16f, 16f);
                 // A default snapshot has captured nothing, so capture must happen on first use.
-                Check(!snapshot.Captured && snapshot.Queries == 0, ref snapshotChecks);
-                Check(ui.CompanionRouteClearWithPanelSnapshot(leader, 0, label, marker, locator, ref snapshot) &&
+                CheckRouteOwnPanelSnapshot(!snapshot.Captured && snapshot.Queries == 0, ref snapshotChecks);
+                CheckRouteOwnPanelSnapshot(ui.CompanionRouteClearWithPanelSnapshot(leader, 0, label, marker, locator, ref snapshot) &&
                     snapshot.Captured && snapshot.Queries == 1, ref snapshotChecks);
                 // The second call in the same search reuses the capture and only increments the
                 // query count.
-                Check(ui.CompanionRouteClearWithPanelSnapshot(leader, 0, label, marker, locator, ref snapshot) &&
+                CheckRouteOwnPanelSnapshot(ui.CompanionRouteClearWithPanelSnapshot(leader, 0, label, marker, locator, ref snapshot) &&
                     snapshot.Queries == 2 && snapshot.Bounds.center.Equals(Vector2.zero), ref snapshotChecks);
-                Check(ui.CompanionRouteClear(leader, 0, label, marker, locator), ref snapshotChecks);
+                CheckRouteOwnPanelSnapshot(ui.CompanionRouteClear(leader, 0, label, marker, locator), ref snapshotChecks);
 
                 // Moving the label onto the marker needs a fresh snapshot. The old one still holds
                 // the centre position, which is why the bounds must differ.
                 label.rectTransform.anchoredPosition = marker.center;
                 CompanionRoutePanelSnapshot staleMismatch = default;
-                Check(!ui.CompanionRouteClearWithPanelSnapshot(leader, 0, label, marker, locator,
+                CheckRouteOwnPanelSnapshot(!ui.CompanionRouteClearWithPanelSnapshot(leader, 0, label, marker, locator,
                     ref staleMismatch) && staleMismatch.Captured && staleMismatch.Queries == 1 &&
                     staleMismatch.Bounds.center.Equals(marker.center), ref snapshotChecks);
-                Check(!staleMismatch.Bounds.Equals(snapshot.Bounds), ref snapshotChecks);
+                CheckRouteOwnPanelSnapshot(!staleMismatch.Bounds.Equals(snapshot.Bounds), ref snapshotChecks);
 
                 ui.bossPanel.anchoredPosition = marker.center;
                 ui.bossPanel.gameObject.SetActive(true);
@@ -274,10 +262,10 @@ namespace Bririno.Ascent
                 CompanionRoutePanelSnapshot firstReject = default;
                 // An overlapping external panel rejects first, so the own-panel snapshot is never
                 // captured and shows zero queries.
-                Check(!ui.CompanionRouteClearWithPanelSnapshot(leader, 0, label, marker, locator,
+                CheckRouteOwnPanelSnapshot(!ui.CompanionRouteClearWithPanelSnapshot(leader, 0, label, marker, locator,
                     ref firstReject) && !firstReject.Captured && firstReject.Queries == 0, ref snapshotChecks);
-                Debug.Log(string.Format("[CompanionRouteOwnPanelSnapshotControls] checks={0} passed=True lazy=True sameSearchOnly=True movedPanelRefresh=True externalGuardFirst=True syntheticUi=True actualCombat=False performanceBenchmark=False", snapshotChecks));
-                return checks + snapshotChecks;
+                Debug.Log(string.Format("[CompanionRouteOwnPanelSnapshotControls] checks={0} passed=True lazy=True sameSearchOnly=True movedPanelRefresh=True externalGuardFirst=True syntheticUi=True actualCombat=False performanceBenchmark=False", snapshotChecks.snapshotChecks));
+                return checks.checks + snapshotChecks.snapshotChecks;
             }
             finally { DestroyImmediate(parent); }
         }
@@ -286,7 +274,7 @@ namespace Bririno.Ascent
         // predicate across canvas scales, rotations and visibility.
         public static int DevelopmentCompanionRouteTextSnapshotChecks()
         {
-            int cases = 0, textChecks = 0;
+            int cases = 0; var textChecks = new ii();
             GameObject parent = new GameObject("Route text snapshot fixture", typeof(RectTransform),
                 typeof(Canvas));
             try
@@ -315,18 +303,18 @@ namespace Bririno.Ascent
                     CompanionRouteTextSnapshot first = default;
                     // A probe at x = 300 is outside both labels. The check expects it to capture
                     // neither text source.
-                    Check(ui.CompanionLeaderClearWithTextSnapshot(new Rect(300f,0f,1f,1f), ref first) ==
+                    CheckRouteTextSnapshot(ui.CompanionLeaderClearWithTextSnapshot(new Rect(300f,0f,1f,1f), ref first) ==
                         ui.CompanionLeaderClear(new Rect(300f,0f,1f,1f)), ref textChecks);
-                    Check(!first.TargetCaptured && !first.SubtitleCaptured, ref textChecks);
+                    CheckRouteTextSnapshot(!first.TargetCaptured && !first.SubtitleCaptured, ref textChecks);
                     for (int x = -150; x <= 150; x += 5)
                     {
                         Rect probe = new Rect(x, -4f, 8f, 8f);
-                        Check(ui.CompanionLeaderClearWithTextSnapshot(probe, ref first) ==
+                        CheckRouteTextSnapshot(ui.CompanionLeaderClearWithTextSnapshot(probe, ref first) ==
                             ui.CompanionLeaderClear(probe), ref textChecks);
                     }
                     // After the sweep, both sources must have been captured, and their active
                     // flags must reflect the visibility of this iteration.
-                    Check(first.TargetCaptured && first.SubtitleCaptured && first.TargetActive == visible &&
+                    CheckRouteTextSnapshot(first.TargetCaptured && first.SubtitleCaptured && first.TargetActive == visible &&
                         first.SubtitleActive == visible, ref textChecks);
                     cases++;
                 }
@@ -338,22 +326,22 @@ namespace Bririno.Ascent
                 Rect one = new Rect(-90f, 0f, 1f, 1f);
                 // The rect sits on the target label, so it must be rejected. After the label
                 // moves, a new snapshot must see it as clear and hold different bounds.
-                Check(!ui.CompanionLeaderClearWithTextSnapshot(one, ref snapshot), ref textChecks);
+                CheckRouteTextSnapshot(!ui.CompanionLeaderClearWithTextSnapshot(one, ref snapshot), ref textChecks);
                 ui.targetLabel.rectTransform.anchoredPosition = new Vector2(-90f,100f);
                 CompanionRouteTextSnapshot second = default;
-                Check(ui.CompanionLeaderClearWithTextSnapshot(one, ref second) && second.Target != snapshot.Target, ref textChecks);
+                CheckRouteTextSnapshot(ui.CompanionLeaderClearWithTextSnapshot(one, ref second) && second.Target != snapshot.Target, ref textChecks);
                 ui.audioSubtitle.gameObject.SetActive(false);
                 CompanionRouteTextSnapshot subtitleHidden = default;
-                Check(ui.CompanionLeaderClearWithTextSnapshot(new Rect(90f,0f,1f,1f), ref subtitleHidden) && !subtitleHidden.SubtitleActive, ref textChecks);
-                Debug.Log(string.Format("[CompanionRouteTextSnapshotControls] cases={0} checks={1} passed=True originalPredicateCompared=True movedAndHiddenRefreshed=True paddingCanvas=8 syntheticUi=True actualCombat=False performanceBenchmark=False", cases, textChecks));
-                return textChecks + DevelopmentCompanionRouteTailSnapshotChecks();
+                CheckRouteTextSnapshot(ui.CompanionLeaderClearWithTextSnapshot(new Rect(90f,0f,1f,1f), ref subtitleHidden) && !subtitleHidden.SubtitleActive, ref textChecks);
+                Debug.Log(string.Format("[CompanionRouteTextSnapshotControls] cases={0} checks={1} passed=True originalPredicateCompared=True movedAndHiddenRefreshed=True paddingCanvas=8 syntheticUi=True actualCombat=False performanceBenchmark=False", cases, textChecks.checks));
+                return textChecks.checks + DevelopmentCompanionRouteTailSnapshotChecks();
             }
             finally { DestroyImmediate(parent); }
         }
 
         public static int DevelopmentCompanionRouteTailSnapshotChecks()
         {
-            int cases = 0, tailChecks = 0;
+            int cases = 0; var tailChecks = new ik();
             GameObject parent = new GameObject("Route guide and local hero snapshot fixture",
                 typeof(RectTransform), typeof(Canvas));
             try
@@ -401,24 +389,24 @@ namespace Bririno.Ascent
                     ui.localHeroOcclusionPanel.gameObject.SetActive(heroVisible);
                     CompanionRouteTextSnapshot consumerFirst = default;
                     Rect missing = new Rect(300f,0f,1f,1f);
-                    Check(ui.CompanionLeaderClearWithTextSnapshot(missing, ref consumerFirst) ==
+                    CheckRouteTailSnapshot(ui.CompanionLeaderClearWithTextSnapshot(missing, ref consumerFirst) ==
                         ui.CompanionLeaderClear(missing), ref tailChecks);
-                    Check(!consumerFirst.GuideCaptured && !consumerFirst.LocalHeroCaptured, ref tailChecks);
+                    CheckRouteTailSnapshot(!consumerFirst.GuideCaptured && !consumerFirst.LocalHeroCaptured, ref tailChecks);
                     Rect sampled = new Rect(-90f,0f,1f,1f);
-                    Check(ui.CompanionLeaderClearWithTextSnapshot(sampled, ref consumerFirst) ==
+                    CheckRouteTailSnapshot(ui.CompanionLeaderClearWithTextSnapshot(sampled, ref consumerFirst) ==
                         ui.CompanionLeaderClear(sampled), ref tailChecks);
                     // The sampled rect sits on the guide. The hero is only captured when the guide
                     // is hidden, because a visible guide already rejects the rect.
-                    Check(consumerFirst.GuideCaptured && consumerFirst.LocalHeroCaptured == !guideVisible,
+                    CheckRouteTailSnapshot(consumerFirst.GuideCaptured && consumerFirst.LocalHeroCaptured == !guideVisible,
                         ref tailChecks);
                     foreach (float y in new[] { -60f, 0f, 60f })
                     for (int x = -150; x <= 150; x += 5)
                     {
                         Rect probe = new Rect(x,y-4f,8f,8f);
-                        Check(ui.CompanionLeaderClearWithTextSnapshot(probe, ref consumerFirst) ==
+                        CheckRouteTailSnapshot(ui.CompanionLeaderClearWithTextSnapshot(probe, ref consumerFirst) ==
                             ui.CompanionLeaderClear(probe), ref tailChecks);
                     }
-                    Check(consumerFirst.GuideCaptured && consumerFirst.LocalHeroCaptured &&
+                    CheckRouteTailSnapshot(consumerFirst.GuideCaptured && consumerFirst.LocalHeroCaptured &&
                         consumerFirst.GuideActive == guideVisible && consumerFirst.LocalHeroActive == heroVisible,
                         ref tailChecks);
                     cases++;
@@ -430,41 +418,41 @@ namespace Bririno.Ascent
                 ui.localHeroOcclusionPanel.gameObject.SetActive(true);
                 Rect vital = new Rect(-90f,0f,1f,1f), beyond = new Rect(90f,0f,1f,1f);
                 CompanionRouteTextSnapshot guideSnapshot = default;
-                Check(!ui.CompanionLeaderClearWithTextSnapshot(vital, ref guideSnapshot), ref tailChecks);
+                CheckRouteTailSnapshot(!ui.CompanionLeaderClearWithTextSnapshot(vital, ref guideSnapshot), ref tailChecks);
                 ui.fullCombatGuideHud.anchoredPosition = new Vector2(-90f,100f);
                 CompanionRouteTextSnapshot guideNext = default;
-                Check(ui.CompanionLeaderClearWithTextSnapshot(vital, ref guideNext) &&
+                CheckRouteTailSnapshot(ui.CompanionLeaderClearWithTextSnapshot(vital, ref guideNext) &&
                     !guideNext.Guide.Equals(guideSnapshot.Guide), ref tailChecks);
                 ui.fullCombatGuideHud.gameObject.SetActive(false);
                 CompanionRouteTextSnapshot guideHidden = default;
-                Check(ui.CompanionLeaderClearWithTextSnapshot(new Rect(-90f,100f,1f,1f), ref guideHidden) &&
+                CheckRouteTailSnapshot(ui.CompanionLeaderClearWithTextSnapshot(new Rect(-90f,100f,1f,1f), ref guideHidden) &&
                     !guideHidden.GuideActive, ref tailChecks);
                 CompanionRouteTextSnapshot heroSnapshot = default;
-                Check(!ui.CompanionLeaderClearWithTextSnapshot(beyond, ref heroSnapshot), ref tailChecks);
+                CheckRouteTailSnapshot(!ui.CompanionLeaderClearWithTextSnapshot(beyond, ref heroSnapshot), ref tailChecks);
                 ui.localHeroOcclusionPanel.anchoredPosition = new Vector2(90f,100f);
                 CompanionRouteTextSnapshot heroNext = default;
-                Check(ui.CompanionLeaderClearWithTextSnapshot(beyond, ref heroNext) &&
+                CheckRouteTailSnapshot(ui.CompanionLeaderClearWithTextSnapshot(beyond, ref heroNext) &&
                     !heroNext.LocalHero.Equals(heroSnapshot.LocalHero), ref tailChecks);
                 ui.localHeroOcclusionPanel.gameObject.SetActive(false);
                 CompanionRouteTextSnapshot heroHidden = default;
-                Check(ui.CompanionLeaderClearWithTextSnapshot(new Rect(90f,100f,1f,1f), ref heroHidden) &&
+                CheckRouteTailSnapshot(ui.CompanionLeaderClearWithTextSnapshot(new Rect(90f,100f,1f,1f), ref heroHidden) &&
                     !heroHidden.LocalHeroActive, ref tailChecks);
                 // The subtitle at the centre is enlarged so that it rejects the probe before the
                 // guide or hero are reached. Neither should be captured.
                 ui.audioSubtitle.gameObject.SetActive(true);
                 ui.audioSubtitle.rectTransform.sizeDelta = new Vector2(40f,30f);
                 CompanionRouteTextSnapshot earlierRejection = default;
-                Check(!ui.CompanionLeaderClearWithTextSnapshot(new Rect(0f,0f,1f,1f), ref earlierRejection), ref tailChecks);
-                Check(!earlierRejection.GuideCaptured && !earlierRejection.LocalHeroCaptured, ref tailChecks);
+                CheckRouteTailSnapshot(!ui.CompanionLeaderClearWithTextSnapshot(new Rect(0f,0f,1f,1f), ref earlierRejection), ref tailChecks);
+                CheckRouteTailSnapshot(!earlierRejection.GuideCaptured && !earlierRejection.LocalHeroCaptured, ref tailChecks);
                 // Null guide and hero references must count as inactive, not as blocking.
                 ui.fullCombatGuideHud = null;
                 ui.localHeroOcclusionPanel = null;
                 ui.audioSubtitle.gameObject.SetActive(false);
                 CompanionRouteTextSnapshot allHidden = default;
-                Check(ui.CompanionLeaderClearWithTextSnapshot(beyond, ref allHidden) &&
+                CheckRouteTailSnapshot(ui.CompanionLeaderClearWithTextSnapshot(beyond, ref allHidden) &&
                     !allHidden.GuideActive && !allHidden.LocalHeroActive, ref tailChecks);
-                Debug.Log(string.Format("[CompanionRouteTailSnapshotControls] cases={0} checks={1} passed=True originalPredicateCompared=True movedHiddenMissingRefreshed=True earlierRejectionsLazy=True originalGuardOrder=True paddingCanvas=8 syntheticUi=True actualCombat=False performanceBenchmark=False", cases, tailChecks));
-                return tailChecks + DevelopmentCompanionRouteEncounterSnapshotChecks();
+                Debug.Log(string.Format("[CompanionRouteTailSnapshotControls] cases={0} checks={1} passed=True originalPredicateCompared=True movedHiddenMissingRefreshed=True earlierRejectionsLazy=True originalGuardOrder=True paddingCanvas=8 syntheticUi=True actualCombat=False performanceBenchmark=False", cases, tailChecks.checks));
+                return tailChecks.checks + DevelopmentCompanionRouteEncounterSnapshotChecks();
             }
             finally { DestroyImmediate(parent); }
         }

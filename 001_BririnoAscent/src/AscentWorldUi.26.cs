@@ -351,12 +351,6 @@ namespace Bririno.Ascent
                 ? canonicalText == string.Format("! {0} // {1:0}%", "바닥 위험 중첩 · 회전 공격도 회피", progress * 100f)
                 : DevelopmentLiveSweepWarningMatches(canonicalText, progress, arrived, insideSweep);
 
-        private static void RequireSweepContextCheck(bool valid, ref int checks)
-        {
-            checks++;
-            if (!valid) throw new InvalidOperationException("Sweep context oracle accepted an incorrect control.");
-        }
-
         /// <summary>
         /// The text's submitted mesh must exist, hold vertices and, for localized text, belong to
         /// the current copy.
@@ -371,7 +365,7 @@ namespace Bririno.Ascent
 
         public static int DevelopmentSweepContextWarningOracleChecks()
         {
-            int checks = 0;
+            var checks = new SweepContext();
             foreach (int percent in new[] { 0, 2, 50, 100 })
             {
                 foreach (bool arrived in new[] { false, true })
@@ -386,25 +380,25 @@ namespace Bririno.Ascent
                                 : "프리즘 회전 · 안전한 구역으로 이동";
                             string warning = string.Format("! {0} // {1}%", title, percent);
                             float progress = percent / 100f;
-                            RequireSweepContextCheck(DevelopmentSweepContextWarningMatches(warning, progress, arrived, inside, floorConflict), ref checks);
-                            RequireSweepContextCheck(!DevelopmentSweepContextWarningMatches(warning, (percent + 1) / 100f, arrived, inside, floorConflict), ref checks);
-                            RequireSweepContextCheck(!DevelopmentSweepContextWarningMatches(warning.Replace("회전", "감옥"), progress, arrived, inside, floorConflict), ref checks);
-                            RequireSweepContextCheck(!DevelopmentSweepContextWarningMatches(warning + " 추가", progress, arrived, inside, floorConflict), ref checks);
-                            RequireSweepContextCheck(!DevelopmentSweepContextWarningMatches(warning, progress, arrived, inside, !floorConflict), ref checks);
+                            Invariant(DevelopmentSweepContextWarningMatches(warning, progress, arrived, inside, floorConflict), ref checks);
+                            Invariant(!DevelopmentSweepContextWarningMatches(warning, (percent + 1) / 100f, arrived, inside, floorConflict), ref checks);
+                            Invariant(!DevelopmentSweepContextWarningMatches(warning.Replace("회전", "감옥"), progress, arrived, inside, floorConflict), ref checks);
+                            Invariant(!DevelopmentSweepContextWarningMatches(warning + " 추가", progress, arrived, inside, floorConflict), ref checks);
+                            Invariant(!DevelopmentSweepContextWarningMatches(warning, progress, arrived, inside, !floorConflict), ref checks);
                             // Arrival and footprint flips are tested only where they change the
                             // title; under a floor conflict, or after arrival for the footprint,
                             // they would match too.
                             if (!floorConflict)
-                                RequireSweepContextCheck(!DevelopmentSweepContextWarningMatches(warning, progress, !arrived, inside, floorConflict), ref checks);
+                                Invariant(!DevelopmentSweepContextWarningMatches(warning, progress, !arrived, inside, floorConflict), ref checks);
                             if (!floorConflict && !arrived)
-                                RequireSweepContextCheck(!DevelopmentSweepContextWarningMatches(warning, progress, arrived, !inside, floorConflict), ref checks);
+                                Invariant(!DevelopmentSweepContextWarningMatches(warning, progress, arrived, !inside, floorConflict), ref checks);
                         }
                     }
                 }
             }
             Debug.Log(string.Format(
-                "[SweepContextWarningOracle] checks={0} passed=True exactText=True negativeControls=True legacyCriteriaUnchanged=True actualCombat=False", checks));
-            return checks;
+                "[SweepContextWarningOracle] checks={0} passed=True exactText=True negativeControls=True legacyCriteriaUnchanged=True actualCombat=False", checks.checks));
+            return checks.checks;
         }
 
         private bool IsBossRecoveryResumeHandoffThreat(EnemyAgent enemy) => BossRecoveryResumeHandoffActive &&

@@ -19,7 +19,7 @@ namespace Bririno.Ascent
         }
         public static int DevelopmentCompanionFineRefinementChecks()
         {
-            int checks = 0;
+            var context = new FreshRefineCheckContext();
             Vector2 size = new Vector2(180f, 52f);
             Rect bounds = new Rect(-960f, -540f, 1920f, 1080f);
             foreach (float sideSign in new float[] { -1f, 1f })
@@ -46,37 +46,37 @@ namespace Bririno.Ascent
                 // At most four extra queries are allowed. Each result must be recorded so the next
                 // subdivision knows which half to keep.
                 for (int budget = 0; budget < 4 && refinement.Available; budget++) { Vector2 p = refinement.Next; bool clear = IsClear(p); refinement.Record(p, clear); if (clear) search.Consider(p, 0, 0f, p.y); }
-                Check(IsClear(search.Selected), "unchanged reservation clear", ref checks);
-                Check(Vector2.Distance(search.Selected, preferred) < Vector2.Distance(unchanged.Selected, preferred), "strict same-frame improvement", ref checks);
-                Check(Mathf.Abs(search.Vertical) <= CompanionFineLimit(size), "original offset budget", ref checks);
+                FreshRefineCheck(IsClear(search.Selected), "unchanged reservation clear", ref context);
+                FreshRefineCheck(Vector2.Distance(search.Selected, preferred) < Vector2.Distance(unchanged.Selected, preferred), "strict same-frame improvement", ref context);
+                FreshRefineCheck(Mathf.Abs(search.Vertical) <= CompanionFineLimit(size), "original offset budget", ref context);
                 // Four halvings of the padded height bound the leftover gap. For 52 high that is
                 // (52 + 8) / 128 = 0.46875, so refinement must land within that of the discrete
                 // offset.
-                Check(discreteVertical - Mathf.Abs(search.Vertical) <= (size.y + 8f) / 128f, "four bounded subdivisions", ref checks);
+                FreshRefineCheck(discreteVertical - Mathf.Abs(search.Vertical) <= (size.y + 8f) / 128f, "four bounded subdivisions", ref context);
                 // The chosen vertical must rebuild the exact same point through lane geometry.
                 // Otherwise a stored history entry would restore a different position.
-                Check(CompanionLanePoint(basis, size, bounds, 0, 0f, search.Vertical) == search.Selected, "history round trip", ref checks);
-                Check(unchanged.Selected.x == basis.x && search.Selected.x == basis.x, "no horizontal mutation", ref checks);
+                FreshRefineCheck(CompanionLanePoint(basis, size, bounds, 0, 0f, search.Vertical) == search.Selected, "history round trip", ref context);
+                FreshRefineCheck(unchanged.Selected.x == basis.x && search.Selected.x == basis.x, "no horizontal mutation", ref context);
             }
             // A selection already at the fine limit (30) leaves nothing to refine, so no budget
             // may be offered.
             var exhausted = new CompanionFineRefinement(Vector2.zero, Vector2.up * 180f, Vector2.up * 30f, size, bounds);
-            Check(!exhausted.Available, "no extra budget after limit", ref checks);
+            FreshRefineCheck(!exhausted.Available, "no extra budget after limit", ref context);
             // The basis sits at the window margin. One blocked query must end the search without
             // moving it.
             var margin = new CompanionFineRefinement(new Vector2(0f, 506f), Vector2.up * 600f, new Vector2(0f, 506f), size, bounds);
             Vector2 queried = margin.Next;
             margin.Record(queried, false);
-            Check(!margin.Available && queried.y == 506f, "existing window margin and bounded exit", ref checks);
+            FreshRefineCheck(!margin.Available && queried.y == 506f, "existing window margin and bounded exit", ref context);
             var none = new CompanionFineRefinement(Vector2.zero, Vector2.zero, Vector2.zero, size, bounds);
-            Check(!none.Available, "no movement when preferred reached", ref checks);
-            Debug.Log($"[CompanionFineRefinementControls] checks={checks} passed=True sameFrameCandidateGeometry=True unchangedPanelPadding=4 unchangedWindowPadding=8 maxAdditionalQueries=4 actualCombat=False");
-            return checks;
+            FreshRefineCheck(!none.Available, "no movement when preferred reached", ref context);
+            Debug.Log($"[CompanionFineRefinementControls] checks={context.checks} passed=True sameFrameCandidateGeometry=True unchangedPanelPadding=4 unchangedWindowPadding=8 maxAdditionalQueries=4 actualCombat=False");
+            return context.checks;
         }
 
         public static int DevelopmentCompanionFreshFineChecks()
         {
-            int checks = 0;
+            var context = new FirstSafeCheckContext();
             int cases = 0;
             Rect bounds = CompanionStatusSearchBounds(new Rect(-960f, -540f, 1920f, 1080f), true);
             Vector2[] sizes = { new Vector2(180f, 44f), new Vector2(284f, 52f), new Vector2(338f, 68f) };
@@ -100,16 +100,16 @@ namespace Bririno.Ascent
                     for (int index = 0; index < 4; index++) {
                         Vector2 point = CompanionFreshFinePoint(basis, current, size, bounds, index);
                         float vertical = point.y - basis.y;
-                        Check(Mathf.Abs(vertical) <= limit, "unchanged offset budget", ref checks);
-                        Check(CompanionLanePoint(preferred, size, bounds, lane, 0f, vertical) == point, "history round trip", ref checks);
+                        FirstSafeCheck(Mathf.Abs(vertical) <= limit, "unchanged offset budget", ref context);
+                        FirstSafeCheck(CompanionLanePoint(preferred, size, bounds, lane, 0f, vertical) == point, "history round trip", ref context);
                         if (IsClear(point)) original.Consider(point, lane, 0f, vertical);
                     }
-                    Check(IsClear(original.Selected), "unchanged reservation", ref checks);
-                    Check(original.Selected.x == basis.x, "no horizontal change", ref checks);
-                    Check(Vector2.Distance(original.Selected, current) <= Vector2.Distance(basis, current), "never farther from current actor", ref checks);
+                    FirstSafeCheck(IsClear(original.Selected), "unchanged reservation", ref context);
+                    FirstSafeCheck(original.Selected.x == basis.x, "no horizontal change", ref context);
+                    FirstSafeCheck(Vector2.Distance(original.Selected, current) <= Vector2.Distance(basis, current), "never farther from current actor", ref context);
                     // Low fractions must keep the basis, because nothing clears. Higher ones must
                     // pick something nearer.
-                    Check(discreteFraction < 0.25f ? original.Selected == basis : original.Selected != basis, "blocked and improved controls", ref checks);
+                    FirstSafeCheck(discreteFraction < 0.25f ? original.Selected == basis : original.Selected != basis, "blocked and improved controls", ref context);
                 }
             foreach (float actorSign in new float[] { -1f, 1f })
                 for (int outside = 0; outside < 4; outside++)
@@ -119,13 +119,13 @@ namespace Bririno.Ascent
                     // must then collapse onto the basis.
                     Vector2 basis = CompanionLanePoint(preferred, size, bounds, (int)actorSign*8, 0f, 0f);
                     Vector2 current = CompanionLanePoint(preferred, size, bounds, 0, 0f, 0f);
-                    Check(CompanionFreshFinePoint(basis, current, size, bounds, outside) == basis, "clamped and already nearest", ref checks);
+                    FirstSafeCheck(CompanionFreshFinePoint(basis, current, size, bounds, outside) == basis, "clamped and already nearest", ref context);
                     basis = Vector2.zero; current = Vector2.up * actorSign * 3f;
                     // With the current actor only 3 away, no fine candidate may step past it.
-                    Check(Mathf.Abs(CompanionFreshFinePoint(basis, current, size, bounds, outside).y) <= 3f, "never overshoot current actor", ref checks);
+                    FirstSafeCheck(Mathf.Abs(CompanionFreshFinePoint(basis, current, size, bounds, outside).y) <= 3f, "never overshoot current actor", ref context);
                 }
-            Debug.Log($"[CompanionFreshFineControls] cases={cases} checks={checks} passed=True maxQueries=4 syntheticGeometry=True historyGuardChanged=False reservationsChanged=False actualCombat=False");
-            return checks;
+            Debug.Log($"[CompanionFreshFineControls] cases={cases} checks={context.checks} passed=True maxQueries=4 syntheticGeometry=True historyGuardChanged=False reservationsChanged=False actualCombat=False");
+            return context.checks;
         }
 
         public static int DevelopmentCompanionOriginCursorChecks()
@@ -176,7 +176,7 @@ namespace Bririno.Ascent
 
         public static int DevelopmentCompanionOriginGeometryChecks()
         {
-            int cases = 0, points = 0, checks = 0;
+            int cases = 0, points = 0; var count = new OriginCheckCount();
             foreach (float canvasScale in new[]{0.5f,1f,1.5f}) foreach (Vector2 unscaledSize in new[]{new Vector2(180f,44f), new Vector2(284f,52f), new Vector2(338f,68f)}) foreach (int lane in new[]{-3,-1,1,3}) foreach (float side in new[]{-1f,0f,1f}) foreach (Vector2 unscaledPoint in new[]{Vector2.zero,new Vector2(-780.03125f,500.0625f),new Vector2(1000f,1000f),new Vector2(-1000f,-1000f)})
             {
                 Vector2 size = unscaledSize/canvasScale, point = unscaledPoint/canvasScale; Rect bounds = CompanionStatusSearchBounds(new Rect(-960f/canvasScale,-540f/canvasScale,1920f/canvasScale,1080f/canvasScale),true);
@@ -186,22 +186,22 @@ namespace Bririno.Ascent
                     Vector2 expected = CompanionLanePoint(point,size,bounds,lane,sideOffset,vertical), actual = geometry.Point(vertical); points++;
                     // Compared by raw bits so that any reordered float arithmetic, including a
                     // signed zero, is caught, not only visible differences.
-                    Check(BitConverter.SingleToInt32Bits(expected.x)==BitConverter.SingleToInt32Bits(actual.x),ref checks);
-                    Check(BitConverter.SingleToInt32Bits(expected.y)==BitConverter.SingleToInt32Bits(actual.y),ref checks);
-                    Check(geometry.Point(vertical).Equals(actual),ref checks);
+                    OriginCheck(BitConverter.SingleToInt32Bits(expected.x)==BitConverter.SingleToInt32Bits(actual.x),ref count);
+                    OriginCheck(BitConverter.SingleToInt32Bits(expected.y)==BitConverter.SingleToInt32Bits(actual.y),ref count);
+                    OriginCheck(geometry.Point(vertical).Equals(actual),ref count);
                     // A second geometry at a shifted origin must not reuse cached state from the
                     // first one.
                     var other=new CompanionOriginLaneGeometry(point+Vector2.right*0.0625f,size,bounds,lane,sideOffset);
-                    Check(other.Point(vertical).Equals(CompanionLanePoint(point+Vector2.right*0.0625f,size,bounds,lane,sideOffset,vertical)),ref checks);
+                    OriginCheck(other.Point(vertical).Equals(CompanionLanePoint(point+Vector2.right*0.0625f,size,bounds,lane,sideOffset,vertical)),ref count);
                 }
             }
-            Debug.Log($"[CompanionOriginGeometryControls] cases={cases} points={points} checks={checks} passed=True originalArithmeticCompared=True bitExact=True innerClampBeforeOffset=True perSearchReset=True originalCursorOracleUnchanged=True currentReservationsRechecked=True historyGuardChanged=False reservationsChanged=False originalCandidates=True maxQueries=4 automaticUpdate=False actualCombat=False performanceBenchmark=False");
-            return checks;
+            Debug.Log($"[CompanionOriginGeometryControls] cases={cases} points={points} checks={count.checks} passed=True originalArithmeticCompared=True bitExact=True innerClampBeforeOffset=True perSearchReset=True originalCursorOracleUnchanged=True currentReservationsRechecked=True historyGuardChanged=False reservationsChanged=False originalCandidates=True maxQueries=4 automaticUpdate=False actualCombat=False performanceBenchmark=False");
+            return count.checks;
         }
 
         public static int DevelopmentCompanionOriginFineReselectionChecks()
         {
-            int checks = 0, cases = 0, selected = 0;
+            var count = new OriginFineReselectionCheckCount(); int cases = 0, selected = 0;
             Rect bounds = CompanionStatusSearchBounds(new Rect(-960f, -540f, 1920f, 1080f), true);
             foreach (Vector2 size in new[] { new Vector2(180f, 44f), new Vector2(284f, 52f), new Vector2(338f, 68f) })
                 foreach (int lane in new[] { -3, -1, 1, 3 })
@@ -219,31 +219,31 @@ namespace Bririno.Ascent
                 bool IsCurrentClear(Vector2 point) { return point.x+half.x < reservation.xMin || point.x-half.x > reservation.xMax || point.y+half.y < reservation.yMin || point.y-half.y > reservation.yMax; }
                 // Precondition for the test: the unmoved endpoint must start blocked, or a success
                 // would prove nothing.
-                Check(!IsCurrentClear(basis), "original endpoint blocked by current expanded reservation", ref checks);
+                OriginFineCheck(!IsCurrentClear(basis), "original endpoint blocked by current expanded reservation", ref count);
                 bool found = TryCompanionOriginFineReselection(Vector2.zero, size, bounds, lane, side, 0f, IsCurrentClear, out Vector2 point, out float vertical, out int queries);
-                Check(queries <= 4 && queries > 0, "new search capped at four queries", ref checks);
-                Check(point.x==basis.x && Mathf.Abs(vertical) <= limit, "same lane/side and original fine limit", ref checks);
-                Check(CompanionLanePoint(Vector2.zero,size,bounds,lane,side,vertical).Equals(point), "history round trip", ref checks);
-                Check(found == (discreteFraction<1f), "covered lane remains rejected", ref checks);
+                OriginFineCheck(queries <= 4 && queries > 0, "new search capped at four queries", ref count);
+                OriginFineCheck(point.x==basis.x && Mathf.Abs(vertical) <= limit, "same lane/side and original fine limit", ref count);
+                OriginFineCheck(CompanionLanePoint(Vector2.zero,size,bounds,lane,side,vertical).Equals(point), "history round trip", ref count);
+                OriginFineCheck(found == (discreteFraction<1f), "covered lane remains rejected", ref count);
                 if (found)
                 {
                     selected++;
-                    Check(IsCurrentClear(point), "every selected point has current clearance", ref checks);
-                    Vector2 movement=point-basis; Check(movement.magnitude <= limit, "no out-of-budget endpoint travel", ref checks);
+                    OriginFineCheck(IsCurrentClear(point), "every selected point has current clearance", ref count);
+                    Vector2 movement=point-basis; OriginFineCheck(movement.magnitude <= limit, "no out-of-budget endpoint travel", ref count);
                 }
-                else Check(point.Equals(basis) && vertical==0f,"failed search preserves original fallback state",ref checks);
+                else OriginFineCheck(point.Equals(basis) && vertical==0f,"failed search preserves original fallback state",ref count);
                 float exhausted=direction.y*limit;
                 // An offset already at the limit must return before any query. The throwing
                 // predicate turns any query into a failure.
-                Check(!TryCompanionOriginFineReselection(Vector2.zero,size,bounds,lane,side,exhausted,_ => throw new InvalidOperationException("duplicate endpoint queried"),out point,out float _,out int skipped) && skipped==0,"already exhausted offset is not rechecked",ref checks);
+                OriginFineCheck(!TryCompanionOriginFineReselection(Vector2.zero,size,bounds,lane,side,exhausted,_ => throw new InvalidOperationException("duplicate endpoint queried"),out point,out float _,out int skipped) && skipped==0,"already exhausted offset is not rechecked",ref count);
             }
-            Debug.Log($"[CompanionOriginFineReselectionControls] cases={cases} checks={checks} selected={selected} passed=True maxQueries=4 sameLaneAndSide=True originalFineLimit=True currentExpandedReservation=True syntheticGeometry=True actualCombat=False");
-            return checks;
+            Debug.Log($"[CompanionOriginFineReselectionControls] cases={cases} checks={count.checks} selected={selected} passed=True maxQueries=4 sameLaneAndSide=True originalFineLimit=True currentExpandedReservation=True syntheticGeometry=True actualCombat=False");
+            return count.checks;
         }
 
         public static int DevelopmentCompanionOriginEdgeGeometryChecks()
         {
-            int checks = 0, accepted=0;
+            var count = new OriginEdgeCheckCount(); int accepted=0;
             Rect bounds = CompanionStatusSearchBounds(new Rect(-960f,-540f,1920f,1080f),true);
             foreach (Vector2 size in new[]{new Vector2(180f,44f),new Vector2(284f,52f),new Vector2(338f,68f)}) foreach(int lane in new[]{-3,-1,1,3}) foreach(float side in new[]{-CompanionSideLimit(size),0f,CompanionSideLimit(size)}) foreach(float selector in new[]{0.2f,0.8f})
             {
@@ -257,13 +257,13 @@ namespace Bririno.Ascent
                 // basis. The check therefore rewards staying in lane and within budget.
                 bool Current(Vector2 point){Vector2 h=size*0.5f+Vector2.one*4f;return !(point.x+h.x<basis.x-1f||point.x-h.x>basis.x+1f||point.y+h.y<basis.y-limit||point.y-h.y>basis.y+limit);}
                 bool found=TryCompanionOriginFineReselection(preferred,size,bounds,lane,side,0f,Current,out Vector2 point,out float vertical,out int queries);
-                Check(found && queries>=1 && queries<=4,"current edge point selected within query budget",ref checks);
-                Check(Current(point) && Mathf.Abs(vertical)<=limit && Vector2.Distance(basis,point)<=limit,"original current clearance and half stride budgets",ref checks);
-                Check(CompanionLanePoint(preferred,size,bounds,lane,side,vertical)==point,"clamped edge selection must survive history round trip",ref checks);
+                OriginEdgeCheck(found && queries>=1 && queries<=4,"current edge point selected within query budget",ref count);
+                OriginEdgeCheck(Current(point) && Mathf.Abs(vertical)<=limit && Vector2.Distance(basis,point)<=limit,"original current clearance and half stride budgets",ref count);
+                OriginEdgeCheck(CompanionLanePoint(preferred,size,bounds,lane,side,vertical)==point,"clamped edge selection must survive history round trip",ref count);
                 accepted++;
             }
-            Debug.Log($"[CompanionOriginEdgeGeometryControls] selected={accepted} checks={checks} passed=True syntheticGeometry=True actualCombat=False historyGuardChanged=False reservationsChanged=False smoothing=False");
-            return checks;
+            Debug.Log($"[CompanionOriginEdgeGeometryControls] selected={accepted} checks={count.checks} passed=True syntheticGeometry=True actualCombat=False historyGuardChanged=False reservationsChanged=False smoothing=False");
+            return count.checks;
         }
 
 
@@ -275,7 +275,7 @@ namespace Bririno.Ascent
         public static int DevelopmentCompanionOriginSaturatedChecks() => DevelopmentCompanionOriginPlacementChecksCore(false,false,false,true,true);
         public static int DevelopmentCompanionOriginSaturatedRefinementChecks()
         {
-            int checks = 0, cases = 0, selected = 0, exhausted = 0, rejected = 0;
+            var count = new OriginFineRejectCount(); int cases = 0, selected = 0, exhausted = 0, rejected = 0;
             Rect bounds = CompanionStatusSearchBounds(new Rect(-960f, -540f, 1920f, 1080f), true);
             foreach (float canvasScale in new[] { 0.5f, 1f, 1.5f })
                 foreach (Vector2 unscaledSize in new[] { new Vector2(180f,44f), new Vector2(284f,52f), new Vector2(338f,68f) })
@@ -295,65 +295,65 @@ namespace Bririno.Ascent
                 // Padding here is 8 instead of 4, matching the expanded reservation used on scaled
                 // canvases.
                 bool Current(Vector2 point) { Vector2 h=size*0.5f + Vector2.one * 8f; return point.x+h.x<reservation.xMin || point.x-h.x>reservation.xMax || point.y+h.y<reservation.yMin || point.y-h.y>reservation.yMax; }
-                Check(!Current(discrete), ref checks);
+                OriginFineRejectCheck(!Current(discrete), ref count);
                 Vector2 point;
                 // A stride equal to the full fine limit leaves no ordinary candidate. Only the
                 // saturated path may yield points, and the plain path must not count a query.
-                Check(!cursor.TryNext(out point) && cursor.Queries == 0, ref checks);
+                OriginFineRejectCheck(!cursor.TryNext(out point) && cursor.Queries == 0, ref count);
                 while (cursor.TrySaturatedNext(out point)) if (cursor.WithinLimit(point) && Current(point)) { cursor.Select(point); break; }
                 Vector2 fineSelected = cursor.Point; int fineQueries = cursor.Queries;
                 if (fineSelected.Equals(discrete))
                 {
                     // Only the deepest blocked fraction may exhaust the fine search. It must then
                     // have spent all four queries, with no refinement budget left.
-                    Check(fineQueries==4 && discreteFraction==0.82f && !cursor.TryRefinementNext(out point),ref checks);
-                    Check(!Current(fineSelected) && cursor.Vertical.Equals(stride),ref checks);
+                    OriginFineRejectCheck(fineQueries==4 && discreteFraction==0.82f && !cursor.TryRefinementNext(out point),ref count);
+                    OriginFineRejectCheck(!Current(fineSelected) && cursor.Vertical.Equals(stride),ref count);
                     exhausted++;
                     cases++;
                     continue;
                 }
-                Check(Current(fineSelected) && fineQueries>=1 && fineQueries<=4,ref checks);
+                OriginFineRejectCheck(Current(fineSelected) && fineQueries>=1 && fineQueries<=4,ref count);
                 while (cursor.TryRefinementNext(out point)) cursor.RecordRefinement(point, Current(point));
                 // Refinement shares the one four-query budget with the fine search. Whatever the
                 // fine search used is subtracted from what refinement may spend.
-                Check(cursor.Queries==4 && cursor.RefinementQueries==4-fineQueries,ref checks);
-                Check(Current(cursor.Point),ref checks);
-                Vector2 final = cursor.Point; Check(final.x.Equals(discrete.x),ref checks);
-                Check(Mathf.Abs(cursor.Vertical)<=limit && Vector2.Distance(discrete,cursor.Point)<=limit,ref checks);
-                Check(CompanionLanePoint(basis,size,bounds,lane,discreteVertical,cursor.Vertical).Equals(cursor.Point),ref checks);
-                Check(Vector2.Distance(discrete,cursor.Point)<=Vector2.Distance(discrete,fineSelected),ref checks);
+                OriginFineRejectCheck(cursor.Queries==4 && cursor.RefinementQueries==4-fineQueries,ref count);
+                OriginFineRejectCheck(Current(cursor.Point),ref count);
+                Vector2 final = cursor.Point; OriginFineRejectCheck(final.x.Equals(discrete.x),ref count);
+                OriginFineRejectCheck(Mathf.Abs(cursor.Vertical)<=limit && Vector2.Distance(discrete,cursor.Point)<=limit,ref count);
+                OriginFineRejectCheck(CompanionLanePoint(basis,size,bounds,lane,discreteVertical,cursor.Vertical).Equals(cursor.Point),ref count);
+                OriginFineRejectCheck(Vector2.Distance(discrete,cursor.Point)<=Vector2.Distance(discrete,fineSelected),ref count);
                 if (fineQueries<4)
                 {
-                    Check(Vector2.Distance(discrete,cursor.Point)<Vector2.Distance(discrete,fineSelected),ref checks);
+                    OriginFineRejectCheck(Vector2.Distance(discrete,cursor.Point)<Vector2.Distance(discrete,fineSelected),ref count);
                     selected++;
                 }
                 else
                 {
-                    Check(final.Equals(fineSelected) && cursor.RefinementQueries==0,ref checks);
+                    OriginFineRejectCheck(final.Equals(fineSelected) && cursor.RefinementQueries==0,ref count);
                     rejected++;
                 }
                 // A cursor with no accepting predicate must end with all four queries spent and
                 // its state left at the discrete point.
                 var unsaturated = new CompanionOriginFineCursor(basis,size,bounds,lane,discreteVertical,stride);
-                Check(!unsaturated.TryNext(out point),ref checks);
+                OriginFineRejectCheck(!unsaturated.TryNext(out point),ref count);
                 while(unsaturated.TrySaturatedNext(out point)){}
-                Check(unsaturated.Queries==4 && !unsaturated.TryRefinementNext(out point),ref checks);
-                Check(unsaturated.Point.Equals(discrete) && unsaturated.Vertical.Equals(stride),ref checks);
+                OriginFineRejectCheck(unsaturated.Queries==4 && !unsaturated.TryRefinementNext(out point),ref count);
+                OriginFineRejectCheck(unsaturated.Point.Equals(discrete) && unsaturated.Vertical.Equals(stride),ref count);
                 // A zero stride lets the first fine point be selected. No refinement may follow
                 // from it.
                 var exhaustedFine = new CompanionOriginFineCursor(basis,size,bounds,lane,discreteVertical,0f);
-                Check(exhaustedFine.TryNext(out point),ref checks);
+                OriginFineRejectCheck(exhaustedFine.TryNext(out point),ref count);
                 exhaustedFine.Select(point);
-                Check(!exhaustedFine.TryRefinementNext(out point) && exhaustedFine.RefinementQueries==0,ref checks);
+                OriginFineRejectCheck(!exhaustedFine.TryRefinementNext(out point) && exhaustedFine.RefinementQueries==0,ref count);
                 cases++;
             }
             // The loops give 3 scales × 3 sizes × 4 lanes × 3 sides × 4 fractions = 432 cases. The
             // three lower fractions should all improve, giving 324 (three quarters). The 0.82
             // fraction accounts for the other 108, split between fully blocked runs and runs whose
             // fine search used all four queries.
-            Check(cases==432 && selected==324 && rejected+exhausted==108 && exhausted>0,ref checks);
-            Debug.Log($"[CompanionOriginSaturatedRefinementControls] cases={cases} checks={checks} improved={selected} exhausted={rejected} boundedRejected={exhausted} passed=True currentExpandedReservation=True paddingCanvas=8 maxQueries=4 sameLaneAndSide=True originalFineLimit=True roundTrip=True unsaturatedUnchanged=True fullyBlockedUnchanged=True syntheticGeometry=True automaticUpdate=False actualCombat=False historyGuardChanged=False reservationsChanged=False smoothing=False");
-            return checks;
+            OriginFineRejectCheck(cases==432 && selected==324 && rejected+exhausted==108 && exhausted>0,ref count);
+            Debug.Log($"[CompanionOriginSaturatedRefinementControls] cases={cases} checks={count.checks} improved={selected} exhausted={rejected} boundedRejected={exhausted} passed=True currentExpandedReservation=True paddingCanvas=8 maxQueries=4 sameLaneAndSide=True originalFineLimit=True roundTrip=True unsaturatedUnchanged=True fullyBlockedUnchanged=True syntheticGeometry=True automaticUpdate=False actualCombat=False historyGuardChanged=False reservationsChanged=False smoothing=False");
+            return count.checks;
         }
 
 
@@ -393,24 +393,15 @@ namespace Bririno.Ascent
                 camera.enabled = false;
                 var actor = new GameObject("Frozen actor");
                 actor.transform.SetParent(root.transform, false);
-                // Fixture texts start inactive, so none of them is an obstacle until it is shown.
-                Text NewText(string name)
-                {
-                    var text = new GameObject(name, typeof(RectTransform), typeof(Text)).GetComponent<Text>();
-                    text.transform.SetParent(root.transform, false);
-                    text.font = AscentUiFonts.Body;
-                    text.gameObject.SetActive(false);
-                    return text;
-                }
-                var label = NewText("Status");
+                var label = CreateFixtureText("Status", root);
                 label.text = "Frozen status";
                 label.rectTransform.sizeDelta = new Vector2(200f, 44f);
                 ui.bossTitle = label;
                 ui.companionStatusLabels.Add(actor.transform, label);
-                ui.announcement = NewText("Announcement");
-                ui.targetLabel = NewText("Target");
-                ui.audioSubtitle = NewText("Subtitle");
-                ui.bossPanel = NewText("Fixed HUD").rectTransform;
+                ui.announcement = CreateFixtureText("Announcement", root);
+                ui.targetLabel = CreateFixtureText("Target", root);
+                ui.audioSubtitle = CreateFixtureText("Subtitle", root);
+                ui.bossPanel = CreateFixtureText("Fixed HUD", root).rectTransform;
                 Vector2 size = label.rectTransform.sizeDelta;
                 float limit = CompanionFineLimit(size);
                 Vector2 origin = default;

@@ -19,19 +19,20 @@ namespace Bririno.Ascent
         public static int DevelopmentCompanionRouteEncounterSnapshotChecks()
         {
             GameObject host = new GameObject("Route boss and objective snapshot fixture", typeof(RectTransform), typeof(Canvas));
-            int checks = 0, cases = 0;
+            var invariants = new MeasureContractAndInvariants(); int cases = 0;
             try
             {
                 AscentWorldUi ui = host.AddComponent<AscentWorldUi>();
+                var fixture = new PanelFixture { ui = ui };
                 // Disabled so Update never runs and repositions fixture panels between queries.
                 ui.enabled = false;
                 ui.safeRoot = ui.overlayRoot = host.GetComponent<RectTransform>();
                 ui.safeRoot.sizeDelta = new Vector2(500f, 400f);
-                ui.targetLabel = NewEndpointFixtureText("Target", ref ui);
-                ui.audioSubtitle = NewEndpointFixtureText("Subtitle", ref ui);
-                ui.announcement = NewEndpointFixtureText("Announcement", ref ui);
-                ui.bossPanel = NewRouteEncounterFixturePanel("Boss", new Vector2(-90f, 0f), ref ui);
-                ui.objectivePanel = NewRouteEncounterFixturePanel("Objective", new Vector2(90f, 0f), ref ui);
+                ui.targetLabel = Label("Target", ref fixture);
+                ui.audioSubtitle = Label("Subtitle", ref fixture);
+                ui.announcement = Label("Announcement", ref fixture);
+                ui.bossPanel = Panel("Boss", new Vector2(-90f, 0f), ref fixture);
+                ui.objectivePanel = Panel("Objective", new Vector2(90f, 0f), ref fixture);
                 foreach (float scale in new[] { .5f, 1f, 1.5f })
                     foreach (float zRotation in new[] { 0f, 17f })
                         for (int mask = 0; mask < 4; mask++)
@@ -46,23 +47,23 @@ namespace Bririno.Ascent
                             // the query before the boss or objective is read. That is why neither
                             // is captured.
                             Rect safe = new Rect(300f, 0f, 1f, 1f);
-                            Expect(ui.CompanionLeaderClearWithTextSnapshot(safe, ref snapshot) == ui.CompanionLeaderClear(safe), ref checks);
-                            Expect(!snapshot.BossCaptured && !snapshot.ObjectiveCaptured, ref checks);
+                            Invariant(ui.CompanionLeaderClearWithTextSnapshot(safe, ref snapshot) == ui.CompanionLeaderClear(safe), ref invariants);
+                            Invariant(!snapshot.BossCaptured && !snapshot.ObjectiveCaptured, ref invariants);
                             Rect target = new Rect(-90f, 0f, 1f, 1f);
-                            Expect(ui.CompanionLeaderClearWithTextSnapshot(target, ref snapshot) == ui.CompanionLeaderClear(target), ref checks);
+                            Invariant(ui.CompanionLeaderClearWithTextSnapshot(target, ref snapshot) == ui.CompanionLeaderClear(target), ref invariants);
                             // At the boss position the boss is always read. The objective is read
                             // only when the boss is inactive, because the boss guard runs first
                             // and rejects.
-                            Expect(snapshot.BossCaptured && snapshot.ObjectiveCaptured == !bossActive, ref checks);
+                            Invariant(snapshot.BossCaptured && snapshot.ObjectiveCaptured == !bossActive, ref invariants);
                             foreach (float y in new[] { -60f, 0f, 60f })
                                 for (int x = -150; x <= 150; x += 5)
                                 {
                                     Rect candidate = new Rect(x, y - 4f, 8f, 8f);
-                                    Expect(ui.CompanionLeaderClearWithTextSnapshot(candidate, ref snapshot) == ui.CompanionLeaderClear(candidate), ref checks);
+                                    Invariant(ui.CompanionLeaderClearWithTextSnapshot(candidate, ref snapshot) == ui.CompanionLeaderClear(candidate), ref invariants);
                                 }
                             // After the full sweep both panels have been read, and their recorded
                             // active flags match the mask.
-                            Expect(snapshot.BossCaptured && snapshot.ObjectiveCaptured && snapshot.BossActive == bossActive && snapshot.ObjectiveActive == objectiveActive, ref checks);
+                            Invariant(snapshot.BossCaptured && snapshot.ObjectiveCaptured && snapshot.BossActive == bossActive && snapshot.ObjectiveActive == objectiveActive, ref invariants);
                             cases++;
                         }
                 host.transform.localScale = Vector3.one;
@@ -73,64 +74,47 @@ namespace Bririno.Ascent
                 CompanionRouteTextSnapshot firstBoss = new CompanionRouteTextSnapshot();
                 // Each search uses a new snapshot. Moving a panel must therefore change the
                 // captured rect and the clearance result.
-                Expect(!ui.CompanionLeaderClearWithTextSnapshot(bossRect, ref firstBoss), ref checks);
+                Invariant(!ui.CompanionLeaderClearWithTextSnapshot(bossRect, ref firstBoss), ref invariants);
                 ui.bossPanel.anchoredPosition = new Vector2(-90f, 100f);
                 CompanionRouteTextSnapshot movedBoss = new CompanionRouteTextSnapshot();
-                Expect(ui.CompanionLeaderClearWithTextSnapshot(bossRect, ref movedBoss) && !movedBoss.Boss.Equals(firstBoss.Boss), ref checks);
+                Invariant(ui.CompanionLeaderClearWithTextSnapshot(bossRect, ref movedBoss) && !movedBoss.Boss.Equals(firstBoss.Boss), ref invariants);
                 ui.bossPanel.gameObject.SetActive(false);
                 CompanionRouteTextSnapshot hiddenB = new CompanionRouteTextSnapshot();
-                Expect(ui.CompanionLeaderClearWithTextSnapshot(new Rect(-90f, 100f, 1f, 1f), ref hiddenB) && !hiddenB.BossActive, ref checks);
+                Invariant(ui.CompanionLeaderClearWithTextSnapshot(new Rect(-90f, 100f, 1f, 1f), ref hiddenB) && !hiddenB.BossActive, ref invariants);
                 CompanionRouteTextSnapshot firstObjective = new CompanionRouteTextSnapshot();
-                Expect(!ui.CompanionLeaderClearWithTextSnapshot(objectiveRect, ref firstObjective), ref checks);
+                Invariant(!ui.CompanionLeaderClearWithTextSnapshot(objectiveRect, ref firstObjective), ref invariants);
                 ui.objectivePanel.anchoredPosition = new Vector2(90f, 100f);
                 CompanionRouteTextSnapshot movedObjective = new CompanionRouteTextSnapshot();
-                Expect(ui.CompanionLeaderClearWithTextSnapshot(objectiveRect, ref movedObjective) && !movedObjective.Objective.Equals(firstObjective.Objective), ref checks);
+                Invariant(ui.CompanionLeaderClearWithTextSnapshot(objectiveRect, ref movedObjective) && !movedObjective.Objective.Equals(firstObjective.Objective), ref invariants);
                 ui.objectivePanel.gameObject.SetActive(false);
                 CompanionRouteTextSnapshot hiddenA = new CompanionRouteTextSnapshot();
-                Expect(ui.CompanionLeaderClearWithTextSnapshot(new Rect(90f, 100f, 1f, 1f), ref hiddenA) && !hiddenA.ObjectiveActive, ref checks);
+                Invariant(ui.CompanionLeaderClearWithTextSnapshot(new Rect(90f, 100f, 1f, 1f), ref hiddenA) && !hiddenA.ObjectiveActive, ref invariants);
                 ui.audioSubtitle.gameObject.SetActive(true);
                 ui.audioSubtitle.rectTransform.sizeDelta = new Vector2(40f, 30f);
                 CompanionRouteTextSnapshot second = new CompanionRouteTextSnapshot();
-                Expect(!ui.CompanionLeaderClearWithTextSnapshot(new Rect(0f, 0f, 1f, 1f), ref second), ref checks);
-                Expect(second.BossCaptured && second.ObjectiveCaptured && !second.GuideCaptured && !second.LocalHeroCaptured, ref checks);
+                Invariant(!ui.CompanionLeaderClearWithTextSnapshot(new Rect(0f, 0f, 1f, 1f), ref second), ref invariants);
+                Invariant(second.BossCaptured && second.ObjectiveCaptured && !second.GuideCaptured && !second.LocalHeroCaptured, ref invariants);
                 // Null panels must read as inactive rather than throw.
                 ui.bossPanel = ui.objectivePanel = null;
                 ui.audioSubtitle.gameObject.SetActive(false);
                 CompanionRouteTextSnapshot secondHidden = new CompanionRouteTextSnapshot();
-                Expect(ui.CompanionLeaderClearWithTextSnapshot(objectiveRect, ref secondHidden) && !secondHidden.BossActive && !secondHidden.ObjectiveActive, ref checks);
-                RectTransform live = NewRouteEncounterFixturePanel("Live edge", new Vector2(-90f, 0f), ref ui);
+                Invariant(ui.CompanionLeaderClearWithTextSnapshot(objectiveRect, ref secondHidden) && !secondHidden.BossActive && !secondHidden.ObjectiveActive, ref invariants);
+                RectTransform live = Panel("Live edge", new Vector2(-90f, 0f), ref fixture);
                 // Edge guidance panels are read live, with no snapshot, so moving one changes the
                 // result at once.
                 ui.edgeGuidanceHud.Add(live);
-                Expect(!ui.CompanionLeaderClearWithTextSnapshot(bossRect, ref secondHidden), ref checks);
+                Invariant(!ui.CompanionLeaderClearWithTextSnapshot(bossRect, ref secondHidden), ref invariants);
                 live.anchoredPosition = new Vector2(-90f, 150f);
-                Expect(ui.CompanionLeaderClearWithTextSnapshot(bossRect, ref secondHidden), ref checks);
+                Invariant(ui.CompanionLeaderClearWithTextSnapshot(bossRect, ref secondHidden), ref invariants);
                 // The announcement is also read live, as the next two checks show.
                 ui.announcement.gameObject.SetActive(true);
                 ui.announcement.rectTransform.anchoredPosition = new Vector2(-90f, 0f);
-                Expect(!ui.CompanionLeaderClearWithTextSnapshot(bossRect, ref secondHidden), ref checks);
+                Invariant(!ui.CompanionLeaderClearWithTextSnapshot(bossRect, ref secondHidden), ref invariants);
                 ui.announcement.rectTransform.anchoredPosition = new Vector2(-90f, 150f);
-                Expect(ui.CompanionLeaderClearWithTextSnapshot(bossRect, ref secondHidden), ref checks);
-                Debug.Log($"[CompanionRouteEncounterSnapshotControls] cases={cases} checks={checks} passed=True originalPredicateCompared=True movedHiddenMissingRefreshed=True earlierRejectionsLazy=True originalGuardOrder=True edgeAndUrgentLive=True paddingCanvas=8 syntheticUi=True actualCombat=False performanceBenchmark=False");
-                checks += DevelopmentCompanionRouteEndpointWitnessChecks();
-                return checks + DevelopmentCompanionRouteViewportSnapshotChecks();
-                // Fixture panels are 40x30 under safeRoot. Texts sit on such a panel and start
-                // inactive, so they are not drawn until a check shows them.
-                static RectTransform NewRouteEncounterFixturePanel(string name, Vector2 point, ref AscentWorldUi owner)
-                {
-                    RectTransform rect = new GameObject(name, typeof(RectTransform)).GetComponent<RectTransform>();
-                    rect.SetParent(owner.safeRoot, false);
-                    rect.sizeDelta = new Vector2(40f, 30f);
-                    rect.anchoredPosition = point;
-                    return rect;
-                }
-                static Text NewEndpointFixtureText(string name, ref AscentWorldUi owner)
-                {
-                    RectTransform rect = NewRouteEncounterFixturePanel(name, Vector2.zero, ref owner);
-                    Text text = rect.gameObject.AddComponent<Text>();
-                    rect.gameObject.SetActive(false);
-                    return text;
-                }
+                Invariant(ui.CompanionLeaderClearWithTextSnapshot(bossRect, ref secondHidden), ref invariants);
+                Debug.Log($"[CompanionRouteEncounterSnapshotControls] cases={cases} checks={invariants.checks} passed=True originalPredicateCompared=True movedHiddenMissingRefreshed=True earlierRejectionsLazy=True originalGuardOrder=True edgeAndUrgentLive=True paddingCanvas=8 syntheticUi=True actualCombat=False performanceBenchmark=False");
+                invariants.checks += DevelopmentCompanionRouteEndpointWitnessChecks();
+                return invariants.checks + DevelopmentCompanionRouteViewportSnapshotChecks();
             }
             finally { UnityEngine.Object.DestroyImmediate(host); }
         }
@@ -143,10 +127,11 @@ namespace Bririno.Ascent
         public static int DevelopmentCompanionRouteEndpointWitnessChecks()
         {
             GameObject host = new GameObject("Route rejection witness fixture", typeof(RectTransform), typeof(Canvas));
-            int checks = 0, cases = 0;
+            var invariants = new AttackAffordance(); int cases = 0;
             try
             {
                 AscentWorldUi ui = host.AddComponent<AscentWorldUi>();
+                var atlas = new CaptureAliasAtlas { ui = ui };
                 ui.enabled = false;
                 ui.safeRoot = ui.overlayRoot = host.GetComponent<RectTransform>();
                 ui.safeRoot.sizeDelta = new Vector2(500f, 400f);
@@ -154,8 +139,8 @@ namespace Bririno.Ascent
                     .GetComponent<Text>();
                 blocker.transform.SetParent(ui.safeRoot, false);
                 blocker.rectTransform.sizeDelta = new Vector2(40f, 30f);
-                Text target = NewWatchedText("Target", ref ui), subtitle = NewWatchedText("Subtitle", ref ui),
-                    announcement = NewWatchedText("Announcement", ref ui);
+                Text target = Label("Target", ref atlas), subtitle = Label("Subtitle", ref atlas),
+                    announcement = Label("Announcement", ref atlas);
                 string[] cases_names = { "Viewport", "Boss", "Objective", "Edge", "Announcement", "Phase",
                     "Prism", "Rescue", "Target", "Health", "Subtitle", "Guide", "LocalHero" };
                 foreach (float scale in new[] { .5f, 1f, 1.5f })
@@ -192,70 +177,63 @@ namespace Bririno.Ascent
                             // The viewport case uses x=300, outside the 500-wide root, while the
                             // blocker is hidden.
                             Rect query = new Rect(kind == "Viewport" ? 300f : 0f, 0f, 1f, 1f);
-                            Expect(!ui.CompanionLeaderClearWithTextSnapshot(query, ref snap), ref checks);
-                            Expect(!ui.CompanionLeaderClear(query), ref checks);
-                            Expect(snap.Rejection.Kind == kind, ref checks);
+                            Invariant(!ui.CompanionLeaderClearWithTextSnapshot(query, ref snap), ref invariants);
+                            Invariant(!ui.CompanionLeaderClear(query), ref invariants);
+                            Invariant(snap.Rejection.Kind == kind, ref invariants);
                             // Rescue labels and health-bar bounds reject without a reservation
                             // rect. Their source is 0 and their rect is default.
                             bool reserved = kind != "Rescue" && kind != "Health";
-                            Expect(snap.Rejection.ReservationObserved == reserved, ref checks);
+                            Invariant(snap.Rejection.ReservationObserved == reserved, ref invariants);
                             if (reserved)
                             {
-                                Expect(snap.Rejection.Source == (kind == "Viewport"
-                                    ? ui.overlayRoot : blocker.rectTransform).GetInstanceID(), ref checks);
+                                Invariant(snap.Rejection.Source == (kind == "Viewport"
+                                    ? ui.overlayRoot : blocker.rectTransform).GetInstanceID(), ref invariants);
                                 // A viewport rejection's reservation is the viewport itself, which
                                 // excludes the query. Every other kind's reservation overlaps the
                                 // query.
-                                Expect(kind == "Viewport"
+                                Invariant(kind == "Viewport"
                                     ? !snap.Rejection.Reservation.Contains(query.min)
-                                    : snap.Rejection.Reservation.Overlaps(query), ref checks);
+                                    : snap.Rejection.Reservation.Overlaps(query), ref invariants);
                             }
-                            else Expect(snap.Rejection.Source == 0 && snap.Rejection.Reservation.Equals(default(Rect)), ref checks);
+                            else Invariant(snap.Rejection.Source == 0 && snap.Rejection.Reservation.Equals(default(Rect)), ref invariants);
                             CompanionRouteEndpointObservation both = new CompanionRouteEndpointObservation();
                             // A blocked first query marks the origin as blocked, and the end is
                             // never checked.
                             both.Observe(1, query, false, snap.Rejection);
-                            Expect(both.BlockedEndpoint == "Origin" && !both.EndChecked && both.RejectedQuery.Equals(query), ref checks);
+                            Invariant(both.BlockedEndpoint == "Origin" && !both.EndChecked && both.RejectedQuery.Equals(query), ref invariants);
                             CompanionRouteEndpointObservation later = new CompanionRouteEndpointObservation();
                             later.Observe(1, query, true, default);
                             later.Observe(2, query, false, snap.Rejection);
-                            Expect(later.BlockedEndpoint == "End" && later.OriginClear && !later.EndClear, ref checks);
+                            Invariant(later.BlockedEndpoint == "End" && later.OriginClear && !later.EndClear, ref invariants);
                             CompanionRouteRejection first = later.Rejection;
                             // After the first rejection, later observations do not overwrite the
                             // stored query, kind or source.
                             later.Observe(3, new Rect(1f, 2f, 3f, 4f), false, default);
-                            Expect(later.RejectedQuery.Equals(query)
+                            Invariant(later.RejectedQuery.Equals(query)
                                    && later.Rejection.Source == first.Source
-                                   && later.Rejection.Kind == kind, ref checks);
+                                   && later.Rejection.Kind == kind, ref invariants);
                             // (-200,-150) sits inside the viewport and away from the blocker, so
                             // no rejection is recorded.
                             Rect clear = new Rect(-200f, -150f, 1f, 1f);
-                            Expect(ui.CompanionLeaderClearWithTextSnapshot(clear, ref snap)
-                                   == ui.CompanionLeaderClear(clear), ref checks);
-                            Expect(snap.Rejection.Kind == null && !snap.Rejection.ReservationObserved
-                                   && snap.Rejection.Source == 0, ref checks);
+                            Invariant(ui.CompanionLeaderClearWithTextSnapshot(clear, ref snap)
+                                   == ui.CompanionLeaderClear(clear), ref invariants);
+                            Invariant(snap.Rejection.Kind == null && !snap.Rejection.ReservationObserved
+                                   && snap.Rejection.Source == 0, ref invariants);
                         }
                 CompanionRouteEndpointObservation none = new CompanionRouteEndpointObservation();
-                Expect(none.BlockedEndpoint == "None", ref checks);
+                Invariant(none.BlockedEndpoint == "None", ref invariants);
                 none.Observe(1, default, true, default);
                 none.Observe(2, default, true, default);
-                Expect(none.BlockedEndpoint == "None" && none.OriginClear && none.EndClear, ref checks);
+                Invariant(none.BlockedEndpoint == "None" && none.OriginClear && none.EndClear, ref invariants);
                 CompanionRouteEndpointObservation unclassified = new CompanionRouteEndpointObservation();
                 // A rejection with no kind is classified as OtherReservation, with no source and
                 // no rect.
                 unclassified.Observe(1, default, false, default);
-                Expect(unclassified.Rejection.Kind == "OtherReservation"
+                Invariant(unclassified.Rejection.Kind == "OtherReservation"
                        && !unclassified.Rejection.ReservationObserved
-                       && unclassified.Rejection.Source == 0, ref checks);
-                Debug.Log($"[CompanionRouteEndpointWitnessControls] cases={cases} checks={checks} passed=True originalPredicateCompared=True sourceRectangleFromOriginalBranch=True blockedOriginAndEndSeparate=True staleWitnessCleared=True otherReservationUnclassified=True additionalHudReads=0 additionalPredicateCalls=0 syntheticUi=True automaticUpdate=False actualCombat=False performanceBenchmark=False");
-                return checks;
-                static Text NewWatchedText(string name, ref AscentWorldUi owner)
-                {
-                    Text text = new GameObject(name, typeof(RectTransform), typeof(Text)).GetComponent<Text>();
-                    text.transform.SetParent(owner.safeRoot, false);
-                    text.gameObject.SetActive(false);
-                    return text;
-                }
+                       && unclassified.Rejection.Source == 0, ref invariants);
+                Debug.Log($"[CompanionRouteEndpointWitnessControls] cases={cases} checks={invariants.checks} passed=True originalPredicateCompared=True sourceRectangleFromOriginalBranch=True blockedOriginAndEndSeparate=True staleWitnessCleared=True otherReservationUnclassified=True additionalHudReads=0 additionalPredicateCalls=0 syntheticUi=True automaticUpdate=False actualCombat=False performanceBenchmark=False");
+                return invariants.checks;
             }
             finally { UnityEngine.Object.DestroyImmediate(host); }
         }
@@ -268,15 +246,15 @@ namespace Bririno.Ascent
         public static int DevelopmentCompanionRouteViewportSnapshotChecks()
         {
             GameObject host = new GameObject("Route viewport snapshot fixture", typeof(RectTransform), typeof(Canvas));
-            int checks = 0, cases = 0;
+            var request = new AtlasRequest { root = host }; int cases = 0;
             try
             {
                 AscentWorldUi ui = host.AddComponent<AscentWorldUi>();
                 ui.enabled = false;
                 ui.safeRoot = ui.overlayRoot = host.GetComponent<RectTransform>();
-                ui.targetLabel = NewEndpointFixtureText("Target");
-                ui.audioSubtitle = NewEndpointFixtureText("Subtitle");
-                ui.announcement = NewEndpointFixtureText("Announcement");
+                ui.targetLabel = Label("Target", ref request);
+                ui.audioSubtitle = Label("Subtitle", ref request);
+                ui.announcement = Label("Announcement", ref request);
                 // The zero size produces an empty viewport, and the snapshot must still equal
                 // overlayRoot.rect.
                 foreach (Vector2 size in new[] { new Vector2(500f, 400f), new Vector2(300f, 200f), Vector2.zero, new Vector2(800f, 600f) })
@@ -288,7 +266,7 @@ namespace Bririno.Ascent
                             host.transform.localRotation = Quaternion.Euler(0f, 0f, zRotation);
                             Rect viewport = ui.overlayRoot.rect;
                             CompanionRouteTextSnapshot snapshot = new CompanionRouteTextSnapshot();
-                            Expect(!snapshot.ViewportCaptured && snapshot.ViewportQueries == 0, ref checks);
+                            Invariant(!snapshot.ViewportCaptured && snapshot.ViewportQueries == 0, ref request);
                             // The queries sit on, just inside and just outside each viewport edge.
                             // They pin the boundary behaviour against the original predicate.
                             Rect[] queries = {
@@ -303,14 +281,14 @@ namespace Bririno.Ascent
                             int q = 0;
                             foreach (Rect query in queries)
                             {
-                                Expect(ui.CompanionLeaderClearWithTextSnapshot(query, ref snapshot) == ui.CompanionLeaderClear(query), ref checks);
-                                Expect(snapshot.ViewportQueries == ++q && snapshot.ViewportCaptured, ref checks);
-                                Expect(snapshot.Viewport.Equals(viewport), ref checks);
+                                Invariant(ui.CompanionLeaderClearWithTextSnapshot(query, ref snapshot) == ui.CompanionLeaderClear(query), ref request);
+                                Invariant(snapshot.ViewportQueries == ++q && snapshot.ViewportCaptured, ref request);
+                                Invariant(snapshot.Viewport.Equals(viewport), ref request);
                             }
                             // The guard order is viewport, then boss, then objective. Each later
                             // guard can be reached at most as often as the one before it.
-                            Expect(snapshot.BossQueries <= snapshot.ViewportQueries
-                                   && snapshot.ObjectiveQueries <= snapshot.BossQueries, ref checks);
+                            Invariant(snapshot.BossQueries <= snapshot.ViewportQueries
+                                   && snapshot.ObjectiveQueries <= snapshot.BossQueries, ref request);
                             cases++;
                         }
                 host.transform.localScale = Vector3.one;
@@ -320,36 +298,23 @@ namespace Bririno.Ascent
                 // (half-width 150).
                 Rect inside = new Rect(190f, 0f, 1f, 1f);
                 CompanionRouteTextSnapshot beforeShrink = new CompanionRouteTextSnapshot();
-                Expect(ui.CompanionLeaderClearWithTextSnapshot(inside, ref beforeShrink), ref checks);
+                Invariant(ui.CompanionLeaderClearWithTextSnapshot(inside, ref beforeShrink), ref request);
                 ui.overlayRoot.sizeDelta = new Vector2(300f, 200f);
                 CompanionRouteTextSnapshot afterShrink = new CompanionRouteTextSnapshot();
-                Expect(!ui.CompanionLeaderClearWithTextSnapshot(inside, ref afterShrink) && !ui.CompanionLeaderClear(inside), ref checks);
-                Expect(!afterShrink.Viewport.Equals(beforeShrink.Viewport), ref checks);
+                Invariant(!ui.CompanionLeaderClearWithTextSnapshot(inside, ref afterShrink) && !ui.CompanionLeaderClear(inside), ref request);
+                Invariant(!afterShrink.Viewport.Equals(beforeShrink.Viewport), ref request);
                 // Rejected at the viewport, so the boss is never read.
-                Expect(!afterShrink.BossCaptured, ref checks);
+                Invariant(!afterShrink.BossCaptured, ref request);
                 ui.overlayRoot.sizeDelta = Vector2.zero;
                 CompanionRouteTextSnapshot zero = new CompanionRouteTextSnapshot();
                 Rect zeroQuery = new Rect(Vector2.zero, Vector2.zero);
-                Expect(ui.CompanionLeaderClearWithTextSnapshot(zeroQuery, ref zero) == ui.CompanionLeaderClear(zeroQuery), ref checks);
-                Expect(zero.ViewportCaptured && zero.Viewport.Equals(ui.overlayRoot.rect), ref checks);
-                Debug.Log($"[CompanionRouteViewportSnapshotControls] cases={cases} checks={checks} passed=True originalPredicateCompared=True resizedAndEmptyRefreshed=True boundarySemanticsUnchanged=True originalGuardOrder=True perSearch=True syntheticUi=True actualCombat=False performanceBenchmark=False");
-                return checks + ProtectedCharacterLocatorHud.DevelopmentCompanionRouteReservationSnapshotChecks();
-                Text NewEndpointFixtureText(string name)
-                {
-                    GameObject hidden = new GameObject(name, typeof(RectTransform), typeof(Text));
-                    hidden.transform.SetParent(host.transform, false);
-                    hidden.SetActive(false);
-                    return hidden.GetComponent<Text>();
-                }
+                Invariant(ui.CompanionLeaderClearWithTextSnapshot(zeroQuery, ref zero) == ui.CompanionLeaderClear(zeroQuery), ref request);
+                Invariant(zero.ViewportCaptured && zero.Viewport.Equals(ui.overlayRoot.rect), ref request);
+                Debug.Log($"[CompanionRouteViewportSnapshotControls] cases={cases} checks={request.checks} passed=True originalPredicateCompared=True resizedAndEmptyRefreshed=True boundarySemanticsUnchanged=True originalGuardOrder=True perSearch=True syntheticUi=True actualCombat=False performanceBenchmark=False");
+                return request.checks + ProtectedCharacterLocatorHud.DevelopmentCompanionRouteReservationSnapshotChecks();
             }
             finally { UnityEngine.Object.DestroyImmediate(host); }
         }
-        static void Expect(bool valid, ref int checks)
-        {
-            checks++;
-            if (!valid) throw new InvalidOperationException("Companion route snapshot control failed.");
-        }
-
     public void SuppressCompanionLeadersForOtherStatuses()
     {
         // Bounded by both lists, so a leader without a matching label, or the reverse, is never
@@ -455,13 +420,13 @@ namespace Bririno.Ascent
     public static int DevelopmentLateLocatorLeaderChecks() {
         // b is the guide box. The pairs below pin the touch tolerance: a rect 7 units past xMax or
         // yMax still touches, and one 8 units past does not.
-        int c=0; var b=new Rect(-238.79f,-130.88f,144f,80f);
-        void Check(Rect r,bool y){Expect(CompanionLeaderTouchesLateBadge(r,b)==y,ref c);}
+        var b=new Rect(-238.79f,-130.88f,144f,80f); var g=new LateLocatorGeometry{badge=b};
+        void Check(Rect r,bool y){Invariant(r,y,ref g);}
         Check(new Rect(-131.87f,-182.83f,16f,94f),true); Check(new Rect(-80f,-100f,8f,30f),false);
         Check(new Rect(b.xMax+7f,-100f,2f,10f),true); Check(new Rect(b.xMax+8f,-100f,2f,10f),false);
         Check(new Rect(-130f,b.yMax+7f,2f,2f),true); Check(new Rect(-130f,b.yMax+8f,2f,2f),false);
-        Debug.Log($"[LateLocatorLeaderControls] checks={c} passed=True syntheticGeometry=True actualCombat=False");
-        return c;
+        Debug.Log($"[LateLocatorLeaderControls] checks={g.checks} passed=True syntheticGeometry=True actualCombat=False");
+        return g.checks;
     }
 
     public bool OverlapsCompanionStatus(Rect candidate, RectTransform reference, Transform exceptActor)

@@ -76,7 +76,7 @@ namespace Bririno.Ascent
             bool localActive = ui.BossAttackWarningActive;
             string localPath = Capture("27-WarningStateLocalActive.png");
             bool edgeActive = source != null && ui.DevelopmentLogOffscreenThreatText(
-                NetworkEnemyAction.CorruptPool, phase: 2);
+                NetworkEnemyAction.CorruptPool, specialistStage: 2);
             // The live warning state is snapshotted before it expires so it can be restored after
             // everything is cleared.
             var activeState = source == null ? default : CombatFeedback.DevelopmentCaptureEnemyWarning();
@@ -167,7 +167,7 @@ namespace Bririno.Ascent
                         boss.transform.position = camera.ViewportToWorldPoint(new Vector3(0.51f, 0.49f, playerView.z)) - Vector3.up;
                         yield return null;
                         yield return new WaitForEndOfFrame();
-                        player = ui.BossAttackWarningActive && ui.DevelopmentLogOffscreenThreatText(NetworkEnemyAction.CorruptPool, 1);
+                        player = ui.BossAttackWarningActive && ui.DevelopmentLogOffscreenThreatText(NetworkEnemyAction.CorruptPool);
                     }
                     playerPasses &= player;
                     edgePasses &= edge;

@@ -588,7 +588,7 @@ namespace Bririno.Ascent
             animator.SetIKRotationWeight(goal, weight * 0.72f);
             if (weight <= 0.001f || hand == null) return;
             // Each hand is offset sideways across the line from the body to the target, left for
-            // -1 and right for +1. This makes the two hands land apart, 11 cm for Ash and 7.5 cm
+            // -1 and right for +1. This makes the two hands land apart, 11 cm for Lumi and 7.5 cm
             // for the other roles.
             var across = Vector3.Cross(Vector3.up, reviveContactTarget - transform.position).normalized * side *
                 (reviveRole == HeroRoleId.Lumi ? 0.11f : 0.075f);

@@ -247,7 +247,7 @@ namespace Bririno.Ascent.Steamworks
             { completed?.Invoke(false, default, ioFailure ? "STEAM_IO_FAILURE" : "STEAM_LOBBY_CREATE_FAILED:" + result.m_eResult); return; }
 
             currentLobby = new CSteamID(result.m_ulSteamIDLobby);
-            // A fresh lobby is published as waiting for the host, with one member and the running
+            // A fresh lobby is published as open, with one member and the running
             // application version.
             var metadata = new PlatformLobbyMetadata(Application.version, 69, ExpeditionDifficultyId.Standard, 1, PlatformLobbyState.Open);
             var lobby = new PlatformLobby(currentLobby.m_SteamID.ToString(CultureInfo.InvariantCulture), LocalUserId, pendingConnectAddress,
