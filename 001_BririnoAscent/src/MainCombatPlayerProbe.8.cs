@@ -39,7 +39,7 @@ namespace Bririno.Ascent
             public static Converter<BlessingDefinition, BlessingId> lnc;
             public static Predicate<CoopCompanion> lnd;
 
-            internal bool lnu(CoopCompanion companion) => companion.IsDowned || companion.HealthFraction < 1f;
+            internal bool lnu(CoopCompanion companion) => companion.IsDowned;
             internal BlessingId lnv(BlessingDefinition blessing) => blessing.Id;
             internal bool lnw(CoopCompanion companion) => companion == null;
         }

@@ -51,6 +51,17 @@ namespace Bririno.Ascent.Tests
             Assert.DoesNotContain(":frames=1/", result.output);
         }
 
+        [Fact]
+        public void RoleResumeRescuesADownedCompanionInKeyboardAndGamepadRuns()
+        {
+            // Keyboard runs leave the switched companion injured, not downed; the resume step
+            // must down one so the resumed party has a companion to rescue (about 60 s of frames).
+            var result = RunPlayer("-ascentMainRoleResumeSmoke");
+
+            Assert.Equal(0, result.code);
+            Assert.Contains("[MainCombatPlayerProbe] PASS", result.output);
+        }
+
         private static (int code, string output) RunPlayer(params string[] flags)
         {
             var root = new DirectoryInfo(AppContext.BaseDirectory);
