@@ -605,7 +605,9 @@ namespace Bririno.Ascent
                         "frozenUi=True automaticUpdate=False actualCombat=False");
                 return checks;
                 // Each case clears the rows, stores the given history, registers the health bar
-                // text as a bar when that rule is under test and places the status at the origin.
+                // text as a bar when that rule is under test, keeps the preceding status as the
+                // one placed earlier and places the status at the origin. The origin endpoint
+                // trace of the rule under test is taken into the rows.
                 void CheckOriginEndpointCase(List<string> log, AscentWorldUi owner, Text status,
                     Camera view, CompanionLaneHistory history, string context, bool bars,
                     bool guideActive, Text fixedText)
@@ -616,10 +618,28 @@ namespace Bririno.Ascent
                     if (bars && owner.TryHudRect(healthBarText.rectTransform, out var bar, 0f))
                         owner.enemyHealthBarBounds.Add(bar);
                     owner.placedCompanionLabels.Clear();
+                    owner.placedCompanionLabels.Add(other);
                     status.gameObject.SetActive(true);
                     status.rectTransform.anchoredPosition = origin;
                     Canvas.ForceUpdateCanvases();
-                    owner.PlaceCompanionLabel(status, view);
+                    var prefix = bars ? "[CompanionOriginHealthBarEndpointTrace]"
+                        : guideActive ? "[CompanionOriginGuideEndpointTrace]"
+                        : fixedText != null ? "[CompanionOriginFixedEndpointTrace]"
+                        : "[CompanionOriginTextEndpointTrace]";
+                    Application.LogCallback trace = (condition, _, type) =>
+                    {
+                        if (type == LogType.Log && condition.StartsWith(prefix, StringComparison.Ordinal))
+                            log.Add(condition);
+                    };
+                    Application.logMessageReceived += trace;
+                    try
+                    {
+                        owner.PlaceCompanionLabel(status, view);
+                    }
+                    finally
+                    {
+                        Application.logMessageReceived -= trace;
+                    }
                 }
             }
             finally
