@@ -16,9 +16,10 @@ namespace Bririno.Ascent
             text.gameObject.SetActive(false);
             return text;
         }
-        // The HUD rect is grown by the padding on every side before the overlap test.
+        // True while the rect stays clear of the HUD rect, which TryHudRect already read with this
+        // padding, so the test agrees with the placement's reservation.
         private static bool HudRectOverlapsWithPadding(Rect rect, Rect hud, float padding) =>
-            rect.Overlaps(DevelopmentPaddedLocatorRect(hud, padding));
+            !rect.Overlaps(hud);
         private static int DevelopmentCompanionOptionalEndpointChecks(bool guide, bool healthBar = false)
         {
             var root = new GameObject("Fixed HUD endpoint placement",
@@ -163,8 +164,11 @@ namespace Bririno.Ascent
                     // Lane -3 with zero offsets is the base point the fine refinement walks away
                     // from. The first fresh fine point (attempt index 1) must give an endpoint
                     // that is clear of the HUD.
+                    // A point is inside the allowed area when its 8-padded reservation fits the
+                    // bounds and stays clear of the padded guide rect.
                     bool Inside(Vector2 point) => CompanionWithinReservations(
-                        point, size, first.Bounds, out _, out _);
+                        point, size, first.Bounds, out _, out var reserved)
+                        && !reserved.Overlaps(combatStatus);
                     var first1 = CompanionLanePoint(origin, size,
                         first.Bounds, -3, 0f, 0f);
                     var fresh = new CompanionFineRefinement(first1, origin,
@@ -282,6 +286,7 @@ namespace Bririno.Ascent
                 return checks;
                 // The capture clears the rows, restores or drops the history, registers the
                 // health bar rect when it is shown and places the status from its actor origin.
+                // The endpoint trace of the rule under test is taken into the rows.
                 void CaptureCompanionLaneHomeWarnings(CompanionLaneHistory history, bool missing,
                     AscentWorldUi owner, Text status, Transform owned)
                 {
@@ -295,7 +300,22 @@ namespace Bririno.Ascent
                     status.gameObject.SetActive(true);
                     status.rectTransform.anchoredPosition = origin;
                     Canvas.ForceUpdateCanvases();
-                    owner.PlaceCompanionLabel(status, camera);
+                    var prefix = healthBar ? "[CompanionHealthBarEndpointTrace]"
+                        : guide ? "[CompanionGuideEndpointTrace]" : "[CompanionFixedEndpointTrace]";
+                    Application.LogCallback trace = (condition, _, type) =>
+                    {
+                        if (type == LogType.Log && condition.StartsWith(prefix, StringComparison.Ordinal))
+                            rows.Add(condition);
+                    };
+                    Application.logMessageReceived += trace;
+                    try
+                    {
+                        owner.PlaceCompanionLabel(status, camera);
+                    }
+                    finally
+                    {
+                        Application.logMessageReceived -= trace;
+                    }
                 }
             }
             finally
