@@ -19,7 +19,7 @@ namespace Bririno.Ascent
             // Only plain Log entries with this prefix are collected. Each asserted count assumes
             // Place clears rows before placing, so a count of 1 means exactly one guarded
             // selection was logged by that call.
-            Application.LogCallback log=(l,s,t)=>{if(t==LogType.Log&&l.StartsWith("[CompanionStatusPlacement]",StringComparison.Ordinal))rows.Add(l);};
+            Application.LogCallback log=(l,s,t)=>{if(t==LogType.Log&&l.StartsWith("[CompanionFineTextEndpointTrace]",StringComparison.Ordinal))rows.Add(l);};
             Application.logMessageReceived+=log;
             void Assert(bool valid,string reason){checks++;if(!valid)throw new InvalidOperationException("Companion text endpoint control: "+reason);}
             Text Label(string name)=>CreateFixtureText(name,root);
@@ -168,7 +168,7 @@ namespace Bririno.Ascent
         public static int DevelopmentCompanionFreshTextEndpointChecks()
         {
             const int caseCount=3*2;var root=new GameObject("Fresh text endpoint placement",typeof(RectTransform),typeof(Canvas));int checks=0,cases=0;var rows=new List<string>();
-            Application.LogCallback log=(l,s,t)=>{if(t==LogType.Log&&l.StartsWith("[CompanionStatusPlacement]",StringComparison.Ordinal))rows.Add(l);};
+            Application.LogCallback log=(l,s,t)=>{if(t==LogType.Log&&l.StartsWith("[CompanionFreshTextEndpointTrace]",StringComparison.Ordinal))rows.Add(l);};
             Application.logMessageReceived+=log;
             void Assert(bool valid,string reason){checks++;if(!valid)throw new InvalidOperationException("Companion text endpoint control: "+reason);}
             Text Label(string name)=>CreateFixtureText(name,root);

@@ -455,6 +455,7 @@ namespace Bririno.Ascent
                 foreach (CompanionStatusLeader segment in leader.RouteSegments)
                 {
                     segment.Wanted = visible;
+                    segment.RouteVisibleFrame = visible ? Time.frameCount : -1;
                     SetCompanionLeaderVisibility(segment);
                 }
             if (!visible)

@@ -168,7 +168,6 @@ namespace Bririno.Ascent
                     Vector2 to = segmentIndex == 0 ? first : segmentIndex == 1 ? second : cue.RouteEnd;
                     ApplyCompanionLeaderGeometry(segment, from, to, cue.RouteWidth, cue.RouteEdge);
                     segment.ClearanceBounds = CompanionRouteSegmentBounds(from, to, routeClearance);
-                    segment.RouteSegmentSnapshotFrame = Time.frameCount;
                     // The colour is assigned only when it differs, so an unchanged colour does not
                     // dirty the graphic each frame.
                     if (!segment.Line.color.Equals(role)) segment.Line.color = role;

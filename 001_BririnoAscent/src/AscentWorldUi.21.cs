@@ -998,7 +998,7 @@ namespace Bririno.Ascent
                     leader.RouteSelectionScale = scale;
                     if (leader.RouteSegments != null)
                         foreach (CompanionStatusLeader segment in leader.RouteSegments)
-                            segment.RouteSegmentSnapshotFrame = Time.frameCount - age;
+                            segment.RouteVisibleFrame = Time.frameCount - age;
                     cues.DevelopmentCompleteRouteFixtureFrame();
                     CheckMainRouteIntegration(leader.RouteCandidate == candidate
                         && leader.RouteSelectionFrame == Time.frameCount - age, ref count);

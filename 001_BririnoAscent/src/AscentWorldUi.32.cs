@@ -615,7 +615,11 @@ namespace Bririno.Ascent
             public int RouteVisibleFrame = -1;
             public int RouteSelectionFrame = -1;
             public int RouteCandidate = -1;
-            public int RouteSegmentSnapshotFrame = -1;
+            /// <summary>
+            /// A route segment's snapshot is the frame it was last shown, kept only while its root
+            /// is still shown.
+            /// </summary>
+            public int RouteSegmentSnapshotFrame => Root.gameObject.activeInHierarchy ? RouteVisibleFrame : -1;
             /// <summary>
             /// A leader can be installed only while it has a root to show.
             /// </summary>

@@ -20,6 +20,9 @@ namespace UnityEngine
 
         private RenderMode renderModeValue = RenderMode.ScreenSpaceOverlay;
         private float scaleFactorValue = 1f;
+        // The screen size and scale the root rect was last driven for; until one changes, a rect set by script stays.
+        private Vector2 drivenScreen;
+        private float drivenScale = -1f;
 
         public Canvas()
         {
@@ -128,15 +131,22 @@ namespace UnityEngine
             return canvases.FindAll(c => c.isActiveAndEnabled && c.IsRoot);
         }
 
-        /// <summary>A screen-space root canvas covers the screen: its size is the screen divided by the scale factor.</summary>
+        /// <summary>A screen-space root canvas covers the screen: its size is the screen divided by the scale factor (set again when the screen or scale changes).</summary>
         internal void UpdateRootRect()
         {
             if (isDestroyed || renderModeValue == RenderMode.WorldSpace || !(transform is RectTransform rt) || !IsRoot)
             {
+                drivenScale = -1f;
                 return;
             }
             var scale = scaleFactorValue;
             var screen = new Vector2(Screen.width, Screen.height);
+            if (drivenScale == scale && drivenScreen.x == screen.x && drivenScreen.y == screen.y)
+            {
+                return;
+            }
+            drivenScale = scale;
+            drivenScreen = screen;
             if (rt.anchorMin != Vector2.zero)
             {
                 rt.anchorMin = Vector2.zero;
