@@ -410,7 +410,8 @@ public sealed partial class AscentWorldUi : MonoBehaviour
         void CountRect(RectTransform area)
         {
             if (area == null || ReferenceEquals(area, root) || !area.gameObject.activeInHierarchy) return;
-            if (rect.Overlaps(area.rect, allowInverse: false)) count++;
+            Bounds areaBounds = RectTransformUtility.CalculateRelativeRectTransformBounds(safeRoot, area);
+            if (rect.Overlaps(Rect.MinMaxRect(areaBounds.min.x, areaBounds.min.y, areaBounds.max.x, areaBounds.max.y), allowInverse: false)) count++;
         }
         CountRect(bossPanel);
         CountRect(objectivePanel);
