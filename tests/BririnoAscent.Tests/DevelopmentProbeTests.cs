@@ -51,6 +51,18 @@ namespace Bririno.Ascent.Tests
             Assert.DoesNotContain(":frames=1/", result.output);
         }
 
+        [Fact]
+        public void OffscreenWarningStackCountsHudOverlapsWhereTheHudStands()
+        {
+            // Three threats off the right edge stack there; the bottom card sits beside the combat
+            // status panel, which stands at the top left: no overlap where both are drawn.
+            var result = RunPlayer("-ascentBossOcclusionVisualProbe", "-ascentOffscreenWarningStackSmoke",
+                "-ascentBossOcclusionCapture");
+
+            Assert.Equal(0, result.code);
+            Assert.Contains("primed=True three=True two=True cleared=True", result.output);
+        }
+
         private static (int code, string output) RunPlayer(params string[] flags)
         {
             var root = new DirectoryInfo(AppContext.BaseDirectory);
