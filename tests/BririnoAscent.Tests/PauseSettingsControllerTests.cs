@@ -180,6 +180,13 @@ namespace Bririno.Ascent.Tests
                 var previews = colourVision.GetComponentsInChildren<Image>(true).Where(image => image.name.StartsWith("Meaning Preview")).ToArray();
                 Assert.NotEmpty(previews);
                 Assert.Contains(previews, image => image.color == AccessibilitySettings.SemanticColor(SemanticColorPurpose.Danger));
+
+                // Settings open the shipped font notices as they are, not the load-failure line.
+                FindButton(ui, "Font Notices").onClick.Invoke();
+                var body = ui.transform.Find("Safe Area/Font Notices Backdrop/Font Notices Panel")
+                    .GetComponentsInChildren<Text>().First(text => text.name == "Original Font Notices");
+                Assert.Equal(Resources.Load<TextAsset>("Fonts/FontNotices").text, body.text);
+                Assert.Contains("SIL Open Font License", body.text);
             }
             finally
             {
