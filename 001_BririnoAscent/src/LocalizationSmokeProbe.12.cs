@@ -79,7 +79,8 @@ namespace Bririno.Ascent
                                 .GetComponentsInChildren<LocalizedUiText>(true)
                                 .Where(candidate =>
                                     candidate.name == "Rift Announcement" ||
-                                    candidate.name == "Boss Title")
+                                    candidate.name == "Boss Title" ||
+                                    candidate.name == "Boss Action")
                                 .ToArray();
                             // Fixtures come in groups of three: 0 to 2 give arrival, 3 to 5 give
                             // phase, and 6 and up give purification. Exactly one title flag may be

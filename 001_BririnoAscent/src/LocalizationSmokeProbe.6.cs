@@ -69,7 +69,7 @@ namespace Bririno.Ascent
                             yield return new WaitForEndOfFrame();
                             var path = step < 5
                                 ? "Safe Area/Boss Rune Result Popup/Result Label"
-                                : "Safe Area/Status Panel/Accessible Combat Event";
+                                : "Safe Area/Combat Status/Accessible Combat Event";
                             var label = ui.transform.Find(path)?.GetComponent<LocalizedUiText>();
                             // The handoff message may be shown in the result label instead of the
                             // status panel, so search for it there when the panel path is absent.
@@ -79,10 +79,10 @@ namespace Bririno.Ascent
                                     .First(candidate => candidate.name == "Result Label");
                             }
                             // A label fails if it is hidden, differs from the expected string,
-                            // still shows Hangul outside English, drops characters, or needs more
+                            // still shows Hangul outside Korean, drops characters, or needs more
                             // than 1 unit of extra height than its rect.
                             if (label == null || !label.gameObject.activeInHierarchy || label.text != rendered ||
-                                (language != GameLanguage.English && GameLocalization.HasHangul(label.RenderedText)) ||
+                                (language != GameLanguage.Korean && GameLocalization.HasHangul(label.RenderedText)) ||
                                 label.cachedTextGenerator.characterCountVisible != label.RenderedText.Length ||
                                 label.preferredHeight > label.rectTransform.rect.height + 1f)
                             {
