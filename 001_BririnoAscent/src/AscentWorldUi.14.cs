@@ -16,6 +16,25 @@ namespace Bririno.Ascent
             text.gameObject.SetActive(false);
             return text;
         }
+        // Places the status and takes the plain log lines of the named trace into the rows.
+        private static void PlaceCompanionLabelTracing(AscentWorldUi owner, Text status, Camera view,
+            string prefix, List<string> rows)
+        {
+            Application.LogCallback trace = (condition, _, type) =>
+            {
+                if (type == LogType.Log && condition.StartsWith(prefix, StringComparison.Ordinal))
+                    rows.Add(condition);
+            };
+            Application.logMessageReceived += trace;
+            try
+            {
+                owner.PlaceCompanionLabel(status, view);
+            }
+            finally
+            {
+                Application.logMessageReceived -= trace;
+            }
+        }
         // True while the rect stays clear of the HUD rect, which TryHudRect already read with this
         // padding, so the test agrees with the placement's reservation.
         private static bool HudRectOverlapsWithPadding(Rect rect, Rect hud, float padding) =>
@@ -300,22 +319,8 @@ namespace Bririno.Ascent
                     status.gameObject.SetActive(true);
                     status.rectTransform.anchoredPosition = origin;
                     Canvas.ForceUpdateCanvases();
-                    var prefix = healthBar ? "[CompanionHealthBarEndpointTrace]"
-                        : guide ? "[CompanionGuideEndpointTrace]" : "[CompanionFixedEndpointTrace]";
-                    Application.LogCallback trace = (condition, _, type) =>
-                    {
-                        if (type == LogType.Log && condition.StartsWith(prefix, StringComparison.Ordinal))
-                            rows.Add(condition);
-                    };
-                    Application.logMessageReceived += trace;
-                    try
-                    {
-                        owner.PlaceCompanionLabel(status, camera);
-                    }
-                    finally
-                    {
-                        Application.logMessageReceived -= trace;
-                    }
+                    PlaceCompanionLabelTracing(owner, status, camera, healthBar ? "[CompanionHealthBarEndpointTrace]"
+                        : guide ? "[CompanionGuideEndpointTrace]" : "[CompanionFixedEndpointTrace]", rows);
                 }
             }
             finally
@@ -642,24 +647,10 @@ namespace Bririno.Ascent
                     status.gameObject.SetActive(true);
                     status.rectTransform.anchoredPosition = origin;
                     Canvas.ForceUpdateCanvases();
-                    var prefix = bars ? "[CompanionOriginHealthBarEndpointTrace]"
+                    PlaceCompanionLabelTracing(owner, status, view, bars ? "[CompanionOriginHealthBarEndpointTrace]"
                         : guideActive ? "[CompanionOriginGuideEndpointTrace]"
                         : fixedText != null ? "[CompanionOriginFixedEndpointTrace]"
-                        : "[CompanionOriginTextEndpointTrace]";
-                    Application.LogCallback trace = (condition, _, type) =>
-                    {
-                        if (type == LogType.Log && condition.StartsWith(prefix, StringComparison.Ordinal))
-                            log.Add(condition);
-                    };
-                    Application.logMessageReceived += trace;
-                    try
-                    {
-                        owner.PlaceCompanionLabel(status, view);
-                    }
-                    finally
-                    {
-                        Application.logMessageReceived -= trace;
-                    }
+                        : "[CompanionOriginTextEndpointTrace]", log);
                 }
             }
             finally
