@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace Unity.Netcode
 {
-    public abstract class NetworkBehaviour : MonoBehaviour
+    public abstract partial class NetworkBehaviour : MonoBehaviour
     {
         private static readonly Dictionary<Type, FieldInfo[]> variableFields = new Dictionary<Type, FieldInfo[]>();
         [NonSerialized] private NetworkObject cachedNetworkObject;

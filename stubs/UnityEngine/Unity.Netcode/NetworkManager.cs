@@ -13,7 +13,7 @@ namespace Unity.Netcode
     /// to remote clients. The transport is pumped at the start of each frame, before any Update,
     /// and Shutdown takes effect after LateUpdate.
     /// </summary>
-    public class NetworkManager : MonoBehaviour
+    public partial class NetworkManager : MonoBehaviour
     {
         public const ulong ServerClientId = 0UL;
 
@@ -22,6 +22,11 @@ namespace Unity.Netcode
         private const byte ConnectionApprovedMessage = 2;
         private const byte DisconnectReasonMessage = 3;
         private const byte NamedMessage = 4;
+        private const byte CreateObjectMessage = 5;
+        private const byte DestroyObjectMessage = 6;
+        private const byte VariableValueMessage = 7;
+        private const byte RpcMessage = 8;
+        private const byte TransformStateMessage = 9;
 
         public sealed class ConnectionApprovalRequest
         {
@@ -366,6 +371,9 @@ namespace Unity.Netcode
                         reader.ReadValueSafe(out string name);
                         CustomMessagingManager?.Deliver(name, senderClientId, new ArraySegment<byte>(payload.Array, payload.Offset + reader.Position, payload.Count - reader.Position));
                         break;
+                    case RpcMessage:
+                        ReceiveRpc(senderClientId, reader);
+                        break;
                 }
             }
             catch (OverflowException)
@@ -530,6 +538,9 @@ namespace Unity.Netcode
             if (destroy && networkObject != null)
                 Destroy(networkObject.gameObject);
         }
+
+        /// <summary>An RPC call that arrived (RpcMessaging.cs).</summary>
+        partial void ReceiveRpc(ulong senderClientId, FastBufferReader reader);
 
         internal void SendNamedMessage(string messageName, ulong clientId, byte[] body, NetworkDelivery delivery)
         {

@@ -1,5 +1,7 @@
 // Stand-in for Netcode for GameObjects (Unity.Netcode): byte buffers and the serializer that structs write themselves through.
 using System;
+using System.Collections.Generic;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -69,6 +71,12 @@ namespace Unity.Netcode
             MemoryMarshal.Write(Reserve(Unsafe.SizeOf<T>()), in copy);
         }
 
+        /// <summary>Writes a struct without references as its bytes.</summary>
+        internal void WriteRaw<T>(T value)
+        {
+            Unsafe.WriteUnaligned(ref MemoryMarshal.GetReference(Reserve(Unsafe.SizeOf<T>())), value);
+        }
+
         internal void WriteValueSafe(string value, bool oneByteChars = false)
         {
             value ??= string.Empty;
@@ -127,6 +135,11 @@ namespace Unity.Netcode
         public void ReadValueSafe<T>(out T value) where T : unmanaged
         {
             value = MemoryMarshal.Read<T>(Take(Unsafe.SizeOf<T>()));
+        }
+
+        internal T ReadRaw<T>()
+        {
+            return Unsafe.ReadUnaligned<T>(ref MemoryMarshal.GetReference(Take(Unsafe.SizeOf<T>())));
         }
 
         internal void ReadValueSafe(out string value, bool oneByteChars = false)
@@ -267,6 +280,77 @@ namespace Unity.Netcode
             SerializeValue(ref text);
             if (IsReader)
                 value = new FixedString512Bytes(text);
+        }
+    }
+
+    /// <summary>
+    /// One value as the session sends it (network variables, RPC arguments): an INetworkSerializable
+    /// through its NetworkSerialize, a string or fixed string as its text, any other struct without
+    /// references (primitives, enums, Vector3, Quaternion) as its bytes.
+    /// </summary>
+    internal static class NetworkValueCodec<T>
+    {
+        private static readonly bool Serializable = typeof(INetworkSerializable).IsAssignableFrom(typeof(T));
+        private static readonly bool Text = typeof(T) == typeof(string) || typeof(T) == typeof(FixedString64Bytes)
+            || typeof(T) == typeof(FixedString128Bytes) || typeof(T) == typeof(FixedString512Bytes);
+
+        internal static void Write(FastBufferWriter writer, T value)
+        {
+            if (Serializable)
+                ((INetworkSerializable)value).NetworkSerialize(new BufferSerializer<BufferSerializerWriter>(new BufferSerializerWriter(writer)));
+            else if (Text)
+                writer.WriteValueSafe(value?.ToString());
+            else if (!RuntimeHelpers.IsReferenceOrContainsReferences<T>())
+                writer.WriteRaw(value);
+            else
+                throw new NotSupportedException($"[Netcode] {typeof(T).Name} cannot be sent over the network.");
+        }
+
+        internal static T Read(FastBufferReader reader)
+        {
+            if (Serializable)
+            {
+                object boxed = Activator.CreateInstance(typeof(T));
+                ((INetworkSerializable)boxed).NetworkSerialize(new BufferSerializer<BufferSerializerReader>(new BufferSerializerReader(reader)));
+                return (T)boxed;
+            }
+            if (Text)
+            {
+                reader.ReadValueSafe(out string text);
+                return typeof(T) == typeof(string) ? (T)(object)text : (T)Activator.CreateInstance(typeof(T), text);
+            }
+            if (!RuntimeHelpers.IsReferenceOrContainsReferences<T>())
+                return reader.ReadRaw<T>();
+            throw new NotSupportedException($"[Netcode] {typeof(T).Name} cannot be received over the network.");
+        }
+
+        internal static void WriteBoxed(FastBufferWriter writer, object value) => Write(writer, (T)value);
+
+        internal static object ReadBoxed(FastBufferReader reader) => Read(reader);
+    }
+
+    /// <summary>NetworkValueCodec for a type known only at run time (RPC arguments).</summary>
+    internal static class NetworkValueCodec
+    {
+        private static readonly Dictionary<Type, (Action<FastBufferWriter, object> write, Func<FastBufferReader, object> read)> codecs =
+            new Dictionary<Type, (Action<FastBufferWriter, object>, Func<FastBufferReader, object>)>();
+
+        internal static void Write(FastBufferWriter writer, Type type, object value) => For(type).write(writer, value);
+
+        internal static object Read(FastBufferReader reader, Type type) => For(type).read(reader);
+
+        private static (Action<FastBufferWriter, object> write, Func<FastBufferReader, object> read) For(Type type)
+        {
+            lock (codecs)
+            {
+                if (codecs.TryGetValue(type, out var codec))
+                    return codec;
+                Type generic = typeof(NetworkValueCodec<>).MakeGenericType(type);
+                const BindingFlags flags = BindingFlags.Static | BindingFlags.NonPublic;
+                codec = (generic.GetMethod(nameof(NetworkValueCodec<int>.WriteBoxed), flags).CreateDelegate<Action<FastBufferWriter, object>>(),
+                    generic.GetMethod(nameof(NetworkValueCodec<int>.ReadBoxed), flags).CreateDelegate<Func<FastBufferReader, object>>());
+                return codecs[type] = codec;
+            }
         }
     }
 }
