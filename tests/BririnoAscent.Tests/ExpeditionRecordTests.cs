@@ -70,6 +70,9 @@ namespace Bririno.Ascent.Tests
             Assert.Equal(new[] { HeroRoleId.Bram, HeroRoleId.Nox }, game.Companions.Select(companion => companion.Role.Id).OrderBy(id => id));
             Assert.Equal(ExpeditionRoomType.Combat, game.CurrentRoom.Type);
             Assert.NotEmpty(game.Enemies);
+            // The hero intro runs on the real clock: its frames are paced as the player paces them,
+            // so it does not eat the room's frames however fast they run.
+            RunPaced(() => !game.IsHeroIntroPlaying, 10);
 
             // Room one: rifts sealed and hostiles down pay the kills and the room's completion shards,
             // then two routes to the second room open and a checkpoint is kept.
@@ -146,6 +149,9 @@ namespace Bririno.Ascent.Tests
             var game = StartGame();
             int clearsBefore = RunRecordBook.Clears;
             game.SelectHero(HeroRoleId.Nox);
+            // The hero intro runs on the real clock: its frames are paced as the player paces them,
+            // so it does not eat the room's frames however fast they run.
+            RunPaced(() => !game.IsHeroIntroPlaying, 10);
             PlayUntil(game, () => game.DefeatedEnemies > 0 && !game.IsSpawnProtected);
             Assert.True(game.HasCheckpoint);
 
