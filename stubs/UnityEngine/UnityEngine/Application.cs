@@ -88,7 +88,8 @@ namespace UnityEngine
 
         public static bool isEditor => false;
 
-        public static bool isMobilePlatform => false;
+        /// <summary>True when the platform played is Android or iPhone.</summary>
+        public static bool isMobilePlatform => platform == RuntimePlatform.Android || platform == RuntimePlatform.IPhonePlayer;
 
         public static bool isFocused => true;
 
@@ -109,8 +110,10 @@ namespace UnityEngine
             }
         }
 
-        public static RuntimePlatform platform =>
-            OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer
+        /// <summary>The player the env var UNITY_PLATFORM names (e.g. WindowsPlayer, Android, IPhonePlayer), read once; else this OS's player.</summary>
+        public static RuntimePlatform platform { get; } =
+            Enum.TryParse(Environment.GetEnvironmentVariable("UNITY_PLATFORM"), false, out RuntimePlatform named) && Enum.IsDefined(named) ? named
+            : OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer
             : OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer
             : RuntimePlatform.LinuxPlayer;
 
