@@ -15,7 +15,7 @@ namespace Bririno.Ascent
 {
     public sealed class TesterAutoUpload
     {
-        public const string Endpoint = "https://reports.example/test-reports/ingest.php";
+        public static readonly string Endpoint = Environment.GetEnvironmentVariable("ASCENT_REPORT_ENDPOINT") is string set && set.Length > 0 ? set : "https://reports.example/test-reports/ingest.php";
         public const int MaxBytes = 16 * 1024;
         [Serializable] public sealed class RemoteIssue { public string category; public string method; public int count; }
         [Serializable] public sealed class Payload
