@@ -19,7 +19,7 @@ namespace Bririno.Ascent.Tests
     /// <summary>Starts the player process with development flags; every start gets its own data folder and a time limit.</summary>
     internal static class PlayerProcess
     {
-        private static readonly string PlayerDll = Path.Combine(RepositoryRoot(), "stubs", "UnityPlayer", "bin", "Debug", "net10.0", "UnityPlayer.dll");
+        internal static readonly string PlayerDll = Path.Combine(RepositoryRoot(), "stubs", "UnityPlayer", "bin", "Debug", "net10.0", "UnityPlayer.dll");
 
         private static string RepositoryRoot()
         {
@@ -423,6 +423,46 @@ namespace Bririno.Ascent.Tests
             Assert.False(Directory.Exists(Path.Combine(reports, "AutoPendingV1")));
             Assert.False(Directory.Exists(Path.Combine(folder, "TesterReports")));
             Assert.Empty(sink.Requests);
+        }
+
+        [Fact]
+        public void AStampedWindowsPlayerUploadsItsReportToTheReportServerAndKeepsItsDigestAsTheReceipt()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            var received = Path.Combine(folder, "received");
+            // A tester build carries its id beside the player's data folder; this run places one there.
+            var id = Guid.NewGuid().ToString("D");
+            var stamp = Path.Combine(Path.GetDirectoryName(PlayerProcess.PlayerDll), "tester-build-id.txt");
+            File.WriteAllText(stamp, id);
+            try
+            {
+                using (new ReportServer.IngestServer(port, received))
+                {
+                    var settings = new Dictionary<string, string>
+                    {
+                        ["UNITY_PLATFORM"] = "WindowsPlayer", ["ASCENT_REPORT_ENDPOINT"] = "http://127.0.0.1:" + port + ReportServer.IngestServer.Route, ["NO_PROXY"] = "127.0.0.1",
+                    };
+                    var code = PlayerProcess.Run(folder, 180, out var output, settings, "-ascentPauseQuitSmoke", "-ascentLocalDiagnostics", "-ascentAutoReportsV1");
+                    Assert.True(code == 0, output);
+                }
+            }
+            finally
+            {
+                File.Delete(stamp);
+            }
+            var reports = Path.Combine(folder, "DevelopmentProfiles", "pause-quit-smoke", "TesterReports");
+            var stored = Directory.GetFiles(received).Single();
+            var session = Path.GetFileNameWithoutExtension(stored);
+            var report = JsonUtility.FromJson<TesterAutoUpload.Payload>(File.ReadAllText(stored));
+            Assert.Equal(("ascent-win-test-" + id, "WindowsPlayer", true), (report.buildId, report.platform, report.cleanExit));
+            var digest = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(stored))).ToLowerInvariant();
+            var receipt = File.ReadAllText(Path.Combine(reports, "AutoReceiptV1.txt"));
+            Assert.Contains("\nSession: " + session + "\nSHA256: " + digest + "\n", receipt);
+            Assert.True(File.Exists(Path.Combine(reports, "session-" + session + ".json")));
+            Assert.Empty(Directory.GetFiles(Path.Combine(reports, "AutoPendingV1")));
         }
 
         [Fact]
