@@ -10,6 +10,7 @@ namespace Unity.Netcode
     {
         private static readonly Dictionary<Type, FieldInfo[]> variableFields = new Dictionary<Type, FieldInfo[]>();
         [NonSerialized] private NetworkObject cachedNetworkObject;
+        [NonSerialized] private List<NetworkVariableBase> networkVariables = new List<NetworkVariableBase>();
 
         /// <summary>The NetworkObject on this GameObject or the nearest parent that has one.</summary>
         public NetworkObject NetworkObject
@@ -60,12 +61,16 @@ namespace Unity.Netcode
         {
         }
 
+        /// <summary>This behaviour's network variables in field order, as bound at spawn; a variable's index here names it on the wire.</summary>
+        internal List<NetworkVariableBase> NetworkVariables => networkVariables;
+
         /// <summary>
         /// Binds this behaviour's network variables to it before OnNetworkSpawn. A variable still
         /// bound to another behaviour (a copy shared by Instantiate) is replaced by its own copy.
         /// </summary>
         internal void BindNetworkVariables()
         {
+            networkVariables = new List<NetworkVariableBase>();
             foreach (FieldInfo field in VariableFields(GetType()))
             {
                 if (!(field.GetValue(this) is NetworkVariableBase variable))
@@ -77,6 +82,8 @@ namespace Unity.Netcode
                 }
                 variable.Behaviour = this;
                 variable.Name = field.Name;
+                variable.Index = networkVariables.Count;
+                networkVariables.Add(variable);
             }
         }
 

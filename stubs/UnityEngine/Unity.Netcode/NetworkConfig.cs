@@ -41,7 +41,7 @@ namespace Unity.Netcode
             Time = timeSec;
         }
 
-        /// <summary>Seconds since the session started.</summary>
+        /// <summary>Seconds since the server's session started.</summary>
         public double Time { get; }
     }
 }

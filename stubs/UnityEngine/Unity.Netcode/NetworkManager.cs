@@ -1,6 +1,7 @@
-// Stand-in for Netcode for GameObjects (Unity.Netcode): the session manager. Runs a host, server or client in this process over the configured transport.
+// Stand-in for Netcode for GameObjects (Unity.Netcode): the session manager. Runs a host, server or client in this process over the configured transport, and copies the server's spawned objects to the clients.
 using System;
 using System.Collections.Generic;
+using Unity.Netcode.Components;
 using UnityEngine;
 
 namespace Unity.Netcode
@@ -8,10 +9,13 @@ namespace Unity.Netcode
     /// <summary>
     /// StartHost/StartServer start the configured transport as a server; a host's own client is
     /// approved and gets its player object at once. Each frame the manager pumps its transport:
-    /// a remote client connects, sends a connection request, is approved (or refused with a reason)
-    /// and gets a player object. Spawned objects live here, in this process; they are not copied
-    /// to remote clients. The transport is pumped at the start of each frame, before any Update,
-    /// and Shutdown takes effect after LateUpdate.
+    /// a remote client connects, sends a connection request, is approved (or refused with a reason),
+    /// is sent the connected client ids and every object already spawned, and gets a player object.
+    /// The server sends each spawn (prefab, id, owner, position, rotation and variable values), each
+    /// despawn, each variable write and each NetworkTransform state to the approved clients, which
+    /// copy the network prefab and keep the copy in step. Every message from the server carries its
+    /// clock, which a client's ServerTime follows. The transport is pumped at the start of each
+    /// frame, before any Update, and Shutdown takes effect after LateUpdate.
     /// </summary>
     public partial class NetworkManager : MonoBehaviour
     {
@@ -27,6 +31,7 @@ namespace Unity.Netcode
         private const byte VariableValueMessage = 7;
         private const byte RpcMessage = 8;
         private const byte TransformStateMessage = 9;
+        private const byte ConnectedClientsMessage = 10;
 
         public sealed class ConnectionApprovalRequest
         {
@@ -70,7 +75,7 @@ namespace Unity.Netcode
         [NonSerialized] private NetworkTransport activeTransport;
         [NonSerialized] private ulong nextClientId;
         [NonSerialized] private ulong lastObjectId;
-        [NonSerialized] private double sessionStart;
+        [NonSerialized] private double clockOffset;
 
         static NetworkManager()
         {
@@ -102,8 +107,8 @@ namespace Unity.Netcode
         public NetworkSpawnManager SpawnManager { get; } = new NetworkSpawnManager();
         public CustomMessagingManager CustomMessagingManager { get; private set; }
 
-        /// <summary>Seconds since this session started, advancing with the frames' unscaled time.</summary>
-        public NetworkTime ServerTime => new NetworkTime(IsListening ? Math.Max(0d, Time.unscaledTimeAsDouble - sessionStart) : 0d);
+        /// <summary>Seconds since the server's session started, advancing with the frames' unscaled time; a client sets it from the clock each server message carries.</summary>
+        public NetworkTime ServerTime => new NetworkTime(IsListening ? Math.Max(0d, Time.unscaledTimeAsDouble + clockOffset) : 0d);
 
         private void Awake()
         {
@@ -131,6 +136,8 @@ namespace Unity.Netcode
                 return;
             if (prefab.GetComponent<NetworkObject>() == null)
                 Debug.LogWarning($"[Netcode] Network prefab {prefab.name} has no NetworkObject component.");
+            else
+                prefab.GetComponent<NetworkObject>().PrefabId = prefab.name;
             if (!NetworkConfig.Prefabs.Contains(prefab))
                 NetworkConfig.Prefabs.Add(prefab);
         }
@@ -202,7 +209,9 @@ namespace Unity.Netcode
             LocalClient = null;
             nextClientId = 1;
             lastObjectId = 0;
-            sessionStart = Time.unscaledTimeAsDouble;
+            clockOffset = -Time.unscaledTimeAsDouble;
+            if (NetworkConfig.PlayerPrefab != null && NetworkConfig.PlayerPrefab.GetComponent<NetworkObject>() != null)
+                NetworkConfig.PlayerPrefab.GetComponent<NetworkObject>().PrefabId = NetworkConfig.PlayerPrefab.name;
             CustomMessagingManager = new CustomMessagingManager(this);
             if (!running.Contains(this))
                 running.Add(this);
@@ -337,9 +346,14 @@ namespace Unity.Netcode
             if (IsServer && !transportToClient.TryGetValue(transportId, out senderClientId))
                 return;
             var reader = new FastBufferReader(payload);
-            reader.ReadValueSafe(out byte kind);
             try
             {
+                reader.ReadValueSafe(out byte kind);
+                if (!IsServer)
+                {
+                    reader.ReadValueSafe(out double serverTime);
+                    clockOffset = serverTime - Time.unscaledTimeAsDouble;
+                }
                 switch (kind)
                 {
                     case ConnectionRequestMessage when IsServer && pendingClients.ContainsKey(senderClientId):
@@ -367,6 +381,29 @@ namespace Unity.Netcode
                         reader.ReadValueSafe(out string reason);
                         DisconnectReason = reason;
                         break;
+                    case ConnectedClientsMessage when !IsServer:
+                        ReadConnectedClients(reader);
+                        break;
+                    case CreateObjectMessage when !IsServer:
+                        CreateRemoteObject(reader);
+                        break;
+                    case DestroyObjectMessage when !IsServer:
+                        reader.ReadValueSafe(out ulong destroyedId);
+                        if (SpawnManager.SpawnedObjects.TryGetValue(destroyedId, out NetworkObject destroyed) && destroyed != null)
+                            DespawnObject(destroyed, true);
+                        break;
+                    case VariableValueMessage when !IsServer:
+                        if (ReadTargetBehaviour(reader) is NetworkBehaviour owner)
+                        {
+                            reader.ReadValueSafe(out ushort variableIndex);
+                            if (variableIndex < owner.NetworkVariables.Count)
+                                owner.NetworkVariables[variableIndex].ReadValue(reader, true);
+                        }
+                        break;
+                    case TransformStateMessage when !IsServer:
+                        if (ReadTargetBehaviour(reader) is NetworkTransform networkTransform)
+                            networkTransform.ReceiveState(reader);
+                        break;
                     case NamedMessage:
                         reader.ReadValueSafe(out string name);
                         CustomMessagingManager?.Deliver(name, senderClientId, new ArraySegment<byte>(payload.Array, payload.Offset + reader.Position, payload.Count - reader.Position));
@@ -380,6 +417,78 @@ namespace Unity.Netcode
             {
                 Debug.LogWarning("[Netcode] Dropped a malformed message.");
             }
+        }
+
+        /// <summary>Client side: the object id and behaviour index at the front of a variable or transform message, as the behaviour they name (null if not spawned here).</summary>
+        private NetworkBehaviour ReadTargetBehaviour(FastBufferReader reader)
+        {
+            reader.ReadValueSafe(out ulong objectId);
+            reader.ReadValueSafe(out ushort behaviourIndex);
+            if (!SpawnManager.SpawnedObjects.TryGetValue(objectId, out NetworkObject networkObject) || networkObject == null)
+                return null;
+            List<NetworkBehaviour> behaviours = networkObject.Behaviours;
+            return behaviourIndex < behaviours.Count ? behaviours[behaviourIndex] : null;
+        }
+
+        /// <summary>Client side: the server's list of connected client ids replaces this client's.</summary>
+        private void ReadConnectedClients(FastBufferReader reader)
+        {
+            reader.ReadValueSafe(out int count);
+            var ids = new List<ulong>();
+            for (int index = 0; index < count; index++)
+            {
+                reader.ReadValueSafe(out ulong id);
+                ids.Add(id);
+            }
+            foreach (ulong id in connectedClientIds)
+                if (!ids.Contains(id))
+                    connectedClients.Remove(id);
+            connectedClientIds.Clear();
+            connectedClientIds.AddRange(ids);
+            foreach (ulong id in ids)
+                if (!connectedClients.ContainsKey(id))
+                    connectedClients[id] = new NetworkClient { ClientId = id };
+        }
+
+        /// <summary>Client side: copies the network prefab the server spawned, with its id, owner, place and variable values, and spawns the copy.</summary>
+        private void CreateRemoteObject(FastBufferReader reader)
+        {
+            reader.ReadValueSafe(out ulong objectId);
+            reader.ReadValueSafe(out string prefabId);
+            reader.ReadValueSafe(out ulong ownerClientId);
+            reader.ReadValueSafe(out bool playerObject);
+            reader.ReadValueSafe(out Vector3 position);
+            reader.ReadValueSafe(out Quaternion rotation);
+            if (SpawnManager.SpawnedObjects.ContainsKey(objectId))
+                return;
+            GameObject prefab = NetworkConfig.Prefabs.Find(candidate => candidate != null && candidate.name == prefabId);
+            if (prefab == null && NetworkConfig.PlayerPrefab != null && NetworkConfig.PlayerPrefab.name == prefabId)
+                prefab = NetworkConfig.PlayerPrefab;
+            if (prefab == null || prefab.GetComponent<NetworkObject>() == null)
+            {
+                Debug.LogWarning($"[Netcode] The server spawned object {objectId} from network prefab '{prefabId}', which is not registered here.");
+                return;
+            }
+            NetworkObject networkObject = Instantiate(prefab, position, rotation).GetComponent<NetworkObject>();
+            AddSpawnedObject(networkObject, objectId, ownerClientId, playerObject);
+            foreach (NetworkBehaviour behaviour in networkObject.Behaviours)
+                foreach (NetworkVariableBase variable in behaviour.NetworkVariables)
+                    variable.ReadValue(reader, false);
+            RunNetworkSpawn(networkObject);
+        }
+
+        /// <summary>Server side: what a client needs to copy a spawned object.</summary>
+        private static void WriteObject(FastBufferWriter writer, NetworkObject networkObject)
+        {
+            writer.WriteValueSafe(networkObject.NetworkObjectId);
+            writer.WriteValueSafe(networkObject.PrefabId);
+            writer.WriteValueSafe(networkObject.OwnerClientId);
+            writer.WriteValueSafe(networkObject.IsPlayerObject);
+            writer.WriteValueSafe(networkObject.transform.position);
+            writer.WriteValueSafe(networkObject.transform.rotation);
+            foreach (NetworkBehaviour behaviour in networkObject.Behaviours)
+                foreach (NetworkVariableBase variable in behaviour.NetworkVariables)
+                    variable.WriteValue(writer);
         }
 
         /// <summary>Runs the approval callback (or approves by default); false if refused at once.</summary>
@@ -439,7 +548,13 @@ namespace Unity.Netcode
                 IsConnectedClient = true;
             }
             else
+            {
                 SendToPeer(clientId, ConnectionApprovedMessage, writer => writer.WriteValueSafe(clientId));
+                SendConnectedClients();
+                foreach (NetworkObject spawned in new List<NetworkObject>(SpawnManager.SpawnedObjects.Values))
+                    if (spawned != null)
+                        SendToPeer(clientId, CreateObjectMessage, writer => WriteObject(writer, spawned));
+            }
             if (response.CreatePlayerObject && NetworkConfig.PlayerPrefab != null)
             {
                 GameObject player = Instantiate(NetworkConfig.PlayerPrefab, response.Position ?? Vector3.zero, response.Rotation ?? Quaternion.identity);
@@ -465,7 +580,18 @@ namespace Unity.Netcode
                     DespawnObject(owned, true);
             connectedClients.Remove(clientId);
             connectedClientIds.Remove(clientId);
+            SendConnectedClients();
             InvokeSafely(OnClientDisconnectCallback, clientId);
+        }
+
+        private void SendConnectedClients()
+        {
+            SendToClients(ConnectedClientsMessage, writer =>
+            {
+                writer.WriteValueSafe(connectedClientIds.Count);
+                foreach (ulong id in connectedClientIds)
+                    writer.WriteValueSafe(id);
+            });
         }
 
         private void ForgetTransportClient(ulong clientId)
@@ -486,7 +612,18 @@ namespace Unity.Netcode
                 Debug.LogWarning($"[Netcode] {networkObject.name} is already spawned.");
                 return;
             }
-            ulong id = ++lastObjectId;
+            AddSpawnedObject(networkObject, ++lastObjectId, ownerClientId, playerObject);
+            RunNetworkSpawn(networkObject);
+            if (!networkObject.IsSpawned)
+                return;
+            SendToClients(CreateObjectMessage, writer => WriteObject(writer, networkObject));
+            foreach (NetworkBehaviour behaviour in networkObject.Behaviours)
+                if (behaviour is NetworkTransform networkTransform)
+                    networkTransform.RememberSentState();
+        }
+
+        private void AddSpawnedObject(NetworkObject networkObject, ulong id, ulong ownerClientId, bool playerObject)
+        {
             networkObject.MarkSpawned(this, id, ownerClientId, playerObject);
             SpawnManager.SpawnedObjects[id] = networkObject;
             if (connectedClients.TryGetValue(ownerClientId, out NetworkClient owner))
@@ -495,10 +632,13 @@ namespace Unity.Netcode
                 if (playerObject)
                     owner.PlayerObject = networkObject;
             }
-            List<NetworkBehaviour> behaviours = networkObject.Behaviours;
-            foreach (NetworkBehaviour behaviour in behaviours)
+            foreach (NetworkBehaviour behaviour in networkObject.Behaviours)
                 behaviour.BindNetworkVariables();
-            foreach (NetworkBehaviour behaviour in behaviours.ToArray())
+        }
+
+        private static void RunNetworkSpawn(NetworkObject networkObject)
+        {
+            foreach (NetworkBehaviour behaviour in networkObject.Behaviours.ToArray())
             {
                 try
                 {
@@ -535,8 +675,38 @@ namespace Unity.Netcode
                     owner.PlayerObject = null;
             }
             networkObject.MarkDespawned();
+            if (IsServer)
+                SendToClients(DestroyObjectMessage, writer => writer.WriteValueSafe(networkObject.NetworkObjectId));
             if (destroy && networkObject != null)
                 Destroy(networkObject.gameObject);
+        }
+
+        /// <summary>Server side: a variable's new value, to every client.</summary>
+        internal void SendVariableValue(NetworkBehaviour behaviour, NetworkVariableBase variable)
+        {
+            SendToClients(VariableValueMessage, writer =>
+            {
+                WriteTarget(writer, behaviour);
+                writer.WriteValueSafe((ushort)variable.Index);
+                variable.WriteValue(writer);
+            });
+        }
+
+        /// <summary>Server side: a NetworkTransform's new state, to every client.</summary>
+        internal void SendTransformState(NetworkTransform networkTransform, Action<FastBufferWriter> writeState, NetworkDelivery delivery)
+        {
+            SendToClients(TransformStateMessage, writer =>
+            {
+                WriteTarget(writer, networkTransform);
+                writeState(writer);
+            }, delivery);
+        }
+
+        private static void WriteTarget(FastBufferWriter writer, NetworkBehaviour behaviour)
+        {
+            NetworkObject networkObject = behaviour.NetworkObject;
+            writer.WriteValueSafe(networkObject.NetworkObjectId);
+            writer.WriteValueSafe((ushort)networkObject.Behaviours.IndexOf(behaviour));
         }
 
         /// <summary>An RPC call that arrived (RpcMessaging.cs).</summary>
@@ -549,6 +719,13 @@ namespace Unity.Netcode
                 writer.WriteValueSafe(messageName);
                 writer.WriteBytesSafe(body);
             }, delivery);
+        }
+
+        /// <summary>Server side: one message to every approved remote client.</summary>
+        private void SendToClients(byte kind, Action<FastBufferWriter> write, NetworkDelivery delivery = NetworkDelivery.ReliableSequenced)
+        {
+            foreach (ulong clientId in connectedClientIds)
+                SendToPeer(clientId, kind, write, delivery);
         }
 
         private void SendToPeer(ulong clientId, byte kind, Action<FastBufferWriter> write, NetworkDelivery delivery = NetworkDelivery.ReliableSequenced)
@@ -566,23 +743,26 @@ namespace Unity.Netcode
             using (var writer = new FastBufferWriter(64, default, int.MaxValue))
             {
                 writer.WriteValueSafe(kind);
+                if (IsServer)
+                    writer.WriteValueSafe(ServerTime.Time);
                 write(writer);
                 activeTransport.Send(transportId, new ArraySegment<byte>(writer.ToArray()), delivery);
             }
         }
 
         /// <summary>
-        /// Ends the session now: spawned objects are despawned and destroyed, remote clients are
-        /// dropped and the transport is shut down. DisconnectReason stays for the caller to read.
+        /// Ends the session now: spawned objects (on a client, its copies) are despawned and
+        /// destroyed, remote clients are dropped and the transport is shut down. DisconnectReason
+        /// stays for the caller to read.
         /// </summary>
         private void ShutdownInternal()
         {
             NetworkTransport transport = activeTransport;
+            foreach (NetworkObject networkObject in new List<NetworkObject>(SpawnManager.SpawnedObjects.Values))
+                if (networkObject != null)
+                    DespawnObject(networkObject, true);
             if (IsServer)
             {
-                foreach (NetworkObject networkObject in new List<NetworkObject>(SpawnManager.SpawnedObjects.Values))
-                    if (networkObject != null)
-                        DespawnObject(networkObject, true);
                 if (transport != null)
                     foreach (ulong transportId in new List<ulong>(clientToTransport.Values))
                         transport.DisconnectRemoteClient(transportId);

@@ -10,6 +10,9 @@ namespace Unity.Netcode
         [NonSerialized] private NetworkManager spawnedBy;
         [NonSerialized] private List<NetworkBehaviour> behaviours;
         [NonSerialized] private bool spawned;
+        // The name of the network prefab this object was copied from: set on the prefab when it is
+        // registered, copied by Instantiate, and sent with the spawn so clients copy the same prefab.
+        internal string PrefabId;
 
         public ulong NetworkObjectId { get; private set; }
         public ulong OwnerClientId { get; private set; }
@@ -20,7 +23,7 @@ namespace Unity.Netcode
         internal NetworkManager NetworkManager => spawnedBy != null ? spawnedBy : NetworkManager.Singleton;
         public bool IsOwner => NetworkManager != null && OwnerClientId == NetworkManager.LocalClientId;
 
-        /// <summary>Spawns this object on the running server, owned by the server (there is one scene, so destroyWithScene changes nothing).</summary>
+        /// <summary>Spawns this object on the running server, owned by the server, and on every client (there is one scene, so destroyWithScene changes nothing).</summary>
         public void Spawn(bool destroyWithScene = false)
         {
             NetworkManager manager = NetworkManager;
@@ -32,12 +35,17 @@ namespace Unity.Netcode
             manager.SpawnObject(this, NetworkManager.ServerClientId, false);
         }
 
-        /// <summary>Despawns this object (OnNetworkDespawn runs on its behaviours) and destroys it unless told not to.</summary>
+        /// <summary>Server only: despawns this object (OnNetworkDespawn runs on its behaviours) and destroys it unless told not to; clients despawn and destroy their copies.</summary>
         public void Despawn(bool destroy = true)
         {
             if (!IsSpawned)
             {
                 Debug.LogError($"[Netcode] Cannot despawn {name}: it is not spawned.");
+                return;
+            }
+            if (!spawnedBy.IsServer)
+            {
+                Debug.LogError($"[Netcode] Only the server can despawn {name}.");
                 return;
             }
             spawnedBy.DespawnObject(this, destroy);
@@ -75,7 +83,7 @@ namespace Unity.Netcode
 
         private void OnDestroy()
         {
-            // Destroying a spawned object despawns it first, as the server would.
+            // Destroying a spawned object despawns it first (on the server, on every client too).
             if (IsSpawned)
                 spawnedBy.DespawnObject(this, false);
         }

@@ -1,4 +1,5 @@
-// Stand-in for Netcode for GameObjects (Unity.Netcode): network variables that keep their value and report changes.
+// Stand-in for Netcode for GameObjects (Unity.Netcode): network variables that keep their value, report changes, and carry a server's writes to the clients.
+using System;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -15,12 +16,13 @@ namespace Unity.Netcode
     }
 
     /// <summary>
-    /// What every network variable shares: its permissions and the behaviour that owns it (set when
-    /// that behaviour's object spawns).
+    /// What every network variable shares: its permissions, the behaviour that owns it and its index
+    /// among that behaviour's variables (set when that behaviour's object spawns).
     /// </summary>
     public abstract class NetworkVariableBase
     {
         internal NetworkBehaviour Behaviour;
+        internal int Index;
 
         internal NetworkVariableBase(NetworkVariableReadPermission readPermission, NetworkVariableWritePermission writePermission)
         {
@@ -39,7 +41,20 @@ namespace Unity.Netcode
             return behaviour == null || !behaviour.IsSpawned || behaviour.NetworkManager == null || behaviour.NetworkManager.IsServer;
         }
 
+        /// <summary>A server's write to a spawned object's variable goes to every client.</summary>
+        internal void SendToClients()
+        {
+            NetworkBehaviour behaviour = Behaviour;
+            if (behaviour != null && behaviour.IsSpawned && behaviour.NetworkManager.IsServer)
+                behaviour.NetworkManager.SendVariableValue(behaviour, this);
+        }
+
         internal abstract NetworkVariableBase CopyForBehaviour();
+
+        internal abstract void WriteValue(FastBufferWriter writer);
+
+        /// <summary>Takes the value the server sent; with notify, OnValueChanged(previous, new) runs.</summary>
+        internal abstract void ReadValue(FastBufferReader reader, bool notify);
     }
 
     public class NetworkVariable<T> : NetworkVariableBase
@@ -59,8 +74,9 @@ namespace Unity.Netcode
         }
 
         /// <summary>
-        /// Setting a value that differs (by the type's own equality) stores it and raises
-        /// OnValueChanged(previous, new); an equal value changes nothing.
+        /// Setting a value that differs (by the type's own equality) stores it, sends it to the
+        /// clients once the object is spawned, and raises OnValueChanged(previous, new); an equal
+        /// value changes nothing.
         /// </summary>
         public T Value
         {
@@ -76,6 +92,7 @@ namespace Unity.Netcode
                 }
                 T previous = internalValue;
                 internalValue = value;
+                SendToClients();
                 OnValueChanged?.Invoke(previous, value);
             }
         }
@@ -91,6 +108,27 @@ namespace Unity.Netcode
         internal override NetworkVariableBase CopyForBehaviour()
         {
             return new NetworkVariable<T>(internalValue, ReadPerm, WritePerm);
+        }
+
+        internal override void WriteValue(FastBufferWriter writer)
+        {
+            NetworkValueCodec<T>.Write(writer, internalValue);
+        }
+
+        internal override void ReadValue(FastBufferReader reader, bool notify)
+        {
+            T previous = internalValue;
+            internalValue = NetworkValueCodec<T>.Read(reader);
+            if (!notify)
+                return;
+            try
+            {
+                OnValueChanged?.Invoke(previous, internalValue);
+            }
+            catch (Exception exception)
+            {
+                Debug.LogException(exception);
+            }
         }
     }
 }
