@@ -1,4 +1,4 @@
-// Stand-in for Netcode for GameObjects (Unity.Netcode): RPC attributes and parameters. An RPC method stays a plain method, so it runs where it is called.
+// Stand-in for Netcode for GameObjects (Unity.Netcode): RPC attributes and parameters. After compile an [Rpc] method is rewritten to go through the runtime (RpcMessaging.cs), which delivers it to its SendTo target.
 using System;
 
 namespace Unity.Netcode
@@ -38,7 +38,7 @@ namespace Unity.Netcode
 
     public struct RpcReceiveParams
     {
-        /// <summary>Who called: a call runs in place, and in this one process that is the local (host) client, id 0.</summary>
+        /// <summary>The client id of the caller, set where the call runs.</summary>
         public ulong SenderClientId;
     }
 
