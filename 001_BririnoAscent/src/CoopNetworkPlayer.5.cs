@@ -105,6 +105,20 @@ namespace Bririno.Ascent
                 }
             }
         }
+        private void MirrorOwnerDownedState()
+        {
+            if (!FindLocalHero())
+                return;
+            float now = Time.realtimeSinceStartup;
+            delayedDownedMirrors.Enqueue(new DelayedDownedMirror(reviveProgress.Value, downedUntil.Value,
+                downedDuration.Value, now + simulatedDownedMirrorDelay));
+            while (delayedDownedMirrors.Count > 0 && delayedDownedMirrors.Peek().DueTime <= now)
+            {
+                DelayedDownedMirror mirror = delayedDownedMirrors.Dequeue();
+                localHero.ApplyAuthoritativeDownedState(mirror.ReviveProgress, ServerRemaining(mirror.DownedUntil),
+                    mirror.Duration);
+            }
+        }
         private void BeginServerDownedState()
         {
             if (!IsServer || NetworkManager == null || health.Value > 0f)

@@ -595,6 +595,7 @@ namespace Bririno.Ascent
             if (IsOwner)
             {
                 ReconcileOwnerSurvivalPresentation();
+                MirrorOwnerDownedState();
                 return;
             }
             UpdateRemoteVisualLocomotion(Time.deltaTime);
