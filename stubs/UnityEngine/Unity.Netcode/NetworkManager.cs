@@ -10,7 +10,8 @@ namespace Unity.Netcode
     /// StartHost/StartServer start the configured transport as a server; a host's own client is
     /// approved and gets its player object at once. Each frame the manager pumps its transport:
     /// a remote client connects, sends a connection request, is approved (or refused with a reason),
-    /// is sent the connected client ids and every object already spawned, and gets a player object.
+    /// is sent the connected client ids and every object already spawned, and gets a player object;
+    /// the server's OnClientConnectedCallback runs once the client reports it has copied them.
     /// The server sends each spawn (prefab, id, owner, position, rotation and variable values), each
     /// despawn, each variable write and each NetworkTransform state to the approved clients, which
     /// copy the network prefab and keep the copy in step. Every message from the server carries its
@@ -32,6 +33,7 @@ namespace Unity.Netcode
         private const byte RpcMessage = 8;
         private const byte TransformStateMessage = 9;
         private const byte ConnectedClientsMessage = 10;
+        private const byte SynchronizedMessage = 11;
 
         public sealed class ConnectionApprovalRequest
         {
@@ -70,6 +72,8 @@ namespace Unity.Netcode
         private readonly List<ulong> connectedClientIds = new List<ulong>();
         private readonly Dictionary<ulong, PendingClient> pendingClients = new Dictionary<ulong, PendingClient>();
         private readonly List<PendingApproval> pendingApprovals = new List<PendingApproval>();
+        // Server side: approved remote clients that have not yet reported the spawned objects copied.
+        private readonly HashSet<ulong> synchronizingClients = new HashSet<ulong>();
         private readonly Dictionary<ulong, ulong> clientToTransport = new Dictionary<ulong, ulong>();
         private readonly Dictionary<ulong, ulong> transportToClient = new Dictionary<ulong, ulong>();
         [NonSerialized] private NetworkTransport activeTransport;
@@ -377,6 +381,13 @@ namespace Unity.Netcode
                         IsConnectedClient = true;
                         InvokeSafely(OnClientConnectedCallback, assignedId);
                         break;
+                    case SynchronizedMessage when !IsServer:
+                        SendToPeer(ServerClientId, SynchronizedMessage, writer => { });
+                        break;
+                    case SynchronizedMessage when IsServer:
+                        if (synchronizingClients.Remove(senderClientId))
+                            InvokeSafely(OnClientConnectedCallback, senderClientId);
+                        break;
                     case DisconnectReasonMessage when !IsServer:
                         reader.ReadValueSafe(out string reason);
                         DisconnectReason = reason;
@@ -564,7 +575,14 @@ namespace Unity.Netcode
                 else
                     SpawnObject(networkObject, clientId, true);
             }
-            InvokeSafely(OnClientConnectedCallback, clientId);
+            if (local)
+                InvokeSafely(OnClientConnectedCallback, clientId);
+            else
+            {
+                // Sent after every spawn, so the client's answer means it has copied them all.
+                synchronizingClients.Add(clientId);
+                SendToPeer(clientId, SynchronizedMessage, writer => { });
+            }
             return true;
         }
 
@@ -573,6 +591,7 @@ namespace Unity.Netcode
         {
             pendingClients.Remove(clientId);
             pendingApprovals.RemoveAll(approval => approval.ClientId == clientId);
+            synchronizingClients.Remove(clientId);
             if (!connectedClients.TryGetValue(clientId, out NetworkClient client))
                 return;
             foreach (NetworkObject owned in client.OwnedObjects.ToArray())
@@ -787,6 +806,7 @@ namespace Unity.Netcode
             connectedClientIds.Clear();
             pendingClients.Clear();
             pendingApprovals.Clear();
+            synchronizingClients.Clear();
             clientToTransport.Clear();
             transportToClient.Clear();
             IsServer = false;
