@@ -25,16 +25,24 @@ namespace UnityPlayer
         public static int Main(string[] args)
         {
             Start(AppContext.BaseDirectory);
-            var frame = System.Diagnostics.Stopwatch.StartNew();
+            // Frames keep to a schedule of 60 a second: Thread.Sleep counts whole milliseconds, so a
+            // wait measured from each frame's own start would run the frames fast.
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            var frameTime = TimeSpan.FromSeconds(1.0 / 60.0);
+            var next = TimeSpan.Zero;
             while (!EngineLoop.QuitRequested)
             {
                 EngineLoop.RunFrame();
-                var wait = TimeSpan.FromSeconds(1.0 / 60.0) - frame.Elapsed;
+                next += frameTime;
+                var wait = next - clock.Elapsed;
                 if (wait > TimeSpan.Zero)
                 {
                     Thread.Sleep(wait);
                 }
-                frame.Restart();
+                else if (wait < -frameTime)
+                {
+                    next = clock.Elapsed;
+                }
             }
             EngineLoop.Shutdown();
             return EngineLoop.ExitCode;
