@@ -112,6 +112,97 @@ namespace Bririno.Ascent
                 ActivateBramDefense();
         }
 
+        /// <summary>
+        /// Queues the local hero's state, due after the simulated motion delay, and sends the due
+        /// ones to the server. A new combat action is queued at once; otherwise a state goes out
+        /// every SendInterval, and with the drop simulation on every Nth of those is lost.
+        /// </summary>
+        private void SubmitOwnerState()
+        {
+            if (!FindLocalHero() || localHero.Role == null)
+                return;
+            if (!ownerInitialized)
+            {
+                // Actions the hero used before this player spawned are not sent.
+                lastAttacks = localHero.AttacksUsed;
+                lastDashes = localHero.DashesUsed;
+                lastSkills = localHero.SkillsUsed;
+                ownerInitialized = true;
+            }
+            if (!readySubmitted)
+                SetPartyReady(true);
+            SubmitCosmeticIfChanged();
+            // A dash is newer than the attack it cancels; a revive channel is sent while no
+            // combat action is new.
+            NetworkCombatAction action = localHero.DashesUsed != lastDashes ? NetworkCombatAction.Dash
+                : localHero.SkillsUsed != lastSkills ? NetworkCombatAction.Skill
+                : localHero.AttacksUsed != lastAttacks ? NetworkCombatAction.Attack
+                : localHero.IsReviving ? NetworkCombatAction.Revive : NetworkCombatAction.None;
+            bool combatAction = action != NetworkCombatAction.None && action != NetworkCombatAction.Revive;
+            lastAttacks = localHero.AttacksUsed;
+            lastDashes = localHero.DashesUsed;
+            lastSkills = localHero.SkillsUsed;
+            float now = Time.realtimeSinceStartup;
+            sendRemaining -= Time.unscaledDeltaTime;
+            if (combatAction || sendRemaining <= 0f)
+            {
+                sendRemaining = SendInterval;
+                if (!combatAction && simulatedDropEvery > 0 && ++simulatedStateSequence % simulatedDropEvery == 0)
+                    simulatedStatesDropped++;
+                else
+                    delayedOwnerStates.Enqueue(new DelayedOwnerState(localHero.transform.position,
+                        localHero.transform.forward, (int)localHero.Role.Id,
+                        NetworkHeroBuildCodec.Pack(localHero.BlessingStacks), localHero.IsApproachingRevive,
+                        action, combatAction ? ++localActionSequence : 0,
+                        action == NetworkCombatAction.Dash && localHero.LastDashCancelledAttack,
+                        now + simulatedStateDelay));
+            }
+            while (delayedOwnerStates.Count > 0 && delayedOwnerStates.Peek().DueTime <= now)
+            {
+                DelayedOwnerState state = delayedOwnerStates.Dequeue();
+                DevelopmentOwnerStateSubmissions++;
+                if (state.ReviveApproach)
+                    DevelopmentReviveApproachSubmissions++;
+                SubmitOwnerStateRpc(state.Position, state.Forward, state.Role, state.Build,
+                    state.ReviveApproach, state.Action == NetworkCombatAction.Revive);
+                if (state.ActionSequence > 0)
+                    SubmitCombatActionRpc((byte)state.Action, state.ActionSequence, state.Position,
+                        state.Forward, state.DashCancelledAttack);
+            }
+        }
+
+        [Rpc(SendTo.Server, InvokePermission = RpcInvokePermission.Owner)]
+        private void SubmitOwnerStateRpc(Vector3 position, Vector3 forward, int role, uint build,
+            bool reviveApproach, bool reviving, RpcParams rpcParams = default)
+        {
+            if (rpcParams.Receive.SenderClientId != OwnerClientId || NetworkManager == null ||
+                !IsFinite(position) || !IsFinite(forward) || role < 0 || role >= HeroRoleCatalog.All.Count ||
+                !NetworkHeroBuildCodec.IsStructurallyValid(build))
+                return;
+            double now = NetworkManager.ServerTime.Time;
+            DevelopmentOwnerStatesReceived++;
+            if (reviveApproach)
+                DevelopmentReviveApproachStatesReceived++;
+            transform.position = position;
+            transform.forward = forward;
+            serverPositionHistory.Record(now, position);
+            // The owner's build and role are taken only until the server holds its own: an
+            // approved role or blessing, or a restored reconnect state.
+            if (!buildInitialized)
+            {
+                buildCode.Value = build;
+                buildInitialized = true;
+            }
+            if (!roleInitialized && !ServerApproveRole((HeroRoleId)role))
+                roleInitialized = true;
+            reviveApproaching.Value = reviveApproach;
+            if (reviving)
+                ChannelLockedDownedPlayer(true);
+            // Letting go of revive ends this player's channel, unless a development pulse holds it.
+            else if (reviveTargetNetworkObjectId != ulong.MaxValue && now > developmentReviveProbeUntil)
+                CancelOwnedReviveChannel(0f, NetworkReviveInterruptionReason.None);
+        }
+
         [Rpc(SendTo.Server, InvokePermission = RpcInvokePermission.Owner)]
         private void RequestRoleChangeRpc(int requestedRole, RpcParams rpcParams = default)
         {

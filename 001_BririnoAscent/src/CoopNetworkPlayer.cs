@@ -596,6 +596,7 @@ namespace Bririno.Ascent
             {
                 ReconcileOwnerSurvivalPresentation();
                 MirrorOwnerDownedState();
+                SubmitOwnerState();
                 return;
             }
             UpdateRemoteVisualLocomotion(Time.deltaTime);
