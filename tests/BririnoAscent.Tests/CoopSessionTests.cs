@@ -107,9 +107,32 @@ namespace Bririno.Ascent.Tests
                 using (var guest = new PlayerProcess(Directory.CreateTempSubdirectory("ascent-relay-guest-").FullName,
                     "-ascentInternetSmoke=guest", "-ascentInternetRoom=" + room, "-ascentNetworkClientId=guest", "-ascentRelayLoopbackPort=" + port))
                 {
-                    // The guest's connection request crosses the relay and the host approves it and spawns its player.
-                    Assert.True(host.WaitFor("[PrivateCoopSmoke] TWO_PLAYERS role=host", 60), host.Output + guest.Output);
+                    // The guest's connection request crosses the relay, the host approves it, both see both players
+                    // spawned, and each hears the other's voice.
+                    Assert.Equal(0, guest.WaitForExit(120));
+                    Assert.Equal(0, host.WaitForExit(30));
                     Assert.Contains("Network player approved: slot 2/3", host.Output);
+                    Assert.Contains("[PrivateCoopSmoke] PASS twoPlayers=True", host.Output);
+                    Assert.Contains("[PrivateCoopSmoke] PASS twoPlayers=True", guest.Output);
+                }
+            }
+        }
+
+        [Fact]
+        public void AGuestJoinsAHostByAddressAndBothPlayTheSpecialistFightAndVote()
+        {
+            using (var host = new PlayerProcess(Directory.CreateTempSubdirectory("ascent-coop-host-").FullName, "-ascentNetworkSpecialistHostSmoke"))
+            {
+                Assert.True(host.WaitFor("Network player approved: slot 1/3, SPECIALIST HOST", 60), host.Output);
+                using (var guest = new PlayerProcess(Directory.CreateTempSubdirectory("ascent-coop-guest-").FullName,
+                    "-ascentNetworkSpecialistClientSmoke", "-ascentNetworkAddress=127.0.0.1:7777"))
+                {
+                    // The guest's vote reaches the host as an RPC; the specialists, their phases and the
+                    // vote's result reach the guest as spawns and network variables.
+                    Assert.Equal(0, guest.WaitForExit(90));
+                    Assert.Equal(0, host.WaitForExit(30));
+                    Assert.Matches(@"\[NetworkSpecialistHostSmoke\] joined=True .* votes=3/applied:2", host.Output);
+                    Assert.Matches(@"\[NetworkSpecialistClientSmoke\] joined=True .* votes=3/3/applied:2", guest.Output);
                 }
             }
         }
