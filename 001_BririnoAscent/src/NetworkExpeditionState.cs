@@ -810,10 +810,14 @@ namespace Bririno.Ascent
             HostMigrationNetworkPlan plan = migrationPlan.Value;
             if (!IsServer || !plan.Pending || !plan.Standby || plan.Epoch != epoch ||
                 rosterCount != plan.RosterCount ||
-                !rosterIdentity.Equals(plan.RosterIdentity) ||
                 snapshotRevision < plan.SnapshotRevision ||
                 payloadRevision != plan.PayloadRevision)
                 return;
+            if (!rosterIdentity.Equals(plan.RosterIdentity))
+            {
+                DevelopmentRosterIdentityAckRejections++;
+                return;
+            }
             migrationStandbyAcknowledgements.Add(rpcParams.Receive.SenderClientId);
         }
 
