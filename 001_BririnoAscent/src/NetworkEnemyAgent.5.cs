@@ -30,7 +30,7 @@ namespace Bririno.Ascent
             RejectedCombatRequests++;
             LastCombatRejection = reason;
             if (reason == "DUPLICATE_DAMAGE_EVENT") DevelopmentDuplicateDamageRejections++;
-            else if (reason == "SERVER_COOLDOWN_ACTIVE") DevelopmentReorderedCooldownRejections++;
+            else if (reason == "ATTACK_COOLDOWN") DevelopmentReorderedCooldownRejections++;
             else if (reason == "STALE_COMBAT_SEQUENCE") DevelopmentStaleSequenceRejections++;
             else if (reason == "TIMESTAMP_OUT_OF_WINDOW") DevelopmentTimestampRejections++;
             // Logs only the first three rejections and then every 25th, such as the 25th and 50th,
