@@ -138,10 +138,11 @@ namespace Unity.Netcode
         {
             if (prefab == null)
                 return;
-            if (prefab.GetComponent<NetworkObject>() == null)
+            NetworkObject networkObject = prefab.GetComponent<NetworkObject>();
+            if (networkObject == null)
                 Debug.LogWarning($"[Netcode] Network prefab {prefab.name} has no NetworkObject component.");
             else
-                prefab.GetComponent<NetworkObject>().PrefabId = prefab.name;
+                networkObject.PrefabId = prefab.name;
             if (!NetworkConfig.Prefabs.Contains(prefab))
                 NetworkConfig.Prefabs.Add(prefab);
         }
@@ -214,8 +215,8 @@ namespace Unity.Netcode
             nextClientId = 1;
             lastObjectId = 0;
             clockOffset = -Time.unscaledTimeAsDouble;
-            if (NetworkConfig.PlayerPrefab != null && NetworkConfig.PlayerPrefab.GetComponent<NetworkObject>() != null)
-                NetworkConfig.PlayerPrefab.GetComponent<NetworkObject>().PrefabId = NetworkConfig.PlayerPrefab.name;
+            // The player prefab is a network prefab too: clients copy it by the same name.
+            AddNetworkPrefab(NetworkConfig.PlayerPrefab);
             CustomMessagingManager = new CustomMessagingManager(this);
             if (!running.Contains(this))
                 running.Add(this);
@@ -430,7 +431,7 @@ namespace Unity.Netcode
             }
         }
 
-        /// <summary>Client side: the object id and behaviour index at the front of a variable or transform message, as the behaviour they name (null if not spawned here).</summary>
+        /// <summary>The object id and behaviour index of a variable, transform or RPC message, as the behaviour they name (null if not spawned here).</summary>
         private NetworkBehaviour ReadTargetBehaviour(FastBufferReader reader)
         {
             reader.ReadValueSafe(out ulong objectId);
@@ -473,8 +474,6 @@ namespace Unity.Netcode
             if (SpawnManager.SpawnedObjects.ContainsKey(objectId))
                 return;
             GameObject prefab = NetworkConfig.Prefabs.Find(candidate => candidate != null && candidate.name == prefabId);
-            if (prefab == null && NetworkConfig.PlayerPrefab != null && NetworkConfig.PlayerPrefab.name == prefabId)
-                prefab = NetworkConfig.PlayerPrefab;
             if (prefab == null || prefab.GetComponent<NetworkObject>() == null)
             {
                 Debug.LogWarning($"[Netcode] The server spawned object {objectId} from network prefab '{prefabId}', which is not registered here.");

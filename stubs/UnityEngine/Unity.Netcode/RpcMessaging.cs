@@ -159,12 +159,10 @@ namespace Unity.Netcode
 
         private void SendRpc(ulong clientId, NetworkBehaviour behaviour, RpcMethod rpc, object[] arguments, ulong senderClientId)
         {
-            NetworkObject networkObject = behaviour.NetworkObject;
             SendToPeer(clientId, RpcMessage, writer =>
             {
                 writer.WriteValueSafe(senderClientId);
-                writer.WriteValueSafe(networkObject.NetworkObjectId);
-                writer.WriteValueSafe((ushort)networkObject.Behaviours.IndexOf(behaviour));
+                WriteTarget(writer, behaviour);
                 writer.WriteValueSafe(rpc.Method.Name);
                 rpc.Write(writer, arguments);
             }, rpc.Attribute.Delivery == RpcDelivery.Unreliable ? NetworkDelivery.Unreliable : NetworkDelivery.ReliableSequenced);
@@ -177,17 +175,15 @@ namespace Unity.Netcode
         partial void ReceiveRpc(ulong senderClientId, FastBufferReader reader)
         {
             reader.ReadValueSafe(out ulong callerClientId);
-            reader.ReadValueSafe(out ulong objectId);
-            reader.ReadValueSafe(out ushort index);
+            NetworkBehaviour behaviour = ReadTargetBehaviour(reader);
             reader.ReadValueSafe(out string methodName);
             if (IsServer)
                 callerClientId = senderClientId;
-            if (!SpawnManager.SpawnedObjects.TryGetValue(objectId, out NetworkObject networkObject) || index >= networkObject.Behaviours.Count)
+            if (behaviour == null)
             {
-                Debug.LogWarning($"[Netcode] Dropped {methodName}: object {objectId} is not spawned here.");
+                Debug.LogWarning($"[Netcode] Dropped {methodName}: its object is not spawned here.");
                 return;
             }
-            NetworkBehaviour behaviour = networkObject.Behaviours[index];
             RpcMethod rpc = RpcMethod.Find(behaviour.GetType(), methodName);
             if (rpc == null)
             {
