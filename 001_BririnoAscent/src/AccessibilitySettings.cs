@@ -40,6 +40,7 @@ namespace Bririno.Ascent
 
         public static void SetMotionFeedback(MotionFeedbackLevel level)
         {
+            EnsureInitialized();
             // Clamping to 0..2 keeps casts from out-of-range ints within the three known levels;
             // the same bound is used when loading saved values.
             motionLevel = (MotionFeedbackLevel)Mathf.Clamp((int)level, 0, 2);
@@ -58,6 +59,7 @@ namespace Bririno.Ascent
         /// </summary>
         internal static void DevelopmentSetMotionFeedbackInMemory(MotionFeedbackLevel level)
         {
+            EnsureInitialized();
             motionLevel = (MotionFeedbackLevel)Mathf.Clamp((int)level, 0, 2);
             initialized = true;
             if (motionLevel == MotionFeedbackLevel.Off) CombatCameraFeedback.ResetEffects();
@@ -69,6 +71,7 @@ namespace Bririno.Ascent
         public static void CycleColorVision() { SetColorVision((ColorVisionMode)(((int)ColorVision + 1) % 3)); }
         public static void SetColorVision(ColorVisionMode mode)
         {
+            EnsureInitialized();
             colorVisionMode = (ColorVisionMode)Mathf.Clamp((int)mode, 0, 2);
             initialized = true;
             SettingsPersistence.SetInt(ColorVisionKey, (int)colorVisionMode);
