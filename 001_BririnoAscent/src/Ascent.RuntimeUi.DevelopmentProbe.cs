@@ -138,9 +138,9 @@ namespace Bririno.Ascent
                 // LocalizedUiText, so every recovery text field must use that subclass.
                 LocalizedUiText localized = (LocalizedUiText)text;
                 string value = localized.RenderedText;
-                // Hangul is reported as a problem only when the current language is not English.
-                // In English mode any rendered text passes this check.
-                localizedFontClear &= GameLocalization.Current == GameLanguage.English ||
+                // Korean is the source language, so Hangul is reported as a problem in every other
+                // language.
+                localizedFontClear &= GameLocalization.Current == GameLanguage.Korean ||
                     !GameLocalization.HasHangul(value);
                 // Glyphs are requested at the exact size and style before HasCharacter is checked,
                 // so a dynamic font is asked for them in that size and style first.
