@@ -210,7 +210,8 @@ namespace Bririno.Ascent
         private void CreateGround()
         {
             templeState = RiftTempleEnvironment.Build();
-            roomEnvironment = templeState.GetComponent<ExpeditionRoomEnvironment>() ?? templeState.gameObject.AddComponent<ExpeditionRoomEnvironment>();
+            roomEnvironment = templeState.GetComponent<ExpeditionRoomEnvironment>();
+            if (roomEnvironment == null) roomEnvironment = templeState.gameObject.AddComponent<ExpeditionRoomEnvironment>();
             roomEnvironment.Initialize(CurrentRoom);
         }
 
