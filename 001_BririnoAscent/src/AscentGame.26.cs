@@ -226,9 +226,9 @@ namespace Bririno.Ascent
                                 caseName = (presentWithContactOffset ? "B-" : "A-") +
                                     caseName;
                             Debug.Log($"[PairedSpawnCase] case={caseName} id={actor.GetInstanceID()} seed={RunSeed} spawnCallMs={spawnCallMilliseconds:F3} resumeDelta={resumeDeltaTime:F4} resumeUnscaledDelta={resumeUnscaledDeltaTime:F4} syntheticStallMs={stallMilliseconds} {visualAfterResume?.DevelopmentTimingSnapshot()}");
-                            if (naturalAiTimingProbe)
+                            if (!naturalAiTimingProbe)
                             {
-                                // Only the settled phase shifts the priming to end of frame, so
+                                // Only the end-of-frame phase shifts the priming to end of frame, so
                                 // the two phases prime at different points within the frame.
                                 if (laterPhase)
                                     yield return new WaitForEndOfFrame();
