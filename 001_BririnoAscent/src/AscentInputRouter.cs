@@ -550,13 +550,12 @@ namespace Bririno.Ascent
 
         private void FinishCompletedRebind(InputActionRebindingExtensions.RebindingOperation operation)
         {
-            // If the operation picked no control, the binding's current effective path is
-            // validated instead. For an untouched binding that is its own path, which conflicts
-            // with no other action.
-            var candidatePath = operation.selectedControl?.path ??
-                                (rebindBindingIndex < 0
-                                    ? string.Empty
-                                    : rebindAction.bindings[rebindBindingIndex].effectivePath);
+            // The binding's current effective path is validated, since the operation has already
+            // written its override with a layout prefix such as "<Gamepad>". For an untouched
+            // binding that is its own path, which conflicts with no other action.
+            var candidatePath = rebindBindingIndex < 0
+                                    ? operation.selectedControl?.path ?? string.Empty
+                                    : rebindAction.bindings[rebindBindingIndex].effectivePath;
             FinishCandidateRebind(operation, candidatePath, false);
         }
 
