@@ -207,7 +207,8 @@ namespace Bririno.Ascent
                 button.colors = colors;
                 // The outline is added once and then reused, so repeated selection does not stack
                 // outlines.
-                var outline = button.GetComponent<Outline>() ?? button.gameObject.AddComponent<Outline>();
+                var outline = button.GetComponent<Outline>();
+                if (outline == null) outline = button.gameObject.AddComponent<Outline>();
                 outline.effectColor = role.AccentColor;
                 outline.effectDistance = new Vector2(2f, -2f);
                 outline.enabled = i == index;
