@@ -769,13 +769,15 @@ namespace Bririno.Ascent
                 // distinct candidates, and a clear search starting from each
                 // original candidate reports that starting count.
                 List<float> countlessXPositions = new List<float>();
-                // This predicate records the x of every candidate it is asked about. The check
-                // below rests on eight distinct positions being probed, starting at 48 for
-                // original 1, with candidate 8 and checked -1 as the result.
+                // This predicate leaves the endpoint boxes and horizontal legs (16 tall) clear and
+                // blocks every lane's vertical leg, recording its x. The check below rests on
+                // eight distinct lanes being probed, starting at 48 for original 1, with
+                // candidate 8 and checked -1 as the result.
                 Func<Rect, bool> countlessPredicate = rect =>
                 {
-                    countlessXPositions.Add(rect.x);
-                    return true;
+                    if (rect.height <= 16f) return true;
+                    countlessXPositions.Add(rect.center.x);
+                    return false;
                 };
                 CheckMainRouteIntegration(
                         !TryCompanionRoute(
