@@ -570,9 +570,9 @@ namespace Bririno.Ascent
             MaximumPointCount = Mathf.Max(MaximumPointCount, points);
             trail.positionCount = points;
             float appear = Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0f, 0.18f, progress));
-            // SmoothStep with edges 0.7 and 1 is used as a ramp. It returns 0 until progress 0.7,
+            // The eased ramp maps progress 0.7 to 1 onto 0 to 1. It returns 0 until progress 0.7,
             // so fade stays at 1 until then and drops to 0 at the end.
-            float fade = 1f - Mathf.SmoothStep(0.7f, 1f, progress);
+            float fade = 1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.7f, 1f, progress));
             trail.widthMultiplier = 0.075f * appear * fade;
             for (int i = 0; i < points; i++)
                 trail.SetPosition(i, Bezier(start, control, end, i / (float)(points - 1)));
