@@ -79,6 +79,7 @@ namespace Bririno.Ascent {
 
         public static IEnumerator Run(SkinnedMeshRenderer[] skins, Animator animator, Camera camera, Vector3 forward, string directory, Action<bool,string> check)
         {
+            bool allPassed=true;var reportCheck=check;check=(ok,label)=>{allPassed&=ok;reportCheck(ok,label);};
             var skin=skins.Single(r=>r.name=="Reviewed Head Neck Fit");
             var eyes=skins.Single(r=>r.name=="Reviewed Eyes");
             var groom=skins.Where(r=>r.name=="Reviewed chin"||r.name=="Reviewed cheek").ToArray();
@@ -208,8 +209,8 @@ namespace Bririno.Ascent {
                 check(report.maximumGapDriftMeters<5e-4f,"chin and cheek groom root gap changes by less than 0.5 mm during controlled head motion");
                 check(report.maximumLuminanceStep<.08f&&report.loopLuminanceDifference<.02f,"rendered chin mean luminance has no large discontinuity or loop mismatch");
                 // Reaching this line means no exception was thrown; each failed check is reported
-                // through the callback and does not stop the run.
-                report.result="PASS";
+                // through the callback, does not stop the run, and keeps the result at FAIL.
+                report.result=allPassed?"PASS":"FAIL";
             } finally {
                 head.localRotation=restLocal;animator.enabled=wasAnimator;owner.enabled=wasVisual;
                 camera.fieldOfView=fov;camera.transform.SetPositionAndRotation(cameraPosition,cameraRotation);
