@@ -19,7 +19,9 @@ namespace Bririno.Ascent
         private bool supportsFade;
         private bool disabledByOcclusion;
         private bool originallyEnabled;
-        public Bounds Bounds => targetRenderer == null ? default : targetRenderer.bounds;
+        private Bounds hiddenBounds;
+        public Bounds Bounds => targetRenderer == null ? default
+            : disabledByOcclusion ? hiddenBounds : targetRenderer.bounds;
         /// <summary>
         /// A renderer that started disabled never counts as an occluder, even though Update may
         /// toggle it.
@@ -116,6 +118,7 @@ namespace Bririno.Ascent
                 // Without dither, the renderer is switched off while visibility is below 0.55.
                 bool hidden = visibility < 0.55f;
                 bool desired = originallyEnabled && !hidden;
+                if (!desired && targetRenderer.enabled) hiddenBounds = targetRenderer.bounds;
                 if (targetRenderer.enabled != desired) targetRenderer.enabled = desired;
                 disabledByOcclusion = hidden && originallyEnabled;
             }
