@@ -118,8 +118,8 @@ namespace Bririno.Ascent
             {
                 // Renderers under any slot belong to loaded pieces and are never counted as
                 // built-in.
-                if (renderer.transform.IsChildOf(maskSlot) || renderer.transform.IsChildOf(leftWeaponSlot) ||
-                    renderer.transform.IsChildOf(rightWeaponSlot) || renderer.transform.IsChildOf(backOrnamentSlot)) continue;
+                if ((maskSlot != null && renderer.transform.IsChildOf(maskSlot)) || (leftWeaponSlot != null && renderer.transform.IsChildOf(leftWeaponSlot)) ||
+                    (rightWeaponSlot != null && renderer.transform.IsChildOf(rightWeaponSlot)) || (backOrnamentSlot != null && renderer.transform.IsChildOf(backOrnamentSlot))) continue;
                 string name = renderer.name;
                 if (name.Contains("Mask", StringComparison.OrdinalIgnoreCase) || name.Contains("Visor", StringComparison.OrdinalIgnoreCase) ||
                     name.Contains("Blade", StringComparison.OrdinalIgnoreCase) || name.Contains("Shield", StringComparison.OrdinalIgnoreCase) ||
