@@ -357,6 +357,13 @@ namespace Bririno.Ascent
                         Application.persistentDataPath, "DevelopmentProfiles",
                         new string(safeCharacters));
                 }
+                if (PrivateCoopValidation)
+                {
+                    // Private co-op probes keep their own profile away from
+                    // the installed player's records.
+                    return System.IO.Path.Combine(
+                        root, "DevelopmentProfiles", "private-coop-smoke");
+                }
                 // With no test flag, the real installed profile is used.
                 return Application.persistentDataPath;
             }
