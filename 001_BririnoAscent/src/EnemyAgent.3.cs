@@ -502,20 +502,21 @@ namespace Bririno.Ascent
             // In phase 3 with a distributed volley in place, the lost slot is replaced while the
             // other target is kept.
             if (BossPhase >= 3 && bossFissureVolleyTargets.Count > 0) return TryHandoffDistributedBossFissureTargets();
-            Transform previous = bossFissureTarget;
+            Transform previous = bossFissureTarget != null ? bossFissureTarget : null;
             Transform next = SelectBossFissureTarget(previous);
             if (next == null) return false;
             bool previousWasLocal = previous == Game?.Player?.transform;
             bool nextIsLocal = next == Game?.Player?.transform;
             HeroRoleId previousRole = ResolveBossFissureTargetRole(previous);
             HeroRoleId nextRole = ResolveBossFissureTargetRole(next);
-            BossRuneHandoffVfx.Spawn(previous, next, previous.position, next.position, previousRole, nextRole);
-            CoopNetworkPlayer previousPlayer = previous.GetComponent<CoopNetworkPlayer>();
+            Vector3 previousPosition = previous != null ? previous.position : transform.position;
+            if (previous != null) BossRuneHandoffVfx.Spawn(previous, next, previousPosition, next.position, previousRole, nextRole);
+            CoopNetworkPlayer previousPlayer = previous != null ? previous.GetComponent<CoopNetworkPlayer>() : null;
             CoopNetworkPlayer nextPlayer = next.GetComponent<CoopNetworkPlayer>();
             if (previousPlayer != null) previousPlayer.PresentBossRuneTargetHandoffPose(false, next.position);
-            else previous.GetComponent<CharacterVisual>()?.PlayBossRuneTargetHandoffPose(false, next.position);
-            if (nextPlayer != null) nextPlayer.PresentBossRuneTargetHandoffPose(true, previous.position);
-            else next.GetComponent<CharacterVisual>()?.PlayBossRuneTargetHandoffPose(true, previous.position);
+            else if (previous != null) previous.GetComponent<CharacterVisual>()?.PlayBossRuneTargetHandoffPose(false, next.position);
+            if (nextPlayer != null) nextPlayer.PresentBossRuneTargetHandoffPose(true, previousPosition);
+            else next.GetComponent<CharacterVisual>()?.PlayBossRuneTargetHandoffPose(true, previousPosition);
             ReleaseBossTelegraphs(true);
             combatTarget = next;
             PresentBossFissureTarget(next, Mathf.Max(0.05f, bossActionWindup), true);
