@@ -455,13 +455,15 @@ namespace Bririno.Ascent
                     int ring = 0;
                     int icon = 0;
                     Transform boundaryFill = null;
-                    // Find returns only direct children, and the loop below walks only direct
-                    // children, so the part.parent == boundary tests match only if boundary is
-                    // this same object.
+                    // Find returns only direct children, and the loop below walks every
+                    // descendant, so the part.parent == boundary tests match the boundary's own
+                    // children.
                     Transform boundary = encounterObject.transform.Find("Encounter Reach Boundary");
-                    for (int p = 0; p < encounterObject.transform.childCount; p++)
+                    Transform[] zoneParts = encounterObject.GetComponentsInChildren<Transform>(true);
+                    for (int p = 0; p < zoneParts.Length; p++)
                     {
-                        Transform part = encounterObject.transform.GetChild(p);
+                        Transform part = zoneParts[p];
+                        if (part == encounterObject.transform) continue;
                         if (part.name.StartsWith("Encounter Reach Boundary Lighting ")) b++;
                         MeshRenderer renderer = part.GetComponent<MeshRenderer>();
                         // Fill lighting and glyph lighting parts clear renderer so they skip the
