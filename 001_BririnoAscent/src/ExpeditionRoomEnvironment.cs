@@ -467,7 +467,7 @@ namespace Bririno.Ascent
             var visual = GameObject.CreatePrimitive(type); visual.name = objectName; visual.transform.SetParent(parent, false);
             // A default Quaternion is all zeros rather than identity, so an omitted rotation is
             // replaced explicitly.
-            visual.transform.localPosition = position; visual.transform.localRotation = rotation == default ? Quaternion.identity : rotation; visual.transform.localScale = scale;
+            visual.transform.localPosition = position; visual.transform.localRotation = rotation.Equals(default(Quaternion)) ? Quaternion.identity : rotation; visual.transform.localScale = scale;
             // Beveling is chosen by substring match on the object name, so renaming a piece can
             // change its mesh.
             if (type == PrimitiveType.Cube && ShouldBevel(objectName) && visual.TryGetComponent<MeshFilter>(out var filter)) filter.sharedMesh = EnvironmentGeometryMeshes.BeveledBox;
