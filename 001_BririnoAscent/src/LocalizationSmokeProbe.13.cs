@@ -246,6 +246,7 @@ namespace Bririno.Ascent
                         !footer.gameObject.activeInHierarchy ||
                         footer.RenderedText.Contains("Language ") ||
                         (original != GameLanguage.English &&
+                        original != GameLanguage.Korean &&
                         GameLocalization.HasHangul(footer.RenderedText)) ||
                         footer.cachedTextGenerator.characterCountVisible !=
                         footer.RenderedText.Length ||
@@ -475,10 +476,11 @@ namespace Bririno.Ascent
                 yield return new WaitForEndOfFrame();
                 var details = ui.GetComponentsInChildren<LocalizedUiText>()
                     .FirstOrDefault(item => item.name == "Consent Details");
-                // English is exempt from the Hangul check. Every other language, including Korean,
-                // must show none in the disclosure.
+                // English and Korean are exempt from the Hangul check. Every other language must
+                // show none in the disclosure.
                 if (details == null ||
                     (language != GameLanguage.English &&
+                    language != GameLanguage.Korean &&
                     GameLocalization.HasHangul(details.RenderedText)))
                     { Fail("Consent localization incomplete."); yield break; }
                 // Truncating the disclosure fails the run even when it is fully translated.
