@@ -407,6 +407,8 @@ namespace Bririno.Ascent
                     Check(valid, "finite non-degenerate architecture triangles: " +
                           geometry.name);
                 }
+                var previewRestores = new List<(Renderer renderer, Material[] original)>();
+                var previewCopies = new List<Material>();
                 if (Array.IndexOf(Environment.GetCommandLineArgs(),
                         "-ascentPreviewLitEnemyAssets") >= 0)
                 {
@@ -452,11 +454,16 @@ namespace Bririno.Ascent
                                       source.GetTexture("_BaseMap"),
                                     "enemy albedo preserved in preview");
                                 replacements.Add(source, replacement);
+                                previewCopies.Add(replacement);
                             }
                             slots[slot] = replacement;
                             changed = true;
                         }
-                        if (changed) renderer.sharedMaterials = slots;
+                        if (changed)
+                        {
+                            previewRestores.Add((renderer, renderer.sharedMaterials));
+                            renderer.sharedMaterials = slots;
+                        }
                     }
                     Check(replacements.Count > 0,
                         "explicit enemy asset preview applied");
@@ -466,6 +473,9 @@ namespace Bririno.Ascent
                 ScreenCapture.CaptureScreenshot(Path.Combine(
                     DevelopmentStorageScope.PersistentPath, "temple-art-pass.png"));
                 yield return null;
+                foreach (var restore in previewRestores)
+                    restore.renderer.sharedMaterials = restore.original;
+                foreach (var previewCopy in previewCopies) Destroy(previewCopy);
                 IEnumerator signatureChecks =
                     EnemySignatureGeometryProbe.Run(game, Check);
                 while (signatureChecks.MoveNext()) yield return signatureChecks.Current;
