@@ -80,7 +80,9 @@ namespace Bririno.Ascent
         public string AdvertisedAddress { get; private set; } = "127.0.0.1:7777";
         public Unity.Netcode.NetworkTransport Attach(GameObject sessionObject)
         {
-            Unity.Netcode.Transports.UTP.UnityTransport transport = sessionObject.GetComponent<Unity.Netcode.Transports.UTP.UnityTransport>() ?? sessionObject.AddComponent<Unity.Netcode.Transports.UTP.UnityTransport>();
+            Unity.Netcode.Transports.UTP.UnityTransport transport = sessionObject.GetComponent<Unity.Netcode.Transports.UTP.UnityTransport>();
+            if (transport == null)
+                transport = sessionObject.AddComponent<Unity.Netcode.Transports.UTP.UnityTransport>();
             // Connections idle for 6000 ms are dropped.
             transport.DisconnectTimeoutMS = InactivityDisconnectTimeoutMs;
             return transport;
