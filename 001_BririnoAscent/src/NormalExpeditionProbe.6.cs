@@ -131,14 +131,14 @@ namespace Bririno.Ascent
                     count++;
                 }
             }
-            // With no arguments the defaults must be Bram and Offense.
+            // With no arguments the defaults must be Lumi and the legacy build.
             if (!ReadConfiguration(Array.Empty<string>(), out var defaultRole,
-                out var defaultPolicy) || defaultRole != HeroRoleId.Bram ||
-                defaultPolicy != BuildPolicy.Offense) return false;
+                out var defaultPolicy) || defaultRole != HeroRoleId.Lumi ||
+                defaultPolicy != BuildPolicy.Legacy) return false;
             count++;
-            // An explicit "-ascentPacingRole=Bram" is rejected, as are numeric enum values and
-            // unknown names. Enum values are accepted by name only, and the default role cannot be
-            // requested explicitly.
+            // An explicit "-ascentPacingRole=Bram" without a build is rejected, since the legacy
+            // build is tied to Lumi, as are numeric enum values and unknown names. Enum values are
+            // accepted by name only.
             foreach (var argument in new[] {
                 "-ascentPacingRole=Bram", "-ascentPacingRole=Unknown", "-ascentPacingRole=0",
                 "-ascentPacingRole", "-ascentPacingBuild=Unknown", "-ascentPacingBuild=1" })
