@@ -63,17 +63,17 @@ namespace Bririno.Ascent
             if (mesh == null || !mesh.isReadable) return;
             vertices = mesh.vertices;
             meshBounds = mesh.bounds;
-            List<int> upward = new List<int>();
+            List<int> faces = new List<int>();
             int[] all = mesh.triangles;
             for (int i = 0; i < all.Length; i += 3)
             {
-                // The y of the unnormalised cross product picks faces by winding: only triangles
-                // whose normal points up are kept, so undersides and vertical walls are dropped.
+                // Only degenerate faces are dropped here; whether a face points up is judged in
+                // world space by TryTriangle, since the transform may tilt or rotate the mesh.
                 Vector3 normal = Vector3.Cross(vertices[all[i + 1]] - vertices[all[i]], vertices[all[i + 2]] - vertices[all[i]]);
-                if (normal.y <= 0f) continue;
-                upward.Add(all[i]); upward.Add(all[i + 1]); upward.Add(all[i + 2]);
+                if (normal.sqrMagnitude <= 0f) continue;
+                faces.Add(all[i]); faces.Add(all[i + 1]); faces.Add(all[i + 2]);
             }
-            triangles = upward.ToArray();
+            triangles = faces.ToArray();
             if (DevelopmentTransformTraceRequested)
             {
                 // Outcome 16 reads published local coordinates. Keep this observation-only; it does not mutate the mesh, renderer, collider, or traversal path.
