@@ -71,6 +71,7 @@ internal static class PartyReadabilityProbe {
             bodyBefore+new Vector3(3.05f,2.25f,-5.65f)};
         HeroRoleId[] roles={HeroRoleId.Vanguard,HeroRoleId.Crystalist,HeroRoleId.Mystic};
         var heroSlot=hero.GetComponentInChildren<CombatVfxSlot>(true);
+        var heroSlotScale=heroSlot!=null?heroSlot.transform.localScale:Vector3.one;
         var contest=new CombatVfxSlot[]{heroSlot,null};
         int contestRole=-1; int contestStart=-1; int contestNoneChange=-1;
         for (int role=0; role<roles.Length; role++) {
@@ -158,6 +159,7 @@ internal static class PartyReadabilityProbe {
         }
         // The hero slot is interrupted and all other slots cleared so only the probe's contest
         // slots are checked for active effects.
+        if (heroSlot!=null) heroSlot.transform.localScale=heroSlotScale;
         heroSlot.Interrupt();
         foreach (var slot in UnityEngine.Object.FindObjectsByType<CombatVfxSlot>(FindObjectsSortMode.None))
             if (!contest.Contains(slot))
@@ -178,7 +180,7 @@ internal static class PartyReadabilityProbe {
         check(burst!=null,"Aggregate-capacity burst exists");
         // maximumParticles is a private field read by reflection; this throws before the capacity
         // check if burst is null or the field is renamed.
-        int maximum=(int)burst.GetType().GetField("maximumParticles",
+        int maximum=burst==null?0:(int)burst.GetType().GetField("maximumParticles",
             BindingFlags.Instance|BindingFlags.NonPublic).GetValue(burst);
         check(burst!=null && burst.CaptureTapCount(1f)==48,"Simultaneous Nox/Crystal bursts retain every Crystal tap");
         // The expected 212 must match both the live particle count and the configured maximum.
@@ -208,6 +210,12 @@ internal static class PartyReadabilityProbe {
             "PartyHudReadability-dev.png"),dev.EncodeToPNG()); UnityEngine.Object.Destroy(game3d);
         yield return null;
         UnityEngine.Object.Destroy(cover);
+        visual.DevelopmentConfigureCharacter(originalRole,-1,-1,BodySilhouetteId.Compact,false,false);
+        yield return null;
+        hero.transform.position=heroBefore; visual.ApplyBodyTint(heroTint);
+        visual.Body.transform.position=bodyBefore;
+        var restoredRings=visual.GetComponentInChildren<SkillRingProjector>(true);
+        if (restoredRings!=null) restoredRings.transform.position=markBefore;
         check(Mathf.Abs(camera.transform.position.x-positions[2].x)<.001f,
             "Party HUD card places an authored camera beside its transparent 3D pawn");
         check(visual.RoleId==originalRole && Mathf.Abs(hero.Locomotion-locomotionBefore)<.001f &&
