@@ -272,6 +272,7 @@ namespace Bririno.Ascent
         private readonly SteamPlatformConfig config;
         private readonly ISteamPlatformBridge bridge;
         private int lobbyOperationGeneration;
+        private PlatformLobby preMigrationLobby;
 
         public string ProviderName => "STEAM";
         public string LocalUserId => IsInitialized ? bridge.LocalUserId : string.Empty;
@@ -445,8 +446,11 @@ namespace Bririno.Ascent
                 if (generation != lobbyOperationGeneration) return;
                 IsLobbyOperationPending = false;
                 if (success && ticket.IsValid)
+                {
+                    if (!preMigrationLobby.IsValid) preMigrationLobby = CurrentLobby;
                     CurrentLobby = new PlatformLobby(ticket.LobbyId, ticket.SuccessorUserId, ticket.ConnectAddress,
                         ticket.MaximumMembers, default(PlatformLobbyMetadata));
+                }
                 completed?.Invoke(success && ticket.IsValid, ticket, error);
             });
         }
@@ -473,6 +477,8 @@ namespace Bririno.Ascent
             // overwritten by a late result.
             lobbyOperationGeneration++;
             IsLobbyOperationPending = false;
+            if (preMigrationLobby.IsValid) CurrentLobby = preMigrationLobby;
+            preMigrationLobby = default(PlatformLobby);
             bridge.CancelHostMigrationPreparation();
         }
 
@@ -495,7 +501,11 @@ namespace Bririno.Ascent
             if (generation != lobbyOperationGeneration) return;
             IsLobbyOperationPending = false;
             // A failed or invalid result leaves the previous CurrentLobby in place.
-            if (success && lobby.IsValid) CurrentLobby = lobby;
+            if (success && lobby.IsValid)
+            {
+                CurrentLobby = lobby;
+                preMigrationLobby = default(PlatformLobby);
+            }
             completed?.Invoke(success && lobby.IsValid, lobby, error);
         }
 
@@ -506,6 +516,7 @@ namespace Bririno.Ascent
             lobbyOperationGeneration++;
             if (IsInitialized) bridge.LeaveLobby();
             CurrentLobby = default(PlatformLobby);
+            preMigrationLobby = default(PlatformLobby);
             IsLobbyOperationPending = false;
         }
 
