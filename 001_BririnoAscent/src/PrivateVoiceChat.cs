@@ -46,7 +46,7 @@ namespace Bririno.Ascent{
    if(capture.frequency!=16000||capture.channels!=1){EndCapture();EnabledByUser=false;Status="지원하지 않는 마이크 형식";return;}
    // A write position that stays at 0 or below for more than 2 seconds is treated as a blocked
    // microphone.
-   var writePosition=Microphone.GetPosition(recordingDevice);if(writePosition<=0&&Time.realtimeSinceStartup-captureStarted>2){EndCapture();EnabledByUser=false;Status="마이크 차단 · OS 권한 확인";return;}
+   var writePosition=Microphone.GetPosition(recordingDevice);if(writePosition>0)captureStarted=Time.realtimeSinceStartup;if(writePosition<=0&&Time.realtimeSinceStartup-captureStarted>2){EndCapture();EnabledByUser=false;Status="마이크 차단 · OS 권한 확인";return;}
    Status="음성 전송 중 · 버튼을 놓으면 중지";
    // If more than 3200 samples (200 ms) are waiting, the backlog is skipped rather than sent late.
    int buffered=(writePosition-readPosition+capture.samples)%capture.samples;if(buffered>3200){readPosition=writePosition;return;}
