@@ -26,7 +26,7 @@ namespace Bririno.Ascent
                 // The whole prefab hierarchy is registered with the occluder here, whereas
                 // procedural pieces are registered one by one as they are created.
                 CameraOccluder.RegisterHierarchy(instance);
-                var controller = instance.GetComponent<RiftTempleStateController>() ?? instance.AddComponent<RiftTempleStateController>();
+                var controller = instance.TryGetComponent(out RiftTempleStateController existing) ? existing : instance.AddComponent<RiftTempleStateController>();
                 controller.Initialize();
                 return controller;
             }
@@ -360,7 +360,7 @@ namespace Bririno.Ascent
             // A default rotation argument is the all-zero quaternion, which is not a valid
             // rotation, so it is replaced by identity; callers can omit rotation to mean
             // unrotated.
-            piece.transform.localRotation = rotation == default ? Quaternion.identity : rotation;
+            piece.transform.localRotation = rotation.Equals(default(Quaternion)) ? Quaternion.identity : rotation;
             piece.transform.localScale = scale;
             // Bevel replacement is chosen by substring of the object name, so renaming a piece can
             // silently change its mesh; only cubes are eligible because the bevelled mesh is
