@@ -63,6 +63,7 @@ namespace Bririno.Ascent
             int passedCases = 0;
             int errors = 0;
             bool groundContract = true;
+            bool completed = false;
             // Every error, exception or assert logged while the probe runs counts against the
             // final verdict, including ones raised inside the reflected methods.
             void CaptureError(string message, string trace, LogType type)
@@ -261,6 +262,7 @@ namespace Bririno.Ascent
                         }
                     }
                 }
+                completed = true;
             }
             finally
             {
@@ -278,6 +280,7 @@ namespace Bririno.Ascent
                 Time.timeScale = originalTimeScale;
                 EnemyProjectile.DevelopmentGroundFixtureActive = originalGroundFixture;
                 Application.logMessageReceived -= CaptureError;
+                if (!completed) Application.Quit(71);
             }
             // Once cleanup has run, no replicated visual may be left anywhere and the manager must
             // still be offline.
