@@ -46,6 +46,7 @@ namespace Bririno.Ascent
 
             bool cloudAvailable = SupportsCloud(platform);
             bool loadedCloud = false;
+            bool cloudReadFailed = false;
             if (cloudAvailable)
             {
                 try
@@ -58,6 +59,7 @@ namespace Bririno.Ascent
                 }
                 catch (Exception exception)
                 {
+                    cloudReadFailed = true;
                     Debug.LogWarning("Cloud save download failed: " + exception.Message);
                 }
             }
@@ -113,9 +115,9 @@ namespace Bririno.Ascent
                 }
             }
 
-            // A cloud winner is not uploaded again. Any other winner is pushed so the cloud
-            // matches the chosen copy.
-            if (source != "cloud" && cloudAvailable)
+            // A cloud winner is not uploaded again, and nothing is uploaded when the cloud copy
+            // could not be read. Any other winner is pushed so the cloud matches the chosen copy.
+            if (source != "cloud" && cloudAvailable && !cloudReadFailed)
             {
                 try
                 {
