@@ -580,7 +580,7 @@ namespace Bririno.Ascent
         {
             if (writeFailed) return "REPORT NOT SAVED | F9: RETRY";
             if (result == ManualReportResult.SavedFolderRequestFailed) return "REPORT SAVED | FOLDER REQUEST FAILED | F9: RETRY";
-            if (result == ManualReportResult.SaveFailed) return "REPORT SAVED | F9: REQUEST FOLDER";
+            if (result == ManualReportResult.SaveFailed) return "REPORT NOT SAVED | F9: RETRY";
             if (recent && result == ManualReportResult.Saved) return "REPORT SAVED | LOCAL ONLY";
             if (recent && result == ManualReportResult.SavedFolderRequested) return "REPORT SAVED | FOLDER OPEN REQUESTED";
             return "PRIVATE TEST | LOCAL REPORT ONLY | F9: REPORT";
