@@ -411,7 +411,7 @@ namespace Bririno.Ascent
                 label.font.RequestCharactersInTexture(rendered, label.fontSize, label.fontStyle);
                 foreach (char c in rendered) if (!char.IsWhiteSpace(c) && !char.IsControl(c) && !label.font.HasCharacter(c)) missing++;
                 ready &= numbers && missing == 0 && label.text == logical
-                    && (GameLocalization.Current == GameLanguage.English || !GameLocalization.HasHangul(rendered))
+                    && (GameLocalization.Current == GameLanguage.Korean || !GameLocalization.HasHangul(rendered))
                     && label.cachedTextGenerator.characterCountVisible == rendered.Length
                     // Hard evidence: every rendered row fits its allocated height.
                     && label.preferredHeight <= label.rectTransform.rect.height + .5f;
@@ -447,8 +447,8 @@ namespace Bririno.Ascent
                 if (text is not LocalizedUiText label) { detail = text.name + ": not localized"; return false; }
                 string rendered = label.RenderedText;
                 label.font.RequestCharactersInTexture(rendered, label.fontSize, label.fontStyle);
-                // Outside English, any Hangul left in the rendered text counts as untranslated.
-                if (GameLocalization.Current != GameLanguage.English && GameLocalization.HasHangul(rendered))
+                // Outside Korean, any Hangul left in the rendered text counts as untranslated.
+                if (GameLocalization.Current != GameLanguage.Korean && GameLocalization.HasHangul(rendered))
                 { detail = text.name + ": untranslated " + rendered; return false; }
                 foreach (char c in rendered)
                     if (!char.IsWhiteSpace(c) && !char.IsControl(c) && !label.font.HasCharacter(c))
