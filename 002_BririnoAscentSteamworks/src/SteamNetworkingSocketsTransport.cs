@@ -511,8 +511,8 @@ namespace Bririno.Ascent.Steamworks
         /// duplicates.
         /// </summary>
         public NetworkTransport Attach(GameObject sessionObject) =>
-            sessionObject.GetComponent<SteamNetworkingSocketsTransport>()
-            ?? sessionObject.AddComponent<SteamNetworkingSocketsTransport>();
+            sessionObject.TryGetComponent(out SteamNetworkingSocketsTransport existing)
+                ? existing : sessionObject.AddComponent<SteamNetworkingSocketsTransport>();
 
         public bool ConfigureHost(NetworkTransport transport, ushort port, out string error)
         {
