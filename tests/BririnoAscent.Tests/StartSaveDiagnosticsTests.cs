@@ -242,6 +242,26 @@ namespace Bririno.Ascent.Tests
         }
 
         [Fact]
+        public void ACloudSaveThatCouldNotBeReadIsNotOverwrittenByTheLocalCopy()
+        {
+            var platform = new CloudChangePlatform();
+            platform.Initialize();
+            var fileName = "store-" + Guid.NewGuid().ToString("N") + ".json";
+            var here = new SaveGameFileStore(Path.Combine(folder, "this-device"), fileName);
+            Assert.True(here.TrySave(new AscentSaveData { revision = 3 }, null));
+            Assert.True(new SaveGameFileStore(Path.Combine(folder, "other-device"), fileName).TrySave(new AscentSaveData { revision = 5, records = new RunRecordSaveData { clears = 2 } }, platform));
+            var cloud = platform.Files[fileName];
+
+            platform.FailReads = true;
+            Assert.True(here.TryLoadBest(platform, out var loaded, out var source));
+            Assert.Equal(("local", 3L), (source, loaded.revision));
+            Assert.Same(cloud, platform.Files[fileName]);
+            platform.FailReads = false;
+            Assert.True(here.TryLoadBest(platform, out loaded, out source));
+            Assert.Equal(("cloud", 2), (source, loaded.records.clears));
+        }
+
+        [Fact]
         public void ACloudChangeDuringAnExpeditionWaitsAndIsAppliedBetweenRuns()
         {
             var platform = new CloudChangePlatform();
@@ -326,6 +346,7 @@ namespace Bririno.Ascent.Tests
         private sealed class CloudChangePlatform : IPlatformService, IPlatformCloudChangeService
         {
             public readonly Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>();
+            public bool FailReads;
             public event Action<string> CloudFileChanged;
             public string ProviderName => "TEST CLOUD";
             public string LocalUserId => "test-user";
@@ -339,7 +360,7 @@ namespace Bririno.Ascent.Tests
             public bool TryJoinLobby(string lobbyId, out PlatformLobby lobby) { lobby = default; return false; }
             public void LeaveLobby() { }
             public bool TryInvite(string userId, out string message) { message = string.Empty; return false; }
-            public bool TryReadCloudFile(string fileName, out byte[] data) => Files.TryGetValue(fileName, out data);
+            public bool TryReadCloudFile(string fileName, out byte[] data) => FailReads ? throw new IOException("cloud offline") : Files.TryGetValue(fileName, out data);
             public bool TryWriteCloudFile(string fileName, byte[] data) { Files[fileName] = data; return true; }
             public void Raise(string fileName) => CloudFileChanged?.Invoke(fileName);
         }
