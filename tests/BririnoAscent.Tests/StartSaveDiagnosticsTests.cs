@@ -447,6 +447,16 @@ namespace Bririno.Ascent.Tests
         }
 
         [Fact]
+        public void APrivateCoopRunWithoutAClientIdKeepsItsReportOutOfTheInstalledProfile()
+        {
+            var reports = Path.Combine(folder, "DevelopmentProfiles", "private-coop-smoke", "TesterReports");
+            Func<bool> written = () => Directory.Exists(reports) && Directory.GetFiles(reports, "session-*.json").Length > 0;
+            PlayerProcess.Run(folder, 60, written, out var output, null, "-ascentInternetSmoke=host", "-ascentRelayLoopbackPort=1", "-ascentLocalDiagnostics", "-ascentAutoReportsV1");
+            Assert.True(written(), output);
+            Assert.False(Directory.Exists(Path.Combine(folder, "TesterReports")));
+        }
+
+        [Fact]
         public void AStampedWindowsPlayerUploadsItsReportToTheReportServerAndKeepsItsDigestAsTheReceipt()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
