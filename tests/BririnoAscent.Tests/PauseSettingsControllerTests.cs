@@ -397,6 +397,30 @@ namespace Bririno.Ascent.Tests
         }
 
         [Fact]
+        public void APadRebindToAButtonAnotherActionUsesIsRefusedWhateverThePadIsCalled()
+        {
+            StartGame();
+            // A real controller's device path names its own layout, not "Gamepad".
+            var pad = InputSystem.AddDevice<Gamepad>("XInputControllerWindows");
+            try
+            {
+                string message = null;
+                AscentInputRouter.BeginRebind(RebindableAction.Attack, true, result => message = result);
+                PressButton(pad, GamepadButton.East);
+                RunPaced(() => message != null, 5);
+
+                Assert.StartsWith("대시에 사용 중", message);
+                Assert.Equal("A", AscentInputRouter.PromptLabel(RebindableAction.Attack, InputPromptScheme.Xbox));
+            }
+            finally
+            {
+                AscentInputRouter.ResetBindings();
+                EngineLoop.Reset();
+                InputSystem.RemoveDevice(pad);
+            }
+        }
+
+        [Fact]
         public void RumbleGoesToTheActivePadOnlyAndStopsWithinHalfASecond()
         {
             var (game, _) = StartGame();
