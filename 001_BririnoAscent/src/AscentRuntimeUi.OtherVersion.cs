@@ -20,7 +20,7 @@ namespace Bririno.Ascent
     // Left out of the build.
     public sealed partial class AscentRuntimeUi : MonoBehaviour
     {
-        // The branch of the capture-mode dispatch in Build (AscentRuntimeUi.7.cs) that started it.
+        // The branch of the capture-mode dispatch in Build (AscentRuntimeUi.ResultProbesAndBuild.cs) that started it.
         private void StartOtherVersionFaceCapture(string[] args)
         {
             if (System.Array.IndexOf(args, "-ascentLumiFaceCapture") >= 0)

@@ -7,7 +7,7 @@ using UnityEngine.UI;
 
 namespace Bririno.Ascent
 {
-    // The state class of a development iterator, moved line for line out of AscentRuntimeUi.34.cs.
+    // The state class of a development iterator, moved line for line out of AscentRuntimeUi.TwoGamepadOwnershipProbe.cs.
     // Its body (MoveNext, Current, the restore fjf) exists nowhere and nothing creates it.
     // Left out of the build.
     public sealed partial class AscentRuntimeUi : MonoBehaviour

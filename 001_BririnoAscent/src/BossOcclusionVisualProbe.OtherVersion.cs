@@ -18,7 +18,7 @@ namespace Bririno.Ascent
     //   DevelopmentWorldUiReady, which exist nowhere in this version.
     public sealed partial class BossOcclusionVisualProbe : MonoBehaviour
     {
-        // The branches of Run (BossOcclusionVisualProbe.2.cs) that started them.
+        // The branches of Run (BossOcclusionVisualProbe.LaunchSwitchDispatch.cs) that started them.
         IEnumerator StartOtherVersionRuneGroundCompetition(string[] commandLine, AscentGame game)
         {
             if (Array.IndexOf(commandLine, "-ascentRuneGroundCompetitionSmoke") >= 0)

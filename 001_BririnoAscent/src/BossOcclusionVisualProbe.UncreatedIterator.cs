@@ -12,7 +12,7 @@ using UnityEngine.UI;
 namespace Bririno.Ascent
 {
     // The state class of a development iterator, moved line for line out of
-    // BossOcclusionVisualProbe.8.cs. Its body (MoveNext, Current, the cleanup gok) exists nowhere and
+    // BossOcclusionVisualProbe.CaseHelpers.cs. Its body (MoveNext, Current, the cleanup gok) exists nowhere and
     // nothing creates it. Left out of the build.
     public sealed partial class BossOcclusionVisualProbe : MonoBehaviour
     {

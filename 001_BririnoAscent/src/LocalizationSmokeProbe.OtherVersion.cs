@@ -10,10 +10,10 @@ namespace Bririno.Ascent
     // needs GameplayState, CloudVisualRecordingGate, DevelopmentCloudReviewManifest,
     // AscentGame.HudText/IsActiveRunMember and AscentRuntimeUi.TimerLabel/Interact/
     // DevelopmentRecoveryDisplayScale, which exist nowhere in this version; and that version's Start
-    // dispatcher (this version's is in LocalizationSmokeProbe.13.cs). Left out of the build.
+    // dispatcher (this version's is in LocalizationSmokeProbe.StartAndLanguageWalk.cs). Left out of the build.
     public sealed partial class LocalizationSmokeProbe : MonoBehaviour
     {
-        // The branch of Start (LocalizationSmokeProbe.13.cs) that started the smoke.
+        // The branch of Start (LocalizationSmokeProbe.StartAndLanguageWalk.cs) that started the smoke.
         private IEnumerator StartOtherVersionRecoveryLocalization(AscentRuntimeUi ui, AscentGame game)
         {
             if (Array.IndexOf(Environment.GetCommandLineArgs(),

@@ -10,7 +10,7 @@ using UnityEngine;
 namespace Bririno.Ascent
 {
     // The state class of a host recovery iterator, moved line for line out of
-    // NetworkSessionLauncher.10.cs. Its body (MoveNext, Current) exists nowhere and nothing creates
+    // NetworkSessionLauncher.ReconnectAndTransferSequences.cs. Its body (MoveNext, Current) exists nowhere and nothing creates
     // it; the launcher's host recovery runs through RecoverAsMigratedHost. Left out of the build.
     public partial class NetworkSessionLauncher : MonoBehaviour
     {

@@ -1,8 +1,0 @@
-using UnityEngine;
-
-namespace Bririno.Ascent
-{
-    public sealed partial class LocalizationSmokeProbe : MonoBehaviour
-    {
-    }
-}
