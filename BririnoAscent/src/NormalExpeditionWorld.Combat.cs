@@ -76,7 +76,7 @@ namespace Bririno.Ascent
             triangles = faces.ToArray();
             if (DevelopmentTransformTraceRequested)
             {
-                // Outcome 16 reads published local coordinates. Keep this observation-only; it does not mutate the mesh, renderer, collider, or traversal path.
+                // The trace only reads the published local coordinates; it does not mutate the mesh, renderer, collider, or traversal path.
                 System.Text.StringBuilder vertexBuffer = new System.Text.StringBuilder();
                 foreach (Vector3 vertex in vertices)
                 {

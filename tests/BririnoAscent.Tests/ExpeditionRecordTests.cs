@@ -8,7 +8,7 @@ using Object = UnityEngine.Object;
 namespace Bririno.Ascent.Tests
 {
     /// <summary>
-    /// Jobs 2 and 5: an expedition played from hero choice through the game's own API as the bootstrap
+    /// An expedition played from hero choice through the game's own API as the bootstrap
     /// builds it, and the run records, personal bests and MVP its result leaves.
     /// </summary>
     public sealed class ExpeditionRecordTests : EngineTest

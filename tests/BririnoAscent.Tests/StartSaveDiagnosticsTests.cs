@@ -121,7 +121,7 @@ namespace Bririno.Ascent.Tests
         public void Dispose() => listener.Stop();
     }
 
-    /// <summary>Job 1: the player's start builds the whole game and runs frames without an exception.</summary>
+    /// <summary>The player's start builds the whole game and runs frames without an exception.</summary>
     public sealed class StartTests : EngineTest
     {
         [Fact]
@@ -163,7 +163,7 @@ namespace Bririno.Ascent.Tests
         }
     }
 
-    /// <summary>Job 4: save, checkpoint and resume, and cloud sync through the platform service.</summary>
+    /// <summary>Save, checkpoint and resume, and cloud sync through the platform service.</summary>
     public sealed class SaveCheckpointTests : EngineTest
     {
         private readonly string folder = Path.Combine(Path.GetTempPath(), "ascent-save-" + Guid.NewGuid().ToString("N"));
@@ -366,7 +366,7 @@ namespace Bririno.Ascent.Tests
         }
     }
 
-    /// <summary>Job 6, local part: achievements through the local platform service.</summary>
+    /// <summary>Achievements through the local platform service.</summary>
     public sealed class LocalAchievementTests : EngineTest
     {
         [Fact]
@@ -403,7 +403,7 @@ namespace Bririno.Ascent.Tests
         }
     }
 
-    /// <summary>Job 10: tester diagnostics, the consent probe and the report upload, kept on this machine.</summary>
+    /// <summary>Tester diagnostics, the consent probe and the report upload, kept on this machine.</summary>
     public sealed class TesterDiagnosticsTests : EngineTest
     {
         private readonly string folder = Path.Combine(Path.GetTempPath(), "ascent-diag-" + Guid.NewGuid().ToString("N"));
