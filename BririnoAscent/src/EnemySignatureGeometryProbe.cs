@@ -25,7 +25,7 @@ namespace Bririno.Ascent
                 var triangles = mesh.triangles;
                 var normals = mesh.normals;
                 // Each builder emits three fresh vertices per triangle, so 144 allows at most 48
-                // triangles; a two-ring rune emits 36 triangles and a four-ring claw 60.
+                // triangles; a two-ring rune emits 24 triangles and a four-ring claw 48.
                 check(vertices.Length <= 144 && triangles.Length <= 144,
                     "signature bounded mesh: " + mesh.name);
                 // Replacements inherit the cube's transform, so every vertex must stay inside the

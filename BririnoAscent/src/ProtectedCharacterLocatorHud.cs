@@ -7,7 +7,7 @@ namespace Bririno.Ascent
     public sealed class ProtectedCharacterLocatorHud : MonoBehaviour
     {
         /// <summary>
-        /// Time in unscaled seconds that an actor stays hidden after its last occlusion.
+        /// Time in unscaled seconds that an actor's locator stays shown after its last occlusion.
         /// </summary>
         public const float ClearSightHoldSeconds=0.14f;
         private AscentGame game;
@@ -667,11 +667,11 @@ namespace Bririno.Ascent
                 slot.Targeted=BossFissureTargetIndicator.IsTargeting(visual.transform);
                 if(EnemyVisual.ProtectedEnemyOccludes(camera.transform.position,visual.CenterVfxPosition,bossVisual))
                     slot.LastOccludedAt=Time.unscaledTime;
-                // A targeted actor is always shown. Otherwise the actor stays hidden until
-                // ClearSightHoldSeconds have passed since the last occlusion, which keeps the
+                // A targeted actor is always shown. Otherwise the actor is shown while occluded and
+                // until ClearSightHoldSeconds have passed since the last occlusion, which keeps the
                 // badge from flickering along occluder edges.
-                bool clear=slot.Targeted||Time.unscaledTime-slot.LastOccludedAt<=ClearSightHoldSeconds;
-                if(!clear) {Reset(slot);continue;}
+                bool shown=slot.Targeted||Time.unscaledTime-slot.LastOccludedAt<=ClearSightHoldSeconds;
+                if(!shown) {Reset(slot);continue;}
                 slot.PinPoint=point; slot.Eligible=true;
                 slot.SampledAnchor=anchor;
                 slot.SampledCameraPosition=camera.transform.position;
