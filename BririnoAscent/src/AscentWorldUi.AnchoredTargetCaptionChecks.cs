@@ -11,7 +11,7 @@ namespace Bririno.Ascent
             GameObject host = new GameObject("Anchored target caption fixture",
                 typeof(RectTransform), typeof(Canvas));
             GameLanguage current = GameLocalization.Current;
-            var checkCount = new hs();
+            var checkCount = new AnchoredCaptionChecks();
             int enlarged = 0;
             int fallback = 0;
             try
@@ -190,7 +190,7 @@ namespace Bririno.Ascent
         /// </summary>
         private static Text ParentedHudElement(string name, AscentWorldUi ui)
         {
-            var fixture = new hu { ui = ui };
+            var fixture = new SafeRootTextFixture { ui = ui };
             return CreateSafeRootText(name, ref fixture);
         }
 
@@ -198,7 +198,7 @@ namespace Bririno.Ascent
         {
             GameObject host = new GameObject("Current subtitle reservation fixture",
                 typeof(RectTransform), typeof(Canvas));
-            var checks = new ht();
+            var checks = new SubtitleReservationChecks();
             try
             {
                 AscentWorldUi ui = host.AddComponent<AscentWorldUi>();

@@ -97,7 +97,7 @@ namespace Bririno.Ascent
                     !rect.Overlaps(subtitle) && rect.Overlaps(clearance))
                     statusBlankBlocks++;
             foreach (CompanionStatusLeader leader in companionStatusLeaders)
-                if (((Component)leader.Root).gameObject.activeInHierarchy &&
+                if (leader.Root.gameObject.activeInHierarchy &&
                     leader.Wanted && !leader.ClearanceBounds.Overlaps(subtitle) &&
                     leader.ClearanceBounds.Overlaps(clearance))
                     leaderBlankBlocks++;
@@ -256,7 +256,7 @@ namespace Bririno.Ascent
                     // corrected geometry.
                     LeaderFresh = freshLeader,
                     LeaderVisible = freshLeader &&
-                        ((Component)leader.Root).gameObject.activeInHierarchy,
+                        leader.Root.gameObject.activeInHierarchy,
                     LeaderClearanceChecked = freshLeader && leader.ClearanceChecked,
                     LeaderClassifierMatched = freshLeader && leader.ClassifierMatched,
                     LeaderState = !freshLeader ? CompanionLeaderState.Unavailable :
@@ -297,10 +297,10 @@ namespace Bririno.Ascent
                 if (leader.Frame != Time.frameCount || leader.Actor != actor)
                     return false;
                 context.StatusVisible = status.Value.gameObject.activeInHierarchy;
-                context.StraightVisible = ((Component)leader.Root).gameObject.activeInHierarchy;
+                context.StraightVisible = leader.Root.gameObject.activeInHierarchy;
                 if (leader.RouteSegments != null)
                     foreach (CompanionStatusLeader segment in leader.RouteSegments)
-                        if (((Component)segment.Root).gameObject.activeInHierarchy)
+                        if (segment.Root.gameObject.activeInHierarchy)
                             context.RoutedVisibleSegments++;
                 // Routed data counts as fresh only if both the route snapshot and its visibility
                 // were produced this frame.

@@ -26,7 +26,7 @@ namespace Bririno.Ascent
                 typeof(Canvas));
             GameObject actor = new GameObject("Route fixture actor");
             GameObject otherOwner = new GameObject("Wrong route owner");
-            var checks = new hv();
+            var checks = new MainRouteIntegrationChecks();
             // This object is made inactive before CharacterVisual is added, so in Unity that
             // component's Awake and OnEnable do not run while the fixture uses it as a plain
             // reservation cue.
@@ -247,7 +247,7 @@ namespace Bririno.Ascent
 
                 // Drive the routine through synthetic reservation panels at every
                 // display scale, with rotated cues and two simultaneous actors.
-                var guardChecks = new hv();
+                var guardChecks = new MainRouteIntegrationChecks();
                 RectTransform reservationRoot = new GameObject(
                     "Reservation fixture root",
                     typeof(RectTransform)).GetComponent<RectTransform>();
@@ -537,7 +537,7 @@ namespace Bririno.Ascent
                 // Route continuity: a retained candidate follows moved endpoints,
                 // current reservations are rechecked, and unavailable selections
                 // fall back to a fresh search.
-                var continuityChecks = new hv();
+                var continuityChecks = new MainRouteIntegrationChecks();
                 // Continuity runs at scale 0.5 with the second label hidden, so only the first
                 // leader takes part.
                 root.transform.localScale = Vector3.one * 0.5f;
@@ -842,7 +842,7 @@ namespace Bririno.Ascent
                 // Text-led fixture: target and subtitle captions placed over either
                 // endpoint hide the route, a centered caption leaves a detour, and
                 // the endpoints and own label state stay unchanged at each scale.
-                var textChecks = new hv();
+                var textChecks = new MainRouteIntegrationChecks();
                 Text target = new GameObject(
                         "Current Target",
                         typeof(RectTransform),
@@ -992,7 +992,7 @@ namespace Bririno.Ascent
                 // frames ago it and its segments were taken, the owner (the route owner when null)
                 // and the scale. The locator fixture frame is completed for the next pass.
                 void DevelopmentForceSelectedRoute(ProtectedCharacterLocatorHud cues, int candidate,
-                    int age, Transform owner, float scale, ref hv count)
+                    int age, Transform owner, float scale, ref MainRouteIntegrationChecks count)
                 {
                     leader.RouteCandidate = candidate;
                     leader.RouteSelectionFrame = Time.frameCount - age;

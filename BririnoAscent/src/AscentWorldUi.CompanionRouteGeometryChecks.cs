@@ -15,7 +15,7 @@ namespace Bririno.Ascent
         {
             // Every configuration below runs its own search; the tallies go into the log line, and
             // the returned value is the check count.
-            var comparison = new hx();
+            var comparison = new RouteValueContextComparison();
             foreach (float scale in new[] { 0.5f, 1f, 1.5f })
                 for (int margin = -2; margin <= 8; margin++)
                     for (int mode = 0; mode <= 5; mode++)
@@ -51,7 +51,7 @@ namespace Bririno.Ascent
         {
             // Expected totals are fixed at the end. A changed fixture array or loop range must
             // also change that final check.
-            var checks = new ib(); int cases = 0, boundsCompared = 0, searches = 0;
+            var checks = new RouteImmutableGeometryChecks(); int cases = 0, boundsCompared = 0, searches = 0;
             // Signed zero, 1e20 and float.MaxValue are included so that the prepared and the
             // original bounds must agree bit for bit when values cancel or overflow, not only when
             // they are approximately equal.
@@ -102,26 +102,26 @@ namespace Bririno.Ascent
                 // This is the delegate-based search and serves as the reference. Every rectangle
                 // it asks about is recorded so the prepared search can be compared query by query.
                 bool original = TryCompanionRoute(origin, target, padding, scale, r => {
-                    originalQueries.Add(r); return Observe(r, mode, ref query); }, out Vector2 ov, out Vector2 os,
-                    out int oAttempts, out int oBit, margin);
+                    originalQueries.Add(r); return Observe(r, mode, ref query); }, out Vector2 originalFirst, out Vector2 originalSecond,
+                    out int originalAttempts, out int originalSelected, margin);
                 query = 0;
                 DevelopmentRecordedRouteClearance simple = new DevelopmentRecordedRouteClearance {
                     Predicate = r => Observe(r, mode, ref query), Queries = new List<Rect>() };
                 // This is the prepared-geometry search, given the same predicate. Its results,
-                // attempt count, bit and full query list must equal the reference exactly.
-                bool pSimple = TryCompanionRoute(origin, target, padding, scale, ref simple, out Vector2 psv, out Vector2 pss,
-                    out int pSimpleAttempts, out int pSimpleBit, out CompanionRouteGeometryObservation pSimpleCpu,
+                // attempt count, selected lane and full query list must equal the reference exactly.
+                bool prepared = TryCompanionRoute(origin, target, padding, scale, ref simple, out Vector2 preparedFirst, out Vector2 preparedSecond,
+                    out int preparedAttempts, out int preparedSelected, out CompanionRouteGeometryObservation preparedObservation,
                     margin, true);
-                CheckRouteImmutableGeometry(pSimple == original, ref checks);
-                CheckRouteImmutableGeometry(VectorBitsEqual(psv, ov), ref checks);
-                CheckRouteImmutableGeometry(VectorBitsEqual(pss, os), ref checks);
-                CheckRouteImmutableGeometry(pSimpleAttempts == oAttempts, ref checks);
-                CheckRouteImmutableGeometry(pSimpleBit == oBit, ref checks);
+                CheckRouteImmutableGeometry(prepared == original, ref checks);
+                CheckRouteImmutableGeometry(VectorBitsEqual(preparedFirst, originalFirst), ref checks);
+                CheckRouteImmutableGeometry(VectorBitsEqual(preparedSecond, originalSecond), ref checks);
+                CheckRouteImmutableGeometry(preparedAttempts == originalAttempts, ref checks);
+                CheckRouteImmutableGeometry(preparedSelected == originalSelected, ref checks);
                 CheckRouteImmutableGeometry(simple.Queries.Count == originalQueries.Count, ref checks);
                 for (int i = 0; i < originalQueries.Count; i++) CheckRouteImmutableGeometry(DevelopmentRouteBoundsBitsEqual(simple.Queries[i], originalQueries[i]), ref checks);
                 // The observation must report no mismatches, and its query count must equal the
                 // recorded query count minus two, with a floor of zero.
-                CheckRouteImmutableGeometry(pSimpleCpu.Mismatches == 0 && pSimpleCpu.Queries == Mathf.Max(0, simple.Queries.Count - 2), ref checks);
+                CheckRouteImmutableGeometry(preparedObservation.Mismatches == 0 && preparedObservation.Queries == Mathf.Max(0, simple.Queries.Count - 2), ref checks);
             }
             // Origin and target are swapped here so that the first segment runs in the negative
             // direction. This checks that the prepared bounds do not assume origin below target.
@@ -155,7 +155,7 @@ namespace Bririno.Ascent
         // snapshot must be captured lazily within one search.
         public static int DevelopmentCompanionRouteOwnPanelChecks()
         {
-            var checks = new ig(); int accepted = 0, rejected = 0;
+            var checks = new RouteOwnPanelChecks(); int accepted = 0, rejected = 0;
             GameObject parent = new GameObject("Route own panel fixture", typeof(RectTransform),
                 typeof(Canvas));
             try
@@ -211,7 +211,7 @@ namespace Bririno.Ascent
                 CheckRouteOwnPanel(accepted > 0 && rejected > 0, ref checks);
                 Debug.Log(string.Format("[CompanionRouteOwnPanelControls] checks={0} accepted={1} rejected={2} passed=True scales=3 positions=3 originalOutlineFormula=True cachedWithinSearchOnly=True externalPaddingUnchanged=True endpointsUnchanged=True actualCombat=False performanceBenchmark=False", checks.checks, accepted, rejected));
 
-                var snapshotChecks = new ih();
+                var snapshotChecks = new RouteOwnPanelSnapshotChecks();
                 // The component is disabled so Unity does not run its per-frame update against
                 // this partly built fixture.
                 AscentWorldUi ui = parent.AddComponent<AscentWorldUi>();
@@ -274,7 +274,7 @@ namespace Bririno.Ascent
         // predicate across canvas scales, rotations and visibility.
         public static int DevelopmentCompanionRouteTextSnapshotChecks()
         {
-            int cases = 0; var textChecks = new ii();
+            int cases = 0; var textChecks = new RouteTextSnapshotChecks();
             GameObject parent = new GameObject("Route text snapshot fixture", typeof(RectTransform),
                 typeof(Canvas));
             try
@@ -285,7 +285,7 @@ namespace Bririno.Ascent
                 ui.safeRoot.sizeDelta = new Vector2(500f, 400f);
                 // The target and subtitle labels sit at x = -90 and x = +90, so the probe sweep
                 // from -150 to 150 crosses both of them.
-                ij texts = new ij { ui = ui };
+                RouteTextFixture texts = new RouteTextFixture { ui = ui };
                 Text ParentedInactiveText(string name, Vector2 point) => CreateRouteText(name, point, ref texts);
                 ui.targetLabel = ParentedInactiveText("Target", new Vector2(-90f,0f));
                 ui.audioSubtitle = ParentedInactiveText("Subtitle", new Vector2(90f,0f));
@@ -341,7 +341,7 @@ namespace Bririno.Ascent
 
         public static int DevelopmentCompanionRouteTailSnapshotChecks()
         {
-            int cases = 0; var tailChecks = new ik();
+            int cases = 0; var tailChecks = new RouteTailSnapshotChecks();
             GameObject parent = new GameObject("Route guide and local hero snapshot fixture",
                 typeof(RectTransform), typeof(Canvas));
             try

@@ -221,7 +221,7 @@ namespace Bririno.Ascent
         private static bool DevelopmentRouteCandidateOverlaps(Rect bounds, float padding,
             CompanionRouteSnapshot snapshot)
         {
-            var route = new mj { snapshot = snapshot };
+            var route = new RouteSnapshotQuery { snapshot = snapshot };
             return RouteOverlapsPaddedBounds(bounds, padding, ref route);
         }
         private static Rect DevelopmentPaddedLocatorRect(Rect bounds, float padding) =>

@@ -12,7 +12,7 @@ namespace Bririno.Ascent
         public static int DevelopmentCompanionCandidateGeometryChecks()
         {
             int cases = 0;
-            var fixture = new ll();
+            var fixture = new ReservationGeometryChecks();
             // The sizes include zero, negative, signed-zero, overflow and subnormal values, so
             // cached geometry must match the direct formula even where the resulting rects are
             // degenerate.
@@ -118,7 +118,7 @@ namespace Bririno.Ascent
         /// </summary>
         public static int DevelopmentCompanionEndpointSnapshotChecks()
         {
-            var fixture = new lm();
+            var fixture = new EndpointSnapshotChecks();
             int cases = 0;
             foreach (float scale in new[] { 0.5f, 0.6666667f, 1.3333334f })
             {
@@ -215,13 +215,13 @@ namespace Bririno.Ascent
         public static int DevelopmentCompanionEndpointPresenceChecks()
         {
             int cases = 0, queries = 0, calculations = 0;
-            var presence = new ln();
+            var presence = new EndpointPresenceChecks();
             int predicateCalls = 0, originalPredicateCalls = 0;
             float[] scales = { 0.5f, 0.6666667f, 1.3333334f };
             for (int scaleIndex = 0; scaleIndex < scales.Length; scaleIndex++)
             {
                 float scale = scales[scaleIndex];
-                var scaleState = new lo { scale = scale };
+                var scaleState = new EndpointScale { scale = scale };
                 Vector2[] points = {
                     Vector2.zero, new Vector2(0f, 56f), new Vector2(0f, -56f),
                     new Vector2(300f, 0f), new Vector2(0f, 26f),
@@ -230,14 +230,14 @@ namespace Bririno.Ascent
                 for (int pointIndex = 0; pointIndex < points.Length; pointIndex++)
                 {
                     Vector2 point = points[pointIndex];
-                    var pointState = new lp { point = point };
+                    var pointState = new EndpointPoint { point = point };
                     // Each of the four mask bits stands for one guard. All 16 combinations are
                     // covered, including none allowed and all allowed.
                     for (int guardMask = 0; guardMask < 16; guardMask++)
                     {
                         Vector2 origin = Vector2.zero;
                         Vector2 size = new Vector2(200f, 44f);
-                        var geometry = new lq { origin = origin, size = size };
+                        var geometry = new EndpointGeometry { origin = origin, size = size };
                         CompanionEndpointEnvelopeSnapshot snapshot = new CompanionEndpointEnvelopeSnapshot();
                         int expectedQueries = 0;
                         bool anyAllowed = false;
@@ -384,7 +384,7 @@ namespace Bririno.Ascent
         /// </summary>
         public static int DevelopmentCompanionPlacedStatusSnapshotChecks()
         {
-            var fixture = new lr();
+            var fixture = new PlacedStatusSnapshotChecks();
             int contexts = 0;
             // The fixture is destroyed in finally even if a check throws. The component is
             // disabled so its per-frame callbacks do not run during the checks.
@@ -487,7 +487,7 @@ namespace Bririno.Ascent
         /// </summary>
         public static int DevelopmentCompanionTargetSnapshotChecks()
         {
-            var fixture = new ls();
+            var fixture = new TargetSnapshotChecks();
             int contexts = 0;
             GameObject canvas = new GameObject(
                 "Companion target snapshot fixture",
@@ -580,7 +580,7 @@ namespace Bririno.Ascent
             GameObject root = new GameObject(
                 "Companion HUD snapshot fixture",
                 typeof(RectTransform), typeof(Canvas));
-            var fixture = new lt { root = root };
+            var fixture = new HudSnapshotFixture { root = root };
             try
             {
                 AscentWorldUi ui = root.AddComponent<AscentWorldUi>();
@@ -648,7 +648,7 @@ namespace Bririno.Ascent
             foreach (RectTransform hud in edgeGuidanceHud)
                 if (TryHudRect(hud, out Rect hudRect, 8f)
                     && candidate.Overlaps(hudRect)) return true;
-            var query = new lu { candidate = candidate };
+            var query = new HudCandidateQuery { candidate = candidate };
             return CandidateOverlapsHudRoot(announcement.rectTransform, ref query)
                 || CandidateOverlapsHudRoot(bossPhaseBanner, ref query)
                 || CandidateOverlapsHudRoot(bossPrismSweepSafetyLostPanel, ref query);

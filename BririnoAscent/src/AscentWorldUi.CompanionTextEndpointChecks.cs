@@ -94,7 +94,7 @@ namespace Bririno.Ascent
         public static int DevelopmentCompanionMergedHistoryChecks()
         {
             const int caseCount=3*2;var root=new GameObject("Merged placement history",typeof(RectTransform),typeof(Canvas));int cases=0;
-            var parts=new md{root=root};
+            var parts=new MergedHistoryFixture{root=root};
             void Assert(bool valid,string reason)=>CheckMergedHistory(valid,reason,ref parts);
             Text Label(string name)=>CreateMergedHistoryText(name,ref parts);
             RectTransform Panel(string name)=>CreateMergedHistoryRect(name,ref parts);
@@ -114,7 +114,7 @@ namespace Bririno.Ascent
                     Root=Panel("Last")}}};ui.companionStatusLeaders.Add(leader);
                 ui.announcement=Label("Announcement");ui.targetLabel=Label("Target");ui.audioSubtitle=Label("Subtitle");
                 var origin=new Vector2(0,100);
-                var fixture=new me{ui=ui,label=label,camera=camera,origin=origin,background=background,leader=leader,actor=actor};
+                var fixture=new MergedStatusFixture{ui=ui,label=label,camera=camera,origin=origin,background=background,leader=leader,actor=actor};
                 void Place(Vector2 at)=>PlaceFixtureLabel(at,ref fixture);
                 void PlaceOriginal()=>PlaceFrozenStatus(ref fixture);
                 void MergeObserved()=>ShowMergedLeader(ref fixture);

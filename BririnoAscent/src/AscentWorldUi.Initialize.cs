@@ -328,7 +328,7 @@ namespace Bririno.Ascent
                 new Vector2(0, 1));
             bossAction = CreateText("Boss Action", bossPanel, 16, TextAnchor.MiddleRight,
                 new Color(0.82f, 0.72f, 1f));
-            ((LocalizedUiText)(object)bossAction).HorizontalGeometryInset = 4f;
+            ((LocalizedUiText)bossAction).HorizontalGeometryInset = 4f;
             SetAnchored(bossAction.rectTransform, new Vector2(1, 1), new Vector2(-16, -8), new Vector2(280, 25),
                 new Vector2(1, 1));
             RectTransform bossTrack = CreatePanel("Boss Health", bossPanel, new Color(0.08f, 0.02f, 0.1f, 1f));

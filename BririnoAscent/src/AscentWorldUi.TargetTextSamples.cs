@@ -199,7 +199,7 @@ namespace Bririno.Ascent
         public static int DevelopmentTargetBackdropWriteChecks()
         {
             var host = new GameObject("Target backdrop write fixture", typeof(RectTransform));
-            var control = new mv();
+            var control = new TargetBackdropChecks();
             try
             {
                 var backdrop = (RectTransform)host.transform;

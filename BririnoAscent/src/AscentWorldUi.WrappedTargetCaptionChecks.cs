@@ -241,7 +241,7 @@ namespace Bririno.Ascent
                 var centered = Rect.MinMaxRect(-952f, -532f, 952f, 532f);
                 var languages = new[] { GameLanguage.Korean, GameLanguage.English, GameLanguage.Japanese, GameLanguage.Spanish };
                 var scales = new[] { 0.5f, 0.75f, 1f };
-                var twoLine = new hq(); int cases = 0, wrappedChecks = 0;
+                var twoLine = new TwoLineTargetChecks(); int cases = 0, wrappedChecks = 0;
                 foreach (var language in languages)
                 foreach (var scale in scales)
                 foreach (var detail in DevelopmentTargetDetailCopy())
@@ -329,7 +329,7 @@ namespace Bririno.Ascent
                 CheckTwoLineTarget(!ui.targetCaptionWrappedValid, "more than two lines accepted", ref twoLine);
                 CheckTwoLineTarget(wrappedChecks > 0, "no wrapped positive controls", ref twoLine);
                 Debug.Log($"[WrappedTargetCaptionControls] cases={cases} checks={twoLine.checks} wrapped={wrappedChecks} passed=True originalSingleLinePreserved=True maxLines=2 minimumPixels=14 currentReservations=True exactFallback=True cachedMeasurement=True nativeFontLayout=True frozenUi=True actualCombat=False glyphPixels=False");
-                var scaleCache = new hr();
+                var scaleCache = new TwoLineScaleCacheChecks();
                 GameLocalization.Select(GameLanguage.English, false);
                 label.text = CombatHudText.TargetRiftMark(5f);
                 // 0.5 gives 28 × 0.5 = 14 pixels and passes, while 0.49 gives 13.72 and fails;
