@@ -13,7 +13,7 @@ namespace Bririno.Ascent
 {
     public partial class AscentGame : MonoBehaviour
     {
-        private sealed partial class bt
+        private sealed partial class ContactTrailFollowReview
         {
             public bool trailFollowReview;
             public EnemyAgent actor;
@@ -26,8 +26,8 @@ namespace Bririno.Ascent
             internal bool RelocationSixPackValid(string stage)
             {
                 // The six values are the live state and the emitted particle count of each of the
-                // three contact effects aub recorded on the event frame: the impact and the two
-                // weapon trails. Any other count fails the stage.
+                // three contact effects RecordContactEffect recorded on the event frame: the impact
+                // and the two weapon trails. Any other count fails the stage.
                 var passed = contactEffects.Count == 3;
                 var particles = new int[3];
                 for (var i = 0; i < contactEffects.Count && i < 3; i++)
@@ -40,7 +40,7 @@ namespace Bririno.Ascent
                 return passed;
             }
 
-            internal bool atz(string stage, bool candidate, bool expectedDisplay)
+            internal bool CheckTrailFollowFrame(string stage, bool candidate, bool expectedDisplay)
             {
                 // When trail-follow review is off, every frame passes without touching the actor.
                 if (!trailFollowReview)
@@ -55,8 +55,8 @@ namespace Bririno.Ascent
                 visual.DevelopmentTraceContactRenderOrder("end-of-frame-" + stage, false);
                 visual.DevelopmentContactTrailTargets(out var expectedMain, out var expectedOther);
                 // Exactly three effects are required: index 0 must be the Impact effect and
-                // indices 1 and 2 weapon trails, in the order aub appended them. Any other count
-                // or order makes every distance infinite and fails the frame.
+                // indices 1 and 2 weapon trails, in the order RecordContactEffect appended them.
+                // Any other count or order makes every distance infinite and fails the frame.
                 var semanticComplete = contactEffects.Count == 3;
                 for (var i = 0; i < contactEffects.Count; i++)
                 {
@@ -108,7 +108,7 @@ namespace Bririno.Ascent
                 return passed;
             }
 
-            internal void aua(string message, string stack, LogType type)
+            internal void CountRuntimeError(string message, string stack, LogType type)
             {
                 // Only errors, exceptions and failed asserts are counted; warnings and plain logs
                 // are ignored. The parameters match Application.LogCallback.
@@ -118,10 +118,10 @@ namespace Bririno.Ascent
                 }
             }
 
-            internal void aub(CombatVfxSlot slot, AuthoredCombatVfx effect)
+            internal void RecordContactEffect(CombatVfxSlot slot, AuthoredCombatVfx effect)
             {
-                // Only Impact and WeaponTrail slots are recorded, matching the two slots atz
-                // expects.
+                // Only Impact and WeaponTrail slots are recorded, matching the two slots
+                // CheckTrailFollowFrame expects.
                 if (actor == null || (slot != CombatVfxSlot.Impact && slot != CombatVfxSlot.WeaponTrail))
                 {
                     return;
@@ -144,7 +144,7 @@ namespace Bririno.Ascent
                 var expectedOther = presenter.DevelopmentPresentedSecondaryContact - release * 0.07f;
                 // A weapon trail matching either the main or the secondary target is kept.
                 // Anything further than 0.001 from both is dropped, so contactEffects then never
-                // reaches the count atz requires.
+                // reaches the count CheckTrailFollowFrame requires.
                 if (Vector3.Distance(effect.transform.position, expectedMain) <= 0.001f ||
                     (slot == CombatVfxSlot.WeaponTrail && Vector3.Distance(effect.transform.position, expectedOther) <= 0.001f))
                 {
@@ -153,11 +153,11 @@ namespace Bririno.Ascent
             }
         }
 
-        private sealed class bu
+        private sealed class EnemyShotObserver
         {
             public int runtimeErrors;
             public EnemyAgent actor;
-            public AscentGame auc;
+            public AscentGame game;
             public List<EnemyProjectile> shots;
             public int shotCount;
             public Vector3 shotPosition;
@@ -165,21 +165,22 @@ namespace Bririno.Ascent
             public float shotLocalHeight;
             public float shotOriginDelta;
             public bool shotAuthoritative;
-            internal void aud(string message, string stack, LogType type)
+            internal void CountRuntimeError(string message, string stack, LogType type)
             {
-                // Same counting rule as aua: errors, exceptions and asserts only.
+                // Same counting rule as ContactTrailFollowReview.CountRuntimeError: errors,
+                // exceptions and asserts only.
                 if (type == LogType.Error || type == LogType.Exception || type == LogType.Assert)
                 {
                     runtimeErrors++;
                 }
             }
 
-            internal void aue(EnemyProjectile projectile)
+            internal void RecordShot(EnemyProjectile projectile)
             {
                 // Shots are ignored when there is no actor or when they belong to another
                 // AscentGame. The position fields hold the latest shot only, while shotCount
                 // counts all of them.
-                if (actor == null || projectile.Game != auc)
+                if (actor == null || projectile.Game != game)
                 {
                     return;
                 }
@@ -196,12 +197,12 @@ namespace Bririno.Ascent
             }
         }
 
-        private sealed partial class cb : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed partial class BossRunePartyReactionCaptureIterator : IEnumerator<object>, IEnumerator, IDisposable
         {
-            private int baf;
-            private object bag;
-            public AscentGame bah;
-            private bd bai;
+            private int state;
+            private object current;
+            public AscentGame game;
+            private RunePartyReactionPerformance bai;
             private int baj;
             private int bak;
             private EnemyAgent bal;
@@ -261,12 +262,12 @@ namespace Bririno.Ascent
             private bool bcn;
 
             /// <summary>
-            /// baf receives the starting state.
+            /// The constructor stores the starting state in state.
             /// </summary>
             [System.Diagnostics.DebuggerHidden]
-            public cb(int state)
+            public BossRunePartyReactionCaptureIterator(int state)
             {
-                baf = state;
+                this.state = state;
             }
 
             [System.Diagnostics.DebuggerHidden]
@@ -316,25 +317,25 @@ namespace Bririno.Ascent
             {
                 // State 0 starts the capture routine on the first MoveNext and state 1 forwards
                 // it. Once it is exhausted the iterator settles at -1 and never restarts.
-                if (baf == 0)
+                if (state == 0)
                 {
-                    baf = 1;
-                    steps = bah.BossRunePartyReactionVisualCaptureRoutine();
+                    state = 1;
+                    steps = game.BossRunePartyReactionVisualCaptureRoutine();
                 }
-                if (baf != 1 || steps == null || !steps.MoveNext())
+                if (state != 1 || steps == null || !steps.MoveNext())
                 {
-                    baf = -1;
+                    state = -1;
                     steps = null;
                     return false;
                 }
-                bag = steps.Current;
+                current = steps.Current;
                 return true;
             }
 
             object IEnumerator<object>.Current
             {
                 [System.Diagnostics.DebuggerHidden]
-                get { return bag; }
+                get { return current; }
             }
 
             [System.Diagnostics.DebuggerHidden]
@@ -346,11 +347,11 @@ namespace Bririno.Ascent
             object IEnumerator.Current
             {
                 [System.Diagnostics.DebuggerHidden]
-                get { return bag; }
+                get { return current; }
             }
         }
 
-        private sealed class bd
+        private sealed class RunePartyReactionPerformance
         {
             public FramePerformanceSampler.Report runePartyReactionPerformance;
             public bool runePartyReactionPerformanceComplete;
@@ -358,20 +359,20 @@ namespace Bririno.Ascent
 
         private IEnumerator DevelopmentRunBossRunePartyReactionVisualCapture()
         {
-            return new cb(0) { bah = this };
+            return new BossRunePartyReactionCaptureIterator(0) { game = this };
         }
 
         private IEnumerator DevelopmentRunAccessibilityPaletteSmoke()
         {
-            return new bz(0) { awg = this };
+            return new AccessibilityPaletteSmokeIterator(0) { game = this };
         }
 
-        private sealed class ae
+        private sealed class RebindTimeoutProbe
         {
             public bool rebindTimeoutReady;
             public bool rebindTimeoutCompleted;
 
-            internal void asc(bool ready)
+            internal void OnRebindTimeout(bool ready)
             {
                 // The router reports once, when the rebind times out; ready tells whether the
                 // timeout left the bindings unchanged.
@@ -385,12 +386,12 @@ namespace Bririno.Ascent
         /// capture; state 6 repeats while the rebind timeout is pending; state 7 quits with the
         /// result.
         /// </summary>
-        private sealed class bz : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed class AccessibilityPaletteSmokeIterator : IEnumerator<object>, IEnumerator, IDisposable
         {
             private int state;
             private object current;
-            public AscentGame awg;
-            private ae rebindProbe;
+            public AscentGame game;
+            private RebindTimeoutProbe rebindProbe;
             private ColorVisionMode originalColorVision;
             private int passingModes;
             private float minimumDistance;
@@ -423,7 +424,7 @@ namespace Bririno.Ascent
             private bool passed;
 
             [System.Diagnostics.DebuggerHidden]
-            public bz(int state)
+            public AccessibilityPaletteSmokeIterator(int state)
             {
                 this.state = state;
             }
@@ -458,7 +459,7 @@ namespace Bririno.Ascent
                         // Each case sets state to -1 first. If a step throws, a later MoveNext
                         // falls to default and ends instead of repeating that step.
                         state = -1;
-                        rebindProbe = new ae();
+                        rebindProbe = new RebindTimeoutProbe();
                         // Real time is used, so the three-second wait holds even when the time
                         // scale is zero.
                         current = new WaitForSecondsRealtime(3f);
@@ -469,7 +470,7 @@ namespace Bririno.Ascent
                         // Enemies are disabled so nothing moves or attacks during the palette and
                         // settings captures. The enumerator is disposed in finally even if a step
                         // throws.
-                        enemyEnumerator = awg.Enemies.GetEnumerator();
+                        enemyEnumerator = game.Enemies.GetEnumerator();
                         try
                         {
                             while (enemyEnumerator.MoveNext())
@@ -529,7 +530,7 @@ namespace Bririno.Ascent
                         // After all modes are scored, the pings and the palette screenshot are
                         // shown in blue-yellow assist.
                         AccessibilitySettings.SetColorVision(ColorVisionMode.BlueYellowAssist);
-                        pingOrigin = awg.Player != null ? awg.Player.transform.position : Vector3.zero;
+                        pingOrigin = game.Player != null ? game.Player.transform.position : Vector3.zero;
                         pingOffsets = new[]
                         {
                             new Vector3(-3.2f, 0f, 2.4f), new Vector3(-1.6f, 0f, 3.2f), new Vector3(0f, 0f, 3.6f),
@@ -629,7 +630,7 @@ namespace Bririno.Ascent
                         // earlier probe cannot count as a completed timeout.
                         rebindProbe.rebindTimeoutReady = false;
                         rebindProbe.rebindTimeoutCompleted = false;
-                        timeoutProbeStarted = AscentInputRouter.DevelopmentBeginRebindTimeoutProbe(rebindProbe.asc);
+                        timeoutProbeStarted = AscentInputRouter.DevelopmentBeginRebindTimeoutProbe(rebindProbe.OnRebindTimeout);
                         timeoutDeadline = Time.realtimeSinceStartup + 1f;
                         return ContinueAfterRebindTimeout();
                     case 6:
@@ -675,7 +676,7 @@ namespace Bririno.Ascent
                 // previewCount must be exactly 3, one per colour-vision mode checked above.
                 // pingCount uses >= because it counts every TacticalWorldPing in the scene, not
                 // only the five spawned here.
-                passed = awg.Player != null && awg.Player.ProductionModelContractReady &&
+                passed = game.Player != null && game.Player.ProductionModelContractReady &&
                     passingModes == modes.Length && minimumDistance >= 0.12f && pingCount >= purposes.Length &&
                     paletteCaptured && settingsCaptured && previewCount == 3 && layoutReady && koreanLabelsPassed &&
                     navigationPassed && focusPassed && livePreviewPassed && rebindProfilesPassed &&
@@ -703,7 +704,7 @@ namespace Bririno.Ascent
                         ui?.ControllerReconnectPresentations, ui?.ControllerConnectionNoticeTitle, rebindPassed,
                         rebindSafety, timeoutProbeStarted, rebindProbe.rebindTimeoutCompleted,
                         rebindProbe.rebindTimeoutReady, AscentInputRouter.RebindTimeouts,
-                        AccessibilitySettings.ColorVisionLabel, awg.Player?.ProductionModelContractReady ?? false,
+                        AccessibilitySettings.ColorVisionLabel, game.Player?.ProductionModelContractReady ?? false,
                         Screen.width, Screen.height, palettePath, settingsPath, passed
                     }));
                 // Puts back the mode the player had before the checks. It must run before state 7

@@ -17,7 +17,7 @@ namespace Bririno.Ascent
         /// </summary>
         private IEnumerator DevelopmentChaserTimingIsolation()
         {
-            var logCounter = new bt();
+            var logCounter = new ContactTrailFollowReview();
             yield return new WaitForSecondsRealtime(2.55f);
             // Any of these conditions means the scene is not the fixed isolated setup the bounds
             // assume, so the run exits with 97 before touching state.
@@ -53,7 +53,7 @@ namespace Bririno.Ascent
             // zero because any logged runtime error fails the run.
             logCounter.runtimeErrors = 0;
             EnemyAgent probe = null;
-            Application.LogCallback logHandler = new Application.LogCallback(logCounter.aua);
+            Application.LogCallback logHandler = logCounter.CountRuntimeError;
             Application.logMessageReceived += logHandler;
             try
             {
@@ -182,7 +182,7 @@ namespace Bririno.Ascent
         /// </summary>
         private IEnumerator DevelopmentCompanionBossEvadeCapture()
         {
-            var performance = new bc();
+            var performance = new ProbeCallbackResults();
             yield return new WaitForSecondsRealtime(4.7f);
 
             EnemyAgent boss = null;
@@ -259,7 +259,7 @@ namespace Bririno.Ascent
             performance.performanceComplete = false;
             performance.performanceReport = default(FramePerformanceSampler.Report);
             // The sampler runs 4 seconds alongside the cage and its report feeds the pass result.
-            StartCoroutine(FramePerformanceSampler.Measure("companion-boss-evade", 4f, new Action<FramePerformanceSampler.Report>(performance.atd)));
+            StartCoroutine(FramePerformanceSampler.Measure("companion-boss-evade", 4f, performance.OnPerformanceReport));
             // 0.38 seconds into the cage the capture shows the walls; end of frame is needed
             // before ReadPixels.
             yield return new WaitForSecondsRealtime(0.38f);

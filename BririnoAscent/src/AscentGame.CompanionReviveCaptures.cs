@@ -78,15 +78,15 @@ namespace Bririno.Ascent
             while (!performanceComplete) yield return null;
             // 0.54 of max health is the revive threshold this check expects. With 200 max health,
             // Bram must be at 108 or more.
-            bool revo = bram != null && !bram.IsDowned && bram.Health >= bram.MaxHealth * 0.54f;
+            bool bramRestored = bram != null && !bram.IsDowned && bram.Health >= bram.MaxHealth * 0.54f;
             bool counted = nox != null && nox.CompanionRescuesStarted == 1 && nox.CompanionRescuesCompleted == 1
                 && !nox.IsRescuingCompanion;
             // The sweep must resolve exactly 4 rays. A partial sweep fails the run even if Nox
             // took no damage.
             bool passed = (headless || File.Exists(capturePath)) && bossEnemy != null && bram != null && nox != null
-                && avoided && revived && revo && counted && bossEnemy.DevelopmentPrismSweepRaysResolved == 4 && performanceReport.Passed;
+                && avoided && revived && bramRestored && counted && bossEnemy.DevelopmentPrismSweepRaysResolved == 4 && performanceReport.Passed;
             Debug.Log(string.Format("[CompanionBossReviveCapture] spawnProtected={0} avoided={1} noxHealth={2:F1}/{3:F1} channelVisible={4} revived={5} bramHealth={6:F1}/{7:F1} rescues={8}/{9} sweepResolved={10} resolution={11}x{12} path={13} avg={14:F2}ms p95={15:F2}ms vfxPeak={16}/{17} criticalRejected={18} passed={19}",
-                IsSpawnProtected, avoided, noxHealthBefore, nox?.Health ?? 0f, revived, revo, bram?.Health ?? 0f, bram?.MaxHealth ?? 0f,
+                IsSpawnProtected, avoided, noxHealthBefore, nox?.Health ?? 0f, revived, bramRestored, bram?.Health ?? 0f, bram?.MaxHealth ?? 0f,
                 nox?.CompanionRescuesStarted ?? 0, nox?.CompanionRescuesCompleted ?? 0, bossEnemy?.DevelopmentPrismSweepRaysResolved ?? 0,
                 Screen.width, Screen.height, capturePath, performanceReport.AverageMs, performanceReport.P95Ms,
                 performanceReport.VfxPeak, CombatVfxQuality.Active.MaxActiveEffects, performanceReport.CriticalVfxRejected, passed));
@@ -164,17 +164,17 @@ namespace Bririno.Ascent
                 yield return null;
             }
             while (!performanceComplete) yield return null;
-            bool revo = bram != null && !bram.IsDowned && bram.Health >= bram.MaxHealth * 0.54f;
+            bool bramRestored = bram != null && !bram.IsDowned && bram.Health >= bram.MaxHealth * 0.54f;
             // Each lifecycle counter must be exactly 1. A second start or a repeated interruption
             // fails the run.
             bool counted = nox != null && nox.CompanionRescuesStarted == 1 && nox.CompanionRescueInterruptions == 1
                 && nox.CompanionRescuesCompleted == 1 && !nox.IsRescuingCompanion;
             bool passed = (headless || File.Exists(capturePath)) && bossEnemy != null && bram != null && nox != null
-                && channelStarted && interrupted && cageEvaded && resumed && revo && counted
+                && channelStarted && interrupted && cageEvaded && resumed && bramRestored && counted
                 && performanceReport.Passed;
             Debug.Log(string.Format("[CompanionRescueInterruptCapture] spawnProtected={0} channel={1} progress={2:F2}/{3:F2} interrupted={4} cageEvaded={5} noxHealth={6:F1}/{7:F1} resumed={8} revived={9} bramHealth={10:F1}/{11:F1} lifecycle={12}/{13}/{14} cageResolved={15} resolution={16}x{17} path={18} avg={19:F2}ms p95={20:F2}ms vfxPeak={21}/{22} criticalRejected={23} passed={24}",
                 IsSpawnProtected, channelStarted, progressAtInterruption, progressAfterInterruption, interrupted, cageEvaded, healthAtInterruption, nox?.Health ?? 0f,
-                resumed, revo, bram?.Health ?? 0f, bram?.MaxHealth ?? 0f, nox?.CompanionRescuesStarted ?? 0, nox?.CompanionRescueInterruptions ?? 0, nox?.CompanionRescuesCompleted ?? 0,
+                resumed, bramRestored, bram?.Health ?? 0f, bram?.MaxHealth ?? 0f, nox?.CompanionRescuesStarted ?? 0, nox?.CompanionRescueInterruptions ?? 0, nox?.CompanionRescuesCompleted ?? 0,
                 bossEnemy?.DevelopmentPrismCageWallsResolved ?? 0, Screen.width, Screen.height, capturePath, performanceReport.AverageMs, performanceReport.P95Ms,
                 performanceReport.VfxPeak, CombatVfxQuality.Active.MaxActiveEffects, performanceReport.CriticalVfxRejected, passed));
             yield return null;

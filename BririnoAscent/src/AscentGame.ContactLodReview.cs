@@ -41,7 +41,7 @@ namespace Bririno.Ascent
             Camera mainCamera = Camera.main;
             // The closure holds the state the log handler, the spawn observer and the frame checks
             // share with this coroutine.
-            var review = new bt { trailFollowReview = trail, cullingReview = culling, windowReview = window, lodReview = restorationLod };
+            var review = new ContactTrailFollowReview { trailFollowReview = trail, cullingReview = culling, windowReview = window, lodReview = restorationLod };
             // The review needs the fixed seed 740002, a player and camera, no hero intro and no
             // running network session, because case results are compared across runs.
             if (Player == null || mainCamera == null || IsHeroIntroPlaying || RunSeed != 740002 ||
@@ -90,8 +90,8 @@ namespace Bririno.Ascent
                 : "ContactLodReview", System.DateTime.UtcNow.ToString("yyyyMMdd-HHmmss"));
             int completed = 0;
             int captureViolations = 0;
-            // review.runtimeErrors is counted by the closure's log handler (aua), and it is
-            // reset here so only errors from this run fail it.
+            // review.runtimeErrors is counted by the closure's log handler (CountRuntimeError),
+            // and it is reset here so only errors from this run fail it.
             review.runtimeErrors = 0;
             int baselineCompleted = 0;
             int candidateCompleted = 0;
@@ -107,7 +107,7 @@ namespace Bririno.Ascent
             review.contactEffects = new List<(AuthoredCombatVfx, int, CombatVfxSlot)>();
             review.actor = null;
             DevelopmentContactFrameBuffers contactFrameBuffers = null;
-            Application.LogCallback logGuard = review.aua;
+            Application.LogCallback logGuard = review.CountRuntimeError;
             // The log hook is removed in finally, so an early yield break or an exception cannot
             // leave it attached.
             Application.logMessageReceived += logGuard;
@@ -115,7 +115,7 @@ namespace Bririno.Ascent
             {
                 QualitySettings.vSyncCount = 0;
                 Application.targetFrameRate = 120;
-                if (postpone) AuthoredCombatVfx.DevelopmentSpawnObserver = review.aub;
+                if (postpone) AuthoredCombatVfx.DevelopmentSpawnObserver = review.RecordContactEffect;
                 // false is the baseline pass and true the candidate pass. Only postpone runs both,
                 // which gives 2 x 3 LODs x 3 profiles = 18 cases; otherwise it is 9.
                 bool[] candidates = postpone ? new[] { false, true } : new[] { false };
@@ -333,7 +333,7 @@ namespace Bririno.Ascent
                                     // then stays false and the case fails.
                                     if (!event0) break;
 
-                                    framesPassed &= review.atz(
+                                    framesPassed &= review.CheckTrailFollowFrame(
                                         authoredContactCase + "-contact", candidate, displayExpected);
                                 }
                                 else if (event0 && Time.frameCount > contactFrame)
@@ -342,7 +342,7 @@ namespace Bririno.Ascent
                                     after = true;
                                     visual.DevelopmentContactScreenSnapshot(mainCamera, authoredContactCase + "-after", lod, elapsed);
                                     if (postpone) review.RelocationSixPackValid(authoredContactCase + "-after");
-                                    framesPassed &= review.atz(
+                                    framesPassed &= review.CheckTrailFollowFrame(
                                         authoredContactCase + "-after", candidate, displayExpected);
                                     if (restore && (candidate || trail)) displayPassed &= DevelopmentRestorationFrameValid(visual, lod, displayExpected);
                                     else if (poseDisplay)
@@ -401,7 +401,7 @@ namespace Bririno.Ascent
                                     contactFrameBuffers.Capture(offset + 1);
                                     review.RelocationSixPackValid(authoredContactCase + "-after-" + offset);
                                     if (restore) visual.DevelopmentContactScreenSnapshot(mainCamera, authoredContactCase + "-after-" + offset, requestedLod, review.actor.DevelopmentTimingProbeElapsed);
-                                    framesPassed &= review.atz(authoredContactCase + "-after-" + offset, candidate, displayExpected);
+                                    framesPassed &= review.CheckTrailFollowFrame(authoredContactCase + "-after-" + offset, candidate, displayExpected);
                                     if (restore && (candidate || trail)) displayPassed &= DevelopmentRestorationFrameValid(visual, requestedLod, displayExpected);
                                     else if (poseDisplay)
                                     {

@@ -13,7 +13,7 @@ namespace Bririno.Ascent
 {
     public partial class AscentGame : MonoBehaviour
     {
-        private System.Collections.IEnumerator visualPerformanceProbe()
+        private System.Collections.IEnumerator VisualPerformanceProbe()
         {
             // Despite the name, this is a deadline: arrival presentation gets at most 20 s of real
             // time before the check fails with code 24.
@@ -175,7 +175,7 @@ namespace Bririno.Ascent
 
         private static bool IsLocatorProbeEnemy(EnemyAgent enemy) => enemy != null;
 
-        private System.Collections.IEnumerator localHeroLocatorProbe(HeroRoleId role)
+        private System.Collections.IEnumerator LocalHeroLocatorProbe(HeroRoleId role)
         {
             // The verdict requires this exact 2560x1440 size; the 3.2 s real-time wait gives the
             // window resize and scene time to settle.

@@ -8,15 +8,15 @@ namespace Bririno.Ascent
 {
     public partial class AscentGame : MonoBehaviour
     {
-        private sealed partial class ec : IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
+        private sealed partial class WardenAdaptCaptureIterator : IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
         {
             private int state;
-            private object efp;
+            private object current;
             public AscentGame game;
             private System.Collections.IEnumerator steps;
 
             [System.Diagnostics.DebuggerHidden]
-            public ec(int state)
+            public WardenAdaptCaptureIterator(int state)
             {
                 this.state = state;
             }
@@ -41,14 +41,14 @@ namespace Bririno.Ascent
                     steps = null;
                     return false;
                 }
-                efp = steps.Current;
+                current = steps.Current;
                 return true;
             }
 
             object IEnumerator<object>.Current
             {
                 [System.Diagnostics.DebuggerHidden]
-                get => efp;
+                get => current;
             }
             [System.Diagnostics.DebuggerHidden]
             void System.Collections.IEnumerator.Reset()
@@ -58,36 +58,36 @@ namespace Bririno.Ascent
             object System.Collections.IEnumerator.Current
             {
                 [System.Diagnostics.DebuggerHidden]
-                get => efp;
+                get => current;
             }
         }
 
         private System.Collections.IEnumerator DevelopmentRunWardenAdaptVisualCapture()
         {
-            return new ec(0) { game = this };
+            return new WardenAdaptCaptureIterator(0) { game = this };
         }
 
         private System.Collections.IEnumerator DevelopmentRunWardenImpactVisualCapture()
         {
-            return new ee(0) { enz = this };
+            return new WardenImpactCaptureIterator(0) { game = this };
         }
 
         /// <summary>
         /// Collects the results the compact VFX and performance probes of the warden impact
         /// capture report through their callbacks.
         /// </summary>
-        private sealed class bc
+        private sealed class ProbeCallbackResults
         {
             public bool compactVfxReadable;
             public bool performanceComplete;
             public FramePerformanceSampler.Report performanceReport;
 
-            internal void atc(bool readable)
+            internal void OnCompactVfxReadable(bool readable)
             {
                 compactVfxReadable = readable;
             }
 
-            internal void atd(FramePerformanceSampler.Report report)
+            internal void OnPerformanceReport(FramePerformanceSampler.Report report)
             {
                 performanceReport = report;
                 performanceComplete = true;
@@ -98,12 +98,12 @@ namespace Bririno.Ascent
         /// Caches the command-line predicate of the warden impact capture. The single instance
         /// and the cached delegate are created once and reused on later runs.
         /// </summary>
-        private sealed class j
+        private sealed class WardenImpactArgumentPredicate
         {
-            public static readonly j aih = new j();
-            public static System.Predicate<string> amh;
+            public static readonly WardenImpactArgumentPredicate Instance = new WardenImpactArgumentPredicate();
+            public static System.Predicate<string> CachedPredicate;
 
-            internal bool arc(string argument)
+            internal bool IsTimeoutTestArgument(string argument)
             {
                 return argument == "-ascentWardenImpactReadinessTimeoutTest";
             }
@@ -114,18 +114,18 @@ namespace Bririno.Ascent
         /// first MoveNext, state 1 forwards it, and -1 is terminal. Once it is exhausted, every
         /// later MoveNext returns false.
         /// </summary>
-        private sealed class ee : IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
+        private sealed class WardenImpactCaptureIterator : IEnumerator<object>, System.Collections.IEnumerator, System.IDisposable
         {
             private int state;
 
             private object current;
 
-            public AscentGame enz;
+            public AscentGame game;
 
             private IEnumerator<object> steps;
 
             [System.Diagnostics.DebuggerHidden]
-            public ee(int state)
+            public WardenImpactCaptureIterator(int state)
             {
                 this.state = state;
             }
@@ -156,11 +156,12 @@ namespace Bririno.Ascent
 
             private IEnumerator<object> RunWardenImpactCapture()
             {
-                bc probe = new bc();
+                ProbeCallbackResults probe = new ProbeCallbackResults();
                 float startTime = Time.realtimeSinceStartup;
                 // The flag is true when any command-line argument matches the predicate cached in
-                // j.amh. That predicate is created once and then reused on later runs.
-                bool timeoutTest = System.Array.Exists(System.Environment.GetCommandLineArgs(), AscentGame.j.amh ?? (AscentGame.j.amh = AscentGame.j.aih.arc));
+                // WardenImpactArgumentPredicate.CachedPredicate. That predicate is created once and
+                // then reused on later runs.
+                bool timeoutTest = System.Array.Exists(System.Environment.GetCommandLineArgs(), AscentGame.WardenImpactArgumentPredicate.CachedPredicate ?? (AscentGame.WardenImpactArgumentPredicate.CachedPredicate = AscentGame.WardenImpactArgumentPredicate.Instance.IsTimeoutTestArgument));
                 // When the flag is set, the wait lasts 1 second instead of 18. The stability check
                 // below is also forced false, so the readiness failure path always runs.
                 float deadline = startTime + (timeoutTest ? 1f : 18f);
@@ -174,7 +175,7 @@ namespace Bririno.Ascent
                     yield return null;
                     worldUi = Object.FindFirstObjectByType<AscentWorldUi>();
                     runtimeUi = Object.FindFirstObjectByType<AscentRuntimeUi>();
-                    bool stable = !timeoutTest && !enz.bossArrivalPresentationPending && !enz.IsHeroIntroPlaying && !enz.IsBossPresentationPlaying && !enz.IsRoomTransitioning && worldUi != null && runtimeUi != null && !worldUi.BossPhaseBannerActive;
+                    bool stable = !timeoutTest && !game.bossArrivalPresentationPending && !game.IsHeroIntroPlaying && !game.IsBossPresentationPlaying && !game.IsRoomTransitioning && worldUi != null && runtimeUi != null && !worldUi.BossPhaseBannerActive;
                     stableFrames = (stable ? (stableFrames + 1) : 0);
                 }
                 // A Null graphics device cannot render, so it is treated as not ready. The
@@ -182,7 +183,7 @@ namespace Bririno.Ascent
                 bool nullGraphics = SystemInfo.graphicsDeviceType == Rendering.GraphicsDeviceType.Null;
                 if (stableFrames < 2 || nullGraphics || Camera.main == null)
                 {
-                    Debug.LogError($"[WardenImpactReadiness] ready=False waited={Time.realtimeSinceStartup - startTime:F2}s pending={enz.bossArrivalPresentationPending} heroIntro={enz.IsHeroIntroPlaying} bossPresentation={enz.IsBossPresentationPlaying} roomTransition={enz.IsRoomTransitioning} phaseBanner={worldUi != null && worldUi.BossPhaseBannerActive} nullGraphics={nullGraphics} timeoutTest={timeoutTest}");
+                    Debug.LogError($"[WardenImpactReadiness] ready=False waited={Time.realtimeSinceStartup - startTime:F2}s pending={game.bossArrivalPresentationPending} heroIntro={game.IsHeroIntroPlaying} bossPresentation={game.IsBossPresentationPlaying} roomTransition={game.IsRoomTransitioning} phaseBanner={worldUi != null && worldUi.BossPhaseBannerActive} nullGraphics={nullGraphics} timeoutTest={timeoutTest}");
                     // Exit code 39 is the same failure code the final verdict uses. It is reported
                     // before any boss setup happens.
                     Application.Quit(39);
@@ -193,7 +194,7 @@ namespace Bririno.Ascent
                 // Every enemy is made invulnerable and has its behaviour disabled, so only the
                 // forced actions below can fire. If several enemies report IsBoss, the last one
                 // found is used.
-                foreach (EnemyAgent enemy in enz.Enemies)
+                foreach (EnemyAgent enemy in game.Enemies)
                 {
                     if (enemy != null)
                     {
@@ -214,7 +215,7 @@ namespace Bririno.Ascent
                 }
                 CoopCompanion bram = null;
                 CoopCompanion nox = null;
-                foreach (CoopCompanion companion in enz.Companions)
+                foreach (CoopCompanion companion in game.Companions)
                 {
                     if (companion != null)
                     {
@@ -258,16 +259,16 @@ namespace Bririno.Ascent
                 string[] capturePaths = new string[6];
                 // Spawn protection is ended here, presumably so the hit cases below can lower
                 // health.
-                enz.DevelopmentEndSpawnProtection();
+                game.DevelopmentEndSpawnProtection();
                 bool orbitReadable = warden != null && warden.GetComponent<EnemyVisual>() != null && warden.GetComponent<EnemyVisual>().DevelopmentValidateWardenOrbitReadability();
                 // Without a boss or a player, all three attack cases are skipped. The counters
                 // then stay at 0 and the run fails.
-                if (warden != null && enz.Player != null)
+                if (warden != null && game.Player != null)
                 {
-                    enz.Player.transform.position = warden.transform.position + warden.transform.forward * 3f + Vector3.up;
-                    enz.Player.transform.forward = warden.transform.forward;
-                    float health = enz.Player.Health;
-                    int survivalSequence = enz.Player.LastSurvivalSequence;
+                    game.Player.transform.position = warden.transform.position + warden.transform.forward * 3f + Vector3.up;
+                    game.Player.transform.forward = warden.transform.forward;
+                    float health = game.Player.Health;
+                    int survivalSequence = game.Player.LastSurvivalSequence;
                     warden.DevelopmentPrimeBossActionTimingProbe(NetworkEnemyAction.BossPulse);
                     // The null yield plus the end-of-frame wait lets the telegraph and HUD update
                     // once before they are counted and captured. The same pair follows every prime
@@ -288,7 +289,7 @@ namespace Bririno.Ascent
                     {
                         warningFits++;
                     }
-                    capturePaths[0] = enz.DevelopmentCaptureWardenImpactFrame(nullGraphics, captureDirectory, "01_Pulse_Windup.png");
+                    capturePaths[0] = game.DevelopmentCaptureWardenImpactFrame(nullGraphics, captureDirectory, "01_Pulse_Windup.png");
                     if (nullGraphics || File.Exists(capturePaths[0]))
                     {
                         screenshots++;
@@ -296,11 +297,11 @@ namespace Bririno.Ascent
                     // The dash starts just before the pulse resolves, so the expected outcome is a
                     // perfect dodge. That means health stays the same and the survival sequence
                     // advances with Dodged.
-                    enz.Player.DevelopmentBeginCombatDash();
+                    game.Player.DevelopmentBeginCombatDash();
                     bool resolved = warden.DevelopmentResolvePendingBossRuneAction(NetworkEnemyAction.BossPulse);
                     yield return null;
                     yield return new WaitForEndOfFrame();
-                    if (resolved && Mathf.Approximately(enz.Player.Health, health) && enz.Player.LastSurvivalSequence > survivalSequence && enz.Player.LastSurvivalOutcome == NetworkSurvivalOutcome.Dodged && enz.Player.LastSurvivalAction == NetworkEnemyAction.BossPulse)
+                    if (resolved && Mathf.Approximately(game.Player.Health, health) && game.Player.LastSurvivalSequence > survivalSequence && game.Player.LastSurvivalOutcome == NetworkSurvivalOutcome.Dodged && game.Player.LastSurvivalAction == NetworkEnemyAction.BossPulse)
                     {
                         impacts++;
                     }
@@ -308,7 +309,7 @@ namespace Bririno.Ascent
                     {
                         hudResults++;
                     }
-                    capturePaths[1] = enz.DevelopmentCaptureWardenImpactFrame(nullGraphics, captureDirectory, "02_Pulse_PerfectDodge.png");
+                    capturePaths[1] = game.DevelopmentCaptureWardenImpactFrame(nullGraphics, captureDirectory, "02_Pulse_PerfectDodge.png");
                     if (nullGraphics || File.Exists(capturePaths[1]))
                     {
                         screenshots++;
@@ -318,7 +319,7 @@ namespace Bririno.Ascent
                     yield return new WaitForSecondsRealtime(0.28f);
                     // Health is restored before each hit case so a drop can be detected. The
                     // baseline is read only after the player is repositioned.
-                    enz.Player.RestoreHealth(1f);
+                    game.Player.RestoreHealth(1f);
                     warden.DevelopmentPrimeBossActionTimingProbe(NetworkEnemyAction.BossPrismCage);
                     Vector3 wallStart;
                     Vector3 wallDirection;
@@ -326,9 +327,9 @@ namespace Bririno.Ascent
                     // The player stands at the midpoint of cage wall 0, one unit up, so the cage
                     // resolves as a hit. The check requires all 4 walls to have been resolved.
                     EnemyAgent.PrismCageWall(warden.CurrentPrismCenter, warden.CurrentPrismDirection, 0, 1f, out wallStart, out wallDirection, out wallLength);
-                    enz.Player.transform.position = wallStart + wallDirection * (wallLength * 0.5f) + Vector3.up;
-                    health = enz.Player.Health;
-                    survivalSequence = enz.Player.LastSurvivalSequence;
+                    game.Player.transform.position = wallStart + wallDirection * (wallLength * 0.5f) + Vector3.up;
+                    health = game.Player.Health;
+                    survivalSequence = game.Player.LastSurvivalSequence;
                     yield return null;
                     yield return new WaitForEndOfFrame();
                     int cageMarkers = EnemyAttackTelegraph.ActiveBossPatternCount(BossTelegraphPattern.Cage);
@@ -341,7 +342,7 @@ namespace Bririno.Ascent
                     {
                         warningFits++;
                     }
-                    capturePaths[2] = enz.DevelopmentCaptureWardenImpactFrame(nullGraphics, captureDirectory, "03_Cage_Windup.png");
+                    capturePaths[2] = game.DevelopmentCaptureWardenImpactFrame(nullGraphics, captureDirectory, "03_Cage_Windup.png");
                     if (nullGraphics || File.Exists(capturePaths[2]))
                     {
                         screenshots++;
@@ -349,7 +350,7 @@ namespace Bririno.Ascent
                     resolved = warden.DevelopmentResolvePendingBossRuneAction(NetworkEnemyAction.BossPrismCage);
                     yield return null;
                     yield return new WaitForEndOfFrame();
-                    if (resolved && enz.Player.Health < health && enz.Player.LastSurvivalSequence > survivalSequence && enz.Player.LastSurvivalOutcome == NetworkSurvivalOutcome.Hit && enz.Player.LastSurvivalAction == NetworkEnemyAction.BossPrismCage && warden.DevelopmentPrismCageWallsResolved == 4)
+                    if (resolved && game.Player.Health < health && game.Player.LastSurvivalSequence > survivalSequence && game.Player.LastSurvivalOutcome == NetworkSurvivalOutcome.Hit && game.Player.LastSurvivalAction == NetworkEnemyAction.BossPrismCage && warden.DevelopmentPrismCageWallsResolved == 4)
                     {
                         impacts++;
                     }
@@ -357,20 +358,20 @@ namespace Bririno.Ascent
                     {
                         hudResults++;
                     }
-                    capturePaths[3] = enz.DevelopmentCaptureWardenImpactFrame(nullGraphics, captureDirectory, "04_Cage_Impact.png");
+                    capturePaths[3] = game.DevelopmentCaptureWardenImpactFrame(nullGraphics, captureDirectory, "04_Cage_Impact.png");
                     if (nullGraphics || File.Exists(capturePaths[3]))
                     {
                         screenshots++;
                     }
-                    enz.Player.RestoreHealth(1f);
+                    game.Player.RestoreHealth(1f);
                     warden.DevelopmentPrimeBossActionTimingProbe(NetworkEnemyAction.BossPrismSweep);
                     Vector3 sweepDirection = warden.CurrentPrismDirection;
                     // The player stands 4.2 units out along the sweep direction from the prism
                     // centre, which is expected to be inside a ray. The check requires all 4 rays
                     // to have been resolved.
-                    enz.Player.transform.position = warden.CurrentPrismCenter + sweepDirection * 4.2f + Vector3.up;
-                    health = enz.Player.Health;
-                    survivalSequence = enz.Player.LastSurvivalSequence;
+                    game.Player.transform.position = warden.CurrentPrismCenter + sweepDirection * 4.2f + Vector3.up;
+                    health = game.Player.Health;
+                    survivalSequence = game.Player.LastSurvivalSequence;
                     yield return null;
                     yield return new WaitForEndOfFrame();
                     int sweepMarkers = EnemyAttackTelegraph.ActiveBossPatternCount(BossTelegraphPattern.Sweep);
@@ -383,7 +384,7 @@ namespace Bririno.Ascent
                     {
                         warningFits++;
                     }
-                    capturePaths[4] = enz.DevelopmentCaptureWardenImpactFrame(nullGraphics, captureDirectory, "05_Sweep_Windup.png");
+                    capturePaths[4] = game.DevelopmentCaptureWardenImpactFrame(nullGraphics, captureDirectory, "05_Sweep_Windup.png");
                     if (nullGraphics || File.Exists(capturePaths[4]))
                     {
                         screenshots++;
@@ -391,7 +392,7 @@ namespace Bririno.Ascent
                     resolved = warden.DevelopmentResolvePendingBossRuneAction(NetworkEnemyAction.BossPrismSweep);
                     yield return null;
                     yield return new WaitForEndOfFrame();
-                    if (resolved && enz.Player.Health < health && enz.Player.LastSurvivalSequence > survivalSequence && enz.Player.LastSurvivalOutcome == NetworkSurvivalOutcome.Hit && enz.Player.LastSurvivalAction == NetworkEnemyAction.BossPrismSweep && warden.DevelopmentPrismSweepRaysResolved == 4)
+                    if (resolved && game.Player.Health < health && game.Player.LastSurvivalSequence > survivalSequence && game.Player.LastSurvivalOutcome == NetworkSurvivalOutcome.Hit && game.Player.LastSurvivalAction == NetworkEnemyAction.BossPrismSweep && warden.DevelopmentPrismSweepRaysResolved == 4)
                     {
                         impacts++;
                     }
@@ -399,7 +400,7 @@ namespace Bririno.Ascent
                     {
                         hudResults++;
                     }
-                    capturePaths[5] = enz.DevelopmentCaptureWardenImpactFrame(nullGraphics, captureDirectory, "06_Sweep_Impact.png");
+                    capturePaths[5] = game.DevelopmentCaptureWardenImpactFrame(nullGraphics, captureDirectory, "06_Sweep_Impact.png");
                     if (nullGraphics || File.Exists(capturePaths[5]))
                     {
                         screenshots++;
@@ -407,12 +408,13 @@ namespace Bririno.Ascent
                 }
                 bool exposureValid = warden != null && warden.GetComponent<EnemyVisual>().DevelopmentValidateWardenExposure();
                 probe.compactVfxReadable = false;
-                // The VFX and performance probes report through callbacks on the bc object. Their
-                // flags are reset first so that results left from an earlier run cannot count.
-                yield return AuthoredCombatVfx.DevelopmentValidateCompactBurstReuse(probe.atc, CombatVfxSlot.Burst);
+                // The VFX and performance probes report through callbacks on the
+                // ProbeCallbackResults object. Their flags are reset first so that results left
+                // from an earlier run cannot count.
+                yield return AuthoredCombatVfx.DevelopmentValidateCompactBurstReuse(probe.OnCompactVfxReadable, CombatVfxSlot.Burst);
                 probe.performanceComplete = false;
                 probe.performanceReport = default(FramePerformanceSampler.Report);
-                yield return FramePerformanceSampler.Measure("warden-impact-visual", 3.2f, probe.atd);
+                yield return FramePerformanceSampler.Measure("warden-impact-visual", 3.2f, probe.OnPerformanceReport);
                 // Measure may finish yielding before its report arrives, so the loop waits for the
                 // callback flag. There is no deadline here, so a callback that never fires stalls
                 // the run.

@@ -338,7 +338,7 @@ namespace Bririno.Ascent
                         RunSeed = 651282;
                         SelectHero(role, 0f, 0.5f);
                         SpawnProtectionRemaining = 999f;
-                        StartCoroutine(localHeroLocatorProbe(role));
+                        StartCoroutine(LocalHeroLocatorProbe(role));
                     }
                     else
                     {
@@ -601,7 +601,7 @@ namespace Bririno.Ascent
                     ChoosingHero = true;
                     BeginBossPlaytest();
                     DevelopmentSetBossPhase(3);
-                    StartCoroutine(visualPerformanceProbe());
+                    StartCoroutine(VisualPerformanceProbe());
                 }
                 else if (finisherSmoke)
                 {
