@@ -7,7 +7,6 @@ using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.EnhancedTouch;
 using UnityEngine.InputSystem.UI;
 using UnityEngine.UI;
-using TouchControl = UnityEngine.InputSystem.EnhancedTouch.Touch;
 
 namespace Bririno.Ascent
 {

@@ -26,7 +26,7 @@ namespace Bririno.Ascent
             var support = scope.owner.support;
             Keyboard keyboard = scope.keyboard;
             Gamepad first = scope.first, second = scope.second;
-            var hold = new fw { eyk = scope };
+            var hold = new ResetHoldProbe { scope = scope };
             void Expect(string label, bool valid) => scope.owner.StampValidation(label, valid);
             IEnumerator Cancel() => scope.PressEastWithSecondTriggerNoise();
             // Restricting the UI actions to these three devices keeps any other connected hardware

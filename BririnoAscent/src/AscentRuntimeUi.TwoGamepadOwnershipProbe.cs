@@ -13,63 +13,63 @@ namespace Bririno.Ascent
     {
         public IEnumerator DevelopmentProbeTwoGamepadOwnership(System.Action<bool> completed)
         {
-            return new hc(0) { fgn = this, completed = completed };
+            return new TwoGamepadOwnershipSequence(0) { ui = this, completed = completed };
         }
 
-        private sealed partial class hc : IEnumerator<object>, IEnumerator, System.IDisposable
+        private sealed partial class TwoGamepadOwnershipSequence : IEnumerator<object>, IEnumerator, System.IDisposable
         {
-            private int fgl;
+            private int state;
 
-            private object fgm;
+            private object current;
 
-            public AscentRuntimeUi fgn;
+            public AscentRuntimeUi ui;
 
             public System.Action<bool> completed;
 
-            private TwoGamepadOwnershipProbe fgo;
+            private TwoGamepadOwnershipProbe probe;
 
-            private GameObject fgp;
+            private GameObject savedSelection;
 
-            private ReadOnlyArray<InputDevice>? fgq;
+            private ReadOnlyArray<InputDevice>? savedDevices;
 
-            private bool fgr;
+            private bool savedNoticeActive;
 
-            private string fgs;
+            private string savedNoticeTitle;
 
-            private string fgt;
+            private string savedNoticeBody;
 
-            private float fgu;
+            private float savedNoticeVisibleUntil;
 
-            private bool fgv;
+            private bool savedFallbackAcknowledged;
 
-            private bool fgw;
+            private bool savedNoticeConnected;
 
-            private int fgx;
+            private int savedDisconnectPresentations;
 
-            private int fgy;
+            private int savedReconnectPresentations;
 
-            private bool fgz;
+            private bool savedDisconnectPausedGame;
 
             [System.Diagnostics.DebuggerHiddenAttribute]
-            public hc(int A_1)
+            public TwoGamepadOwnershipSequence(int initialState)
             {
-                this.fgl = A_1;
+                this.state = initialState;
             }
 
             [System.Diagnostics.DebuggerHiddenAttribute]
             void System.IDisposable.Dispose()
             {
-                int num = this.fgl;
+                int currentState = this.state;
                 // Restore runs in state -3 and in state 1, where the routed scenario is suspended
                 // inside the protected region.
-                if (num == -3 || num == 1)
+                if (currentState == -3 || currentState == 1)
                 {
                     try
                     {
                     }
                     finally
                     {
-                        this.fha();
+                        this.RestoreSavedState();
                     }
                 }
             }
@@ -77,7 +77,7 @@ namespace Bririno.Ascent
             object IEnumerator<object>.Current
             {
                 [System.Diagnostics.DebuggerHiddenAttribute]
-                get => this.fgm;
+                get => this.current;
             }
 
             [System.Diagnostics.DebuggerHiddenAttribute]
@@ -89,37 +89,37 @@ namespace Bririno.Ascent
             object IEnumerator.Current
             {
                 [System.Diagnostics.DebuggerHiddenAttribute]
-                get => this.fgm;
+                get => this.current;
             }
 
             bool IEnumerator.MoveNext()
             {
-                bool result = false;
-                bool result2 = false;
+                bool completedWithoutException = false;
+                bool hasNext = false;
                 try
                 {
-                    switch (this.fgl)
+                    switch (this.state)
                     {
                         // First step: build the shared scenario state, then decide whether the
                         // check can run at all.
                         case 0:
-                            this.fgl = -1;
-                            this.fgo = new TwoGamepadOwnershipProbe();
-                            this.fgo.ui = this.fgn;
-                            this.fgo.module = EventSystem.current?.GetComponent<InputSystemUIInputModule>();
-                            this.fgo.support = Object.FindFirstObjectByType<PcGamepadSupport>();
+                            this.state = -1;
+                            this.probe = new TwoGamepadOwnershipProbe();
+                            this.probe.ui = this.ui;
+                            this.probe.module = EventSystem.current?.GetComponent<InputSystemUIInputModule>();
+                            this.probe.support = Object.FindFirstObjectByType<PcGamepadSupport>();
                             bool skip = true;
                             // The scenario runs only when loop validation is enabled, settings are
                             // closed, a game exists and is not paused; otherwise it completes as
                             // failed without touching any state.
-                            if (DevelopmentStorageScope.RunLoopValidation && !this.fgn.settingsVisible && this.fgn.game != null && !this.fgn.game.IsPaused)
+                            if (DevelopmentStorageScope.RunLoopValidation && !this.ui.settingsVisible && this.ui.game != null && !this.ui.game.IsPaused)
                             {
-                                InputActionAsset actionsAsset = this.fgo.module?.actionsAsset;
-                                if (actionsAsset != null && this.fgo.support != null)
+                                InputActionAsset actionsAsset = this.probe.module?.actionsAsset;
+                                if (actionsAsset != null && this.probe.support != null)
                                 {
                                     // An active network session also skips the check, since
                                     // rerouting devices would affect a live session.
-                                    skip = this.fgn.HasActiveNetworkSession();
+                                    skip = this.ui.HasActiveNetworkSession();
                                 }
                             }
                             if (skip)
@@ -130,92 +130,89 @@ namespace Bririno.Ascent
                             // Snapshot everything the scenario mutates (selection, device list,
                             // notice panel text and timing, acknowledgement and counters) so the
                             // restore step can put it back exactly.
-                            this.fgp = EventSystem.current.currentSelectedGameObject;
-                            this.fgq = this.fgo.module.actionsAsset.devices;
-                            this.fgr = this.fgn.controllerConnectionPanel.gameObject.activeSelf;
-                            this.fgs = this.fgn.controllerConnectionTitleText.text;
-                            this.fgt = this.fgn.controllerConnectionBodyText.text;
-                            this.fgu = this.fgn.controllerConnectionVisibleUntil;
-                            this.fgv = this.fgn.controllerFallbackAcknowledged;
-                            this.fgw = this.fgn.controllerNoticeConnected;
-                            this.fgx = this.fgn.ControllerDisconnectPresentations;
-                            this.fgy = this.fgn.ControllerReconnectPresentations;
-                            this.fgz = this.fgn.ControllerDisconnectPausedGame;
-                            this.fgo.passed = true;
-                            this.fgo.cases = 0;
+                            this.savedSelection = EventSystem.current.currentSelectedGameObject;
+                            this.savedDevices = this.probe.module.actionsAsset.devices;
+                            this.savedNoticeActive = this.ui.controllerConnectionPanel.gameObject.activeSelf;
+                            this.savedNoticeTitle = this.ui.controllerConnectionTitleText.text;
+                            this.savedNoticeBody = this.ui.controllerConnectionBodyText.text;
+                            this.savedNoticeVisibleUntil = this.ui.controllerConnectionVisibleUntil;
+                            this.savedFallbackAcknowledged = this.ui.controllerFallbackAcknowledged;
+                            this.savedNoticeConnected = this.ui.controllerNoticeConnected;
+                            this.savedDisconnectPresentations = this.ui.ControllerDisconnectPresentations;
+                            this.savedReconnectPresentations = this.ui.ControllerReconnectPresentations;
+                            this.savedDisconnectPausedGame = this.ui.ControllerDisconnectPausedGame;
+                            this.probe.passed = true;
+                            this.probe.cases = 0;
                             // State -3 marks the window in which Dispose must run the restore
                             // step; it is set before the routed scenario is handed out as the
                             // current item.
-                            this.fgl = -3;
+                            this.state = -3;
                             // The router drives the scenario with a synthetic keyboard and two
                             // gamepads; the nested enumerator is yielded so the caller runs it to
                             // completion before resuming here.
-                            this.fgm = AscentInputRouter.DevelopmentWithTwoRoutedGamepads(delegate(Keyboard sched, Gamepad player, Gamepad worker)
-                            {
-                                return this.fgo.ExerciseRemovalReconnectResumeLifecycle(sched, player, worker);
-                            });
-                            this.fgl = 1;
-                            result2 = true;
+                            this.current = AscentInputRouter.DevelopmentWithTwoRoutedGamepads(this.probe.ExerciseRemovalReconnectResumeLifecycle);
+                            this.state = 1;
+                            hasNext = true;
                             break;
                         case 1:
-                            this.fgl = -3;
-                            this.fha();
+                            this.state = -3;
+                            this.RestoreSavedState();
                             // Passing requires both no failed case and exactly 22 cases; a
                             // scenario that stops early or runs extra cases fails even if every
                             // case it ran passed.
-                            bool passed = this.fgo.passed && this.fgo.cases == 22;
-                            Debug.Log(string.Format("[TwoGamepadOwnershipSummary] passed={0} cases={1} syntheticDevices=True realOwnerPolling=True holdConfirmationIntercepted=True", passed, this.fgo.cases));
+                            bool passed = this.probe.passed && this.probe.cases == 22;
+                            Debug.Log(string.Format("[TwoGamepadOwnershipSummary] passed={0} cases={1} syntheticDevices=True realOwnerPolling=True holdConfirmationIntercepted=True", passed, this.probe.cases));
                             this.completed(passed);
                             break;
                     }
-                    result = true;
+                    completedWithoutException = true;
                 }
                 finally
                 {
-                    // Any exception leaves result false, so Dispose runs and, in state -3,
-                    // restores the saved state before the exception propagates.
-                    if (!result)
+                    // Any exception leaves completedWithoutException false, so Dispose runs and,
+                    // in state -3, restores the saved state before the exception propagates.
+                    if (!completedWithoutException)
                     {
                         ((System.IDisposable)this).Dispose();
                     }
                 }
-                return result2;
+                return hasNext;
             }
 
             /// <summary>
             /// Restores the state captured before the scenario. Setting the state to -1 first keeps
             /// a later Dispose from running the restore a second time.
             /// </summary>
-            private void fha()
+            private void RestoreSavedState()
             {
-                this.fgl = -1;
-                this.fgn.RestoreReconnectNavigation();
+                this.state = -1;
+                this.ui.RestoreReconnectNavigation();
                 // Clears any pending reconnect-resume requirement so the restored session does not
                 // wait on a synthetic device.
-                this.fgn.reconnectResumeNeedsNeutral = false;
-                this.fgn.reconnectResumeDevice = null;
+                this.ui.reconnectResumeNeedsNeutral = false;
+                this.ui.reconnectResumeDevice = null;
                 // Settings and pause are closed only if still open, because the check started only
                 // when both were closed.
-                if (this.fgn.settingsVisible)
-                    this.fgn.ToggleSettings();
-                if (this.fgn.game.IsPaused)
-                    this.fgn.game.TogglePause();
+                if (this.ui.settingsVisible)
+                    this.ui.ToggleSettings();
+                if (this.ui.game.IsPaused)
+                    this.ui.game.TogglePause();
                 // The saved device list goes back before input is cleared so transient input from
                 // synthetic devices does not carry into play.
-                this.fgo.module.actionsAsset.devices = this.fgq;
-                this.fgn.game.Player.ClearTransientInput();
-                this.fgn.controllerConnectionPanel.gameObject.SetActive(this.fgr);
-                this.fgn.controllerConnectionTitleText.text = this.fgs;
-                this.fgn.controllerConnectionBodyText.text = this.fgt;
-                this.fgn.controllerConnectionVisibleUntil = this.fgu;
-                this.fgn.controllerFallbackAcknowledged = this.fgv;
-                this.fgn.controllerNoticeConnected = this.fgw;
-                this.fgn.ControllerDisconnectPresentations = this.fgx;
-                this.fgn.ControllerReconnectPresentations = this.fgy;
-                this.fgn.ControllerDisconnectPausedGame = this.fgz;
+                this.probe.module.actionsAsset.devices = this.savedDevices;
+                this.ui.game.Player.ClearTransientInput();
+                this.ui.controllerConnectionPanel.gameObject.SetActive(this.savedNoticeActive);
+                this.ui.controllerConnectionTitleText.text = this.savedNoticeTitle;
+                this.ui.controllerConnectionBodyText.text = this.savedNoticeBody;
+                this.ui.controllerConnectionVisibleUntil = this.savedNoticeVisibleUntil;
+                this.ui.controllerFallbackAcknowledged = this.savedFallbackAcknowledged;
+                this.ui.controllerNoticeConnected = this.savedNoticeConnected;
+                this.ui.ControllerDisconnectPresentations = this.savedDisconnectPresentations;
+                this.ui.ControllerReconnectPresentations = this.savedReconnectPresentations;
+                this.ui.ControllerDisconnectPausedGame = this.savedDisconnectPausedGame;
                 // Selection is restored last, after settings and pause toggles that may change the
                 // selected object.
-                EventSystem.current.SetSelectedGameObject(this.fgp);
+                EventSystem.current.SetSelectedGameObject(this.savedSelection);
             }
         }
     }

@@ -8,17 +8,17 @@ using UnityEngine.UI;
 namespace Bririno.Ascent
 {
     // The state class of a development iterator, moved line for line out of AscentRuntimeUi.TwoGamepadOwnershipProbe.cs.
-    // Its body (MoveNext, Current, the restore fjf) exists nowhere and nothing creates it.
+    // Its body (MoveNext, Current, the restore method Restore) exists nowhere and nothing creates it.
     // Left out of the build.
     public sealed partial class AscentRuntimeUi : MonoBehaviour
     {
-        private sealed partial class hf : IEnumerator<object>, IEnumerator, System.IDisposable
+        private sealed partial class DevelopmentRestoreSequence : IEnumerator<object>, IEnumerator, System.IDisposable
         {
-            private int fhf;
+            private int state;
 
-            private object fhg;
+            private object current;
 
-            public AscentRuntimeUi fhh;
+            public AscentRuntimeUi ui;
 
             private AscentRuntimeUi.gd fhi;
 
@@ -117,25 +117,25 @@ namespace Bririno.Ascent
             private EnemyAgent fje;
 
             [System.Diagnostics.DebuggerHiddenAttribute]
-            public hf(int A_1)
+            public DevelopmentRestoreSequence(int initialState)
             {
-                this.fhf = A_1;
+                this.state = initialState;
             }
 
             [System.Diagnostics.DebuggerHiddenAttribute]
             void System.IDisposable.Dispose()
             {
-                int num = this.fhf;
+                int currentState = this.state;
                 // Restore runs in state -3 and in states 25 to 27; the unsigned subtraction folds
                 // the 25..27 range check into one comparison.
-                if (num == -3 || (uint)(num - 25) <= 2u)
+                if (currentState == -3 || (uint)(currentState - 25) <= 2u)
                 {
                     try
                     {
                     }
                     finally
                     {
-                        this.fjf();
+                        this.Restore();
                     }
                 }
             }
