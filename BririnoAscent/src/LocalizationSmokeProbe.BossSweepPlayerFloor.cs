@@ -12,61 +12,61 @@ namespace Bririno.Ascent
     {
         private IEnumerator BossSweepPlayerFloorSteps(AscentGame game)
         {
-            return new va { game = game, kwf = this }.Run();
+            return new SweepFloorRun { game = game, probe = this }.Run();
         }
 
-        private sealed partial class uz
+        private sealed partial class PhaseTwoFloorSavedState
         {
-            public LocalizationSmokeProbe.PhaseTwoFloorScenario kus;
-            private bool kux;
-            private EnemyAgent[] kuz;
-            private bool[] kva;
-            private UnityEngine.InputSystem.InputSettings kvb;
-            private UnityEngine.InputSystem.InputSettings kvc;
-            private bool kvd;
-            private int kwb;
+            public LocalizationSmokeProbe.PhaseTwoFloorScenario scenario;
+            private bool gameEnabled;
+            private EnemyAgent[] enemies;
+            private bool[] enemiesEnabled;
+            private UnityEngine.InputSystem.InputSettings previousSettings;
+            private UnityEngine.InputSystem.InputSettings probeSettings;
+            private bool previousRunInBackground;
+            private int index;
 
-            private void kwc()
+            private void Restore()
             {
                 // Same restore pattern: clear input first, then put back saved enabled flags by
                 // index.
-                this.kus.player.ClearTransientInput();
-                ((UnityEngine.Behaviour)this.kus.game).enabled = this.kux;
-                for (this.kwb = 0; this.kwb < this.kuz.Length; this.kwb++)
-                    if ((UnityEngine.Object)this.kuz[this.kwb] != (UnityEngine.Object)null)
-                        ((UnityEngine.Behaviour)this.kuz[this.kwb]).enabled = this.kva[this.kwb];
+                this.scenario.player.ClearTransientInput();
+                this.scenario.game.enabled = this.gameEnabled;
+                for (this.index = 0; this.index < this.enemies.Length; this.index++)
+                    if (this.enemies[this.index] != null)
+                        this.enemies[this.index].enabled = this.enemiesEnabled[this.index];
                 // The saved settings are reinstated before the copy is destroyed below.
-                UnityEngine.InputSystem.InputSystem.settings = this.kvb;
-                UnityEngine.Application.runInBackground = this.kvd;
-                UnityEngine.Object.Destroy((UnityEngine.Object)this.kvc);
+                UnityEngine.InputSystem.InputSystem.settings = this.previousSettings;
+                UnityEngine.Application.runInBackground = this.previousRunInBackground;
+                UnityEngine.Object.Destroy(this.probeSettings);
             }
         }
 
         [System.Serializable]
-        private sealed class tx
+        private sealed class SweepFloorPredicates
         {
-            public static readonly LocalizationSmokeProbe.tx kiw = new LocalizationSmokeProbe.tx();
-            public static System.Func<string, bool> kjr;
-            public static System.Func<string, bool> kjs;
-            public static System.Func<EnemyAgent, bool> kjt;
-            public static System.Func<EnemyAgent, bool> kju;
-            public static System.Func<EnemyAgent, bool> kjv;
-            public static System.Func<CoopCompanion, bool> kjw;
-            public static System.Func<CoopCompanion, bool> kjx;
+            public static readonly LocalizationSmokeProbe.SweepFloorPredicates Instance = new LocalizationSmokeProbe.SweepFloorPredicates();
+            public static System.Func<string, bool> CachedIsFloorCaseArgument;
+            public static System.Func<string, bool> CachedIsRoleArgument;
+            public static System.Func<EnemyAgent, bool> CachedIsRiftWarden;
+            public static System.Func<EnemyAgent, bool> CachedIsEnemyPresent;
+            public static System.Func<EnemyAgent, bool> CachedIsEnemyEnabled;
+            public static System.Func<CoopCompanion, bool> CachedIsCompanionPresent;
+            public static System.Func<CoopCompanion, bool> CachedIsCompanionEnabled;
 
-            internal bool klt(string argument) => argument.StartsWith("-ascentBossSweepPlayerFloorCase=", System.StringComparison.Ordinal);
-            internal bool klu(string argument) => argument.StartsWith("-ascentBossSweepPlayerRole=", System.StringComparison.Ordinal);
-            internal bool klv(EnemyAgent enemy) => enemy.Archetype == EnemyArchetype.RiftWarden;
-            internal bool klw(EnemyAgent enemy) => (UnityEngine.Object)enemy != (UnityEngine.Object)null;
-            internal bool klx(EnemyAgent enemy) => ((UnityEngine.Behaviour)enemy).enabled;
-            internal bool kly(CoopCompanion companion) => (UnityEngine.Object)companion != (UnityEngine.Object)null;
-            internal bool klz(CoopCompanion companion) => ((UnityEngine.Behaviour)companion).enabled;
+            internal bool IsFloorCaseArgument(string argument) => argument.StartsWith("-ascentBossSweepPlayerFloorCase=", System.StringComparison.Ordinal);
+            internal bool IsRoleArgument(string argument) => argument.StartsWith("-ascentBossSweepPlayerRole=", System.StringComparison.Ordinal);
+            internal bool IsRiftWarden(EnemyAgent enemy) => enemy.Archetype == EnemyArchetype.RiftWarden;
+            internal bool IsEnemyPresent(EnemyAgent enemy) => enemy != null;
+            internal bool IsEnemyEnabled(EnemyAgent enemy) => enemy.enabled;
+            internal bool IsCompanionPresent(CoopCompanion companion) => companion != null;
+            internal bool IsCompanionEnabled(CoopCompanion companion) => companion.enabled;
         }
 
-        private sealed class va
+        private sealed class SweepFloorRun
         {
             public AscentGame game;
-            public LocalizationSmokeProbe kwf;
+            public LocalizationSmokeProbe probe;
             private LocalizationSmokeProbe.SweepFloorScenario scope;
             private string caseArgument;
             private string roleArgument;
@@ -95,9 +95,9 @@ namespace Bririno.Ascent
             public System.Collections.IEnumerator Run()
             {
                 this.scope = new LocalizationSmokeProbe.SweepFloorScenario();
-                this.scope.probe = this.kwf;
+                this.scope.probe = this.probe;
                 this.scope.game = this.game;
-                this.caseArgument = System.Environment.GetCommandLineArgs().FirstOrDefault<string>(tx.kjr ?? (tx.kjr = new System.Func<string, bool>(tx.kiw.klt)));
+                this.caseArgument = System.Environment.GetCommandLineArgs().FirstOrDefault<string>(SweepFloorPredicates.CachedIsFloorCaseArgument ?? (SweepFloorPredicates.CachedIsFloorCaseArgument = new System.Func<string, bool>(SweepFloorPredicates.Instance.IsFloorCaseArgument)));
                 // Strips the argument prefix to leave the case name. With no matching argument
                 // this stays null and the validation below rejects it.
                 this.scope.scenario = this.caseArgument?.Substring("-ascentBossSweepPlayerFloorCase=".Length);
@@ -107,12 +107,12 @@ namespace Bririno.Ascent
                 this.scope.dashLate = System.Array.IndexOf<string>(System.Environment.GetCommandLineArgs(), "-ascentBossSweepDashLate") >= 0;
                 this.scope.deferInputCapture = System.Array.IndexOf<string>(System.Environment.GetCommandLineArgs(), "-ascentSweepInputCaptureDeferred") >= 0;
                 this.scope.observeCaptureRequests = System.Array.IndexOf<string>(System.Environment.GetCommandLineArgs(), "-ascentSweepCaptureRequests") >= 0;
-                this.roleArgument = System.Environment.GetCommandLineArgs().FirstOrDefault<string>(tx.kjs ?? (tx.kjs = new System.Func<string, bool>(tx.kiw.klu)));
+                this.roleArgument = System.Environment.GetCommandLineArgs().FirstOrDefault<string>(SweepFloorPredicates.CachedIsRoleArgument ?? (SweepFloorPredicates.CachedIsRoleArgument = new System.Func<string, bool>(SweepFloorPredicates.Instance.IsRoleArgument)));
                 // With no role argument the run defaults to lumi.
                 this.roleName = this.roleArgument?.Substring("-ascentBossSweepPlayerRole=".Length) ?? "lumi";
                 if (this.roleName != "lumi" && this.roleName != "bram" && this.roleName != "nox")
                 {
-                    this.kwf.Fail("Living sweep floor role must be lumi, bram or nox.");
+                    this.probe.Fail("Living sweep floor role must be lumi, bram or nox.");
                     yield break;
                 }
                 // Maps the validated role name onto the hero enum; anything other than bram or nox
@@ -138,7 +138,7 @@ namespace Bririno.Ascent
                     this.scope.scenario != "late" && this.scope.scenario != "follow" && this.scope.scenario != "follow-late" &&
                     this.scope.scenario != "boundary")
                 {
-                    this.kwf.Fail("Living sweep floor requires an explicit isolated live-clock case.");
+                    this.probe.Fail("Living sweep floor requires an explicit isolated live-clock case.");
                     yield break;
                 }
                 // A fixed seed keeps room layout and rolls the same between runs, so counts are
@@ -153,28 +153,28 @@ namespace Bririno.Ascent
                 // Checked again after the loop so a timeout is told apart from a finished intro.
                 if (this.game.IsHeroIntroPlaying || !this.game.DevelopmentPrepareBossHostMigration())
                 {
-                    this.kwf.Fail("Living sweep floor room preparation failed.");
+                    this.probe.Fail("Living sweep floor room preparation failed.");
                     yield break;
                 }
                 this.scope.world = UnityEngine.Object.FindFirstObjectByType<AscentWorldUi>();
-                this.scope.boss = this.game.Enemies.FirstOrDefault<EnemyAgent>(tx.kjt ?? (tx.kjt = new System.Func<EnemyAgent, bool>(tx.kiw.klv)));
+                this.scope.boss = this.game.Enemies.FirstOrDefault<EnemyAgent>(SweepFloorPredicates.CachedIsRiftWarden ?? (SweepFloorPredicates.CachedIsRiftWarden = new System.Func<EnemyAgent, bool>(SweepFloorPredicates.Instance.IsRiftWarden)));
                 this.scope.floor = this.game.GetComponent<EncounterObjectiveController>();
                 this.scope.player = this.game.Player;
-                if ((UnityEngine.Object)this.scope.world == (UnityEngine.Object)null || (UnityEngine.Object)this.scope.boss == (UnityEngine.Object)null ||
+                if (this.scope.world == null || this.scope.boss == null ||
                     this.scope.boss.Archetype != EnemyArchetype.RiftWarden ||
-                    (UnityEngine.Object)this.scope.floor == (UnityEngine.Object)null || (UnityEngine.Object)this.scope.player == (UnityEngine.Object)null)
+                    this.scope.floor == null || this.scope.player == null)
                 {
-                    this.kwf.Fail("Living sweep floor actors missing.");
+                    this.probe.Fail("Living sweep floor actors missing.");
                     yield break;
                 }
                 // Enabled states go into parallel arrays; restore relies on the same index in
                 // both.
-                this.otherEnemies = this.game.Enemies.Where<EnemyAgent>(tx.kju ?? (tx.kju = new System.Func<EnemyAgent, bool>(tx.kiw.klw))).ToArray<EnemyAgent>();
-                this.enemiesEnabled = this.otherEnemies.Select<EnemyAgent, bool>(tx.kjv ?? (tx.kjv = new System.Func<EnemyAgent, bool>(tx.kiw.klx))).ToArray<bool>();
+                this.otherEnemies = this.game.Enemies.Where<EnemyAgent>(SweepFloorPredicates.CachedIsEnemyPresent ?? (SweepFloorPredicates.CachedIsEnemyPresent = new System.Func<EnemyAgent, bool>(SweepFloorPredicates.Instance.IsEnemyPresent))).ToArray<EnemyAgent>();
+                this.enemiesEnabled = this.otherEnemies.Select<EnemyAgent, bool>(SweepFloorPredicates.CachedIsEnemyEnabled ?? (SweepFloorPredicates.CachedIsEnemyEnabled = new System.Func<EnemyAgent, bool>(SweepFloorPredicates.Instance.IsEnemyEnabled))).ToArray<bool>();
                 // Companions are snapshotted the same way and restored by index.
-                this.companions = this.game.Companions.Where<CoopCompanion>(tx.kjw ?? (tx.kjw = new System.Func<CoopCompanion, bool>(tx.kiw.kly))).ToArray<CoopCompanion>();
-                this.companionsEnabled = this.companions.Select<CoopCompanion, bool>(tx.kjx ?? (tx.kjx = new System.Func<CoopCompanion, bool>(tx.kiw.klz))).ToArray<bool>();
-                this.gameEnabled = ((UnityEngine.Behaviour)this.game).enabled;
+                this.companions = this.game.Companions.Where<CoopCompanion>(SweepFloorPredicates.CachedIsCompanionPresent ?? (SweepFloorPredicates.CachedIsCompanionPresent = new System.Func<CoopCompanion, bool>(SweepFloorPredicates.Instance.IsCompanionPresent))).ToArray<CoopCompanion>();
+                this.companionsEnabled = this.companions.Select<CoopCompanion, bool>(SweepFloorPredicates.CachedIsCompanionEnabled ?? (SweepFloorPredicates.CachedIsCompanionEnabled = new System.Func<CoopCompanion, bool>(SweepFloorPredicates.Instance.IsCompanionEnabled))).ToArray<bool>();
+                this.gameEnabled = this.game.enabled;
                 this.previousSettings = UnityEngine.InputSystem.InputSystem.settings;
                 // The probe changes a copy so the active settings object is never edited. The copy
                 // is destroyed on restore.
@@ -208,20 +208,20 @@ namespace Bririno.Ascent
                 {
                     this.enemy = this.enemyScan[this.enemyScanIndex];
                     // Only the boss keeps running so no other enemy disturbs positions or health.
-                    if ((UnityEngine.Object)this.enemy != (UnityEngine.Object)this.scope.boss) ((UnityEngine.Behaviour)this.enemy).enabled = false;
+                    if (this.enemy != this.scope.boss) this.enemy.enabled = false;
                 }
                 this.enemyScan = null;
                 this.companionScan = this.companions;
                 for (this.companionScanIndex = 0; this.companionScanIndex < this.companionScan.Length; this.companionScanIndex++)
                 {
                     this.companion = this.companionScan[this.companionScanIndex];
-                    ((UnityEngine.Behaviour)this.companion).enabled = false;
+                    this.companion.enabled = false;
                 }
                 this.companionScan = null;
                 // A failure here exits through the finally block, which undoes the changes above.
                 if (!this.scope.floor.DevelopmentPreparePlayerSweepFloor(false))
                 {
-                    this.kwf.Fail("Living floor hold failed.");
+                    this.probe.Fail("Living floor hold failed.");
                     yield break;
                 }
                 // The boss is made invulnerable and held in a fixed phase and timing, so the sweep
@@ -238,10 +238,10 @@ namespace Bririno.Ascent
                 // failure.
                 if (this.game.IsBossPresentationPlaying || this.game.BossArrivalRemaining > 0f || this.scope.world.BossPhaseBannerActive)
                 {
-                    this.kwf.Fail("Living sweep arrival timeout.");
+                    this.probe.Fail("Living sweep arrival timeout.");
                     yield break;
                 }
-                ((UnityEngine.Behaviour)this.game).enabled = false;
+                this.game.enabled = false;
                 // Input is cleared after the game is disabled so no held input carries into the
                 // staged run.
                 this.scope.player.ClearTransientInput();
@@ -249,10 +249,10 @@ namespace Bririno.Ascent
                 {
                     // The player is disabled while waiting for the trace to start. The finally
                     // block restores its earlier state even if the wait is cut short.
-                    this.playerEnabled = ((UnityEngine.Behaviour)this.scope.player).enabled;
+                    this.playerEnabled = this.scope.player.enabled;
                     try
                     {
-                        ((UnityEngine.Behaviour)this.scope.player).enabled = false;
+                        this.scope.player.enabled = false;
                         yield return DevelopmentDashMacClockTrace.WaitForRecordingStart();
                     }
                     finally
@@ -262,7 +262,7 @@ namespace Bririno.Ascent
                     // Waiting alone is not enough; the gate must also report acceptance.
                     if (!DevelopmentDashMacClockTrace.RecordingGateAccepted)
                     {
-                        this.kwf.Fail("Mac trace preparation gate scope mismatch or timeout.");
+                        this.probe.Fail("Mac trace preparation gate scope mismatch or timeout.");
                         yield break;
                     }
                 }
@@ -324,15 +324,15 @@ namespace Bririno.Ascent
                 // Runs after the finally block, so the binding snapshot is compared against
                 // restored state. Passing needs the combat run complete, the continuation complete
                 // (or not requested), and no runtime errors.
-                if (!this.scope.complete || !this.scope.continuationComplete || this.kwf.runtimeErrors != 0 || this.bindingsBefore != AscentInputRouter.DevelopmentBindingOverridesSnapshot())
+                if (!this.scope.complete || !this.scope.continuationComplete || this.probe.runtimeErrors != 0 || this.bindingsBefore != AscentInputRouter.DevelopmentBindingOverridesSnapshot())
                 {
-                    this.kwf.Fail("Living sweep floor coverage, health or binding restoration failed.");
+                    this.probe.Fail("Living sweep floor coverage, health or binding restoration failed.");
                     yield break;
                 }
                 // The pass line records what was staged and what was real, for example that input
                 // was scripted and not physical.
                 UnityEngine.Debug.Log("[PlayerSweepFloorSmoke] passed=True case=" + this.scope.scenario + " language=" + GameLocalization.Current +
-                    " frames=" + this.scope.frames + " checks=" + this.kwf.checks +
+                    " frames=" + this.scope.frames + " checks=" + this.probe.checks +
                     " dashFollow=" + this.scope.dashFollow +
                     " display=" + UnityEngine.Screen.width + "x" + UnityEngine.Screen.height + " focused=" + UnityEngine.Application.isFocused +
                     " gameSeconds=" + (Time.time - this.startedAt).ToString("R") +
@@ -349,14 +349,14 @@ namespace Bririno.Ascent
             private void RestoreProbeState()
             {
                 // Input is cleared before the game is re-enabled so no scripted input survives.
-                this.scope.player.ClearTransientInput(); ((UnityEngine.Behaviour)this.game).enabled = this.gameEnabled;
+                this.scope.player.ClearTransientInput(); this.game.enabled = this.gameEnabled;
                 // Destroyed objects compare equal to null in Unity and are skipped. The rest get
                 // their saved enabled state back by index.
-                for (this.enemyRestoreIndex = 0; this.enemyRestoreIndex < this.otherEnemies.Length; this.enemyRestoreIndex++) if ((UnityEngine.Object)this.otherEnemies[this.enemyRestoreIndex] != (UnityEngine.Object)null) ((UnityEngine.Behaviour)this.otherEnemies[this.enemyRestoreIndex]).enabled = this.enemiesEnabled[this.enemyRestoreIndex];
-                for (this.companionRestoreIndex = 0; this.companionRestoreIndex < this.companions.Length; this.companionRestoreIndex++) if ((UnityEngine.Object)this.companions[this.companionRestoreIndex] != (UnityEngine.Object)null) ((UnityEngine.Behaviour)this.companions[this.companionRestoreIndex]).enabled = this.companionsEnabled[this.companionRestoreIndex];
+                for (this.enemyRestoreIndex = 0; this.enemyRestoreIndex < this.otherEnemies.Length; this.enemyRestoreIndex++) if (this.otherEnemies[this.enemyRestoreIndex] != null) this.otherEnemies[this.enemyRestoreIndex].enabled = this.enemiesEnabled[this.enemyRestoreIndex];
+                for (this.companionRestoreIndex = 0; this.companionRestoreIndex < this.companions.Length; this.companionRestoreIndex++) if (this.companions[this.companionRestoreIndex] != null) this.companions[this.companionRestoreIndex].enabled = this.companionsEnabled[this.companionRestoreIndex];
                 // The previous settings are reinstated before the probe copy is destroyed, so the
                 // input system never holds a destroyed object.
-                UnityEngine.InputSystem.InputSystem.settings = this.previousSettings; UnityEngine.Application.runInBackground = this.previousRunInBackground; UnityEngine.Object.Destroy((UnityEngine.Object)this.probeSettings);
+                UnityEngine.InputSystem.InputSystem.settings = this.previousSettings; UnityEngine.Application.runInBackground = this.previousRunInBackground; UnityEngine.Object.Destroy(this.probeSettings);
                 // The trace is exported after state is restored, on both pass and failure.
                 DevelopmentDashMacClockTrace.Export();
             }
@@ -367,7 +367,7 @@ namespace Bririno.Ascent
             /// </summary>
             private void RestorePlayer()
             {
-                ((UnityEngine.Behaviour)this.scope.player).enabled = this.playerEnabled;
+                this.scope.player.enabled = this.playerEnabled;
                 this.scope.player.ClearTransientInput();
             }
         }
@@ -377,7 +377,7 @@ namespace Bririno.Ascent
             public AscentRuntimeUi ui;
             public AscentGame game;
             public LocalizationSmokeProbe kxi;
-            private LocalizationSmokeProbe.uj kxj;
+            private LocalizationSmokeProbe.CompanionHandoffRun kxj;
             private float kxk;
             private bool kxl;
             private EnemyAgent[] kxm;

@@ -6,16 +6,16 @@ using UnityEngine.InputSystem;
 
 namespace Bririno.Ascent
 {
-    // Empirical-only: proves actual companion rescue handoff during a real
-    // lethal hit and already-downed staging without changing runtime balance.
+    // Checks a real companion rescue handoff: the player is downed by staged damage, Bram starts
+    // the rescue, and a real lethal hit on Bram passes it to Nox. No balance value is changed.
     public sealed partial class LocalizationSmokeProbe : MonoBehaviour
     {
         private IEnumerator CompanionHandoffTimedSteps(AscentRuntimeUi ui, AscentGame game)
         {
-            return new uj { probe = this, ui = ui, game = game }.Run();
+            return new CompanionHandoffRun { probe = this, ui = ui, game = game }.Run();
         }
 
-        private sealed partial class uj
+        private sealed partial class CompanionHandoffRun
         {
         /// <summary>
         /// Staged check of a companion rescue handoff: Bram starts reviving the downed player, then

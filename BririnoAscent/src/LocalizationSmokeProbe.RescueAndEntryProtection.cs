@@ -16,76 +16,76 @@ namespace Bririno.Ascent
     {
         private IEnumerator CompanionRescueTimedSteps(AscentRuntimeUi ui, AscentGame game)
         {
-            return new vc(0) { ui = ui, game = game, kyh = this };
+            return new CompanionRescueTimedRun(0) { ui = ui, game = game, probe = this };
         }
 
         private IEnumerator EntryProtectionSteps(AscentRuntimeUi ui, AscentGame game)
         {
-            return new vd(0) { ui = ui, game = game, kzi = this };
+            return new EntryProtectionRun(0) { ui = ui, game = game, probe = this };
         }
 
-        private sealed partial class vc : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed partial class CompanionRescueTimedRun : IEnumerator<object>, IEnumerator, IDisposable
         {
-            private int kyf;
+            private int state;
 
-            private object kyg;
+            private object current;
 
             public AscentRuntimeUi ui;
 
             public AscentGame game;
 
-            public LocalizationSmokeProbe kyh;
+            public LocalizationSmokeProbe probe;
 
-            private LocalizationSmokeProbe.uh kyi;
+            private LocalizationSmokeProbe.AiRescueState rescue;
 
-            private float kyj;
+            private float deadline;
 
-            private bool kyk;
+            private bool gameWasEnabled;
 
-            private EnemyAgent[] kyl;
+            private EnemyAgent[] disabledEnemies;
 
-            private bool[] kym;
+            private bool[] enemiesEnabled;
 
-            private InputSettings kyn;
+            private InputSettings previousInputSettings;
 
-            private InputSettings kyo;
+            private InputSettings probeInputSettings;
 
-            private bool kyp;
+            private bool previousRunInBackground;
 
-            private string kyq;
+            private string bindingsBefore;
 
-            private bool kyr;
+            private bool completed;
 
-            private float kys;
+            private float startedAt;
 
-            private float kyt;
+            private float downedTimerStart;
 
-            private float kyu;
+            private float partialProgress;
 
-            private float kyv;
+            private float interruptedProgress;
 
-            private bool kyw;
+            private bool interruptionValid;
 
-            private bool kyx;
+            private bool resumeCaptured;
 
-            private bool kyy;
+            private bool nearCompletionCaptured;
 
-            private bool kyz;
+            private bool decayObserved;
 
-            private float kza;
+            private float downedTimerLast;
 
-            private EnemyAgent[] kzb;
+            private EnemyAgent[] enemyScan;
 
-            private int kzc;
+            private int enemyScanIndex;
 
-            private EnemyAgent kzd;
+            private EnemyAgent scannedEnemy;
 
-            private int kze;
+            private int restoreIndex;
 
             [DebuggerHidden]
-            public vc(int initialState)
+            public CompanionRescueTimedRun(int initialState)
             {
-                kyf = initialState;
+                state = initialState;
             }
 
             [DebuggerHidden]
@@ -93,7 +93,7 @@ namespace Bririno.Ascent
             {
                 // State -3 and states 2 to 11 come after WaitForHeroIntro has changed the input
                 // settings, enemies and game component, so only those states clean up.
-                if (kyf == -3 || (kyf >= 2 && kyf <= 11))
+                if (state == -3 || (state >= 2 && state <= 11))
                 {
                     Cleanup();
                 }
@@ -118,16 +118,16 @@ namespace Bririno.Ascent
 
             private bool Advance()
             {
-                switch (kyf)
+                switch (state)
                 {
                     case 0:
                     {
                         // The state stays -1 while this step runs, so an exception or early return
                         // leaves a finished enumerator.
-                        kyf = -1;
-                        kyi.ui = ui;
-                        kyi.game = game;
-                        kyi.kqi = kyh;
+                        state = -1;
+                        rescue.ui = ui;
+                        rescue.game = game;
+                        rescue.probe = probe;
                         bool isolated = false;
                         if (DevelopmentStorageScope.ManualPlayReview)
                         {
@@ -140,100 +140,100 @@ namespace Bririno.Ascent
                         }
                         if (!isolated)
                         {
-                            kyh.Fail("AI rescue requires isolated offline review and a live clock.");
+                            probe.Fail("AI rescue requires isolated offline review and a live clock.");
                             return false;
                         }
-                        kyi.game.SetRunSeed("740002");
-                        kyi.game.SelectHero(HeroRoleId.Lumi, 0f, 0.5f);
+                        rescue.game.SetRunSeed("740002");
+                        rescue.game.SelectHero(HeroRoleId.Lumi, 0f, 0.5f);
                         // This is a 25 s real-time limit for the hero intro to finish.
-                        kyj = Time.realtimeSinceStartup + 25f;
+                        deadline = Time.realtimeSinceStartup + 25f;
                         return WaitForHeroIntro();
                     }
                     case 1:
-                        kyf = -1;
+                        state = -1;
                         return WaitForHeroIntro();
                     case 2:
                         // The state is -3 from the setup onward. It marks that input settings,
                         // enemies and the game component must be restored.
-                        kyf = -3;
+                        state = -3;
                         return YieldNext(new WaitForEndOfFrame(), 3);
                     case 3:
-                        kyf = -3;
+                        state = -3;
                         // The player must already be downed by the 999 damage dealt during setup.
-                        if (!kyi.player.IsDowned || !kyh.CheckAiRescueFrame("approach", ref kyi))
+                        if (!rescue.player.IsDowned || !probe.CheckAiRescueFrame("approach", ref rescue))
                         {
                             return Abort();
                         }
-                        kyh.Capture("ai-rescue-approach");
-                        kyj = Time.realtimeSinceStartup + 6f;
+                        probe.Capture("ai-rescue-approach");
+                        deadline = Time.realtimeSinceStartup + 6f;
                         return WaitForPartialRescue();
                     case 4:
-                        kyf = -3;
+                        state = -3;
                         return YieldNext(new WaitForEndOfFrame(), 5);
                     case 5:
-                        kyf = -3;
-                        if (!kyh.CheckAiRescueFrame("channel", ref kyi))
+                        state = -3;
+                        if (!probe.CheckAiRescueFrame("channel", ref rescue))
                         {
                             return Abort();
                         }
                         return WaitForPartialRescue();
                     case 6:
-                        kyf = -3;
+                        state = -3;
                         return YieldNext(new WaitForEndOfFrame(), 7);
                     case 7:
-                        kyf = -3;
-                        if (!kyh.CheckAiRescueFrame("interrupted", ref kyi) || kyi.player.IsBeingRevived)
+                        state = -3;
+                        if (!probe.CheckAiRescueFrame("interrupted", ref rescue) || rescue.player.IsBeingRevived)
                         {
-                            kyh.Fail("Interrupted AI rescue did not show waiting guidance.");
+                            probe.Fail("Interrupted AI rescue did not show waiting guidance.");
                             return Abort();
                         }
-                        kyh.Capture("ai-rescue-interrupted");
-                        kyj = Time.realtimeSinceStartup + 9f;
-                        kyx = false;
-                        kyy = false;
-                        kyz = false;
+                        probe.Capture("ai-rescue-interrupted");
+                        deadline = Time.realtimeSinceStartup + 9f;
+                        resumeCaptured = false;
+                        nearCompletionCaptured = false;
+                        decayObserved = false;
                         // This snapshot of the downed timer is refreshed each frame while the
                         // player stays downed. Complete compares it with the value at the start.
-                        kza = kyi.player.DownedTimeRemaining;
+                        downedTimerLast = rescue.player.DownedTimeRemaining;
                         return WaitForRescueEnd();
                     case 8:
-                        kyf = -3;
+                        state = -3;
                         return YieldNext(new WaitForEndOfFrame(), 9);
                     case 9:
-                        kyf = -3;
-                        if (!kyh.CheckAiRescueFrame("resume", ref kyi))
+                        state = -3;
+                        if (!probe.CheckAiRescueFrame("resume", ref rescue))
                         {
                             return Abort();
                         }
-                        if (kyi.player.IsDowned)
+                        if (rescue.player.IsDowned)
                         {
-                            kza = kyi.player.DownedTimeRemaining;
+                            downedTimerLast = rescue.player.DownedTimeRemaining;
                             // Decay is counted when nobody is channelling and progress has fallen
                             // below the value right after the interruption.
-                            if (!kyi.bram.IsRescuingPlayer && kyi.player.DownedReviveProgress < kyv)
+                            if (!rescue.bram.IsRescuingPlayer && rescue.player.DownedReviveProgress < interruptedProgress)
                             {
-                                kyz = true;
+                                decayObserved = true;
                             }
                         }
                         // Resumption counts only once progress climbs above the interrupted value
                         // while the rescue is active again.
-                        if (kyi.player.IsDowned && kyi.bram.IsRescuingPlayer && kyi.player.DownedReviveProgress > kyv && !kyx)
+                        if (rescue.player.IsDowned && rescue.bram.IsRescuingPlayer && rescue.player.DownedReviveProgress > interruptedProgress && !resumeCaptured)
                         {
-                            kyh.Capture("ai-rescue-resumed");
-                            kyx = true;
+                            probe.Capture("ai-rescue-resumed");
+                            resumeCaptured = true;
                         }
                         // 0.99 marks the frame just before the rescue completes.
-                        if (kyi.player.IsDowned && kyi.player.DownedReviveProgress >= 0.99f && !kyy)
+                        if (rescue.player.IsDowned && rescue.player.DownedReviveProgress >= 0.99f && !nearCompletionCaptured)
                         {
-                            kyh.Capture("ai-rescue-near-completion");
-                            kyy = true;
+                            probe.Capture("ai-rescue-near-completion");
+                            nearCompletionCaptured = true;
                         }
                         return WaitForRescueEnd();
                     case 10:
-                        kyf = -3;
+                        state = -3;
                         return YieldNext(new WaitForEndOfFrame(), 11);
                     case 11:
-                        kyf = -3;
+                        state = -3;
                         return Complete();
                     default:
                         return false;
@@ -242,8 +242,8 @@ namespace Bririno.Ascent
 
             private bool YieldNext(object value, int nextState)
             {
-                kyg = value;
-                kyf = nextState;
+                current = value;
+                state = nextState;
                 return true;
             }
 
@@ -255,97 +255,97 @@ namespace Bririno.Ascent
 
             private bool WaitForHeroIntro()
             {
-                if (kyi.game.IsHeroIntroPlaying && Time.realtimeSinceStartup < kyj)
+                if (rescue.game.IsHeroIntroPlaying && Time.realtimeSinceStartup < deadline)
                 {
                     return YieldNext(null, 1);
                 }
-                kyi.world = Object.FindFirstObjectByType<AscentWorldUi>();
-                kyi.bram = kyi.game.Companions.FirstOrDefault((CoopCompanion companion) => companion.Role.Id == HeroRoleId.Bram);
-                kyi.nox = kyi.game.Companions.FirstOrDefault((CoopCompanion companion) => companion.Role.Id == HeroRoleId.Nox);
-                if (kyi.game.IsHeroIntroPlaying || kyi.game.Player == null || kyi.world == null || kyi.bram == null || kyi.nox == null)
+                rescue.world = Object.FindFirstObjectByType<AscentWorldUi>();
+                rescue.bram = rescue.game.Companions.FirstOrDefault((CoopCompanion companion) => companion.Role.Id == HeroRoleId.Bram);
+                rescue.nox = rescue.game.Companions.FirstOrDefault((CoopCompanion companion) => companion.Role.Id == HeroRoleId.Nox);
+                if (rescue.game.IsHeroIntroPlaying || rescue.game.Player == null || rescue.world == null || rescue.bram == null || rescue.nox == null)
                 {
-                    kyh.Fail("AI rescue fixture missing.");
+                    probe.Fail("AI rescue fixture missing.");
                     return false;
                 }
-                kyi.player = kyi.game.Player;
-                kyk = kyi.game.enabled;
+                rescue.player = rescue.game.Player;
+                gameWasEnabled = rescue.game.enabled;
                 // Only enemies that were enabled are recorded. Their flags are kept in the same
                 // order so Cleanup can restore each one.
-                kyl = kyi.game.Enemies.Where((EnemyAgent enemy) => enemy.enabled).ToArray();
-                kym = kyl.Select((EnemyAgent enemy) => enemy.enabled).ToArray();
-                kyn = InputSystem.settings;
+                disabledEnemies = rescue.game.Enemies.Where((EnemyAgent enemy) => enemy.enabled).ToArray();
+                enemiesEnabled = disabledEnemies.Select((EnemyAgent enemy) => enemy.enabled).ToArray();
+                previousInputSettings = InputSystem.settings;
                 // The input settings are copied so the original asset can be put back unchanged in
                 // Cleanup, which destroys the copy.
-                kyo = Object.Instantiate(kyn);
-                kyp = Application.runInBackground;
-                kyq = AscentInputRouter.DevelopmentBindingOverridesSnapshot();
-                kyi.frames = 0;
-                kyi.waitingFrames = 0;
-                kyi.channelFrames = 0;
-                kyi.resumedFrames = 0;
-                kyi.nearFrames = 0;
-                kyr = false;
-                kys = Time.time;
-                kyt = 0f;
-                kyf = -3;
+                probeInputSettings = Object.Instantiate(previousInputSettings);
+                previousRunInBackground = Application.runInBackground;
+                bindingsBefore = AscentInputRouter.DevelopmentBindingOverridesSnapshot();
+                rescue.frames = 0;
+                rescue.waitingFrames = 0;
+                rescue.channelFrames = 0;
+                rescue.resumedFrames = 0;
+                rescue.nearFrames = 0;
+                completed = false;
+                startedAt = Time.time;
+                downedTimerStart = 0f;
+                state = -3;
                 // IgnoreFocus together with runInBackground keeps input and updates running when
                 // the window is not focused.
-                kyo.backgroundBehavior = InputSettings.BackgroundBehavior.IgnoreFocus;
-                InputSystem.settings = kyo;
+                probeInputSettings.backgroundBehavior = InputSettings.BackgroundBehavior.IgnoreFocus;
+                InputSystem.settings = probeInputSettings;
                 Application.runInBackground = true;
-                kyi.game.enabled = false;
-                kzb = kyl;
-                kzc = 0;
+                rescue.game.enabled = false;
+                enemyScan = disabledEnemies;
+                enemyScanIndex = 0;
                 // All recorded enemies are disabled so that enemy AI cannot affect the rescue.
-                while (kzc < kzb.Length)
+                while (enemyScanIndex < enemyScan.Length)
                 {
-                    kzd = kzb[kzc];
-                    kzd.enabled = false;
-                    kzd = null;
-                    kzc++;
+                    scannedEnemy = enemyScan[enemyScanIndex];
+                    scannedEnemy.enabled = false;
+                    scannedEnemy = null;
+                    enemyScanIndex++;
                 }
-                kzb = null;
-                kyi.player.ClearTransientInput();
-                kyi.player.transform.position = Vector3.zero;
+                enemyScan = null;
+                rescue.player.ClearTransientInput();
+                rescue.player.transform.position = Vector3.zero;
                 // The rescuer is placed 3.5 units from the player and the other companion 8 units
                 // away. The distances are fixed so every run starts the same way.
-                kyi.bram.transform.position = new Vector3(0f, 0f, -3.5f);
-                kyi.nox.transform.position = new Vector3(0f, 0f, -8f);
-                kyi.game.DevelopmentEndSpawnProtection();
+                rescue.bram.transform.position = new Vector3(0f, 0f, -3.5f);
+                rescue.nox.transform.position = new Vector3(0f, 0f, -8f);
+                rescue.game.DevelopmentEndSpawnProtection();
                 // 999 damage is far above any health pool used here, so the player is always
                 // downed.
-                kyi.player.TakeDamage(999f, Vector3.forward);
+                rescue.player.TakeDamage(999f, Vector3.forward);
                 // Complete requires this starting value to be greater than the last snapshot. That
                 // shows the downed timer actually ran.
-                kyt = kyi.player.DownedTimeRemaining;
+                downedTimerStart = rescue.player.DownedTimeRemaining;
                 return YieldNext(null, 2);
             }
 
             private bool WaitForPartialRescue()
             {
                 // The probe waits up to 6 s real time for revive progress to reach 0.35.
-                if (kyi.player.IsDowned && kyi.player.DownedReviveProgress < 0.35f && Time.realtimeSinceStartup < kyj)
+                if (rescue.player.IsDowned && rescue.player.DownedReviveProgress < 0.35f && Time.realtimeSinceStartup < deadline)
                 {
                     return YieldNext(null, 4);
                 }
-                if (!kyi.player.IsDowned || !kyi.bram.IsRescuingPlayer || kyi.player.DownedReviveProgress < 0.35f)
+                if (!rescue.player.IsDowned || !rescue.bram.IsRescuingPlayer || rescue.player.DownedReviveProgress < 0.35f)
                 {
-                    kyh.Fail("Actual AI did not start a partial player rescue.");
+                    probe.Fail("Actual AI did not start a partial player rescue.");
                     return Abort();
                 }
-                kyh.Capture("ai-rescue-partial");
-                kyu = kyi.player.DownedReviveProgress;
+                probe.Capture("ai-rescue-partial");
+                partialProgress = rescue.player.DownedReviveProgress;
                 // One point of damage plus moving the rescuer away stages the interruption.
-                kyi.bram.TakeDamage(1f, Vector3.forward);
-                kyi.bram.transform.position = new Vector3(0f, 0f, -6f);
-                kyv = kyi.player.DownedReviveProgress;
+                rescue.bram.TakeDamage(1f, Vector3.forward);
+                rescue.bram.transform.position = new Vector3(0f, 0f, -6f);
+                interruptedProgress = rescue.player.DownedReviveProgress;
                 // The interruption must drop progress by at least 0.1 without reaching zero. For
                 // example, 0.40 must fall to 0.30 or less but stay above 0. Exactly one
                 // interruption must be recorded, and the rescuer must not be downed.
-                kyw = kyi.bram.PlayerRescueInterruptions == 1 && !kyi.bram.IsRescuingPlayer && !kyi.player.IsBeingRevived && kyv <= kyu - 0.1f && kyv > 0f && !kyi.bram.IsDowned;
-                if (!kyw)
+                interruptionValid = rescue.bram.PlayerRescueInterruptions == 1 && !rescue.bram.IsRescuingPlayer && !rescue.player.IsBeingRevived && interruptedProgress <= partialProgress - 0.1f && interruptedProgress > 0f && !rescue.bram.IsDowned;
+                if (!interruptionValid)
                 {
-                    kyh.Fail("Actual hit interruption did not break the AI channel.");
+                    probe.Fail("Actual hit interruption did not break the AI channel.");
                     return Abort();
                 }
                 return YieldNext(null, 6);
@@ -354,7 +354,7 @@ namespace Bririno.Ascent
             private bool WaitForRescueEnd()
             {
                 // This waits up to 9 s real time for the natural completion.
-                if (kyi.player.IsDowned && Time.realtimeSinceStartup < kyj)
+                if (rescue.player.IsDowned && Time.realtimeSinceStartup < deadline)
                 {
                     return YieldNext(null, 8);
                 }
@@ -366,23 +366,23 @@ namespace Bririno.Ascent
                 // A completed rescue must leave the player at 55% health, within 0.001. For
                 // example, 55 out of 100 passes. The rescuer must have exactly one start, one
                 // interruption and one completion.
-                if (!kyh.CheckAiRescueFrame("completed", ref kyi) || kyi.player.IsDowned || Mathf.Abs(kyi.player.Health / kyi.player.MaxHealth - 0.55f) > 0.001f || kyi.game.PlayerRescueAssignee != null || kyi.bram.IsRescuingPlayer || kyi.bram.PlayerRescuesStarted != 1 || kyi.bram.PlayerRescueInterruptions != 1 || kyi.bram.PlayerRescuesCompleted != 1 || kyi.resumedFrames == 0 || kyi.waitingFrames == 0 || kyi.nearFrames == 0 || !kyx || !kyz || Time.time <= kys || kza <= 0f || kyt <= kza)
+                if (!probe.CheckAiRescueFrame("completed", ref rescue) || rescue.player.IsDowned || Mathf.Abs(rescue.player.Health / rescue.player.MaxHealth - 0.55f) > 0.001f || rescue.game.PlayerRescueAssignee != null || rescue.bram.IsRescuingPlayer || rescue.bram.PlayerRescuesStarted != 1 || rescue.bram.PlayerRescueInterruptions != 1 || rescue.bram.PlayerRescuesCompleted != 1 || rescue.resumedFrames == 0 || rescue.waitingFrames == 0 || rescue.nearFrames == 0 || !resumeCaptured || !decayObserved || Time.time <= startedAt || downedTimerLast <= 0f || downedTimerStart <= downedTimerLast)
                 {
-                    kyh.Fail("AI natural completion, boundary coverage or cleanup failed.");
+                    probe.Fail("AI natural completion, boundary coverage or cleanup failed.");
                     return Abort();
                 }
-                kyh.Capture("ai-rescue-completed");
-                kyr = true;
-                Debug.Log($"[CompanionRescueTimedLifecycle] partial={kyu:R} interrupted={kyv:R} " + $"lifecycle={kyi.bram.PlayerRescuesStarted}/{kyi.bram.PlayerRescueInterruptions}/{kyi.bram.PlayerRescuesCompleted} " + $"coverStarts={kyi.nox.PlayerRescuesStarted} timerStart={kyt:R} timerBeforeCompletion={kza:R} " + $"decayObserved={kyz} playerHealth={kyi.player.Health:R}/{kyi.player.MaxHealth:R}");
+                probe.Capture("ai-rescue-completed");
+                completed = true;
+                Debug.Log($"[CompanionRescueTimedLifecycle] partial={partialProgress:R} interrupted={interruptedProgress:R} " + $"lifecycle={rescue.bram.PlayerRescuesStarted}/{rescue.bram.PlayerRescueInterruptions}/{rescue.bram.PlayerRescuesCompleted} " + $"coverStarts={rescue.nox.PlayerRescuesStarted} timerStart={downedTimerStart:R} timerBeforeCompletion={downedTimerLast:R} " + $"decayObserved={decayObserved} playerHealth={rescue.player.Health:R}/{rescue.player.MaxHealth:R}");
                 // Cleanup runs before the bindings are compared, so the comparison sees the
                 // restored state.
                 Cleanup();
-                if (!kyr || kyh.runtimeErrors != 0 || kyq != AscentInputRouter.DevelopmentBindingOverridesSnapshot())
+                if (!completed || probe.runtimeErrors != 0 || bindingsBefore != AscentInputRouter.DevelopmentBindingOverridesSnapshot())
                 {
-                    kyh.Fail("AI rescue completion, runtime errors or binding restoration failed.");
+                    probe.Fail("AI rescue completion, runtime errors or binding restoration failed.");
                     return false;
                 }
-                Debug.Log($"[CompanionRescueTimedSmoke] passed=True language={GameLocalization.Current} frames={kyi.frames} checks={kyh.checks} " + $"waitingFrames={kyi.waitingFrames} channelFrames={kyi.channelFrames} resumedFrames={kyi.resumedFrames} nearFrames={kyi.nearFrames} " + $"display={Screen.width}x{Screen.height} focused={Application.isFocused} gameSeconds={Time.time - kys:R} " + "runtimeErrors=0 actualCompanionAiRescue=True livePlayerUpdate=True liveClock=True naturalCompletions=1 stagedDamage=True stagedRescuerReposition=True enemyAi=False companionCombat=True bossHazard=False physicalInput=False bindingsRestored=True");
+                Debug.Log($"[CompanionRescueTimedSmoke] passed=True language={GameLocalization.Current} frames={rescue.frames} checks={probe.checks} " + $"waitingFrames={rescue.waitingFrames} channelFrames={rescue.channelFrames} resumedFrames={rescue.resumedFrames} nearFrames={rescue.nearFrames} " + $"display={Screen.width}x{Screen.height} focused={Application.isFocused} gameSeconds={Time.time - startedAt:R} " + "runtimeErrors=0 actualCompanionAiRescue=True livePlayerUpdate=True liveClock=True naturalCompletions=1 stagedDamage=True stagedRescuerReposition=True enemyAi=False companionCombat=True bossHazard=False physicalInput=False bindingsRestored=True");
                 Application.Quit(0);
                 // Application.Quit does not stop the current frame, so false still ends the
                 // enumerator.
@@ -391,23 +391,23 @@ namespace Bririno.Ascent
 
             private void Cleanup()
             {
-                kyf = -1;
-                kyi.player.ClearTransientInput();
-                kyi.game.enabled = kyk;
-                for (kze = 0; kze < kyl.Length; kze++)
+                state = -1;
+                rescue.player.ClearTransientInput();
+                rescue.game.enabled = gameWasEnabled;
+                for (restoreIndex = 0; restoreIndex < disabledEnemies.Length; restoreIndex++)
                 {
                     // Enemies destroyed during the run compare equal to null and are skipped.
-                    if (kyl[kze] != null)
+                    if (disabledEnemies[restoreIndex] != null)
                     {
-                        kyl[kze].enabled = kym[kze];
+                        disabledEnemies[restoreIndex].enabled = enemiesEnabled[restoreIndex];
                     }
                 }
-                InputSystem.settings = kyn;
-                Application.runInBackground = kyp;
-                Object.Destroy(kyo);
+                InputSystem.settings = previousInputSettings;
+                Application.runInBackground = previousRunInBackground;
+                Object.Destroy(probeInputSettings);
             }
 
-            object IEnumerator<object>.Current => kyg;
+            object IEnumerator<object>.Current => current;
 
             [DebuggerHidden]
             void IEnumerator.Reset()
@@ -417,20 +417,20 @@ namespace Bririno.Ascent
                 throw new NotSupportedException();
             }
 
-            object IEnumerator.Current => kyg;
+            object IEnumerator.Current => current;
         }
 
-        private sealed partial class vd : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed partial class EntryProtectionRun : IEnumerator<object>, IEnumerator, IDisposable
         {
             private int state;
 
-            private object kzh;
+            private object current;
 
             public AscentRuntimeUi ui;
 
             public AscentGame game;
 
-            public LocalizationSmokeProbe kzi;
+            public LocalizationSmokeProbe probe;
 
             private string sizeArgument;
 
@@ -479,7 +479,7 @@ namespace Bririno.Ascent
             private string frameDetail;
 
             [DebuggerHidden]
-            public vd(int initialState)
+            public EntryProtectionRun(int initialState)
             {
                 state = initialState;
             }
@@ -546,7 +546,7 @@ namespace Bririno.Ascent
 
             private bool YieldNext(object value, int nextState)
             {
-                kzh = value;
+                current = value;
                 state = nextState;
                 return true;
             }
@@ -565,7 +565,7 @@ namespace Bririno.Ascent
                 }
                 if (blocked)
                 {
-                    kzi.Fail("Entry protection requires isolated offline review.");
+                    probe.Fail("Entry protection requires isolated offline review.");
                     return false;
                 }
                 sizeArgument = Environment.GetCommandLineArgs().FirstOrDefault((string arg) => arg.StartsWith("-ascentLocalizationSize=", StringComparison.Ordinal));
@@ -580,7 +580,7 @@ namespace Bririno.Ascent
                 // while the state is still -1, so nothing needs restoring.
                 if (!supported || (sizeParts != null && int.Parse(sizeParts[1]) != requestedHeight))
                 {
-                    kzi.Fail("Entry protection requires 960x540, 1280x720 or 1920x1080.");
+                    probe.Fail("Entry protection requires 960x540, 1280x720 or 1920x1080.");
                     return false;
                 }
                 originalWidth = Screen.width;
@@ -619,8 +619,8 @@ namespace Bririno.Ascent
             {
                 if (!ViewportMatches())
                 {
-                    kzi.Capture("entry-protection-viewport-failed");
-                    kzi.Fail("Entry protection viewport invalid.");
+                    probe.Capture("entry-protection-viewport-failed");
+                    probe.Fail("Entry protection viewport invalid.");
                     RestoreDisplay();
                     return false;
                 }
@@ -640,8 +640,8 @@ namespace Bririno.Ascent
                 world = Object.FindFirstObjectByType<AscentWorldUi>();
                 if (world == null || game.Player == null || game.IsHeroIntroPlaying || !game.IsSpawnProtected)
                 {
-                    kzi.Capture("entry-protection-initial-failed");
-                    kzi.Fail("Natural entry protection missing after hero intro.");
+                    probe.Capture("entry-protection-initial-failed");
+                    probe.Fail("Natural entry protection missing after hero intro.");
                     RestoreDisplay();
                     return false;
                 }
@@ -677,15 +677,15 @@ namespace Bririno.Ascent
                 if (firstFrame || !frameValid || selected != lastSelected)
                 {
                     Debug.Log($"[EntryProtectionFrame] running={running} publicHeroApi=True syntheticInput=True {frameDetail}");
-                    kzi.Capture($"entry-protection-frame{Time.frameCount}-selected{selected}");
+                    probe.Capture($"entry-protection-frame{Time.frameCount}-selected{selected}");
                 }
                 if (!frameValid)
                 {
-                    kzi.Fail("Natural entry protection copy, priority or geometry invalid.");
+                    probe.Fail("Natural entry protection copy, priority or geometry invalid.");
                     RestoreDisplay();
                     return false;
                 }
-                kzi.checks++;
+                probe.checks++;
                 if (selected)
                 {
                     selectedFrames++;
@@ -706,18 +706,18 @@ namespace Bririno.Ascent
                 // Expiry counts only when the remaining time is exactly 0 and the wave-start
                 // countdown is over. The party-command frame must also be ready.
                 expiryPassed = !game.IsSpawnProtected && game.SpawnProtectionRemaining == 0f && game.WaveStartRemaining <= 0f && Time.timeScale == 1f && world.DevelopmentPartyCommandFrameReady(out _, out _, out partyCommandDetail, 1);
-                kzi.Capture("entry-protection-expired");
-                kzi.checks++;
+                probe.Capture("entry-protection-expired");
+                probe.checks++;
                 Debug.Log($"[EntryProtectionExpiry] passed={expiryPassed} remaining={game.SpawnProtectionRemaining:0.000} waveStart={game.WaveStartRemaining:0.000}");
                 // The warning state is logged but never required. At least one selected frame is
                 // required.
-                if (!expiryPassed || selectedFrames == 0 || kzi.runtimeErrors != 0)
+                if (!expiryPassed || selectedFrames == 0 || probe.runtimeErrors != 0)
                 {
-                    kzi.Fail("Entry protection natural expiry or coverage missing.");
+                    probe.Fail("Entry protection natural expiry or coverage missing.");
                     RestoreDisplay();
                     return false;
                 }
-                Debug.Log($"[EntryProtectionSmoke] passed=True checks={kzi.checks} selectedFrames={selectedFrames} warningFrames={warningFrames} language={GameLocalization.Code(GameLocalization.Current)} " + $"actualSize={Screen.width}x{Screen.height} naturalExpiry=True runtimeErrors=0 publicHeroApi=True syntheticInput=True physicalInput=False online=False forcedWarnings=False scriptedKills=False invulnerability=False frozenActors=False simulationClockChanged=False textPreview=False actualPlayerPrefsModified=False");
+                Debug.Log($"[EntryProtectionSmoke] passed=True checks={probe.checks} selectedFrames={selectedFrames} warningFrames={warningFrames} language={GameLocalization.Code(GameLocalization.Current)} " + $"actualSize={Screen.width}x{Screen.height} naturalExpiry=True runtimeErrors=0 publicHeroApi=True syntheticInput=True physicalInput=False online=False forcedWarnings=False scriptedKills=False invulnerability=False frozenActors=False simulationClockChanged=False textPreview=False actualPlayerPrefsModified=False");
                 world = null;
                 partyCommandDetail = null;
                 RestoreDisplay();
@@ -737,7 +737,7 @@ namespace Bririno.Ascent
                 }
             }
 
-            object IEnumerator<object>.Current => kzh;
+            object IEnumerator<object>.Current => current;
 
             [DebuggerHidden]
             void IEnumerator.Reset()
@@ -745,7 +745,7 @@ namespace Bririno.Ascent
                 throw new NotSupportedException();
             }
 
-            object IEnumerator.Current => kzh;
+            object IEnumerator.Current => current;
         }
     }
 }

@@ -10,7 +10,7 @@ namespace Bririno.Ascent
 {
     public sealed partial class LocalizationSmokeProbe : MonoBehaviour
     {
-        private bool CheckAiRescueFrame(string stage,ref uh state)
+        private bool CheckAiRescueFrame(string stage,ref AiRescueState state)
         {
             bool copy=state.world.DevelopmentPlayerAiRescueCopyReady();
             bool player=state.ui.DevelopmentPlayerAiRescueHealthReady();
@@ -49,9 +49,9 @@ namespace Bririno.Ascent
             }
             return passed;
         }
-        private struct uh
+        private struct AiRescueState
         {
-            public LocalizationSmokeProbe kqi;
+            public LocalizationSmokeProbe probe;
             public AscentRuntimeUi ui;
             public AscentGame game;
             public AscentWorldUi world;
@@ -64,7 +64,7 @@ namespace Bririno.Ascent
             public int resumedFrames;
             public int nearFrames;
         }
-        private sealed partial class uj
+        private sealed partial class CompanionHandoffRun
         {
             public LocalizationSmokeProbe probe;
             public AscentRuntimeUi ui;
@@ -81,11 +81,11 @@ namespace Bririno.Ascent
             public int nearFrames;
             private bool Check(string stage)
             {
-                uj state=this;
+                CompanionHandoffRun state=this;
                 return probe.CheckHandoffFrame(stage,ref state);
             }
         }
-        private bool CheckHandoffFrame(string stage,ref uj state)
+        private bool CheckHandoffFrame(string stage,ref CompanionHandoffRun state)
         {
             // Before the handoff Bram is expected to hold the assignment; after it, Nox.
             CoopCompanion actor=
