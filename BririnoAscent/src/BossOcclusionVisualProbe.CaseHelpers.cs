@@ -12,7 +12,7 @@ namespace Bririno.Ascent
 {
     public sealed partial class BossOcclusionVisualProbe : MonoBehaviour
     {
-        private sealed partial class nn
+        private sealed partial class DodgeBonusExpiryCases
         {
             public AscentGame game;
             public PlayerHero player;

@@ -23,7 +23,7 @@ public sealed partial class BossOcclusionVisualProbe : MonoBehaviour
         }
 
         bool consumeRune = System.Array.IndexOf(System.Environment.GetCommandLineArgs(), "-ascentDodgeBonusConsumeRune") >= 0;
-        nn closure = new nn { game = game, player = player, ui = ui, consumeRune = consumeRune };
+        DodgeBonusExpiryCases dodgeCases = new DodgeBonusExpiryCases { game = game, player = player, ui = ui, consumeRune = consumeRune };
         // Each layout runs three roles; every role records Active, Expired or PendingRune, and
         // HitReplaced, so 2 x 3 x 3 = 18 cases. The rune pass adds AttackQueued, ConsumedRune and
         // OrdinaryRune for Nox alone, which is 2 x 3 = 6 more, giving 24.
@@ -31,8 +31,8 @@ public sealed partial class BossOcclusionVisualProbe : MonoBehaviour
         // The prior capture delta is kept so the finally block can put it back; the closing log
         // reports whether that restore held.
         float fixedDelta = UnityEngine.Time.captureDeltaTime;
-        closure.passed = true;
-        closure.cases = 0;
+        dodgeCases.passed = true;
+        dodgeCases.cases = 0;
         errors = 0;
         // Recorder runs for every log message while the cases execute and is detached in the finally
         // block, so a failed or early exit leaves no handler attached.
@@ -58,7 +58,7 @@ public sealed partial class BossOcclusionVisualProbe : MonoBehaviour
                 // window that does not reach the requested size fails the run rather than ending
                 // it.
                 yield return new WaitForSecondsRealtime(0.7f);
-                closure.passed &=
+                dodgeCases.passed &=
                     Screen.width == resolution.x && Screen.height == resolution.y;
                 HeroRoleId[] roles =
                 {
@@ -103,7 +103,7 @@ public sealed partial class BossOcclusionVisualProbe : MonoBehaviour
                         : roleId == HeroRoleId.Bram ? "강철 방어"
                         : "다음 룬 강화";
                     int activeSequence = player.LastSurvivalSequence;
-                    closure.RecordDodgeBonusCase("Active",
+                    dodgeCases.RecordDodgeBonusCase("Active",
                         player.IsPerfectDodgeBonusReady &&
                         player.PerfectDodges == initialDodges + 1 &&
                         Mathf.Approximately(initialHealth, player.Health) &&
@@ -117,7 +117,7 @@ public sealed partial class BossOcclusionVisualProbe : MonoBehaviour
                         yield return null;
                     yield return new WaitForEndOfFrame();
                     bool hudUsesFixedOrdinaryRole = roleId == HeroRoleId.Nox;
-                    closure.RecordDodgeBonusCase(hudUsesFixedOrdinaryRole ? "PendingRune" : "Expired",
+                    dodgeCases.RecordDodgeBonusCase(hudUsesFixedOrdinaryRole ? "PendingRune" : "Expired",
                         player.IsPerfectDodgeBonusReady ==
                             hudUsesFixedOrdinaryRole &&
                         player.LastSurvivalSequence == activeSequence &&
@@ -138,7 +138,7 @@ public sealed partial class BossOcclusionVisualProbe : MonoBehaviour
 
                         // In the same frame as the queued attack, the attack is counted but no
                         // rune has spawned yet and the bonus is still held.
-                        closure.RecordDodgeBonusCase("AttackQueued",
+                        dodgeCases.RecordDodgeBonusCase("AttackQueued",
                             player.AttacksUsed == attacks + 1 &&
                             RuneProjectile.Spawned == spawned &&
                             player.IsPerfectDodgeBonusReady &&
@@ -173,11 +173,11 @@ public sealed partial class BossOcclusionVisualProbe : MonoBehaviour
                         // damage becomes -1, which can never equal a real damage value, so the
                         // check fails.
                         RuneProjectile firstAttack = System.Array.Find(ambient,
-                            closure.IsGameRune);
+                            dodgeCases.IsGameRune);
                         float actualDamage = firstAttack != null
                             ? firstAttack.Damage
                             : -1f;
-                        closure.RecordDodgeBonusCase("ConsumedRune",
+                        dodgeCases.RecordDodgeBonusCase("ConsumedRune",
                             !player.IsPerfectDodgeBonusReady &&
                             player.PerfectDodgeBonusRemaining == 0f &&
                             RuneProjectile.Spawned == spawned + 1 &&
@@ -201,7 +201,7 @@ public sealed partial class BossOcclusionVisualProbe : MonoBehaviour
                     yield return null;
                     yield return null;
                     yield return new WaitForEndOfFrame();
-                    closure.RecordDodgeBonusCase("HitReplaced",
+                    dodgeCases.RecordDodgeBonusCase("HitReplaced",
                         Mathf.Abs(initialHealth - player.Health - 12f) < .01f &&
                         player.LastSurvivalSequence > activeSequence &&
                         player.LastSurvivalOutcome ==
@@ -231,9 +231,9 @@ public sealed partial class BossOcclusionVisualProbe : MonoBehaviour
                         RuneProjectile[] ambient = UnityEngine.Object
                             .FindObjectsByType<RuneProjectile>(FindObjectsSortMode.None);
                         RuneProjectile ordinary = System.Array.Find(ambient,
-                            closure.IsMatchingGameRune);
+                            dodgeCases.IsMatchingGameRune);
                         float actualDamage = ordinary != null ? ordinary.Damage : -1f;
-                        closure.RecordDodgeBonusCase("OrdinaryRune",
+                        dodgeCases.RecordDodgeBonusCase("OrdinaryRune",
                             !player.IsPerfectDodgeBonusReady &&
                             RuneProjectile.Spawned == spawned + 1 &&
                             player.AttacksUsed == attacks + 1 &&
@@ -257,10 +257,10 @@ public sealed partial class BossOcclusionVisualProbe : MonoBehaviour
             Application.logMessageReceived -= Recorder;
         }
         UnityEngine.Debug.Log(
-            $"[DodgeBonusExpirySmoke] cases={closure.cases}/{expected} errors={errors} passed={closure.passed && closure.cases == expected && errors == 0} restoredDelta={UnityEngine.Time.captureDeltaTime == fixedDelta} consumeRune={consumeRune} fixedDeltaFixture=True network=False");
+            $"[DodgeBonusExpirySmoke] cases={dodgeCases.cases}/{expected} errors={errors} passed={dodgeCases.passed && dodgeCases.cases == expected && errors == 0} restoredDelta={UnityEngine.Time.captureDeltaTime == fixedDelta} consumeRune={consumeRune} fixedDeltaFixture=True network=False");
         // Exit code 71 means failure, as with the setup error; a pass needs no failed case, no
         // counted errors and exactly the expected case count.
-        Application.Quit(closure.passed && closure.cases == expected && errors == 0 ? 0 : 71);
+        Application.Quit(dodgeCases.passed && dodgeCases.cases == expected && errors == 0 ? 0 : 71);
         yield break;
     }
 

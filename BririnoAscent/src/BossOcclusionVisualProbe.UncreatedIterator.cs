@@ -12,17 +12,17 @@ using UnityEngine.UI;
 namespace Bririno.Ascent
 {
     // The state class of a development iterator, moved line for line out of
-    // BossOcclusionVisualProbe.CaseHelpers.cs. Its body (MoveNext, Current, the cleanup gok) exists nowhere and
-    // nothing creates it. Left out of the build.
+    // BossOcclusionVisualProbe.CaseHelpers.cs. Its body (MoveNext, Current, the cleanup method
+    // Cleanup) exists nowhere and nothing creates it. Left out of the build.
     public sealed partial class BossOcclusionVisualProbe : MonoBehaviour
     {
-        private sealed partial class nz : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed partial class DevelopmentCleanupSequence : IEnumerator<object>, IEnumerator, IDisposable
         {
-            private int glt;
-            private object glu;
+            private int state;
+            private object current;
             public AscentGame game;
             public EnemyAgent boss;
-            public BossOcclusionVisualProbe glv;
+            public BossOcclusionVisualProbe probe;
             private BossOcclusionVisualProbe.nl glw;
             private PlayerHero glx;
             private AscentRuntimeUi gly;
@@ -90,18 +90,18 @@ namespace Bririno.Ascent
             private string goi;
             private bool goj;
             [System.Diagnostics.DebuggerHidden]
-            public nz (int initialState)
+            public DevelopmentCleanupSequence (int initialState)
             {
-                // glt holds the progress position. The initial value chosen by the caller decides
+                // state holds the progress position. The initial value chosen by the caller decides
                 // where iteration starts.
-                this.glt = initialState;
+                this.state = initialState;
             }
 
             [System.Diagnostics.DebuggerHidden]
             void IDisposable.Dispose ()
             {
-                int state = this.glt;
-                // Cleanup through gok runs only when glt is -3 or between 1 and 13. Any other
+                int state = this.state;
+                // Cleanup() runs only when state is -3 or between 1 and 13. Any other
                 // value returns without touching anything.
                 if (state != -3 && (state < 1 || state > 13))
                     return;
@@ -110,7 +110,7 @@ namespace Bririno.Ascent
                 }
                 finally
                 {
-                    this.gok ();
+                    this.Cleanup ();
                 }
             }
         }

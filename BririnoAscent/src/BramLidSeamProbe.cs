@@ -39,14 +39,15 @@ namespace Bririno.Ascent
                 "lash margin retains all 368 triangles UV and original skin binding");
             Vector3[] before = original.vertices, after = current.vertices;
             Vector3[] bn = original.normals, an = current.normals;
-            // Only indices where upper() is false are compared, so 130 positions and normals must
-            // match exactly. The length check also guards the indexing into after, an and bn.
-            check(before.Length == 250 && Enumerable.Range(0, 250).Where(i => !upper(i))
+            // Only indices where IsLowerLashVertex() is false are compared, so 130 positions and
+            // normals must match exactly. The length check also guards the indexing into after,
+            // an and bn.
+            check(before.Length == 250 && Enumerable.Range(0, 250).Where(i => !IsLowerLashVertex(i))
                 .All(i => before[i] == after[i] && bn[i] == an[i]),
                 "lash margin preserves 130 upper positions and normals");
             // This counts moved vertices without saying which ones. Together with the check above,
-            // exactly the 120 upper() indices move, each by less than 0.002 units. The 1e-7
-            // threshold ignores float noise.
+            // exactly the 120 IsLowerLashVertex() indices move, each by less than 0.002 units.
+            // The 1e-7 threshold ignores float noise.
             check(before.Select((v, i) => Vector3.Distance(v, after[i]))
                 .Count(d => d > 0.0000001f) == 120 && before.Select((v, i) =>
                 Vector3.Distance(v, after[i])).Max() < 0.0020f,
@@ -167,6 +168,6 @@ namespace Bririno.Ascent
         /// True for indices 65–124 and 190 and above: 60 + 60 = 120 of the 250 lash vertices. The
         /// other 130 (0–64 and 125–189) are the ones that must stay fixed.
         /// </summary>
-        internal static bool upper(int i) => i >= 65 && i < 125 || i >= 190;
+        internal static bool IsLowerLashVertex(int i) => i >= 65 && i < 125 || i >= 190;
     }
 }

@@ -113,7 +113,7 @@ namespace Bririno.Ascent
             baseScale = emphasized ? 1.2f : 1f;
             // The drift side comes from the spawn position, so hits at the same spot always drift
             // the same way.
-            float sign = Mathf.Sin(positionHash(transform.position)) >= 0f ? 1f : -1f;
+            float sign = Mathf.Sin(PositionHash(transform.position)) >= 0f ? 1f : -1f;
             velocity = new Vector3(sign * (emphasized ? 0.42f : 0.24f), emphasized ? 1.7f : 1.35f, 0f);
             if (label == null) label = gameObject.AddComponent<TextMesh>();
             if (textRenderer == null) textRenderer = GetComponent<Renderer>();
@@ -473,7 +473,7 @@ namespace Bririno.Ascent
                 : 1f;
         }
 
-        private static float positionHash(Vector3 position) => position.x * 12.9898f + position.z * 78.233f;
+        private static float PositionHash(Vector3 position) => position.x * 12.9898f + position.z * 78.233f;
     }
 
     /// <summary>Short-lived dash echo tinted with the dashing role's colors.</summary>

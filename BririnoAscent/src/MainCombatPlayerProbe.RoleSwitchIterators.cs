@@ -23,80 +23,80 @@ namespace Bririno.Ascent
 
         private IEnumerator RoleSwitchSteps(AscentRuntimeUi ui, HeroRoleId from, HeroRoleId to, int mode, string label)
         {
-            return new wm(0) { mfl = this, ui = ui, from = from, to = to, mode = mode, label = label };
+            return new RoleSwitchSequence(0) { probe = this, ui = ui, from = from, to = to, mode = mode, label = label };
         }
 
         private IEnumerator RoleResumeSteps(AscentRuntimeUi ui, string label)
         {
-            return new wl(0) { mew = this, ui = ui, label = label };
+            return new RoleResumeSequence(0) { probe = this, ui = ui, label = label };
         }
 
         [Serializable]
-        private sealed class vq
+        private sealed class RoleResumeQueries
         {
-            public static readonly vq lmz = new vq();
-            public static Predicate<CoopCompanion> lnb;
-            public static Converter<BlessingDefinition, BlessingId> lnc;
-            public static Predicate<CoopCompanion> lnd;
+            public static readonly RoleResumeQueries Instance = new RoleResumeQueries();
+            public static Predicate<CoopCompanion> DownedCheck;
+            public static Converter<BlessingDefinition, BlessingId> IdConverter;
+            public static Predicate<CoopCompanion> MissingCheck;
 
-            internal bool lnu(CoopCompanion companion) => companion.IsDowned;
-            internal BlessingId lnv(BlessingDefinition blessing) => blessing.Id;
-            internal bool lnw(CoopCompanion companion) => companion == null;
+            internal bool IsDowned(CoopCompanion companion) => companion.IsDowned;
+            internal BlessingId GetId(BlessingDefinition blessing) => blessing.Id;
+            internal bool IsMissing(CoopCompanion companion) => companion == null;
         }
 
-        private sealed class vr
+        private sealed class RoleSwitchTarget
         {
             public HeroRoleId to;
             public HeroRoleId from;
             public int mode;
 
-            internal bool lon(CoopCompanion companion) => companion.Role.Id == to;
-            internal bool loo(BlessingDefinition blessing) => blessing.IsCompatible(to);
-            internal bool lop(CheckpointCompanion saved) => saved.role == (int)from && saved.downed == (mode == 1) &&
+            internal bool HasTargetRole(CoopCompanion companion) => companion.Role.Id == to;
+            internal bool IsCompatibleWithTarget(BlessingDefinition blessing) => blessing.IsCompatible(to);
+            internal bool MatchesSavedSource(CheckpointCompanion saved) => saved.role == (int)from && saved.downed == (mode == 1) &&
                                                             Mathf.Abs(saved.healthFraction - (mode == 1 ? 0f : 0.42f)) < 0.001f;
         }
 
-        private sealed class vs
+        private sealed class OfferSnapshot
         {
-            public MainCombatPlayerProbe loq;
+            public MainCombatPlayerProbe probe;
             public BlessingId[] offers;
             public HeroRoleId expectedRole;
 
-            internal bool lor(BlessingDefinition blessing) => Array.IndexOf(offers, blessing.Id) >= 0;
-            internal bool los(int index) => index < offers.Length && loq.game.BlessingOffers[index].Id == offers[index];
+            internal bool IsSavedOffer(BlessingDefinition blessing) => Array.IndexOf(offers, blessing.Id) >= 0;
+            internal bool OfferMatchesAt(int index) => index < offers.Length && probe.game.BlessingOffers[index].Id == offers[index];
         }
 
-        private sealed class vt
+        private sealed class SavedAllyMatch
         {
             public CoopCompanion ally;
 
-            internal bool lot(CheckpointCompanion saved) => saved.role == (int)ally.Role.Id;
+            internal bool MatchesAllyRole(CheckpointCompanion saved) => saved.role == (int)ally.Role.Id;
         }
 
-        private sealed partial class wl : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed partial class RoleResumeSequence : IEnumerator<object>, IEnumerator, IDisposable
         {
-            private int meu;
-            private object mev;
-            public MainCombatPlayerProbe mew;
+            private int state;
+            private object current;
+            public MainCombatPlayerProbe probe;
             public AscentRuntimeUi ui;
             public string label;
-            private vs mex;
-            private ExpeditionCheckpointData mey;
-            private ExpeditionCheckpointData mez;
-            private CoopCompanion[] mfa;
-            private float mfb;
-            private float mfc;
-            private HashSet<HeroRoleId> mfd;
-            private List<CoopCompanion>.Enumerator mfe;
-            private CoopCompanion mff;
-            private List<CoopCompanion>.Enumerator mfg;
-            private vt mfh;
-            private CheckpointCompanion mfi;
+            private OfferSnapshot snapshot;
+            private ExpeditionCheckpointData loadedCheckpoint;
+            private ExpeditionCheckpointData serializedCheckpoint;
+            private CoopCompanion[] companionsBeforeRestart;
+            private float damageBefore;
+            private float moveSpeedBefore;
+            private HashSet<HeroRoleId> restoredRoles;
+            private List<CoopCompanion>.Enumerator companionEnumerator;
+            private CoopCompanion restoredCompanion;
+            private List<CoopCompanion>.Enumerator allyEnumerator;
+            private SavedAllyMatch allyMatch;
+            private CheckpointCompanion savedCompanion;
 
             [DebuggerHidden]
-            public wl(int meu)
+            public RoleResumeSequence(int initialState)
             {
-                this.meu = meu;
+                this.state = initialState;
             }
 
             [DebuggerHidden]
@@ -106,165 +106,165 @@ namespace Bririno.Ascent
             object IEnumerator<object>.Current
             {
                 [DebuggerHidden]
-                get => mev;
+                get => current;
             }
             object IEnumerator.Current
             {
                 [DebuggerHidden]
-                get => mev;
+                get => current;
             }
             [DebuggerHidden]
             void IEnumerator.Reset() => throw new NotSupportedException();
             bool IEnumerator.MoveNext()
             {
-                switch (meu)
+                switch (state)
                 {
                     case 0:
-                        meu = -1;
-                        mex = new vs();
-                        mex.loq = mew;
+                        state = -1;
+                        snapshot = new OfferSnapshot();
+                        snapshot.probe = probe;
                         // If no companion matches the predicate, companion 1 is forced into a
                         // checkpointed state with zero health fraction. The saved checkpoint then
                         // always carries at least one injured or downed ally to verify after
                         // resume.
-                        if (!mew.game.Companions.Exists(vq.lnb ?? (vq.lnb = new Predicate<CoopCompanion>(vq.lmz.lnu)))) mew.game.Companions[1].RestoreCheckpoint(0f, true);
+                        if (!probe.game.Companions.Exists(RoleResumeQueries.DownedCheck ?? (RoleResumeQueries.DownedCheck = new Predicate<CoopCompanion>(RoleResumeQueries.Instance.IsDowned)))) probe.game.Companions[1].RestoreCheckpoint(0f, true);
 
                         // Saves at the blessing-selection stage. The resume checks below expect
                         // the blessing menu, the first blessing selected, no enemies and no room
                         // transition.
-                        ExpeditionCheckpoint.Save(mew.game, ExpeditionCheckpointStage.BlessingSelection);
-                        mew.Check(ExpeditionCheckpoint.TryLoad(out mey), $"{label}: changed-role checkpoint available");
+                        ExpeditionCheckpoint.Save(probe.game, ExpeditionCheckpointStage.BlessingSelection);
+                        probe.Check(ExpeditionCheckpoint.TryLoad(out loadedCheckpoint), $"{label}: changed-role checkpoint available");
                         // Round-trips the loaded checkpoint through JSON so the resume below works
                         // from a detached, serialized copy rather than the object TryLoad
                         // returned. This matches what a real save file would hand back.
-                        mez = JsonUtility.FromJson<ExpeditionCheckpointData>(JsonUtility.ToJson(mey));
+                        serializedCheckpoint = JsonUtility.FromJson<ExpeditionCheckpointData>(JsonUtility.ToJson(loadedCheckpoint));
 
                         // Captures offer ids, companion instances, role, damage and move speed
                         // before RestartRun wipes the live run. All later comparisons are against
                         // these snapshots.
-                        mex.offers = Array.ConvertAll(mew.game.BlessingOffers, vq.lnc ?? (vq.lnc = new Converter<BlessingDefinition, BlessingId>(vq.lmz.lnv)));
-                        mfa = mew.game.Companions.ToArray();
-                        mex.expectedRole = mew.player.Role.Id;
-                        mfb = mew.player.Damage;
-                        mfc = mew.player.MoveSpeed;
-                        mew.game.RestartRun();
-                        mev = null;
-                        meu = 1;
+                        snapshot.offers = Array.ConvertAll(probe.game.BlessingOffers, RoleResumeQueries.IdConverter ?? (RoleResumeQueries.IdConverter = new Converter<BlessingDefinition, BlessingId>(RoleResumeQueries.Instance.GetId)));
+                        companionsBeforeRestart = probe.game.Companions.ToArray();
+                        snapshot.expectedRole = probe.player.Role.Id;
+                        damageBefore = probe.player.Damage;
+                        moveSpeedBefore = probe.player.MoveSpeed;
+                        probe.game.RestartRun();
+                        current = null;
+                        state = 1;
                         return true;
 
                     case 1:
-                        meu = -1;
-                        mev = null;
-                        meu = 2;
+                        state = -1;
+                        current = null;
+                        state = 2;
                         return true;
 
                     case 2:
-                        meu = -1;
+                        state = -1;
                         // The companion array captured before restart must contain only destroyed
                         // instances. Otherwise the resume could pass by reusing stale objects
                         // instead of rebuilding them from the checkpoint.
-                        mew.Check(mew.game.ChoosingHero && mew.game.Companions.Count == 0 &&
-                                  Array.TrueForAll(mfa, vq.lnd ?? (vq.lnd = new Predicate<CoopCompanion>(vq.lmz.lnw))),
+                        probe.Check(probe.game.ChoosingHero && probe.game.Companions.Count == 0 &&
+                                  Array.TrueForAll(companionsBeforeRestart, RoleResumeQueries.MissingCheck ?? (RoleResumeQueries.MissingCheck = new Predicate<CoopCompanion>(RoleResumeQueries.Instance.IsMissing))),
                                   $"{label}: restart destroys old companion instances before resume");
                         // Writes the serialized copy back as the stored checkpoint. The cache is
                         // then invalidated so ContinueCheckpoint reads this data rather than a
                         // cached earlier load.
-                        SaveGameRepository.SetCheckpoint(mez);
+                        SaveGameRepository.SetCheckpoint(serializedCheckpoint);
                         ExpeditionCheckpoint.InvalidateCache();
-                        mew.Check(mew.game.ContinueCheckpoint(), $"{label}: production ContinueCheckpoint accepts serialized role switch");
-                        mfe = mew.game.Companions.GetEnumerator();
+                        probe.Check(probe.game.ContinueCheckpoint(), $"{label}: production ContinueCheckpoint accepts serialized role switch");
+                        companionEnumerator = probe.game.Companions.GetEnumerator();
                         try
                         {
-                            while (mfe.MoveNext())
+                            while (companionEnumerator.MoveNext())
                             {
-                                mff = mfe.Current;
+                                restoredCompanion = companionEnumerator.Current;
                                 // Disables the restored companions so their own updates cannot
                                 // change health or downed state during the frames before the
                                 // comparison in state 4.
-                                mff.enabled = false;
-                                mff = null;
+                                restoredCompanion.enabled = false;
+                                restoredCompanion = null;
                             }
                         }
                         finally
                         {
-                            mfe.Dispose();
+                            companionEnumerator.Dispose();
                         }
 
-                        mfe = default(List<CoopCompanion>.Enumerator);
-                        mev = null;
-                        meu = 3;
+                        companionEnumerator = default(List<CoopCompanion>.Enumerator);
+                        current = null;
+                        state = 3;
                         return true;
 
                     case 3:
-                        meu = -1;
-                        mev = null;
-                        meu = 4;
+                        state = -1;
+                        current = null;
+                        state = 4;
                         return true;
 
                     case 4:
-                        meu = -1;
-                        mew.activeResumeSample = new RoleResumeSample
+                        state = -1;
+                        probe.activeResumeSample = new RoleResumeSample
                         {
                             scenario = label,
-                            restoredRole = mew.player.Role.Id.ToString(),
-                            restoredHealth = mew.player.Health,
-                            restoredMaxHealth = mew.player.MaxHealth,
-                            restoredWave = mew.game.Wave,
-                            restoredCompanions = mew.game.Companions.Count
+                            restoredRole = probe.player.Role.Id.ToString(),
+                            restoredHealth = probe.player.Health,
+                            restoredMaxHealth = probe.player.MaxHealth,
+                            restoredWave = probe.game.Wave,
+                            restoredCompanions = probe.game.Companions.Count
                         };
-                        mew.report.roleResumeSamples.Add(mew.activeResumeSample);
-                        mew.Check(mew.player.Role.Id == mex.expectedRole && mew.game.Wave == mez.wave &&
-                                  mew.game.RunSeed == mez.seed && mew.game.RouteHistory.Count == mez.route.Length &&
-                                  mew.game.Shards == mez.shards,
+                        probe.report.roleResumeSamples.Add(probe.activeResumeSample);
+                        probe.Check(probe.player.Role.Id == snapshot.expectedRole && probe.game.Wave == serializedCheckpoint.wave &&
+                                  probe.game.RunSeed == serializedCheckpoint.seed && probe.game.RouteHistory.Count == serializedCheckpoint.route.Length &&
+                                  probe.game.Shards == serializedCheckpoint.shards,
                                   $"{label}: restored role and expedition identity match saved run");
                         // Damage and speed are compared against pre-restart values, so
                         // blessing-derived stats must be rebuilt, not taken from role defaults.
                         // The RiftEdge stack count must be exactly 1, never doubled by re-applying
                         // blessings on load.
-                        mew.Check(Mathf.Abs(mew.player.Health - mez.playerHealth) < 0.01f &&
-                                  Mathf.Abs(mew.player.Damage - mfb) < 0.01f &&
-                                  Mathf.Abs(mew.player.MoveSpeed - mfc) < 0.01f &&
-                                  mew.player.GetBlessingStacks(BlessingId.RiftEdge) == 1,
+                        probe.Check(Mathf.Abs(probe.player.Health - serializedCheckpoint.playerHealth) < 0.01f &&
+                                  Mathf.Abs(probe.player.Damage - damageBefore) < 0.01f &&
+                                  Mathf.Abs(probe.player.MoveSpeed - moveSpeedBefore) < 0.01f &&
+                                  probe.player.GetBlessingStacks(BlessingId.RiftEdge) == 1,
                                   $"{label}: restored health and blessing-derived stats match");
                         // The set starts with the player's role and adds each companion's role.
                         // Three distinct entries with two companions means no role is duplicated
                         // across the party.
-                        mfd = new HashSet<HeroRoleId> { mew.player.Role.Id };
-                        mfg = mew.game.Companions.GetEnumerator();
+                        restoredRoles = new HashSet<HeroRoleId> { probe.player.Role.Id };
+                        allyEnumerator = probe.game.Companions.GetEnumerator();
                         try
                         {
-                            while (mfg.MoveNext())
+                            while (allyEnumerator.MoveNext())
                             {
-                                mfh = new vt();
-                                mfh.ally = mfg.Current;
-                                mfd.Add(mfh.ally.Role.Id);
+                                allyMatch = new SavedAllyMatch();
+                                allyMatch.ally = allyEnumerator.Current;
+                                restoredRoles.Add(allyMatch.ally.Role.Id);
                                 // Matches each live companion to its saved entry through the
-                                // closure predicate. A missing match fails the check because mfi
-                                // is null.
-                                mfi = Array.Find(mez.companions, mfh.lot);
-                                mew.Check(mfi != null && mfh.ally.IsDowned == mfi.downed &&
-                                          Mathf.Abs(mfh.ally.HealthFraction - mfi.healthFraction) < 0.001f,
-                                          $"{label}: restored companion state {mfh.ally.Role.Id}");
-                                mfi = null;
-                                mfh = null;
+                                // MatchesAllyRole predicate. A missing match fails the check because
+                                // savedCompanion is null.
+                                savedCompanion = Array.Find(serializedCheckpoint.companions, allyMatch.MatchesAllyRole);
+                                probe.Check(savedCompanion != null && allyMatch.ally.IsDowned == savedCompanion.downed &&
+                                          Mathf.Abs(allyMatch.ally.HealthFraction - savedCompanion.healthFraction) < 0.001f,
+                                          $"{label}: restored companion state {allyMatch.ally.Role.Id}");
+                                savedCompanion = null;
+                                allyMatch = null;
                             }
                         }
                         finally
                         {
-                            mfg.Dispose();
+                            allyEnumerator.Dispose();
                         }
 
-                        mfg = default(List<CoopCompanion>.Enumerator);
-                        mew.Check(mew.game.Companions.Count == 2 && mfd.Count == 3, $"{label}: restored party has three unique roles");
-                        mew.Check(mew.player.ShowUpgradeChoices && ui.DevelopmentBlessingPanelVisible &&
-                                  ui.DevelopmentSelectedBlessingIndex == 0 && mew.game.Enemies.Count == 0 && !mew.game.IsRoomTransitioning,
+                        allyEnumerator = default(List<CoopCompanion>.Enumerator);
+                        probe.Check(probe.game.Companions.Count == 2 && restoredRoles.Count == 3, $"{label}: restored party has three unique roles");
+                        probe.Check(probe.player.ShowUpgradeChoices && ui.DevelopmentBlessingPanelVisible &&
+                                  ui.DevelopmentSelectedBlessingIndex == 0 && probe.game.Enemies.Count == 0 && !probe.game.IsRoomTransitioning,
                                   $"{label}: resume returns to blessing menu without premature wave");
                         // Offers must match by count and by content. The fixed indices 0 to 2
                         // assume a three-offer menu, consistent with the seeded run producing the
                         // same offers.
-                        mew.Check(mew.game.BlessingOffers.Length == mex.offers.Length &&
-                                  Array.TrueForAll(mew.game.BlessingOffers, new Predicate<BlessingDefinition>(mex.lor)) &&
-                                  Array.TrueForAll(new[] { 0, 1, 2 }, new Predicate<int>(mex.los)), $"{label}: same seeded blessing offers restored");
+                        probe.Check(probe.game.BlessingOffers.Length == snapshot.offers.Length &&
+                                  Array.TrueForAll(probe.game.BlessingOffers, snapshot.IsSavedOffer) &&
+                                  Array.TrueForAll(new[] { 0, 1, 2 }, snapshot.OfferMatchesAt), $"{label}: same seeded blessing offers restored");
                         return false;
 
                     default:
@@ -278,7 +278,7 @@ namespace Bririno.Ascent
         /// by yields so the UI can process it. mode selects the input device, and mode 1 also puts
         /// the companion into the downed case.
         /// </summary>
-        private sealed class wm : IEnumerator<object>, IEnumerator, IDisposable
+        private sealed class RoleSwitchSequence : IEnumerator<object>, IEnumerator, IDisposable
         {
             private int state;
 
@@ -294,9 +294,9 @@ namespace Bririno.Ascent
 
             public string label;
 
-            public MainCombatPlayerProbe mfl;
+            public MainCombatPlayerProbe probe;
 
-            private vr closure;
+            private RoleSwitchTarget target;
 
             private CoopCompanion companion;
 
@@ -315,7 +315,7 @@ namespace Bririno.Ascent
             private int blessingStep;
 
             [DebuggerHidden]
-            public wm(int state)
+            public RoleSwitchSequence(int state)
             {
                 this.state = state;
             }
@@ -342,32 +342,32 @@ namespace Bririno.Ascent
                 {
                     case 0:
                         state = -1;
-                        closure = new vr();
-                        closure.to = to;
-                        closure.from = from;
-                        closure.mode = mode;
+                        target = new RoleSwitchTarget();
+                        target.to = to;
+                        target.from = from;
+                        target.mode = mode;
                         // One RiftEdge blessing and 60% health are set up first. The later checks
                         // then prove that switching neither heals the player nor drops shared
                         // blessings.
-                        mfl.player.ApplyBlessing(BlessingCatalog.Get(BlessingId.RiftEdge));
-                        mfl.player.ApplyAuthoritativeHealth(mfl.player.MaxHealth * 0.6f, false);
-                        companion = mfl.game.Companions.Find(new Predicate<CoopCompanion>(closure.lon));
-                        mfl.Check(companion != null, $"{label}: requested role exists in companion roster");
+                        probe.player.ApplyBlessing(BlessingCatalog.Get(BlessingId.RiftEdge));
+                        probe.player.ApplyAuthoritativeHealth(probe.player.MaxHealth * 0.6f, false);
+                        companion = probe.game.Companions.Find(target.HasTargetRole);
+                        probe.Check(companion != null, $"{label}: requested role exists in companion roster");
                         // Uses 0.42 as a recognizable health fraction. In mode 1 the companion is
                         // restored downed and is expected to read 0 health fraction after the
                         // swap.
-                        companion.RestoreCheckpoint(0.42f, closure.mode == 1);
+                        companion.RestoreCheckpoint(0.42f, target.mode == 1);
                         sample = new RoleSwitchSample
                         {
                             scenario = label,
-                            fromRole = closure.from.ToString(),
-                            toRole = closure.to.ToString(),
-                            beforeHealthFraction = mfl.player.Health / mfl.player.MaxHealth
+                            fromRole = target.from.ToString(),
+                            toRole = target.to.ToString(),
+                            beforeHealthFraction = probe.player.Health / probe.player.MaxHealth
                         };
-                        mfl.report.roleSwitchSamples.Add(sample);
+                        probe.report.roleSwitchSamples.Add(sample);
                         // Moves down (vertical -1) from the blessing row to the role-switch row.
                         // The button press in state 2 follows two frames later.
-                        mfl.MenuDirection(closure.mode, 0, -1);
+                        probe.MenuDirection(target.mode, 0, -1);
                         return Wait(1);
 
                     case 1:
@@ -376,7 +376,7 @@ namespace Bririno.Ascent
 
                     case 2:
                         state = -1;
-                        mfl.Button(closure.mode, 0, false);
+                        probe.Button(target.mode, 0, false);
                         return Wait(3);
 
                     case 3:
@@ -385,7 +385,7 @@ namespace Bririno.Ascent
 
                     case 4:
                         state = -1;
-                        mfl.Check(ui.DevelopmentSelectedRoleSwitchIndex >= 0, $"{label}: device Down reaches role-switch row");
+                        probe.Check(ui.DevelopmentSelectedRoleSwitchIndex >= 0, $"{label}: device Down reaches role-switch row");
                         roleStep = 0;
                         return NextRoleStep();
 
@@ -395,7 +395,7 @@ namespace Bririno.Ascent
 
                     case 6:
                         state = -1;
-                        mfl.Button(closure.mode, 0, false);
+                        probe.Button(target.mode, 0, false);
                         return Wait(7);
 
                     case 7:
@@ -413,7 +413,7 @@ namespace Bririno.Ascent
 
                     case 10:
                         state = -1;
-                        mfl.Button(closure.mode, 0, false);
+                        probe.Button(target.mode, 0, false);
                         return Wait(11);
 
                     case 11:
@@ -422,11 +422,11 @@ namespace Bririno.Ascent
 
                     case 12:
                         state = -1;
-                        sample.afterHealthFraction = mfl.player.Health / mfl.player.MaxHealth;
+                        sample.afterHealthFraction = probe.player.Health / probe.player.MaxHealth;
                         sample.companionHealthFraction = companion.Health / companion.MaxHealth;
                         sample.companionDowned = companion.IsDowned;
-                        sample.party.Add(mfl.player.Role.Id.ToString());
-                        companionEnumerator = mfl.game.Companions.GetEnumerator();
+                        sample.party.Add(probe.player.Role.Id.ToString());
+                        companionEnumerator = probe.game.Companions.GetEnumerator();
                         try
                         {
                             while (companionEnumerator.MoveNext())
@@ -442,26 +442,26 @@ namespace Bririno.Ascent
                         }
 
                         companionEnumerator = default(List<CoopCompanion>.Enumerator);
-                        mfl.Check(mfl.player.Role.Id == closure.to && mfl.player.ShowUpgradeChoices, $"{label}: actual role button changes player without leaving menu");
-                        mfl.Check(new HashSet<string>(sample.party).Count == 3 && companion.Role.Id == closure.from,
+                        probe.Check(probe.player.Role.Id == target.to && probe.player.ShowUpgradeChoices, $"{label}: actual role button changes player without leaving menu");
+                        probe.Check(new HashSet<string>(sample.party).Count == 3 && companion.Role.Id == target.from,
                                   $"{label}: player and companions retain unique roles {string.Join("/", sample.party)}");
-                        mfl.Check(Mathf.Abs(sample.beforeHealthFraction - sample.afterHealthFraction) < 0.001f, $"{label}: switching does not heal player");
-                        mfl.Check(sample.companionDowned == (closure.mode == 1) &&
-                                  Mathf.Abs(sample.companionHealthFraction - (closure.mode == 1 ? 0f : 0.42f)) < 0.001f,
+                        probe.Check(Mathf.Abs(sample.beforeHealthFraction - sample.afterHealthFraction) < 0.001f, $"{label}: switching does not heal player");
+                        probe.Check(sample.companionDowned == (target.mode == 1) &&
+                                  Mathf.Abs(sample.companionHealthFraction - (target.mode == 1 ? 0f : 0.42f)) < 0.001f,
                                   $"{label}: companion injury/downed state survives role exchange");
                         // Expected damage is the target role's base damage times 1.2, the single
                         // RiftEdge stack. For example, base damage 10 should give 12. Move speed
                         // takes the role value unchanged.
-                        mfl.Check(mfl.player.GetBlessingStacks(BlessingId.RiftEdge) == 1 &&
-                                  Mathf.Abs(mfl.player.Damage - HeroRoleCatalog.Get(closure.to).BaseDamage * 1.2f) < 0.01f &&
-                                  Mathf.Abs(mfl.player.MoveSpeed - HeroRoleCatalog.Get(closure.to).MoveSpeed) < 0.01f,
+                        probe.Check(probe.player.GetBlessingStacks(BlessingId.RiftEdge) == 1 &&
+                                  Mathf.Abs(probe.player.Damage - HeroRoleCatalog.Get(target.to).BaseDamage * 1.2f) < 0.01f &&
+                                  Mathf.Abs(probe.player.MoveSpeed - HeroRoleCatalog.Get(target.to).MoveSpeed) < 0.01f,
                                   $"{label}: new role stats preserve common blessing");
-                        mfl.Check(Array.TrueForAll(mfl.game.BlessingOffers, new Predicate<BlessingDefinition>(closure.loo)), $"{label}: offers match new role");
+                        probe.Check(Array.TrueForAll(probe.game.BlessingOffers, target.IsCompatibleWithTarget), $"{label}: offers match new role");
                         // Records health before submitting the role the player now holds.
                         // Re-selecting the current role must leave health exactly unchanged, so
                         // exact equality is used.
-                        healthBeforeResubmit = mfl.player.Health;
-                        mfl.MenuSubmit(closure.mode);
+                        healthBeforeResubmit = probe.player.Health;
+                        probe.MenuSubmit(target.mode);
                         return Wait(13);
 
                     case 13:
@@ -470,7 +470,7 @@ namespace Bririno.Ascent
 
                     case 14:
                         state = -1;
-                        mfl.Button(closure.mode, 0, false);
+                        probe.Button(target.mode, 0, false);
                         return Wait(15);
 
                     case 15:
@@ -479,17 +479,17 @@ namespace Bririno.Ascent
 
                     case 16:
                         state = -1;
-                        mfl.Check(mfl.player.Health == healthBeforeResubmit && companion.Role.Id == closure.from, $"{label}: selecting same role does not heal or reshuffle");
+                        probe.Check(probe.player.Health == healthBeforeResubmit && companion.Role.Id == target.from, $"{label}: selecting same role does not heal or reshuffle");
                         // The checkpoint is expected to be rewritten by the switch itself: the new
                         // hero id, current health and the swapped companion's state must already
                         // be saved without an explicit Save call.
-                        mfl.Check(ExpeditionCheckpoint.TryLoad(out checkpoint) && checkpoint.hero == (int)closure.to &&
-                                  Mathf.Abs(checkpoint.playerHealth - mfl.player.Health) < 0.01f &&
-                                  Array.Exists(checkpoint.companions, new Predicate<CheckpointCompanion>(closure.lop)),
+                        probe.Check(ExpeditionCheckpoint.TryLoad(out checkpoint) && checkpoint.hero == (int)target.to &&
+                                  Mathf.Abs(checkpoint.playerHealth - probe.player.Health) < 0.01f &&
+                                  Array.Exists(checkpoint.companions, target.MatchesSavedSource),
                                   $"{label}: checkpoint stores new role and companion state");
                         // Moves up (vertical +1) back to the blessing row before the horizontal
                         // steps in NextBlessingStep.
-                        mfl.MenuDirection(closure.mode, 0, 1);
+                        probe.MenuDirection(target.mode, 0, 1);
                         return Wait(17);
 
                     case 17:
@@ -498,7 +498,7 @@ namespace Bririno.Ascent
 
                     case 18:
                         state = -1;
-                        mfl.Button(closure.mode, 0, false);
+                        probe.Button(target.mode, 0, false);
                         return Wait(19);
 
                     case 19:
@@ -507,7 +507,7 @@ namespace Bririno.Ascent
 
                     case 20:
                         state = -1;
-                        mfl.Check(ui.DevelopmentSelectedBlessingIndex >= 0, $"{label}: Up returns to blessing row");
+                        probe.Check(ui.DevelopmentSelectedBlessingIndex >= 0, $"{label}: Up returns to blessing row");
                         blessingStep = 0;
                         return NextBlessingStep();
 
@@ -517,7 +517,7 @@ namespace Bririno.Ascent
 
                     case 22:
                         state = -1;
-                        mfl.Button(closure.mode, 0, false);
+                        probe.Button(target.mode, 0, false);
                         return Wait(23);
 
                     case 23:
@@ -553,14 +553,14 @@ namespace Bririno.Ascent
             /// </summary>
             private bool NextRoleStep()
             {
-                if (roleStep < 3 && ui.DevelopmentSelectedRoleSwitchIndex != (int)closure.to)
+                if (roleStep < 3 && ui.DevelopmentSelectedRoleSwitchIndex != (int)target.to)
                 {
-                    mfl.MenuDirection(closure.mode, (int)closure.to > ui.DevelopmentSelectedRoleSwitchIndex ? 1 : -1, 0);
+                    probe.MenuDirection(target.mode, (int)target.to > ui.DevelopmentSelectedRoleSwitchIndex ? 1 : -1, 0);
                     return Wait(5);
                 }
 
-                mfl.Check(ui.DevelopmentSelectedRoleSwitchIndex == (int)closure.to, $"{label}: device navigation reaches requested role");
-                mfl.MenuSubmit(closure.mode);
+                probe.Check(ui.DevelopmentSelectedRoleSwitchIndex == (int)target.to, $"{label}: device navigation reaches requested role");
+                probe.MenuSubmit(target.mode);
                 return Wait(9);
             }
 
@@ -572,11 +572,11 @@ namespace Bririno.Ascent
             {
                 if (blessingStep < 3 && ui.DevelopmentSelectedBlessingIndex != 0)
                 {
-                    mfl.MenuDirection(closure.mode, -1, 0);
+                    probe.MenuDirection(target.mode, -1, 0);
                     return Wait(21);
                 }
 
-                mfl.Check(ui.DevelopmentSelectedBlessingIndex == 0, $"{label}: device returns to first blessing");
+                probe.Check(ui.DevelopmentSelectedBlessingIndex == 0, $"{label}: device returns to first blessing");
                 return false;
             }
         }

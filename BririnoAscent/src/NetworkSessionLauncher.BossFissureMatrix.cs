@@ -509,7 +509,7 @@ namespace Bririno.Ascent
             int saturationReuseSequence = networkEnemy.ServerRuneProjectileSlotReuses;
             // SpawnRuneVolley passes the enemy by ref. The test expects four resolutions per wave
             // and two rejections in total across the two waves against a capacity of four.
-            var volleyScope = new xn { enemy = enemy, networkEnemy = networkEnemy };
+            var volleyScope = new RuneVolleySource { enemy = enemy, networkEnemy = networkEnemy };
             SpawnRuneVolley(-13f, ref volleyScope);
             float saturationFirstDeadline = Time.realtimeSinceStartup + 1.2f;
             while (Time.realtimeSinceStartup < saturationFirstDeadline && networkEnemy.LastRuneProjectileResolutionSequence < saturationSourceSequence + 4)

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
-using UdpTransport = Unity.Netcode.Transports.UTP.UnityTransport;
 
 namespace Bririno.Ascent
 {

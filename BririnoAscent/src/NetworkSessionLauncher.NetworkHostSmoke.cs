@@ -115,7 +115,7 @@ namespace Bririno.Ascent
                 if (runePrepared)
                 {
                     EnemyVisual bossVisual = enemy.GetComponent<EnemyVisual>();
-                    var arrivalScope = new xl { bossVisual = bossVisual };
+                    var arrivalScope = new BossArrivalScope { bossVisual = bossVisual };
                     var focusScope = new DevelopmentFocusScope { hostGame = hostGame, launcher = launcher };
                     float preparationDeadline = Time.realtimeSinceStartup + 10f;
                     Debug.Log(string.Format(

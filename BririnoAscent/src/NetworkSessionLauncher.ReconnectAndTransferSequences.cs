@@ -131,7 +131,7 @@ namespace Bririno.Ascent
         /// <summary>
         /// The boss and its network agent that SpawnRuneVolley fires from.
         /// </summary>
-        private struct xn
+        private struct RuneVolleySource
         {
             public EnemyAgent enemy;
             public NetworkEnemyAgent networkEnemy;
@@ -140,7 +140,7 @@ namespace Bririno.Ascent
         /// <summary>
         /// The boss visual whose arrival IsBossArrivalReady waits on.
         /// </summary>
-        private struct xl
+        private struct BossArrivalScope
         {
             public EnemyVisual bossVisual;
         }
@@ -149,7 +149,7 @@ namespace Bririno.Ascent
         /// Fires four projectiles at x = 12, 12.35, 12.7 and 13.05, then a fifth at x = 14, all
         /// along the same z row and all heading along +x.
         /// </summary>
-        private static void SpawnRuneVolley(float z, ref NetworkSessionLauncher.xn scope)
+        private static void SpawnRuneVolley(float z, ref NetworkSessionLauncher.RuneVolleySource scope)
         {
             for (var burst = 0; burst < 4; burst++)
                 scope.networkEnemy.SpawnRuneProjectile(scope.enemy.Game, new Vector3(12f + burst * 0.35f, 1f, z),
@@ -222,7 +222,7 @@ namespace Bririno.Ascent
             public NetworkSessionLauncher launcher;
             public Predicate<ulong> missingResultCheck;
 
-            internal bool IsBossArrivalReady(ref NetworkSessionLauncher.xl scope) => hostGame != null && !hostGame.IsPaused && !hostGame.IsHeroIntroPlaying && !hostGame.IsRunOver &&
+            internal bool IsBossArrivalReady(ref NetworkSessionLauncher.BossArrivalScope scope) => hostGame != null && !hostGame.IsPaused && !hostGame.IsHeroIntroPlaying && !hostGame.IsRunOver &&
                 scope.bossVisual != null && !scope.bossVisual.DevelopmentPresentationPaused &&
                 scope.bossVisual.DevelopmentArrivalSettled && scope.bossVisual.DevelopmentArrivalRootRestored;
 

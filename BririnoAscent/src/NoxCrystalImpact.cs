@@ -6,7 +6,7 @@ namespace Bririno.Ascent
 {
     public sealed class NoxCrystalImpact : MonoBehaviour
     {
-        private const int MaxEffects = 12;
+        internal const int MaxEffects = 12;
         private const int MaxShards = 8;
         private const int VerticesPerShard = 36;
         public const float BasicLifetime = 0.36f;
@@ -359,14 +359,14 @@ namespace Bririno.Ascent
             var effects = new System.Collections.Generic.List<NoxCrystalImpact>();
             try
             {
-                for (var i = 0; i < 12; i++)
+                for (var i = 0; i < NoxCrystalImpact.MaxEffects; i++)
                 {
                     var effect = NoxCrystalImpact.Play(origin, direction, color, true, 0f);
                     check(effect != null, "Nox bounded simultaneous fracture: " + i);
                     effects.Add(effect);
                 }
                 check(NoxCrystalImpact.Play(origin, direction, color, true, 0f) == null
-                    && NoxCrystalImpact.ActiveCount == 12,
+                    && NoxCrystalImpact.ActiveCount == NoxCrystalImpact.MaxEffects,
                     "Nox thirteenth simultaneous impact rejected without new geometry");
             }
             finally { foreach (var effect in effects) if (effect != null) effect.Stop(); }

@@ -760,13 +760,13 @@ namespace Bririno.Ascent
                 bool restored = game.ContinueCheckpoint();
                 game.DevelopmentSetSpawnProtection(999f);
                 FreezeActors(game);
-                ((Behaviour)game.Player).enabled = false;
+                game.Player.enabled = false;
                 return restored;
             }
 
             // The hero's enabled state is saved because RestoreCombat disables it. The finally
             // block puts it back.
-            bool playerWasEnabled = ((Behaviour)game.Player).enabled;
+            bool playerWasEnabled = game.Player.enabled;
             try
             {
                 game.RestartRun();
@@ -897,7 +897,7 @@ namespace Bririno.Ascent
             {
                 // Leaves through the local lobby whether the check passed, failed or was stopped.
                 game.ReturnToLocalLobby("Regression complete");
-                ((Behaviour)game.Player).enabled = playerWasEnabled;
+                game.Player.enabled = playerWasEnabled;
             }
 
             Debug.Log("[CombatReinforcementsSummary] cases=" + cases + "/12 passed=" +

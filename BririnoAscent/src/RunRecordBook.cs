@@ -52,16 +52,16 @@ namespace Bririno.Ascent
         /// </summary>
         public static ContributionMvpResult ResolveContributionMvp(float lumiDamage, float bramDefense, int noxControl, int participantMask = 7)
         {
-            float dr = (participantMask & 1) != 0 ? Mathf.Max(0f, lumiDamage) / 5000f : -1f;
-            float br = (participantMask & 2) != 0 ? Mathf.Max(0f, bramDefense) / 500f : -1f;
-            float nr = (participantMask & 4) != 0 ? Mathf.Max(0, noxControl) / 20f : -1f;
+            float lumiScore = (participantMask & 1) != 0 ? Mathf.Max(0f, lumiDamage) / 5000f : -1f;
+            float bramScore = (participantMask & 2) != 0 ? Mathf.Max(0f, bramDefense) / 500f : -1f;
+            float noxScore = (participantMask & 4) != 0 ? Mathf.Max(0, noxControl) / 20f : -1f;
             // Ties go to Bram over Nox, and Lumi wins any tie with either, including when no role
             // is in the mask.
-            if (br > dr && br >= nr)
-                return new ContributionMvpResult(HeroRoleId.Bram, br, Mathf.Max(0f, bramDefense));
-            if (nr > dr && nr > br)
-                return new ContributionMvpResult(HeroRoleId.Nox, nr, Mathf.Max(0, noxControl));
-            return new ContributionMvpResult(HeroRoleId.Lumi, dr, Mathf.Max(0f, lumiDamage));
+            if (bramScore > lumiScore && bramScore >= noxScore)
+                return new ContributionMvpResult(HeroRoleId.Bram, bramScore, Mathf.Max(0f, bramDefense));
+            if (noxScore > lumiScore && noxScore > bramScore)
+                return new ContributionMvpResult(HeroRoleId.Nox, noxScore, Mathf.Max(0, noxControl));
+            return new ContributionMvpResult(HeroRoleId.Lumi, lumiScore, Mathf.Max(0f, lumiDamage));
         }
 
         /// <summary>

@@ -57,7 +57,7 @@ namespace Bririno.Ascent
                 || !Match(p.platform,"WindowsPlayer|OSXPlayer|Synthetic") || !Match(p.phase,"Startup|HeroSelection|Results|Paused|RouteSelection|RoomTransition|Expedition|Unknown") || !Match(p.role,"Lumi|Bram|Nox|None")
                 || !Range(p.width,32768) || !Range(p.height,32768) || !Range(p.wave,100000) || !Range(p.errorCount,int.MaxValue) || !Range(p.warningCount,int.MaxValue)
                 || !Range(p.manualMarkers,int.MaxValue) || !Range(p.elapsedSeconds,604800) || !Range(p.averageGameplayFps,10000) || !Range(p.gameplayFrames,1e12) || !Range(p.framesOver50ms,p.gameplayFrames)
-                || !Range(p.framesOver100ms,p.framesOver50ms) || p.issues == null || p.issues.Length > 32) return false;
+                || !Range(p.framesOver100ms,p.framesOver50ms) || p.issues == null || p.issues.Length > TesterDiagnostics.MaxIssues) return false;
             // Method names are limited to 160 characters and to this namespace or the fixed
             // placeholder, so no user paths or foreign text are sent.
             foreach (RemoteIssue e in p.issues) if (e == null || !Match(e.category,"Warning|RuntimeError|NullReferenceException|MissingReferenceException|IndexOutOfRangeException|ArgumentException|InvalidOperationException|OutOfMemoryException") || e.method == null || e.method.Length>160 || !Match(e.method,"external-or-unavailable|Bririno\\.Ascent\\.[A-Za-z0-9_+.<>]+") || e.count < 1) return false;
@@ -70,7 +70,7 @@ namespace Bririno.Ascent
             Payload p = new Payload { session=r.session, launchId=r.launchId??"", buildId=r.buildId, updatedUtc=r.updatedUtc, platform=r.platform, phase=r.phase, role=r.role??"None", cleanExit=r.cleanExit,
                 width=r.width,height=r.height,seed=r.seed,wave=r.wave,elapsedSeconds=r.elapsedSeconds,errorCount=r.errorCount,warningCount=r.warningCount,manualMarkers=r.manualMarkers,averageGameplayFps=r.averageGameplayFps,
                 gameplayFrames=r.gameplayFrames,framesOver50ms=r.framesOver50ms,framesOver100ms=r.framesOver100ms,
-                issues=(r.issues ?? new TesterDiagnostics.Issue[0]).Take(32).Select(i=>new RemoteIssue{category=i.category,method=i.method,count=i.count}).ToArray() };
+                issues=(r.issues ?? new TesterDiagnostics.Issue[0]).Take(TesterDiagnostics.MaxIssues).Select(i=>new RemoteIssue{category=i.category,method=i.method,count=i.count}).ToArray() };
             // Throwing keeps a report that fails the checks off the queue; Queue turns the
             // exception into a status line.
             if (!Valid(p)) throw new ArgumentException("Invalid remote report.");
@@ -219,7 +219,7 @@ namespace Bririno.Ascent
         public const string ConsentNo = "ASCENT_REMOTE_V1_NO";
         public const string ConsentLocal = "ASCENT_REMOTE_V1_LOCAL";
         public const string ConsentYes = "ASCENT_REMOTE_V1_YES";
-        private const int MaxIssues = 32;
+        internal const int MaxIssues = 32;
         private static readonly string[] IssueCategories = { "NullReferenceException", "MissingReferenceException", "IndexOutOfRangeException", "ArgumentException", "InvalidOperationException", "OutOfMemoryException" };
         private static readonly string session = Guid.NewGuid().ToString("N");
         private static readonly Dictionary<string, Issue> issues = new Dictionary<string, Issue>();
