@@ -327,9 +327,12 @@ namespace Bririno.Ascent
         {
             if(role!=HeroRoleId.Bram||visual==null)return;
             // The shield is moved under the model profile when there is one, so the local pose
-            // below is relative to that transform. Roles other than Bram are left untouched.
-            Transform shield=null;foreach(Transform child in visual.GetComponentsInChildren<Transform>(true))if(child.name=="Aegis Tower Shield"){shield=child;break;}
-            if(shield==null)return;CharacterModelProfile profile=visual.GetComponentInChildren<CharacterModelProfile>(true);
+            // below is relative to that transform. Roles other than Bram are left untouched. The
+            // model that Configure replaced is inactive until its Destroy lands at the end of the
+            // frame, so the profile is taken from the active model and the shield from within it.
+            CharacterModelProfile profile=visual.GetComponentInChildren<CharacterModelProfile>(false);
+            Transform shield=null;foreach(Transform child in (profile!=null?profile.transform:visual.transform).GetComponentsInChildren<Transform>(true))if(child.name=="Aegis Tower Shield"){shield=child;break;}
+            if(shield==null)return;
             shield.SetParent(profile!=null?profile.transform:visual.transform,false);
             shield.localPosition=new Vector3(.62f,.82f,.08f);shield.localRotation=Quaternion.Euler(0f,-10f,8f);shield.localScale=new Vector3(.28f,.45f,.06f);
         }
